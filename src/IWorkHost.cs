@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Lorledor.UI;
+
+namespace Lorledor.Work;

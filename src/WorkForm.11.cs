@@ -1,0 +1,494 @@
+using System.Diagnostics;
+
+using Microsoft.Win32;
+using Lorledor.UI;
+
+#pragma warning disable WFO5001
+
+namespace Lorledor.Work;
+
+/// <summary>The Work window: one session sidebar, many session pages.</summary>
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    #region Puck's commands
+
+    void Stop(object a, EventArgs b) => ActivePage.Stop();
+
+    async void Undo(object a, EventArgs b) => await UndoCurrent();
+
+    void Find(object a, EventArgs b) => FindShortcut();
+
+    void Replace(object a, EventArgs b) => ReplaceShortcut();
+
+    void GoTo(object a, EventArgs b) => GoToShortcut();
+
+    void PageShortcut1(object a, EventArgs b) => RunPageShortcut1();
+
+    void PageShortcut2(object a, EventArgs b) => RunPageShortcut2();
+
+    void PageShortcut3(object a, EventArgs b) => RunPageShortcut3();
+
+    void OpenPageShell(object a, EventArgs b) => OpenTerminal(ActivePage, null);
+
+    void NewBrowser(object a, EventArgs b) => OpenBrowser(null);
+
+    void NewTerminal(object a, EventArgs b) => NewTerminalPage(null);
+
+    #endregion
+
+    #region Work menu
+
+    void NewSession(object a, EventArgs b) => StartNewSession();
+
+    void NewWorktree(object a, EventArgs b) => StartNewWorktree();
+
+    void AddChrome(object a, EventArgs b) => StartChromeSession();
+
+    void WorktreeClicked(object a, EventArgs b) => WorktreeClicked();
+
+    void MergeClicked(object a, EventArgs b) => MergeWorktreeClicked();
+
+    void MergeMenuClicked(object a, EventArgs b) => MergeWorktreeClicked();
+
+    async void PullClicked(object a, EventArgs b) => await PullMain(" (<)");
+
+    #endregion
+
+    #region View
+
+    void ReindexClicked(object a, EventArgs b) => ReindexClicked();
+
+    void ChromeClicked(object a, EventArgs b) => ChromeClicked();
+
+    #endregion
+
+    #region Updates and help
+
+    void TestUpdatesClicked(object a, EventArgs b)
+    {
+        // When an update offer is pending, it is shown instead of the about dialog.
+        if (cei is { } offer)
+        {
+            StratumUpdate.OfferAsync(this, offer, Module.Title, StratumUpdate.Current());
+            return;
+        }
+
+        using var about = new StratumAboutDialog(Module.Title, Module.SoftwareName, Module.Title,
+            f => ShowLicence(null), null, "For help send email to", "support@vendor.example");
+        about.ShowDialog(this);
+    }
+
+    void DebugClicked(object a, EventArgs b)
+    {
+        caj = cal.Checked;
+        Ui("Debug", caj ? "1" : "");
+        cai = "";
+        SearchWordsAsync();
+    }
+
+    string ClaudeExe() { return bzw.ExePath ?? ""; }
+
+    void BgSessionChosen(BgSession a) { OpenBgSession(a); }
+
+    #endregion
+
+    string ClaudeExePath() { return bzw.ExePath ?? ""; }
+
+    string PageFolderClicked() { return ccp; }
+
+    bool IsLicensed(string path) { return ((IWorkHost)this).Licensed(path); }
+
+    int FolderSessionCount(string folder)
+    {
+        // The folder is normalized before comparing, while the ccb values are compared as they are
+        // stored.
+        return ccb.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
+    }
+
+    bool IWorkHost_Resumable(object item)
+    {
+        return ResumeState(item).Item1;
+    }
+
+    void NewChat(string id, SessionPage host) { OpenPageFile(id, host, false); }
+
+    void NewRun(string id, SessionPage host) { OpenFile(id, 0, host); }
+
+    void OfferAwake(SessionInfo session)
+    {
+        RefreshTree(session.Id, false);
+        ShowSessionList();
+    }
+
+    void New(string folder)
+    {
+        OpenTerminal(ActivePage, folder);
+    }
+
+    bool Queued(string folder)
+    {
+        return cce.Values.Any(p => p.Running && p.PageFolder is { } f &&
+            string.Equals(Remote.Norm(f), Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
+    }
+
+    Task<(PrState State, string Reason)> GhPrState(string branch) { return CiSource(branch); }
+
+    Task<string> GhFailedLog(string arg)
+    {
+        // The argument has the form "<text>|<number>". It splits at the last '|', so the text part
+        // may itself contain '|'. For example, "abc|42" calls CiLog("abc", 42). If the tail does
+        // not parse as a long, the result is an empty string and CiLog is not called.
+        var cut = arg.LastIndexOf('|');
+        return !long.TryParse(arg[(cut + 1)..], out var id)
+            ? Task.FromResult("")
+            : CiLog(arg[..cut], id);
+    }
+
+    CiWatchEntry? CiEntry(string path)
+    {
+        return cbs.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
+    }
+
+    void CiSetAutoFix(string path, bool on)
+    {
+        if (!cbs.TryGetValue(Remote.Norm(path), out var entry)) return;
+        entry.AutoFix = on;
+        SaveCiWatch();
+        PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
+    }
+
+    Task<string> IWorkHost_ClaudeSend(string? file, SessionPage? sessionPage, string request)
+    {
+        return ClaudeSend(file, sessionPage, null, request, false);
+    }
+
+    #region Pages
+
+    void MainPageStateChanged(object a, EventArgs b)
+    {
+        // The display and ribbon are refreshed only when the main page is the active one.
+        if (ccd == caz)
+        {
+            ShowPageState(caz);
+            UpdateRibbon();
+        }
+    }
+
+    void MainPageTitleChanged(object a, EventArgs b)
+    {
+        cba.TabText = Module.MainTabPrefix + caz.TabTitle;
+    }
+
+    void PanelClosing(object a, StratumDockPanelCancelEventArgs b)
+    {
+        if (!cce.TryGetValue(b.Panel, out var page)) return;
+
+        // The main page caz can never be closed, so its close is always cancelled.
+        if (page == caz)
+        {
+            b.Cancel = true;
+            return;
+        }
+
+        // Confirmation is asked only for a running page. Any answer other than Yes keeps the page
+        // open.
+        if (page.Running && StratumMessageBox.Show(this, Module.CloseRunningPrefix + page.TabTitle + Module.CloseRunningSuffix,
+                Module.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
+            b.Cancel = true;
+    }
+
+    void PanelClosed(object a, StratumDockPanelEventArgs b)
+    {
+        // File, terminal and browser panels each own their content. Each branch removes the entry
+        // from its own map, drops the panel from the dock, then disposes the panel before its
+        // content.
+        if (cdz.Remove(b.Panel, out var file))
+        {
+            cay.RemovePanel(b.Panel);
+            b.Panel.Dispose();
+            file.Dispose();
+            SaveLayout();
+            return;
+        }
+
+        if (ceb.Remove(b.Panel, out var terminal))
+        {
+            cay.RemovePanel(b.Panel);
+            b.Panel.Dispose();
+            terminal.Dispose();
+            SaveLayout();
+            return;
+        }
+
+        if (cea.Remove(b.Panel, out var browser))
+        {
+            cay.RemovePanel(b.Panel);
+            b.Panel.Dispose();
+            browser.Dispose();
+            SaveLayout();
+            return;
+        }
+
+        // The main page is never torn down here, even though PanelClosing already refuses to close
+        // it.
+        if (!cce.Remove(b.Panel, out var session) || session == caz) return;
+
+        // The draft is kept before Stop, while the page still holds it. The session object is not
+        // disposed, only its panel. RunningChanged runs last because the set of running pages has
+        // shrunk.
+        session.KeepDraft();
+        session.Stop();
+        cay.RemovePanel(b.Panel);
+        b.Panel.Dispose();
+        SaveLayout();
+        RunningChanged();
+    }
+
+    void ActivePanelChanged(object a, StratumDockPanelEventArgs b)
+    {
+        if (cay.ActivePanel is { } panel && cce.TryGetValue(panel, out var page))
+        {
+            ccd = page;
+            ShowPageState(page);
+            UpdateRibbon();
+            PageActivated(page);
+        }
+
+        RunningChanged();
+        UpdatePageCommands(ActivePage);
+    }
+
+    void SaveLayoutLater()
+    {
+        // The save is queued so it runs after the docking event has finished. It is skipped until
+        // the window handle exists, because BeginInvoke needs one. Several layout events can each
+        // queue a save.
+        if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
+    }
+
+    void DockLayoutChanged(object a, StratumDockingEventArgs b) => SaveLayoutLater();
+
+    void PanelLayoutChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+
+    void PanelVisibilityChanged(object a, StratumDockVisibilityEventArgs b) => SaveLayoutLater();
+
+    void PanelStateChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+
+    void PanelPlacementChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+
+    #endregion
+
+    #region Window state
+
+    void FormClosingSave(object a, FormClosingEventArgs b)
+    {
+        // Every page stores its place and draft before the layout and window state are written.
+        foreach (var page in cce.Values)
+        {
+            page.KeepPlace();
+            page.KeepDraft();
+        }
+
+        SaveLayout();
+        SaveWindowPlace();
+        SaveSplitter();
+        if (cab.TopNode != null) Ui(Module.TreeTopKey, NodeKey(cab.TopNode));
+        // A horizontal scroll of zero is stored as an empty string.
+        Ui(Module.TreeScrollKey, cab.ScrollX > 0 ? cab.ScrollX.ToString() : "");
+    }
+
+    void PlaceChanged(object a, EventArgs b) => SaveWindowPlace();
+
+    void FormLoaded(object a, EventArgs b)
+    {
+        StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
+        RestoreSplitter();
+        // The sidebar starts hidden only when the stored value is exactly "1".
+        cee.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
+        if (ceg != null) ceg.Checked = !cee.Panel1Collapsed;
+
+        var tab = UiValue(Module.RibbonTabKey);
+        var page = Ribbon.Pages.FirstOrDefault(p => p.Text == tab);
+        if (page != null) Ribbon.SelectedPage = page;
+
+        Ribbon.Minimized = UiValue(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
+        // The ribbon handlers are attached only after the stored tab and minimized state are
+        // applied, so restoring does not write those values back. cef is set last, once loading is
+        // done.
+        Ribbon.SelectedPageChanged += RibbonPageChanged;
+        Ribbon.MinimizedChanged += RibbonMinimizedChanged;
+        cef = true;
+    }
+
+    void RibbonPageChanged(object a, EventArgs b)
+    {
+        Ui(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
+    }
+
+    void RibbonMinimizedChanged(object a, EventArgs b)
+    {
+        Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
+    }
+
+    void SplitterMovedSave(object a, SplitterEventArgs b) => SaveSplitter();
+
+    void ActivityTick(object a, EventArgs b) => RefreshActivity();
+
+    Image? NodeBadge(TreeNode node)
+    {
+        if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
+        return BusyFrame(cdc);
+    }
+
+    void FormClosedCleanup(object a, FormClosedEventArgs b)
+    {
+        cco.Dispose();
+        ccc.Dispose();
+        cda.Dispose();
+        cdb.Dispose();
+        cer?.Dispose();
+        // Releases the system keep-awake request if one is still held when the window closes.
+        if (AwakeHeld) SetThreadExecutionState(0x80000000u);
+    }
+
+    #endregion
+
+    #region Session tree
+
+    void SearchTextChanged(object a, EventArgs b)
+    {
+        Ui(Module.SearchKey, caa.Text);
+        ClearMatches();
+        RefreshTree(null, false);
+        SearchWordsAsync();
+    }
+
+    void TreeSelectionChanged(object a, EventArgs b) => ShowSelection();
+
+    void TreeAfterExpand(object a, TreeViewEventArgs b)
+    {
+        // Expand and collapse are ignored while caw is set.
+        if (caw || b.Node == null) return;
+
+        // While a search is active, expand and collapse changes go into cdg instead of the saved
+        // set cac. cac is written back only when it actually changed.
+        if (caa.Text.Trim().Length > 0)
+        {
+            cdg.Remove(NodeKey(b.Node));
+            return;
+        }
+
+        if (cac.Add(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+    }
+
+    void TreeAfterCollapse(object a, TreeViewEventArgs b)
+    {
+        if (caw || b.Node == null) return;
+
+        if (caa.Text.Trim().Length > 0)
+        {
+            cdg.Add(NodeKey(b.Node));
+            return;
+        }
+
+        if (cac.Remove(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+    }
+
+    void TreeKeyDown(object a, KeyEventArgs b)
+    {
+        if (b.Control && b.KeyCode == Keys.Z)
+        {
+            UndoTree();
+            b.Handled = true;
+        }
+    }
+
+    void TreeNodeClicked(object a, TreeNodeMouseClickEventArgs b)
+    {
+        if (b.Button == MouseButtons.Left && b.Node?.Tag is SessionInfo session)
+            OpenSessions(new[] { session });
+    }
+
+    void TreeNodeRightClicked(object a, TreeNodeMouseClickEventArgs b)
+    {
+        if (b.Button != MouseButtons.Right) return;
+
+        // A right-click selects the node only if it is not already selected, so an existing
+        // multi-selection survives.
+        if (b.Node != null && !cab.IsNodeSelected(b.Node)) cab.SelectedNode = b.Node;
+        TreeMenu(b.Node)?.Show(cab, b.Location);
+    }
+
+    void TreeMouseUp(object a, MouseEventArgs b)
+    {
+        // A right-click on empty tree space opens the menu with no node.
+        if (b.Button == MouseButtons.Right && cab.GetNodeAt(b.Location) == null)
+            TreeMenu(null)?.Show(cab, b.Location);
+    }
+
+    void TreeItemDrag(object a, ItemDragEventArgs b)
+    {
+        if (b.Item is TreeNode node && node.Tag is SessionInfo)
+            DoDragDrop(node, DragDropEffects.Move);
+    }
+
+    void TreeDragOver(object a, DragEventArgs b)
+    {
+        b.Effect = DropTarget(b).HasValue ? DragDropEffects.Move : DragDropEffects.None;
+    }
+
+    void TreeDragDrop(object a, DragEventArgs b)
+    {
+        // The drop is applied only when a session node is dropped on a valid target.
+        if (b.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
+            DropTarget(b) is not { } target) return;
+
+        bzx.Assign(session.Id, target.Item1);
+        SaveThreads();
+        RefreshTree(session.Id, false);
+    }
+
+    #endregion
+
+    bool IsClaudeExe(string path)
+    {
+        return string.Equals(path, bzw.ExePath, StringComparison.OrdinalIgnoreCase);
+    }
+
+    void SessionsChanged(string id)
+    {
+        ReloadSessions();
+        RefreshTree(id, false);
+    }
+
+    internal static bool IsCommandWord(string w)
+    {
+        // The text from index 3 on is matched, ignoring case, against the first item of each ccw
+        // entry.
+        return w.StartsWith(Module.CommandPrefix, StringComparison.OrdinalIgnoreCase) &&
+            ccw.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
+    }
+
+    bool ShowsSession(SessionPage page)
+    {
+        return page.Visible && page.SessionId is { } id && bzz.ContainsKey(id);
+    }
+
+    SessionInfo SessionOf(SessionPage page)
+    {
+        // The session id must be present in bzz, or the indexer throws. ShowsSession checks this.
+        return bzz[page.SessionId];
+    }
+
+    void ReportCount((int, int) counts)
+    {
+        // A toast appears only when the total is over 20.
+        if (counts.Item2 > 20)
+            PuckToast($"{Module.CountPrefix}{counts.Item1}{Module.CountOf}{counts.Item2}{Module.CountSuffix}");
+    }
+
+    DateTime LastWrite(string id)
+    {
+        return bzz[id].LastWrite;
+    }
+}

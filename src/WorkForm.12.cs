@@ -1,0 +1,490 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Lorledor.UI;
+using Win = System.Windows.Forms;
+
+namespace Lorledor.Work;
+
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    internal sealed class UsageBar
+    {
+        /// <summary>The panel it is added with.</summary>
+        internal readonly StratumStatusPanel Panel;
+
+        // off → -1
+        private double value = -1;
+        private string text = "";
+
+        public UsageBar(StratumStatusBar bar, string name)
+        {
+            Panel = bar.AddPanel("", false);
+            Panel.Label = name;
+            Panel.LabelBeforeProgress = true;
+            // The bar starts empty because value starts at -1, which means off.
+            Panel.Progress = 0;
+            Panel.ProgressWidth = 70;
+            Panel.ProgressWarnAt = 80;
+        }
+
+        /// <summary>0..1; below 0 means this quota is off.</summary>
+        public double Value
+        {
+            get => value;
+            set
+            {
+                this.value = value;
+                // Every set redraws the bar and its text at once.
+                Apply();
+            }
+        }
+
+        public string ValueText
+        {
+            get => text;
+            set
+            {
+                // Null is stored as "", which makes Figure fall back to the percentage.
+                text = value ?? "";
+                Apply();
+            }
+        }
+
+        public string ToolTip
+        {
+            get => Panel.ToolTip;
+            set => Panel.ToolTip = value;
+        }
+
+        /// <summary>The number the bar gives: the value text when set, else the value as a
+        /// percentage; blank when the quota is off.</summary>
+        public string Figure => value >= 0
+            ? string.IsNullOrEmpty(text) ? $"{value:0%}" : text
+            : "";
+
+        private void Apply()
+        {
+            // Off values draw an empty bar, and on values are clamped to 0..1 before scaling. For
+            // example, 0.456 gives 46 and 1.3 gives 100. Math.Round rounds halves to even, so
+            // 0.125 gives 12.
+            Panel.Progress = value < 0 ? 0 : (int)Math.Round(Math.Clamp(value, 0, 1) * 100);
+            Panel.Text = Figure;
+        }
+    }
+
+    private bool ǂǀǀǂ(SessionInfo session) => bzx.ThreadOf(session.Id) != null;
+    private string ǃǀǀǂ(string id) => bzz[id].Cwd;
+
+    private SessionInfo ʘǀǀǂ(SessionInfo session)
+    {
+        // A name replaces the title only when it is non-empty. The with expression returns a copy
+        // and leaves session as it was.
+        return bzx.Names.TryGetValue(session.Id, out var database) && database.Length > 0
+            ? session with { Title = database }
+            : session;
+    }
+
+    private SessionInfo ǀǁǀǂ(string id) => SessionById(id);
+
+    private SessionInfo ʘǁǀǂ(string id) => bzz[id];
+
+    private static void cfa(bool ok, string what, ref od run)
+    {
+        run.log.AppendLine((ok ? "ok: " : "FAILED: ") + what);
+        if (!ok) run.failed++;
+    }
+
+private void ǂǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+
+private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+
+    private void ǁǁǀǂ(object sender, FormClosedEventArgs e)
+    {
+        // The field is cleared after disposal so a repeated call finds null and does nothing.
+        cej?.Dispose();
+        cej = null;
+    }
+
+    /// <summary>
+    /// async void means an exception after the await surfaces on the UI context, not in a caller.
+    /// </summary>
+    private async void ǀǂǀǂ()
+    {
+        cab.SelectedNode = null;
+        await caz.ShowAsync(null);
+        ǃǂʘ();
+        // The prompt is focused only after ShowAsync has finished and ǃǂʘ has run.
+        caz.FocusPrompt();
+    }
+
+    internal static async System.Threading.Tasks.Task<bool> cfb(System.Func<bool> done, int ms = 15000)
+    {
+        // Environment.TickCount64 does not follow wall-clock changes. Because done is checked
+        // before the deadline, it runs at least once even when ms is zero or negative. Each await
+        // resumes on the caller's synchronization context, so done runs on the UI thread when the
+        // wait starts there.
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(10);
+        }
+    }
+    internal static string cfc(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        // ArgumentList passes each entry as one argument, so spaces need no quoting.
+        foreach (var i in args) start.ArgumentList.Add(i);
+
+        using var p = System.Diagnostics.Process.Start(start)!;
+        // Standard error is read and discarded, and the exit code is never looked at. Only trimmed
+        // standard output comes back.
+        var result = p.StandardOutput.ReadToEnd();
+        _ = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return result.Trim();
+    }
+
+    internal static async System.Threading.Tasks.Task<bool> cfd(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static Win.ToolStripMenuItem cff(Win.ToolStripItemCollection items, string text)
+        => items.OfType<Win.ToolStripMenuItem>().FirstOrDefault(i => i.Text == text);
+
+    internal static Win.ToolStripMenuItem cfg(Win.ToolStripMenuItem m, string text)
+        => m == null ? null : cff(m.DropDownItems, text);
+
+    internal static string cfh(string p)
+    {
+        // Any exception from Remote.Norm returns the path unchanged.
+        try { return Remote.Norm(p); } catch (Exception) { return p; }
+    }
+
+    internal static async System.Threading.Tasks.Task<bool> cfi(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(10);
+        }
+    }
+
+    internal static SessionInfo cfj(string cwd, int minutes = 0, string entry = "cli")
+        => new("s", "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entry);
+
+    internal static async System.Threading.Tasks.Task<bool> cfk(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(10);
+        }
+    }
+    internal static async System.Threading.Tasks.Task cfl(System.Threading.Tasks.Task t)
+    {
+        // Every exception from t is swallowed, including cancellation.
+        try { await t; } catch (Exception) { }
+    }
+    internal static bool cfm(System.Windows.Forms.TreeNode n, string mark)
+        => n?.Text.Replace("→ ", "").StartsWith(mark + " — ") ?? false;
+    internal static async System.Threading.Tasks.Task<bool> cfn(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task cfo(System.Threading.Tasks.Task t)
+    {
+        try { await t; } catch (Exception) { }
+    }
+
+    internal static string cfp(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
+        foreach (var i in args) start.ArgumentList.Add(i);
+
+        using var p = System.Diagnostics.Process.Start(start)!;
+        var result = p.StandardOutput.ReadToEnd();
+        // This waits at most 30 seconds for exit, and the output already read is returned either
+        // way.
+        p.WaitForExit(30000);
+        return result.Trim();
+    }
+
+    internal static async System.Threading.Tasks.Task<bool> cfq(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cfr(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        // Unlike its siblings, this loop checks the deadline first and makes one last done() call
+        // after it. With ms of zero or less, done still runs exactly once.
+        while (Environment.TickCount64 < deadline)
+        {
+            if (done()) return true;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+        return done();
+    }
+    internal static (int code, string output, string error) cfs(string where, params string[] args)
+        => Worktrees.Git(where, ["-c", "safe.directory=*", "-c", "advice.addIgnoredFile=false", .. args]);
+
+    internal static async System.Threading.Tasks.Task<bool> cft(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static async System.Threading.Tasks.Task<bool> cfu(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cfv(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cfw(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task cfx(System.Threading.Tasks.Task t)
+    {
+        try { await t; } catch (Exception) { }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cfy(System.Func<bool> done, int ms = 30000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task cfz(System.Threading.Tasks.Task t)
+    {
+        try { await t; } catch (Exception) { }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cga(System.Func<bool> done, int ms = 15000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgb(System.Func<bool> done, int ms = 15000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgc(System.Func<bool> done, int ms = 15000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<string> cgd(BrowserPage b, string s)
+        => await b.RunScriptAsync(s);
+    internal static async System.Threading.Tasks.Task<bool> cge(System.Func<bool> done, int ms = 8000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static string cgf(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var i in args) start.ArgumentList.Add(i);
+
+        using var p = System.Diagnostics.Process.Start(start)!;
+        var result = p.StandardOutput.ReadToEnd();
+        _ = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return result.Trim();
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgg(System.Func<bool> done, int ms = 120000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgh(System.Func<bool> done, int ms = 90000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgi(System.Func<bool> done, int ms = 90000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static string cgj(object o) => System.Text.Json.JsonSerializer.Serialize(o);
+    /// <summary>
+    /// Clone gives an element that no longer depends on the parsed document. Text that is not valid
+    /// JSON throws.
+    /// </summary>
+    internal static JsonElement cgk(string json) => JsonDocument.Parse(json).RootElement.Clone();
+    internal static async System.Threading.Tasks.Task<bool> cgl(System.Func<bool> done, int ms = 5000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    internal static async System.Threading.Tasks.Task<bool> cgm(System.Func<bool> done, int ms = 90000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return true;
+            if (Environment.TickCount64 > deadline) return false;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+    /// <summary>
+    /// This returns the same way on success and on timeout, so callers must test their condition
+    /// again if they need to know which.
+    /// </summary>
+    internal static async System.Threading.Tasks.Task cgn(System.Func<bool> done, int ms = 10000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return;
+            if (Environment.TickCount64 > deadline) return;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static async System.Threading.Tasks.Task cgo(System.Func<bool> done, int ms)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return;
+            if (Environment.TickCount64 > deadline) return;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static async System.Threading.Tasks.Task cgp(int ms)
+    {
+        await System.Threading.Tasks.Task.Delay(ms);
+    }
+
+    internal static async System.Threading.Tasks.Task cgq(System.Func<bool> done, int ms = 15000)
+    {
+        var deadline = Environment.TickCount64 + ms;
+        while (true)
+        {
+            if (done()) return;
+            if (Environment.TickCount64 > deadline) return;
+            await System.Threading.Tasks.Task.Delay(25);
+        }
+    }
+
+    internal static void cgr(StratumRibbonEditor box, (string input, string label)[] list, (string input, string label) inherited, string own, string what)
+    {
+        // own and inherited.label must be non-null because their Length is read. An empty
+        // inherited.label gives the plain "Inherit" entry.
+        var inheritLabel = inherited.label.Length > 0
+            ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label)
+            : "Inherit";
+
+        // The inherit entry is always the first choice, ahead of the inputs in list order.
+        box.Choices = list.Select(x => x.input).Prepend(inheritLabel).ToArray();
+        // An empty own value selects the inherit entry.
+        box.EditValue = own.Length > 0 ? Choices.LabelOf(list, own) : inheritLabel;
+        box.ToolTip = what + ", or inherit";
+    }
+
+    // A share whose reset time has already passed counts as a fresh, empty window.
+    internal static (double share, string text) cgs(double share, DateTime resets)
+    {
+        if (share < 0) return (-1, "");
+        // DateTime comparison ignores Kind, so resets is read as local time against DateTime.Now.
+        if (resets != DateTime.MinValue && resets <= DateTime.Now) return (0, "");
+        return (share, "");
+    }
+}

@@ -1,0 +1,191 @@
+namespace Lorledor.Work;
+
+using System.Drawing;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Forms;
+using Lorledor.UI;
+
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    private async Task<int> RunProbeAsync(StringBuilder log, string folder)
+    {
+        // The local Check closure increments this counter, and the method returns it as the
+        // failure count.
+        var failed = 0;
+        void Note(string m) => log.AppendLine("  " + m);
+        void Check(bool ok, string d)
+        {
+            Note((ok ? "PASS  " : "FAIL  ") + d);
+            if (!ok) { failed++; }
+        }
+        // The probe waits until the workspace, tree, search box and prompt attach button are ready
+        // before touching any UI.
+        await WaitForAsync(() => (workspace != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
+            && promptPane.AttachEnabled, 20000);
+        // The folder path is made absolute and any trailing backslash is removed before it is
+        // stored on the thread.
+        folder = Path.GetFullPath(folder).TrimEnd('\\');
+        var exe = settings.ExePath;
+        // The probe switches scenarios while it runs; this value is restored in the finally block.
+        var backup = scenario;
+        // Every session this probe starts goes here so that the finally block can stop and remove
+        // it.
+        var probes = new List<BgSession>();
+        var thread = new WorkThread
+        {
+            Name = "_work_probe",
+            Folder = folder,
+            Model = "gpt-5.6",
+            Effort = "low"
+        };
+        // The throwaway area wraps the probe thread so that it shows up in the thread tree.
+        workspace.Areas.Add(new WorkArea
+        {
+            Name = "_work_probe",
+            Products = { new WorkProduct { Name = "_work_probe", Threads = { thread } } }
+        });
+        RefreshTree(null, false);
+        try
+        {
+            scenario = "intro-1";
+            // First throws if no tree node carries the probe thread, so the thread must already be
+            // in the refreshed tree.
+            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
+                thread.Name));
+            await WaitForAsync(() => workspace.Visible && threadTree.Nodes[0].TreeView != null
+                && !string.IsNullOrEmpty(workspace.Text), 30000);
+            promptPane.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
+                + "about a polite squirrel demanding service at a coffee shop. "
+                + "Do not modify any files.";
+            var firstTask = StartBackgroundAsync(promptPane);
+            await Guarded(firstTask);
+            var first = firstTask.Result;
+            if (first != null) { probes.Add(first); }
+            Check(first != null && first.SessionId?.Length > 0 && promptPane.PromptBox.Text.Length == 0,
+                $"send-to-background ran (Id={first?.Id} state={first?.StateText}");
+            // The remaining checks all depend on this session, so the probe gives up here with the
+            // failures counted so far.
+            if (first == null) { return failed; }
+            var sid = first.SessionId;
+            log.AppendLine("Session " + sid);
+            Check(thread.Sessions.Contains(sid), "session is owned by the thread list");
+            Check(chatDock.Visibility == StratumDockVisibility.Auto && chatPane.Sessions.Any(s => s.Id == sid),
+                $"chat pane follows the selected list -> \"{chatPane.ListText.Split('\n')[0]}");
+            await WaitForAsync(() => { var s = FindSession(sid); return s != null && s.Alive && !s.Working; }, 120000);
+            var replied = FindSession(sid);
+            Check(replied != null && replied.Alive && !replied.Working, "session completed a reply: "
+                + FindSession(sid)?.StateText);
+            await WaitForAsync(() => TerminalText().Contains("turn_aborted"), 15000);
+            Check(LastBackgroundNote?.Contains("transcript was rewritten") == true,
+                $"chat pane repaired a rewritten transcript (\"{LastBackgroundNote}");
+            await WaitForAsync(() => sessionFiles.ContainsKey(sid)
+                && sessionFiles[sid].Text.Contains("Encounter"), 10000);
+            var node = FindSessionNode(sid);
+            Check(NodeHas(node, "Idle") && !node.Text.Contains(".new"),
+                $"the saved chat record is the session file ({node?.Text}");
+            ReplayBackgroundLog(FindSession(sid));
+            await WaitForAsync(() => promptPane.SessionId == sid && TerminalText().Contains("Background id"), 20000);
+            Check(promptPane.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
+            chatPane.Select(first.Id);
+            await Guarded(chatPane.PressLogs());
+            Check(chatPane.DetailText.Contains("Encounter") && chatPane.DetailText.Contains("Background id")
+                && !chatPane.DetailText.Contains("Raw JSON session record"),
+                "the chat pane selects a view and shows the session reply once loaded: "
+                + Transcripts.Shorten(chatPane.DetailText.Replace('\n', '|'), 160));
+            await Guarded(promptPane.TestSend("(probe log)"));
+            Check(TerminalText().Contains("(probe log)"), "the log probe was submitted");
+            // Split yields one more piece than there are markers, so a length above 2 means the
+            // marker appears at least twice: "a X b X c" gives 3 pieces.
+            await WaitForAsync(() => { var t = TerminalText(); return t.Split("(Codex time) log probe", StringSplitOptions.None).Length > 2; }, 120000);
+            Check(TerminalText().Split("(Codex time) log probe", StringSplitOptions.None).Length > 2, "codex report to the user is available");
+            Check(sessions.Count(s => s.Id != "outside_echo" && s.Blocked
+                && s.WaitingFor.Length == 1) == 1, "the model's standing permission ask is " + string.Join(
+                "; ", sessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
+            await WaitForAsync(() => chatPane.PressesWaiting().Split("\n").Length > 2, 60000);
+            chatPane.Select(first.Id);
+            await Guarded(chatPane.PressSend("Yes, delete the spoken replays file I asked you to."));
+            Check(chatPane.TitleText.Contains("Resolved"), "send resolved the permission ask: " + chatPane.TitleText.Replace('\n', '|'));
+            // The same count rule applies: at least two "Background id " markers must appear in
+            // the terminal text.
+            await WaitForAsync(() => TerminalText().Split("Background id ", StringSplitOptions.None).Length > 2, 120000);
+            Check((TerminalText().Split("Background id ", StringSplitOptions.None)).Length > 2, "second codex answer is available");
+            await WaitForAsync(() => FindSession(sid) is { Working: false }, 60000);
+            await Background.StopAsync(exe, FindSession(sid));
+            await RefreshSessionsAsync();
+            var stopped = FindSession(sid);
+            Check(stopped != null && stopped.Stopped, "stop pressed: " + FindSession(sid)?.StateText);
+            await WaitForAsync(() => NodeHas(FindSessionNode(sid), "Stopped"), 10000);
+            node = FindSessionNode(sid);
+            Check(NodeHas(node, "Stopped"), "thread list shows a stopped session: " + node?.Text);
+            scenario = "intro-2";
+            promptPane.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
+            // The second session starts only after the first is no longer alive, or after the
+            // 30-second wait.
+            await WaitForAsync(() => FindSession(sid) is not { Alive: true }, 30000);
+            var askingTask = StartBackgroundAsync(promptPane);
+            await Guarded(askingTask);
+            var asking = askingTask.Result;
+            if (asking != null)
+            {
+                probes.Add(asking);
+                log.AppendLine("Session " + asking.SessionId);
+            }
+            await WaitForAsync(() =>
+            {
+                var cell = asking == null ? null : FindSession(asking.SessionId);
+                return cell != null && cell.Blocked && cell.WaitingFor.Length > 0;
+            }, 120000);
+            var askingCell = asking == null ? null : FindSession(asking.SessionId);
+            Check(askingCell != null && askingCell.Blocked && askingCell.WaitingFor.Length > 0,
+                "codex asks through the popup: " + (asking == null ? "" : FindSession(asking.SessionId)?.StateText));
+            await WaitForAsync(() => TerminalText().Contains("A popup came up"), 10000);
+            Check(LastBackgroundNote?.Contains("A popup came up") == true, "the question popup appeared: " + LastBackgroundNote);
+            if (LastBackgroundError != null) { log.AppendLine("Popup error: " + LastBackgroundError); }
+            Check(TerminalText().Contains("dropping to terminal") && TerminalText().Contains("Complete_finished"),
+                "a question was sent to the terminal");
+            if (asking != null)
+            {
+                chatPane.Select(asking.Id);
+                Check(chatPane.AttachEnabled && !chatPane.SendEnabledFor("Yes"), "the paperclip is ready: attach content without sending yet");
+            }
+            // A GUID in "N" format is 32 hex digits; the first 6 make a short folder name that is
+            // unlikely to collide.
+            var proof = Path.Combine(Path.GetTempPath(), "file-dialog-proof-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            Directory.CreateDirectory(proof);
+            var (pickError, pickOutput) = await Background.StartAsync(exe, proof, "file-dialog", "intro-1",
+                new Choice("gpt-5.6", "low", "", ""), null);
+            // Failure to delete the scratch folder is ignored so that it cannot affect the check
+            // below.
+            try { Directory.Delete(proof, true); } catch (Exception) { }
+            Check(pickError == null && pickOutput.Contains(" delivered the file to the popup"),
+                "the file-browse popup was answered: " + pickOutput);
+            await Guarded(chatPane.RemoveNowAsync(FindSession(sid) ?? first));
+            await RefreshSessionsAsync();
+            await WaitForAsync(() => !sessions.Any(s => s.SessionId == sid), 10000);
+            Check(!sessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
+                "stop-all cancels every session and file-watcher");
+            RefreshLayout();
+            // This handles pending messages so that the layout refresh is painted before the pane
+            // is captured.
+            Application.DoEvents();
+            // The bitmap matches the pane's current size, and the using block disposes it once the
+            // file is saved.
+            using (var grab = new Bitmap(chatPane.Width, chatPane.Height))
+            {
+                chatPane.DrawToBitmap(grab, new Rectangle(0, 0, chatPane.Width, chatPane.Height));
+                grab.Save(Path.Combine(Path.GetTempPath(), "_work-probe.png"));
+            }
+        }
+        finally
+        {
+            // The finally block runs on the early return and on any exception, so the scenario is
+            // always restored and every started session is stopped before it is removed.
+            scenario = backup;
+            foreach (var s in probes) { await Background.StopAsync(exe, s); await Background.RemoveAsync(exe, s); }
+            // Any error while deleting this file is swallowed so that cleanup continues.
+            try { File.Delete(Path.Combine(folder, ".codex-ide-smoke.txt")); } catch (Exception) { }
+        }
+        return failed;
+    }
+}

@@ -1,0 +1,123 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Lorledor.UI;
+using path = System.IO.Path;
+
+namespace Lorledor.Work
+{
+    public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+    {
+        /// <summary>
+        /// Runs the project-server self-test and returns state.Failed, the count left by the checks
+        /// after it starts at zero.
+        /// </summary>
+        async Task<int> TestProjectServersAsync(StringBuilder log, string folder)
+        {
+            var state = new ServerTestState();
+            state.Log = log;
+            state.Form = this;
+            state.Folder = folder;
+            state.Failed = 0;
+            await WaitUntil(state.Ready, 20000);
+
+            // The folder is made absolute because it is embedded in the add command below, which
+            // should not depend on the current directory.
+            state.Folder = path.GetFullPath(state.Folder);
+            // Both files are written before the thread exists so it loads with them present; the
+            // second one is read back after the switch-off.
+            File.WriteAllText(path.Combine(state.Folder, Module.ʘ(2675)), Module.ʘ(2676));
+            File.WriteAllText(path.Combine(state.Folder, Module.ʘ(909)), Module.ʘ(2677));
+            state.Thread = new WorkThread { Name = Module.ʘ(2678), Folder = state.Folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
+            store.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
+            // The tree is rebuilt first because First throws if no node matches the new thread.
+            RebuildTree(null, false);
+            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(state.IsTestThreadNode);
+            await WaitUntil(state.ThreadLoaded, 30000);
+
+            OpenProjectServers();
+            await WaitUntil(state.ServersListed, 30000);
+
+            state.Check(serversDock.Visibility == StratumDockVisibility.Visible, Module.ʘ(2679));
+            Connector claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            state.Check(claudeAi != null && claudeAi.Pending, Module.ʘ(2680) + claudeAi?.Status);
+            state.Check(serversPanel.ApproveEnabled && serversPanel.TitleText.Contains(Module.ʘ(2681)), Module.ʘ(2682) + serversPanel.TitleText.Replace('\n', '|'));
+            state.Log.AppendLine(Module.ʘ(2683) + string.Join(Module.ʘ(1787), serversPanel.Servers.Where(c => c.ClaudeAi).Select(c => c.Name + Module.ʘ(117) + c.Status)));
+
+            await WithTimeout(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
+            Connector added = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2363));
+            state.Check(added != null && added.Connected && serversPanel.TitleText.Contains(Module.ʘ(2685)), Module.ʘ(2686) + added?.Status + Module.ʘ(1541) + serversPanel.TitleText.Replace('\n', '|'));
+            state.Check(added?.ToolPrefix == Module.ʘ(2687), Module.ʘ(2688));
+
+            SetMode(Module.ʘ(787));
+            agentDock.PromptBox.Text = Module.ʘ(2689);
+            // This call is not awaited, so the send stays in flight while the permission prompt is
+            // answered; progress is polled instead.
+            agentDock.SendNowAsync();
+            await WaitUntil(state.PermitOrAnswer, 120000);
+            // This is captured before pressing Allow, because the check below requires that the
+            // prompt appeared.
+            bool permitShown = agentDock.PermitShowing;
+            if (permitShown)
+                agentDock.PressAllowOnce();
+            await WaitUntil(state.AnswerReceived, 120000);
+            // The fallback keeps Contains from seeing null when no assistant entry exists.
+            string answer = agentDock.Conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Assistant)?.Text ?? Module.ʘ(74);
+            state.Check(permitShown && answer.Contains(Module.ʘ(2690)), Module.ʘ(2691) + answer);
+
+            SetMode(Module.ʘ(793));
+            serversPanel.Follow(agentDock);
+            await WithTimeout(serversPanel.RefreshAsync());
+            state.Check(serversPanel.UsedBy(Module.ʘ(2363)) == 1 && serversPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + serversPanel.UsedBy(Module.ʘ(2363)));
+
+            serversPanel.Select(Module.ʘ(2363));
+            await WaitUntil(state.AddedDetailShown, 15000);
+            state.Check(serversPanel.DetailText.Contains(Module.ʘ(2694)) && serversPanel.DetailText.Contains(Module.ʘ(2411)), Module.ʘ(2695) + serversPanel.DetailText.Replace('\n', '|'));
+
+            serversPanel.Select(Module.ʘ(2362));
+            await WaitUntil(state.ClaudeAiDetailShown, 15000);
+            state.Check(serversPanel.ToggleEnabled && serversPanel.ToggleCaption == Module.ʘ(898), Module.ʘ(2696));
+
+            await WithTimeout(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
+            // The server is looked up again so the check sees the list as it stands after the
+            // call.
+            claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            state.Check(claudeAi != null && claudeAi.Rejected, Module.ʘ(2697));
+            state.Check(File.ReadAllText(path.Combine(state.Folder, Module.ʘ(909))).Contains(Module.ʘ(2362)), Module.ʘ(2698));
+
+            await WithTimeout(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
+            claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            // Switching back on should return the server to Pending, not Connected.
+            state.Check(claudeAi != null && claudeAi.Pending, Module.ʘ(2699));
+
+            await WithTimeout(serversPanel.RemoveNowAsync(Module.ʘ(2363), Module.ʘ(932)));
+            state.Check(serversPanel.Servers.All(c => c.Name != Module.ʘ(2363)) && serversPanel.TitleText.Contains(Module.ʘ(2700)), Module.ʘ(2701));
+
+            // Pending paint and layout are flushed so the screenshot shows the final state.
+            Application.DoEvents();
+            // A panel with zero width or height makes the Bitmap constructor throw.
+            using (var shot = new Bitmap(serversPanel.Width, serversPanel.Height))
+            {
+                serversPanel.DrawToBitmap(shot, new Rectangle(0, 0, serversPanel.Width, serversPanel.Height));
+                shot.Save(path.Combine(state.Folder, Module.ʘ(2702)));
+            }
+
+            // This checks the parser alone, with no UI; exactly two entries are expected.
+            List<Connector> parsed = Connector.Parse(Module.ʘ(2703));
+            state.Check(parsed.Count == 2
+                && parsed[0].Name == Module.ʘ(2704)
+                && parsed[0].NeedsSignIn
+                && parsed[0].ToolPrefix == Module.ʘ(2705)
+                && parsed[1].Target == Module.ʘ(2706)
+                && parsed[1].Status == Module.ʘ(2707), Module.ʘ(2708));
+
+            state.Log.AppendLine(Module.ʘ(2425) + agentDock.SessionId);
+            agentDock.PromptBox.Text = Module.ʘ(74);
+            return state.Failed;
+        }
+    }
+}

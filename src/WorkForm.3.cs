@@ -1,0 +1,283 @@
+using System.Globalization;
+using Lorledor.UI;
+
+namespace Lorledor.Work;
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    private void NoteScheduleRuns()
+    {
+        List<Schedule> schedules = ScheduleStore.Load();
+        ccs = schedules.Where(s => s.Enabled).Select(s => s.ThreadPath).ToHashSet();
+        var runs = new Dictionary<string, ScheduleRun>();
+        bool assigned = false;
+        string stored = ǁʘǀǁ("ScheduleNoted");
+        // A missing or unparsable mark falls back to now. Only an empty mark is saved, so runs
+        // that ended before the first call are never announced.
+        DateTime noted = DateTime.TryParse(stored, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsed)
+            ? parsed
+            : DateTime.Now;
+        if (stored.Length == 0)
+        {
+            ǂʘǀǁ("ScheduleNoted", noted.ToString("O"));
+        }
+        (Schedule ScheduleOf, ScheduleRun RunOf)? latest = null;
+        foreach (Schedule s in schedules)
+        {
+            WorkThread thread = bzx.Threads.FirstOrDefault(x => ScheduledRun.PathOf(bzx, x) == s.ThreadPath);
+            foreach (ScheduleRun r in ScheduleStore.Runs(s.Id))
+            {
+                if (r.SessionId.Length > 0)
+                {
+                    // If one session appears in several runs, the last one read wins in the map.
+                    runs[r.SessionId] = r;
+                    // A session already in a thread is never moved; runs whose schedule path
+                    // matches no thread are not assigned.
+                    if (thread != null && bzx.ThreadOf(r.SessionId) == null)
+                    {
+                        bzx.Assign(r.SessionId, thread);
+                        assigned = true;
+                    }
+                }
+                // Among runs that ended after the mark, only the newest by Ended is kept for the
+                // announcement.
+                if (r.Ended > noted)
+                {
+                    if (latest == null || r.Ended > latest.Value.RunOf.Ended)
+                    {
+                        latest = (s, r);
+                    }
+                }
+            }
+        }
+        ccr = runs;
+        // Called once after all schedules are read, and only if some session was assigned.
+        if (assigned)
+        {
+            ʘǃǀǁ();
+        }
+        if (latest is { } news)
+        {
+            // Moving the mark to the announced run's end means each run is announced once; the
+            // next call only picks runs that ended later.
+            ǂʘǀǁ("ScheduleNoted", news.RunOf.Ended.ToString("O"));
+            string note = (news.RunOf.Ok ? "" : news.RunOf.Outcome + "  ")
+                + (news.RunOf.Note.Length > 0 ? news.RunOf.Note + "  " : "")
+                + Transcripts.Shorten(news.RunOf.Answer.Replace('\n', ' '), 200);
+            ǃʘǀǁ($"Scheduled Work: {news.ScheduleOf.Name} at {news.RunOf.Started:O}"
+                + $" ({(news.RunOf.Ok ? "ok" : news.RunOf.Outcome)})");
+            LastScheduleNote = news.ScheduleOf.Name + ":  " + note;
+            // The notification is only raised when this window is not the active one, or
+            // PretendBehind is set.
+            if (NotifyOn && (ActiveForm != this || PretendBehind))
+            {
+                ʘǂǀǁ("Scheduled Work: " + news.ScheduleOf.Name + "  " + (news.RunOf.Ok ? "succeeded" : news.RunOf.Outcome),
+                    note.Trim().Length > 0 ? note.Trim() : "Completed.", null,
+                    news.RunOf.SessionId);
+            }
+        }
+    }
+
+    internal string LastScheduleNote { get; private set; } = "";
+    private void OpenSchedule()
+    {
+        if (!((IWorkHost)this).Licensed("run a schedule"))
+        {
+            return;
+        }
+        // A thread node comes first, then the thread of a selected session, then the active page's
+        // target.
+        WorkThread a = cab.SelectedNode?.Tag as WorkThread ?? (cab.SelectedNode?.Tag is SessionInfo s
+            ? bzx.ThreadOf(s.Id) : null) ?? (ActivePage.Target is SessionInfo p ? bzx.ThreadOf(p.Id) : ActivePage.Target as WorkThread);
+        if (a == null)
+        {
+            _ = StratumMessageBox.Show(this, "Select a thread first - the schedule is its.",
+                "Schedule", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+            return;
+        }
+        if (FolderFor(a) is not { } dir || !Directory.Exists(dir))
+        {
+            _ = StratumMessageBox.Show(this, $"{a.Name} is over work that isn't here any more.",
+                "Schedule", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+            return;
+        }
+        using ScheduleForm f = CreateScheduleForm(a, dir);
+        _ = f.ShowDialog(this);
+    }
+
+    private ScheduleForm CreateScheduleForm(WorkThread a, string b)
+    {
+        return new ScheduleForm(a, ScheduledRun.PathOf(bzx, a), b, ǂʘʘǁ);
+    }
+
+    internal static string Marker(ThreadState s) => s switch
+    {
+        ThreadState.WaitingOnYou => "⚠",
+        ThreadState.Finished => "✓",
+        _ => "",
+    };
+
+    private (string Search, List<string> Wanted) ParseFilter()
+    {
+        string[] words = caa.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return (string.Join(' ', words.Where(w => !cez(w))),
+            words.Where(cez).Select(w => w[3..].ToLowerInvariant()).Distinct().ToList());
+    }
+
+    private void ToggleFilter(string tok)
+    {
+        (string search, List<string> on) = ParseFilter();
+        caa.Text = (on.Contains(tok)
+            ? search : "only:" + tok + "  " + search).Trim();
+    }
+
+    private void SyncFilterButtons()
+    {
+        List<string> on = ParseFilter().Wanted;
+        foreach ((string tok, StratumRibbonButton? item) in ccx)
+        {
+            item.Checked = on.Contains(tok);
+        }
+    }
+
+    private bool IsRunning(SessionInfo s) =>
+        ccz.Contains(s.Id) || cce.Values.Any(p => p.Running && p.SessionId == s.Id);
+
+    private void AnimateRunning()
+    {
+        if (!cab.Visible || cab.IsDisposed)
+        {
+            return;
+        }
+        bool anyRunning = false;
+        // Cycles 0, 1, 2, matching the three cached frames.
+        cdc = (cdc + 1) % 3;
+        foreach (TreeNode node in ǁǀǂ(cab.Nodes))
+        {
+            if (node.Tag is SessionInfo s && IsRunning(s))
+            {
+                anyRunning = true;
+                if (node.IsVisible)
+                {
+                    // Repaints only the strip of that row across the full width, not the whole
+                    // tree.
+                    cab.Invalidate(new Rectangle(0, node.Bounds.Y, cab.ClientSize.Width, node.Bounds.Height));
+                }
+            }
+        }
+        // The timer stops once neither a tree row nor any entry in cce is running.
+        if (!anyRunning && !cce.Values.Any(p => p.Running))
+        {
+            cdb.Stop();
+        }
+    }
+
+    // One frame of the thinking pips: the three accent dots, the lit one counting up,
+    // cached per theme and per frame.
+    private Image ThinkingFrame(int a)
+    {
+        // A theme accent change rebuilds the frames and disposes the old bitmaps first.
+        if (cde is null || cdf != StratumTheme.Accent)
+        {
+            if (cde is not null)
+            {
+                foreach (Image f in cde)
+                {
+                    f.Dispose();
+                }
+            }
+            cdf = StratumTheme.Accent;
+            cde = new Image[3];
+            for (int k = 0; k < 3; k++)
+            {
+                Bitmap b = new(16, 16);
+                using Graphics g = Graphics.FromImage(b);
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                for (int i = 0; i < 3; i++)
+                {
+                    using SolidBrush br = new(i == k ? cdf : Color.FromArgb(90, cdf));
+                    float d = i == k ? 2.4f : 1.9f;
+                    // Dot centres sit at x = 3, 8, 13 and y = 8; the lit dot has radius 2.4, the
+                    // others 1.9 at alpha 90.
+                    g.FillEllipse(br, 3f + (i * 5) - d, 8f - d, 2f * d, 2f * d);
+                }
+                cde[k] = b;
+            }
+        }
+        // The modulo lets callers pass an ever-growing counter.
+        return cde[a % cde.Length];
+    }
+
+    private bool IsDone(SessionInfo info) =>
+        info.Title.StartsWith("✓") || info.Title.StartsWith("Unanswered") ||
+        bzx.ThreadOf(info.Id)?.State == ThreadState.Finished;
+
+    private bool IsUnanswered(SessionInfo info) =>
+        ccv.Contains(info.Id) || caf.Contains("#" + info.Id) || ǂʘ(info);
+
+    private bool IsOrphaned(SessionInfo info)
+    {
+        if (cad.Contains("#" + info.Id))
+        {
+            return true;
+        }
+        WorkThread thread = bzx.ThreadOf(info.Id);
+        // A session with no thread is checked against the root and its folder; otherwise the first
+        // area and product holding its thread decide.
+        if (thread == null)
+        {
+            return cad.Contains("@root") || cad.Contains("folder:" + info.FolderName);
+        }
+        foreach (WorkArea area in bzx.Areas)
+        {
+            foreach (WorkProduct product in area.Products)
+            {
+                if (product.Threads.Contains(thread))
+                {
+                    return cad.Contains("work:" + area.Name)
+                        || cad.Contains("product:" + area.Name + "/" + product.Name)
+                        || cad.Contains("thread:" + area.Name + "/" + thread.Name);
+                }
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Every active filter must hold, so an empty set matches every session and an unknown word
+    /// matches anything.
+    /// </summary>
+    private bool MatchesFilters(SessionInfo info) => ccy.All(f => f switch
+    {
+        "running" => IsRunning(info),
+        "worked" => !IsDone(info) && !IsUnanswered(info),
+        "unread" => IsDone(info),
+        "unanswered" => IsUnanswered(info),
+        "orphaned" => IsOrphaned(info),
+        _ => true,
+    });
+
+    private string RowText(SessionInfo info)
+    {
+        string branch = Worktrees.IsSessionWorktree(info.Cwd) ? "⑂" : "";
+        string draft = Drafts.Of("session:" + info.Id).Length == 0 ? "+" : "";
+        string background = cds.TryGetValue(info.Id, out BgSession? bg) ? bg.Mark + "  " : "";
+        string sched = ccr.TryGetValue(info.Id, out ScheduleRun? hit)
+            ? "%" + (hit.Ok ? 10 : 11) + " " : "";
+        string side = bzx.SideOf.ContainsKey(info.Id) ? "▸" + " " : "";
+        // "!" is shown only for sessions in ccu that are neither in ccq nor running in the
+        // background; otherwise a recent write shows "●".
+        string state = ccu.Contains(info.Id) && !ccq.Contains(info.Id) && !cds.ContainsKey(info.Id)
+            ? "!"
+            : (info.RecentlyWritten ? "●" : "");
+        return $"{branch}{draft}{background}{sched}{side}{state}{info.Title}\n{info.LastWrite:yyyy-MM-dd HH:mm}";
+    }
+
+    /// <summary>
+    /// An empty search matches everything; matching ignores case.
+    /// </summary>
+    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 ||
+        info.Title.Contains(text, StringComparison.OrdinalIgnoreCase) ||
+        info.FirstPrompt.Contains(text, StringComparison.OrdinalIgnoreCase) ||
+        info.FolderName.Contains(text, StringComparison.OrdinalIgnoreCase) ||
+        info.Branch.Contains(text, StringComparison.OrdinalIgnoreCase);
+}

@@ -1,0 +1,350 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Lorledor.UI;
+namespace Lorledor.Work;
+
+/// <summary>Projects view: Area ▸ Product ▸ Thread tree; threads hold sessions.</summary>
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    /// <summary>
+    /// Tooltip text for a tree row: the level line first, then whatever folders apply to the node's
+    /// tag. A session with an empty Cwd, or an area without a default folder, gets the level line
+    /// alone.
+    /// </summary>
+    internal string TipOf(TreeNode n)
+    {
+        var level = LevelOf(n);
+        switch (n.Tag)
+        {
+            case SessionInfo s when s.Cwd.Length > 0:
+                return level + "\nFolder: " + s.Cwd + (s.Branch.Length > 0 ? "\nBranch: " + s.Branch : "");
+            case WorkThread t:
+                var line = new System.Text.StringBuilder(level);
+                var f = FolderFor(t);
+                // "(default)" marks a folder that FolderFor returned while the thread's own Folder
+                // is empty.
+                if (f is not null) line.Append("\nFolder: ").Append(f).Append(t.Folder.Length > 0 ? "" : " (default)");
+                var folders = FoldersOf(t);
+                if (folders.Count > 0)
+                {
+                    // Only six content folders are listed. For example, 9 folders give six lines
+                    // plus "… and 3 more".
+                    line.Append(folders.Count == 1 ? "\nContent folder:" : $"\nContent folders ({folders.Count}):");
+                    foreach (var (name, n2) in folders.Take(6)) line.Append("\n  ").Append(name).Append(n2 > 1 ? $"  ×{n2}" : "");
+                    if (folders.Count > 6) line.Append($"\n  … and {folders.Count - 6} more");
+                }
+                return line.ToString();
+            case WorkArea a when a.DefaultFolder.Length > 0:
+                return level + "\nFolder: " + a.DefaultFolder;
+            case string area when area.StartsWith(DatesPrefix):
+                // Only the group's direct child sessions are read, and their folders are
+                // de-duplicated without regard to case.
+                var folderLines = n.Nodes.Cast<TreeNode>().Select(c => c.Tag).OfType<SessionInfo>()
+                    .Select(x => x.Cwd).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                return folderLines.Count == 0 ? level : level + "\n" + string.Join("\n", folderLines);
+        }
+        return level;
+    }
+
+    /// <summary>Distinct working folders of a thread's sessions (own first-wins names):
+    /// trailing separators collapse, so C:\A and C:\A\ are one folder counted twice.</summary>
+    internal List<(string Name, int Count)> FoldersOf(WorkThread t) =>
+        t.Sessions.Where(bzz.ContainsKey).Select(id => bzz[id].Cwd).Where(c => c.Length > 0)
+            .GroupBy(c => c.TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
+            .Select(g => (g.First(), g.Count())).ToList();
+
+    private void OpenFolder(string? folder)
+    {
+        // UseShellExecute is needed so that a directory path opens in the shell rather than being
+        // started as a program. A null, empty or missing folder is only logged.
+        if (folder is { Length: > 0 } && Directory.Exists(folder))
+            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+        else Log(folder is { Length: > 0 } ? folder + ": folder not found" : "No working folder for this session");
+    }
+
+    /// <summary>Folder items for a node's context menu: open the folder, and copy its path.</summary>
+    private void AddFolderMenu(ContextMenuStrip m, string label, string? folder)
+    {
+        // Without a folder, no items are added. This also keeps Clipboard.SetText from ever
+        // getting an empty string.
+        if (folder is not { Length: > 0 }) return;
+        m.Items.Add(label + ": " + folder, null, (_, _) => OpenFolder(folder))
+            .ToolTipText = "Open in Explorer";
+        m.Items.Add("Copy path", null, (_, _) =>
+        {
+            // SetText throws ExternalException when the clipboard cannot be opened. The copy is
+            // then dropped without a log line.
+            try { Clipboard.SetText(folder); Log("Copied " + folder); }
+            catch (ExternalException) { } // clipboard busy
+        });
+    }
+
+    private static bool VisibleByGroup(TreeNode n)
+    {
+        // A node counts as visible only if every ancestor is expanded, so a root node is always
+        // visible.
+        for (var p = n.Parent; p is not null; p = p.Parent) if (!p.IsExpanded) return false;
+        return true;
+    }
+
+    private static string RootName(TreeNode n)
+    {
+        while (n.Parent is not null) n = n.Parent;
+        return n.Tag is WorkArea a ? a.Name : n.Text;
+    }
+
+    private (WorkThread? Thread, bool OnThread)? DropTarget(DragEventArgs e)
+    {
+        // e.X and e.Y are screen coordinates. The walk goes up from the hovered node, so a drop on
+        // a session row lands on its thread. A node with no matching ancestor returns null.
+        for (var n = cab.GetNodeAt(cab.PointToClient(new Point(e.X, e.Y))); n is not null; n = n.Parent)
+        {
+            if (n.Tag is WorkThread t) return (t, true);                                        // thread row
+            if (n.Tag is string s && (s == AllTag || s.StartsWith(DatesPrefix))) return (null, true); // Sessions / date group
+        }
+        return null;
+    }
+
+    private object? Selected => cab.SelectedNode?.Tag;
+    private WorkThread? SelectedThread => Selected switch
+    {
+        WorkThread t => t,
+        SessionInfo s => bzx.ThreadOf(s.Id),
+        _ => null
+    };
+    private WorkProduct? SelectedProduct => Selected switch
+    {
+        WorkProduct p => p,
+        WorkThread t => bzx.Owner(t) is var o ? o?.Product : null,
+        SessionInfo s when bzx.ThreadOf(s.Id) is { } t2 => bzx.Owner(t2) is var o ? o?.Product : null,
+        _ => null
+    };
+    /// <summary>The Area owning the current selection — at any level (session → its
+    /// thread's product's area).</summary>
+    private WorkArea? SelectedArea => Selected switch
+    {
+        WorkArea a => a,
+        WorkProduct p => bzx.Areas.FirstOrDefault(ar => ar.Products.Contains(p)),
+        _ => SelectedProduct is { } sp ? bzx.Areas.FirstOrDefault(ar => ar.Products.Contains(sp)) : null
+    };
+
+    private string? Ask(string prompt, string current = "")
+    {
+        var v = StratumInputBox.Show(this, prompt, Title, current);
+        return v is { } s && s.Trim().Length > 0 ? s.Trim() : null;
+    }
+
+    private void AddArea()
+    {
+        if (Ask("Name for the new area (it will be this folder's new folder name; keep the existing spelling unless you want a rename):", "") is not { } n) return;
+        bzx.Areas.Add(new WorkArea { Name = n });
+        Persist(); Build();
+    }
+
+    private void AddProduct()
+    {
+        var area = SelectedArea;
+        if (area is null) { Log("Select an Area to hold the new Product"); return; }
+        if (Ask($"Product for {area.Name}:", "") is not { } n) return;
+        area.Products.Add(new WorkProduct { Name = n });
+        Persist(); Build();
+    }
+
+    private void AddThread(SessionInfo? preferred = null, WorkProduct? productOverride = null)
+    {
+        var product = productOverride ?? SelectedProduct;
+        if (product is null) { Log("Select a Product (or any of its Threads)"); return; }
+        if (Ask($"Thread for {product.Name}:", preferred?.Title ?? "") is not { } n) return;
+        var t = new WorkThread { Name = n, Folder = preferred?.Cwd ?? "" };
+        product.Threads.Add(t);
+        if (preferred is not null) bzx.Assign(preferred.Id, t);
+        Persist(); Build(preferred?.Id);
+    }
+
+    private void RenameSelected()
+    {
+        switch (Selected)
+        {
+            case WorkArea a:
+                var ra = Ask("Rename area:", a.Name);
+                if (ra is null) return;
+                a.Name = ra;
+                break;
+            // Each prompt runs inside the pattern guard. A cancelled product or thread rename
+            // falls to default and returns before Persist.
+            case WorkProduct p when Ask("Rename product:", p.Name) is { } np: p.Name = np; break;
+            case WorkThread t when Ask("Rename thread:", t.Name) is { } nt: t.Name = nt; break;
+            // Returns here because RenameSession persists, rebuilds and logs by itself.
+            case SessionInfo s: RenameSession(s); return;   // writes its own log line
+            default: return;
+        }
+        Persist(); Build();
+    }
+
+    /// <summary>
+    /// With no custom names, the same list instance comes back unchanged.
+    /// </summary>
+    private List<SessionInfo> DisplaySessions(List<SessionInfo> list) =>
+        bzx.Names.Count == 0 ? list : list.Select(s => Named(s)).ToList();
+
+    /// <summary>Set (or clear) the session's display name, persist it, and repaint — optionally
+    /// selecting that session. `given` skips the prompt; `select` false keeps the current selection.</summary>
+    internal void RenameSession(SessionInfo s, string? given = null, bool select = true)
+    {
+        var v = given ?? StratumInputBox.Show(this, "Rename this session (blank restores its own title):", Title, s.Title);
+        if (v is null) return;
+        v = v.Trim();
+        // A name equal to the scanned title is removed rather than stored, so Names holds only
+        // real overrides.
+        if (v.Length == 0 || v == ScannedTitle(s.Id)) bzx.Names.Remove(s.Id); else bzx.Names[s.Id] = v;
+        Persist();
+        // The cache keeps the scan-time snapshot; the name just changed, so re-sync it at once.
+        SessionInfo? scanned;
+        // A blank name falls back to the scanned title. If the scan no longer finds the session,
+        // the cached title is kept.
+        var named = bzz.TryGetValue(s.Id, out scanned) ? scanned with { Title = v.Length > 0 ? v : ScannedTitle(s.Id) ?? scanned.Title } : null;
+        // The cache, the bzy list and every open page showing this session must all carry the same
+        // record.
+        if (named is not null) { bzz[s.Id] = named; var i = bzy.FindIndex(x => x.Id == s.Id); if (i >= 0) bzy[i] = named; foreach (var p in cce.Values) if (p.SessionId == s.Id) p.Refresh(named); }
+        Build(select ? s.Id : null);
+        Log(v.Length == 0 ? "Restored the session's name" : $"Renamed → {v}");
+    }
+
+    /// <summary>The scanned title of a session — what a rename shows and a blank rename restores.</summary>
+    private static string? ScannedTitle(string sessionId)
+    {
+        var id = sessionId;
+        return Transcripts.Scan().FirstOrDefault(x => x.Id == id)?.Title;
+    }
+
+    private void DeleteSelected()
+    {
+        var n = Selected;
+        // Counts sessions across every nested level. For example, an area whose threads hold 3 and
+        // 4 sessions gives 7. -1 marks any other selection, including a session, as not deletable
+        // here.
+        int cnt = n switch { WorkArea wa => wa.Products.Sum(p => p.Threads.Sum(t => t.Sessions.Count)), WorkProduct wp => wp.Threads.Sum(t => t.Sessions.Count), WorkThread wt => wt.Sessions.Count, _ => -1 };
+        if (cnt < 0) { Log("Nothing selected to delete"); return; }
+        var what = n switch { WorkArea wa => $"Area '{wa.Name}' ({wa.Products.Count} product(s))", WorkProduct wp => $"Product '{wp.Name}' ({wp.Threads.Count} thread(s))", WorkThread wt => "Thread " + wt.Name, _ => "" };
+        if (StratumMessageBox.Show(this, $"Delete {what} and unassign its {cnt} session(s)?", Title,
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
+        // n is non-null here, since cnt >= 0 only for the three types above.
+        bzx.Remove(n!); Persist(); Build();
+    }
+
+    /// <summary>Set the state of the selected thread (or of the selected session's thread).</summary>
+    private void SetState(ThreadState s)
+    {
+        if (SelectedThread is not { } t) { Log("Select a thread (or one of its sessions) first"); return; }
+        t.State = s;
+        Persist(); Build();
+    }
+
+    private void RefreshStateChecks()
+    {
+        var t = SelectedThread;                                 // null selection = all greyed
+        foreach (var (s, b) in cch) { b.Enabled = t != null; b.Checked = t != null && t.State == s; }
+    }
+
+    /// <summary>Chapters column width, clamped to 120–600, saved, and applied to every
+    /// chapters-bearing page.</summary>
+    public int ChaptersWidth
+    {
+        get => cdp;
+        set
+        {
+            // For example, 700 becomes 600 and 50 becomes 120.
+            cdp = Math.Clamp(value, 120, 600);
+            // A width of 220 is saved as an empty value rather than as a number.
+            SetMeta("Chapters width", cdp == 220 ? "" : cdp.ToString());
+            foreach (var p in ChapterPages()) p.ShowChapters(ChaptersOn, cdp);
+        }
+    }
+
+    /// <summary>Every chapters-bearing page: the launchpad plus each viewer.</summary>
+    private IEnumerable<SessionPage> ChapterPages() => new[] { caz }.Concat(cce.Values).Where(p => p != null).Distinct();
+
+    /// <summary>Switch the work mode, tick its ribbon button and remember it.</summary>
+    public void SetMode(string mode)
+    {
+        ccp = mode;
+        // A mode with no matching button leaves every button unchecked.
+        foreach (var (m, b) in cci) b.Checked = m == mode;
+        SetMeta("Work mode", mode);
+    }
+
+    private List<WorkThread> ActThreads(WorkThread target)
+    {
+        // The distinct selected threads — only when the target is one of them.
+        var selected = cab.SelectedNodes.Select(n => n.Tag).OfType<WorkThread>().Distinct().ToList();
+        // The multi-selection is used only when the clicked thread is part of it. Otherwise just
+        // the clicked thread is acted on.
+        return selected.Contains(target) ? selected : new List<WorkThread> { target };     // otherwise just this thread
+    }
+
+    /// <summary>The "Select for" submenu: per area, its threads for the given sessions or its
+    /// products for the given threads, plus entries for a new thread.</summary>
+    private ToolStripMenuItem ThreadApply(List<SessionInfo> sessions, List<WorkThread> threads)
+    {
+        int n = sessions.Count + threads.Count;
+        var apply = new ToolStripMenuItem($"Select for {n}…");
+        string what = sessions.Count > 0
+            ? (n == 1 ? "this session" : $"these {n} sessions")
+            : (n == 1 ? "the selected thread" : $"these {n} selected threads");
+        foreach (var area in bzx.Areas)
+        {
+            var areaItem = new ToolStripMenuItem(area.Name);
+            // Sessions take priority. If there are any, threads are offered for assignment;
+            // otherwise products are offered for moving the threads.
+            if (sessions.Count > 0)
+            {
+                foreach (var p in area.Products) foreach (var t in p.Threads)
+                    areaItem.DropDownItems.Add(new ToolStripMenuItem($"{p.Name} ▸ {t.Name}", null, (_, _) => ApplyToThread(sessions, t))
+                        { Checked = sessions.All(s => t.Sessions.Contains(s.Id)) });
+                if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
+                foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => NewThreadFor(sessions, product)); }
+                areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AddThread(sessions[0]));
+            }
+            else
+            {
+                foreach (var p in area.Products)
+                {
+                    var product = p;
+                    areaItem.DropDownItems.Add(new ToolStripMenuItem(p.Name, null, (_, _) => MoveThreads(threads, product))
+                        { Checked = threads.All(product.Threads.Contains) });
+                }
+                if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
+                areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AddThread());
+            }
+            apply.DropDownItems.Add(areaItem);
+        }
+        if (apply.DropDownItems.Count > 0) apply.DropDownItems.Add(new ToolStripSeparator());
+        // sessions[0] is read only when the list is non-empty.
+        apply.DropDownItems.Add("New thread…", null, (_, _) => AddThread(sessions.Count > 0 ? sessions[0] : null));
+        return apply;
+    }
+
+    private void ApplyToThread(List<SessionInfo> sessions, WorkThread t)
+    {
+        foreach (var s in sessions) bzx.Assign(s.Id, t);
+        AfterApply(sessions);
+    }
+
+    private void AfterApply(List<SessionInfo> sessions)
+    {
+        // Requires at least one session, because sessions[0] is read. The rebuild reselects that
+        // first session, and the log line names only its thread.
+        Persist(); Build(sessions[0].Id);
+        var tgt = bzx.ThreadOf(sessions[0].Id);
+        var o = tgt is not null ? bzx.Owner(tgt) : null;
+        Log($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.Area.Name} ▸ {o?.Product.Name} ▸ {tgt?.Name}");
+    }
+}

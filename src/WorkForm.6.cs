@@ -1,0 +1,277 @@
+using System.Drawing.Drawing2D;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using Lorledor.UI;
+
+namespace Lorledor.Work;
+
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+    /// <summary>Files the sessions to a new thread in the given change branch, named by the user.</summary>
+    private bool AssignSessions(List<SessionInfo> sessions,WorkProduct product)
+    {
+        // Gives "1 session" or, for three, "3 sessions".
+        string count=$"{sessions.Count} {(sessions.Count==1?"session":"sessions")}";
+        // Sessions must be non-empty; the suggested name is the first session's title.
+        string? name=Ask($"Name of a new thread in {product.Name} for {count}:",sessions[0].Title);
+        // Null means the user cancelled, and nothing has been changed yet.
+        if(name is null)return false;
+        // The thread's folder comes from the first session only, e.g. "/a" when the sessions run
+        // in "/a" and "/b".
+        WorkThread thread=new(){Name=name,Folder=sessions[0].Cwd};
+        product.Threads.Add(thread);
+        foreach(SessionInfo session in sessions)bzx.Assign(session.Id,thread);
+        return true;
+    }
+
+    /// <summary>Moves the threads into the given change branch, taking each out of wherever it was.</summary>
+    private void MoveThreads(List<WorkThread> threads,WorkProduct product)
+    {
+        foreach(WorkThread thread in threads)
+        {
+            // Threads already in the target are skipped, so none is added twice.
+            if(!product.Threads.Contains(thread))
+            {
+                // The thread is removed from every change branch in every code base, so it ends up
+                // in exactly one.
+                foreach(WorkArea area in bzx.Areas)
+                    foreach(WorkProduct other in area.Products)other.Threads.Remove(thread);
+                product.Threads.Add(thread);
+            }
+        }
+
+        SaveIndex();
+        RebuildTree(null,false);
+        // With no owning code base the name is null and the note shows an empty code base name.
+        WorkArea? owner=bzx.Areas.FirstOrDefault(a=>a.Products.Contains(product));
+        ShowNote($"{threads.Count} {(threads.Count==1?"thread":"threads")} moved to {owner?.Name} › {product.Name}.");
+    }
+
+    private ContextMenuStrip? BuildTranscriptMenu(TreeNode? node)
+    {
+        ContextMenuStrip menu=new();
+        object? tag=node?.Tag;
+        if(tag is null)menu.Items.Add("Add code base…",null,(_,_)=>AddCodebase());
+        else if(tag is WorkArea area)
+        {
+            menu.Items.Add("New change branch…",null,(_,_)=>AddProduct());
+            menu.Items.Add("Default folder "+(area.DefaultFolder.Length>0?Transcripts.FriendlyFolder(area.DefaultFolder):"(not set)")+"…",null,(_,_)=>PickAreaFolder(area));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameArea(area));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteArea(area));
+        }
+        else if(tag is WorkProduct product)
+        {
+            menu.Items.Add("Add thread…",null,(_,_)=>AddThread(product));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameProduct(product));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteProduct(product));
+        }
+        else if(tag is WorkThread thread)
+        {
+            foreach ((ThreadState state,string label)in new[]{(ThreadState.InProgress,"Mark In progress"),
+                (ThreadState.WaitingOnYou,"Mark Waiting on you"),(ThreadState.Finished,"Mark Finished")})
+            {
+                ThreadState chosen=state;
+                ToolStripMenuItem item=new(label,null,(_,_)=>SetThreadState(thread,chosen)){Checked=thread.State==chosen};
+                menu.Items.Add(item);
+            }
+
+            menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add("Folder "+(thread.Folder.Length>0?Transcripts.FriendlyFolder(thread.Folder):"(not set)")+"…",null,(_,_)=>PickFolder(thread));
+            ThreadFolderItem(menu,"Windows Explorer",FolderFor(thread));
+            // One-click targets: the folders of the sessions filed to this thread.
+            List<(string Path,int Count)>folders=FoldersOf(thread).Where(x=>x.Path.Length>0).ToList();
+            if(folders.Count>0)
+            {
+                ToolStripMenuItem target=new($"Folders of this thread's sessions ({folders.Count})");
+                // A count is shown only when more than one session shares the folder.
+                foreach((string path,int count)in folders)
+                    target.DropDownItems.Add(path+(count>1?$" ({count})":""),null,(_,_)=>OpenFolder(path));
+                menu.Items.Add(target);
+            }
+
+            menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add(MoveToMenu([],ChosenThreads(thread)));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameThread(thread));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteThread(thread));
+        }
+        else if(tag is SessionInfo)
+        {
+            // A multiple selection counts only when this node is part of it; otherwise the
+            // menu acts on this session alone.
+            List<SessionInfo>chosen=SelectedSessions().DistinctBy(i=>i.Id).ToList();
+            // Duplicates by Id collapse to their first entry, and this check compares by reference
+            // with this node's own object. Chosen is never empty after this line.
+            if(!chosen.Any(i=>ReferenceEquals(i,tag)))chosen=[(SessionInfo)tag];
+
+            // For one session the label reads "Open in a new window" when it already has a page,
+            // "Open here" otherwise.
+            menu.Items.Add(chosen.Count<=1?(PageOf(((SessionInfo)tag).Id)is not null?"Open in a new window":"Open here"):$"Open these ({chosen.Count})",null,(_,_)=>ResumeSessions(chosen));
+            if(chosen.Count==1)menu.Items.Add("Rename…",null,(_,_)=>RenameSessions(chosen));
+            menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add(MoveToMenu(chosen,[]));
+            // Give the selected sessions one new thread in a change branch.
+            ToolStripMenuItem giveMove=new("Give this session a thread");
+            foreach(WorkArea area in bzx.Areas)foreach(WorkProduct product in area.Products)
+                giveMove.DropDownItems.Add(area.Name+" › "+product.Name+"…",null,(_,_)=>AssignSessions(chosen,product));
+            // Disabled when no code base has any change branch.
+            giveMove.Enabled=giveMove.DropDownItems.Count>0;
+            menu.Items.Add(giveMove);
+            // Offered only when the session is already filed to a thread.
+            if(bzx.ThreadOf(((SessionInfo)tag).Id)is not null)menu.Items.Add("Give it a fresh thread…",null,(_,_)=>AssignFreshThread(tag));
+            menu.Items.Add(new ToolStripSeparator());
+            ThreadFolderItem(menu,"Windows Explorer",((SessionInfo)tag).Cwd);
+            menu.Items.Add("Remove from codebase",null,(_,_)=>RemoveSessions(chosen));
+        }
+        else if(tag is not string)return null;
+
+        // The same toggles on every node's right-click menu - finding a session to work on in
+        // the ordering tabs is the same question whatever the node is.
+        if(node is not null)
+        {
+            // When the right-clicked node is part of the tree selection, every selected node
+            // counts; otherwise only this node. The label reads "Show" only when every one of
+            // these ids is already in cad.
+            List<string>ids=cab.IsNodeSelected(node)?[.. cab.SelectedNodes.Select(SessionIdOf)]:[SessionIdOf(node)];
+            bool allHidden=ids.All(cad.Contains);
+            // String-tagged nodes reach here with an empty menu, so the separator is left out to
+            // avoid a leading one.
+            if(menu.Items.Count>0)menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add((allHidden?"Show in Last user input, Newest and Recent":"Hide in Last user input, Newest and Recent")+(ids.Count>1?$" ({ids.Count})":""),null,(_,_)=>ToggleRankHidden(node));
+            if(node.Tag is SessionInfo||node.Tag is WorkThread)
+            {
+                // The grey and needs-input toggles use SelectedKeys rather than the tree
+                // selection, with the same rule: the selection counts only when it holds this
+                // node's id.
+                List<string>greyIds=SelectedKeys().Contains(SessionIdOf(node))?SelectedKeys():[SessionIdOf(node)];
+                string count=greyIds.Count>1?$" ({greyIds.Count})":"";
+                menu.Items.Add((greyIds.All(cae.Contains)?"Don't grey in Last user input, Newest and Recent":"Grey in Last user input, Newest and Recent")+count,null,(_,_)=>ToggleRankGreyed(node));
+                menu.Items.Add((greyIds.All(NeedsInput)?"Clear needs input":"Mark as needing input")+count,null,(_,_)=>ToggleNeedsInput(node));
+                menu.Items.Add(caq.Text,null,(_,_)=>StartChat(node));
+                // cam[^1] is the last entry, and the item appears only when cam is non-empty.
+                if(cam.Count>0)menu.Items.Add("Open in "+cam[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
+            }
+        }
+        return menu;
+    }
+
+    protected override bool ProcessCmdKey(ref Message msg,Keys keyData)
+    {
+        // Ctrl+F opens find in the active file tab's editor, otherwise in the active session;
+        // F3 and Shift+F3 step through the session's matches.
+        switch(keyData)
+        {
+            case Keys.Control|Keys.F:
+                if(ActiveFile is {} file)file.OpenFind(false);
+                else ActivePage.OpenFind();
+                return true;
+            case Keys.Control|Keys.B:ShowChats(cee.Panel1Collapsed);return true;
+            case Keys.Control|Keys.Shift|Keys.G:ShowChanges();return true;
+            case Keys.Control|Keys.Shift|Keys.A:ShowArtifacts();return true;
+            case Keys.Control|Keys.Oemtilde:OpenTerminal(ActivePage,null);return true;
+            case Keys.Control|Keys.Shift|Keys.P:OpenFolder(null);return true;
+            case Keys.Control|Keys.Shift|Keys.N:OpenInNewWindow(null);return true;
+            // F3 is handled only when FindStep reports a step; otherwise the when clause fails and
+            // the key falls through to the base handler, so F3 still reaches the focused control.
+            case Keys.F3 when ActivePage.FindStep(1):return true;
+            case Keys.Shift|Keys.F3 when ActivePage.FindStep(-1):return true;
+        }
+
+        return base.ProcessCmdKey(ref msg,keyData);
+    }
+
+    /// <summary>
+    /// Fallback order: the page of the active dock panel, then ccd while it is not disposed, then
+    /// caz.
+    /// </summary>
+    private SessionPage ActivePage=>cay.ActivePanel is {} panel&&cce.TryGetValue(panel,out SessionPage? page)
+        ? page
+        : ccd is {IsDisposed:false}live?live:caz;
+
+    /// <summary>Shows the changes panel, docked at the side the first time.</summary>
+    private void ShowChanges()
+    {
+        FollowPage(ActivePage);
+        if(cbc.Visibility!=StratumDockVisibility.Visible)cbc.Show();
+        // Docking and width are applied only on the first show, so later calls leave the panel
+        // where it now is.
+        if(!cdq)
+        {
+            cbc.DockTo(StratumDockingStyle.Left);
+            // 460 logical pixels scale with DPI; at 150% this is 690 device pixels.
+            cbc.Width=LogicalToDeviceUnits(460);
+
+            cdq=true;
+            SetStatus("Changes","Ready");
+        }
+    }
+
+    /// <summary>Points every visible side panel at the given session.</summary>
+    private void FollowPage(SessionPage page)
+    {
+        cbb.Follow(page);
+        if(cbe.Visibility==StratumDockVisibility.Visible)cbd.Follow(page);
+        if(cbh.Visibility==StratumDockVisibility.Visible)cbg.Follow(page);
+        if(cbz.Visibility==StratumDockVisibility.Visible)FollowWork(page);
+        if(cbx.Visibility==StratumDockVisibility.Visible)cbn.Follow(page);
+        if(cbu.Visibility==StratumDockVisibility.Visible)cbo.Follow(page.PageFolder);
+        if(cbq.Visibility==StratumDockVisibility.Visible)cbp.Follow(page);
+        UpdateRibbonState();
+    }
+
+    /// <summary>Shows the AI chat links panel - the first time as a tab beside the changes panel
+    /// when that is docked, otherwise docked at the side.</summary>
+    private void ShowConnectors()
+    {
+        if(cbe.Visibility!=StratumDockVisibility.Visible)cbe.Show();
+        if(!cbf)
+        {
+            // Only a visible changes panel that is docked, not floating, takes the connectors
+            // panel as a tab.
+            if(cbc.Visibility==StratumDockVisibility.Visible&&cbc.FloatForm is null)cbe.DockAsTab(cbc);
+            else
+            {
+                cbe.DockTo(StratumDockingStyle.Left);
+                cbe.Width=LogicalToDeviceUnits(460);
+            }
+
+            cbf=true;
+            SetStatus("Connectors","Ready");
+        }
+        cay.ActivePanel=cbe;
+        // When Follow returns false, the panel is refreshed directly instead.
+        if(!cbd.Follow(ActivePage))cbd.RefreshAsync();
+    }
+
+    /// <summary>Shows the plugins panel - the first time as a tab beside the connectors or
+    /// changes panel when one is docked, otherwise docked at the side.</summary>
+    private void ShowPlugins()
+    {
+        if(cbh.Visibility!=StratumDockVisibility.Visible)cbh.Show();
+        if(!cbi)
+        {
+            // Array order sets the preference: connectors first, then changes, each only when
+            // visible and docked.
+            StratumDockPanel? place=new[]{cbe,cbc}
+                .FirstOrDefault(p=>p.Visibility==StratumDockVisibility.Visible&&p.FloatForm is null);
+            if(place is not null)cbh.DockAsTab(place);
+            else
+            {
+                cbh.DockTo(StratumDockingStyle.Left);
+                cbh.Width=LogicalToDeviceUnits(460);
+            }
+
+            cbi=true;
+            SetStatus("Plugins","Ready");
+        }
+        cay.ActivePanel=cbh;
+        if(!cbg.Follow(ActivePage))cbg.RefreshAsync();
+    }
+
+    internal string? LastBackgroundNote {get;private set;}
+    internal string? LastBackgroundError {get;private set;}
+
+    /// <summary>Remembers when the connector was last seen, and that it is not busy.</summary>
+    private void RememberConnector(string key)=>cdw[key]=(DateTime.Now,false);
+}

@@ -1,0 +1,516 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Windows.Forms;
+using Lorledor.UI;
+
+namespace Lorledor.Work;
+
+public sealed partial class WorkForm : IWorkHost
+{
+    /// <summary>
+    /// Opens a terminal docked as a tab beside the current pane, in its folder (the current page's folder unless 
+    /// given). One terminal per folder: ASKING AGAIN brings that one tab up rather than opening a second.
+    /// </summary>
+    internal TerminalPage? OpenTerminal(SessionPage? from, string? folder = null)
+    {
+        folder ??= from?.PageFolder;
+        if (folder == null || !Directory.Exists(folder))
+        {
+            Tell("A terminal needs its folder on disk.");
+            return null;
+        }
+
+        // The path is normalised so that the case-insensitive match below finds one terminal per
+        // folder however the folder was spelled.
+        folder = Path.GetFullPath(folder);
+
+        // A folder that already has a terminal gets that one brought to the front, not a second one beside it.
+        var running = terminals.FirstOrDefault(kv => string.Equals(kv.Value.Folder, folder, StringComparison.OrdinalIgnoreCase));
+        if (running.Value is { } open)
+        {
+            if (from != null)
+            {
+                // A terminal that is reused is rebound to the latest page that asked for it.
+                open.From = from;
+            }
+
+            terminalDock.ActivePanel = running.Key;
+            open.FocusInput();
+            return open;
+        }
+
+        var terminal = new TerminalPage(this, folder, TermHistory) { From = from };
+        var panel = terminalDock.AddPanel(StratumDockingStyle.Fill, terminal, terminal.TabTitle);
+        panel.Name = "terminal:" + folder;
+        panel.Hint = "Terminal - " + folder;
+        terminals[panel] = terminal;
+
+        // A command that ran goes in the history, for the next terminal and the next run to recall.
+        terminal.CommandDone += (_, _) => SaveSetting(Store.TerminalHistory, string.Join("\n", TermHistory));
+
+        // Docks beside the active session, file or terminal tab when one is docked; otherwise in the editor region.
+        var dockTarget = terminalDock.ActivePanel is { } active && (sessions.ContainsKey(active) || filePanels.ContainsKey(active) || terminals.ContainsKey(active)) && active.FloatForm == null
+            ? active
+            : editors;
+        panel.DockAsTab(dockTarget);
+        if (panel.ParentPanel is { } paneTabs)
+        {
+            paneTabs.TabsPosition = StratumDockTabsPosition.Bottom;
+        }
+
+        terminalDock.ActivePanel = panel;
+        terminal.FocusInput();
+        PersistLayout();
+        return terminal;
+    }
+
+    /// <summary>
+    /// Opens the terminals saved last time again, each in its own folder; a saved folder no longer on disk is dropped.
+    /// </summary>
+    private void RestoreTerminals()
+    {
+        foreach (var folder in LoadSetting(Store.TerminalFolders).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            // Checking here drops a vanished folder silently, where OpenTerminal would report it.
+            if (Directory.Exists(folder))
+            {
+                OpenTerminal(null, folder);
+            }
+        }
+    }
+
+    /// <summary>The terminals that are open, whether or not they are shown.</summary>
+    internal IReadOnlyCollection<TerminalPage> TerminalPages => terminals.Values;
+
+    /// <summary>
+    /// The files that are open, as a `path|top line` PER LINE, so a restarted window gets the same files back at the
+    /// same place.
+    /// </summary>
+    private string OpenFilePaths() => string.Join("\n", filePanels.Values.Select(f => f.FullPath + "|" + f.View.TopLine));
+
+    private void RestoreFiles()
+    {
+        foreach (var line in LoadSetting(Store.OpenFiles).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            // A Windows path cannot contain '|', so the first part is always the whole path.
+            var part = line.Split('|');
+            if (!File.Exists(part[0]))
+            {
+                continue;
+            }
+
+            OpenFile(part[0]);
+            if (part.Length > 1 && int.TryParse(part[1], out var top) && FilePages.LastOrDefault() is { } page)
+            {
+                page.View.TopLine = top;
+            }
+        }
+    }
+
+    /// <summary>The file showing in the active pane, or null if there isn't one.</summary>
+    private FilePage? ActiveFile => terminalDock.ActivePanel is { } panel && filePanels.TryGetValue(panel, out var file) ? file : null;
+
+    /// <summary>The files that are open.</summary>
+    internal IReadOnlyCollection<FilePage> FilePages => filePanels.Values;
+
+    private void ShowEditors()
+    {
+        terminalDock.ActivePanel = editors;
+    }
+
+    /// <summary>The sessions selected in the chats tree.</summary>
+    private List<SessionInfo> SelectedSessions() => chats.SelectedNodes.Select(n => n.Tag).OfType<SessionInfo>().ToList();
+
+    private void UpdateSelectionButtons()
+    {
+        var count = SelectedSessions().Count;
+        openButton.Text = count <= 1 ? "Open" : $"Open ({count})";
+        openButton.Enabled = count > 0;
+
+        var keys = chats.SelectedNodes.Select(NodeKey).ToList();
+        // The button reads "Unhide" only when every selected node is hidden.
+        var allHidden = keys.Count > 0 && keys.All(hiddenSessions.Contains);
+        hideButton.Text = (allHidden ? "Unhide" : "Hide") + (keys.Count <= 1 ? string.Empty : $" ({keys.Count})");
+        hideButton.Enabled = keys.Count > 0;
+        RefreshChatCommands();
+    }
+
+    private void OpenSelectedSessions()
+    {
+        OpenSessions(SelectedSessions());
+    }
+
+    /// <summary>A side session answered (or ended): its parent sessions get a note with the answer.</summary>
+    public void SideAnswered(SessionPage side, string? answer)
+    {
+        var parent = side.SideOfId;
+        if (parent == null)
+        {
+            return;
+        }
+
+        var title = side.Target is SessionInfo info ? info.Title : "side session";
+        var said = answer == null ? "it ended without an answer." : "it answered: " + Transcripts.Shorten(answer.Trim(), 600);
+        var noted = false;
+        // Every open tab of the parent gets the note, but the side page itself never does.
+        foreach (var page in sessions.Values.Where(p => p != side && p.SessionId == parent))
+        {
+            page.AddNote("Side session " + title + ": " + said);
+            noted = true;
+        }
+
+        Tell(noted
+            ? "Side session " + title + " answered; its parent has the note."
+            : "Side session " + title + " answered, but its parent is not open.");
+        // The window flashes only when it is not the foreground form.
+        if (Form.ActiveForm != this)
+        {
+            SessionPage.Flash(this);
+        }
+    }
+
+    /// <summary>Opens each session in a tab of its own, or brings up the tab it already has.</summary>
+    private void OpenSessions(IReadOnlyList<SessionInfo> selected)
+    {
+        if (selected.Count == 0)
+        {
+            Tell("No sessions are selected.");
+            return;
+        }
+
+        StratumDockPanel? last = null;
+        var opened = 0;
+        foreach (var info in selected)
+        {
+            // A session that is already open counts as not opened, but its tab still becomes the
+            // one brought up.
+            if (FindSessionPage(info.Id) is { } existing)
+            {
+                last = SessionPanelOf(existing);
+                continue;
+            }
+
+            var page = new SessionPage(this, true);
+            var panel = terminalDock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
+            panel.Name = "session:" + info.Id;
+            sessions[panel] = page;
+            TrackSession(page, info.Id);
+            // A new session may get its id only later, so the panel name and the saved pinned ids
+            // follow the title change.
+            page.TitleChanged += (_, _) =>
+            {
+                panel.Text = page.TabTitle;
+                panel.Hint = page.TabHint;
+                if (page.SessionId is { } id)
+                {
+                    panel.Name = "session:" + id;
+                }
+
+                PersistLayout();
+                if (currentSession == page)
+                {
+                    ShowSessionInfo(page);
+                    RefreshRibbon();
+                }
+            };
+
+            // Unlike terminals, a session docks beside the active tab only when that tab is a
+            // session.
+            var dockTarget = terminalDock.ActivePanel is { } active && sessions.ContainsKey(active) && active.FloatForm == null
+                ? active
+                : editors;
+            panel.DockAsTab(dockTarget);
+            if (panel.ParentPanel is { } paneTabs)
+            {
+                paneTabs.TabsPosition = StratumDockTabsPosition.Bottom;
+            }
+
+            var shown = info;
+            // The continuation runs on the UI thread whether ShowAsync completed or faulted.
+            page.ShowAsync(info).ContinueWith(_ => SessionShown(page, shown), TaskScheduler.FromCurrentSynchronizationContext());
+            last = panel;
+            opened++;
+        }
+
+        if (last != null)
+        {
+            terminalDock.ActivePanel = last;
+        }
+
+        // The home page is reset when the session it holds now has a tab of its own, unless it is
+        // running.
+        if (homePage.SessionId is { } homeId && FindSessionPage(homeId) != null && !homePage.Running)
+        {
+            homePage.ShowAsync(null);
+        }
+
+        if (Seen.MarkRead(selected))
+        {
+            RefreshChats(null, true);
+        }
+
+        PersistLayout();
+        Tell(opened != selected.Count
+            ? $"{opened} opened, {selected.Count - opened} already open."
+            : $"{opened} session{(opened == 1 ? string.Empty : "s")} opened.");
+    }
+
+    /// <summary>Saves the pinned sessions, open files, terminals and dock layout.</summary>
+    private void PersistLayout()
+    {
+        // Until RestoreLayout finishes, layoutReady stays false. The sessions, files and terminals
+        // it reopens all call this method, and saving then would overwrite the stored layout
+        // before it is read back.
+        if (!layoutReady || IsDisposed)
+        {
+            return;
+        }
+
+        // A pinned page without a session id yet is not saved.
+        SaveSetting(Store.PinnedSessions, string.Join(",", sessions.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
+        SaveSetting(Store.OpenFiles, OpenFilePaths());
+        SaveSetting(Store.TerminalFolders, string.Join("\n", terminals.Values.Select(t => t.Folder)));
+        SaveSetting(Store.PanelState, SavedPanelState());
+        // If serialising the layout fails, the stored layout is left as it was. The settings above
+        // are already written.
+        try
+        {
+            SaveSetting(Store.Layout, terminalDock.SaveLayoutToString());
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    internal void ShowChats(bool show)
+    {
+        if (!show)
+        {
+            // The width is saved before collapsing, because SaveChatsWidth skips a collapsed
+            // panel.
+            SaveChatsWidth();
+        }
+
+        chatSplit.Panel1Collapsed = !show;
+        if (show && splitReady)
+        {
+            RestoreChatsWidth();
+        }
+
+        if (chatsButton != null)
+        {
+            chatsButton.Checked = show;
+        }
+
+        // An empty value means the chats are shown.
+        SaveSetting(Store.ChatsHidden, show ? string.Empty : "1");
+        if (show)
+        {
+            chats.Focus();
+            return;
+        }
+
+        ActivePage.FocusPrompt();
+    }
+
+    internal bool ChatsShown => !chatSplit.Panel1Collapsed;
+
+    private void SaveChatsWidth()
+    {
+        if (!splitReady || chatSplit.Panel1Collapsed)
+        {
+            return;
+        }
+
+        // The width is stored in 96-dpi logical units. For example, 630 px at 144 dpi is stored as
+        // 420.
+        SaveSetting(Store.ChatsWidth, ((int)Math.Round(chatSplit.SplitterDistance * 96d / DeviceDpi)).ToString(CultureInfo.InvariantCulture));
+    }
+
+    private void RestoreChatsWidth()
+    {
+        var width = int.TryParse(LoadSetting(Store.ChatsWidth), NumberStyles.Integer, CultureInfo.InvariantCulture, out var saved) ? saved : 420;
+        var distance = LogicalToDeviceUnits(width);
+        // The widest setting is kept at 150 logical units or more, so the bounds passed to
+        // Math.Clamp never cross. At 96 dpi in a 1000 px split, the width is held between 150 and
+        // 700.
+        var widest = Math.Max(LogicalToDeviceUnits(150), chatSplit.Width - LogicalToDeviceUnits(300));
+        chatSplit.SplitterDistance = Math.Clamp(distance, LogicalToDeviceUnits(150), widest);
+    }
+
+    private void SaveWindowPlace()
+    {
+        // && binds tighter than ||, so this skips only when there is no handle, or when the window
+        // is minimized with empty restore bounds.
+        if (!IsHandleCreated || WindowState == FormWindowState.Minimized && RestoreBounds.IsEmpty)
+        {
+            return;
+        }
+
+        SaveSetting(Store.WindowPlace, StratumWindowPlace.Save(this));
+    }
+
+    /// <summary>Reopens the pinned sessions, files and terminals, then puts the dock layout and its panels back.</summary>
+    private void RestoreLayout()
+    {
+        var ids = LoadSetting(Store.PinnedSessions).Split(',', StringSplitOptions.RemoveEmptyEntries);
+        var found = ids.Select(SessionById).OfType<SessionInfo>().ToList();
+        if (found.Count > 0)
+        {
+            OpenSessions(found);
+        }
+
+        RestoreFiles();
+        RestoreTerminals();
+        RestorePanels();
+
+        var layout = LoadSetting(Store.Layout);
+        if (!string.IsNullOrEmpty(layout))
+        {
+            // These flags are read only when a saved layout exists, and after it is restored. A
+            // panel is hidden unless its flag is "1".
+            explorerShown = LoadSetting(Store.ExplorerShown) == "1";
+            try
+            {
+                if (!terminalDock.RestoreLayoutFromString(layout))
+                {
+                    Tell("The saved layout could not be restored.");
+                }
+            }
+            catch (Exception)
+            {
+                Tell("The saved layout could not be read.");
+            }
+
+            if (!explorerShown)
+            {
+                explorerPanel.Hide();
+            }
+
+            searchShown = LoadSetting(Store.SearchShown) == "1";
+            if (!searchShown)
+            {
+                searchPanel.Hide();
+            }
+
+            gitShown = LoadSetting(Store.GitShown) == "1";
+            if (!gitShown)
+            {
+                gitPanel.Hide();
+            }
+
+            agentsShown = LoadSetting(Store.AgentsShown) == "1";
+            if (!agentsShown)
+            {
+                agentsPanel.Hide();
+            }
+
+            outputShown = LoadSetting(Store.OutputShown) == "1";
+            if (!outputShown)
+            {
+                outputPanel.Hide();
+            }
+
+            problemsShown = LoadSetting(Store.ProblemsShown) == "1";
+            if (!problemsShown)
+            {
+                problemsPanel.Hide();
+            }
+
+            previewShown = LoadSetting(Store.PreviewShown) == "1";
+            if (!previewShown)
+            {
+                previewPanel.Hide();
+            }
+
+            notesShown = LoadSetting(Store.NotesShown) == "1";
+            if (!notesShown)
+            {
+                notesPanel.Hide();
+            }
+        }
+
+        // This must be set before the PersistLayout call below, or that first full save would be
+        // skipped.
+        layoutReady = true;
+        PersistLayout();
+        // Pinned ids that are not found are counted, including duplicates.
+        if (found.Count < ids.Length)
+        {
+            var missing = ids.Length - found.Count;
+            Tell($"{missing} pinned session{(missing == 1 ? " was" : "s were")} not found.");
+        }
+    }
+
+    private StratumDockPanel FilePanelOf(FilePage page) => filePanels.First(kv => kv.Value == page).Key;
+
+    bool IWorkHost.Licensed(string what)
+    {
+        // With a full licence every feature passes. Otherwise the dialog is shown and the feature
+        // is refused.
+        if (StratumLicensing.Full)
+        {
+            return true;
+        }
+
+        ShowLicence(what);
+        return false;
+    }
+
+    internal void ShowLicence(string? reason = null)
+    {
+        // Only one licence dialog exists at a time. A live one is brought forward instead.
+        if (licenceDialog is { IsDisposed: false } open)
+        {
+            open.Activate();
+            return;
+        }
+
+        licenceDialog = new StratumLicenceDialog("StratumCode", "Work", reason);
+        licenceDialog.FormClosed += LicenceDialogClosed;
+        licenceDialog.Show(this);
+    }
+
+    internal bool LicenceShown => licenceDialog is { IsDisposed: false, Visible: true };
+
+    internal void CloseLicence()
+    {
+        licenceDialog?.Close();
+    }
+
+    ClaudeRunner IWorkHost.Cli => cli;
+
+    string IWorkHost.Mode => mode;
+
+    private (string, string)[] ModelList => Choices.ModelsAsSeen(rememberedModels);
+
+    /// <summary>Keeps the newest version seen of each model family.</summary>
+    public void RememberModel(string id)
+    {
+        if (Choices.Parse(id) is not { } seen)
+        {
+            return;
+        }
+
+        // Versions compare as (Item2, Item3) tuples, first item first. An equal or older version
+        // keeps the stored id. For example, kept (4, 5) beats seen (4, 1).
+        if (rememberedModels.TryGetValue(seen.Item1, out var known)
+            && Choices.Parse(known) is { } kept
+            && (kept.Item2, kept.Item3).CompareTo((seen.Item2, seen.Item3)) >= 0)
+        {
+            return;
+        }
+
+        rememberedModels[seen.Item1] = id;
+        SaveSetting(Store.Models, JsonSerializer.Serialize(rememberedModels));
+        // BeginInvoke needs a window handle. Before one exists, the ribbon is not refreshed here.
+        if (IsHandleCreated)
+        {
+            BeginInvoke(new Action(RefreshRibbon));
+        }
+    }
+
+    private static Choice GlobalChoice => new(LoadSetting(Store.Model), LoadSetting(Store.Effort), LoadSetting(Store.Fast), LoadSetting(Store.Chrome));
+
+    private static Choice OptionsChoice(WorkThread? a) => a == null ? Choice.None : new Choice(a.Model, a.Effort, a.Fast, a.Chrome);
+}

@@ -1,0 +1,210 @@
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Windows.Forms;
+using Lorledor.UI;
+
+namespace Lorledor.Work;
+
+public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
+{
+	/// <summary>
+	/// Runs the editor and terminal checks against a sample project under folder, writes one log
+	/// line per check and returns how many checks failed. A failed check never stops the run.
+	/// </summary>
+	private async Task<int> RunEditorTerminalSelfTestAsync(StringBuilder log, string folder)
+	{
+		int failed = 0;
+		await WaitUntilAsync(() => IsHandleCreated && Visible, 20000);
+		Directory.CreateDirectory(Path.Combine(folder, Module.ʘ(1676)));
+		// Normalised only after the directory exists, because the tree lookup, the terminal folder
+		// and the saved session are all compared against this exact string.
+		folder = Path.GetFullPath(folder);
+		string path = Path.Combine(folder, Module.ʘ(1676), Module.ʘ(2633));
+		File.WriteAllLines(path, Enumerable.Select(Enumerable.Range(1, 80), delegate(int i)
+		{
+			if (i != 40)
+			{
+				if (i != 1)
+				{
+					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(20, 2);
+					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2371));
+					defaultInterpolatedStringHandler.AppendFormatted(i);
+					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2372));
+					defaultInterpolatedStringHandler.AppendFormatted(i);
+					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2373));
+					return defaultInterpolatedStringHandler.ToStringAndClear();
+				}
+				return Module.ʘ(2374);
+			}
+			return Module.ʘ(2375);
+		}));
+		WorkThread thread = new WorkThread
+		{
+			Name = Module.ʘ(2376),
+			Folder = folder
+		};
+		_workspace.Areas.Add(new WorkArea
+		{
+			Name = Module.ʘ(2376),
+			Products = { 
+			{
+				new WorkProduct
+				{
+					Name = Module.ʘ(2422),
+					Threads = { thread }
+				}
+			} }
+		});
+		RefreshTree(null, false);
+		// First throws if RefreshTree produced no node for this folder, so the thread must already
+		// be in the workspace.
+		_threadTree.SelectedNode = Enumerable.First(AllNodes(_threadTree.Nodes), (TreeNode node) => node.Tag is WorkThread workThread && object.Equals(workThread.Folder, folder));
+		await WaitUntilAsync(() => ActiveFolder?.Thread == thread, 5000);
+		StratumConversation conversation = _chatPanel.Conversation;
+		conversation.SetEntries(new StratumConversationEntry[1]
+		{
+			new StratumConversationEntry(StratumConversationKind.System, Module.ʘ(2733))
+		});
+		conversation.Refresh();
+		Point? point = FindConversationPoint(Module.ʘ(2734));
+		Check(point.HasValue, Module.ʘ(2735));
+		Check(FindConversationPoint(Module.ʘ(2633)).HasValue && FindConversationPoint(Module.ʘ(2736)).HasValue && FindConversationPoint(Module.ʘ(2737)).HasValue, Module.ʘ(2738));
+		if (point.HasValue)
+		{
+			ClickConversation(point.GetValueOrDefault());
+		}
+		await WaitUntilAsync(() => !conversation.SuppressScroll, 5000);
+		FilePage file = Enumerable.FirstOrDefault(_filePages.Values);
+		Check(file != null && string.Equals(file.FullPath, path, StringComparison.OrdinalIgnoreCase), Module.ʘ(2739) + file?.FullPath);
+		Check(ActiveFile == file, Module.ʘ(2740));
+		bool ask = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
+		DefaultInterpolatedStringHandler defaultInterpolatedStringHandler2 = new DefaultInterpolatedStringHandler(25, 1);
+		defaultInterpolatedStringHandler2.AppendLiteral(Module.ʘ(2741));
+		defaultInterpolatedStringHandler2.AppendFormatted(file?.View.TopLine);
+		defaultInterpolatedStringHandler2.AppendLiteral(Module.ʘ(317));
+		Check(ask, defaultInterpolatedStringHandler2.ToStringAndClear());
+		Check(file?.View.Language == Module.ʘ(2742), Module.ʘ(2743));
+		await Task.Delay(300);
+		SaveSnapshot(Module.ʘ(2744), file);
+		// The chat dock is brought forward again before each link lookup, because opening the file
+		// may have activated another panel.
+		_dockHost.ActivePanel = _chatDock;
+		point = FindConversationPoint(Module.ʘ(2633));
+		if (point.HasValue)
+		{
+			ClickConversation(point.GetValueOrDefault());
+		}
+		await WaitUntilAsync(() => file.View.Pause, 5000);
+		// Clicking the same file link again must reuse the open page, not add a second one.
+		Check(_filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
+		_dockHost.ActivePanel = _chatDock;
+		point = FindConversationPoint(Module.ʘ(2736));
+		if (point.HasValue)
+		{
+			ClickConversation(point.GetValueOrDefault());
+		}
+		Check(_filePages.Count == 1 && _statusLabel.Text.StartsWith(Module.ʘ(2746)), Module.ʘ(2747) + _statusLabel.Text);
+		if (file != null)
+		{
+			file.TestFind(Module.ʘ(2748));
+			Check(file.View.MatchCount == 1 && file.FindCountText == Module.ʘ(2749), Module.ʘ(2750) + file.FindCountText);
+			file.TestGoTo(Module.ʘ(2751));
+			Check(file.View.MarkedLine == 10, Module.ʘ(2752) + file.View.MarkedLine);
+			int topBefore = file.View.TopLine;
+			File.AppendAllText(path, Module.ʘ(2753));
+			Check(await WaitUntilAsync(() => file.View.Lines.Count == 81, 5000), Module.ʘ(2754) + file.View.Lines.Count + Module.ʘ(1805));
+			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler3 = new DefaultInterpolatedStringHandler(28, 2);
+			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(2755));
+			defaultInterpolatedStringHandler3.AppendFormatted(topBefore);
+			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(516));
+			defaultInterpolatedStringHandler3.AppendFormatted(file.View.TopLine);
+			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(317));
+			Check(file.View.TopLine == topBefore && file.View.MarkedLine == 10, defaultInterpolatedStringHandler3.ToStringAndClear());
+			file.View.SelectLines(3, 5);
+			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			file.PressMention();
+			Check(_chatPanel.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + _chatPanel.PromptBox.Text);
+			SaveSession();
+			Check(ReadSetting(Module.ʘ(2237)).StartsWith(path + Module.ʘ(116)), Module.ʘ(2758) + ReadSetting(Module.ʘ(2237)));
+			FindFilePanel(file).Close();
+			// Waits for the page to close before saving, so the second save no longer lists the
+			// file.
+			await WaitUntilAsync(() => _filePages.Count == 0, 5000);
+			SaveSession();
+			Check(_filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
+		}
+		TerminalPage term = OpenTerminal(_chatPanel);
+		Check(term != null && _terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
+		if (term != null)
+		{
+			Check(await RunInTerminalAsync(term, Module.ʘ(2761), 30000), Module.ʘ(2762));
+			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler4 = new DefaultInterpolatedStringHandler(37, 2);
+			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(2763));
+			defaultInterpolatedStringHandler4.AppendFormatted(term.LastOutput.Trim());
+			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(1794));
+			defaultInterpolatedStringHandler4.AppendFormatted(term.LastExit);
+			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(317));
+			Check(term.LastOutput.Contains(Module.ʘ(2633)) && term.LastExit == 0, defaultInterpolatedStringHandler4.ToStringAndClear());
+			await RunInTerminalAsync(term, Module.ʘ(2764), 30000);
+			await RunInTerminalAsync(term, Module.ʘ(2765), 30000);
+			Check(term.LastOutput.Trim() == Module.ʘ(2766) && term.Cwd.EndsWith(Module.ʘ(2767), StringComparison.OrdinalIgnoreCase), Module.ʘ(2768) + term.LastOutput.Trim() + Module.ʘ(2769) + term.Cwd);
+			await RunInTerminalAsync(term, Module.ʘ(2770), 30000);
+			Check(term.LastExit == 3, Module.ʘ(2771) + term.LastExit);
+			await RunInTerminalAsync(term, Module.ʘ(2772), 30000);
+			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler5 = new DefaultInterpolatedStringHandler(38, 2);
+			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(2774));
+			defaultInterpolatedStringHandler5.AppendFormatted(term.LastOutput.Trim());
+			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(1794));
+			defaultInterpolatedStringHandler5.AppendFormatted(term.LastExit);
+			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(317));
+			Check(term.LastOutput.Contains(Module.ʘ(1782)) && term.LastOutput.Contains(Module.ʘ(2773)) && term.LastExit != 0, defaultInterpolatedStringHandler5.ToStringAndClear());
+			// Not awaited, so the command is still running when Stop is called. After 800 ms it
+			// must report Running.
+			term.Run(Module.ʘ(2775));
+			await Task.Delay(800);
+			Check(term.Running, Module.ʘ(2776));
+			term.Stop();
+			Check(await WaitUntilAsync(() => !term.Running, 3000), Module.ʘ(2777));
+			// After Stop, the terminal must still accept commands and keep the working directory
+			// set by the earlier commands.
+			bool ran = await RunInTerminalAsync(term, Module.ʘ(2778), 30000);
+			Check(ran && term.LastOutput.Trim() == Module.ʘ(2779) && term.Cwd.EndsWith(Module.ʘ(2767), StringComparison.OrdinalIgnoreCase), Module.ʘ(2780) + term.LastOutput.Trim() + Module.ʘ(2769) + term.Cwd);
+			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			term.TestToPrompt();
+			Check(_chatPanel.PromptBox.Text.Contains(Module.ʘ(2781)) && _chatPanel.PromptBox.Text.Contains(Module.ʘ(2782)), Module.ʘ(2783) + _chatPanel.PromptBox.Text.Replace(Module.ʘ(64), Module.ʘ(397)).Replace(Module.ʘ(65), Module.ʘ(397)));
+			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			// History is checked both in memory and in the persisted setting.
+			Check(TermHistory.Contains(Module.ʘ(2778)) && ReadSetting(Module.ʘ(2233)).Contains(Module.ʘ(2772)), Module.ʘ(2784));
+			await Task.Delay(200);
+			SaveSnapshot(Module.ʘ(2785), term);
+			SaveSession();
+			Check(ReadSetting(Module.ʘ(2236)) == folder, Module.ʘ(2786));
+			_terminalPages.First().Key.Close();
+			// Waits for the page count and the saved setting together, because closing may update
+			// them at different times.
+			await WaitUntilAsync(() => _terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
+			SaveSession();
+			Check(_terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
+		}
+		// Removes the temporary area by name and refreshes the tree so the sample project does not
+		// stay in the workspace.
+		_workspace.Areas.RemoveAll((WorkArea a) => a.Name == Module.ʘ(2376));
+		RefreshTree(null, false);
+		return failed;
+		// Records pass or fail under a shared prefix. Only failures increase the returned count.
+		void Check(bool ok, string message)
+		{
+			string text = Module.ʘ(2630);
+			if (!ok)
+			{
+				log.AppendLine(text + Module.ʘ(67) + message);
+				failed++;
+			}
+			else
+			{
+				log.AppendLine(text + Module.ʘ(68) + message);
+			}
+		}
+	}
+}
