@@ -11,14 +11,32 @@ public sealed record Artifact(string Path) {
 	public string Key => Path.ToLowerInvariant();
 	public string Name => System.IO.Path.GetFileName(Path);
 	public string Folder => System.IO.Path.GetDirectoryName(Path) ?? "";
-	public string Ext => System.IO.Path.GetExtension(Path);
+	/// <summary>
+	/// Lowercased so InBrowser matches any casing, e.g. "Notes.MD" gives ".md".
+	/// </summary>
+	public string Ext => System.IO.Path.GetExtension(Path).ToLowerInvariant();
+	/// <summary>
+	/// Latest reads the last entry, so versions must be appended oldest first.
+	/// </summary>
 	public List<ArtifactVersion> Versions { get; } = [];
+	/// <summary>
+	/// Checks the disk on every read, so the value can change between calls.
+	/// </summary>
+	public bool Exists => File.Exists(Path);
+	public bool InBrowser => Ext is ".md" or ".mermaid" or ".d2";
 	public ArtifactVersion? Edited => Versions.LastOrDefault(v => v.Tool is "Edit" or "Write" or "NotebookEdit");
+	/// <summary>When the newest version was written – MinValue with no versions.</summary>
 	public DateTime Latest => Versions.Count == 0 ? DateTime.MinValue : Versions[^1].At;
+
+	/// <summary>How many versions were saved by a tool, leaving out those with no tool, those saved by the user,
+	/// and the rebuilt "Original" and "Now" versions, which no tool saved.</summary>
+	public int Made => Versions.Count(v => v.Tool is not "" and not "user" and not "Original" and not "Now");
 }
 
-public sealed record ArtifactVersion(int Number, DateTime At, string Tool, string SessionId, string? Content, string Summary) {
-	public string Label => Tool == "Original" ? Summary : "v" + Number;
+/// <summary>One stored version of an artifact – its number, when it was saved, the tool and session that saved it, the text,
+/// and a note.</summary>
+public sealed record ArtifactVersion(int Number, DateTime At, string Tool, string SessionId, string? Content, string Note) {
+	public string Label => Tool == "Original" ? Note : "v" + Number;
 	public bool HasContent => Content != null;
 }
 

@@ -164,7 +164,7 @@ public static class Background
     /// <remarks>Returns the launch error, or null.</remarks>
     public static string? OpenToTrust(string exe, string folder)
     {
-        try { Process.Start(ClaudeRunner.CliStart(exe, folder, true)); return null; }
+        try { Process.Start(ClaudeRunner.CliStart(exe, folder, true, [])); return null; }
         catch (Exception e) { return e.Message; }
     }
 

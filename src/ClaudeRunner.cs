@@ -506,7 +506,7 @@ public sealed class ClaudeRunner
                 return null;
             string line = Transcripts.Str(reply.RootElement, "result");
             // Only the last line of what the model prints is taken.
-            line = (line.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "")
+            line = (line.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).LastOrDefault() ?? "")
                 .Trim().Trim('*', '"', '\'', '“', '”', ' ');
             // Empty, or over 200 characters, gives null. '**"Add tests"**' comes back as 'Add
             // tests'.

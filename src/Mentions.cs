@@ -381,3 +381,10 @@ internal static class Mentions
 
     private sealed record Listing(DateTime Read, List<string> Paths, HashSet<string> Changed);
 }
+
+/// <summary>Glyphs the completion lists show in front of their text.</summary>
+static class C
+{
+    /// <summary>Shown while a list is still being fetched.</summary>
+    public const string Busy = "⏳";
+}

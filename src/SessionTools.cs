@@ -20,6 +20,9 @@ public static class SessionTools
     public const string Server = "ccd_session_mgmt";
     public const string SetTitle = "mcp__ccd_session_mgmt__set_session_title";
 
+    /// <summary>The id the CLI's requests for this server carry: the server's own name.</summary>
+    public const string Callback = Server;
+
     /// <summary>The exact <c>--mcp-config</c> argument: the single server whose tool is
     /// offered under the name the CLI itself declares.</summary>
     public static string McpConfig => JsonSerializer.Serialize(new

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Lorledor.Work;
+
+// Members newer .NET has and net48 lacks, under the same names, so the calling lines stay as written.
+static class Net48
+{
+    static readonly long start = Stopwatch.GetTimestamp();
+
+    extension(Environment)
+    {
+        /// <summary>Milliseconds on a monotonic clock that does not wrap.</summary>
+        public static long TickCount64 => (Stopwatch.GetTimestamp() - start) * 1000 / Stopwatch.Frequency + 1;
+    }
+
+    extension(ProcessStartInfo info)
+    {
+        /// <summary>Mono already writes a child's standard input as UTF-8 without a byte order mark, the only encoding asked for.</summary>
+        public Encoding? StandardInputEncoding { set { } }
+    }
+
+    extension(string text)
+    {
+        public string Replace(string oldValue, string newValue, StringComparison comparison)
+        {
+            var sb = new StringBuilder();
+            int at = 0, hit;
+            while ((hit = text.IndexOf(oldValue, at, comparison)) >= 0)
+            {
+                sb.Append(text, at, hit - at).Append(newValue);
+                at = hit + oldValue.Length;
+            }
+            return sb.Append(text, at, text.Length - at).ToString();
+        }
+    }
+
+    extension(MatchCollection matches)
+    {
+        public IEnumerable<T> Select<T>(Func<Match, T> selector) => matches.Cast<Match>().Select(selector);
+    }
+}
