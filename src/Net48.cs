@@ -17,8 +17,8 @@ static class Net48
 
     extension(ProcessStartInfo info)
     {
-        /// <summary>Mono already writes a child's standard input as UTF-8 without a byte order mark, the only encoding asked for.</summary>
-        public Encoding? StandardInputEncoding { set { } }
+        /// <summary>Mono writes a child's standard input in <see cref="Console.InputEncoding"/>, so that is where the setting takes effect.</summary>
+        public Encoding? StandardInputEncoding { set => Console.InputEncoding = value; }
     }
 
     extension(string text)
