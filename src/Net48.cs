@@ -21,6 +21,19 @@ static class Net48
         public Encoding? StandardInputEncoding { set => Console.InputEncoding = value; }
     }
 
+    extension(Enumerable)
+    {
+        /// <summary>The two-sequence Zip of newer .NET: pairs as (First, Second) tuples.</summary>
+        public static IEnumerable<(TFirst First, TSecond Second)> Zip<TFirst, TSecond>(IEnumerable<TFirst> first, IEnumerable<TSecond> second)
+            => first.Zip(second, (a, b) => (a, b));
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>net48's dialog shows the description inside it; there is no title to put it in.</summary>
+        public bool UseDescriptionForTitle { set { } }
+    }
+
     extension(string text)
     {
         public string Replace(string oldValue, string newValue, StringComparison comparison)

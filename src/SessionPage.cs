@@ -100,6 +100,143 @@ public sealed class SessionPage : UserControl
         Module.ʘ(974), Module.ʘ(1598), Module.ʘ(1599), Module.ʘ(1600), Module.ʘ(1601), Module.ʘ(1602),
     };
 
+    // Builds the page: header and find bar on top, the conversation with its chapters, and
+    // from the bottom up the prompt, its splitter, the queue, the plan and permit prompts, the
+    // recap and the task strip. createSessionNow makes a page of its own for one session
+    // (pinned, its draft kept per session); the main page shares one draft.
+    public SessionPage(IWorkHost host, bool createSessionNow)
+    {
+        this.host = host;
+        Pinned = createSessionNow;
+        Dock = DockStyle.Fill;
+        boxLines = 4;
+        planOriginal = "";
+        pictures = new List<Image>();
+        queue = new List<(string Text, List<Image> Pictures)>();
+        tasks = new TaskList();
+        tips = new ToolTip();
+        placeTimer = new System.Windows.Forms.Timer { Interval = 500 };
+        draftTimer = new System.Windows.Forms.Timer { Interval = 500 };
+
+        header = new StratumLabel { Dock = DockStyle.Top, Height = 26, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 8, 0) };
+        conversation = new StratumConversation { Dock = DockStyle.Fill };
+        chapters = new StratumConversationChapters(conversation) { Dock = DockStyle.Right };
+        chaptersSplitter = new Splitter { Dock = DockStyle.Right, Width = 4 };
+
+        findBar = new Panel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(8, 4, 8, 4), Visible = false };
+        findBox = new StratumTextBox { Dock = DockStyle.Fill, ShowClearButton = true, PlaceholderText = "Find in the conversation" };
+        findCount = new StratumLabel { Dock = DockStyle.Right, Width = 96, AutoSize = false, TextAlign = ContentAlignment.MiddleCenter };
+        matchCaseButton = new StratumButton { Text = "Aa", Dock = DockStyle.Right, Width = 38, CheckOnClick = true };
+        findPrevButton = new StratumButton { Text = "↑", Dock = DockStyle.Right, Width = 34 };
+        findNextButton = new StratumButton { Text = "↓", Dock = DockStyle.Right, Width = 34 };
+        findCloseButton = new StratumButton { Text = "×", Dock = DockStyle.Right, Width = 34 };
+        findBar.Controls.AddRange(new Control[] { findBox, matchCaseButton, findCount, findPrevButton, findNextButton, findCloseButton });
+
+        askPanel = new Panel { Dock = DockStyle.Bottom, Padding = new Padding(8, 4, 8, 6) };
+        askSplitter = new Splitter { Dock = DockStyle.Bottom, Height = 4 };
+        prompt = new StratumTextBox { Dock = DockStyle.Fill, Multiline = true, AllowDrop = true };
+        sendButton = new StratumButton { Dock = DockStyle.Right, Width = 90 };
+        picturesPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Visible = false, WrapContents = false, AutoScroll = true };
+        askPanel.Controls.AddRange(new Control[] { prompt, sendButton, picturesPanel });
+        completion = new StratumCompletion(prompt, FileItems, CommandItems);
+
+        queuePanel = new Panel { Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(8, 3, 8, 3), Visible = false };
+        queueLabel = new StratumLabel { Dock = DockStyle.Fill, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
+        editQueuedButton = new StratumButton { Text = "Edit last", Dock = DockStyle.Right, Width = 80 };
+        clearQueueButton = new StratumButton { Text = "Clear", Dock = DockStyle.Right, Width = 64 };
+        sendNowButton = new StratumButton { Text = "Send now", Dock = DockStyle.Right, Width = 84 };
+        queuePanel.Controls.AddRange(new Control[] { queueLabel, editQueuedButton, clearQueueButton, sendNowButton });
+
+        permitPanel = new Panel { Dock = DockStyle.Bottom, Height = LogicalToDeviceUnits(110), Padding = new Padding(8, 6, 8, 6), Visible = false };
+        permitLabel = new StratumLabel { Dock = DockStyle.Fill, AutoSize = false };
+        permitButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, WrapContents = false };
+        allowOnceButton = new StratumButton { Text = "Allow once", AutoSize = true, Height = 28 };
+        alwaysButton = new StratumButton { Text = "Always allow", AutoSize = true, Height = 28 };
+        denyButton = new StratumButton { Text = "Deny", AutoSize = true, Height = 28 };
+        denyReason = new StratumTextBox { Width = 320, PlaceholderText = "Why not (Enter denies)" };
+        permitButtons.Controls.AddRange(new Control[] { allowOnceButton, alwaysButton, denyButton, denyReason });
+        permitPanel.Controls.AddRange(new Control[] { permitLabel, permitButtons });
+
+        // The approve buttons are named for the mode each switches to.
+        static string ModeLabel(string mode) => ClaudeRunner.Modes.FirstOrDefault(m => m.Id == mode).Label ?? mode;
+        planPanel = new Panel { Dock = DockStyle.Bottom, Padding = new Padding(8, 6, 8, 6), Visible = false };
+        planLabel = new StratumLabel { Dock = DockStyle.Top, Height = 24, AutoSize = false };
+        planBox = new StratumTextBox { Dock = DockStyle.Fill, Multiline = true };
+        planButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, WrapContents = false };
+        approveFirstButton = new StratumButton { Text = ModeLabel(Module.ʘ(790)), AutoSize = true, Height = 28 };
+        approveSecondButton = new StratumButton { Text = ModeLabel(Module.ʘ(787)), AutoSize = true, Height = 28 };
+        approveThirdButton = new StratumButton { Text = ModeLabel(Module.ʘ(793)), AutoSize = true, Height = 28 };
+        keepPlanningButton = new StratumButton { Text = "Keep planning", AutoSize = true, Height = 28 };
+        planFeedback = new StratumTextBox { Width = 320, PlaceholderText = "What to change (Enter sends it back)" };
+        planButtons.Controls.AddRange(new Control[] { approveFirstButton, approveSecondButton, approveThirdButton, keepPlanningButton, planFeedback });
+        planPanel.Controls.AddRange(new Control[] { planBox, planLabel, planButtons });
+
+        recapPanel = new Panel { Dock = DockStyle.Bottom, Padding = new Padding(8, 4, 8, 4), Visible = false };
+        recapLabel = new StratumLabel { Dock = DockStyle.Fill, AutoSize = false };
+        recapButtons = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false };
+        recapPanel.Controls.AddRange(new Control[] { recapLabel, recapButtons });
+
+        taskStrip = new TaskStrip();
+
+        // Docking runs from the last added control back: header and find bar on top, then from
+        // the bottom edge up the prompt, its splitter, the queue, plan, permit, recap and task
+        // strip; the chapters take the right of what is left and the conversation the rest.
+        // Each splitter is added before the control it sizes.
+        Controls.AddRange(new Control[]
+        {
+            conversation, chaptersSplitter, chapters, taskStrip, recapPanel, permitPanel, planPanel, queuePanel,
+            askSplitter, askPanel, findBar, header,
+        });
+        tips.SetToolTip(sendButton, "Ctrl+Enter sends; Ctrl+Shift+Enter sends now");
+
+        conversation.ZoomChanged += ConversationZoomChanged;
+        conversation.MatchesChanged += MatchesChanged;
+        conversation.Scrolled += ConversationScrolled;
+        conversation.SelectionChanged += ConversationSelectionChanged;
+        conversation.LinkClicked += LinkClicked;
+        chaptersSplitter.SplitterMoved += ChaptersSplitterMoved;
+        findBox.TextChanged += FindBoxTextChanged;
+        findBox.KeyDown += FindBoxKeyDown;
+        findPrevButton.Click += FindPrevClick;
+        findNextButton.Click += FindNextClick;
+        findCloseButton.Click += FindCloseClick;
+        matchCaseButton.CheckedChanged += MatchCaseChanged;
+        allowOnceButton.Click += AllowOnceClick;
+        alwaysButton.Click += AlwaysClick;
+        denyButton.Click += DenyClick;
+        denyReason.KeyDown += DenyReasonKeyDown;
+        approveFirstButton.Click += ApproveFirstClick;
+        approveSecondButton.Click += ApproveSecondClick;
+        approveThirdButton.Click += ApproveThirdClick;
+        keepPlanningButton.Click += KeepPlanningClick;
+        planFeedback.KeyDown += PlanFeedbackKeyDown;
+        planBox.TextChanged += PlanBoxTextChanged;
+        taskStrip.TaskClicked += TaskClicked;
+        taskStrip.FoldedChanged += TaskStripFoldedChanged;
+        sendNowButton.Click += SendNowClick;
+        editQueuedButton.Click += EditQueuedClick;
+        clearQueueButton.Click += ClearQueueClick;
+        sendButton.Click += SendClick;
+        askSplitter.SplitterMoved += AskSplitterMoved;
+        prompt.TextChanged += PromptTextChanged;
+        prompt.LinesChanged += PromptLinesChanged;
+        prompt.KeyDown += PromptKeyDown;
+        prompt.PreviewKeyDown += PromptPreviewKeyDown;
+        prompt.Enter += PromptEnter;
+        prompt.DragEnter += PromptDragEnter;
+        prompt.DragDrop += PromptDragDrop;
+        placeTimer.Tick += PlaceTimerTick;
+        draftTimer.Tick += DraftTimerTick;
+        Resize += PageResized;
+        StratumTheme.Changed += ApplyTheme;
+
+        ApplyTheme(null, EventArgs.Empty);
+        ShowChapters(host.ChaptersOn, host.ChaptersWidth);
+        UpdatePlaceholder();
+        RefreshQueue();
+        SizeAskPanel();
+    }
+
     public event EventHandler? TitleChanged;
     public event EventHandler? ZoomChanged;
     public event EventHandler? BoxLinesChanged;
