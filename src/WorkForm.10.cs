@@ -197,6 +197,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	HashSet<string> IWorkHost.Ours => ccq;
 
+	/// <summary>After a turn: lists the sessions again, re-reads the one sent to, and keeps it ours so cleanup leaves it.</summary>
+	async Task IWorkHost.AfterSendAsync(string sessionId, bool select)
+	{
+		ccq.Add(sessionId);
+		await ShowSessionAsync(sessionId, select);
+	}
+
 	string IWorkHost.TitleSession(string id, string title)
 	{
 		title = title.Trim();

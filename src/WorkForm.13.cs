@@ -116,17 +116,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await WaitUntilAsync(() => t.IsCompleted, 120000);
   }
 
-  private static async Task<bool> PumpUntilAsync(Func<bool> done, int ms)
-  {
-      long deadline = Environment.TickCount64 + ms;
-      while (!done() && Environment.TickCount64 < deadline)
-      {
-          Application.DoEvents();
-          await Task.Delay(100);
-      }
-      return done();
-  }
-
   private static async Task PumpForTaskAsync(Task t)
   {
       await PumpUntilAsync(() => t.IsCompleted, 120000);

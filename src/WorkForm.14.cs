@@ -56,16 +56,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return done();
     }
 
-    private static async Task<bool> PollUntilAsync(Func<bool> done, int ms)
-    {
-        long deadline = Environment.TickCount64 + ms;
-        while (!done() && Environment.TickCount64 < deadline)
-        {
-            await Task.Delay(100);
-        }
-        return done();
-    }
-
     private static async Task<bool> PumpUntilFastAsync(Func<bool> done, int ms)
     {
         long deadline = Environment.TickCount64 + ms;
@@ -75,14 +65,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             await Task.Delay(50);
         }
         return done();
-    }
-
-    /// <summary>
-    /// Only IsCompleted is checked, so a faulted or cancelled t is not rethrown here.
-    /// </summary>
-    private static async Task WaitForTaskAsync(Task t)
-    {
-        await WaitUntilAsync(() => t.IsCompleted, 60000);
     }
 
     /// <summary>

@@ -24,30 +24,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		return t.IsCompleted ? t.Result : "(no result)";
 	}
 
-	private static async Task<bool> PumpUntilAsync(Func<bool> done, int ms)
-	{
-		long deadline = Environment.TickCount64 + ms;
-		while (!done() && Environment.TickCount64 < deadline)
-		{
-			Application.DoEvents();
-			await Task.Delay(50);
-		}
-		// done is checked once more after the loop, so a condition met at the deadline still
-		// returns true. The wait can run past ms by about one delay.
-		return done();
-	}
-
-	private static async Task<bool> PumpUntilCoarseAsync(Func<bool> done, int ms)
-	{
-		long deadline = Environment.TickCount64 + ms;
-		while (!done() && Environment.TickCount64 < deadline)
-		{
-			Application.DoEvents();
-			await Task.Delay(100);
-		}
-		return done();
-	}
-
 	private static async Task<bool> WaitForConditionAsync(Func<bool> done, int ms)
 	{
 		long deadline = Environment.TickCount64 + ms;
@@ -93,17 +69,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			// No DoEvents here; messages are handled only by the caller's message loop between
 			// delays.
-			await Task.Delay(100);
-		}
-		return done();
-	}
-
-	private static async Task<bool> WaitUntilAsync(Func<bool> done, int ms)
-	{
-		long deadline = Environment.TickCount64 + ms;
-		while (!done() && Environment.TickCount64 < deadline)
-		{
-			Application.DoEvents();
 			await Task.Delay(100);
 		}
 		return done();

@@ -85,6 +85,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Dictionary<string, long> modelUsage = new();
     int recentCount = 100;
     int recentDepth = 4;
+    // Set and read by the constructor and the handlers it wires.
+    SessionPage activePage;
+    StratumRibbonButton viewButton, altViewButton, openFileButton, closeActiveButton, layoutButton, applyPickButton, resetPickButton;
+    bool unreadOnly, groupByThread, altView, iconsMissing;
+    Image? rootIcon, folderIcon, sessionIcon, leafIcon;
+    string? restoreFolder, restoreSession;
+    int? restoreLine;
+    string chatState;
+    /// <summary>One Schedule button per kind of run a schedule can make.</summary>
+    static readonly (string Arg, string Label, string Tip)[] scheduleKinds = [.. Schedule.Allowed.Select(m => (m, m, "A " + m + " schedule"))];
 
     public WorkForm()
     {

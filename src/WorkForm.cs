@@ -4,47 +4,47 @@ namespace Lorledor.Work;
 
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
-  WorkIndex            index;
+  WorkIndex?           index;
   /// <summary>
   /// With the default comparer these sets are ordinal and case-sensitive, so paths that differ only
   /// in letter case are kept as separate entries.
   /// </summary>
-  readonly HashSet<string> changedFiles = new HashSet<string>();
-  readonly HashSet<string> knownFiles   = new HashSet<string>();
-  readonly HashSet<string> expanded     = new HashSet<string>();
-  readonly HashSet<string> hiddenPaths  = new HashSet<string>();
+  HashSet<string> cae = new HashSet<string>();
+  HashSet<string> caf   = new HashSet<string>();
+  HashSet<string> cac     = new HashSet<string>();
+  HashSet<string> cad  = new HashSet<string>();
   bool             dirty, saving;
-  StratumRibbonButton save, revert, send;
+  StratumRibbonButton compactButton, autoCompactButton, deskAwakeButton;
   bool             busy;
-  readonly StratumRibbonButton usageButton, codexButton;
+  readonly StratumRibbonButton usageTitleButton, chapterHeightButton;
   bool             usageStale;
   readonly StratumDockManager dock;
-  readonly SessionPage        page;
-  readonly StratumDockPanel   worksPanel    = new StratumDockPanel("Works", DockSide.Left), changesPanel = new StratumDockPanel("Changes", DockSide.Right), consolePanel = new StratumDockPanel("Console", DockSide.Bottom);
+  readonly SessionPage        mainPage;
+  readonly StratumDockPanel   mainPanel    = new StratumDockPanel("Works", DockSide.Left), changesDock = new StratumDockPanel("Changes", DockSide.Right), connectorsDock = new StratumDockPanel("Console", DockSide.Bottom);
   bool             missingPanel;
-  readonly StratumDockPanel   setupHostPanel = new StratumDockPanel("Setup", DockSide.Left);
-  bool             setupPanelShown;
-  readonly BackgroundPanel    bgPanel;
-  readonly StratumDockPanel   updatePanel = new StratumDockPanel("Update", DockSide.Left);
-  bool             updatePanelShown;
-  readonly StratumDockPanel   licensePanel = new StratumDockPanel("License", DockSide.Left);
-  bool             licensePanelShown;
-  readonly StratumDockPanel   guidePanel    = new StratumDockPanel("Guide", DockSide.Left);
-  bool             guidePanelShown;
+  readonly StratumDockPanel   pluginsDock = new StratumDockPanel("Setup", DockSide.Left);
+  bool             cbf;
+  readonly BackgroundPanel    backgroundPanel;
+  readonly StratumDockPanel   backgroundDock = new StratumDockPanel("Update", DockSide.Left);
+  bool             cbi;
+  readonly StratumDockPanel   remoteDock = new StratumDockPanel("License", DockSide.Left);
+  bool             cbr;
+  readonly StratumDockPanel   artifactsDock    = new StratumDockPanel("Guide", DockSide.Left);
+  bool             cbv;
   StratumRibbonButton workMode;
-  readonly StratumDockPanel   armoryPanel  = new StratumDockPanel("Arms", DockSide.Left);
-  bool             armoryPanelShown;
-  readonly StratumDockPanel   approvalsPanel = new StratumDockPanel("Approvals", DockSide.Left);
-  bool             approvalsShown;
+  readonly StratumDockPanel   worktreesDock  = new StratumDockPanel("Arms", DockSide.Left);
+  bool             cby;
+  readonly StratumDockPanel   ciDock = new StratumDockPanel("Approvals", DockSide.Left);
+  bool             cdq;
   readonly StratumRibbonButton webViewButton, diagramsButton;
   SessionPage           sessionPage;
-  readonly StratumStatusPanel sessionPanel, agentPanel;
-  readonly UsageBar           weekBar, dayBar, extraBar;
+  readonly StratumStatusPanel statusText, statusDetail;
+  readonly UsageBar           firstUsage, secondUsage, thirdUsage;
   string          devSummary = "";
   int             devRepeat;
-  bool            devShowAll;
-  Image[]?        frames;
-  Color           iconTint;
+  bool            car;
+  Image[]?        cde;
+  Color           cdf;
   bool            flashing;
   string?         turnFolder, questionSource;
   int?            answeredCode;
@@ -62,19 +62,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   List<string>?   shotQueue;
   bool            shotPrompting;
 
-  readonly SplitContainer    workSplit;
+  readonly SplitContainer    split;
   bool                 sideSeqQueued;
-  StratumRibbonButton? pasteButton;
+  StratumRibbonButton? ceg;
   StratumRibbonButton? cancelButton;
-  StratumUpdateInfo?   update;
+  StratumUpdateInfo?   cei;
   StratumLicenceDialog? licence;
-  StratumRibbonEditor? editorCut, editorCopy;
+  StratumRibbonEditor? modelPicker, profilePicker;
   StratumRibbonButton? buildButton, agentButton;
   bool                skipSnap;
 
   internal const string StillWorks = "The tree, reading every conversation, Words, Find, and the Changes panel keep working. Sending to Claude, side, background and scheduled sessions, Remote and Write message need a licence.";
 
-  NotifyIcon? trayIcon;
+  NotifyIcon? cer;
   /// <summary>
   /// SendMessage is synchronous and blocks until the target window has handled the message.
   /// </summary>
@@ -100,5 +100,79 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   const uint esContinuous = 0x80000000, esSystemRequired = 0x00000001;
   bool keepAwake;
   bool softLaptop;
-  SessionPage? trayTarget;
+  SessionPage? ces;
+
+  // The same fields under the names the other partial files use for them.
+  WorkIndex bzx => index ??= LoadIndex();
+  ClaudeRunner bzw => claude;
+  List<SessionInfo> bzy => sessions;
+  Dictionary<string, SessionInfo> bzz => sessionsByKey;
+  StratumTextBox caa => filterBox;
+  StratumTree cab => tree;
+  WordIndex cag => titleIndex;
+  Dictionary<string, int> cah => nodeCounts;
+  ref string cai => ref currentKey;
+  StratumButton cal => groupButton;
+  List<(string Arg, Action Run)> cam => queuedActions;
+  ref string cas => ref growMode;
+  List<(string Arg, StratumRibbonButton Button)> cat => growButtons;
+  StratumDockManager cay => dock;
+  SessionPage caz => mainPage;
+  StratumDockPanel cba => mainPanel;
+  ChangesPanel cbb => changesPanel;
+  StratumDockPanel cbc => changesDock;
+  ConnectorsPanel cbd => connectorsPanel;
+  StratumDockPanel cbe => connectorsDock;
+  PluginsPanel cbg => pluginsPanel;
+  StratumDockPanel cbh => pluginsDock;
+  BackgroundPanel cbj => backgroundPanel;
+  StratumDockPanel cbk => backgroundDock;
+  ArtifactsPanel cbn => artifactsPanel;
+  WorktreesPanel cbo => worktreesPanel;
+  CiPanel cbp => ciPanel;
+  StratumDockPanel cbq => ciDock;
+  Dictionary<string, CiWatchEntry> cbs => ciWatches;
+  StratumDockPanel cbu => worktreesDock;
+  StratumDockPanel cbx => artifactsDock;
+  StratumDockPanel cbz => remoteDock;
+  Timer ccc => ciTimer;
+  ref SessionPage ccd => ref activePage;
+  Dictionary<StratumDockPanel, SessionPage> cce => sessionPages;
+  List<(ThreadState State, StratumRibbonButton Button)> cch => stateButtons;
+  List<(string Arg, StratumRibbonButton Button)> cci => modeButtons;
+  StratumStatusPanel ccj => statusDetail;
+  StratumStatusPanel cck => statusText;
+  UsageBar ccl => firstUsage;
+  UsageBar ccm => secondUsage;
+  UsageBar ccn => thirdUsage;
+  Timer cco => pollTimer;
+  ref string ccp => ref mode;
+  ref Dictionary<string, ScheduleRun> ccr => ref scheduleRuns;
+  ref HashSet<string> ccs => ref scheduleOn;
+  Timer cda => refreshTimer;
+  Timer cdb => watchTimer;
+  ref int cdp => ref chapterHeight;
+  ref List<BgSession> cdr => ref backgroundSessions;
+  ref Dictionary<string, BgSession> cds => ref backgroundById;
+  Dictionary<string, long> cdt => backgroundSizes;
+  Dictionary<string, (DateTime, bool)> cdw => backgroundSeen;
+  Dictionary<StratumDockPanel, FilePage> cdz => filePages;
+  Dictionary<StratumDockPanel, BrowserPage> cea => browserPages;
+  Dictionary<StratumDockPanel, TerminalPage> ceb => terminalPages;
+  SplitContainer cee => split;
+  StratumRibbonEditor? cek => modelPicker;
+  StratumRibbonEditor? cel => profilePicker;
+  StratumRibbonButton cem => applyPickButton;
+  StratumRibbonButton cen => resetPickButton;
+  // Fields only those files use.
+  bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
+  StratumRibbonButton? can, cao, caq;
+  readonly Dictionary<string, string> ccb = new();
+  readonly HashSet<string> ccq = new(), ccu = new(), ccv = new(), ccy = new(), ccz = new(), cdg = new();
+  string? cct;
+  readonly List<(string Tok, StratumRibbonButton? Item)> ccx = [];
+  int cdc;
+  IDisposable? cej;
+  readonly Dictionary<string, long> ceq = new();
+  int cex = 100, cey = 4;
 }
