@@ -22,7 +22,7 @@ namespace Lorledor.Work
         /// Runs the worktree cycle against the live window and returns how many checks failed;
         /// every check adds one PASS or FAIL line to the log.
         /// </summary>
-        async Task<int> RunWorktreeTest(StringBuilder log, string folder)
+        internal async Task<int> WorktreeTestAsync(StringBuilder log, string folder)
         {
             var failed = 0;
             await cfr(() => !cab.LabelEdit && !cab.InvokeRequired, 20000);

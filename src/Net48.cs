@@ -49,8 +49,17 @@ static class Net48
         }
     }
 
+    extension(Application)
+    {
+        /// <summary>Mono's Windows Forms scales by the system DPI alone, so the mode is taken and nothing changes.</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode) => false;
+    }
+
     extension(MatchCollection matches)
     {
         public IEnumerable<T> Select<T>(Func<Match, T> selector) => matches.Cast<Match>().Select(selector);
     }
 }
+
+/// <summary>The DPI modes newer Windows Forms offers; see <see cref="Net48"/>.</summary>
+enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }

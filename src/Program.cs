@@ -420,7 +420,7 @@ internal static class Program {
 
                 // Two images and a prompt give three content blocks, images first and the text
                 // last, so sent[2] is the prompt.
-                var shown = System.Text.Json.JsonDocument.Parse(ClaudeRunner.UserMessage("What does this show?", (file, image), (file, image))).RootElement;
+                var shown = System.Text.Json.JsonDocument.Parse(ClaudeRunner.UserMessage("What does this show?", [(file, image), (file, image)])).RootElement;
                 var sent = shown.GetProperty("message").GetProperty("content");
                 ok(Transcripts.Str(shown, "type") == "user" && sent.GetArrayLength() == 3
                     && Transcripts.Str(sent[0], "type") == "image"
@@ -431,7 +431,7 @@ internal static class Program {
                 var cards = Transcripts.TurnsOf(shown).ToList();
                 ok(cards.Count == 1 && cards[0].Who == "you" && cards[0].Text == StratumConversation.ImageNotice,
                     "a card is a legible entry by itself — the label a reader sees");
-                var bare = Transcripts.TurnsOf(System.Text.Json.JsonDocument.Parse(ClaudeRunner.UserMessage("", (file, image))).RootElement).ToList();
+                var bare = Transcripts.TurnsOf(System.Text.Json.JsonDocument.Parse(ClaudeRunner.UserMessage("", [(file, image)])).RootElement).ToList();
                 ok(bare.Count == 1 && bare[0].Text == StratumConversation.ImageBackNotice, "an image with no words says it brought none — so ask about the image");
             }
 

@@ -19,7 +19,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// then removes it and checks the removal. Finally checks how a preset
     /// file counts package entries and the always-on marks. Returns the
     /// recorded failures.</summary>
-    private async Task<int> RiseAsync(StringBuilder log, string folder)
+    internal async Task<int> PluginTestAsync(StringBuilder log, string folder)
     {
         var failed = 0;
         void Check(bool ok, string message) { if (!ok) { failed++; log.AppendLine($"[FAIL] {message}"); } }

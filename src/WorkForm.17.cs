@@ -8,7 +8,7 @@ using Lorledor.UI;
 
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
-    private async Task<int> RunProbeAsync(StringBuilder log, string folder)
+    internal async Task<int> BackgroundTestAsync(StringBuilder log, string folder)
     {
         // The local Check closure increments this counter, and the method returns it as the
         // failure count.

@@ -16,7 +16,7 @@ namespace Lorledor.Work
         /// starts a launched session and a plain session inside it, checks the worktree, the working
         /// folders and the views, then removes the sessions. Returns the number of failed checks.
         /// </summary>
-        public async Task<int> RunTestDriveAsync(StringBuilder log, string folder)
+        public async Task<int> BackgroundWorktreeTestAsync(StringBuilder log, string folder)
         {
             // Failures are counted through this closure, so every Check below adds to the value
             // returned at the end.

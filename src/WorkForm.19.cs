@@ -17,7 +17,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
    /// <summary>
    /// Runs the scenario, returns the number of failed checks and writes each failure's text to log.
    /// </summary>
-   private async Task<int> RunScenarioLogicAsync(StringBuilder log, string folder) {
+   internal async Task<int> ChapterTestAsync(StringBuilder log, string folder) {
       int failed = 0;
       // Failures are logged and counted instead of thrown, so later checks still run.
       void Check(bool ok, string what) {

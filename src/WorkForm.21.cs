@@ -17,7 +17,7 @@ namespace Lorledor.Work
         /// The CI source, log reader, deliverer, page and ci.txt are swapped out, then restored in
         /// the finally block.
         /// </summary>
-        private async Task<int> CheckCiWatchAsync(StringBuilder log, string folder)
+        internal async Task<int> CiTestAsync(StringBuilder log, string folder)
         {
             int failed = 0;
             // A failure only raises the count, so later checks still run and the log lists every

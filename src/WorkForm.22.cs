@@ -14,7 +14,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
     /// Returns how many checks failed. Every check, passed or failed, is also written to log as a
     /// "PASS" or "FAIL" line.
     /// </summary>
-    private async Task<int> GuiSelftest(StringBuilder log, string folder)
+    internal async Task<int> ComposeTestAsync(StringBuilder log, string folder)
     {
         int failed = 0;
         WorkThread thread;

@@ -16,7 +16,7 @@ namespace Lorledor.Work
         /// Runs the project-server self-test and returns state.Failed, the count left by the checks
         /// after it starts at zero.
         /// </summary>
-        async Task<int> TestProjectServersAsync(StringBuilder log, string folder)
+        internal async Task<int> ConnectTestAsync(StringBuilder log, string folder)
         {
             var state = new ServerTestState();
             state.Log = log;

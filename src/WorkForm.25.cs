@@ -11,7 +11,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     #region Self test
 
     /// <summary>Scripted drive of the whole window against a throwaway Vega repo: Write message and Commit, Push, history selection and a linked worktree. Every step asserts the text the window actually shows and logs each failure. Returns the number of failed steps.</summary>
-    public async Task<int> RunSelfTestAsync (string folder, StringBuilder log)
+    public async Task<int> GitTestAsync(StringBuilder log, string folder)
     {
         int failed = 0;
         // Failures are counted and logged but never stop the run, so later steps still execute and

@@ -12,7 +12,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <paramref name="log"/> and the screenshots into <paramref name="folder"/>.
     /// Returns the number of failed checks.
     /// </summary>
-    private async Task<int> RunStructureTestAsync(StringBuilder log, string folder)
+    internal async Task<int> IconTestAsync(StringBuilder log, string folder)
     {
         var failed = 0;
         void Check(bool ok, string msg)

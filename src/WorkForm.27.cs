@@ -18,7 +18,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <param name="log">Collects the test findings.</param>
     /// <param name="folder">The scratch folder to work in.</param>
     /// <returns>The number of failed checks.</returns>
-    private async Task<int> TestArtifactsAsync(StringBuilder log, string folder)
+    internal async Task<int> PagesTestAsync(StringBuilder log, string folder)
     {
         var failed = 0;
 

@@ -10,7 +10,7 @@ namespace Lorledor.Work
         /// Runs a denied, an allowed-once and an always-allowed request against a new test thread.
         /// Each check logs one OK or FAIL line, and the method returns the number of failed checks.
         /// </summary>
-        public async System.Threading.Tasks.Task<int> Diagnose(System.Text.StringBuilder log, string folder)
+        public async System.Threading.Tasks.Task<int> PermitTestAsync(System.Text.StringBuilder log, string folder)
         {
             int failed = 0;
             void Check(bool ok, string label)

@@ -18,7 +18,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// bubble. It builds the whole standard setup from scratch, in code, exactly as a person would reach it by hand.
     /// It returns the number of checks that failed, notes each failed check in <paramref name="log"/> and saves one
     /// screenshot at each stage to <paramref name="folder"/>.</summary>
-    public async Task<int> TestReal(string folder, StringBuilder log)
+    public async Task<int> PlanTestAsync(StringBuilder log, string folder)
     {
         int failed = 0;
 

@@ -13,7 +13,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// (own WebView2), the console server a launch config starts, and the file pages with their watchers.
     /// Each check is written to <paramref name="log"/>; the result is the number of failed checks.
     /// </summary>
-    async Task<int> SelfTestWebAppAsync(StringBuilder log, string folder)
+    internal async Task<int> PreviewTestAsync(StringBuilder log, string folder)
     {
         var failed = 0;
 

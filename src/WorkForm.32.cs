@@ -96,7 +96,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Returns the number of failed checks. Each check is logged as passed or failed, and later
     /// checks still run after a failure.
     /// </summary>
-    async Task<int> runTests(StringBuilder log, string folder)
+    internal async Task<int> RemoteTestAsync(StringBuilder log, string folder)
     {
         var failed = 0;
         void expect(bool ok, string what)

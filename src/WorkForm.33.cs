@@ -16,7 +16,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     // Self-test of scheduled prompts: a test thread in the given folder, a schedule saved, run and
     // listed through the schedule window, two more run by a second process and in process, and
     // every schedule it made unregistered at the end. Returns the number of failed checks.
-    async Task<int> TestSchedulesAsync(StringBuilder log, string folder)
+    internal async Task<int> ScheduleTestAsync(StringBuilder log, string folder)
     {
         int failed = 0;
         void Check(bool ok, string what)

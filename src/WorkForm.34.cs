@@ -13,7 +13,7 @@ namespace Lorledor.Work
 {
     public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
-        private async Task<int> RunSideSessionTestAsync(StringBuilder log, string folder)
+        internal async Task<int> SideTestAsync(StringBuilder log, string folder)
         {
             // Counts failed checks; a return of 0 means every check passed.
             int failed = 0;
@@ -119,7 +119,7 @@ namespace Lorledor.Work
             await RefreshAccountAsync();
         }
 
-        private async Task<int> RunThemeScreenshotsAsync(string folder, string session)
+        internal async Task<int> SiteShotAsync(string folder, string session)
         {
             void Shot(string name) => SaveScreenshot(folder, name);
 

@@ -135,7 +135,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>
     /// Tries the helper, and the session behind it, the way a tester would, and writes down what it did.
     /// </summary>
-    private async Task<int> RunSelfTestAsync(StringBuilder log, string folder)
+    internal async Task<int> TitleTestAsync(StringBuilder log, string folder)
     {
         const string title = "Self test session";
         var failed = 0;

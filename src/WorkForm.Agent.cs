@@ -12,7 +12,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	/// Runs the editor and terminal checks against a sample project under folder, writes one log
 	/// line per check and returns how many checks failed. A failed check never stops the run.
 	/// </summary>
-	private async Task<int> RunEditorTerminalSelfTestAsync(StringBuilder log, string folder)
+	internal async Task<int> FileTestAsync(StringBuilder log, string folder)
 	{
 		int failed = 0;
 		await WaitUntilAsync(() => IsHandleCreated && Visible, 20000);
