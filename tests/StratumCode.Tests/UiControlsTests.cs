@@ -1,0 +1,73 @@
+using System.Reflection;
+using Lorledor.UI;
+
+namespace StratumCode.Tests;
+
+/// <summary>Tests of the library's plain controls, theme and services that the program's jobs rest on.</summary>
+public class UiControlsTests
+{
+    [Fact]
+    public void TreeSelectsSeveralNodes()
+    {
+        using var form = new Form();
+        var tree = new StratumTree { MultiSelect = true, Dock = DockStyle.Fill };
+        form.Controls.Add(tree);
+        form.Show();
+        var nodes = new[] { "a", "b", "c", "d" }.Select(t => tree.Nodes.Add(t)).ToArray();
+        var changes = 0;
+        tree.SelectedNodesChanged += (_, _) => changes++;
+
+        Pick(tree, nodes[0], Keys.None);
+        Pick(tree, nodes[2], Keys.Control);
+        Assert.Equal([nodes[0], nodes[2]], tree.SelectedNodes);
+        Assert.False(tree.IsNodeSelected(nodes[1]));
+
+        Pick(tree, nodes[0], Keys.Control);                     // Ctrl-click again takes a node out
+        Assert.Equal([nodes[2]], tree.SelectedNodes);
+        Assert.Same(nodes[2], tree.SelectedNode);
+
+        Pick(tree, nodes[2], Keys.Shift);                      // a range from the last clicked node
+        Assert.Equal(nodes.Take(3).ToHashSet(), tree.SelectedNodes.ToHashSet());
+
+        tree.SelectedNode = nodes[3];                          // a selection in code stands alone
+        Assert.Equal([nodes[3]], tree.SelectedNodes);
+        Assert.Equal(5, changes);
+    }
+
+    // A click with keys held, as the tree takes it from the mouse (the keys can't be held down here).
+    static void Pick(StratumTree tree, TreeNode node, Keys keys) =>
+        typeof(StratumTree).GetMethod("Pick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tree, [node, keys]);
+
+    // The theme menu's pick: applied and saved.
+    [Fact]
+    public void ThemeAppliesAndTheChoiceIsKept()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "stratum-theme-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("STRATUM_WORK_DATA", data);
+        try
+        {
+            using var form = new Form();
+            var list = new StratumList();
+            form.Controls.Add(list);
+            form.Show();
+            var changed = 0;
+            EventHandler count = (_, _) => changed++;
+            StratumTheme.Changed += count;
+            typeof(StratumThemeChoice).GetMethod("Choose", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [StratumTheme.Dark]);
+            Assert.Equal(StratumTheme.Dark.Name, StratumTheme.Current.Name);
+            Assert.Equal(StratumTheme.EditorBack, list.BackColor);
+            Assert.Equal(1, changed);
+            StratumTheme.Changed -= count;
+
+            StratumTheme.Apply(StratumTheme.Light);
+            StratumThemeChoice.ApplySaved();
+            Assert.True(StratumTheme.Current.IsDark);
+        }
+        finally
+        {
+            StratumTheme.Apply(StratumTheme.Light);
+            Environment.SetEnvironmentVariable("STRATUM_WORK_DATA", null);
+            if (Directory.Exists(data)) Directory.Delete(data, true);
+        }
+    }
+}
