@@ -138,7 +138,7 @@ public static class Background
     {
         // TUI frames: colours and cursor motion, then the whole screen's worth of padding after every line.
         var clean = Regex.Replace(terminal, "\x1b\\[[0-9;?]*[a-zA-Z]", "").Replace("\x1b", "\n");
-        var lines = clean.Split('\n').Select(l => l.Replace(" ", "").TrimEnd()).ToList();
+        var lines = clean.Split('\n').Select(l => l.TrimEnd()).ToList();
         var kept = new List<string>();
         // A blank line is kept only right after a non-blank one, so leading blanks vanish and a
         // run of blanks collapses to one. A line made only of ─ or ━ becomes one short rule,

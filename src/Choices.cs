@@ -11,16 +11,16 @@ internal static class Choices
     // Model: the label we print back, alias passed as `--model`.
     public static readonly (string Label, string Alias)[] Models =
     {
-        ("", "nothing"),
-        ("haiku", "haiku 4.5"),
-        ("sonnet", "sonnet 4.6"),
-        ("opus", "opus 4.7"),
+        ("nothing", ""),
+        ("haiku 4.5", "haiku"),
+        ("sonnet 4.6", "sonnet"),
+        ("opus 4.7", "opus"),
     };
 
     // Effort: `--effort <level>` on claude.
     public static readonly (string Label, string Value)[] Efforts =
     {
-        ("", "nothing"), ("low", "low"), ("medium", "medium"),
+        ("nothing", ""), ("low", "low"), ("medium", "medium"),
         ("high", "high"), ("xhigh", "xhigh"),
     };
 
@@ -37,7 +37,7 @@ internal static class Choices
             if (Parse(v) is not { } p) return x;
             // Minor 0 is dropped: major 4, minor 0 gives "opus 4", while minor 6 gives "sonnet
             // 4.6".
-            return ($"{x.Label} {p.Major}{(p.Minor > 0 ? "." + p.Minor : "")}",
+            return ($"{x.Alias} {p.Major}{(p.Minor > 0 ? "." + p.Minor : "")}",
                     x.Alias);
         }).ToArray();
     }

@@ -34,7 +34,7 @@ internal sealed class TaskList
     private readonly Dictionary<string, WorkTask> _made = [];
 
     /// <summary>The task number a tool writes in its answer.</summary>
-    private static readonly Regex Made = new(@"task #?(\d+)", RegexOptions.Compiled);
+    private static readonly Regex Made = new(@"task #?(\d+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public IReadOnlyList<WorkTask> Tasks => _tasks;
     /// <summary>
@@ -58,7 +58,7 @@ internal sealed class TaskList
     {
         // the tools' own answers: a create is answered with the new task's number, so a
         // task created without one is found again by its tool_use and given that number here
-        if (t.Who == "result" && t.Id is not null && _made.Remove(t.Id, out var made))
+        if (t.Who == "Tool result" && t.Id is not null && _made.Remove(t.Id, out var made))
         {
             if (Made.Match(t.Text) is { Success: true } m)
             {
@@ -66,7 +66,7 @@ internal sealed class TaskList
             }
             return true;
         }
-        if (t.Who != "tool" || t.Input is null)
+        if (t.Who != "Tool" || t.Input is null)
         {
             return false;
         }

@@ -145,7 +145,7 @@ public static class Transcripts
                 if (slug.Length == 0) slug = Str(d, "slug");
                 if (created == DateTime.MinValue && DateTime.TryParse(Str(d, "timestamp"), out var ts))
                     created = ts.ToLocalTime();
-                if (firstPrompt.Length == 0 && Str(d, "type") == "user" && Str(d, "isMeta") != "true" && Str(d, "isSidechain") != "true")
+                if (firstPrompt.Length == 0 && Str(d, "type") == "user" && Str(d, "isMeta") != "True" && Str(d, "isSidechain") != "True")
                     firstPrompt = FirstUserText(d);
                 if (Str(d, "type") == "custom-title") customTitle = Str(d, "customTitle");
                 if (Str(d, "type") == "ai-title") aiTitle = Str(d, "aiTitle");
@@ -213,7 +213,7 @@ public static class Transcripts
 
                 var type = Str(d, "type");
                 if (type != "user" && type != "assistant") continue;
-                if (Str(d, "isMeta") == "true" || Str(d, "isSidechain") == "true") continue;
+                if (Str(d, "isMeta") == "True" || Str(d, "isSidechain") == "True") continue;
 
                 foreach (var t in TurnsOf(d))
                 {

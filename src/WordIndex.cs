@@ -200,7 +200,7 @@ internal sealed class WordIndex
             if (type != "user" && type != "assistant")
                 return;
 
-            if (Transcripts.Str(root, "isMeta") == "true" || Transcripts.Str(root, "isSidechain") == "true")
+            if (Transcripts.Str(root, "isMeta") == "True" || Transcripts.Str(root, "isSidechain") == "True")
                 return;
 
             foreach (Turn turn in Transcripts.TurnsOf(root))

@@ -1,0 +1,120 @@
+using System.IO;
+using Lorledor.Work;
+using static StratumCode.Tests.TestEnv;
+
+namespace StratumCode.Tests;
+
+/// <summary>Git worktrees (Worktrees.cs) against real git in temporary repositories.</summary>
+public class WorktreesTests
+{
+    static (string repo, string tree) RepoWithTree()
+    {
+        // Inside the repo, as the CLI's trees are, so git still runs from a removed tree's parent.
+        var repo = Repo();
+        Worktrees.Exclude(Worktrees.List(repo)[0]);
+        var tree = Path.Combine(repo, ".lorledor", "feat");
+        Worktrees.Git(repo, "worktree", "add", "-q", "-b", "feature/x", tree);
+        return (repo, tree);
+    }
+
+    static Worktree At(string repo, string path) => Worktrees.List(repo).Single(w => w.Path == Path.GetFullPath(path));
+
+    [Fact]
+    public void ListAndStateCountChangesAndCommitsAgainstTheBase()
+    {
+        var (repo, tree) = RepoWithTree();
+        File.WriteAllText(Path.Combine(tree, "b.txt"), "b\n");
+        Commit(tree, "on the branch");
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "changed\n");
+        File.WriteAllText(Path.Combine(tree, "new.txt"), "untracked\n");
+        File.WriteAllText(Path.Combine(repo, "c.txt"), "c\n");
+        Commit(repo, "on main");
+
+        var list = Worktrees.List(repo);
+
+        Assert.Equal(new[] { Path.GetFullPath(repo), Path.GetFullPath(tree) }, list.Select(w => w.Path));
+        Assert.Equal(new[] { true, false }, list.Select(w => w.Main));
+        Assert.Equal(new[] { "main", "feature/x" }, list.Select(w => w.Branch));
+        var state = Worktrees.StateOf(list[1], "main");
+        Assert.Equal((2, 1, 1, false), (state.Changed, state.Ahead, state.Behind, state.Merged));
+        var main = Worktrees.StateOf(list[0], "main");
+        Assert.Equal((0, 0, 0, false), (main.Changed, main.Ahead, main.Behind, main.Merged));
+        Assert.Equal(Path.GetFullPath(repo), Worktrees.MainOf(tree));
+        Assert.Equal(Path.GetFullPath(tree), Worktrees.TopOf(tree));
+        Assert.Null(Worktrees.TopOf(NewDir("plain")));
+    }
+
+    [Fact]
+    public void LocksNameTheirHolderAndDetachedTreesSaySo()
+    {
+        var (repo, tree) = RepoWithTree();
+        Worktrees.Git(repo, "worktree", "lock", "--reason", "claude session pid 2147483000", tree);
+        var detached = tree + "-d";
+        Worktrees.Git(repo, "worktree", "add", "-q", "--detach", detached);
+        Worktrees.Git(repo, "worktree", "lock", detached);
+
+        var (held, bare) = (At(repo, tree), At(repo, detached));
+
+        Assert.Equal(2147483000, held.LockPid);
+        Assert.True(held.StaleLock);
+        Assert.Equal((true, "(detached)", false, true), (bare.LockedBare, bare.Branch, bare.StaleLock, bare.Locked));
+        Assert.Null(Worktrees.Unlock(bare));
+        Assert.False(At(repo, detached).Locked);
+    }
+
+    [Fact]
+    public void MergeThenRemoveDeletesTheMergedBranch()
+    {
+        var (repo, tree) = RepoWithTree();
+        File.WriteAllText(Path.Combine(tree, "b.txt"), "b\n");
+        Commit(tree, "work");
+        var (main, w) = (Worktrees.List(repo)[0], At(repo, tree));
+
+        Assert.Equal((false, "That is.this folder's own Git worktree."), Worktrees.Remove(main, "main", false));
+        File.WriteAllText(Path.Combine(repo, "dirty.txt"), "x");
+        Assert.Contains("has its own changes", Worktrees.Merge(main, w));
+        File.Delete(Path.Combine(repo, "dirty.txt"));
+        Assert.Null(Worktrees.Merge(main, w));
+        Assert.True(File.Exists(Path.Combine(repo, "b.txt")));
+
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "unsaved\n");
+        Assert.False(Worktrees.Remove(w, "main", false).ok);
+        Assert.Equal((true, $"Removed {w.Name}; branch feature/x merged into main and deleted"), Worktrees.Remove(w, "main", true));
+        Assert.False(Directory.Exists(tree));
+        Assert.DoesNotContain("feature/x", Worktrees.Git(repo, "branch").output);
+    }
+
+    [Fact]
+    public void MergeConflictIsAbortedAndReported()
+    {
+        var (repo, tree) = RepoWithTree();
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "theirs\n");
+        Commit(tree, "theirs");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "ours\n");
+        Commit(repo, "ours");
+        Assert.StartsWith("Merge stopped: ", Worktrees.Merge(Worktrees.List(repo)[0], At(repo, tree)));
+        Assert.Equal("", Worktrees.Git(repo, "status", "--porcelain").output.Trim());
+    }
+
+    [Fact]
+    public void NewNameTakesUpToFourWordsAndARandomTail()
+    {
+        Assert.Matches("^fix-the-login-bug-[0-9a-f]{4}$", Worktrees.NewName("Fix the login bug in the a form"));
+        Assert.Matches("^work-[0-9a-f]{4}$", Worktrees.NewName("é ! x"));
+        Assert.Matches("^abcdefghijklmnopqrstuvwxyz-abcde-[0-9a-f]{4}$", Worktrees.NewName("abcdefghijklmnopqrstuvwxyz abcdef"));
+    }
+
+    [Fact]
+    public void ExcludeAddsTheFolderOnceAndHidesItFromStatus()
+    {
+        var repo = Repo();
+        var main = Worktrees.List(repo)[0];
+        Directory.CreateDirectory(Path.Combine(repo, ".lorledor"));
+        File.WriteAllText(Path.Combine(repo, ".lorledor", "x"), "x");
+        Assert.True(Worktrees.ShowsInStatus(main));
+        Assert.Null(Worktrees.Exclude(main));
+        Assert.Null(Worktrees.Exclude(main));
+        Assert.False(Worktrees.ShowsInStatus(main));
+        Assert.Single(File.ReadAllLines(Path.Combine(repo, ".git", "info", "exclude")), l => l == ".lorledor/");
+    }
+}
