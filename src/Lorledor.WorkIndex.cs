@@ -76,6 +76,7 @@ namespace Lorledor.Work
             return folder;
         }
         public static string IndexPath => Path.Combine(Folder, "index.json");
+        public static string FileName => Path.GetFileName(IndexPath);
 
         public static WorkIndex Load(string path = null)
         {

@@ -164,7 +164,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Pages
 
-    void MainPageStateChanged(object a, EventArgs b)
+    void PageTitleChanged(object a, EventArgs b)
     {
         // The display and ribbon are refreshed only when the main page is the active one.
         if (ccd == caz)
@@ -174,12 +174,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    void MainPageTitleChanged(object a, EventArgs b)
+    void MainTitleChanged(object a, EventArgs b)
     {
         cba.TabText = Module.MainTabPrefix + caz.TabTitle;
     }
 
-    void PanelClosing(object a, StratumDockPanelCancelEventArgs b)
+    void DockClosingPanel(object a, StratumDockPanelCancelEventArgs b)
     {
         if (!cce.TryGetValue(b.Panel, out var page)) return;
 
@@ -197,7 +197,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             b.Cancel = true;
     }
 
-    void PanelClosed(object a, StratumDockPanelEventArgs b)
+    void DockClosedPanel(object a, StratumDockPanelEventArgs b)
     {
         // File, terminal and browser panels each own their content. Each branch removes the entry
         // from its own map, drops the panel from the dock, then disposes the panel before its
@@ -244,7 +244,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         RunningChanged();
     }
 
-    void ActivePanelChanged(object a, StratumDockPanelEventArgs b)
+    void DockActivePanelChanged(object a, StratumDockPanelEventArgs b)
     {
         if (cay.ActivePanel is { } panel && cce.TryGetValue(panel, out var page))
         {
@@ -266,21 +266,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
     }
 
-    void DockLayoutChanged(object a, StratumDockingEventArgs b) => SaveLayoutLater();
+    void DockEndDocking(object a, StratumDockingEventArgs b) => SaveLayoutLater();
 
-    void PanelLayoutChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockEndSizing(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
 
-    void PanelVisibilityChanged(object a, StratumDockVisibilityEventArgs b) => SaveLayoutLater();
+    void DockVisibilityChanged(object a, StratumDockVisibilityEventArgs b) => SaveLayoutLater();
 
-    void PanelStateChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockActiveChildChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
 
-    void PanelPlacementChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockTabOrderChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
 
     #endregion
 
     #region Window state
 
-    void FormClosingSave(object a, FormClosingEventArgs b)
+    void WorkFormClosing(object a, FormClosingEventArgs b)
     {
         // Every page stores its place and draft before the layout and window state are written.
         foreach (var page in cce.Values)
@@ -297,9 +297,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Ui(Module.TreeScrollKey, cab.ScrollX > 0 ? cab.ScrollX.ToString() : "");
     }
 
-    void PlaceChanged(object a, EventArgs b) => SaveWindowPlace();
+    void WorkFormResizeEnd(object a, EventArgs b) => SaveWindowPlace();
 
-    void FormLoaded(object a, EventArgs b)
+    void WorkFormLoad(object a, EventArgs b)
     {
         StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
         RestoreSplitter();
@@ -330,17 +330,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
-    void SplitterMovedSave(object a, SplitterEventArgs b) => SaveSplitter();
+    void SplitMoved(object a, SplitterEventArgs b) => SaveSplitter();
 
     void ActivityTick(object a, EventArgs b) => RefreshActivity();
 
-    Image? NodeBadge(TreeNode node)
+    Image? NodeImageOf(TreeNode node)
     {
         if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
         return BusyFrame(cdc);
     }
 
-    void FormClosedCleanup(object a, FormClosedEventArgs b)
+    void WorkFormClosed(object a, FormClosedEventArgs b)
     {
         cco.Dispose();
         ccc.Dispose();
@@ -355,7 +355,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Session tree
 
-    void SearchTextChanged(object a, EventArgs b)
+    void FilterTextChanged(object a, EventArgs b)
     {
         Ui(Module.SearchKey, caa.Text);
         ClearMatches();
@@ -403,13 +403,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    void TreeNodeClicked(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeDoubleClick(object a, TreeNodeMouseClickEventArgs b)
     {
         if (b.Button == MouseButtons.Left && b.Node?.Tag is SessionInfo session)
             OpenSessions(new[] { session });
     }
 
-    void TreeNodeRightClicked(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeClick(object a, TreeNodeMouseClickEventArgs b)
     {
         if (b.Button != MouseButtons.Right) return;
 

@@ -78,7 +78,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await PersistAsync();
   }
 
-  private async void OnTreeAfterSelect(object sender, TreeViewEventArgs e)
+  private async void TreeAfterSelect(object sender, TreeViewEventArgs e)
   {
       // Selections raised while loading are ignored.
       if (loading)
