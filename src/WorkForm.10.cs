@@ -583,7 +583,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private static string SettingsPath => Path.Combine(WorkIndex.Folder, "work-settings.json");
 
-	private void ApplyPageSettings(SessionPage a, string? b = null)
+	private void AttachPage(SessionPage a, string? b = null)
 	{
 		SessionPage page = a;
 		if (b != null)
@@ -681,7 +681,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		("Chrome", StratumIcons.Globous, StratumIcons.GlobousOff)
 	};
 
-	private void VersionChanged(object? sender, EventArgs e)
+	private void OnLicenceChanged(object? sender, EventArgs e)
 	{
 		// BeginInvoke needs a window handle, so a change before the handle exists is skipped.
 		if (IsHandleCreated)
@@ -740,7 +740,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		ǂʘǁ();
 	}
 
-	private void ShowAllClick(object? sender, EventArgs e)
+	private void ViewButtonClick(object? sender, EventArgs e)
 	{
 		car = !car;
 		cav.Checked = car;
@@ -749,7 +749,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		ʘǃ(null, false);
 	}
 
-	private void ChatsClick(object? sender, EventArgs e)
+	private void LayoutClick(object? sender, EventArgs e)
 	{
 		ShowChats(cee.Panel1Collapsed);
 	}

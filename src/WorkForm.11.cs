@@ -28,9 +28,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void PageShortcut3(object a, EventArgs b) => RunPageShortcut3();
 
-    void OpenPageShell(object a, EventArgs b) => OpenTerminal(ActivePage, null);
+    void ToolPanelClick(object a, EventArgs b) => OpenTerminal(ActivePage, null);
 
-    void NewBrowser(object a, EventArgs b) => OpenBrowser(null);
+    void MorePanelClick(object a, EventArgs b) => OpenBrowser(null, null, null);
 
     void NewTerminal(object a, EventArgs b) => NewTerminalPage(null);
 
@@ -38,9 +38,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Work menu
 
-    void NewSession(object a, EventArgs b) => StartNewSession();
+    void NewChatClick(object a, EventArgs b) => StartNewSession();
 
-    void NewWorktree(object a, EventArgs b) => StartNewWorktree();
+    void NewAndGrowClick(object a, EventArgs b) => StartNewWorktree();
 
     void AddChrome(object a, EventArgs b) => StartChromeSession();
 
@@ -58,13 +58,122 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void ReindexClicked(object a, EventArgs b) => ReindexClicked();
 
-    void ChromeClicked(object a, EventArgs b) => ChromeClicked();
+    void ResetPickClick(object a, EventArgs b) => ChromeClicked();
+
+    #endregion
+
+    #region Ribbon buttons
+
+    // Each does what its button's label and tooltip say, through the Show…/Open… methods beside it.
+    void ResumeClick(object a, EventArgs b) => OpenSelectedSessions();
+
+    async void ForkClick(object a, EventArgs b) => await AddForkAsync(ActivePage, true);
+
+    async void SidePanelClick(object a, EventArgs b) => await AddForkAsync(ActivePage, false);
+
+    async void GrowClick(object a, EventArgs b) => await GrowSessions();
+
+    /// <summary>Asks the active session to compact its context, as the CLI's own command does.</summary>
+    async void CompactHostClick(object a, EventArgs b)
+    {
+        ActivePage.PromptBox.Text = "/compact";
+        await ActivePage.SendNowAsync();
+    }
+
+    void AutoCompactClick(object a, EventArgs b) => autoCompactButton.Checked = !autoCompactButton.Checked;
+
+    void DeskAwakeClick(object a, EventArgs b) => StartWatchers();
+
+    void AltViewClick(object a, EventArgs b)
+    {
+        altView = !altView;
+        altViewButton.Checked = altView;
+        WriteSetting(Module.Text(1897), altView ? Module.Text(553) : Module.Text(74));
+        RefreshTree(null, false);
+    }
+
+    void ChapterHeightClick(object a, EventArgs b)
+    {
+        if (Ask("Chapters width (120-600):", ChaptersWidth.ToString()) is { } v && int.TryParse(v, out var width))
+            ChaptersWidth = width;
+    }
+
+    void TabNameClick(object a, EventArgs b)
+    {
+        if (ActivePage.SessionId is { } id && SessionById(id) is { } s) RenameSession(s);
+    }
+
+    void OpenFileClick(object a, EventArgs b)
+    {
+        using var pick = new OpenFileDialog();
+        if (pick.ShowDialog(this) == DialogResult.OK) OpenFile(pick.FileName, 0, ActivePage);
+    }
+
+    void CloseActiveClick(object a, EventArgs b) => cay.ActivePanel?.Close();
+
+    /// <summary>Closes the session tabs that are neither pinned, running nor the main page.</summary>
+    void CleanUpClick(object a, EventArgs b)
+    {
+        foreach (var (panel, page) in cce.ToList())
+            if (page != caz && !page.Pinned && !page.Running) panel.Close();
+    }
+
+    void ChangesClick(object a, EventArgs b) => ShowChanges();
+
+    void ConnectorsClick(object a, EventArgs b) => ShowConnectors();
+
+    void PluginsClick(object a, EventArgs b) => ShowPlugins();
+
+    void BackgroundClick(object a, EventArgs b) => OpenBackground();
+
+    void RemoteClick(object a, EventArgs b) => OpenRemote();
+
+    void SessionPanelClick(object a, EventArgs b) => cay.ActivePanel = cba;
+
+    void ArtifactsClick(object a, EventArgs b) => ShowArtifactsPanel();
+
+    void WorktreesClick(object a, EventArgs b) => ShowWorktreesPanel();
+
+    void CiClick(object a, EventArgs b) => ShowCiPanel();
+
+    void ModelPicked(object a, EventArgs b) => ChoiceEdited();
+
+    void ProfilePicked(object a, EventArgs b) => ChoiceEdited();
+
+    void ApplyPickClick(object a, EventArgs b) => FastClicked();
+
+    void StartSchedule(string kind) => OpenSchedule();
+
+    void TitleRecapClick(object a, EventArgs b)
+    {
+        RecapOn = !RecapOn;
+        WriteSetting(Module.Text(776), RecapOn ? Module.Text(74) : Module.Text(1106));
+    }
+
+    void UsageTitleClick(object a, EventArgs b) => SetStatus(usageTitleButton.ToolTip ?? "");
+
+    /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
+    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Select(u => u.Panel.Label + " " + u.Panel.Text));
+
+    // Status messages under the names the other files use.
+    void Hint(string text) => SetStatus(text);
+    void Log(string text) => SetStatus(text);
+    void PuckToast(string text) => SetStatus(text);
+    void Toast(string text) => SetStatus(text);
+    void Tell(string text) => SetStatus(text);
+
+    // The window's own settings, kept with the rest in work-settings.json.
+    static string UiValue(string key) => ReadSetting(key);
+    static void Ui(string key, string value) => WriteSetting(key, value);
+    static void UiSet(string key, HashSet<string> set) => SaveSet(key, set);
+    static string LoadSetting(string key) => ReadSetting(key);
+    static void SaveSetting(string key, string value) => WriteSetting(key, value);
 
     #endregion
 
     #region Updates and help
 
-    void TestUpdatesClicked(object a, EventArgs b)
+    void MiscClick(object a, EventArgs b)
     {
         // When an update offer is pending, it is shown instead of the about dialog.
         if (cei is { } offer)
@@ -88,17 +197,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     string ClaudeExe() { return bzw.ExePath ?? ""; }
 
-    void BgSessionChosen(BgSession a) { OpenBgSession(a); }
+    void OpenBackground(BgSession a) { OpenBgSession(a); }
 
     #endregion
 
-    string ClaudeExePath() { return bzw.ExePath ?? ""; }
+    string BackgroundFolder() { return bzw.ExePath ?? ""; }
 
-    string PageFolderClicked() { return ccp; }
+    string CurrentMode() { return ccp; }
 
     bool IsLicensed(string path) { return ((IWorkHost)this).Licensed(path); }
 
-    int FolderSessionCount(string folder)
+    int SessionsMadeIn(string folder)
     {
         // The folder is normalized before comparing, while the ccb values are compared as they are
         // stored.
@@ -110,30 +219,30 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return ResumeState(item).Item1;
     }
 
-    void NewChat(string id, SessionPage host) { OpenPageFile(id, host, false); }
+    void OpenArtifactInBrowser(string id, SessionPage host) { OpenPageFile(id, host, false); }
 
-    void NewRun(string id, SessionPage host) { OpenFile(id, 0, host); }
+    void OpenArtifactAsFile(string id, SessionPage host) { OpenFile(id, 0, host); }
 
-    void OfferAwake(SessionInfo session)
+    void OpenWorktreeSession(SessionInfo session)
     {
         RefreshTree(session.Id, false);
         ShowSessionList();
     }
 
-    void New(string folder)
+    void OpenTerminalAt(string folder)
     {
         OpenTerminal(ActivePage, folder);
     }
 
-    bool Queued(string folder)
+    bool IsFolderBusy(string folder)
     {
         return cce.Values.Any(p => p.Running && p.PageFolder is { } f &&
             string.Equals(Remote.Norm(f), Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
     }
 
-    Task<(PrState State, string Reason)> GhPrState(string branch) { return CiSource(branch); }
+    Task<(PrState State, string Reason)> ReadCi(string branch) { return CiSource(branch); }
 
-    Task<string> GhFailedLog(string arg)
+    Task<string> CiLogOf(string arg)
     {
         // The argument has the form "<text>|<number>". It splits at the last '|', so the text part
         // may itself contain '|'. For example, "abc|42" calls CiLog("abc", 42). If the tail does
@@ -144,12 +253,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             : CiLog(arg[..cut], id);
     }
 
-    CiWatchEntry? CiEntry(string path)
+    CiWatchEntry? CiEntryFor(string path)
     {
         return cbs.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
     }
 
-    void CiSetAutoFix(string path, bool on)
+    void SetCiAutoFix(string path, bool on)
     {
         if (!cbs.TryGetValue(Remote.Norm(path), out var entry)) return;
         entry.AutoFix = on;
@@ -157,7 +266,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
     }
 
-    Task<string> IWorkHost_ClaudeSend(string? file, SessionPage? sessionPage, string request)
+    Task<string> FixCi(string? file, SessionPage? sessionPage, string request)
     {
         return ClaudeSend(file, sessionPage, null, request, false);
     }

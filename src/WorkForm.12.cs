@@ -108,7 +108,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     /// <summary>
     /// async void means an exception after the await surfaces on the UI context, not in a caller.
     /// </summary>
-    private async void ǀǂǀǂ()
+    private async void StartNewSession()
     {
         cab.SelectedNode = null;
         await caz.ShowAsync(null);

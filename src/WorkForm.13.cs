@@ -9,7 +9,7 @@ namespace Lorledor.Work;
 
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
-  private async void RequestRefresh()
+  private async void LoadSessions()
   {
       await RefreshAsync();
   }
@@ -24,7 +24,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await StratumUpdate.ShowReleasesAsync(this, Module.ʘ(143), Module.ʘ(143));
   }
 
-  private async void StartBackground()
+  private async void NewBackground()
   {
       await StartBackgroundAsync(ActivePage);
   }
@@ -37,12 +37,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await PersistAsync();
   }
 
-  private async void RequestRefreshOnActivate()
+  private async void RemoteIndexChanged()
   {
       await RefreshAsync();
   }
 
-  private async void RequestRefreshOnChange()
+  private async void RemoteServersChanged()
   {
       await RefreshAsync();
   }
@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   }
 
   // Refreshes only while no session page is running.
-  private async void RefreshWhenIdle()
+  private async void WorktreesChanged()
   {
       if (sessionPages.Values.Any(p => p.Running))
           return;

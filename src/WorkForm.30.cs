@@ -4,7 +4,7 @@ namespace Lorledor.Work;
 
 public sealed partial class WorkForm
 {
-    private async Task ǁ()
+    private async Task PollCiAsync()
     {
         // Returns while an earlier pass is still awaiting, so overlapping calls never run two
         // passes at once; the finally always clears the flag, even on an exception.

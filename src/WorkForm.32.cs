@@ -51,7 +51,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    async Task Reload()
+    async Task RefreshAsync()
     {
         try
         {

@@ -205,7 +205,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     internal WordIndex Words => cag;
 
-    private void SetSort(string sort)
+    private void SetGrowMode(string sort)
     {
         cas = sort;
         foreach (var (text, button) in cat) button.Checked = text == sort;

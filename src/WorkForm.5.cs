@@ -95,7 +95,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return true;
     }
 
-    private static string RootName(TreeNode n)
+    private static string AreaNameOf(TreeNode n)
     {
         while (n.Parent is not null) n = n.Parent;
         return n.Tag is WorkArea a ? a.Name : n.Text;
@@ -112,6 +112,119 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         return null;
     }
+
+    /// <summary>The tag of the group that holds the sessions no thread holds, and the prefix of its day groups.</summary>
+    private static string AllTag => Module.ʘ(2024);
+    private static string DatesPrefix => Module.ʘ(2025);
+
+    private static DateTime SessionTime(SessionInfo s) => s.LastWrite;
+
+    /// <summary>Every node under nodes, depth first, parents before their children.</summary>
+    internal static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes) =>
+        nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(AllNodes(n.Nodes)));
+
+    /// <summary>Fills the tree: each area with its products, threads and their sessions, then the sessions no
+    /// thread holds, by day. Selects the session select names; persist saves the index first.</summary>
+    internal void RefreshTree(string? select, bool persist)
+    {
+        if (persist) SaveWorkIndex();
+        var search = caa.Text.Trim();
+        var filed = new HashSet<string>();
+        TreeNode add(TreeNodeCollection nodes, string text, object tag)
+        {
+            var n = nodes.Add(text);
+            n.Tag = tag;
+            return MarkHidden(n, KeyOf(n));
+        }
+        bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!cad.Contains(Module.ʘ(1477) + s.Id) || car);
+        // Expand and collapse events are ignored while the nodes are rebuilt.
+        caw = true;
+        cab.BeginUpdate();
+        try
+        {
+            cab.Nodes.Clear();
+            foreach (var area in bzx.Areas)
+            {
+                var an = add(cab.Nodes, area.Name, area);
+                foreach (var product in SortedByName(area.Products, p => p.Name))
+                {
+                    var pn = add(an.Nodes, product.Name, product);
+                    foreach (var thread in Sorted(product.Threads, LatestOf, t => t.Name))
+                    {
+                        var tn = pn.Nodes.Add(Marker(thread.State) + " " + thread.Name);
+                        tn.Tag = thread;
+                        tn.Name = area.Name;
+                        MarkHidden(tn, KeyOf(tn));
+                        var held = thread.Sessions.Where(bzz.ContainsKey).Select(id => bzz[id]).ToList();
+                        filed.UnionWith(held.Select(s => s.Id));
+                        foreach (var s in Sorted(DisplaySessions(held).Where(shown), SessionTime, s => s.Title)) add(tn.Nodes, RowText(s), s);
+                    }
+                }
+            }
+            var all = add(cab.Nodes, AllTag, AllTag);
+            var loose = DisplaySessions(bzy.Where(s => !filed.Contains(s.Id)).ToList()).Where(shown);
+            foreach (var day in Sorted(loose, SessionTime, s => s.Title).GroupBy(s => SessionTime(s).Date))
+            {
+                var name = DatesPrefix + day.Key.ToString("yyyy-MM-dd");
+                var dn = add(all.Nodes, name, name);
+                foreach (var s in day) add(dn.Nodes, RowText(s), s);
+            }
+            foreach (var n in AllNodes(cab.Nodes).Where(n => cac.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
+            if (select != null && AllNodes(cab.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == select) is { } hit)
+                cab.SelectedNode = hit;
+        }
+        finally
+        {
+            cab.EndUpdate();
+            caw = false;
+        }
+        UpdateStatus();
+        UpdateTreeButtons();
+    }
+
+    // The same refresh under the names the other files call it by.
+    internal void RebuildTree(string? select, bool persist) => RefreshTree(select, persist);
+    private void ʘǃ(string? select, bool persist) => RefreshTree(select, persist);
+    private void Refresh(string? select, bool persist) => RefreshTree(select, persist);
+    private void Build(string? select = null) => RefreshTree(select, false);
+    private static IEnumerable<TreeNode> ǁǀǂ(TreeNodeCollection nodes) => AllNodes(nodes);
+    private static string NodeKey(TreeNode n) => KeyOf(n);
+
+    /// <summary>Loads the saved pinned, hidden, greyed and expanded sets the tree is drawn with.</summary>
+    private void PrepareTree()
+    {
+        cad = LoadSet("hidden", out _);
+        caf = LoadSet("pinned", out _);
+        cae = LoadSet(Module.ʘ(1891), out _);
+        cac = LoadSet(Module.ExpandedKey, out _);
+    }
+
+    private void ApplyFilter() => RefreshTree(null, false);
+
+    private void ApplyAwake() => HoldAwake();
+
+    private IEnumerable<SessionPage> OpenSessionPages() => ChapterPages();
+
+    private void GroupToggled(object? sender, EventArgs e)
+    {
+        groupByThread = groupButton.Checked;
+        WriteSetting(Module.Text(1869), groupByThread ? Module.Text(553) : Module.Text(74));
+        RefreshTree(null, false);
+    }
+
+    private bool HasWorktree(object target) => PanelThread(target)?.Worktree == "on";
+
+    private bool IsOtherCopy(string path) => !IsClaudeExe(path);
+
+    /// <summary>An icon from the program's folder; found says whether the file was there.</summary>
+    private static Image? LoadIcon(string name, out bool found)
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, name);
+        found = File.Exists(path);
+        return found ? Image.FromFile(path) : null;
+    }
+
+    private string ReadChatState() => ReadSetting(nameof(chatState));
 
     private object? Selected => cab.SelectedNode?.Tag;
     private WorkThread? SelectedThread => Selected switch
@@ -241,14 +354,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>Set the state of the selected thread (or of the selected session's thread).</summary>
-    private void SetState(ThreadState s)
+    private void FilterByState(ThreadState s)
     {
         if (SelectedThread is not { } t) { Log("Select a thread (or one of its sessions) first"); return; }
         t.State = s;
         Persist(); Build();
     }
 
-    private void RefreshStateChecks()
+    private void UpdateStateButtons()
     {
         var t = SelectedThread;                                 // null selection = all greyed
         foreach (var (s, b) in cch) { b.Enabled = t != null; b.Checked = t != null && t.State == s; }

@@ -66,7 +66,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	static string CiSafe(string t) => t.Replace(',', '_').Replace('|', '_').Replace('\n', ' ');
 
 	/// <summary>turns a folder's CI-watch on or off and remembers it</summary>
-	void WatchFolder(string folder, SessionPage? page, bool on) {
+	void SetCiWatch(string folder, SessionPage? page, bool on) {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
 		if (!on) { cbs.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
@@ -101,7 +101,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	}
 
 	/// <summary>the sessions whose working folder is the given folder, newest first</summary>
-	IReadOnlyList<SessionInfo> WorktreeSessions(string folder) {
+	IReadOnlyList<SessionInfo> SessionsInFolder(string folder) {
 		string f = Remote.Norm(folder);
 		// Sessions with an empty working folder are skipped. The comparison ignores case.
 		return bzy.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
@@ -166,7 +166,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	}
 
 	/// <summary>the sessions of a page's thread, or else the page's own session</summary>
-	IReadOnlyList<SessionInfo> GroupSessions(SessionPage? p, bool important) {
+	IReadOnlyList<SessionInfo> ArtifactSessions(SessionPage? p, bool important) {
 		object? target = p?.Target;
 		// When important is false, a session page never resolves to its thread.
 		WorkThread? t = target is SessionInfo i ? (important ? bzx.ThreadOf(i.Id) : null) : target as WorkThread;

@@ -64,7 +64,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
   readonly SplitContainer    split;
   bool                 sideSeqQueued;
-  StratumRibbonButton? ceg;
+  StratumRibbonButton? pasteButton;
   StratumRibbonButton? cancelButton;
   StratumUpdateInfo?   cei;
   StratumLicenceDialog? licence;
@@ -164,6 +164,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumRibbonEditor? cel => profilePicker;
   StratumRibbonButton cem => applyPickButton;
   StratumRibbonButton cen => resetPickButton;
+  StratumRibbonButton ceg => layoutButton;
+  StratumRibbonButton cav => viewButton;
   // Fields only those files use.
   bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
   StratumRibbonButton? can, cao, caq;
