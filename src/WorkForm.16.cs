@@ -26,7 +26,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var kind = ev.Kind;
         if (kind == Module.ʘ(704))
         {
-            var check = pr.Checks.FirstOrDefault(c => c.Name == ev.Subject);
+            var check = pr.Checks.FirstOrDefault(c => c.Name == ev.Key);
             if (check != null)
             {
                 var ciLog = await CiLog(e.Folder, check.RunId);
@@ -39,7 +39,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         else if (kind == Module.ʘ(712))
         {
-            var thread = pr.Threads.FirstOrDefault(t => t.Id == ev.Subject);
+            var thread = pr.Threads.FirstOrDefault(t => t.Id == ev.Key);
             if (thread != null) prompt = CiWatch.FixComment(pr, thread);
         }
         // An unmatched check or thread sends nothing and leaves the count as is.

@@ -1,10 +1,17 @@
+using System.Diagnostics;
 using Lorledor.Work;
 
 namespace StratumCode.Tests;
 
-/// <summary>Schedule wording (Schedule.cs): when a schedule runs and in which mode.</summary>
+/// <summary>Schedules: their wording (Schedule.cs); stored, registered with the Task Scheduler stand-in, run now and deleted.</summary>
 public class ScheduleTests
 {
+    public ScheduleTests()
+    {
+        Stubs.OnPath("schtasks");
+        Environment.SetEnvironmentVariable("SCHTASKS_STORE", Path.Combine(TestEnv.NewDir("tasks"), "tasks.json"));
+    }
+
     [Fact]
     public void WhenNamesDailyWeekdaysOrTheDaysMondayFirst()
     {
@@ -24,5 +31,32 @@ public class ScheduleTests
         var s = new Schedule();
         Assert.Equal("Stratum schedule " + s.Id, s.TaskName);
         Assert.Matches("^[0-9a-f]{12}$", s.Id);
+    }
+
+    [Fact]
+    public async Task ScheduleIsRegisteredRunNowAndDeleted()
+    {
+        var folder = TestEnv.NewDir("thread");
+        var schedule = new Schedule { Name = "nightly", Prompt = "say hello", Folder = folder, Days = [DayOfWeek.Monday, DayOfWeek.Friday], Time = "09:00" };
+        ScheduleStore.Save([.. ScheduleStore.Load(), schedule]);
+        // The task's command line is "<exe> --task-go <id>"; this exe writes down what it was started with.
+        var exe = Path.Combine(folder, "task.sh");
+        File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/ran.txt\"\n");
+        Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+
+        Assert.Equal((true, ""), WindowsTask.Register(schedule, exe));
+        var next = DateTime.Parse(WindowsTask.NextRun(schedule)!);
+        Assert.True(next > DateTime.Now && next.DayOfWeek is DayOfWeek.Monday or DayOfWeek.Friday && next.Hour == 9, next.ToString());
+        Assert.True(WindowsTask.RunNow(schedule).Ok);
+        var ran = Path.Combine(folder, "ran.txt");
+        for (int i = 0; i < 100 && !File.Exists(ran); i++) await Task.Delay(50);
+        Assert.Equal("--task-go " + schedule.Id, File.ReadAllText(ran).Trim());
+
+        schedule.Enabled = false;
+        WindowsTask.Register(schedule, exe);
+        Assert.False(WindowsTask.RunNow(schedule).Ok);
+        WindowsTask.Unregister(schedule);
+        Assert.Null(WindowsTask.NextRun(schedule));
+        Assert.Contains(ScheduleStore.Load(), s => s.Id == schedule.Id && s.Days.SequenceEqual([DayOfWeek.Monday, DayOfWeek.Friday]));
     }
 }
