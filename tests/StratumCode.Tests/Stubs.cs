@@ -18,7 +18,11 @@ static class Stubs
     public static void OnPath(string name)
     {
         var folder = Path.Combine(Root, "stubs", name);
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(':').Contains(folder)) Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        // Test classes run in parallel, and each adds its own folder.
+        lock (typeof(Stubs))
+        {
+            var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+            if (!path.Split(':').Contains(folder)) Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        }
     }
 }
