@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 
 namespace Lorledor.UI;
@@ -41,20 +40,5 @@ public static class StratumThemeChoice
         File.WriteAllText(FilePath, JsonSerializer.Serialize(new Dictionary<string, string> { ["theme"] = theme.Name }));
     }
 
-    /// <summary>
-    /// theme.json in the program's data folder: %LOCALAPPDATA%\Lorledor\&lt;program&gt;, or &lt;program&gt; under the folder
-    /// STRATUM_WORK_DATA names. Read each time, so a changed setting takes effect.
-    /// </summary>
-    static string FilePath
-    {
-        get
-        {
-            var program = Assembly.GetEntryAssembly()?.GetName().Name ?? "Stratum";
-            var own = Environment.GetEnvironmentVariable("STRATUM_WORK_DATA");
-            var root = string.IsNullOrEmpty(own)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorledor")
-                : own;
-            return Path.Combine(root, program, "theme.json");
-        }
-    }
+    static string FilePath => Path.Combine(StratumVersion.DataFolder, "theme.json");
 }

@@ -71,3 +71,49 @@ public class UiControlsTests
         }
     }
 }
+
+public class UiServicesTests
+{
+    // A second process (Mono's C# shell, given the library) tries the same claim; its exit code says whether it got it.
+    static int ClaimElsewhere(string name)
+    {
+        var library = typeof(StratumSingleInstance).Assembly.Location;
+        using var other = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("csharp",
+            $"-r:\"{library}\" -e \"System.Environment.Exit(Lorledor.UI.StratumSingleInstance.Claim(\\\"{name}\\\") == null ? 0 : 1);\"")
+            { UseShellExecute = false })!;
+        other.WaitForExit();
+        return other.ExitCode;
+    }
+
+    [Fact]
+    public void SecondCopyIsRefusedUntilTheFirstLetsGo()
+    {
+        var name = "stratum-test-" + Guid.NewGuid().ToString("N");
+        var first = StratumSingleInstance.Claim(name);
+        Assert.NotNull(first);
+        Assert.Equal(0, ClaimElsewhere(name));
+        first!.Dispose();
+        Assert.Equal(1, ClaimElsewhere(name));
+    }
+
+    [Fact]
+    public void LicenceRefusesAKey()
+    {
+        StratumLicensing.Start("test.app", null, allowClock: true);
+        var changes = 0;
+        EventHandler count = (_, _) => changes++;
+        StratumLicensing.Changed += count;
+        try
+        {
+            using var dialog = new StratumLicenceDialog("StratumCode", "Work", "needs a licence");
+            dialog.Show();
+            static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+            All(dialog).OfType<StratumTextBox>().Single().Text = "AAAA-BBBB-CCCC-DDDD";
+            All(dialog).OfType<StratumButton>().Single(b => b.Text == "Activate").PerformClick();
+            Assert.False(StratumLicensing.Full);
+            Assert.Contains(All(dialog).OfType<StratumLabel>(), l => l.Text.Contains("not accepted"));
+            Assert.Equal(0, changes);
+        }
+        finally { StratumLicensing.Changed -= count; }
+    }
+}
