@@ -232,7 +232,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		return "Back to its own title.";
 	}
 
-	void IWorkHost.SaveIndex()
+	public void SaveIndex()
 	{
 		SaveWorkIndex();
 	}
@@ -417,7 +417,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		SessionPage.Flash(this);
 	}
 
-	private void OpenNoted()
+	private void ǀǃǀǁ()
 	{
 		if (WindowState == FormWindowState.Minimized)
 		{
@@ -511,7 +511,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		return (folder != null && folder.Length > 0) ? folder : null;
 	}
 
-	private void SelectInTree(SessionPage page)
+	private void ShowPageState(SessionPage page)
 	{
 		if (caw)
 		{
@@ -695,50 +695,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		Text = StratumVersion.Title("Stratum");
 	}
 
-	private void RibbonItem1Click(object? sender, EventArgs e)
-	{
-		ǃǁǂ();
-	}
 
-	private void RibbonItem2Click(object? sender, EventArgs e)
-	{
-		ʘǁǂ();
-	}
 
-	private void RibbonItem3Click(object? sender, EventArgs e)
-	{
-		ǀǂǂ(null, null);
-	}
 
-	private void RibbonItem4Click(object? sender, EventArgs e)
-	{
-		ǁǂǂ();
-	}
 
-	private void RibbonItem5Click(object? sender, EventArgs e)
-	{
-		ʘǂǂ();
-	}
 
-	private void RibbonItem6Click(object? sender, EventArgs e)
-	{
-		ǀǁǁ();
-	}
 
-	private void RibbonItem7Click(object? sender, EventArgs e)
-	{
-		ǁǁǁ();
-	}
 
-	private void RibbonItem8Click(object? sender, EventArgs e)
-	{
-		ǂǂǁ();
-	}
 
-	private void RibbonItem9Click(object? sender, EventArgs e)
-	{
-		ǂʘǁ();
-	}
 
 	private void ViewButtonClick(object? sender, EventArgs e)
 	{
@@ -754,8 +718,4 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		ShowChats(cee.Panel1Collapsed);
 	}
 
-	private void RibbonItem10Click(object? sender, EventArgs e)
-	{
-		ǂǃʘ();
-	}
 }

@@ -14,25 +14,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void Stop(object a, EventArgs b) => ActivePage.Stop();
 
-    async void Undo(object a, EventArgs b) => await UndoCurrent();
-
-    void Find(object a, EventArgs b) => FindShortcut();
-
-    void Replace(object a, EventArgs b) => ReplaceShortcut();
-
-    void GoTo(object a, EventArgs b) => GoToShortcut();
-
-    void PageShortcut1(object a, EventArgs b) => RunPageShortcut1();
-
-    void PageShortcut2(object a, EventArgs b) => RunPageShortcut2();
-
-    void PageShortcut3(object a, EventArgs b) => RunPageShortcut3();
-
     void ToolPanelClick(object a, EventArgs b) => OpenTerminal(ActivePage, null);
 
     void MorePanelClick(object a, EventArgs b) => OpenBrowser(null, null, null);
 
-    void NewTerminal(object a, EventArgs b) => NewTerminalPage(null);
 
     #endregion
 
@@ -40,23 +25,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void NewChatClick(object a, EventArgs b) => StartNewSession();
 
-    void NewAndGrowClick(object a, EventArgs b) => StartNewWorktree();
-
-    void AddChrome(object a, EventArgs b) => StartChromeSession();
 
     void WorktreeClicked(object a, EventArgs b) => WorktreeClicked();
 
-    void MergeClicked(object a, EventArgs b) => MergeWorktreeClicked();
-
-    void MergeMenuClicked(object a, EventArgs b) => MergeWorktreeClicked();
-
-    async void PullClicked(object a, EventArgs b) => await PullMain(" (<)");
 
     #endregion
 
     #region View
-
-    void ReindexClicked(object a, EventArgs b) => ReindexClicked();
 
     void ResetPickClick(object a, EventArgs b) => ChromeClicked();
 
@@ -169,6 +144,86 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string LoadSetting(string key) => ReadSetting(key);
     static void SaveSetting(string key, string value) => WriteSetting(key, value);
 
+    async void NewAndGrowClick(object a, EventArgs b)
+    {
+        StartNewSession();
+        await GrowSessions();
+    }
+
+    void UpdateRibbon() => ShowChoices();
+
+    void PageActivated(SessionPage page) => FollowPage(page);
+
+    void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != caz;
+
+    void ShowSessionList() => cee.Panel1Collapsed = false;
+
+    void ClearMatches() => cah.Clear();
+
+    void OpenBgSession(BgSession s)
+    {
+        if (SessionById(s.SessionId) is { } info) OpenSessions(new[] { info });
+    }
+
+    // The same members under the names the other files call them by.
+    void ShowSelection() => UpdateTreeButtons();
+    void UpdateButtons() => UpdateTreeButtons();
+    void ShowPreview() => _ = OpenSelectedAsync();
+    bool loading => caw;
+    static void Trace(string key, string value) => WriteSetting(key, value);
+    static string NodePath(TreeNode n) => NodeKey(n);
+    static string ǁʘǀǁ(string key) => ReadSetting(key);
+    static void ǂʘǀǁ(string key, string value) => WriteSetting(key, value);
+    void ʘǃǀǁ() => RefreshTree(null, true);
+    void ǃʘǀǁ(string text) => SetStatus(text);
+    void ʘǂǀǁ(string title, string text, SessionPage page, string? sessionId) => Notify(title, text, page, sessionId);
+    bool ǂʘ(SessionInfo s) => Seen.Unread(s);
+    void ǃǂʘ() => ShowChoices();
+    void ǃǃǃ() => SyncMainCopyButton();
+    static string ǃǁǃ(string key) => CiSafe(key);
+    void ǂǁǃ() => SaveCiWatch();
+    static void SavedLayout(string key, string value) => WriteSetting(key, value);
+    Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
+    void addCiEvent(CiWatchEntry e, CiEvent x) => ǀǂǃ(e, x);
+    static string Cwd(string path) => Remote.Norm(path);
+    void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
+    Task SearchWordsAsync() => GrowSessions();
+    Task<string> ClaudeSend(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
+    void SaveLayout() => PersistLayout();
+    void SaveSplitter() => SaveChatsWidth();
+    void RestoreSplitter() => RestoreChatsWidth();
+    bool IsBusy(SessionInfo s) => IsRunning(s);
+    void ReloadSessions() => LoadSessions();
+    void SaveThreads() => SaveWorkIndex();
+    void Persist() => SaveWorkIndex();
+
+    void WorkFormShown(object a, EventArgs b) => FillRibbonIcons();
+
+    void CiTick(object a, EventArgs b) => PollCi();
+
+    async void PollTick(object a, EventArgs b) => await RefreshSessionsAsync();
+
+    void RefreshTick(object a, EventArgs b) => LoadSessions();
+
+    void WatchTick(object a, EventArgs b) => AnimateRunning();
+
+    void DebounceTick(object a, EventArgs b)
+    {
+        debounceTimer.Stop();
+        LoadSessions();
+    }
+
+    /// <summary>Watches the transcripts folder; a burst of writes reloads the sessions once, after the debounce.</summary>
+    void StartWatchers()
+    {
+        if (!Directory.Exists(Transcripts.Root) || watcher != null) return;
+        watcher = new FileSystemWatcher(Transcripts.Root, "*.jsonl") { IncludeSubdirectories = true, EnableRaisingEvents = true };
+        watcher.Changed += (_, _) => BeginInvoke(new Action(() => { debounceTimer.Stop(); debounceTimer.Start(); }));
+        watcher.Created += (_, _) => BeginInvoke(new Action(() => { debounceTimer.Stop(); debounceTimer.Start(); }));
+    }
+
+    FileSystemWatcher? watcher;
+
     #endregion
 
     #region Updates and help
@@ -212,11 +267,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // The folder is normalized before comparing, while the ccb values are compared as they are
         // stored.
         return ccb.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
-    }
-
-    bool IWorkHost_Resumable(object item)
-    {
-        return ResumeState(item).Item1;
     }
 
     void OpenArtifactInBrowser(string id, SessionPage host) { OpenPageFile(id, host, false); }
@@ -441,8 +491,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void SplitMoved(object a, SplitterEventArgs b) => SaveSplitter();
 
-    void ActivityTick(object a, EventArgs b) => RefreshActivity();
-
     Image? NodeImageOf(TreeNode node)
     {
         if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
@@ -564,13 +612,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return string.Equals(path, bzw.ExePath, StringComparison.OrdinalIgnoreCase);
     }
 
-    void SessionsChanged(string id)
+    void ǂʘʘǁ(string id)
     {
         ReloadSessions();
         RefreshTree(id, false);
     }
 
-    internal static bool IsCommandWord(string w)
+    internal static bool cez(string w)
     {
         // The text from index 3 on is matched, ignoring case, against the first item of each ccw
         // entry.

@@ -14,11 +14,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await RefreshAsync();
   }
 
-  private async void RequestStoreLoad()
-  {
-      await LoadStoreAsync();
-  }
-
   private async void ShowReleases()
   {
       await StratumUpdate.ShowReleasesAsync(this, Module.ʘ(143), Module.ʘ(143));
@@ -27,14 +22,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   private async void NewBackground()
   {
       await StartBackgroundAsync(ActivePage);
-  }
-
-  private async void HandleSent(string sent)
-  {
-      // A null sent is not recorded but still persists.
-      if (sent != null)
-          RecordSent(sent);
-      await PersistAsync();
   }
 
   private async void RemoteIndexChanged()
@@ -52,30 +39,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       await PollCiAsync();
   }
 
-  private async void ReloadAll()
-  {
-      await RefreshAsync();
-      ResetPages();
-      await RebuildAsync();
-      await SyncAsync();
-  }
-
   // Refreshes only while no session page is running.
   private async void WorktreesChanged()
   {
       if (sessionPages.Values.Any(p => p.Running))
           return;
       await RefreshAsync();
-  }
-
-  private async void RunQueued()
-  {
-      await RunQueuedAsync();
-  }
-
-  private async void RequestPersist()
-  {
-      await PersistAsync();
   }
 
   private async void TreeAfterSelect(object sender, TreeViewEventArgs e)

@@ -5,7 +5,7 @@ namespace Lorledor.Work;
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
     // Sends at most five automatic fix prompts per watched entry and day.
-    private async Task sendCiFixAsync(CiWatchEntry e, PrState pr, CiEvent ev)
+    private async Task ǁǂǃ(CiWatchEntry e, PrState pr, CiEvent ev)
     {
         // Resets the counter when the stored day isn't today, so the cap counts per local calendar
         // day.

@@ -497,7 +497,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         restoreSession = sessionKey is [_, ..] ? sessionKey : null;
         // Only a positive line number is restored. Zero, a negative number or unparsable text
         // reads as none.
-        restoreLine = int.TryParse(ReadSetting(Module.Text(1993)), out int line) && line > 0 ? line : null;
+        restoreLine = int.TryParse(ReadSetting(Module.Text(1993)), out int lineNo) && lineNo > 0 ? lineNo : null;
 
         tree.AfterSelect += TreeAfterSelect;
         tree.SelectedNodesChanged += TreeSelectionChanged;

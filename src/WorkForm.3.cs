@@ -173,7 +173,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // One frame of the thinking pips: the three accent dots, the lit one counting up,
     // cached per theme and per frame.
-    private Image ThinkingFrame(int a)
+    private Image BusyFrame(int a)
     {
         // A theme accent change rebuilds the frames and disposes the old bitmaps first.
         if (cde is null || cdf != StratumTheme.Accent)

@@ -204,7 +204,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     // Send a watched entry's pending prompt; a landed send counts toward today's.
-    async Task CiSendPending(CiWatchEntry e)
+    async Task ǂǂǃ(CiWatchEntry e)
     {
         var prompt = e.Pending;
         // Pending is cleared before the await, so a call made while this insert runs sees nothing
@@ -216,7 +216,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // Show the selected entry: a session with a page of its own switches to that page; otherwise
     // the main page shows it, unless that page is still answering.
-    async Task ShowSelectedAsync()
+    async Task OpenSelectedAsync()
     {
         CancelEdit();
         CloseMenus();

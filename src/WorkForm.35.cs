@@ -9,7 +9,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
     /// <summary>Starts a NEW session, applies the choices, sends the prompt, and hands back the
     /// entry that holds it.</summary>
-    public async Task<BgSession?> StartSessionAsync(SessionPage from)
+    public async Task<BgSession?> StartBackgroundAsync(SessionPage from)
     {
         var prompt = from.PromptBox.Text.Trim();
         if (prompt.Length == 0) { Flash("That session has no prompt to run."); from.FocusPrompt(); return null; }

@@ -49,7 +49,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ShowNote($"{threads.Count} {(threads.Count==1?"thread":"threads")} moved to {owner?.Name} › {product.Name}.");
     }
 
-    private ContextMenuStrip? BuildTranscriptMenu(TreeNode? node)
+    private ContextMenuStrip? TreeMenu(TreeNode? node)
     {
         ContextMenuStrip menu=new();
         object? tag=node?.Tag;

@@ -31,7 +31,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   bool             cbr;
   readonly StratumDockPanel   artifactsDock    = new StratumDockPanel("Guide", DockSide.Left);
   bool             cbv;
-  StratumRibbonButton workMode;
+  StratumRibbonButton? cbw;
   readonly StratumDockPanel   worktreesDock  = new StratumDockPanel("Arms", DockSide.Left);
   bool             cby;
   readonly StratumDockPanel   ciDock = new StratumDockPanel("Approvals", DockSide.Left);
@@ -177,4 +177,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   IDisposable? cej;
   readonly Dictionary<string, long> ceq = new();
   int cex = 100, cey = 4;
+  /// <summary>Kept in step with the active page's run even where no ribbon group shows it.</summary>
+  readonly StratumRibbonButton ccf = new("Stop");
+  bool previewMode;
+  /// <summary>Where the test helpers find git.</summary>
+  static class Release
+  {
+    internal const string Git = "git";
+  }
 }
