@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Lorledor.Work;
 
-/// <summary>One line of <c>claude bg --json</c>. No summary rides along -<br/><c>--show-summary</c> buys seven seconds and a few hundred tokens per<br/>session for a sentence nobody asked for here.</summary>
+/// <summary>One line of <c>claude agents --json</c>. No summary rides along -<br/><c>--show-summary</c> buys seven seconds and a few hundred tokens per<br/>session for a sentence nobody asked for here.</summary>
 public sealed record BgSession(
     string Id, string SessionId, string Cwd, string Name,
     string State, string Status, string WaitingFor, int Pid, DateTime Started)
@@ -36,7 +36,7 @@ public sealed record BgSession(
 /// <remarks>Every call takes the executable path rather than <c>"claude"</c>.</remarks>
 public static class Background
 {
-    /// <summary>Parse <c>claude bg --json</c> output. Anything that is not an array is no sessions.<br/><br/>Unknown fields are ignored.</summary>
+    /// <summary>Parse <c>claude agents --json</c> output. Anything that is not an array is no sessions.<br/><br/>Unknown fields are ignored.</summary>
     public static List<BgSession> Parse(string json)
     {
         // Any JSON failure, an empty string included, ends in this empty list rather than an
@@ -49,14 +49,14 @@ public static class Background
                 return list;
             foreach (var e in doc.RootElement.EnumerateArray())
             {
-                // Only entries whose shortId is exactly "session" become sessions; every other
-                // entry is skipped.
-                if (Transcripts.Str(e, "shortId") != "session") continue;
+                // Only entries whose kind is exactly "background" become sessions; every other
+                // entry (an interactive session) is skipped.
+                if (Transcripts.Str(e, "kind") != "background") continue;
                 // A missing or non-numeric pid reads as 0, so the session counts as not Alive.
                 int pid = e.TryGetProperty("pid", out var p) && p.ValueKind is JsonValueKind.Number ? p.GetInt32() : 0;
-                // A missing or zero startedAtMs leaves Started as default(DateTime), not the Unix
+                // A missing or zero startedAt leaves Started as default(DateTime), not the Unix
                 // epoch.
-                long ms = e.TryGetProperty("startedAtMs", out var m) && m.ValueKind is JsonValueKind.Number ? m.GetInt64() : 0;
+                long ms = e.TryGetProperty("startedAt", out var m) && m.ValueKind is JsonValueKind.Number ? m.GetInt64() : 0;
                 list.Add(new BgSession(
                     Transcripts.Str(e, "id"), Transcripts.Str(e, "sessionId"), Transcripts.Str(e, "cwd"),
                     Transcripts.Str(e, "name"), Transcripts.Str(e, "state"), Transcripts.Str(e, "status"),
@@ -71,7 +71,7 @@ public static class Background
     /// <summary>What the CLI's own job view would show, one line per session; null when the CLI fails.</summary>
     public static async Task<List<BgSession>?> ListAsync(string exe)
     {
-        var (code, said, _) = await Run(exe, null, ["bg", "--json", "--all"]);
+        var (code, said, _) = await Run(exe, null, ["agents", "--json", "--all"]);
         // A non-zero exit, including the -1 that Run reports when the process never started, gives
         // null, so a failed CLI is not mistaken for an empty list.
         return code == 0 ? Parse(said) : null;

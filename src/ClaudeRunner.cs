@@ -120,9 +120,9 @@ public sealed class ClaudeRunner
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             timeout.CancelAfter(TimeSpan.FromSeconds(30));
             using var stop = timeout.Token.Register(() => { try { p.Kill(entireProcessTree: true); } catch { } });
-            // A single "/" is written, and only a control_response line carrying slash_commands is
-            // read back.
-            await p.StandardInput.WriteLineAsync("/");
+            // An initialize control request is written, and only a control_response line carrying
+            // its commands is read back.
+            await p.StandardInput.WriteLineAsync(@"{""type"":""control_request"",""request_id"":""commands"",""request"":{""subtype"":""initialize""}}");
             await p.StandardInput.FlushAsync();
             // Standard error is drained unawaited, so a full pipe can't stall the CLI before it
             // answers.
@@ -142,10 +142,10 @@ public sealed class ClaudeRunner
                 // The list may sit one response deeper, and either nesting is accepted.
                 if (response.TryGetProperty("response", out var inner)) response = inner;
                 // The first control_response ends the read, whether or not it held a list.
-                if (!response.TryGetProperty("slash_commands", out var list) || list.ValueKind != JsonValueKind.Array) break;
+                if (!response.TryGetProperty("commands", out var list) || list.ValueKind != JsonValueKind.Array) break;
                 foreach (var c in list.EnumerateArray())
                     found.Add(new(Transcripts.Str(c, "name"), Transcripts.Str(c, "description"), Transcripts.Str(c, "argumentHint"),
-                        c.TryGetProperty("builtIn", out var built) && built.ValueKind == JsonValueKind.True));
+                        c.TryGetProperty("builtin", out var built) && built.ValueKind == JsonValueKind.True));
                 break;
             }
             // Standard input is never closed here, so the CLI is killed rather than left waiting.
@@ -418,12 +418,12 @@ public sealed class ClaudeRunner
                     string requestId = Transcripts.Str(e, "request_id");
                     string subtype = Transcripts.Str(request, "subtype");
                     object answer;
-                    if (subtype == "hook_callback" && setTitle != null && Transcripts.Str(request, "callback_id") == SessionTools.Callback &&
+                    if (subtype == "mcp_message" && setTitle != null && Transcripts.Str(request, "server_name") == SessionTools.Callback &&
                         request.TryGetProperty("message", out var hook))
                     {
                         answer = new { type = "control_response",
                             response = new { subtype = "success", request_id = requestId,
-                                response = new { hookSpecificOutput = await SessionTools.AnswerAsync(hook, setTitle) } } };
+                                response = new { mcp_response = await SessionTools.AnswerAsync(hook, setTitle) } } };
                     }
                     else if (subtype == "can_use_tool" && permission != null)
                     {

@@ -303,7 +303,7 @@ internal static class Program {
         void ok(bool ok, string what) { log.AppendLine((ok ? "PASS " : "FAIL ") + what); if (!ok) failed++; }
         try {
             var runner = new ClaudeRunner();
-            string[] tools = { "Read", "Glob", "Grep", "Bash" };
+            string[] tools = { "--model", "haiku", "--allowedTools", "Read", "Glob", "Grep", "Bash" };
             string? sessionId = null;
             string? resultType = null;
             string? answer = "";
@@ -311,7 +311,7 @@ internal static class Program {
             var sw = Stopwatch.StartNew();
             // This is not awaited, because the test interrupts it while it runs. The callback
             // keeps the session id from the init event and the subtype and text of the result.
-            var asking = runner.AskAsync(folder, "Count slowly from 1 to 500, one number per line.", null, "haiku", e => {
+            var asking = runner.AskAsync(folder, "Count slowly from 1 to 500, one number per line.", null, "default", e => {
                 var type = Transcripts.Str(e, "type");
                 if (type == "system" && Transcripts.Str(e, "subtype") == "init")
                     sessionId = Transcripts.Str(e, "session_id");
@@ -338,7 +338,7 @@ internal static class Program {
             string? second = null;
             // This resumes by passing the session id, and no Turn is given. On a 90-second timeout
             // second stays null and the check below fails.
-            runner.AskAsync(folder, "Reply with the single word resumed.", sessionId, "haiku", e => {
+            runner.AskAsync(folder, "Reply with the single word resumed.", sessionId, "default", e => {
                 if (Transcripts.Str(e, "type") == "result")
                     second = Transcripts.Str(e, "result");
             }, _ => { }, CancellationToken.None, false, null, tools, AllowAll, null, null).Wait(TimeSpan.FromSeconds(90));

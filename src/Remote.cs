@@ -88,7 +88,7 @@ namespace Lorledor.Work
         {
             "remote-control", "--name", name, "--permission-mode", ServerMode(mode),
         }.Concat(chrome.Length == 0 ? [] : new[] { chrome == "on" ? "--chrome" : "--no-chrome" })
-            .Concat(worktree ? new[] { "--worktree", "--session-id-prefix" } : []).ToList();
+            .Concat(worktree ? new[] { "--spawn", "worktree" } : []).ToList();
 
         /// <summary>Start a server, unless one already runs here. Worktrees are only
         /// spawned for a folder inside a repo.</summary>

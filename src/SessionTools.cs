@@ -27,7 +27,7 @@ public static class SessionTools
     /// offered under the name the CLI itself declares.</summary>
     public static string McpConfig => JsonSerializer.Serialize(new
     {
-        mcpServers = new Dictionary<string, object> { [Server] = new { command = "mstool", args = Server } },
+        mcpServers = new Dictionary<string, object> { [Server] = new { type = "sdk", name = Server } },
     });
 
     /// <summary>

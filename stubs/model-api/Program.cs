@@ -152,6 +152,15 @@ static class Answer
         var fileName = Regex.Match(ask, @"[\w./-]+\.[A-Za-z0-9]{1,5}\b");
         if (Has("ExitPlanMode") && system.Contains("Plan mode is active"))
             return [Use("ExitPlanMode", new JsonObject { ["plan"] = "1. " + Cap(Line(ask), 300) })];
+        // A tool an MCP server offers, named in the ask by its own name, is called with the quoted values the ask gives it.
+        var offered = tools.Concat(Regex.Matches(system, @"^mcp__\S+$", RegexOptions.Multiline).Select(m => m.Value));
+        if (offered.FirstOrDefault(t => t!.StartsWith("mcp__") && Regex.IsMatch(ask, $@"\b{Regex.Escape(t.Split("__")[^1])}\b")) is { } mcp)
+        {
+            var input = new JsonObject();
+            foreach (Match pair in Regex.Matches(ask, @"(\w+)\s+""([^""]*)"""))
+                input[pair.Groups[1].Value] = pair.Groups[2].Value;
+            return [Use(mcp, input)];
+        }
         if (Has("Bash") && Regex.Match(ask, @"\brun\b[^`]*`([^`]+)`", RegexOptions.IgnoreCase) is { Success: true } command)
             return [Use("Bash", new JsonObject { ["command"] = command.Groups[1].Value, ["description"] = "Run " + command.Groups[1].Value })];
         if (Has("Edit") && fileName.Success && Regex.Match(ask, @"\b(?:replace|change)\s+""([^""]+)""\s+(?:with|to)\s+""([^""]*)""", RegexOptions.IgnoreCase) is { Success: true } edit)
