@@ -7,7 +7,7 @@ namespace Lorledor.UI;
 /// of whole lines, find with highlights, and appending with a line cap that follows the end while the
 /// reader is there. Also the base of the diff and log views.
 /// </summary>
-public class StratumCodeView : Control
+public class StratumCodeView : Control, IStratumSkinned
 {
     // Languages by file extension, for whoever shows or checks what was loaded.
     private static readonly Dictionary<string, string> Languages = new(StringComparer.OrdinalIgnoreCase)
@@ -35,12 +35,19 @@ public class StratumCodeView : Control
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
         Font = new Font(FontFamily.GenericMonospace, 9.5f);
-        BackColor = SystemColors.Window;
+        Skin();
         vbar.Scroll += (_, e) => TopLine = e.NewValue + 1;
         hbar.Scroll += (_, e) => { left = e.NewValue; Invalidate(); };
         Controls.Add(vbar);
         Controls.Add(hbar);
         flash.Tick += (_, _) => { flash.Stop(); Pause = false; Invalidate(); };
+    }
+
+    public void Skin()
+    {
+        BackColor = StratumTheme.EditorBack;
+        ForeColor = StratumTheme.Text;
+        Invalidate();
     }
 
     /// <summary>Raised when the matches or the current match change.</summary>
@@ -245,20 +252,20 @@ public class StratumCodeView : Control
         g.Clear(BackColor);
         if (note.Length > 0)
         {
-            using var band = new SolidBrush(SystemColors.Info);
+            using var band = new SolidBrush(StratumTheme.GroupBack);
             g.FillRectangle(band, 0, 0, ClientSize.Width, Banner);
-            BriteVanText.Draw(g, note, Font, SystemColors.InfoText, 4, 3);
+            BriteVanText.Draw(g, note, Font, StratumTheme.Text, 4, 3);
         }
         if (lines.Count == 0 || lines.Count == 1 && lines[0].Length == 0)
         {
-            BriteVanText.Draw(g, emptyText, Font, SystemColors.GrayText, 8, Banner + 8);
+            BriteVanText.Draw(g, emptyText, Font, StratumTheme.DisabledText, 8, Banner + 8);
             return;
         }
         var cw = CharWidth;
         var gutter = Gutter;
         var (from, to) = Selection;
         using var markBrush = new SolidBrush(Color.FromArgb(Pause ? 140 : 70, Color.Gold));
-        using var selBrush = new SolidBrush(Color.FromArgb(90, SystemColors.Highlight));
+        using var selBrush = new SolidBrush(Color.FromArgb(90, StratumTheme.Accent));
         using var hit = new SolidBrush(Color.FromArgb(110, Color.Gold));
         using var hitNow = new SolidBrush(Color.FromArgb(170, Color.DarkOrange));
         var width = ClientSize.Width - vbar.Width;
@@ -281,7 +288,7 @@ public class StratumCodeView : Control
             using var gutterBrush = new SolidBrush(BackColor);
             g.FillRectangle(gutterBrush, 0, y, gutter - cw / 2, LineHeight);
             var number = n.ToString();
-            BriteVanText.Draw(g, number, Font, SystemColors.GrayText, gutter - cw * (number.Length + 1), y);
+            BriteVanText.Draw(g, number, Font, StratumTheme.DisabledText, gutter - cw * (number.Length + 1), y);
         }
     }
 

@@ -10,7 +10,7 @@ namespace Lorledor.UI;
 /// newest entry it follows what is added. Find highlights matches, a click selects an entry, opens or
 /// folds a tool's detail, or follows a link.
 /// </summary>
-public class StratumConversation : Control
+public class StratumConversation : Control, IStratumSkinned
 {
     /// <summary>What a user message made of pictures and words shows for its pictures.</summary>
     public const string ImageNotice = "[Pasted images]";
@@ -42,11 +42,18 @@ public class StratumConversation : Control
     public StratumConversation()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
-        BackColor = SystemColors.Window;
+        Skin();
         bar.Scroll += (_, e) => SetScrollY(e.NewValue);
         Controls.Add(bar);
         // A click holds auto-scrolling off until what it started (a link opening a file) has settled.
         clickTimer.Tick += (_, _) => { clickTimer.Stop(); SuppressScroll = false; };
+    }
+
+    public void Skin()
+    {
+        BackColor = StratumTheme.EditorBack;
+        ForeColor = StratumTheme.Text;
+        Invalidate();
     }
 
     public event EventHandler? ZoomChanged;
@@ -499,19 +506,19 @@ public class StratumConversation : Control
         var left = TextLeft(e.Kind);
         if (Mine(e.Kind))
         {
-            using var bubble = new SolidBrush(SystemColors.Control);
+            using var bubble = new SolidBrush(StratumTheme.GroupBack);
             g.FillRectangle(bubble, 48 * Z, y, laidWidth - 48 * Z - Pad, e.Height);
         }
         if (index == selected)
         {
-            using var pen = new Pen(SystemColors.Highlight, Math.Max(1, Z * 1.5f));
+            using var pen = new Pen(StratumTheme.Accent, Math.Max(1, Z * 1.5f));
             g.DrawRectangle(pen, Pad / 2, y - Pad / 4, laidWidth - Pad, e.Height + Pad / 2);
         }
-        var color = Dim(e.Kind) ? SystemColors.GrayText : SystemColors.WindowText;
+        var color = Dim(e.Kind) ? StratumTheme.DisabledText : StratumTheme.Text;
         if (e.Kind == StratumConversationKind.Tool && !string.IsNullOrEmpty(e.Detail))
-            BriteVanText.Draw(g, e.Expanded ? "▾" : "▸", font!, SystemColors.GrayText, Pad, y + Pad / 2);
+            BriteVanText.Draw(g, e.Expanded ? "▾" : "▸", font!, StratumTheme.DisabledText, Pad, y + Pad / 2);
         if (e.Kind is StratumConversationKind.Work or StratumConversationKind.Exchange)
-            BriteVanText.Draw(g, "•", font!, SystemColors.Highlight, Pad, y + Pad / 2);
+            BriteVanText.Draw(g, "•", font!, StratumTheme.Accent, Pad, y + Pad / 2);
         using var hit = new SolidBrush(Color.FromArgb(110, Color.Gold));
         using var hitNow = new SolidBrush(Color.FromArgb(170, Color.DarkOrange));
         foreach (var (start, length, ly, detail) in e.Lines!)
@@ -519,7 +526,7 @@ public class StratumConversation : Control
             var x = left + (detail ? Pad : 0);
             if (detail)
             {
-                BriteVanText.Draw(g, e.Detail!.Substring(start, length), mono!, SystemColors.GrayText, x, y + ly);
+                BriteVanText.Draw(g, e.Detail!.Substring(start, length), mono!, StratumTheme.DisabledText, x, y + ly);
                 continue;
             }
             // Highlights first, so the text stays readable on them.
@@ -539,13 +546,13 @@ public class StratumConversation : Control
                 var a = Math.Max(ls, start);
                 var b = Math.Min(ls + ll, start + length);
                 x = Piece(g, e.Text.Substring(p, a - p), font!, color, x, y + ly);
-                x = Piece(g, e.Text.Substring(a, b - a), linkFont!, SystemColors.HotTrack, x, y + ly);
+                x = Piece(g, e.Text.Substring(a, b - a), linkFont!, StratumTheme.Accent, x, y + ly);
                 p = b;
             }
             Piece(g, e.Text.Substring(p, start + length - p), font!, color, x, y + ly);
         }
         if (!string.IsNullOrEmpty(e.Caption))
-            BriteVanText.Draw(g, e.Caption!, small!, SystemColors.GrayText, left, y + e.CaptionY);
+            BriteVanText.Draw(g, e.Caption!, small!, StratumTheme.DisabledText, left, y + e.CaptionY);
     }
 
     private static float Piece(Graphics g, string text, Font f, Color color, float x, float y)

@@ -9,18 +9,25 @@ public sealed record StratumConversationChapter(string Title, int Entry, int Too
 /// The side outline of a conversation: a chapter for each of your messages, with its tool calls and
 /// find matches counted; the chapter being read is marked and follows the scrolling, a click goes to one.
 /// </summary>
-public class StratumConversationChapters : Control
+public class StratumConversationChapters : Control, IStratumSkinned
 {
     public StratumConversationChapters(StratumConversation conversation)
     {
         Conversation = conversation;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-        BackColor = SystemColors.Control;
+        Skin();
         Width = 200;
         // The outline is read from the conversation whenever it changes, so it is never out of step.
         conversation.Scrolled += (_, _) => Invalidate();
         conversation.MatchesChanged += (_, _) => Invalidate();
         conversation.Invalidated += (_, _) => Invalidate();
+    }
+
+    public void Skin()
+    {
+        BackColor = StratumTheme.WindowBack;
+        ForeColor = StratumTheme.Text;
+        Invalidate();
     }
 
     /// <summary>The conversation this outlines.</summary>
@@ -106,7 +113,7 @@ public class StratumConversationChapters : Control
             if (y > ClientSize.Height) break;
             if (c == current)
             {
-                using var mark = new SolidBrush(SystemColors.Highlight);
+                using var mark = new SolidBrush(StratumTheme.Accent);
                 g.FillRectangle(mark, 0, y, 3, RowHeight);
             }
             var title = chapters[c].Title;
@@ -115,7 +122,7 @@ public class StratumConversationChapters : Control
             var matches = MatchesIn(c);
             var note = (chapters[c].Tools > 0 ? chapters[c].Tools + (chapters[c].Tools == 1 ? " tool" : " tools") : "")
                 + (matches > 0 ? (chapters[c].Tools > 0 ? " · " : "") + matches + (matches == 1 ? " match" : " matches") : "");
-            BriteVanText.Draw(g, note, Font, matches > 0 ? SystemColors.HotTrack : SystemColors.GrayText, 8, y + 3 + Font.Height);
+            BriteVanText.Draw(g, note, Font, matches > 0 ? StratumTheme.Accent : StratumTheme.DisabledText, 8, y + 3 + Font.Height);
         }
     }
 
