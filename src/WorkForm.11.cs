@@ -183,6 +183,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string ǃǁǃ(string key) => CiSafe(key);
     void ǂǁǃ() => SaveCiWatch();
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
+    StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
+    void TrackSession(SessionPage page, string id) => AttachPage(page, id);
+    void ShowSessionInfo(SessionPage page) => ShowPageState(page);
+    void RefreshRibbon() => ShowChoices();
+    void RefreshChats(string? select, bool persist) => RefreshTree(select, persist);
+    void RefreshChatCommands() => UpdateTreeButtons();
+    void LicenceDialogClosed(object? sender, FormClosedEventArgs e) => licenceDialog = null;
+    /// <summary>Which of the side panels were shown, one flag each, as the saved layout keeps them.</summary>
+    string SavedPanelState() => string.Concat(new[] { explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown }.Select(b => b ? '1' : '0'));
+    void RestorePanels()
+    {
+        var state = LoadSetting(Store.PanelState).PadRight(8, '0');
+        (explorerShown, searchShown, gitShown, agentsShown) = (state[0] == '1', state[1] == '1', state[2] == '1', state[3] == '1');
+        (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
+    }
     Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
     void addCiEvent(CiWatchEntry e, CiEvent x) => ǀǂǃ(e, x);
     static string Cwd(string path) => Remote.Norm(path);

@@ -196,7 +196,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Hint("Undid: " + label + ".");
     }
 
-    private void ApplySearch(SessionPage p, SessionInfo s)
+    private void SessionShown(SessionPage p, SessionInfo s)
     {
         if (caj && cai.Length > 0 && cah.ContainsKey(s.Id)) p.FindInConversation(cai);
     }

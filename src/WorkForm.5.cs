@@ -236,8 +236,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private WorkProduct? SelectedProduct => Selected switch
     {
         WorkProduct p => p,
-        WorkThread t => bzx.Owner(t) is var o ? o?.Product : null,
-        SessionInfo s when bzx.ThreadOf(s.Id) is { } t2 => bzx.Owner(t2) is var o ? o?.Product : null,
+        WorkThread t => bzx.Owner(t) is var o ? o?.product : null,
+        SessionInfo s when bzx.ThreadOf(s.Id) is { } t2 => bzx.Owner(t2) is var o ? o?.product : null,
         _ => null
     };
     /// <summary>The Area owning the current selection — at any level (session → its
@@ -458,6 +458,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Persist(); Build(sessions[0].Id);
         var tgt = bzx.ThreadOf(sessions[0].Id);
         var o = tgt is not null ? bzx.Owner(tgt) : null;
-        Log($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.Area.Name} ▸ {o?.Product.Name} ▸ {tgt?.Name}");
+        Log($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.area.Name} ▸ {o?.product.Name} ▸ {tgt?.Name}");
     }
 }

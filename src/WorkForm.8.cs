@@ -228,7 +228,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>
     /// The pinned page showing session `id`, if any.
     /// </summary>
-    SessionPage? PinnedPage(string id)
+    SessionPage? FindSessionPage(string id)
     {
         return pages.Values.FirstOrDefault(p => p.Pinned && p.SessionId == id);
     }

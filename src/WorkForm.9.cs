@@ -49,7 +49,7 @@ public sealed partial class WorkForm : IWorkHost
         terminal.CommandDone += (_, _) => SaveSetting(Store.TerminalHistory, string.Join("\n", TermHistory));
 
         // Docks beside the active session, file or terminal tab when one is docked; otherwise in the editor region.
-        var dockTarget = terminalDock.ActivePanel is { } active && (sessions.ContainsKey(active) || filePanels.ContainsKey(active) || terminals.ContainsKey(active)) && active.FloatForm == null
+        var dockTarget = terminalDock.ActivePanel is { } active && (sessionPages.ContainsKey(active) || filePanels.ContainsKey(active) || terminals.ContainsKey(active)) && active.FloatForm == null
             ? active
             : editors;
         panel.DockAsTab(dockTarget);
@@ -99,7 +99,7 @@ public sealed partial class WorkForm : IWorkHost
                 continue;
             }
 
-            OpenFile(part[0]);
+            OpenFile(part[0], 0, null);
             if (part.Length > 1 && int.TryParse(part[1], out var top) && FilePages.LastOrDefault() is { } page)
             {
                 page.View.TopLine = top;
@@ -153,7 +153,7 @@ public sealed partial class WorkForm : IWorkHost
         var said = answer == null ? "it ended without an answer." : "it answered: " + Transcripts.Shorten(answer.Trim(), 600);
         var noted = false;
         // Every open tab of the parent gets the note, but the side page itself never does.
-        foreach (var page in sessions.Values.Where(p => p != side && p.SessionId == parent))
+        foreach (var page in sessionPages.Values.Where(p => p != side && p.SessionId == parent))
         {
             page.AddNote("Side session " + title + ": " + said);
             noted = true;
@@ -193,7 +193,7 @@ public sealed partial class WorkForm : IWorkHost
             var page = new SessionPage(this, true);
             var panel = terminalDock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
             panel.Name = "session:" + info.Id;
-            sessions[panel] = page;
+            sessionPages[panel] = page;
             TrackSession(page, info.Id);
             // A new session may get its id only later, so the panel name and the saved pinned ids
             // follow the title change.
@@ -216,7 +216,7 @@ public sealed partial class WorkForm : IWorkHost
 
             // Unlike terminals, a session docks beside the active tab only when that tab is a
             // session.
-            var dockTarget = terminalDock.ActivePanel is { } active && sessions.ContainsKey(active) && active.FloatForm == null
+            var dockTarget = terminalDock.ActivePanel is { } active && sessionPages.ContainsKey(active) && active.FloatForm == null
                 ? active
                 : editors;
             panel.DockAsTab(dockTarget);
@@ -267,7 +267,7 @@ public sealed partial class WorkForm : IWorkHost
         }
 
         // A pinned page without a session id yet is not saved.
-        SaveSetting(Store.PinnedSessions, string.Join(",", sessions.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
+        SaveSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
         SaveSetting(Store.OpenFiles, OpenFilePaths());
         SaveSetting(Store.TerminalFolders, string.Join("\n", terminals.Values.Select(t => t.Folder)));
         SaveSetting(Store.PanelState, SavedPanelState());

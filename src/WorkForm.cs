@@ -67,7 +67,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumRibbonButton? pasteButton;
   StratumRibbonButton? cancelButton;
   StratumUpdateInfo?   cei;
-  StratumLicenceDialog? licence;
+  StratumLicenceDialog? licenceDialog;
   StratumRibbonEditor? modelPicker, profilePicker;
   StratumRibbonButton? buildButton, agentButton;
   bool                skipSnap;
@@ -166,7 +166,27 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumRibbonButton cen => resetPickButton;
   StratumRibbonButton ceg => layoutButton;
   StratumRibbonButton cav => viewButton;
+  StratumDockManager terminalDock => dock;
+  SplitContainer chatSplit => split;
+  Dictionary<StratumDockPanel, TerminalPage> terminals => terminalPages;
+  Dictionary<StratumDockPanel, FilePage> filePanels => filePages;
+  StratumDockPanel editors => mainPanel;
+  SessionPage homePage => mainPage;
+  SessionPage currentSession => activePage;
+  StratumTree chats => tree;
+  ClaudeRunner cli => claude;
+  HashSet<string> hiddenSessions => cad;
+  Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
   // Fields only those files use.
+  bool layoutReady, splitReady;
+  bool explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown;
+  /// <summary>Panels the saved layout can name but this window does not make; hiding them is harmless.</summary>
+  readonly StratumDockPanel explorerPanel = new("Explorer", DockSide.Left), searchPanel = new("Search", DockSide.Left),
+    gitPanel = new("Git", DockSide.Left), agentsPanel = new("Agents", DockSide.Left), outputPanel = new("Output", DockSide.Bottom),
+    problemsPanel = new("Problems", DockSide.Bottom), previewPanel = new("Preview", DockSide.Right), notesPanel = new("Notes", DockSide.Right);
+  StratumRibbonButton? openButton, hideButton, chatsButton;
+  /// <summary>The newest id seen of each model family.</summary>
+  readonly Dictionary<string, string> rememberedModels = new();
   bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
   StratumRibbonButton? can, cao, caq;
   readonly Dictionary<string, string> ccb = new();
@@ -176,10 +196,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   int cdc;
   IDisposable? cej;
   readonly Dictionary<string, long> ceq = new();
-  int cex = 100, cey = 4;
+  int cex = int.TryParse(ReadSetting("WorkZoom"), out var zoom) ? zoom : 100, cey = int.TryParse(ReadSetting("WorkBoxLines"), out var lines) ? lines : 4;
   /// <summary>Kept in step with the active page's run even where no ribbon group shows it.</summary>
   readonly StratumRibbonButton ccf = new("Stop");
   bool previewMode;
+  /// <summary>The setting keys of the layout, the pages and the model choice; where another file reads the
+  /// same setting under its own key, that key.</summary>
+  static class Store
+  {
+    internal const string PinnedSessions = "PinnedSessions", OpenFiles = "OpenFiles", TerminalFolders = "TerminalFolders",
+      TerminalHistory = "TerminalHistory", PanelState = "PanelState", Layout = "Layout", ChatsWidth = "ChatsWidth",
+      ExplorerShown = "ExplorerShown", SearchShown = "SearchShown", GitShown = "GitShown", AgentsShown = "AgentsShown",
+      OutputShown = "OutputShown", ProblemsShown = "ProblemsShown", PreviewShown = "PreviewShown", NotesShown = "NotesShown",
+      Model = "WorkModel", Effort = "WorkEffort", Fast = "WorkFast", Chrome = "WorkChrome",
+      ChatsHidden = Module.SidebarHiddenKey, WindowPlace = Module.WindowPlaceKey;
+    internal static string Models => Module.Text(1995);
+  }
   /// <summary>Where the test helpers find git.</summary>
   static class Release
   {
