@@ -12,6 +12,9 @@ namespace Lorledor.Work;
 /// </summary>
 public static class Transcripts
 {
+    /// <summary>Who a turn of the assistant is, in the turns read back.</summary>
+    public const string Assistant = "Claude";
+
     public static string Root
     {
         get

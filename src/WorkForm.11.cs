@@ -183,6 +183,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string ǃǁǃ(string key) => CiSafe(key);
     void ǂǁǃ() => SaveCiWatch();
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
+    void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
+    void NoteSentTo(string sessionId) => ccq.Add(sessionId);
+    void IndexChanged() => RefreshTree(null, true);
+    Task RefreshBackgroundAsync() => RefreshSessionsAsync();
+    void StatusText(string text) => SetStatus(text);
     StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
     void TrackSession(SessionPage page, string id) => AttachPage(page, id);
     void ShowSessionInfo(SessionPage page) => ShowPageState(page);

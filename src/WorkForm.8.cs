@@ -34,7 +34,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             var panel = PanelOf(page);
             // Another page already beside this session? Stack behind it instead.
-            var sibling = filePanels.Where(p => p != panel && browserPages.ContainsKey(p)
+            var sibling = panelOrder.Where(p => p != panel && browserPages.ContainsKey(p)
                 && p.FloatForm == null && p.Visibility == StratumDockVisibility.Visible)
                 .LastOrDefault();
             if (sibling is not null) panel.DockAsTab(sibling);
@@ -43,7 +43,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (sideTabs != null) sideTabs.TabsPosition = StratumDockTabsPosition.Top;
             // Recorded so the next page opened beside a session finds this one and stacks behind
             // it.
-            filePanels.Add(panel);
+            panelOrder.Add(panel);
             // OpenBrowser made the new page active. Reactivating the owner leaves the session in
             // front.
             dock.ActivePanel = owner;
@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ǁʘǃ(SessionPage page, bool first)
     {
         // The artifacts list refreshes only while its panel is on screen.
-        if (artifactsPanel.Visibility == StratumDockVisibility.Visible)
+        if (artifactsDock.Visibility == StratumDockVisibility.Visible)
             artifacts.Reload(force: true);
 
         if (!PagesOn || page.Target is not SessionInfo target) return;
@@ -93,20 +93,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     void OpenRemote()
     {
-        if (remotePanel.Visibility != StratumDockVisibility.Visible) remotePanel.Show();
+        if (remoteDock.Visibility != StratumDockVisibility.Visible) remoteDock.Show();
         if (!remoteShown)
         {
             // The first visible, docked panel in this order hosts the tab.
-            var host = new[] { backgroundPanel, schedulesPanel, sessionsPanel, inboxPanel }.FirstOrDefault(
+            var host = new[] { backgroundDock, schedulesPanel, sessionsPanel, inboxPanel }.FirstOrDefault(
                 p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm == null);
-            if (host != null) remotePanel.DockAsTab(host);
-            else { remotePanel.DockTo(StratumDockingStyle.Right); remotePanel.Width = LogicalToDeviceUnits(460); }
+            if (host != null) remoteDock.DockAsTab(host);
+            else { remoteDock.DockTo(StratumDockingStyle.Right); remoteDock.Width = LogicalToDeviceUnits(460); }
             remoteShown = true;
             // Persisted, so the first-time placement happens once. Later shows keep where the user
             // left the panel.
             StateStore.SaveText(State.RemoteShown, State.Yes);
         }
-        dock.ActivePanel = remotePanel;
+        dock.ActivePanel = remoteDock;
         FollowRemote(ActivePage);
     }
 
@@ -165,18 +165,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     void OpenBackground()
     {
-        if (backgroundPanel.Visibility != StratumDockVisibility.Visible) backgroundPanel.Show();
+        if (backgroundDock.Visibility != StratumDockVisibility.Visible) backgroundDock.Show();
         if (!backgroundShown)
         {
             // The remote panel is not a host here, unlike OpenRemote's list.
             var host = new[] { schedulesPanel, sessionsPanel, inboxPanel }.FirstOrDefault(
                 p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm == null);
-            if (host != null) backgroundPanel.DockAsTab(host);
-            else { backgroundPanel.DockTo(StratumDockingStyle.Right); backgroundPanel.Width = LogicalToDeviceUnits(460); }
+            if (host != null) backgroundDock.DockAsTab(host);
+            else { backgroundDock.DockTo(StratumDockingStyle.Right); backgroundDock.Width = LogicalToDeviceUnits(460); }
             backgroundShown = true;
             StateStore.SaveText(State.BackgroundShown, State.Yes);
         }
-        dock.ActivePanel = backgroundPanel;
+        dock.ActivePanel = backgroundDock;
         background.Show(runningBg);
         RefreshBackgroundAsync();
     }
@@ -209,7 +209,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // cut to 200 characters with newlines flattened.
         if (NotifyOn && ((ActiveForm != this) || PretendBehind))
             Notify(waiting ? "Session wants you — " + s.Name : "Session completed — " + s.Name,
-                   waiting ? s.WaitingFor : Transcripts.Shorten((fromTranscript ?? "").Replace('\n', ' '), 200), editorCallback: null, sessionId: s.SessionId);
+                   waiting ? s.WaitingFor : Transcripts.Shorten((fromTranscript ?? "").Replace('\n', ' '), 200), page: null, sessionId: s.SessionId);
     }
 
     BgSession? IWorkHost.BackgroundOf(string sessionId)

@@ -177,7 +177,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   ClaudeRunner cli => claude;
   HashSet<string> hiddenSessions => cad;
   Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
+  Dictionary<string, SessionInfo> sessionsById => sessionsByKey;
+  Dictionary<string, BgSession> bgLive => backgroundById;
+  List<BgSession> runningBg => backgroundSessions;
+  Dictionary<string, ScheduleRun> scheduleBySession => scheduleRuns;
+  HashSet<string> startedHere => ccq;
+  Dictionary<string, string> fromRemote => ccb;
+  StratumDockPanel editorPanel => mainPanel;
+  RemotePanel remote => remotePanel;
+  BackgroundPanel background => backgroundPanel;
+  ArtifactsPanel artifacts => artifactsPanel;
   // Fields only those files use.
+  bool remoteShown = StateStore.LoadText(State.RemoteShown) == State.Yes, backgroundShown = StateStore.LoadText(State.BackgroundShown) == State.Yes;
+  readonly StratumDockPanel schedulesPanel = new("Schedules", DockSide.Right), sessionsPanel = new("Sessions", DockSide.Right), inboxPanel = new("Inbox", DockSide.Right);
+  List<string>? termHistory;
   bool layoutReady, splitReady;
   bool explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown;
   /// <summary>Panels the saved layout can name but this window does not make; hiding them is harmless.</summary>
@@ -212,6 +225,37 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       ChatsHidden = Module.SidebarHiddenKey, WindowPlace = Module.WindowPlaceKey;
     internal static string Models => Module.Text(1995);
   }
+  /// <summary>Window state kept between runs, in the settings file.</summary>
+  static class StateStore
+  {
+    internal static string LoadText(string key) => ReadSetting(key);
+    internal static void SaveText(string key, string value) => WriteSetting(key, value);
+  }
+
+  /// <summary>The keys and the on value of that state.</summary>
+  static class State
+  {
+    internal const string Yes = "1", RemoteShown = "RemoteShown", BackgroundShown = "BackgroundShown", BrowserPages = "BrowserPages", CommandHistory = "CommandHistory";
+  }
+
+  /// <summary>The saved browser pages: records split by Pair, parts by Item, the kind first.</summary>
+  static class PageRecords
+  {
+    internal const string Pair = "\n", Item = "|", Config = "config", Address = "address", ConfigRecord = Config + Item, AddressRecord = Address + Item;
+  }
+
+  /// <summary>Draft keys: a session a connected remote started.</summary>
+  static class DraftKeys
+  {
+    internal const string FromRemote = "remote:";
+  }
+
+  /// <summary>Tools whose writes open no pages: a terminal's and the shell's.</summary>
+  static class Tools
+  {
+    internal const string Terminal = "Terminal", Shell = "Bash";
+  }
+
   /// <summary>Where the test helpers find git.</summary>
   static class Release
   {
