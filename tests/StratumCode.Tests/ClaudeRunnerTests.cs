@@ -206,4 +206,18 @@ public class ClaudeRunnerTests(CliFixture cli)
         Assert.Equal(0, (await Background.RemoveAsync(exe, session)).code);
         Assert.DoesNotContain((await Background.ListAsync(exe))!, s => s.Id == id);
     }
+
+    [Fact]
+    public async Task OpenSessionsFindsARunningTurn()
+    {
+        string id = SessionOf((await Ask("Remember the word pear")).Events);
+        var turn = new ClaudeRunner.Turn();
+        var streamed = new List<JsonElement>();
+        var asking = Ask("Count slowly from 1 to 500, one number per line.", id, turn: turn, events: streamed);
+        await Streaming(streamed);
+        Assert.Contains(id, ClaudeRunner.OpenSessions());
+        await turn.InterruptAsync();
+        await asking;
+        Assert.DoesNotContain(id, ClaudeRunner.OpenSessions());
+    }
 }
