@@ -298,14 +298,14 @@ public class StratumConversation : Control, IStratumSkinned
     // Each match: its entry and where it lies in the entry's text.
     internal IReadOnlyList<(int Entry, int Start, int Length)> Matches => matches;
 
-    /// <summary>The current match, 0-based; -1 for none. Setting it shows that match.</summary>
+    /// <summary>The current match, 0-based; -1 for none. Setting it marks a kept match without scrolling,
+    /// so a restored reading place stays where it was.</summary>
     public int CurrentMatch
     {
         get => current;
         set
         {
             current = value >= 0 && value < matches.Count ? value : -1;
-            if (current >= 0) ShowMatch(matches[current]);
             Invalidate();
             MatchesChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -323,6 +323,7 @@ public class StratumConversation : Control, IStratumSkinned
             if (next < 0) next = direction > 0 ? 0 : matches.Count - 1;
         }
         else next = ((current + direction) % matches.Count + matches.Count) % matches.Count;
+        ShowMatch(matches[next]);
         CurrentMatch = next;
     }
 
