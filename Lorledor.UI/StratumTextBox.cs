@@ -82,7 +82,8 @@ public class StratumTextBox : UserControl, IStratumSkinned
     public int LineSpacing => Inner.Font.Height;
 
     /// <summary>How many lines the text takes as shown, wrapped lines counted.</summary>
-    public int LineCount => Inner.Multiline && Inner.TextLength > 0 ? Inner.GetLineFromCharIndex(Inner.TextLength) + 1 : 1;
+    // Counted from the first line's number, which Mono gives as 1 where Windows gives 0.
+    public int LineCount => Inner.Multiline && Inner.TextLength > 0 ? Inner.GetLineFromCharIndex(Inner.TextLength) - Inner.GetLineFromCharIndex(0) + 1 : 1;
 
     /// <summary>The height that shows exactly <paramref name="lines"/> lines; 0 gives the frame alone.</summary>
     public int HeightForLines(int lines) => lines * LineSpacing + Padding.Vertical + 2;

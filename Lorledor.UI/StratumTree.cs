@@ -21,7 +21,7 @@ public class StratumTree : TreeView, IStratumSkinned
         DrawMode = TreeViewDrawMode.OwnerDrawText;
         BorderStyle = BorderStyle.None;
         // A blank image keeps room before each label, where NodeImage's picture is drawn.
-        ImageList = new ImageList { ImageSize = new Size(ImageSize, ImageSize), Images = { new Bitmap(ImageSize, ImageSize) } };
+        ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(ImageSize, ImageSize), Images = { new Bitmap(ImageSize, ImageSize) } };
         Skin();
     }
 
@@ -102,12 +102,13 @@ public class StratumTree : TreeView, IStratumSkinned
         if (e.Node == null || e.Bounds.IsEmpty) return;
         var on = IsNodeSelected(e.Node) || (e.State & TreeNodeStates.Selected) != 0;
         var back = on ? StratumTheme.Mix(BackColor, StratumTheme.Accent, Focused ? 0.35 : 0.2) : BackColor;
-        using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, e.Bounds);
+        // Mono whitens the node's own bounds before this and passes a rectangle inset from them, so both are filled.
+        using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, Rectangle.Union(e.Bounds, e.Node.Bounds));
         var fore = e.Node.ForeColor.IsEmpty ? ForeColor : e.Node.ForeColor;
         TextRenderer.DrawText(e.Graphics, e.Node.Text, e.Node.NodeFont ?? Font, e.Bounds, fore, back,
             TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         if (NodeImage?.Invoke(e.Node) is { } image)
-            e.Graphics.DrawImage(image, e.Bounds.X - ImageSize - 3, e.Bounds.Y + (e.Bounds.Height - ImageSize) / 2, ImageSize, ImageSize);
+            e.Graphics.DrawImage(image, e.Node.Bounds.X - ImageSize - 3, e.Node.Bounds.Y + (e.Node.Bounds.Height - ImageSize) / 2, ImageSize, ImageSize);
         base.OnDrawNode(e);
     }
 
