@@ -188,6 +188,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void IndexChanged() => RefreshTree(null, true);
     Task RefreshBackgroundAsync() => RefreshSessionsAsync();
     void StatusText(string text) => SetStatus(text);
+    static string SavedLayout(string key) => ReadSetting(key);
+    static void SetMeta(string key, string value) => WriteSetting(key, value);
+    string Title => Module.Title;
+    SessionInfo? SessionOf(string id) => SessionById(id);
+    void Rebuild() => Build();
+    void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AddThread(sessions[0], product);
+    SessionInfo Named(SessionInfo s) => bzx.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
+    /// <summary>A session counts in the status line unless it is hidden.</summary>
+    bool IsStatusCounted(SessionInfo s) => !cad.Contains(Module.ʘ(1477) + s.Id);
+
+    /// <summary>The thread a "thread:area|name" key names, with its product.</summary>
+    (WorkProduct Product, WorkThread Thread)? FindThread(string key) =>
+        bzx.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
+            .Select(t => ((WorkProduct, WorkThread)?)(p, t)))).FirstOrDefault();
     StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
     void TrackSession(SessionPage page, string id) => AttachPage(page, id);
     void ShowSessionInfo(SessionPage page) => ShowPageState(page);

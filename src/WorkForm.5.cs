@@ -55,7 +55,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     /// <summary>Distinct working folders of a thread's sessions (own first-wins names):
     /// trailing separators collapse, so C:\A and C:\A\ are one folder counted twice.</summary>
-    internal List<(string Name, int Count)> FoldersOf(WorkThread t) =>
+    internal List<(string Path, int Count)> FoldersOf(WorkThread t) =>
         t.Sessions.Where(bzz.ContainsKey).Select(id => bzz[id].Cwd).Where(c => c.Length > 0)
             .GroupBy(c => c.TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
@@ -71,7 +71,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>Folder items for a node's context menu: open the folder, and copy its path.</summary>
-    private void AddFolderMenu(ContextMenuStrip m, string label, string? folder)
+    private void ThreadFolderItem(ContextMenuStrip m, string label, string? folder)
     {
         // Without a folder, no items are added. This also keeps Clipboard.SetText from ever
         // getting an empty string.
@@ -118,6 +118,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private static string DatesPrefix => Module.ʘ(2025);
 
     private static DateTime SessionTime(SessionInfo s) => s.LastWrite;
+    private DateTime SessionTime(string id) => SessionTime(bzz[id]);
 
     /// <summary>Every node under nodes, depth first, parents before their children.</summary>
     internal static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes) =>
@@ -255,7 +256,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return v is { } s && s.Trim().Length > 0 ? s.Trim() : null;
     }
 
-    private void AddArea()
+    private void AddCodebase()
     {
         if (Ask("Name for the new area (it will be this folder's new folder name; keep the existing spelling unless you want a rename):", "") is not { } n) return;
         bzx.Areas.Add(new WorkArea { Name = n });
@@ -394,7 +395,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SetMeta("Work mode", mode);
     }
 
-    private List<WorkThread> ActThreads(WorkThread target)
+    private List<WorkThread> ChosenThreads(WorkThread target)
     {
         // The distinct selected threads — only when the target is one of them.
         var selected = cab.SelectedNodes.Select(n => n.Tag).OfType<WorkThread>().Distinct().ToList();
@@ -405,7 +406,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     /// <summary>The "Select for" submenu: per area, its threads for the given sessions or its
     /// products for the given threads, plus entries for a new thread.</summary>
-    private ToolStripMenuItem ThreadApply(List<SessionInfo> sessions, List<WorkThread> threads)
+    private ToolStripMenuItem MoveToMenu(List<SessionInfo> sessions, List<WorkThread> threads)
     {
         int n = sessions.Count + threads.Count;
         var apply = new ToolStripMenuItem($"Select for {n}…");

@@ -63,7 +63,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         else if(tag is WorkProduct product)
         {
-            menu.Items.Add("Add thread…",null,(_,_)=>AddThread(product));
+            menu.Items.Add("Add thread…",null,(_,_)=>AddThread(productOverride: product));
             menu.Items.Add("Rename…",null,(_,_)=>RenameProduct(product));
             menu.Items.Add("Delete",null,(_,_)=>DeleteProduct(product));
         }
@@ -113,8 +113,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             menu.Items.Add(MoveToMenu(chosen,[]));
             // Give the selected sessions one new thread in a change branch.
             ToolStripMenuItem giveMove=new("Give this session a thread");
-            foreach(WorkArea area in bzx.Areas)foreach(WorkProduct product in area.Products)
-                giveMove.DropDownItems.Add(area.Name+" › "+product.Name+"…",null,(_,_)=>AssignSessions(chosen,product));
+            foreach(WorkArea codebase in bzx.Areas)foreach(WorkProduct branch in codebase.Products)
+                giveMove.DropDownItems.Add(codebase.Name+" › "+branch.Name+"…",null,(_,_)=>AssignSessions(chosen,branch));
             // Disabled when no code base has any change branch.
             giveMove.Enabled=giveMove.DropDownItems.Count>0;
             menu.Items.Add(giveMove);
@@ -155,6 +155,76 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         return menu;
     }
+
+    // What the tree menu's items do, on the node it was opened on.
+    private void PickAreaFolder(WorkArea area)
+    {
+        if(PickFolder(area.DefaultFolder) is not {} folder)return;
+        area.DefaultFolder=folder;
+        Persist();Build();
+    }
+
+    private void PickFolder(WorkThread thread)
+    {
+        if(PickFolder(thread.Folder) is not {} folder)return;
+        thread.Folder=folder;
+        Persist();Build();
+    }
+
+    private string? PickFolder(string current)
+    {
+        using FolderBrowserDialog pick=new(){SelectedPath=current};
+        return pick.ShowDialog(this)==DialogResult.OK?pick.SelectedPath:null;
+    }
+
+    private void RenameArea(WorkArea area)=>RenameSelected();
+    private void RenameProduct(WorkProduct product)=>RenameSelected();
+    private void RenameThread(WorkThread thread)=>RenameSelected();
+    private void DeleteArea(WorkArea area)=>DeleteSelected();
+    private void DeleteProduct(WorkProduct product)=>DeleteSelected();
+    private void DeleteThread(WorkThread thread)=>DeleteSelected();
+    private void SetThreadState(WorkThread thread,ThreadState state)=>FilterByState(state);
+    private void ResumeSessions(List<SessionInfo> chosen)=>OpenSessions(chosen);
+    private void RenameSessions(List<SessionInfo> chosen)=>RenameSession(chosen[0]);
+    private void AssignFreshThread(object? tag)=>AddThread(tag as SessionInfo);
+    private void StartChat(TreeNode node)=>ToggleRead();
+    private void RunLastFolderTarget(TreeNode node)=>cam[^1].Run();
+    private void ToggleRankHidden(TreeNode node)=>ToggleHidden();
+    private static string SessionIdOf(TreeNode node)=>KeyOf(node);
+    private SessionPage? PageOf(string id)=>cce.Values.FirstOrDefault(p=>p.SessionId==id);
+    private List<string> SelectedKeys()=>[.. cab.SelectedNodes.Select(KeyOf)];
+    private List<string> SelectedThreadKeys()=>[.. cab.SelectedNodes.Where(n=>n.Tag is WorkThread).Select(KeyOf)];
+    private bool NeedsInput(string key)=>ccv.Contains(key);
+
+    private void RemoveSessions(List<SessionInfo> chosen)
+    {
+        foreach(SessionInfo s in chosen)bzx.ThreadOf(s.Id)?.Sessions.Remove(s.Id);
+        Persist();Build();
+    }
+
+    private void ToggleRankGreyed(TreeNode node)=>ToggleKeys(node,cae,Module.ʘ(1891));
+
+    private void ToggleNeedsInput(TreeNode node)=>ToggleKeys(node,ccv,null);
+
+    /// <summary>Puts the node's keys (the selection's, when it holds the node) in the set, or takes them out when all are in.</summary>
+    private void ToggleKeys(TreeNode node,HashSet<string> set,string? saveAs)
+    {
+        List<string> keys=SelectedKeys().Contains(SessionIdOf(node))?SelectedKeys():[SessionIdOf(node)];
+        if(keys.All(set.Contains))set.ExceptWith(keys);else set.UnionWith(keys);
+        if(saveAs!=null)SaveSet(saveAs,set);
+        Refresh(null,false);
+    }
+
+    private void OpenInNewWindow(SessionInfo? session)
+    {
+        if(session is null)StartNewSession();else OpenSessions([session]);
+    }
+
+    private void ShowArtifacts()=>ShowArtifactsPanel();
+    private void FollowWork(SessionPage page)=>FollowRemote(page);
+    private void UpdateRibbonState()=>UpdateRibbon();
+    private void ShowNote(string text)=>SetStatus(text);
+    private void SetStatus(string what,string state)=>SetStatus(what+": "+state);
 
     protected override bool ProcessCmdKey(ref Message msg,Keys keyData)
     {

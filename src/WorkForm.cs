@@ -201,7 +201,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   /// <summary>The newest id seen of each model family.</summary>
   readonly Dictionary<string, string> rememberedModels = new();
   bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
-  StratumRibbonButton? can, cao, caq;
+  /// <summary>The hide, pin and read buttons: their labels follow the tree selection and the tree menu shows them.</summary>
+  readonly StratumRibbonButton can = new(""), cao = new(""), caq = new("");
   readonly Dictionary<string, string> ccb = new();
   readonly HashSet<string> ccq = new(), ccu = new(), ccv = new(), ccy = new(), ccz = new(), cdg = new();
   string? cct;
