@@ -56,6 +56,7 @@ public sealed class StratumSingleInstance : IDisposable
         form.Activate();
     }
 
-    // A stable port in the dynamic range from the name (string.GetHashCode differs between runs).
-    static int PortOf(string name) => 49152 + (int)(name.Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u) % 16000);
+    // A stable port from the name (string.GetHashCode differs between runs), below the ranges Linux and Windows hand
+    // out to outgoing connections, so a busy machine doesn't take it by chance.
+    static int PortOf(string name) => 20000 + (int)(name.Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u) % 10000);
 }
