@@ -136,6 +136,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void PuckToast(string text) => SetStatus(text);
     void Toast(string text) => SetStatus(text);
     void Tell(string text) => SetStatus(text);
+    void Flash(string text) => SetStatus(text);
 
     // The window's own settings, kept with the rest in work-settings.json.
     static string UiValue(string key) => ReadSetting(key);
@@ -188,6 +189,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void IndexChanged() => RefreshTree(null, true);
     Task RefreshBackgroundAsync() => RefreshSessionsAsync();
     void StatusText(string text) => SetStatus(text);
+    static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
+    internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
+    void BuildTree() => RefreshTree(null, false);
+    void RefreshCounts() => UpdateStatus();
+    void ShowPage() => UpdateTreeButtons();
+    void saveIndex() => SaveWorkIndex();
+    void ReadStatus(string text) => SetStatus(text);
+    /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
+    static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
     static string SavedLayout(string key) => ReadSetting(key);
     static void SetMeta(string key, string value) => WriteSetting(key, value);
     string Title => Module.Title;

@@ -117,7 +117,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         caz.FocusPrompt();
     }
 
-    internal static async System.Threading.Tasks.Task<bool> cfb(System.Func<bool> done, int ms = 15000)
+    internal static async System.Threading.Tasks.Task<bool> WaitUntil(System.Func<bool> done, int ms = 15000)
     {
         // Environment.TickCount64 does not follow wall-clock changes. Because done is checked
         // before the deadline, it runs at least once even when ms is zero or negative. Each await
@@ -146,7 +146,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         return result.Trim();
     }
 
-    internal static async System.Threading.Tasks.Task<bool> cfd(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> Wait(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -169,7 +169,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         try { return Remote.Norm(p); } catch (Exception) { return p; }
     }
 
-    internal static async System.Threading.Tasks.Task<bool> cfi(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> WaitForAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -183,7 +183,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     internal static SessionInfo cfj(string cwd, int minutes = 0, string entry = "cli")
         => new("s", "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entry);
 
-    internal static async System.Threading.Tasks.Task<bool> cfk(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> Bool(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -200,7 +200,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     }
     internal static bool cfm(System.Windows.Forms.TreeNode n, string mark)
         => n?.Text.Replace("→ ", "").StartsWith(mark + " — ") ?? false;
-    internal static async System.Threading.Tasks.Task<bool> cfn(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> RunOnUiAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -228,7 +228,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         return result.Trim();
     }
 
-    internal static async System.Threading.Tasks.Task<bool> cfq(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> PollAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -253,7 +253,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     internal static (int code, string output, string error) cfs(string where, params string[] args)
         => Worktrees.Git(where, ["-c", "safe.directory=*", "-c", "advice.addIgnoredFile=false", .. args]);
 
-    internal static async System.Threading.Tasks.Task<bool> cft(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> UntilAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -264,7 +264,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static async System.Threading.Tasks.Task<bool> cfu(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> WaitFor(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)
@@ -274,7 +274,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<bool> cfv(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> until(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         while (true)

@@ -21,12 +21,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             var all = sessions;
             var held = new HashSet<string>(heldIds, StringComparer.OrdinalIgnoreCase);
-            foreach (var (id, background) in backgroundSessions)
+            foreach (var (id, background) in backgroundById)
             {
                 if (background.Alive)
                     held.Add(id);
             }
-            var backgroundWorking = backgroundSessions
+            var backgroundWorking = backgroundById
                 .Where(kv => kv.Value.Working)
                 .Select(kv => kv.Key)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);

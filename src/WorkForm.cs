@@ -187,7 +187,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   RemotePanel remote => remotePanel;
   BackgroundPanel background => backgroundPanel;
   ArtifactsPanel artifacts => artifactsPanel;
+  ref List<SessionInfo> _all => ref sessions;
+  ref HashSet<string> _open => ref ccu;
+  ref Dictionary<string, SessionInfo> _byId => ref sessionsByKey;
+  Dictionary<StratumDockPanel, SessionPage> _pages => sessionPages;
+  bool _searching => caa.Text.Trim().Length > 0;
+  ref StratumUpdateInfo? _found => ref cei;
+  ref HashSet<string> workingIds => ref ccz;
+  HashSet<string> treeFilter => ccy;
+  StratumTree sessionTree => tree;
+  HashSet<string> heldIds => ccq;
+  ClaudeRunner agent => claude;
+  Timer workingTimer => watchTimer;
   // Fields only those files use.
+  HashSet<string> _archived = new();
+  StratumRibbonButton? _update;
+  bool refreshingWorking;
   bool remoteShown = StateStore.LoadText(State.RemoteShown) == State.Yes, backgroundShown = StateStore.LoadText(State.BackgroundShown) == State.Yes;
   readonly StratumDockPanel schedulesPanel = new("Schedules", DockSide.Right), sessionsPanel = new("Sessions", DockSide.Right), inboxPanel = new("Inbox", DockSide.Right);
   List<string>? termHistory;
@@ -204,7 +219,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   /// <summary>The hide, pin and read buttons: their labels follow the tree selection and the tree menu shows them.</summary>
   readonly StratumRibbonButton can = new(""), cao = new(""), caq = new("");
   readonly Dictionary<string, string> ccb = new();
-  readonly HashSet<string> ccq = new(), ccu = new(), ccv = new(), ccy = new(), ccz = new(), cdg = new();
+  readonly HashSet<string> ccq = new(), ccv = new(), ccy = new(), cdg = new();
+  HashSet<string> ccu = new(), ccz = new();
   string? cct;
   readonly List<(string Tok, StratumRibbonButton? Item)> ccx = [];
   int cdc;
