@@ -199,6 +199,32 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   HashSet<string> heldIds => ccq;
   ClaudeRunner agent => claude;
   Timer workingTimer => watchTimer;
+  // The window's parts under the names the self-tests use for them.
+  ChangesPanel repositoryPage => changesPanel;
+  ChangesPanel changes => changesPanel;
+  ArtifactsPanel artifactView => artifactsPanel;
+  CiPanel dashboard => ciPanel;
+  ConnectorsPanel serversPanel => connectorsPanel;
+  RemotePanel _home => remotePanel;
+  BackgroundPanel chatPane => backgroundPanel;
+  BackgroundPanel sessionsView => backgroundPanel;
+  StratumTree threadTree => tree;
+  StratumTree workTree => tree;
+  StratumTree projectTree => tree;
+  StratumTree planTree => tree;
+  StratumTree _tree => tree;
+  WorkIndex workIndex => bzx;
+  SessionPage agentPane => mainPage;
+  SessionPage _chatPanel => mainPage;
+  SessionPage promptPane => mainPage;
+  SessionPage sessionView => mainPage;
+  SessionPage agentDock => mainPage;
+  Dictionary<StratumDockPanel, BrowserPage> browsers => browserPages;
+  Dictionary<StratumDockPanel, FilePage> _filePages => filePages;
+  Dictionary<StratumDockPanel, TerminalPage> _terminalPages => terminalPages;
+  Dictionary<StratumDockPanel, SessionPage> pagesByPanel => sessionPages;
+  UsageBar _usageMeter => firstUsage;
+  StratumStatusPanel statusLabel => statusText;
   // Fields only those files use.
   HashSet<string> _archived = new();
   StratumRibbonButton? _update;
