@@ -430,13 +430,13 @@ public class StratumDockPanel : Control
     {
         Text = text;
         Size = new Size(300, 300);
+        SetStyle(ControlStyles.ResizeRedraw, true);
     }
 
-    /// <summary>Old style: a free-standing panel made for one side, not laid out by a manager.</summary>
-    public StratumDockPanel(string text, DockSide side) : this(text) => Side = side;
-
-    /// <summary>The side an old-style panel was made for.</summary>
-    public DockSide Side { get; }
+    /// <summary>Old style: a free-standing panel made for one side; with no manager it is not laid out.</summary>
+    public StratumDockPanel(string text, DockSide side) : this(text)
+    {
+    }
 
     /// <summary>Tooltip of the panel's tab.</summary>
     public string? Hint
@@ -532,6 +532,41 @@ public class StratumDockPanel : Control
         Manager?.SiteShown(this, value);
     }
 
+    const int CaptionHeight = 20;
+
+    /// <summary>A panel standing alone beside the middle has no tab, so it gets a caption strip with its title and ×.</summary>
+    bool Captioned => !IsGroup && ParentPanel is null && Dock is DockStyle.Left or DockStyle.Right or DockStyle.Top or DockStyle.Bottom;
+
+    Rectangle CaptionClose => new(Width - CaptionHeight, 0, CaptionHeight, CaptionHeight);
+
+    protected override void OnDockChanged(EventArgs e)
+    {
+        base.OnDockChanged(e);
+        PerformLayout();
+        Invalidate();
+    }
+
+    /// <summary>The content is laid out below the caption strip.</summary>
+    public override Rectangle DisplayRectangle =>
+        Captioned ? new Rectangle(0, CaptionHeight, Width, Math.Max(0, Height - CaptionHeight)) : base.DisplayRectangle;
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        base.OnPaint(e);
+        if (!Captioned) return;
+        using (var back = new SolidBrush(StratumTheme.WindowBack)) e.Graphics.FillRectangle(back, 0, 0, Width, CaptionHeight);
+        TextRenderer.DrawText(e.Graphics, TabText, Font, new Rectangle(4, 0, Width - CaptionHeight - 4, CaptionHeight), StratumTheme.Text,
+            TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+        if (Options.ShowCloseButton)
+            TextRenderer.DrawText(e.Graphics, "×", Font, CaptionClose, StratumTheme.DisabledText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+    }
+
+    protected override void OnMouseUp(MouseEventArgs e)
+    {
+        base.OnMouseUp(e);
+        if (Captioned && Options.ShowCloseButton && e.Button == MouseButtons.Left && CaptionClose.Contains(e.Location)) Close();
+    }
+
     protected override void OnEnter(EventArgs e)
     {
         base.OnEnter(e);
@@ -547,6 +582,7 @@ public class StratumDockPanel : Control
     void Caption()
     {
         if (page is not null) { page.Text = TabText; ParentPanel?.tabs?.Invalidate(); }
+        Invalidate();
     }
 
     // ---- as a tab group ----
@@ -624,12 +660,12 @@ public class StratumDockPanel : Control
         if (MemberAt(e.Index) is not { } m) return;
         var r = tabs!.GetTabRect(e.Index);
         var selected = e.Index == tabs.SelectedIndex;
-        using (var back = new SolidBrush(selected ? SystemColors.Window : SystemColors.Control))
+        using (var back = new SolidBrush(selected ? StratumTheme.EditorBack : StratumTheme.WindowBack))
             e.Graphics.FillRectangle(back, r);
-        TextRenderer.DrawText(e.Graphics, m.TabText, tabs.Font, new Rectangle(r.X + 4, r.Y, r.Width - 22, r.Height), SystemColors.ControlText,
+        TextRenderer.DrawText(e.Graphics, m.TabText, tabs.Font, new Rectangle(r.X + 4, r.Y, r.Width - 22, r.Height), StratumTheme.Text,
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         if (m.Options.ShowCloseButton)
-            TextRenderer.DrawText(e.Graphics, "×", tabs.Font, CloseBox(e.Index), SystemColors.GrayText,
+            TextRenderer.DrawText(e.Graphics, "×", tabs.Font, CloseBox(e.Index), StratumTheme.DisabledText,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
     }
 

@@ -1,7 +1,7 @@
 namespace Lorledor.UI;
 
 /// <summary>The library's form: every one gets the program's icon and the theme's window colour.</summary>
-public class StratumForm : Form
+public class StratumForm : Form, IStratumSkinned
 {
     /// <summary>The icon every StratumForm takes as its Icon; the same instance, so handles compare equal.</summary>
     public static Icon? DefaultIcon { get; set; }
@@ -9,8 +9,10 @@ public class StratumForm : Form
     public StratumForm()
     {
         if (DefaultIcon is not null) Icon = DefaultIcon;
-        BackColor = SystemColors.Control;
+        BackColor = StratumTheme.WindowBack;
     }
+
+    void IStratumSkinned.Skin() => BackColor = StratumTheme.WindowBack;
 }
 
 /// <summary>A form with a ribbon across its top.</summary>

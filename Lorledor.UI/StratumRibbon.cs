@@ -50,7 +50,7 @@ public class StratumRibbonButton(string text) : StratumRibbonItem(text)
         set { field = value; Ribbon?.Changed(); }
     }
 
-    public override Image? Image => null;
+    public override Image? Image => ImageName is null ? null : StratumImages.Get(ImageName);
 
     public StratumBadge Badge
     {
@@ -177,7 +177,7 @@ public class StratumRibbonGroup(StratumRibbon ribbon, string text)
 /// The ribbon: a strip of page tabs with the title items at its right, and below it the selected page's groups,
 /// owner-drawn; editors are real combo boxes placed over it. Minimized leaves only the tab strip.
 /// </summary>
-public class StratumRibbon : Control
+public class StratumRibbon : Control, IStratumSkinned
 {
     const int TabRow = 26, Body = 96, Caption = 17;
     readonly List<StratumRibbonPage> pages = [];
@@ -304,7 +304,7 @@ public class StratumRibbon : Control
             var spot = spots.FirstOrDefault(s => s.Target == editor);
             editor.Box.Visible = !Minimized && spot.Target is not null;
             if (spot.Target is null) continue;
-            var label = TextWidth(editor.Text) + 6;
+            var label = TextWidth(editor.Text) + 8;
             editor.Box.Location = new Point(spot.Bounds.X + label, spot.Bounds.Y + (spot.Bounds.Height - editor.Box.Height) / 2);
         }
     }
@@ -342,11 +342,12 @@ public class StratumRibbon : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.Clear(SystemColors.ControlLight);
-        using var tabBack = new SolidBrush(SystemColors.Control);
+        g.Clear(StratumTheme.GroupBack);
+        using var tabBack = new SolidBrush(StratumTheme.WindowBack);
+        using var line = new Pen(StratumTheme.Border);
         g.FillRectangle(tabBack, 0, 0, Width, TabRow);
-        using var hotBrush = new SolidBrush(Color.FromArgb(60, SystemColors.Highlight));
-        using var checkedBrush = new SolidBrush(Color.FromArgb(110, SystemColors.Highlight));
+        using var hotBrush = new SolidBrush(Color.FromArgb(60, StratumTheme.Accent));
+        using var checkedBrush = new SolidBrush(Color.FromArgb(110, StratumTheme.Accent));
         foreach (var (target, r) in spots)
         {
             if (Minimized && r.Y >= TabRow) continue;
@@ -355,36 +356,36 @@ public class StratumRibbon : Control
                 case StratumRibbonPage page:
                     if (page == SelectedPage)
                     {
-                        using var pageBack = new SolidBrush(SystemColors.ControlLight);
+                        using var pageBack = new SolidBrush(StratumTheme.GroupBack);
                         g.FillRectangle(pageBack, r);
-                        g.DrawRectangle(SystemPens.ControlDark, r.X, r.Y, r.Width - 1, r.Height);
+                        g.DrawRectangle(line, r.X, r.Y, r.Width - 1, r.Height);
                     }
                     else if (hot == page) g.FillRectangle(hotBrush, r);
-                    TextRenderer.DrawText(g, page.Text, Font, r, SystemColors.ControlText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    TextRenderer.DrawText(g, page.Text, Font, r, StratumTheme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     break;
                 case GroupFrame frame:
-                    TextRenderer.DrawText(g, frame.Group.Text, Font, new Rectangle(r.X, r.Bottom - Caption, r.Width, Caption), SystemColors.GrayText,
+                    TextRenderer.DrawText(g, frame.Group.Text, Font, new Rectangle(r.X, r.Bottom - Caption, r.Width, Caption), StratumTheme.DisabledText,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-                    g.DrawLine(SystemPens.ControlDark, r.Right + 1, r.Y + 2, r.Right + 1, r.Bottom - 2);
+                    g.DrawLine(line, r.Right + 1, r.Y + 2, r.Right + 1, r.Bottom - 2);
                     break;
                 case StratumRibbonGroup folded:
                     if (hot == folded) g.FillRectangle(hotBrush, r);
-                    TextRenderer.DrawText(g, folded.Text + "\n▾", Font, r, SystemColors.ControlText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                    TextRenderer.DrawText(g, folded.Text + "\n▾", Font, r, StratumTheme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
                     break;
                 case StratumRibbonItem item:
                     DrawItem(g, item, r, item is StratumRibbonButton { Checked: true } ? checkedBrush : hot == item ? hotBrush : null);
                     break;
             }
         }
-        TextRenderer.DrawText(g, Minimized ? "˅" : "˄", Font, toggle, hot is Rectangle ? SystemColors.HotTrack : SystemColors.GrayText,
+        TextRenderer.DrawText(g, Minimized ? "▾" : "▴", Font, toggle, hot is Rectangle ? StratumTheme.Accent : StratumTheme.DisabledText,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-        g.DrawLine(SystemPens.ControlDark, 0, Height - 1, Width, Height - 1);
+        g.DrawLine(line, 0, Height - 1, Width, Height - 1);
     }
 
     void DrawItem(Graphics g, StratumRibbonItem item, Rectangle r, Brush? back)
     {
         if (back is not null && item is StratumRibbonButton) g.FillRectangle(back, r);
-        var color = item.Enabled ? SystemColors.ControlText : SystemColors.GrayText;
+        var color = item.Enabled ? StratumTheme.Text : StratumTheme.DisabledText;
         var image = item.Image;
         if (item is StratumRibbonButton { Large: true } && r.Y >= TabRow)
         {
@@ -396,13 +397,15 @@ public class StratumRibbon : Control
         else
         {
             if (image is not null) DrawPicture(g, image, new Rectangle(r.X + 3, r.Y + (r.Height - 16) / 2, 16, 16), item.Enabled);
-            TextRenderer.DrawText(g, item.Text, Font, new Rectangle(r.X + 22, r.Y, r.Width - 22, r.Height), color,
+            // An editor's label stands at its left, where a button has its picture.
+            var left = item is StratumRibbonEditor ? 2 : 22;
+            TextRenderer.DrawText(g, item.Text, Font, new Rectangle(r.X + left, r.Y, r.Width - left, r.Height), color,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
         }
         if (item is StratumRibbonButton { Badge: StratumBadge.Experimental })
         {
             using var badge = new Font(Font.FontFamily, Math.Max(6f, Font.Size - 2f), FontStyle.Bold);
-            TextRenderer.DrawText(g, "β", badge, new Point(r.Right - 11, r.Y + 1), SystemColors.HotTrack);
+            TextRenderer.DrawText(g, "β", badge, new Point(r.Right - 11, r.Y + 1), StratumTheme.Accent);
         }
     }
 
@@ -410,6 +413,12 @@ public class StratumRibbon : Control
     {
         if (enabled) g.DrawImage(image, box);
         else using (var small = new Bitmap(image, box.Size)) ControlPaint.DrawImageDisabled(g, small, box.X, box.Y, Color.Transparent);
+    }
+
+    void IStratumSkinned.Skin()
+    {
+        foreach (var box in Controls.OfType<ComboBox>()) { box.BackColor = StratumTheme.EditorBack; box.ForeColor = StratumTheme.Text; }
+        Invalidate();
     }
 
     protected override void OnMouseMove(MouseEventArgs e)

@@ -60,7 +60,7 @@ public class StratumStatusPanel
 }
 
 /// <summary>The status strip at a form's bottom: panels left to right, a spring panel taking the free width, owner-drawn.</summary>
-public class StratumStatusBar : Control
+public class StratumStatusBar : Control, IStratumSkinned
 {
     readonly List<StratumStatusPanel> panels = [];
     readonly ToolTip tip = new();
@@ -108,15 +108,16 @@ public class StratumStatusBar : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.Clear(SystemColors.Control);
-        g.DrawLine(SystemPens.ControlDark, 0, 0, Width, 0);
+        g.Clear(StratumTheme.WindowBack);
+        using var line = new Pen(StratumTheme.Border);
+        g.DrawLine(line, 0, 0, Width, 0);
         foreach (var (p, r) in Arrange())
         {
             var x = r.X + 6;
             void Write(string text)
             {
                 if (text.Length == 0) return;
-                TextRenderer.DrawText(g, text, Font, new Rectangle(x, r.Y, r.Right - x, r.Height), SystemColors.ControlText,
+                TextRenderer.DrawText(g, text, Font, new Rectangle(x, r.Y, r.Right - x, r.Height), StratumTheme.Text,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
                 x += TextWidth(text) + 4;
             }
@@ -124,17 +125,19 @@ public class StratumStatusBar : Control
             {
                 if (p.LabelBeforeProgress) Write(p.Label);
                 var gauge = new Rectangle(x, r.Y + (r.Height - 10) / 2, p.ProgressWidth, 10);
-                using (var fill = new SolidBrush(value >= p.ProgressWarnAt ? Color.OrangeRed : SystemColors.Highlight))
+                using (var fill = new SolidBrush(value >= p.ProgressWarnAt ? Color.OrangeRed : StratumTheme.Accent))
                     g.FillRectangle(fill, gauge.X, gauge.Y, gauge.Width * Math.Max(0, Math.Min(100, value)) / 100, gauge.Height);
-                g.DrawRectangle(SystemPens.ControlDark, gauge);
+                g.DrawRectangle(line, gauge);
                 x = gauge.Right + 6;
                 if (!p.LabelBeforeProgress) Write(p.Label);
             }
             else Write(p.Label);
             Write(p.Text);
-            g.DrawLine(SystemPens.ControlDark, r.Right - 1, r.Y + 4, r.Right - 1, r.Bottom - 4);
+            g.DrawLine(line, r.Right - 1, r.Y + 4, r.Right - 1, r.Bottom - 4);
         }
     }
+
+    void IStratumSkinned.Skin() => Invalidate();
 
     protected override void OnMouseMove(MouseEventArgs e)
     {
