@@ -192,6 +192,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
     internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
+    void ShowSession(string? sessionId, bool select) => RefreshTree(select ? sessionId : null, false);
+    void Select(string sessionId) => RefreshTree(sessionId, false);
+    void Sync() => SaveLayout();
+    void SaveJobs() => SaveWorkIndex();
+    Task RefreshWorktreesAsync() => cbo.RefreshAsync();
+    void UpdateRunning() => RunningChanged();
+    void FillTree(string? select, bool keep) => RefreshTree(select, false);
+    (string Query, bool Words) FindQuery() => (caa.Text.Trim(), true);
+    void CancelEdit() => cab.SelectedNode?.EndEdit(true);
+    void CloseMenus() => cab.ContextMenuStrip?.Close();
+    void ShowMainPage() => cay.ActivePanel = cba;
+    void BindPage(SessionPage page, SessionInfo shown) => SessionShown(page, shown);
     void RefreshCounts() => UpdateStatus();
     void ShowPage() => UpdateTreeButtons();
     void saveIndex() => SaveWorkIndex();
@@ -681,7 +693,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return bzz[page.SessionId];
     }
 
-    void ReportCount((int, int) counts)
+    void ShowScanProgress((int, int) counts)
     {
         // A toast appears only when the total is over 20.
         if (counts.Item2 > 20)

@@ -225,7 +225,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   Dictionary<StratumDockPanel, SessionPage> pagesByPanel => sessionPages;
   UsageBar _usageMeter => firstUsage;
   StratumStatusPanel statusLabel => statusText;
+  ref Dictionary<string, int> findCounts => ref nodeCounts;
+  ref string findText => ref currentKey;
+  WordIndex scanner => titleIndex;
+  bool findOpen => caa.Text.Trim().Length > 0;
+  Dictionary<string, CiWatchEntry> ciWatch => ciWatches;
+  HashSet<string> ownedSessions => ccq;
+  HashSet<string> busySessions => ccu;
+  ClaudeRunner backgroundTool => claude;
+  ref string permissionMode => ref mode;
+  StratumDockManager dockManager => dock;
+  StratumDockPanel mainDockPanel => mainPanel;
+  SessionPage currentPage => activePage;
+  BackgroundPanel sessionList => backgroundPanel;
   // Fields only those files use.
+  int findTick;
   HashSet<string> _archived = new();
   StratumRibbonButton? _update;
   bool refreshingWorking;
