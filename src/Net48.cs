@@ -8,6 +8,21 @@ namespace Lorledor.Work;
 static class Net48
 {
     static readonly long start = Stopwatch.GetTimestamp();
+    static int? dpi;
+
+    /// <summary>
+    /// Mono's Windows Forms (built against here, see the csproj) has no per-control DPI: it scales by the
+    /// screen's, read on first use so that code without a display never asks.
+    /// </summary>
+    public static int DeviceDpi => dpi ??= (int)Graphics.FromHwnd(IntPtr.Zero).DpiX;
+
+    /// <summary>A size in 96-DPI units as pixels on this screen.</summary>
+    public static int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+
+    extension(Control control)
+    {
+        public int LogicalToDeviceUnits(int value) => Net48.LogicalToDeviceUnits(value);
+    }
 
     extension(Environment)
     {
