@@ -128,7 +128,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void UsageTitleClick(object a, EventArgs b) => SetStatus(usageTitleButton.ToolTip ?? "");
 
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
-    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Select(u => u.Panel.Label + " " + u.Panel.Text));
+    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
     // Status messages under the names the other files use.
     void Hint(string text) => SetStatus(text);
@@ -274,8 +274,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (!Directory.Exists(Transcripts.Root) || watcher != null) return;
         watcher = new FileSystemWatcher(Transcripts.Root, "*.jsonl") { IncludeSubdirectories = true, EnableRaisingEvents = true };
-        watcher.Changed += (_, _) => BeginInvoke(new Action(() => { debounceTimer.Stop(); debounceTimer.Start(); }));
-        watcher.Created += (_, _) => BeginInvoke(new Action(() => { debounceTimer.Stop(); debounceTimer.Start(); }));
+        // Events come on a pool thread; the timer is restarted on the window's own.
+        void later() { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { debounceTimer.Stop(); debounceTimer.Start(); })); }
+        watcher.Changed += (_, _) => later();
+        watcher.Created += (_, _) => later();
     }
 
     FileSystemWatcher? watcher;

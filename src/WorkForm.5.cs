@@ -129,6 +129,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     internal void RefreshTree(string? select, bool persist)
     {
         if (persist) SaveWorkIndex();
+        // With nothing named, the session selected now stays selected.
+        select ??= (cab.SelectedNode?.Tag as SessionInfo)?.Id;
         var search = caa.Text.Trim();
         var filed = new HashSet<string>();
         TreeNode add(TreeNodeCollection nodes, string text, object tag)
