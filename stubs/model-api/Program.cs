@@ -31,8 +31,6 @@ static async Task Serve(HttpListenerContext context)
         JsonNode request;
         using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
             request = JsonNode.Parse(await reader.ReadToEndAsync())!;
-        if (Environment.GetEnvironmentVariable("MODEL_API_LOG") is { Length: > 0 } log)
-            File.AppendAllText(log, request.ToJsonString() + "\n");
         var blocks = Answer.For(request);
         int input = Answer.Tokens(request["messages"]!.ToJsonString()) + Answer.Tokens(request["system"]?.ToJsonString() ?? "");
         int output = blocks.Sum(b => Answer.Tokens(b.ToJsonString()));

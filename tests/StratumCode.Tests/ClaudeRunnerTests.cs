@@ -38,7 +38,10 @@ public sealed class CliFixture : IDisposable
             free.Stop();
             string root = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "model-api"))) root = Path.GetDirectoryName(root)!;
-            server = Process.Start(new ProcessStartInfo("dotnet", $"run -c Release --project \"{Path.Combine(root, "stubs", "model-api")}\" -- {port}")
+            string project = Path.Combine(root, "stubs", "model-api");
+            // Built first and then run itself, so the process killed at the end is the server.
+            Process.Start(new ProcessStartInfo("dotnet", $"build -c Release -v q \"{project}\"") { UseShellExecute = false })!.WaitForExit();
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(project, "bin", "Release", "net10.0", "ModelApi.dll")}\" {port}")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", server!.StandardOutput.ReadLine());
             Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "stand-in");
@@ -56,6 +59,14 @@ public sealed class CliFixture : IDisposable
 
     public void Dispose()
     {
+        // The CLI's background service can outlive the sessions it ran; it goes with them.
+        try
+        {
+            using var stop = Process.Start(ClaudeRunner.CliStart(Runner.ExePath!, Home, false, ["daemon", "stop", "--any"]))!;
+            stop.StandardInput.Close();
+            stop.WaitForExit(10000);
+        }
+        catch (Exception) { }
         try { server?.Kill(); } catch (Exception) { }
         try { Directory.Delete(Home, true); } catch (Exception) { }
     }
