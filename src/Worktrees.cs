@@ -281,7 +281,7 @@ public static class Worktrees
    {
       if ( w.Main )
       {
-         return (false, "That is.this folder's own Git worktree.");
+         return (false, "That is this folder's own Git worktree.");
       }
 
       if ( w.Locked && w.LockPid > 0 && Alive ( w.LockPid ) )

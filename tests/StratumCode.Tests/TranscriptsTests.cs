@@ -48,6 +48,15 @@ public class TranscriptsTests
     }
 
     [Fact]
+    public void TitlesAppendedPastTheHeadAreFoundInTheTail()
+    {
+        var filler = Enumerable.Range(0, 1300).Select(_ => Assistant([Text(new string('z', 1000))])).ToArray();
+        var path = Transcript("-long", [User("Start the long job"), .. filler, new { type = "custom-title", customTitle = "Long job" }]);
+        Assert.True(new FileInfo(path).Length > 1024 * 1024);
+        Assert.Equal(("Long job", "Start the long job"), (Session(path).Title, Session(path).FirstPrompt));
+    }
+
+    [Fact]
     public void ReadConversationGivesTurnsWithToolResultsFolded()
     {
         var path = Transcript("-conv",

@@ -70,7 +70,7 @@ public class WorktreesTests
         Commit(tree, "work");
         var (main, w) = (Worktrees.List(repo)[0], At(repo, tree));
 
-        Assert.Equal((false, "That is.this folder's own Git worktree."), Worktrees.Remove(main, "main", false));
+        Assert.Equal((false, "That is this folder's own Git worktree."), Worktrees.Remove(main, "main", false));
         File.WriteAllText(Path.Combine(repo, "dirty.txt"), "x");
         Assert.Contains("has its own changes", Worktrees.Merge(main, w));
         File.Delete(Path.Combine(repo, "dirty.txt"));
