@@ -9,10 +9,10 @@ public class BackgroundTests
     public void ParseKeepsSessionEntriesWithTheirFields()
     {
         var list = Background.Parse("""
-            [{"shortId":"session","id":"3fa2c1","sessionId":"5d1e-uuid","cwd":"/src/app","name":"fix login","state":"working",
-              "status":"running","waitingFor":"","pid":4242,"startedAtMs":1767261600000,"extra":{"x":1}},
-             {"shortId":"other","id":"zz"},
-             {"shortId":"session","id":"9b","state":"blocked","pid":"n/a"}]
+            [{"kind":"background","id":"3fa2c1","sessionId":"5d1e-uuid","cwd":"/src/app","name":"fix login","state":"working",
+              "status":"running","waitingFor":"","pid":4242,"startedAt":1767261600000,"extra":{"x":1}},
+             {"kind":"interactive","id":"zz"},
+             {"kind":"background","id":"9b","state":"blocked","pid":"n/a"}]
             """);
 
         Assert.Equal(new[] { "3fa2c1", "9b" }, list.Select(s => s.Id));

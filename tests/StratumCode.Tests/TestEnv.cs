@@ -23,6 +23,8 @@ static class TestEnv
         Environment.SetEnvironmentVariable("GIT_COMMITTER_NAME", "Test");
         Environment.SetEnvironmentVariable("GIT_AUTHOR_EMAIL", "test@example.invalid");
         Environment.SetEnvironmentVariable("GIT_COMMITTER_EMAIL", "test@example.invalid");
+        // Fixed now, so a test that points STRATUM_WORK_DATA elsewhere for a while can't move it.
+        _ = WorkIndex.Folder;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (Exception) { } };
     }
 
