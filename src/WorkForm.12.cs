@@ -131,7 +131,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(10);
         }
     }
-    internal static string cfc(string dir, params string[] args)
+    internal static string Run(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         // ArgumentList passes each entry as one argument, so spaces need no quoting.
@@ -193,12 +193,12 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(10);
         }
     }
-    internal static async System.Threading.Tasks.Task cfl(System.Threading.Tasks.Task t)
+    internal static async System.Threading.Tasks.Task Guarded(System.Threading.Tasks.Task t)
     {
         // Every exception from t is swallowed, including cancellation.
         try { await t; } catch (Exception) { }
     }
-    internal static bool cfm(System.Windows.Forms.TreeNode n, string mark)
+    internal static bool NodeHas(System.Windows.Forms.TreeNode n, string mark)
         => n?.Text.Replace("→ ", "").StartsWith(mark + " — ") ?? false;
     internal static async System.Threading.Tasks.Task<bool> RunOnUiAsync(System.Func<bool> done, int ms = 30000)
     {
@@ -342,7 +342,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<string> cgd(BrowserPage b, string s)
+    internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage b, string s)
         => await b.RunScriptAsync(s);
     internal static async System.Threading.Tasks.Task<bool> cge(System.Func<bool> done, int ms = 8000)
     {
@@ -448,7 +448,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static async System.Threading.Tasks.Task cgp(int ms)
+    internal static async System.Threading.Tasks.Task PauseAsync(int ms)
     {
         await System.Threading.Tasks.Task.Delay(ms);
     }

@@ -99,9 +99,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // marker appears at least twice: "a X b X c" gives 3 pieces.
             await WaitForAsync(() => { var t = TerminalText(); return t.Split("(Codex time) log probe", StringSplitOptions.None).Length > 2; }, 120000);
             Check(TerminalText().Split("(Codex time) log probe", StringSplitOptions.None).Length > 2, "codex report to the user is available");
-            Check(sessions.Count(s => s.Id != "outside_echo" && s.Blocked
+            Check(backgroundSessions.Count(s => s.Id != "outside_echo" && s.Blocked
                 && s.WaitingFor.Length == 1) == 1, "the model's standing permission ask is " + string.Join(
-                "; ", sessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
+                "; ", backgroundSessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
             await WaitForAsync(() => chatPane.PressesWaiting().Split("\n").Length > 2, 60000);
             chatPane.Select(first.Id);
             await Guarded(chatPane.PressSend("Yes, delete the spoken replays file I asked you to."));
@@ -162,8 +162,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 "the file-browse popup was answered: " + pickOutput);
             await Guarded(chatPane.RemoveNowAsync(FindSession(sid) ?? first));
             await RefreshSessionsAsync();
-            await WaitForAsync(() => !sessions.Any(s => s.SessionId == sid), 10000);
-            Check(!sessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
+            await WaitForAsync(() => !backgroundSessions.Any(s => s.SessionId == sid), 10000);
+            Check(!backgroundSessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
                 "stop-all cancels every session and file-watcher");
             RefreshLayout();
             // This handles pending messages so that the layout refresh is painted before the pane

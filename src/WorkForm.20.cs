@@ -85,7 +85,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    private async Task CheckSignInAsync()
+    private async Task RefreshAccountAsync()
     {
         if (agent.ExePath == null)
             return;

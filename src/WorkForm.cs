@@ -238,6 +238,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumDockPanel mainDockPanel => mainPanel;
   SessionPage currentPage => activePage;
   BackgroundPanel sessionList => backgroundPanel;
+  StratumTree _threadTree => tree;
+  StratumTree leftTree => tree;
+  StratumTree areaTree => tree;
+  WorkIndex _workspace => bzx;
+  WorkIndex catalog => bzx;
+  WorkIndex workModel => bzx;
+  StratumStatusPanel _statusLabel => statusText;
+  StratumDockManager _dockHost => dock;
+  StratumDockPanel _chatDock => mainPanel;
+  StratumDockPanel chatDock => backgroundDock;
+  StratumDockPanel serversDock => connectorsDock;
+  StratumDockPanel artifactPanel => artifactsDock;
+  Dictionary<StratumDockPanel, SessionPage> sessionPanels => sessionPages;
+  SplitContainer _mainSplit => split;
+  Control _editorHost => dockHost;
+  StratumRibbonButton _chatsButton => layoutButton;
+  SessionPage prompt => mainPage;
+  ref string modelName => ref ccp;
   // Fields only those files use.
   int findTick;
   HashSet<string> _archived = new();
