@@ -59,4 +59,50 @@ public class ScheduleTests
         Assert.Null(WindowsTask.NextRun(schedule));
         Assert.Contains(ScheduleStore.Load(), s => s.Id == schedule.Id && s.Days.SequenceEqual([DayOfWeek.Monday, DayOfWeek.Friday]));
     }
+
+    [Fact]
+    public async Task TaskGoIsRefusedWithoutALicence()
+    {
+        var schedule = new Schedule { Name = "gated", Prompt = "say hello", Folder = TestEnv.NewDir("gated") };
+        ScheduleStore.Save([.. ScheduleStore.Load(), schedule]);
+
+        Assert.Equal(3, await ScheduledRun.RunAsync(schedule.Id));
+        var run = Assert.Single(ScheduleStore.Runs(schedule.Id));
+        Assert.False(run.Ok);
+        Assert.Equal("refused", run.Outcome);
+        Assert.Equal(2, await ScheduledRun.RunAsync("no-such-schedule"));
+    }
+
+    [Fact]
+    public async Task RunOutsideTheAllowedModesIsRefused()
+    {
+        var schedule = new Schedule { Name = "odd", Prompt = "say hello", Folder = TestEnv.NewDir("odd"), Mode = "plan" };
+        ScheduleStore.Save([.. ScheduleStore.Load(), schedule]);
+
+        Assert.Equal(3, await ScheduledRun.RunNowAsync(schedule));
+        Assert.Contains("plan", ScheduleStore.Runs(schedule.Id).Single().Note);
+    }
+}
+
+/// <summary>A scheduled run behind the licence gate: the real CLI against the stand-in model API, the run recorded and its session filed.</summary>
+[Collection("cli")]
+public class ScheduledRunTests(CliFixture cli)
+{
+    [Fact]
+    public async Task RunIsRecordedAndItsSessionFiled()
+    {
+        var thread = new WorkThread { Name = "nightly", Folder = cli.Folder };
+        var index = WorkIndex.Load();
+        index.Areas.Add(new WorkArea { Name = "Ops", Products = { new WorkProduct { Name = "Site", Threads = { thread } } } });
+        index.Save();
+        var schedule = new Schedule { Name = "nightly", Prompt = "Say good morning.", Folder = cli.Folder, ThreadPath = ScheduledRun.PathOf(index, thread) };
+        Assert.Equal("Ops / Site / nightly", schedule.ThreadPath);
+
+        Assert.Equal(0, await ScheduledRun.RunNowAsync(schedule));
+        var run = ScheduleStore.Runs(schedule.Id).Single();
+        Assert.True(run.Ok, run.Outcome + " " + run.Note);
+        Assert.NotEmpty(run.Answer);
+        Assert.True(run.Ended >= run.Started);
+        Assert.Equal("nightly", WorkIndex.Load().ThreadOf(run.SessionId)?.Name);
+    }
 }
