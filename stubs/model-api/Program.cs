@@ -125,14 +125,12 @@ static class Answer
         var tools = (request["tools"] as JsonArray ?? []).Select(t => (string?)t!["name"]).ToHashSet();
         string system = string.Join("\n", new[] { request["system"] }.Concat(messages.Where(m => (string?)m!["role"] == "system").Select(m => m!["content"]))
             .SelectMany(c => c is JsonArray blocks ? blocks.Select(b => (string?)b!["text"]) : [(string?)c]));
-        // A tool's result came back: say what it gave, unless one more step of the same work is due.
+        // A tool's result came back: say what it gave.
         if (content.FirstOrDefault(b => (string?)b!["type"] == "tool_result") is { } result)
         {
             var asked = (messages.LastOrDefault(m => (string?)m!["role"] == "assistant")?["content"] as JsonArray)?.FirstOrDefault(b => (string?)b!["type"] == "tool_use");
             string name = (string?)asked?["name"] ?? "The tool";
             string said = result["content"] is JsonArray parts ? string.Join("\n", parts.Select(p => (string?)p!["text"])) : (string?)result["content"] ?? "";
-            if (name == "TaskCreate" && Regex.Match(said, @"#?(\d+)") is { Success: true } task)
-                return [Use("TaskUpdate", new JsonObject { ["taskId"] = task.Groups[1].Value, ["status"] = "completed" })];
             string first = said.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "nothing";
             // A loaded tool schema is not an answer: the work it was loaded for follows.
             if (name != "ToolSearch")
@@ -170,8 +168,6 @@ static class Answer
         }
         if (Has("Read") && fileName.Success && Regex.IsMatch(ask, @"\b(read|show|open)\b", RegexOptions.IgnoreCase))
             return [Use("Read", new JsonObject { ["file_path"] = File(fileName.Value) })];
-        if (Has("TaskCreate") && Regex.Match(ask, @"\b(?:task|todo)\b:?\s*(.+)", RegexOptions.IgnoreCase) is { Success: true } todo)
-            return [Use("TaskCreate", new JsonObject { ["subject"] = Cap(Line(todo.Groups[1].Value), 80), ["description"] = Line(ask), ["activeForm"] = "Working on it" })];
         if (Regex.Match(ask, @"\bcount\b.*?\bfrom\s+(\d+)\s+to\s+(\d+)", RegexOptions.IgnoreCase) is { Success: true } count)
         {
             int from = int.Parse(count.Groups[1].Value), to = Math.Min(int.Parse(count.Groups[2].Value), from + 10000);
