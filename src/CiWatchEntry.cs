@@ -22,6 +22,8 @@ public sealed class CiWatchEntry
 
     /// <summary>Comment URLs already relayed.</summary>
     public List<string> Seen { get; set; } = new();
+    /// <summary>The kinds of CI event this watch reports; "*" is every kind.</summary>
+    public List<string> Subscribed { get; set; } = ["*"];
 
     public string Why { get; set; } = "";
 
