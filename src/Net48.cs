@@ -70,6 +70,17 @@ static class Net48
         public static bool SetHighDpiMode(HighDpiMode mode) => false;
     }
 
+    extension(Process)
+    {
+        /// <summary>Starts a program with each argument passed as it is, as newer .NET's overload does.</summary>
+        public static Process? Start(string fileName, IEnumerable<string> arguments)
+        {
+            var info = new ProcessStartInfo(fileName) { UseShellExecute = false };
+            foreach (var argument in arguments) info.ArgumentList.Add(argument);
+            return Process.Start(info);
+        }
+    }
+
     extension(MatchCollection matches)
     {
         public IEnumerable<T> Select<T>(Func<Match, T> selector) => matches.Cast<Match>().Select(selector);

@@ -176,7 +176,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
             // The first session saw only the plan and notes. The whole-thread view must add the
             // file written by the second session, giving three pages.
-            if (sid != null && sessionPages.TryGetValue(sid, out var info))
+            if (sid != null && sessionsByKey.TryGetValue(sid, out var info))
             {
                 await sessionPage.ShowAsync(info);
                 artifactView.WholeThread = false;
