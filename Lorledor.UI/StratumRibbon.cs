@@ -77,11 +77,10 @@ public class StratumRibbonEditor : StratumRibbonItem
 
     internal StratumRibbonEditor(string text, int width, string[]? choices, EventHandler changed) : base(text)
     {
-        Box = new ComboBox { Width = width, Visible = false };
+        Box = new ComboBox { Width = width, Visible = false, BackColor = StratumTheme.EditorBack, ForeColor = StratumTheme.Text };
         if (choices is not null) Choices = choices;
         // Only the user's pick calls the handler; values the program sets do not.
         Box.SelectionChangeCommitted += (_, _) => changed(this, EventArgs.Empty);
-        Box.Leave += (_, _) => { if (Box.DropDownStyle == ComboBoxStyle.DropDown) changed(this, EventArgs.Empty); };
     }
 
     public string[] Choices
