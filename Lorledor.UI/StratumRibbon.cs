@@ -302,6 +302,7 @@ public class StratumRibbon : Control, IStratumSkinned
         {
             var spot = spots.FirstOrDefault(s => s.Target == editor);
             editor.Box.Visible = !Minimized && spot.Target is not null;
+            tip.SetToolTip(editor.Box, editor.ToolTip ?? "");
             if (spot.Target is null) continue;
             var label = TextWidth(editor.Text) + 8;
             editor.Box.Location = new Point(spot.Bounds.X + label, spot.Bounds.Y + (spot.Bounds.Height - editor.Box.Height) / 2);
