@@ -225,7 +225,7 @@ namespace Lorledor.Work
                         var e = json.RootElement;
                         bool fail = e.TryGetProperty("is_error", out var flag) && flag.ValueKind == System.Text.Json.JsonValueKind.True;
                         string text = Transcripts.Str(e, "result");
-                        return (fail && p.ExitCode == 0, fail ? "Error: claude.ai didn't accept the message." : text.Length > 0 ? text : First(errors, result));
+                        return (!fail && p.ExitCode == 0, fail ? "Error: claude.ai didn't accept the message." : text.Length > 0 ? text : First(errors, result));
                     }
                     catch (System.Text.Json.JsonException) { }
                 }

@@ -32,6 +32,26 @@ public class RemoteTests
         Assert.Equal("https://claude.ai/code/x1", new CloudLink { Id = "x1" }.Url);
     }
 
+    // A client that prints what it is given and exits with the given code, in place of the claude.ai round trip.
+    static string Client(string said, string err, int code)
+    {
+        var exe = Path.Combine(TestEnv.NewDir("client"), "claude");
+        File.WriteAllText(exe, $"#!/bin/sh\nprintf '%s' '{said}'\nprintf '%s' '{err}' >&2\nexit {code}\n");
+        Process.Start("chmod", "+x " + exe)!.WaitForExit();
+        return exe;
+    }
+
+    [Fact]
+    public async Task SendReportsWhetherTheCloudSessionTookTheMessage()
+    {
+        var folder = TestEnv.NewDir("send");
+        Assert.Equal((true, "Sent."), await Remote.SendAsync(Client("""{"type":"result","is_error":false,"result":"Sent."}""", "", 0), folder, "id", "hi"));
+        Assert.Equal((false, "Error: claude.ai didn't accept the message."),
+            await Remote.SendAsync(Client("""{"type":"result","is_error":true,"result":"x"}""", "", 0), folder, "id", "hi"));
+        Assert.Equal((false, "not logged in"), await Remote.SendAsync(Client("", "Error: not logged in", 1), folder, "id", "hi"));
+        Assert.False((await Remote.SendAsync(Path.Combine(folder, "missing"), folder, "id", "hi")).ok);
+    }
+
     [Fact]
     public void MadeByMatchesFolderAndTimeWindow()
     {

@@ -25,7 +25,10 @@ static class TestEnv
         Environment.SetEnvironmentVariable("GIT_COMMITTER_EMAIL", "test@example.invalid");
         // Fixed now, so a test that points STRATUM_WORK_DATA elsewhere for a while can't move it.
         _ = WorkIndex.Folder;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (Exception) { } };
+        // The test host is ended without ProcessExit under Mono, so each run clears the folders of runs long over.
+        foreach (var old in Directory.GetDirectories(Path.GetTempPath(), "stratum-tests-*"))
+            if (Directory.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddHours(-2))
+                try { Directory.Delete(old, true); } catch (Exception) { }
     }
 
     public static string NewDir(string name)
