@@ -138,7 +138,7 @@ public sealed class SessionPage : UserControl
         sendButton = new StratumButton { Dock = DockStyle.Right, Width = 90 };
         picturesPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Visible = false, WrapContents = false, AutoScroll = true };
         askPanel.Controls.AddRange(new Control[] { prompt, sendButton, picturesPanel });
-        completion = new StratumCompletion(prompt.Inner, FileItems, CommandItems);
+        completion = new StratumCompletion(prompt, FileItems, CommandItems);
 
         queuePanel = new Panel { Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(8, 3, 8, 3), Visible = false };
         queueLabel = new StratumLabel { Dock = DockStyle.Fill, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
