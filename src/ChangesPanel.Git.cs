@@ -27,6 +27,7 @@ public sealed partial class ChangesPanel : UserControl
     string branch = "", upstream = "";
     int ahead, behind;
     bool hasOrigin;
+    string origin = "";
     /// <summary>The last revert's backup, while it can still be undone.</summary>
     string? undo;
 
@@ -42,9 +43,19 @@ public sealed partial class ChangesPanel : UserControl
     public string TitleText => folder == null ? "No folder" : branch + (ahead > 0 ? " ↑" + ahead : "") + (behind > 0 ? " ↓" + behind : "")
         + "\n" + (UndoRevertShown ? "Undo revert" : rows.Count == 0 ? "No changes" : rows.Count + " changed · " + RevertCaption);
     public int RowOf(string path) => rows.FindIndex(r => r.Path == path);
-    public int ListCount => rows.Count;
-    public IEnumerable<string> RowTexts => rows.Select(r => r.Status.Trim('.') + "  " + r.Path);
-    public string RevertCaption => selected >= 0 ? "Restore" : "Revert repository";
+    public int ListCount => commits != null ? commits.Count : rows.Count;
+    /// <summary>The list shows the branch's commits instead of the changed files.</summary>
+    List<(string Sha, string Subject)>? commits;
+    public string FilesCaption => rows.Count > 0 ? "Changes" : "Checks";
+    public string CommitsCaption => "Commits";
+    /// <summary>Who commits here, then where origin lives and how far the branch is from it.</summary>
+    public string GitLineText => folder == null ? "" : Worktrees.Git(folder, "config", "user.name").output.Trim() + "\n"
+        + (origin.Contains("github.com") ? "GitHub · github.com" : origin) + (upstream.Length > 0 ? $" · {upstream} ↑{ahead} ↓{behind}" : "");
+    public string PrCaption => "Create PR";
+    /// <summary>A pushed branch on GitHub other than its main line can be offered as a pull request.</summary>
+    public bool PrEnabled => origin.Contains("github.com") && upstream.Length > 0 && ahead == 0 && branch is not ("main" or "master");
+    public IEnumerable<string> RowTexts => commits?.Select(c => c.Sha[..7] + "  " + c.Subject) ?? rows.Select(r => r.Status.Trim('.') + "  " + r.Path);
+    public string RevertCaption => selected >= 0 && commits == null ? "Restore" : "Revert repository";
     public bool RevertEnabled => rows.Count > 0 && !Busy;
     public bool UndoRevertShown => undo != null;
     public string CommitCaption => "Commit " + branch;
@@ -83,14 +94,38 @@ public sealed partial class ChangesPanel : UserControl
             else if (line.StartsWith("? ")) found.Add(("??", line[2..], ""));
         }
         hasOrigin = Worktrees.Git(f, "remote").output.Split('\n').Contains("origin");
+        origin = hasOrigin ? Worktrees.Git(f, "remote", "get-url", "origin").output.Trim() : "";
         (rows, branch, upstream, ahead, behind) = (found, head, up, on, back);
         selected = keep == null ? -1 : RowOf(keep);
         Redraw();
     }
 
-    /// <summary>Selects a file and shows its diff against the last commit; -1 selects none.</summary>
+    /// <summary>Shows the branch's commits, newest first, or the changed files again.</summary>
+    public void ShowCommits(bool on)
+    {
+        commits = on && folder != null ? Worktrees.Git(folder, "log", "-200", "--pretty=%H %s").output.Split('\n')
+            .Where(l => l.Length > 41).Select(l => (l[..40], l[41..])).ToList() : null;
+        (selected, DiffText) = (-1, "");
+        Redraw();
+    }
+
+    /// <summary>A file's diff as markup: removed lines in del, added lines in ins, a line break after each.</summary>
+    public string? RowMarkup(int row) => row < 0 || row >= rows.Count || folder == null ? null
+        : string.Join("\n", DiffOf(folder, rows[row]).Split('\n').SkipWhile(l => !l.StartsWith("@@")).Skip(1).Select(l =>
+            (l.StartsWith("-") ? "<del>" + Escape(l) + "</del>" : l.StartsWith("+") ? "<ins>" + Escape(l) + "</ins>" : Escape(l)) + "<br>"));
+
+    static string Escape(string line) => line.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+
+    /// <summary>Selects a file and shows its diff against the last commit (a commit and its diff while commits show); -1 selects none.</summary>
     public void SelectRow(int row)
     {
+        if (commits != null)
+        {
+            selected = row >= 0 && row < commits.Count ? row : -1;
+            DiffText = selected < 0 || folder == null ? "" : Worktrees.Git(folder, "show", commits[selected].Sha).output;
+            Redraw();
+            return;
+        }
         selected = row >= 0 && row < rows.Count ? row : -1;
         DiffText = selected < 0 || folder == null ? "" : DiffOf(folder, rows[selected]);
         Redraw();
@@ -107,6 +142,7 @@ public sealed partial class ChangesPanel : UserControl
     public async Task RevertAsync()
     {
         if (folder == null || rows.Count == 0) return;
+        if (commits != null) ShowCommits(false);
         var chosen = selected >= 0 ? [rows[selected]] : rows.ToList();
         var ask = (selected >= 0 ? "Restore " + chosen[0].Path + " to the last commit?" : "Restore all changes to:\n")
             + (selected >= 0 ? "" : string.Join("\n", chosen.Select(r => r.Path)));

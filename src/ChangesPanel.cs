@@ -14,13 +14,15 @@ public sealed partial class ChangesPanel
     readonly StratumButton writeButton = new() { Text = "Write message", AutoSize = true };
     readonly StratumButton commitButton = new() { AutoSize = true };
     readonly StratumButton pushButton = new() { AutoSize = true };
+    readonly StratumButton commitsButton = new() { AutoSize = true, CheckOnClick = true };
+    readonly StratumButton goEditButton = new() { AutoSize = true };
     SessionPage? open;
     bool drawing;
 
     public ChangesPanel()
     {
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, WrapContents = true };
-        buttons.Controls.AddRange([revertButton, undoButton, writeButton, commitButton, pushButton]);
+        buttons.Controls.AddRange([revertButton, undoButton, goEditButton, writeButton, commitButton, pushButton, commitsButton]);
         Controls.Add(diff);
         Controls.Add(list);
         Controls.Add(title);
@@ -34,6 +36,8 @@ public sealed partial class ChangesPanel
         writeButton.Click += async (_, _) => { if (open?.Licensed("Write message") == true) await WriteMessageAsync(open.LastAsk ?? ""); };
         commitButton.Click += async (_, _) => await CommitAsync();
         pushButton.Click += async (_, _) => await PushAsync();
+        commitsButton.Click += (_, _) => ShowCommits(commitsButton.Checked);
+        goEditButton.Click += (_, _) => GoToEditNow();
         Redraw();
     }
 
@@ -42,6 +46,20 @@ public sealed partial class ChangesPanel
     {
         open = page;
         return Follow(page?.PageFolder);
+    }
+
+    /// <summary>The conversation went to the selected file's edit; Back returns.</summary>
+    bool atEdit;
+    public bool GoEditEnabled => open != null && (atEdit || selected >= 0 && commits == null);
+    public string GoEditCaption => atEdit ? "Back" : "Go to edit";
+
+    /// <summary>Finds the selected file in the open conversation, where Claude edited it; a second call clears the find.</summary>
+    public void GoToEditNow()
+    {
+        if (!GoEditEnabled) return;
+        open!.FindInConversation(atEdit ? "" : Path.GetFileName(rows[selected].Path));
+        atEdit = !atEdit;
+        Redraw();
     }
 
     /// <summary>A turn ended, so the files may have changed under it.</summary>
@@ -63,6 +81,7 @@ public sealed partial class ChangesPanel
         (revertButton.Text, revertButton.Enabled, undoButton.Visible) = (RevertCaption, RevertEnabled, UndoRevertShown);
         (writeButton.Enabled, commitButton.Text, commitButton.Enabled) = (ListCount > 0 && !Busy, CommitCaption, CommitEnabled);
         (pushButton.Text, pushButton.Enabled) = (PushCaption, PushEnabled);
+        (commitsButton.Text, goEditButton.Text, goEditButton.Enabled) = (CommitsCaption, GoEditCaption, GoEditEnabled);
         drawing = false;
     }
 }

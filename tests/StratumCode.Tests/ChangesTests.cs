@@ -69,6 +69,11 @@ public class ChangesTests
         await panel.CommitAsync();
         Assert.Equal(("Change a", 0, ""), (Worktrees.Git(repo, "log", "-1", "--pretty=%s").output.Trim(), panel.ListCount, panel.Message));
         Assert.StartsWith("main ↑1", panel.TitleText);
+        panel.ShowCommits(true);
+        panel.SelectRow(0);
+        Assert.Equal(2, panel.ListCount);
+        Assert.Contains("+changed", panel.DiffText);
+        panel.ShowCommits(false);
 
         await panel.PushAsync();
         Assert.Equal("Change a", Worktrees.Git(bare, "log", "-1", "--pretty=%s", "main").output.Trim());
