@@ -85,3 +85,25 @@ public class ChangesTests
         Assert.Equal("Create PR to main from written-while-viewing",
             ChangesPanel.Summarise("{\"base\":{\"ref\":\"main\"},\"head\":{\"ref\":\"written-while-viewing\"}}"));
 }
+
+/// <summary>Write message behind the licence gate: the real CLI drafts the commit message against the stand-in model API.</summary>
+[Collection("cli")]
+public class ChangesMessageTests(CliFixture cli)
+{
+    [Fact]
+    public async Task MessageIsWrittenFromTheDiff()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var repo = Path.Combine(cli.Folder, "message");
+        Directory.CreateDirectory(repo);
+        Worktrees.Git(repo, "init", "-q", "-b", "main");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "a\n");
+        var panel = new ChangesPanel();
+        panel.Follow(repo);
+        await panel.RefreshNowAsync();
+
+        await panel.WriteMessageAsync("add a");
+        Assert.NotEmpty(panel.Message.Trim());
+        Assert.True(panel.CommitEnabled);
+    }
+}
