@@ -36,6 +36,10 @@ public static class ScheduleStore
         var runs = Runs(id);
         runs.Insert(0, run);
         Directory.CreateDirectory(Path.GetDirectoryName(RunsPath(id))!);
-        File.WriteAllText(RunsPath(id), JsonSerializer.Serialize(runs, Options));
+        // Written beside and swapped in, since the schedule window reads it from another process every few seconds.
+        var next = RunsPath(id) + ".new";
+        File.WriteAllText(next, JsonSerializer.Serialize(runs, Options));
+        if (File.Exists(RunsPath(id))) File.Replace(next, RunsPath(id), null);
+        else File.Move(next, RunsPath(id));
     }
 }
