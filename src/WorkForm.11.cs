@@ -192,6 +192,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
     internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
+    static Choice ChoiceOf(WorkThread thread) => ǂǀǀǁ(thread);
+    ScheduleForm OpenSchedules(WorkThread thread, string folder) => CreateScheduleForm(thread, folder);
     Task Reload() => RefreshAsync();
     void Reload(string? select, bool persist) => RefreshTree(select, persist);
     Task ReloadSessionsAsync() => RefreshAsync();
@@ -220,7 +222,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void UpdateRunning() => RunningChanged();
     void FillTree(string? select, bool keep) => RefreshTree(select, false);
     (string Query, bool Words) FindQuery() => (caa.Text.Trim(), true);
-    void CancelEdit() => cab.SelectedNode?.EndEdit(true);
+    void CancelEdit() { if (cab.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
     void CloseMenus() => cab.ContextMenuStrip?.Close();
     void ShowMainPage() => cay.ActivePanel = cba;
     void BindPage(SessionPage page, SessionInfo shown) => SessionShown(page, shown);

@@ -259,7 +259,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private string RowText(SessionInfo info)
     {
         string branch = Worktrees.IsSessionWorktree(info.Cwd) ? "⑂" : "";
-        string draft = Drafts.Of("session:" + info.Id).Length == 0 ? "+" : "";
+        string draft = (Drafts.Of("session:" + info.Id) ?? "").Length == 0 ? "+" : "";
         string background = cds.TryGetValue(info.Id, out BgSession? bg) ? bg.Mark + "  " : "";
         string sched = ccr.TryGetValue(info.Id, out ScheduleRun? hit)
             ? "%" + (hit.Ok ? 10 : 11) + " " : "";

@@ -242,6 +242,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumTree leftTree => tree;
   StratumTree areaTree => tree;
   WorkIndex _workspace => bzx;
+  WorkIndex workspace => bzx;
+  WorkIndex model => bzx;
+  WorkIndex store => bzx;
   WorkIndex catalog => bzx;
   WorkIndex workModel => bzx;
   StratumStatusPanel _statusLabel => statusText;
