@@ -190,6 +190,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Task RefreshBackgroundAsync() => RefreshSessionsAsync();
     void StatusText(string text) => SetStatus(text);
     static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
+    static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
     internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
     static Choice ChoiceOf(WorkThread thread) => ǂǀǀǁ(thread);

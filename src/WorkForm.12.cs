@@ -308,7 +308,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task cfz(System.Threading.Tasks.Task t)
+    internal static async System.Threading.Tasks.Task WithTimeout(System.Threading.Tasks.Task t)
     {
         try { await t; } catch (Exception) { }
     }
