@@ -191,6 +191,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void StatusText(string text) => SetStatus(text);
     static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
+    void BuildString(string? select, bool persist) => RefreshTree(select, persist);
+    /// <summary>Points the changes panel at the page in front (its folder), as selecting a thread does.</summary>
+    void SyncRepository(bool local = false) => cbb.Follow(ActivePage);
+    bool showLocal;
+
+    /// <summary>The window as it is drawn, saved as a PNG in the folder.</summary>
+    void SaveScreenshot(string folder, string name)
+    {
+        using var shot = new Bitmap(Width, Height);
+        DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
+        shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
+    }
     internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
     static Choice ChoiceOf(WorkThread thread) => ǂǀǀǁ(thread);
