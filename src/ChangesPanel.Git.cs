@@ -21,6 +21,7 @@ public sealed partial class ChangesPanel : UserControl
 
     static readonly ClaudeRunner cli = new();
     string? folder;
+    int sequence;
     /// <summary>Each changed file: git's two-letter status, its path, and the path it was renamed from.</summary>
     List<(string Status, string Path, string From)> rows = [];
     int selected = -1;
@@ -77,9 +78,11 @@ public sealed partial class ChangesPanel : UserControl
     {
         var f = folder;
         if (f == null || !Directory.Exists(f)) { rows = []; Redraw(); return; }
+        int mine = ++sequence;
         var (code, said, _) = await Task.Run(() => Worktrees.Git(f, "status", "--porcelain=v2", "--branch", "-uall"));
+        // A refresh started later (Follow starts one) reads newer files, so this one's answer is dropped.
+        if (mine != sequence) return;
         var keep = selected >= 0 && selected < rows.Count ? rows[selected].Path : null;
-        // Read into new values and swapped in at the end, so a refresh started by Follow and one asked for meet no half list.
         var found = new List<(string, string, string)>();
         (string head, string up, int on, int back) = ("", "", 0, 0);
         foreach (var line in code == 0 ? said.Split('\n') : [])

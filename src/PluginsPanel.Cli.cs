@@ -13,6 +13,7 @@ public sealed partial class PluginsPanel : UserControl
 {
     static readonly ClaudeRunner cli = new();
     string? folder;
+    int sequence;
     string search = "";
     PluginInfo? selected;
     readonly Dictionary<string, string> details = [];
@@ -56,7 +57,10 @@ public sealed partial class PluginsPanel : UserControl
     /// <summary>Reads the installed plugins and the marketplaces' catalogue again.</summary>
     public async Task RefreshAsync()
     {
+        int mine = ++sequence;
         var (code, said) = await ClaudeAsync("plugin", "list", "--available", "--json");
+        // A refresh started later (Follow starts one) reads the newer state, so this one's answer is dropped.
+        if (mine != sequence) return;
         if (code != 0) { Note = said; Redraw(); return; }
         using var doc = JsonDocument.Parse(said);
         var catalogue = doc.RootElement.GetProperty("available").EnumerateArray().Select(p => new PluginInfo(Transcripts.Str(p, "pluginId"),
