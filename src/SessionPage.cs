@@ -248,6 +248,8 @@ public sealed class SessionPage : UserControl
     public bool Pinned { get; }
 
     public bool Running => runCts != null;
+    /// <summary>What the self-tests wait on: a turn is running.</summary>
+    public bool Busy => Running;
 
     public long ContextTokens { get; private set; }
 
