@@ -28,6 +28,12 @@ static class Net48
     {
         /// <summary>Milliseconds on a monotonic clock that does not wrap.</summary>
         public static long TickCount64 => (Stopwatch.GetTimestamp() - start) * 1000 / Stopwatch.Frequency + 1;
+
+        /// <summary>
+        /// The program's own file. Under Mono the process's file is mono itself, so a scheduled task or a second copy
+        /// started from it would start bare mono; Mono starts a managed .exe handed to Process.Start by itself.
+        /// </summary>
+        public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
     }
 
     extension(ProcessStartInfo info)
