@@ -314,6 +314,9 @@ namespace Lorledor.Work
             return SendAsync();
         }
         internal bool AttachEnabled => attachButton.Enabled;
+        /// <summary>The buttons that can be pressed now, one a line.</summary>
+        internal string PressesWaiting() => string.Join("\n", new[] { openButton, logsButton, attachButton, stopButton, removeButton, newButton, sendButton }
+            .Where(b => b.Enabled).Select(b => b.Text));
         internal bool SendEnabledFor(string text)
         {
             message.Text = text;

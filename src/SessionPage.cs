@@ -861,6 +861,8 @@ public sealed class SessionPage : UserControl
         return SendAsync();
     }
 
+    /// <summary>Whether the prompt takes attachments now (pictures dropped on it).</summary>
+    internal bool AttachEnabled => prompt.Enabled && prompt.AllowDrop;
     internal bool HasDraft => prompt.Text.Trim().Length > 0 || pictures.Count > 0;
 
     internal Task SendFromHost(string text)

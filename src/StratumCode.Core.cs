@@ -14,6 +14,8 @@ namespace Lorledor.Work {
                 return Transcripts.FriendlyFolder(Cwd);
             }
         }
+        /// <summary>The conversation's turns as text, one a line (empty while the transcript is missing).</summary>
+        public string Text => System.IO.File.Exists(Path) ? string.Join("\n", Transcripts.ReadConversation(Path).Select(t => t.Text)) : "";
     }
     public sealed record Turn(string Who, string Text, string? Detail = null, string? Id = null, string? Model = null, string? Name = null, string? Input = null);
 }

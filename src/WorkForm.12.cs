@@ -210,7 +210,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task cfo(System.Threading.Tasks.Task t)
+    internal static async System.Threading.Tasks.Task SettleAsync(System.Threading.Tasks.Task t)
     {
         try { await t; } catch (Exception) { }
     }
@@ -354,7 +354,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static string cgf(string dir, params string[] args)
+    internal static string WorktreeDerivation(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var i in args) start.ArgumentList.Add(i);

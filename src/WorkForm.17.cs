@@ -53,8 +53,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // in the refreshed tree.
             threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
                 thread.Name));
-            await WaitForAsync(() => workspace.Visible && threadTree.Nodes[0].TreeView != null
-                && !string.IsNullOrEmpty(workspace.Text), 30000);
+            await WaitForAsync(() => promptPane.Visible && threadTree.Nodes[0].TreeView != null
+                && !string.IsNullOrEmpty(promptPane.HeaderText), 30000);
             promptPane.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
                 + "about a polite squirrel demanding service at a coffee shop. "
                 + "Do not modify any files.";
@@ -188,4 +188,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         return failed;
     }
+
+    // The window's parts under the names this self-test uses for them.
+    ClaudeRunner settings => claude;
+    ref string scenario => ref mode;
+    StratumTextBox prmFind => filterBox;
+    Dictionary<string, SessionInfo> sessionFiles => sessionsByKey;
+
+    /// <summary>The conversation of the page in front, where the probe's session shows.</summary>
+    string TerminalText() => ConversationText();
+
+    /// <summary>Opens a background session's conversation in the page in front.</summary>
+    void ReplayBackgroundLog(BgSession s) => OpenBgSession(s);
+
+    /// <summary>Lays the window out again and paints it now.</summary>
+    void RefreshLayout() { PerformLayout(); Refresh(); }
 }

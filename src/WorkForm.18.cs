@@ -146,5 +146,14 @@ namespace Lorledor.Work
                 yield return (Module.ʘ(143), GlobalChoice);
             }
         }
+
+        // The window's parts under the names this self-test uses for them.
+        ref string dataHome => ref mode;
+        Dictionary<string, SessionInfo> sessionIndex => sessionsByKey;
+        SessionInfo? TranscriptOf(string id) => SessionById(id);
+        void CommitRun(string? select, bool persist) => RefreshTree(select, persist);
+
+        /// <summary>Opens a background session's conversation in the page in front.</summary>
+        void AddStreamSibling(BgSession s) => OpenBgSession(s);
     }
 }
