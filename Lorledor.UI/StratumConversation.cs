@@ -585,6 +585,28 @@ public class StratumConversation : Control, IStratumSkinned
         return (i, fold, link.Target);
     }
 
+    /// <summary>
+    /// Where a text first shows, in the view's coordinates (the middle of its first character), after scrolling
+    /// its entry into view; null when no entry holds it. With <see cref="ClickAt"/> it lets a self-test click a
+    /// link as a person would.
+    /// </summary>
+    public Point? PointOf(string text)
+    {
+        var i = entries.FindIndex(e => e.Text.Contains(text));
+        if (i < 0 || text.Length == 0) return null;
+        ShowEntry(i);
+        EnsureLayout();
+        var e = entries[i];
+        var at = e.Text.IndexOf(text, StringComparison.Ordinal);
+        var line = e.Lines!.LastOrDefault(l => !l.Detail && l.Start <= at);
+        var x = TextLeft(e.Kind) + (BriteVanText.Width(e.Text.Substring(line.Start, at - line.Start), font!)
+            + BriteVanText.Width(e.Text.Substring(line.Start, at + 1 - line.Start), font!)) / 2;
+        return new Point((int)x, (int)(e.Top - ScrollY() + line.Y + font!.Height / 2f));
+    }
+
+    /// <summary>A left click at a point in the view's coordinates, handled as the mouse's.</summary>
+    public void ClickAt(Point at) => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
+
     protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);

@@ -300,6 +300,8 @@ namespace Lorledor.Work
         internal string TitleText => header.Text;
         internal string DetailText => detail.Text;
         internal string ListText => string.Join("\n", list.Items.Cast<object>());
+        internal int RowCount => list.Items.Count;
+        internal void SelectRow(int index) => list.SelectedIndex = index;
         internal bool Busy => busy > 0;
         /// <summary>
         /// An unknown id gives -1, which clears the selection.

@@ -170,4 +170,33 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
       if (crash != null) ExceptionDispatchInfo.Capture((Exception)crash).Throw();
       return failed;
    }
+
+   /// <summary>The page the chapter checks read: the main page, where a selected session shows.</summary>
+   SessionPage chat => mainPage;
+
+   /// <summary>Lists the sessions again, so a transcript written meanwhile has its tree node.</summary>
+   Task ResetAsync() => RefreshAsync();
+
+   /// <summary>Skins the window again in the theme in force.</summary>
+   static void ApplyTheme() => StratumTheme.Apply(StratumTheme.Current);
+
+   /// <summary>
+   /// Makes each path under repo (a name with an extension is an empty file, else a folder) and commits the
+   /// whole tree, starting the repository on the first call: what is written before a seed is what a revert
+   /// brings back.
+   /// </summary>
+   static void Seed(string repo, params string[] paths) {
+      if (!Directory.Exists(Path.Combine(repo, ".git"))) {
+         Run(repo, "init", "-q");
+         Run(repo, "config", "user.name", "Lorledor");
+         Run(repo, "config", "user.email", "work@test");
+      }
+      foreach (var path in paths.Select(p => Path.Combine(repo, p))) {
+         if (!Path.HasExtension(path)) { Directory.CreateDirectory(path); continue; }
+         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+         if (!File.Exists(path)) File.WriteAllText(path, "");
+      }
+      Run(repo, "add", "-A");
+      Run(repo, "commit", "-q", "--allow-empty", "-m", "seed");
+   }
 }

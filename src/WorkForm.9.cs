@@ -442,7 +442,7 @@ public sealed partial class WorkForm : IWorkHost
         }
     }
 
-    private StratumDockPanel FilePanelOf(FilePage page) => filePanels.First(kv => kv.Value == page).Key;
+    private StratumDockPanel FindFilePanel(FilePage page) => filePanels.First(kv => kv.Value == page).Key;
 
     bool IWorkHost.Licensed(string what)
     {

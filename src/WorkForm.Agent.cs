@@ -207,4 +207,30 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			}
 		}
 	}
+
+	/// <summary>The thread the main page is opened on, and its folder: what selecting a thread shows.</summary>
+	private (WorkThread Thread, string? Folder)? ActiveFolder => mainPage.Target is WorkThread t ? (t, mainPage.PageFolder) : null;
+
+	/// <summary>Where a text shows in the main page's conversation (scrolled into view), or null.</summary>
+	private Point? FindConversationPoint(string text) => mainPage.Conversation.PointOf(text);
+
+	/// <summary>Clicks the main page's conversation at a point, as the mouse would.</summary>
+	private void ClickConversation(Point at) => mainPage.Conversation.ClickAt(at);
+
+	/// <summary>Runs a command in the terminal and waits until it is done; false when ms passed first.</summary>
+	private static async Task<bool> RunInTerminalAsync(TerminalPage term, string command, int ms)
+	{
+		term.Run(command);
+		return await WaitUntilAsync(() => !term.Running, ms);
+	}
+
+	/// <summary>A page as it is drawn, saved as a PNG in the temp folder (as the background probe's picture is).</summary>
+	private static void SaveSnapshot(string name, Control? page)
+	{
+		if (page == null)
+			return;
+		using var shot = new Bitmap(Math.Max(1, page.Width), Math.Max(1, page.Height));
+		page.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
+		shot.Save(Path.Combine(Path.GetTempPath(), Path.HasExtension(name) ? name : name + ".png"));
+	}
 }
