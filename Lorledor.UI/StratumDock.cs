@@ -456,6 +456,9 @@ public class StratumDockPanel : Control
 
     public StratumDockVisibility Visibility => shown ? StratumDockVisibility.Visible : StratumDockVisibility.Hidden;
 
+    /// <summary>Whether the panel is shown (docked or as a tab), whatever its tab group shows in front.</summary>
+    public bool IsVisible => shown;
+
     /// <summary>The tab group this panel is a tab of; null when it stands alone.</summary>
     public StratumDockPanel? ParentPanel { get; private set; }
 

@@ -30,6 +30,7 @@ internal sealed class CiPanel : UserControl
     private int sequence;
     private int detailSequence;
     private bool loading;
+    private int reads, logReads;
 
     /// <summary>Reads the pull request of the folder given; swapped out by the probes</summary>
     public Func<string, Task<(PrState? Pr, string Why)>> Read = folder => CiWatch.ReadAsync(folder);
@@ -138,7 +139,9 @@ internal sealed class CiPanel : UserControl
         // a folder the panel has since left, or overtaken by a later refresh, ends here without
         // touching the panel. The panel may also have been disposed while the read was under way.
         var sequence = ++this.sequence;
+        reads++;
         var (p, reason) = await Read(f);
+        reads--;
         if (sequence != this.sequence || IsDisposed)
         {
             return;
@@ -286,7 +289,9 @@ internal sealed class CiPanel : UserControl
                     {
                         // The log is asked for by folder and run id joined with "/", for example
                         // "C:/src/app/123".
+                        logReads++;
                         log = await LogOf(folder + "/" + check.RunId);
+                        logReads--;
                         logs[check.RunId] = log;
                     }
 
@@ -412,6 +417,12 @@ internal sealed class CiPanel : UserControl
 
     /// <summary>The pull request the panel shows, for the probes</summary>
     internal PrState? Pr => pr;
+
+    /// <summary>Whether a read of the pull request is under way, for the probes that wait for the panel to settle</summary>
+    internal bool DotBusy => reads > 0;
+
+    /// <summary>Whether a run's log is being read, for the probes that wait for the panel to settle</summary>
+    internal bool BadgeBusy => logReads > 0;
 
     /// <summary>What the panel says at the top, for the probes that only count one control in the panel</summary>
     internal string TitleText => title.Text;

@@ -49,7 +49,7 @@ namespace Lorledor.Work
             {
                 ccp = "test-settings"; //   no dialog modal in the test run
                 cab.SelectedNode = ǁǀǂ(cab.Nodes).First(n => n.Text.StartsWith(thread.Name));
-                await cfr(() => cav.Views.ContainsKey(thread.Folder), 30000);
+                await cfr(() => thread.Page != null, 30000);
                 ǃǂʘ();
                 ǃǃǃ();
                 check(!cbw.Checked && host.WorktreeName(thread, root, "test") == null, "Worktree starts off: " + cbw.ToolTip);

@@ -36,6 +36,8 @@ namespace Lorledor.Work
         public string Worktree { get; set; } = "";
         public List<CloudLink> Cloud { get; set; } = new List<CloudLink>();
         public List<string> Sessions { get; set; } = new List<string>();
+        /// <summary>The page that last showed this thread; not saved.</summary>
+        [JsonIgnore] public SessionPage? Page { get; set; }
     }
 
     /// <summary>Our areas, products, the threads, and each one's title — as names.</summary>
@@ -100,6 +102,9 @@ namespace Lorledor.Work
         }
 
         public List<WorkArea> Areas { get; set; } = new List<WorkArea>();
+
+        /// <summary>The folders of the saved index's threads.</summary>
+        public static IEnumerable<string> Folders => Load().Threads.Select(t => t.Folder);
 
         public Dictionary<string, string> SideOf { get; set; } = new Dictionary<string, string>();
         public Dictionary<string, string> Names { get; set; } = new Dictionary<string, string>();

@@ -1038,6 +1038,7 @@ public sealed class SessionPage : UserControl
         KeepPlace();
         placeId = null;
         Target = target;
+        (target as WorkThread)?.Page = this;
         SideOfId = target is SessionInfo s0 && host.Index.SideOf.TryGetValue(s0.Id, out var sid) ? sid : null;
         ForkNext = false;
         // Drafts are restored once per page, and only into an empty prompt and picture row, so

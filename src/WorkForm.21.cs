@@ -215,5 +215,26 @@ namespace Lorledor.Work
             }
             return failed;
         }
+
+        // The window's parts under the names this self-test uses for them.
+        Timer boardTimer => ciTimer;
+        WorkIndex board => bzx;
+        StratumDockPanel badgePanel => ciDock;
+        void Remember(string? select, bool persist) => ʘǃ(select, persist);
+        static string ReadData(string name) => ReadSetting(name);
+        static void WriteData(string name, string text) => WriteSetting(name, text);
+
+        /// <summary>Shows the CI panel on the page in front and has it read the pull request again.</summary>
+        void RefreshServer() => ShowCiPanel();
+
+        /// <summary>Starts the CI panel closed, so RefreshServer is what opens it.</summary>
+        void SeedClosedCi() => cbq.Hide();
+
+        /// <summary>The page in front: "home" for the main page, else its panel's name; "home" brings the main page up.</summary>
+        string selectedPage
+        {
+            get => cay.ActivePanel == cba ? "home" : cay.ActivePanel?.Name ?? "";
+            set { if (value == "home") ShowMainPage(); }
+        }
     }
 }

@@ -119,5 +119,37 @@ namespace Lorledor.Work
             agentDock.PromptBox.Text = Module.ʘ(74);
             return state.Failed;
         }
+
+        /// <summary>The project-server self-test's state: its log, count of failures, and the
+        /// waits it makes on the window.</summary>
+        sealed class ServerTestState
+        {
+            internal StringBuilder Log;
+            internal WorkForm Form;
+            internal string Folder;
+            internal int Failed;
+            internal WorkThread Thread;
+
+            /// <summary>Logs a failed check and counts it; a pass only counts as not failing.</summary>
+            internal void Check(bool ok, string message)
+            {
+                if (ok) return;
+                Failed++;
+                Log.AppendLine("FAIL " + message);
+            }
+
+            internal bool Ready() => Form.Visible;
+            internal bool IsTestThreadNode(TreeNode node) => node.Tag == Thread;
+            internal bool ThreadLoaded() => Form.agentDock.Target == Thread;
+            internal bool ServersListed() => !Form.serversPanel.Busy && Form.serversPanel.Servers.Count > 0;
+            internal bool PermitOrAnswer() => Form.agentDock.PermitShowing || AnswerReceived();
+            internal bool AnswerReceived() => !Form.agentDock.Running
+                && Form.agentDock.Conversation.Entries.Any(e => e.Kind == StratumConversationKind.Assistant);
+
+            /// <summary>Selecting a server shows its name, target and status at once; the rest
+            /// (its use in this conversation) comes once the CLI has answered.</summary>
+            internal bool AddedDetailShown() => Form.serversPanel.DetailText.Contains("Used in this conversation");
+            internal bool ClaudeAiDetailShown() => AddedDetailShown();
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using Lorledor.UI;
+using Chat = Lorledor.Work.SessionInfo;
 
 namespace Lorledor.Work;
 
@@ -208,4 +209,29 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return failed;
     }
 
+    // The window's parts under the names this self-test uses for them.
+    WorkIndex _index => bzx;
+    StratumDockPanel _ribbon => remoteDock;
+    void loadTree() => ʘǃ(null, false);
+    void UpdateUi() => UpdateButtons();
+    void UpdateTabs() => FollowPage(ActivePage);
+
+    /// <summary>A transcript begun in the given folder, minutes from now, by the given entrypoint, for the MadeBy checks.</summary>
+    static SessionInfo start_(string cwd, int minutes, string entrypoint) =>
+        new(Guid.NewGuid().ToString(), "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entrypoint);
+
+    /// <summary>Waits up to a minute for a transcript begun in the last minute and gives the newest one's id, or null.</summary>
+    static async Task<string?> latest()
+    {
+        SessionInfo? newest = null;
+        await until(() => (newest = Transcripts.Scan().Where(s => s.Started > DateTime.Now.AddMinutes(-1)).OrderByDescending(s => s.Started).FirstOrDefault()) != null, 60000);
+        return newest?.Id;
+    }
+
+    /// <summary>What the remote self-test asks of a thread's folder before it starts.</summary>
+    static class Repo
+    {
+        /// <summary>A folder is usable when it is on disk.</summary>
+        internal static bool Valid(string folder) => Directory.Exists(folder);
+    }
 }
