@@ -91,6 +91,9 @@ public class StratumTextBox : UserControl, IStratumSkinned
     /// <summary>Puts the caret in the inner box.</summary>
     public new bool Focus() => Inner.Focus();
 
+    /// <summary>Types text at the caret, as the keyboard would (so completion follows).</summary>
+    public void Insert(string text) => Inner.SelectedText = text;
+
     protected override void OnGotFocus(EventArgs e)
     {
         base.OnGotFocus(e);

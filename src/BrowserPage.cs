@@ -448,6 +448,8 @@ internal sealed class BrowserPage : UserControl
     #region File watching
     /// <summary>One-off watcher for the page's own folder, or null.</summary>
     private FileSystemWatcher? watcher;
+    /// <summary>The folder watched for changes, or null.</summary>
+    internal string? WatchedFolder => watcher?.Path;
     private System.Windows.Forms.Timer? refreshTimer;
     /// <summary>Watches the folder of the page shown in this view — a file's own folder, or the site root behind the
     /// browser-only file host — and reloads the page shortly after anything in it changes.</summary>

@@ -41,6 +41,9 @@ public sealed class ClaudeRunner
     /// </summary>
     public string? ExePath => exePath != null && File.Exists(exePath) ? exePath : exePath = Find();
 
+    /// <summary>The self-tests' name for <see cref="ExePath"/>: the Claude Code found, or null.</summary>
+    public string? SetupFound => ExePath;
+
     /// <summary>
     /// The version Find settled on, empty when there is no Claude Code at all.
     /// </summary>

@@ -38,6 +38,9 @@ namespace Lorledor.Work
         public List<string> Sessions { get; set; } = new List<string>();
         /// <summary>The page that last showed this thread; not saved.</summary>
         [JsonIgnore] public SessionPage? Page { get; set; }
+        /// <summary>The thread a tree row stands for, under the self-tests' names (rows are tagged with the thread itself).</summary>
+        [JsonIgnore] public WorkThread Thread => this;
+        [JsonIgnore] public WorkThread Dest => this;
     }
 
     /// <summary>Our areas, products, the threads, and each one's title — as names.</summary>

@@ -250,6 +250,10 @@ public sealed class SessionPage : UserControl
     public bool Running => runCts != null;
     /// <summary>What the self-tests wait on: a turn is running.</summary>
     public bool Busy => Running;
+    /// <summary>What the self-tests wait on before sending: Claude Code is there to run a turn.</summary>
+    internal bool EngineLive => Cli?.ExePath != null;
+    /// <summary>The page is on screen and showing its target (the self-tests wait for it before sending).</summary>
+    internal bool IsRendered() => Visible && IsHandleCreated && Target != null;
 
     public long ContextTokens { get; private set; }
 

@@ -5,6 +5,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Lorledor.UI;
+using WorkConversation = Lorledor.Work.SessionPage;
+using ThreadNodeTag = Lorledor.Work.WorkThread;
 
 namespace Lorledor.Work;
 
@@ -19,8 +21,8 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         int failed = 0;
         WorkThread thread;
         WorkConversation page = null;
-        StratumPromptBox box = null;
-        StratumCompletionPopup c = null;
+        StratumTextBox box = null;
+        StratumCompletion c = null;
         // Waits up to 20 seconds for the window to show. The result is not checked, so a window
         // that never appears shows up as later failures.
         await WaitUntil(() => Visible, 20000);
@@ -99,5 +101,14 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         void note(string text) => log.AppendLine("PASS  " + text);
         // A failed check only counts and logs, so later checks still run.
         bool assert(bool ok, string text) { if (!ok) failed++; log.AppendLine((ok ? "PASS  " : "FAIL  ") + text); return ok; }
+    }
+
+    /// <summary>The page the selected thread or session shows, under the compose self-test's name.</summary>
+    SessionPage conversation => activePage;
+
+    /// <summary>Replaces the saved expanded-rows setting (JSON text, empty for none) and the set the tree expands by.</summary>
+    string ExpandedKeys
+    {
+        set { WriteSetting(Module.ExpandedKey, value); cac = LoadSet(Module.ExpandedKey, out _); }
     }
 }

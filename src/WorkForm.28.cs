@@ -1,6 +1,8 @@
 using System.Text;
 using System.Text.Json;
 using Lorledor.UI;
+using IWorkTreeNode = Lorledor.Work.WorkThread;
+using WorkPage = Lorledor.Work.SessionPage;
 
 namespace Lorledor.Work
 {
@@ -37,7 +39,7 @@ namespace Lorledor.Work
             CurrentThreads = null;
             RefreshTree(null, false);
             workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
-            statusText = Sym.Text(787);
+            permissionMode = Sym.Text(787);
             // Keeps hold of the page that opened for the thread, so later steps use it even after
             // the tree selection changes.
             WorkPage page = activePage;
@@ -136,5 +138,7 @@ namespace Lorledor.Work
             return failed;
         }
 
+        /// <summary>The permit self-test clears it before rebuilding the tree; this window keeps no thread list apart from the index, so nothing reads it.</summary>
+        List<WorkThread>? CurrentThreads;
     }
 }

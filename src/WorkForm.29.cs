@@ -3,6 +3,7 @@ using System.Text;
 using System.Windows.Forms;
 using Lorledor.UI;
 using BriteVan;
+using WorkTabPage = Lorledor.Work.SessionPage;
 
 namespace Lorledor.Work;
 
@@ -168,5 +169,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ReloadAreas(null, false);
         // Zero means every check passed.
         return failed;
+    }
+
+    // The window's parts under the plan self-test's names.
+    ClaudeRunner Codex => claude;
+    WorkIndex project => bzx;
+    ref string activeIntent => ref mode;
+    List<(string Arg, StratumRibbonButton Button)> intentButtons => modeButtons;
+    void ReloadAreas(string? select, bool persist) => RefreshTree(select, persist);
+    Task ShowSessionsPanel() { ShowSessionList(); return Task.CompletedTask; }
+
+    /// <summary>The modes a plan is approved into, by the plan self-test's names: Save runs the work with edits allowed.</summary>
+    static class Intent
+    {
+        internal static string Save => ClaudeRunner.Modes[0].Id;
     }
 }

@@ -125,7 +125,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         using (var ms = new MemoryStream())
         {
             var cap = web.Capture(ms);
-            await WaitUntilAsync(() => cap.Grab, 5000);
+            await WaitUntilAsync(() => cap.IsCompleted, 5000);
             // Write the image only if the capture produced bytes.
             if (ms.Length > 0)
                 File.WriteAllBytes(Path.Combine(folder, "badge.test.width324.png"), ms.ToArray());
@@ -216,4 +216,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         statusLabel.Text = savedStatus;
         return failed;
     }
+
+    /// <summary>Whether a thread's web app opens by itself; the preview self-test turns it off and opens the app itself.</summary>
+    bool autoLaunch;
+
+    StratumDockPanel HostFormOf(BrowserPage page) => PanelOf(page);
+
+    /// <summary>The pages' shared state the preview self-test reads: "watch" is "dir:&lt;folder&gt;|" for each folder an
+    /// open page watches, empty when none does.</summary>
+    string ReadBridgeState(string key) =>
+        key == "watch" ? string.Concat(browsers.Values.Select(b => b.WatchedFolder).OfType<string>().Select(f => "dir:" + f + "|")) : "";
 }

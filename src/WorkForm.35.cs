@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using System.Windows.Forms;
 using Lorledor.UI;
 
@@ -219,6 +220,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(page.TabTitle.Contains(title), "The page took that name as its title: " + page.TabTitle);
         // This is the number of failed checks; 0 means all passed.
         return failed;
+    }
+
+    /// <summary>A call of the session tool with <paramref name="text"/> as its title argument, as the CLI sends it.</summary>
+    static JsonElement QuestionArgs(string text) => JsonSerializer.SerializeToElement(new
+    {
+        jsonrpc = "2.0", id = 1, method = "tools/call",
+        @params = new { name = "set_session_title", arguments = new { sessionId = "", title = text } },
+    });
+
+    /// <summary>The text the model reads from an answer: its result's text parts, or its error's message.</summary>
+    static string ResultText(object answer)
+    {
+        var root = JsonSerializer.SerializeToElement(answer);
+        return root.TryGetProperty("result", out var r) && r.TryGetProperty("content", out var c)
+            ? string.Concat(c.EnumerateArray().Select(t => Transcripts.Str(t, "text")))
+            : root.TryGetProperty("error", out var e) ? Transcripts.Str(e, "message") : "";
     }
 
 }

@@ -383,7 +383,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Opens an in-app browser panel for the active page's folder: when the folder has
     /// more jobs than one, a menu names each, and a local page.
     /// </summary>
-    void OpenBrowserFromMenu(Control? from)
+    void OpenSelectedApp(Control? from)
     {
         var page = ActivePage;
         var launches = LaunchConfig.Read(page.PageFolder);
