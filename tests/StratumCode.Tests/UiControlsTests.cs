@@ -4,6 +4,7 @@ using Lorledor.UI;
 namespace StratumCode.Tests;
 
 /// <summary>Tests of the library's plain controls, theme and services that the program's jobs rest on.</summary>
+[Collection("UI")]
 public class UiControlsTests
 {
     [Fact]
@@ -72,6 +73,7 @@ public class UiControlsTests
     }
 }
 
+[Collection("UI")]
 public class UiServicesTests
 {
     // A second process (Mono's C# shell, given the library) tries the same claim; its exit code says whether it got it.
