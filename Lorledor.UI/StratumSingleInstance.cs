@@ -43,7 +43,8 @@ public sealed class StratumSingleInstance : IDisposable
     {
         while (true)
         {
-            try { (await listener.AcceptTcpClientAsync()).Close(); }
+            // Closed with a reset, so no TIME_WAIT is left on the claimed port to refuse the next copy after this one ends.
+            try { using var knock = await listener.AcceptTcpClientAsync(); knock.LingerState = new LingerOption(true, 0); }
             catch (Exception e) when (e is SocketException or ObjectDisposedException or InvalidOperationException) { return; }
             if (window is { IsDisposed: false, IsHandleCreated: true } form) form.BeginInvoke(new Action(() => Forward(form)));
         }

@@ -24,7 +24,6 @@ public sealed class CliFixture : IDisposable
         Folder = Path.Combine(Home, "work");
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", Path.Combine(Home, ".claude"));
         Environment.SetEnvironmentVariable("STRATUM_WORK_DATA", Path.Combine(Home, "data"));
         // Tests run as root here, where the CLI takes bypassPermissions only inside a sandbox.
         Environment.SetEnvironmentVariable("IS_SANDBOX", "1");
@@ -49,8 +48,10 @@ public sealed class CliFixture : IDisposable
         // The work folder is trusted and the key approved, as a person does once in the CLI's own prompts;
         // background sessions run the CLI's interactive side, which asks both.
         string key = Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY") ?? "";
-        Directory.CreateDirectory(Path.Combine(Home, ".claude"));
-        File.WriteAllText(Path.Combine(Home, ".claude", ".claude.json"), JsonSerializer.Serialize(new
+        // The CLI keeps to the run's one config folder (TestEnv), so the transcripts other tests read stay where they are.
+        string config = Environment.GetEnvironmentVariable("CLAUDE_CONFIG_DIR")!;
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, ".claude.json"), JsonSerializer.Serialize(new
         {
             projects = new Dictionary<string, object> { [Folder] = new { hasTrustDialogAccepted = true } },
             customApiKeyResponses = new { approved = new[] { key.Length > 20 ? key[^20..] : key }, rejected = new string[0] },

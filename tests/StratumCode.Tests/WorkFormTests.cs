@@ -4,10 +4,30 @@ using Lorledor.Work;
 
 namespace StratumCode.Tests;
 
-/// <summary>The main window (needs Xvfb).</summary>
+/// <summary>The main window on a made-up transcript folder (needs Xvfb).</summary>
 [Collection("UI")]
 public class WorkFormTests
 {
+    [Fact]
+    public void TreeListsTheTranscriptsAndASelectedSessionShowsItsTurns()
+    {
+        var path = TestEnv.Transcript("window",
+            TestEnv.User("How deep is the badger sett?"), TestEnv.Assistant([TestEnv.Text("About three metres.")]));
+        var id = Path.GetFileNameWithoutExtension(path);
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            TreeNode? node = null;
+            Assert.True(Pump(() => (node = Nodes(tree.Nodes).FirstOrDefault(n => n.Tag?.ToString()?.Contains(id) == true
+                || (n.Tag as SessionInfo)?.Id == id)) != null), "the session's node never came into the tree");
+            tree.SelectedNode = node;
+            var page = Field<SessionPage>(form, "mainPage");
+            var conversation = page.Controls.OfType<StratumConversation>().Single();
+            Assert.True(Pump(() => conversation.Entries.Any(e => e.Text == "About three metres.")), "the selected session's turns never showed");
+            Assert.Contains(conversation.Entries, e => e.Text == "How deep is the badger sett?");
+        });
+    }
+
     [Fact]
     public void ChangesButtonOpensTheChangesPanel()
     {
@@ -41,9 +61,23 @@ public class WorkFormTests
         }
     }
 
+    static bool Pump(Func<bool> done, int ms = 20000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
     static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(o)!;
 
+    static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) =>
+        nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
+
     static IEnumerable<Control> Flatten(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Flatten));
 }
-
