@@ -117,8 +117,8 @@ internal static class Program {
     private static int LiveMain(string folder) {
         var dataRoot = Path.Combine(Path.GetTempPath(), "StratumCode-live");
         // This is set before the demo is built and the form is created, so anything that reads
-        // STRATUMCODE_DATA from here on sees the demo folder.
-        Environment.SetEnvironmentVariable("STRATUMCODE_DATA", dataRoot);
+        // STRATUM_WORK_DATA from here on sees the demo folder.
+        Environment.SetEnvironmentVariable("STRATUM_WORK_DATA", dataRoot);
         SiteDemo.Build(dataRoot);
         Application.EnableVisualStyles();
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
@@ -151,16 +151,16 @@ internal static class Program {
         // --demo, since the scan runs first.
         var mainTurns = Transcripts.Scan().Where(s => s.Size > 100000).Take(10)
             .Select(s => Transcripts.ReadConversation(s.Path, 600))
-            .First(t => t.Count(x => x.Who == "you") >= 3);
+            .First(t => t.Count(x => x.Who == "You") >= 3);
         // Start at the third-last prompt, and keep at most two work steps in a row.
-        var start = mainTurns.Select((t, i) => (t, i)).Where(x => x.t.Who == "you").Select(x => x.i).Reverse().Skip(2).First();
+        var start = mainTurns.Select((t, i) => (t, i)).Where(x => x.t.Who == "You").Select(x => x.i).Reverse().Skip(2).First();
         var shown = new List<Turn>();
         int workRun = 0;
         foreach (var t in mainTurns.Skip(start)) {
             // This counts consecutive "work" turns, and any other speaker resets it to 0. For you,
             // work, work, work, assistant, the third work is dropped, leaving four turns. At most
             // 14 turns are kept.
-            workRun = t.Who == "work" ? workRun + 1 : 0;
+            workRun = t.Who == "Tool" ? workRun + 1 : 0;
             if (workRun <= 2) shown.Add(t);
             if (shown.Count >= 14) break;
         }
@@ -170,9 +170,9 @@ internal static class Program {
         // its folder. The real session above is still read and must exist.
         if (Environment.GetCommandLineArgs().Contains("--demo")) {
             mainTurns = new List<Turn> {
-                new("you", "What did we decide about the read-only gate on CodeRadar?", null, null, null, null, null),
-                new("assistant", "It stays read-only: the gate runs only mechanical, ungated, non-writing test commands; anything else needs a launcher. A native launcher.", null, null, null, null, null),
-                new("work", "Research/Decisions.md", null, null, null, null, null)
+                new("You", "What did we decide about the read-only gate on CodeRadar?", null, null, null, null, null),
+                new(Transcripts.Assistant, "It stays read-only: the gate runs only mechanical, ungated, non-writing test commands; anything else needs a launcher. A native launcher.", null, null, null, null, null),
+                new("Tool", "Research/Decisions.md", null, null, null, null, null)
             };
         }
         // Apply is global, so each pass draws in one palette. Files are named from the theme's
@@ -192,9 +192,9 @@ internal static class Program {
             f.Controls.Add(c);
             f.Show();
             c.SetEntries(mainTurns.Select(t => (
-                t.Who == "you" ? StratumConversationKind.You
-                : t.Who == "assistant" ? StratumConversationKind.Assistant
-                : t.Who == "work" ? StratumConversationKind.Work
+                t.Who == "You" ? StratumConversationKind.You
+                : t.Who == Transcripts.Assistant ? StratumConversationKind.Assistant
+                : t.Who == "Tool" ? StratumConversationKind.Work
                 : StratumConversationKind.System, t.Text)));
             c.Add(StratumConversationKind.System, caption);
             // This lets layout and painting run before DrawToBitmap captures the control.
@@ -214,7 +214,7 @@ internal static class Program {
         StratumThemeChoice.ApplySaved();
         // These files are snapshotted before the form exists, so the restore puts back the state
         // from before the test. A null entry marks a file that was absent.
-        var files = new[] { "agent-work-index.json", "agent-work-index.json.bak", "settings.json", "theme.json", "schedule.json", "plugins.json", "remotes.json" }
+        var files = new[] { "index.json", "index.json.bak", "work-settings.json", "theme.json", "schedule.json", "seen.json", "selections.json" }
             .Select(n => Path.Combine(WorkIndex.Folder, n)).ToArray();
         var keptFolder = Path.Combine(WorkIndex.Folder, "cache", "images");
         var keptFiles = Directory.Exists(keptFolder)
@@ -266,7 +266,7 @@ internal static class Program {
         Application.EnableVisualStyles();
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         StratumThemeChoice.ApplySaved();
-        var indexFile = Path.Combine(WorkIndex.Folder, "agent-work-index.json");
+        var indexFile = WorkIndex.IndexPath;
         var saved = File.Exists(indexFile) ? File.ReadAllText(indexFile) : null;
         var log = new System.Text.StringBuilder();
         int failed = 0;
@@ -396,7 +396,7 @@ internal static class Program {
             var turns = Transcripts.ReadConversation(longest.Path, 600);
             log.AppendLine($"readconversation {longest.Size / 1048576.0:0.0} MB -> {turns.Count} turns, {sw.Elapsed.TotalSeconds:0.00}s [{longest.Title}]");
             ok(turns.Count > 0, "conversation has turns");
-            ok(turns.Any(t => t.Who == "you") && turns.Any(t => t.Who == "assistant"), "both speakers");
+            ok(turns.Any(t => t.Who == "You") && turns.Any(t => t.Who == Transcripts.Assistant), "both speakers");
             log.AppendLine("  first five of the end");
             foreach (var t in turns.TakeLast(6)) log.AppendLine($"  {t.Who}: {Transcripts.Shorten(t.Text, 120)}");
 
@@ -429,7 +429,7 @@ internal static class Program {
                     "an image is a block of the user message itself, measured and all");
 
                 var cards = Transcripts.TurnsOf(shown).ToList();
-                ok(cards.Count == 1 && cards[0].Who == "you" && cards[0].Text == StratumConversation.ImageNotice,
+                ok(cards.Count == 1 && cards[0].Who == "You" && cards[0].Text == StratumConversation.ImageNotice,
                     "a card is a legible entry by itself — the label a reader sees");
                 var bare = Transcripts.TurnsOf(System.Text.Json.JsonDocument.Parse(ClaudeRunner.UserMessage("", [(file, image)])).RootElement).ToList();
                 ok(bare.Count == 1 && bare[0].Text == StratumConversation.ImageBackNotice, "an image with no words says it brought none — so ask about the image");
