@@ -105,8 +105,8 @@ internal static class SiteDemo
         {
             var identity = Guid.NewGuid().ToString();
             // Drive, separators and dots all become dashes, e.g. C:\demo\repos\horizon-ops becomes
-            // C--demo-repos-horizon-ops.
-            var dir = Path.Combine(projects, folder.Replace("\\", "-").Replace(":", "-").Replace(".", "-"));
+            // C--demo-repos-horizon-ops (and /tmp/demo/repos/horizon-ops -tmp-demo-repos-horizon-ops).
+            var dir = Path.Combine(projects, folder.Replace("\\", "-").Replace("/", "-").Replace(":", "-").Replace(".", "-"));
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, identity + ".jsonl");
             var lines = new List<string>();
