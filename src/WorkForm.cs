@@ -273,7 +273,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   readonly StratumDockPanel explorerPanel = new("Explorer", DockSide.Left), searchPanel = new("Search", DockSide.Left),
     gitPanel = new("Git", DockSide.Left), agentsPanel = new("Agents", DockSide.Left), outputPanel = new("Output", DockSide.Bottom),
     problemsPanel = new("Problems", DockSide.Bottom), previewPanel = new("Preview", DockSide.Right), notesPanel = new("Notes", DockSide.Right);
-  StratumRibbonButton? openButton, hideButton, chatsButton;
+  StratumRibbonButton? openButton, hideButton;
+  StratumRibbonButton? chatsButton => layoutButton;
   /// <summary>The newest id seen of each model family.</summary>
   readonly Dictionary<string, string> rememberedModels = new();
   bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
