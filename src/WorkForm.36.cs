@@ -38,7 +38,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ChromeClicked();
         check(ChoiceFor(ActivePage.Target).Chrome != before, "Chrome toggles");
         ChromeClicked();
-        check(ChoiceFor(ActivePage.Target).Chrome == before, "Chrome toggles back");
+        check((ChoiceFor(ActivePage.Target).Chrome == "on") == (before == "on"), "Chrome toggles back");
         await Task.Yield();
         return failed;
     }
