@@ -38,7 +38,7 @@ internal static class Mentions
         IEnumerable<string> ranked = query.Length == 0
             ? after.Changed.OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .Concat(after.Paths.Where(p => !after.Changed.Contains(p)))
-            : after.Paths.Select(p => (p, Rank(p, query)))
+            : after.Paths.Union(after.Changed, StringComparer.OrdinalIgnoreCase).Select(p => (p, Rank(p, query)))
                 .Where(x => x.Item2 < 9)
                 .OrderBy(x => x.Item2)
                 .ThenBy(x => !after.Changed.Contains(x.p))

@@ -23,6 +23,7 @@ public class MentionsTests
     public void FileItemsPutChangedFilesFirstThenRankByName()
     {
         var repo = Project();
+        File.WriteAllText(Path.Combine(repo, "src", "new.cs"), "");
 
         var bare = Mentions.FileItems(repo, "");
         Assert.Equal("@src/ab.cs", bare[0].Insert);
@@ -33,6 +34,7 @@ public class MentionsTests
         Assert.Equal(new[] { "@src/b.cs", "@src/ab.cs" }, typed.Select(i => i.Insert));
         Assert.Equal("src", typed[0].Hint);
         Assert.Equal("class B {}\n", typed[0].Preview!());
+        Assert.Equal("@src/new.cs", Mentions.FileItems(repo, "new").Single().Insert);
         Assert.Empty(Mentions.FileItems(Path.Combine(repo, "missing"), ""));
     }
 
