@@ -117,6 +117,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         StratumRibbonGroup session = ribbon.AddGroup("Session");
         session.FoldOrder = 2;
         session.AddButton("New chat", NewChatClick, true);
+        cbw = session.AddButton("Worktree", WorktreeClicked, true);
         session.AddButton("New & grow", NewAndGrowClick, true);
         session.AddButton("Resume", ResumeClick, true);
         session.AddButton("Fork", ForkClick, true);
