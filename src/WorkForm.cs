@@ -37,7 +37,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   readonly StratumDockPanel   ciDock = new StratumDockPanel("Approvals", DockSide.Left);
   bool             cdq;
   readonly StratumRibbonButton webViewButton, diagramsButton;
-  SessionPage           sessionPage;
+  SessionPage           sessionPage => mainPage;
   readonly StratumStatusPanel statusText, statusDetail;
   readonly UsageBar           firstUsage, secondUsage, thirdUsage;
   string          devSummary = "";
