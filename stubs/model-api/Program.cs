@@ -181,6 +181,9 @@ static class Answer
                 answer[field.Groups[1].Value] = field.Groups[2].Value == "[" ? new JsonArray("Yes", "Not now") : field.Groups[1].Value == "text" ? Cap(Line(ask), 400) : "Go on?";
             return [Text(answer.ToJsonString())];
         }
+        // A system prompt that wants a commit message's summary line gets one within its length, naming the diff's files.
+        if (Regex.Match(system, @"summary line of at most (\d+) characters") is { Success: true } summary)
+            return [Text(Cap("Change " + string.Join(", ", Regex.Matches(ask, @"^diff --git a/(\S+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value).Distinct()), int.Parse(summary.Groups[1].Value) - 1))];
         return [Text("On \"" + Cap(Line(ask), 300) + "\": understood.")];
     }
 
