@@ -28,7 +28,7 @@ public sealed partial class ChangesPanel : UserControl
     string branch = "", upstream = "";
     int ahead, behind;
     bool hasOrigin;
-    string origin = "";
+    string origin = "", user = "";
     /// <summary>The last revert's backup, while it can still be undone.</summary>
     string? undo;
 
@@ -41,7 +41,7 @@ public sealed partial class ChangesPanel : UserControl
     /// <summary>What the last git step said when it failed; empty when it went well.</summary>
     public string Note { get; private set; } = "";
 
-    public string TitleText => folder == null ? "No folder" : branch + (ahead > 0 ? " ↑" + ahead : "") + (behind > 0 ? " ↓" + behind : "")
+    public string TitleText => folder == null ? "No folder" : branch + (ahead > 0 ? " ↑" + ahead : "") + (behind > 0 ? " ↓" + behind : "") + " - " + user
         + "\n" + (UndoRevertShown ? "Undo revert" : rows.Count == 0 ? "No changes" : rows.Count + " changed · " + RevertCaption);
     public int RowOf(string path) => rows.FindIndex(r => r.Path == path);
     public int ListCount => commits != null ? commits.Count : rows.Count;
@@ -50,7 +50,7 @@ public sealed partial class ChangesPanel : UserControl
     public string FilesCaption => rows.Count > 0 ? "Changes" : "Checks";
     public string CommitsCaption => "Commits";
     /// <summary>Who commits here, then where origin lives and how far the branch is from it.</summary>
-    public string GitLineText => folder == null ? "" : Worktrees.Git(folder, "config", "user.name").output.Trim() + "\n"
+    public string GitLineText => folder == null ? "" : user + "\n"
         + (origin.Contains("github.com") ? "GitHub · github.com" : origin) + (upstream.Length > 0 ? $" · {upstream} ↑{ahead} ↓{behind}" : "");
     public string PrCaption => "Create PR";
     /// <summary>A pushed branch on GitHub other than its main line can be offered as a pull request.</summary>
@@ -98,6 +98,7 @@ public sealed partial class ChangesPanel : UserControl
         }
         hasOrigin = Worktrees.Git(f, "remote").output.Split('\n').Contains("origin");
         origin = hasOrigin ? Worktrees.Git(f, "remote", "get-url", "origin").output.Trim() : "";
+        user = Worktrees.Git(f, "config", "user.name").output.Trim();
         (rows, branch, upstream, ahead, behind) = (found, head, up, on, back);
         selected = keep == null ? -1 : RowOf(keep);
         Redraw();

@@ -78,7 +78,7 @@ public class ChangesTests
 
         await panel.PushAsync();
         Assert.Equal("Change a", Worktrees.Git(bare, "log", "-1", "--pretty=%s", "main").output.Trim());
-        Assert.StartsWith("main\n", panel.TitleText);
+        Assert.StartsWith("main - ", panel.TitleText);
     }
 
     [Fact]
