@@ -89,6 +89,8 @@ namespace Microsoft.Web.WebView2.Core
         int at = -1;
         readonly Dictionary<string, string> hosts = new(StringComparer.OrdinalIgnoreCase);
         readonly List<string> scripts = [];
+        /// <summary>The last document fetched.</summary>
+        string document = "";
 
         internal CoreWebView2(Control view) => this.view = view;
 
@@ -128,11 +130,15 @@ namespace Microsoft.Web.WebView2.Core
             return Task.FromResult("script-" + scripts.Count);
         }
 
-        /// <summary>No script engine here: the page's title and address are answered, anything else is undefined ("null").</summary>
+        /// <summary>No script engine here: the page's title and address, and the text of its first element of a tag, are
+        /// answered from the fetched document; anything else is undefined ("null").</summary>
         public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult(javaScript.Trim().TrimEnd(';') switch
         {
             "document.title" => System.Text.Json.JsonSerializer.Serialize(DocumentTitle),
             "location.href" or "window.location.href" or "document.URL" => System.Text.Json.JsonSerializer.Serialize(Source),
+            var js when Regex.Match(js, @"^document\.querySelector\('(\w+)'\)\.textContent$") is { Success: true } query
+                && Regex.Match(document, $@"<{query.Groups[1].Value}\b[^>]*>(.*?)</{query.Groups[1].Value}>", RegexOptions.IgnoreCase | RegexOptions.Singleline) is { Success: true } element
+                => System.Text.Json.JsonSerializer.Serialize(WebUtility.HtmlDecode(Regex.Replace(element.Groups[1].Value, "<[^>]*>", ""))),
             _ => "null",
         });
 
@@ -178,6 +184,7 @@ namespace Microsoft.Web.WebView2.Core
                     _ when hosts.TryGetValue(uri.Host, out var folder) => File.ReadAllText(Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/')))),
                     _ => await Http.GetStringAsync(uri),
                 };
+                document = html;
                 var title = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 return (true, CoreWebView2WebErrorStatus.Unknown, title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value.Trim()) : uri.ToString());
             }
