@@ -3,7 +3,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>The Changes dock's work through git: changes listed, reverted with a backup and restored, a commit made and pushed.</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class ChangesTests
 {
     // A control made on the test's thread would install WinForms' context there, and with no message loop the awaits never come back.

@@ -73,6 +73,10 @@ public sealed class CliFixture : IDisposable
     }
 }
 
+/// <summary>
+/// The CLI's tests and every test that makes controls run here, one at a time: Mono's GDI+ crashes when two threads lay
+/// out text, CLI tests make panels too, and the window saves the one work index a scheduled run files its session in.
+/// </summary>
 [CollectionDefinition("cli")]
 public sealed class CliCollection : ICollectionFixture<CliFixture> { }
 

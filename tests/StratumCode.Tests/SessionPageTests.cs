@@ -4,7 +4,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>The session page: a session's transcript shown as its conversation (needs Xvfb).</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class SessionPageTests
 {
     [Fact]

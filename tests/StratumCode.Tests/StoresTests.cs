@@ -6,7 +6,7 @@ namespace StratumCode.Tests;
 
 /// <summary>What is kept between app sessions in the data folder: drafts (Drafts.cs), reading places (Places.cs),
 /// selections (Selections.cs) and the desktop app's archived sessions (AppSessions.cs).</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class StoresTests
 {
     [Fact]

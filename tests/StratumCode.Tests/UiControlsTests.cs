@@ -4,7 +4,7 @@ using Lorledor.UI;
 namespace StratumCode.Tests;
 
 /// <summary>Tests of the library's plain controls, theme and services that the program's jobs rest on.</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class UiControlsTests
 {
     [Fact]
@@ -73,7 +73,7 @@ public class UiControlsTests
     }
 }
 
-[Collection("UI")]
+[Collection("cli")]
 public class UiServicesTests
 {
     // A second process (Mono's C# shell, given the library) tries the same claim; its exit code says whether it got it.

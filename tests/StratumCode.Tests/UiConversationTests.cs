@@ -3,7 +3,7 @@ using Lorledor.UI;
 namespace StratumCode.Tests;
 
 /// <summary>The conversation, its chapters, the code view and completion, shown in a window as the program shows them (needs Xvfb).</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class UiConversationTests
 {
     private static readonly List<(StratumConversationKind, string)> Sixty = Enumerable.Range(0, 60)

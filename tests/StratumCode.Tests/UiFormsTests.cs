@@ -4,7 +4,7 @@ using Lorledor.UI;
 namespace StratumCode.Tests;
 
 /// <summary>The library's forms, ribbon and docking, as WorkForm joins them (run under xvfb-run).</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class UiFormsTests
 {
     /// <summary>A dock host like WorkForm's: a ContainerControl filling a form.</summary>

@@ -5,7 +5,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>The main window on a made-up transcript folder (needs Xvfb).</summary>
-[Collection("UI")]
+[Collection("cli")]
 public class WorkFormTests
 {
     [Fact]
