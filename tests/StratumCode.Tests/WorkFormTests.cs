@@ -18,8 +18,7 @@ public class WorkFormTests
         {
             var tree = Field<StratumTree>(form, "tree");
             TreeNode? node = null;
-            Assert.True(Pump(() => (node = Nodes(tree.Nodes).FirstOrDefault(n => n.Tag?.ToString()?.Contains(id) == true
-                || (n.Tag as SessionInfo)?.Id == id)) != null), "the session's node never came into the tree");
+            Assert.True(Pump(() => (node = Nodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)) != null), "the session's node never came into the tree");
             tree.SelectedNode = node;
             var page = Field<SessionPage>(form, "mainPage");
             var conversation = page.Controls.OfType<StratumConversation>().Single();
