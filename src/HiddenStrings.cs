@@ -1,14 +1,14 @@
 namespace Lorledor.Work;
 
 // Stand-ins for the program's hidden string tables. The text behind each id is not recovered here:
-// every lookup returns a placeholder built from the table's name and the id alone, never empty,
-// so the code that reads them runs.
+// the numbered accessors read one table, so each gives the placeholder built from the id alone ("ʘ" and the id),
+// never empty, and the same id reads the same whichever accessor the code calls.
 
 /// <summary>The main hidden string table.</summary>
 public static class Module
 {
     public static string ʘ(int id) => "ʘ" + id;
-    public static string Text(int id) => "Text" + id;
+    public static string Text(int id) => ʘ(id);
     public static string Ț(int id, int key) => "Ț" + id + "." + key;
     public const string CloseRunningPrefix = "Module.CloseRunningPrefix";
     public const string CloseRunningSuffix = "Module.CloseRunningSuffix";
@@ -33,105 +33,105 @@ public static class Module
 /// <summary>Hidden strings of the remote-control self-test, joined at compile time.</summary>
 public static class Concatenator
 {
-    public const string S74 = "S74";
-    public const string S111 = "S111";
-    public const string S173 = "S173";
-    public const string S397 = "S397";
-    public const string S553 = "S553";
-    public const string S633 = "S633";
-    public const string S759 = "S759";
-    public const string S787 = "S787";
-    public const string S793 = "S793";
-    public const string S1022 = "S1022";
-    public const string S1308 = "S1308";
-    public const string S1526 = "S1526";
-    public const string S1761 = "S1761";
-    public const string S1774 = "S1774";
-    public const string S2016 = "S2016";
-    public const string S2017 = "S2017";
-    public const string S2336 = "S2336";
-    public const string S2337 = "S2337";
-    public const string S2398 = "S2398";
-    public const string S2399 = "S2399";
-    public const string S2422 = "S2422";
-    public const string S2425 = "S2425";
-    public const string S2454 = "S2454";
-    public const string S3020 = "S3020";
-    public const string S3034 = "S3034";
-    public const string S3035 = "S3035";
-    public const string S3036 = "S3036";
-    public const string S3037 = "S3037";
-    public const string S3056 = "S3056";
-    public const string S3057 = "S3057";
-    public const string S3059 = "S3059";
-    public const string S3061 = "S3061";
-    public const string S3062 = "S3062";
-    public const string S3063 = "S3063";
-    public const string S3066 = "S3066";
-    public const string S3067 = "S3067";
-    public const string S3068 = "S3068";
-    public const string S3069 = "S3069";
-    public const string S3070 = "S3070";
-    public const string S3071 = "S3071";
-    public const string S3072 = "S3072";
-    public const string S3073 = "S3073";
-    public const string S3074 = "S3074";
-    public const string S3075 = "S3075";
-    public const string S3076 = "S3076";
-    public const string S3077 = "S3077";
-    public const string S3078 = "S3078";
-    public const string S3079 = "S3079";
-    public const string S3080 = "S3080";
-    public const string S3081 = "S3081";
-    public const string S3082 = "S3082";
-    public const string S3083 = "S3083";
-    public const string S3084 = "S3084";
-    public const string S3085 = "S3085";
-    public const string S3086 = "S3086";
-    public const string S3087 = "S3087";
-    public const string S3088 = "S3088";
-    public const string S3089 = "S3089";
-    public const string S3090 = "S3090";
-    public const string S3091 = "S3091";
-    public const string S3092 = "S3092";
-    public const string S3093 = "S3093";
-    public const string S3094 = "S3094";
-    public const string S3095 = "S3095";
-    public const string S3096 = "S3096";
-    public const string S3097 = "S3097";
-    public const string S3098 = "S3098";
-    public const string S3099 = "S3099";
-    public const string S3100 = "S3100";
-    public const string S3101 = "S3101";
-    public const string S3102 = "S3102";
-    public const string S3103 = "S3103";
-    public const string S3104 = "S3104";
-    public const string S3105 = "S3105";
-    public const string S3106 = "S3106";
-    public const string S3107 = "S3107";
-    public const string S3109 = "S3109";
-    public const string S3110 = "S3110";
-    public const string S3111 = "S3111";
-    public const string S3112 = "S3112";
-    public const string S3113 = "S3113";
+    public const string S74 = "ʘ74";
+    public const string S111 = "ʘ111";
+    public const string S173 = "ʘ173";
+    public const string S397 = "ʘ397";
+    public const string S553 = "ʘ553";
+    public const string S633 = "ʘ633";
+    public const string S759 = "ʘ759";
+    public const string S787 = "ʘ787";
+    public const string S793 = "ʘ793";
+    public const string S1022 = "ʘ1022";
+    public const string S1308 = "ʘ1308";
+    public const string S1526 = "ʘ1526";
+    public const string S1761 = "ʘ1761";
+    public const string S1774 = "ʘ1774";
+    public const string S2016 = "ʘ2016";
+    public const string S2017 = "ʘ2017";
+    public const string S2336 = "ʘ2336";
+    public const string S2337 = "ʘ2337";
+    public const string S2398 = "ʘ2398";
+    public const string S2399 = "ʘ2399";
+    public const string S2422 = "ʘ2422";
+    public const string S2425 = "ʘ2425";
+    public const string S2454 = "ʘ2454";
+    public const string S3020 = "ʘ3020";
+    public const string S3034 = "ʘ3034";
+    public const string S3035 = "ʘ3035";
+    public const string S3036 = "ʘ3036";
+    public const string S3037 = "ʘ3037";
+    public const string S3056 = "ʘ3056";
+    public const string S3057 = "ʘ3057";
+    public const string S3059 = "ʘ3059";
+    public const string S3061 = "ʘ3061";
+    public const string S3062 = "ʘ3062";
+    public const string S3063 = "ʘ3063";
+    public const string S3066 = "ʘ3066";
+    public const string S3067 = "ʘ3067";
+    public const string S3068 = "ʘ3068";
+    public const string S3069 = "ʘ3069";
+    public const string S3070 = "ʘ3070";
+    public const string S3071 = "ʘ3071";
+    public const string S3072 = "ʘ3072";
+    public const string S3073 = "ʘ3073";
+    public const string S3074 = "ʘ3074";
+    public const string S3075 = "ʘ3075";
+    public const string S3076 = "ʘ3076";
+    public const string S3077 = "ʘ3077";
+    public const string S3078 = "ʘ3078";
+    public const string S3079 = "ʘ3079";
+    public const string S3080 = "ʘ3080";
+    public const string S3081 = "ʘ3081";
+    public const string S3082 = "ʘ3082";
+    public const string S3083 = "ʘ3083";
+    public const string S3084 = "ʘ3084";
+    public const string S3085 = "ʘ3085";
+    public const string S3086 = "ʘ3086";
+    public const string S3087 = "ʘ3087";
+    public const string S3088 = "ʘ3088";
+    public const string S3089 = "ʘ3089";
+    public const string S3090 = "ʘ3090";
+    public const string S3091 = "ʘ3091";
+    public const string S3092 = "ʘ3092";
+    public const string S3093 = "ʘ3093";
+    public const string S3094 = "ʘ3094";
+    public const string S3095 = "ʘ3095";
+    public const string S3096 = "ʘ3096";
+    public const string S3097 = "ʘ3097";
+    public const string S3098 = "ʘ3098";
+    public const string S3099 = "ʘ3099";
+    public const string S3100 = "ʘ3100";
+    public const string S3101 = "ʘ3101";
+    public const string S3102 = "ʘ3102";
+    public const string S3103 = "ʘ3103";
+    public const string S3104 = "ʘ3104";
+    public const string S3105 = "ʘ3105";
+    public const string S3106 = "ʘ3106";
+    public const string S3107 = "ʘ3107";
+    public const string S3109 = "ʘ3109";
+    public const string S3110 = "ʘ3110";
+    public const string S3111 = "ʘ3111";
+    public const string S3112 = "ʘ3112";
+    public const string S3113 = "ʘ3113";
 }
 
 /// <summary>Hidden strings of the permission self-test.</summary>
 public static class Sym
 {
-    public static string Text(int id) => "Sym" + id;
+    public static string Text(int id) => Module.ʘ(id);
 }
 
 /// <summary>Hidden strings of the background self-test.</summary>
 public static class Strings
 {
-    public static string Get(int id) => "Strings" + id;
+    public static string Get(int id) => Module.ʘ(id);
 }
 
 /// <summary>Hidden strings of the file page and drafts.</summary>
 public static class PageText
 {
-    public static string Rule(int id) => "Rule" + id;
+    public static string Rule(int id) => Module.ʘ(id);
 }
 
 /// <summary>Hidden strings of the plan self-test.</summary>
