@@ -638,6 +638,8 @@ public class StratumDockPanel : Control
             }
             i++;
         }
+        // Mono selects the next tab when the front one is taken out but leaves its page hidden.
+        if (tabs!.SelectedTab is { Visible: false } front) front.Show();
         ShowSite(i > 0);
     });
 

@@ -249,7 +249,7 @@ public class StratumRibbon : Control, IStratumSkinned
         Changed();
     }
 
-    int TextWidth(string? text) => string.IsNullOrEmpty(text) ? 0 : TextRenderer.MeasureText(text, Font).Width;
+    int TextWidth(string? text) => string.IsNullOrEmpty(text) ? 0 : TextRenderer.MeasureText(text, Font, Size.Empty, TextFormatFlags.NoPrefix).Width;
 
     /// <summary>Works out where tabs, title items, groups and items go, folding groups until the page fits.</summary>
     void Arrange()
@@ -392,7 +392,7 @@ public class StratumRibbon : Control, IStratumSkinned
             var box = new Rectangle(r.X + (r.Width - 32) / 2, r.Y + 3, 32, 32);
             if (image is not null) DrawPicture(g, image, box, item.Enabled);
             TextRenderer.DrawText(g, item.Text, Font, new Rectangle(r.X + 2, box.Bottom + 2, r.Width - 4, r.Bottom - box.Bottom - 2), color,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
         else
         {
@@ -400,7 +400,7 @@ public class StratumRibbon : Control, IStratumSkinned
             // An editor's label stands at its left, where a button has its picture.
             var left = item is StratumRibbonEditor ? 2 : 22;
             TextRenderer.DrawText(g, item.Text, Font, new Rectangle(r.X + left, r.Y, r.Width - left, r.Height), color,
-                TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+                TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
         if (item is StratumRibbonButton { Badge: StratumBadge.Experimental })
         {
@@ -463,7 +463,7 @@ public class StratumRibbon : Control, IStratumSkinned
     {
         var menu = new ContextMenuStrip();
         foreach (var b in group.Items.OfType<StratumRibbonButton>())
-            menu.Items.Add(new ToolStripMenuItem(b.Text, b.Image, (_, _) => b.PerformClick()) { Checked = b.Checked, Enabled = b.Enabled, ToolTipText = b.ToolTip });
+            menu.Items.Add(new ToolStripMenuItem(b.Text.Replace("&", "&&"), b.Image, (_, _) => b.PerformClick()) { Checked = b.Checked, Enabled = b.Enabled, ToolTipText = b.ToolTip });
         menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         var r = spots.First(s => s.Target == group).Bounds;
         menu.Show(this, new Point(r.X, r.Bottom));

@@ -186,7 +186,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     {
                         var sessionId = page.SessionId;
                         if (sessionId != null && cds.ContainsKey(sessionId) && bzz.TryGetValue(sessionId, out var info))
-                            page.Refresh(info);
+                            page.Refresh(Named(info));
                     }
                 }
                 var grown = new List<SessionInfo>();

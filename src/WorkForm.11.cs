@@ -55,9 +55,28 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await ActivePage.SendNowAsync();
     }
 
-    void AutoCompactClick(object a, EventArgs b) => autoCompactButton.Checked = !autoCompactButton.Checked;
+    void AutoCompactClick(object a, EventArgs b)
+    {
+        ApplyAutoCompact(!autoCompactButton.Checked);
+        WriteSetting(Store.AutoCompact, autoCompactButton.Checked ? State.Yes : "");
+    }
 
-    void DeskAwakeClick(object a, EventArgs b) => StartWatchers();
+    /// <summary>While checked, the CLI's runs (which take this process's environment) are started with their auto-compaction off.</summary>
+    void ApplyAutoCompact(bool on)
+    {
+        autoCompactButton.Checked = on;
+        Environment.SetEnvironmentVariable("DISABLE_AUTO_COMPACT", on ? "1" : null);
+    }
+
+    /// <summary>Restarts the transcript watcher and reads the sessions and the background sessions again.</summary>
+    async void DeskAwakeClick(object a, EventArgs b)
+    {
+        watcher?.Dispose();
+        watcher = null;
+        StartWatchers();
+        LoadSessions();
+        await RefreshBackgroundAsync();
+    }
 
     void AltViewClick(object a, EventArgs b)
     {
@@ -90,8 +109,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void CleanUpClick(object a, EventArgs b)
     {
         foreach (var (panel, page) in cce.ToList())
-            if (page != caz && !page.Pinned && !page.Running) panel.Close();
+            if (page != caz && !page.Running && !PinnedInTree(page)) panel.Close();
     }
+
+    /// <summary>Whether the user pinned the page's thread in the tree (a page of its own for a session is not pinned by that alone).</summary>
+    bool PinnedInTree(SessionPage page) => page.SessionId is { } id && bzx.ThreadOf(id) is { } t && bzx.Owner(t) is { } owner
+        && IsPinned("thread:" + owner.area.Name + "|" + t.Name);
 
     void ChangesClick(object a, EventArgs b) => ShowChanges();
 
@@ -119,13 +142,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void StartSchedule(string kind) => OpenSchedule();
 
-    void TitleRecapClick(object a, EventArgs b)
-    {
-        RecapOn = !RecapOn;
-        WriteSetting(Module.Text(776), RecapOn ? Module.Text(74) : Module.Text(1106));
-    }
+    /// <summary>The title bar's recap item is the ribbon's Recap toggle: one setting, both checks.</summary>
+    void TitleRecapClick(object a, EventArgs b) => recapButton.PerformClick();
 
-    void UsageTitleClick(object a, EventArgs b) => SetStatus(usageTitleButton.ToolTip ?? "");
+    /// <summary>Shows the usage figures as they are now; before any have come (they come to a signed-in account), signs in.</summary>
+    async void UsageTitleClick(object a, EventArgs b)
+    {
+        UpdateUsageTitle();
+        SetStatus(usageTitleButton.ToolTip ?? "");
+        if (ccm.Value < 0 && ccn.Value < 0) await SignInAndRefreshAsync();
+    }
 
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
     void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
@@ -179,7 +205,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ǃʘǀǁ(string text) => SetStatus(text);
     void ʘǂǀǁ(string title, string text, SessionPage page, string? sessionId) => Notify(title, text, page, sessionId);
     bool ǂʘ(SessionInfo s) => Seen.Unread(s);
-    void ǃǂʘ() => ShowChoices();
+    void ǃǂʘ() => ShowMainPage();
     void ǃǃǃ() => SyncMainCopyButton();
     static string ǃǁǃ(string key) => CiSafe(key);
     void ǂǁǃ() => SaveCiWatch();
@@ -570,6 +596,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Ribbon.SelectedPageChanged += RibbonPageChanged;
         Ribbon.MinimizedChanged += RibbonMinimizedChanged;
         cef = true;
+        LoadUsage();
+        _ = RefreshAccountAsync();
     }
 
     void RibbonPageChanged(object a, EventArgs b)

@@ -126,6 +126,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         compactButton.ToolTip = "Mechanically removes stale host tool output from the current Claude session so long chats stop response-idling without context loss";
         autoCompactButton = session.AddButton("Auto-compact", AutoCompactClick, true);
         autoCompactButton.ToolTip = "Promise not to compact the in-memory chat context while Work is open; use Compact host for explicit mechanical cleanup";
+        ApplyAutoCompact(ReadSetting(Store.AutoCompact) == State.Yes);
         deskAwakeButton = session.AddButton("Desk awake", DeskAwakeClick, true);
         deskAwakeButton.ToolTip = "Restart or reconnect the desk listeners: sleep and work capture while the lid is down, and background sessions while you work elsewhere";
 
@@ -149,7 +150,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         altViewButton.Checked = altView;
         altViewButton.ToolTip = Module.Text(1899);
         // Declared before it is assigned so the lambda can refer to the button. The lambda only
-        // runs on click, after the assignment has finished. The recap, chapters, notify, awake and
+        // runs on click, after the assignment has finished. The chapters, notify, awake and
         // pages buttons use the same pattern.
         StratumRibbonButton unreadButton = null;
         unreadButton = view.AddButton(Module.Text(1900), (_, _) =>
@@ -195,11 +196,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Unlike the == checks above, this reads as on unless the stored value equals the one
         // written for off, so any other value leaves recaps on. ChaptersOn works the same way.
         RecapOn = ReadSetting(Module.Text(776)) != Module.Text(1106);
-        StratumRibbonButton recapButton = null;
         recapButton = view.AddButton(Module.Text(808), (_, _) =>
         {
             RecapOn = !RecapOn;
             recapButton.Checked = RecapOn;
+            recapItem.Checked = RecapOn;
             WriteSetting(Module.Text(776), RecapOn ? Module.Text(74) : Module.Text(1106));
         }, true);
         recapButton.Checked = RecapOn;
@@ -310,7 +311,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };
         themeItem.Click += (_, _) => StratumThemeChoice.ShowMenu();
         Ribbon.TitleBarItems.Add(themeItem);
-        var recapItem = new StratumRibbonButton(Module.Text(1963)) { ImageName = Module.Text(776), ToolTip = Module.Text(1964) };
+        recapItem = new StratumRibbonButton(Module.Text(1963)) { ImageName = Module.Text(776), ToolTip = Module.Text(1964), Checked = RecapOn };
         recapItem.Click += TitleRecapClick;
         Ribbon.TitleBarItems.Add(recapItem);
         var usageItem = new StratumRibbonButton(Module.Text(1965)) { ImageName = Module.Text(1966), ToolTip = Module.Text(1967) };

@@ -78,7 +78,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             foreach (var p in _pages.Values)
             {
                 if (p.SessionId is string id && _byId.TryGetValue(id, out var s))
-                    p.Refresh(s);
+                    p.Refresh(Named(s));
             }
             RefreshCounts();
             ShowPage();

@@ -139,7 +139,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             n.Tag = tag;
             return MarkHidden(n, KeyOf(n));
         }
-        bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!cad.Contains(Module.ʘ(1477) + s.Id) || car);
+        bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!cad.Contains(Module.ʘ(1477) + s.Id) || car) && (!unreadOnly || Seen.Unread(s));
         // Expand and collapse events are ignored while the nodes are rebuilt.
         caw = true;
         cab.BeginUpdate();

@@ -240,7 +240,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             case Keys.Control|Keys.Shift|Keys.G:ShowChanges();return true;
             case Keys.Control|Keys.Shift|Keys.A:ShowArtifacts();return true;
             case Keys.Control|Keys.Oemtilde:OpenTerminal(ActivePage,null);return true;
-            case Keys.Control|Keys.Shift|Keys.P:OpenFolder(null);return true;
+            case Keys.Control|Keys.Shift|Keys.P:OpenFolder(ActivePage.PageFolder);return true;
+            case Keys.Control|Keys.O:OpenFileClick(this,EventArgs.Empty);return true;
             case Keys.Control|Keys.Shift|Keys.N:OpenInNewWindow(null);return true;
             // F3 is handled only when FindStep reports a step; otherwise the when clause fails and
             // the key falls through to the base handler, so F3 still reaches the focused control.

@@ -16,7 +16,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   bool             dirty, saving;
   StratumRibbonButton compactButton, autoCompactButton, deskAwakeButton;
   bool             busy;
-  readonly StratumRibbonButton usageTitleButton, chapterHeightButton;
+  readonly StratumRibbonButton usageTitleButton, chapterHeightButton, recapButton, recapItem;
   bool             usageStale;
   readonly StratumDockManager dock;
   readonly SessionPage        mainPage;
@@ -300,7 +300,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       TerminalHistory = "TerminalHistory", PanelState = "PanelState", Layout = "Layout", ChatsWidth = "ChatsWidth",
       ExplorerShown = "ExplorerShown", SearchShown = "SearchShown", GitShown = "GitShown", AgentsShown = "AgentsShown",
       OutputShown = "OutputShown", ProblemsShown = "ProblemsShown", PreviewShown = "PreviewShown", NotesShown = "NotesShown",
-      Model = "WorkModel", Effort = "WorkEffort", Fast = "WorkFast", Chrome = "WorkChrome",
+      Model = "WorkModel", Effort = "WorkEffort", Fast = "WorkFast", Chrome = "WorkChrome", AutoCompact = "WorkAutoCompact",
       ChatsHidden = Module.SidebarHiddenKey, WindowPlace = Module.WindowPlaceKey;
     internal static string Models => Module.Text(1995);
   }

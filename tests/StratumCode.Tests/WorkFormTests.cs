@@ -34,13 +34,115 @@ public class WorkFormTests
         {
             var dock = Field<StratumDockPanel>(form, "changesDock");
             dock.Hide();
-            var button = form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>()
-                .Single(b => b.Text == Lorledor.Work.Module.Text(1931));
-            button.PerformClick();
+            Button(form, Lorledor.Work.Module.Text(1931)).PerformClick();
             Assert.Equal(StratumDockVisibility.Visible, dock.Visibility);
             Assert.IsType<ChangesPanel>(dock.Controls.OfType<Control>().SelectMany(Flatten).OfType<ChangesPanel>().First());
         });
     }
+
+    [Fact]
+    public void SortButtonsOrderTheTreeAndTheNextWindowKeepsTheOrder()
+    {
+        var older = Made("sort", "An aardvark at dawn", new DateTime(2026, 1, 1, 9, 0, 0));
+        var newer = Made("sort", "A zebra at dusk", new DateTime(2026, 1, 5, 9, 0, 0));
+        List<string> order(WorkForm form) => [.. Nodes(Field<StratumTree>(form, "tree").Nodes).Select(n => (n.Tag as SessionInfo)?.Id).Where(id => id == older || id == newer)];
+        try
+        {
+            Open(form =>
+            {
+                Assert.True(Pump(() => order(form).Count == 2), "the sessions never came into the tree");
+                Assert.Equal([newer, older], order(form));
+                Button(form, Lorledor.Work.Module.Text(1906)).PerformClick();
+                Assert.Equal([older, newer], order(form));
+            });
+            Open(form =>
+            {
+                Assert.True(Pump(() => order(form).Count == 2), "the sessions never came into the tree");
+                Assert.Equal([older, newer], order(form));
+                Assert.True(Button(form, Lorledor.Work.Module.Text(1906)).Checked);
+            });
+        }
+        finally
+        {
+            Open(form => Button(form, Lorledor.Work.Module.Text(1904)).PerformClick());
+        }
+    }
+
+    [Fact]
+    public void UnreadToggleListsOnlyTheUnreadSessions()
+    {
+        var read = Made("unread", "A read badger", DateTime.Now.AddMinutes(-5));
+        var unread = Made("unread", "An unread otter", DateTime.Now.AddMinutes(-4));
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            bool listed(string id) => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
+            Assert.True(Pump(() => listed(read) && listed(unread)), "the sessions never came into the tree");
+            var sessions = Field<List<SessionInfo>>(form, "sessions");
+            Seen.MarkRead(sessions.Where(s => s.Id == read));
+            Seen.MarkUnread(sessions.Where(s => s.Id == unread));
+            var toggle = Button(form, Lorledor.Work.Module.Text(1900));
+            toggle.PerformClick();
+            try
+            {
+                Assert.True(listed(unread));
+                Assert.False(listed(read));
+            }
+            finally
+            {
+                toggle.PerformClick();
+            }
+            Assert.True(listed(read));
+        });
+    }
+
+    [Fact]
+    public void CleanUpClosesTheTabsTheUserDidNotPin()
+    {
+        var kept = Made("cleanup", "A pinned heron", DateTime.Now.AddMinutes(-3));
+        var closed = Made("cleanup", "A passing crane", DateTime.Now.AddMinutes(-2));
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            var sessions = Field<List<SessionInfo>>(form, "sessions");
+            Assert.True(Pump(() => sessions.Count(s => s.Id == kept || s.Id == closed) == 2), "the sessions were never read");
+            var index = Field<WorkIndex>(form, "index");
+            var area = new WorkArea { Name = "Birds " + kept[..6], Products = { new WorkProduct { Name = "Watch", Threads = { new WorkThread { Name = "Herons", Sessions = { kept } } } } } };
+            index.Areas.Add(area);
+            try
+            {
+                form.RefreshTree(null, false);
+                tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == area.Products[0].Threads[0]);
+                Call(form, "TogglePinned");
+                Call(form, "OpenSessions", sessions.Where(s => s.Id == kept || s.Id == closed).ToList());
+                var pages = Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages");
+                Assert.Equal(2, pages.Values.Count(p => p.SessionId == kept || p.SessionId == closed));
+                Button(form, "Clean up").PerformClick();
+                Assert.Contains(pages.Values, p => p.SessionId == kept);
+                Assert.DoesNotContain(pages.Values, p => p.SessionId == closed);
+                Assert.Contains(pages.Values, p => p == Field<SessionPage>(form, "mainPage"));
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+            }
+        });
+    }
+
+    /// <summary>A transcript of one prompt, last written at the given time; its session id.</summary>
+    static string Made(string project, string prompt, DateTime written)
+    {
+        var path = TestEnv.Transcript(project, TestEnv.User(prompt), TestEnv.Assistant([TestEnv.Text("Noted.")]));
+        File.SetLastWriteTime(path, written);
+        return Path.GetFileNameWithoutExtension(path);
+    }
+
+    static StratumRibbonButton Button(WorkForm form, string text) =>
+        form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().Single(b => b.Text == text);
+
+    static void Call(object o, string name, params object[] args) =>
+        o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(o, args);
 
     static void Open(Action<WorkForm> check)
     {
