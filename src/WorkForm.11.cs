@@ -149,7 +149,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     async void UsageTitleClick(object a, EventArgs b)
     {
         UpdateUsageTitle();
-        SetStatus(usageTitleButton.ToolTip ?? "");
+        SetStatus((usageTitleButton.ToolTip ?? "").Replace("\n", "   "));
         if (ccm.Value < 0 && ccn.Value < 0) await SignInAndRefreshAsync();
     }
 
