@@ -23,6 +23,14 @@ public class StratumTree : TreeView, IStratumSkinned
         // A blank image keeps room before each label, where NodeImage's picture is drawn.
         ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(ImageSize, ImageSize), Images = { new Bitmap(ImageSize, ImageSize) } };
         Skin();
+        OnFontChanged(EventArgs.Empty);
+    }
+
+    // A row holds two lines, as a session's title over its date.
+    protected override void OnFontChanged(EventArgs e)
+    {
+        base.OnFontChanged(e);
+        ItemHeight = Font.Height * 2 + 4;
     }
 
     /// <summary>Ctrl- and Shift-click select several nodes.</summary>
@@ -106,7 +114,7 @@ public class StratumTree : TreeView, IStratumSkinned
         using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, Rectangle.Union(e.Bounds, e.Node.Bounds));
         var fore = e.Node.ForeColor.IsEmpty ? ForeColor : e.Node.ForeColor;
         TextRenderer.DrawText(e.Graphics, e.Node.Text, e.Node.NodeFont ?? Font, e.Bounds, fore, back,
-            TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
+            TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         if (NodeImage?.Invoke(e.Node) is { } image)
             e.Graphics.DrawImage(image, e.Node.Bounds.X - ImageSize - 3, e.Node.Bounds.Y + (e.Node.Bounds.Height - ImageSize) / 2, ImageSize, ImageSize);
         base.OnDrawNode(e);
