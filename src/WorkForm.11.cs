@@ -234,7 +234,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Task RefreshWorktreesAsync() => cbo.RefreshAsync();
     void UpdateRunning() => RunningChanged();
     void FillTree(string? select, bool keep) => RefreshTree(select, false);
-    (string Query, bool Words) FindQuery() => (caa.Text.Trim(), true);
+    (string Query, bool Words) FindQuery() => (ParseFilter().Search, true);
     void CancelEdit() { if (cab.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
     void CloseMenus() => cab.ContextMenuStrip?.Close();
     void ShowMainPage() => cay.ActivePanel = cba;
@@ -713,10 +713,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     internal static bool cez(string w)
     {
-        // The text from index 3 on is matched, ignoring case, against the first item of each ccw
-        // entry.
-        return w.StartsWith(Module.CommandPrefix, StringComparison.OrdinalIgnoreCase) &&
-            ccw.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
+        // The prefix ToggleFilter writes; the name after it is one MatchesFilters knows, or matches anything.
+        return w.StartsWith("only:", StringComparison.OrdinalIgnoreCase);
     }
 
     bool ShowsSession(SessionPage page)

@@ -120,7 +120,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         string[] words = caa.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         return (string.Join(' ', words.Where(w => !cez(w))),
-            words.Where(cez).Select(w => w[3..].ToLowerInvariant()).Distinct().ToList());
+            words.Where(cez).Select(w => w[5..].ToLowerInvariant()).Distinct().ToList());
     }
 
     private void ToggleFilter(string tok)

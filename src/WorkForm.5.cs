@@ -131,7 +131,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (persist) SaveWorkIndex();
         // With nothing named, the session selected now stays selected.
         select ??= (cab.SelectedNode?.Tag as SessionInfo)?.Id;
-        var search = caa.Text.Trim();
+        var (search, wanted) = ParseFilter();
+        ccy.Clear();
+        ccy.UnionWith(wanted);
         var filed = new HashSet<string>();
         TreeNode add(TreeNodeCollection nodes, string text, object tag)
         {

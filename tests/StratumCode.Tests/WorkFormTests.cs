@@ -6,7 +6,7 @@ namespace StratumCode.Tests;
 
 /// <summary>The main window on a made-up transcript folder (needs Xvfb).</summary>
 [Collection("cli")]
-public class WorkFormTests
+public partial class WorkFormTests
 {
     [Fact]
     public void TreeListsTheTranscriptsAndASelectedSessionShowsItsTurns()
