@@ -273,9 +273,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>
-    /// An empty search matches everything; matching ignores case.
+    /// An empty search matches everything, and so does a session the word search found; matching ignores case.
     /// </summary>
-    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 ||
+    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 || cah.ContainsKey(info.Id) ||
         info.Title.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FirstPrompt.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FolderName.Contains(text, StringComparison.OrdinalIgnoreCase) ||

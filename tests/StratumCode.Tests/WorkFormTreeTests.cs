@@ -34,6 +34,29 @@ public partial class WorkFormTests
         });
     }
 
+    [Fact]
+    public void AWordOnlyALaterPromptHoldsListsItsSession()
+    {
+        var id = Session("words", "Tell me of zebras", "And of quokkas too");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            bool listed() => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
+            Assert.True(Pump(listed), "the session never came into the tree");
+            var filter = Field<StratumTextBox>(form, "filterBox");
+            try
+            {
+                filter.Text = "quokkas";
+                Assert.False(listed());
+                Assert.True(Pump(listed), "the word search's session never came into the tree");
+            }
+            finally
+            {
+                filter.Text = "";
+            }
+        });
+    }
+
     /// <summary>A transcript of the given prompts, each answered; its session id.</summary>
     static string Session(string project, params string[] prompts) => Path.GetFileNameWithoutExtension(
         TestEnv.Transcript(project, [.. prompts.SelectMany(p => new[] { TestEnv.User(p), TestEnv.Assistant([TestEnv.Text("Noted.")]) })]));
