@@ -174,6 +174,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             .ToList();
         caq.Text = sessions.Count > 0 && !sessions.Any(Seen.Unread) ? Module.ʘ(2055) : Module.ʘ(1887);
         caq.Enabled = sessions.Count > 0;
+        UpdateStateButtons();
     }
 
     /// <summary>Records the undo of a tree change; the oldest entries drop past 30.</summary>

@@ -1,9 +1,10 @@
 using Lorledor.UI;
 using Lorledor.Work;
+using ThreadState = Lorledor.Work.ThreadState;
 
 namespace StratumCode.Tests;
 
-/// <summary>The main window's tree: what the filter box lists.</summary>
+/// <summary>The main window's tree: what the filter box lists, and the buttons that follow its selection.</summary>
 public partial class WorkFormTests
 {
     [Fact]
@@ -53,6 +54,36 @@ public partial class WorkFormTests
             finally
             {
                 filter.Text = "";
+            }
+        });
+    }
+
+    [Fact]
+    public void StateButtonsFollowTheSelectedThread()
+    {
+        var id = Session("states", "A waiting wren");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            Assert.True(Pump(() => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id)), "the session never came into the tree");
+            var index = Field<WorkIndex>(form, "index");
+            var thread = new WorkThread { Name = "Wrens", State = ThreadState.WaitingOnYou, Sessions = { id } };
+            var area = new WorkArea { Name = "Birds " + id[..6], Products = { new WorkProduct { Name = "Nests", Threads = { thread } } } };
+            index.Areas.Add(area);
+            try
+            {
+                form.RefreshTree(null, false);
+                var buttons = Field<List<(ThreadState State, StratumRibbonButton Button)>>(form, "stateButtons");
+                tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == area);
+                Assert.DoesNotContain(buttons, b => b.Button.Enabled);
+                tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == thread);
+                Assert.All(buttons, b => Assert.True(b.Button.Enabled));
+                Assert.Equal([ThreadState.WaitingOnYou], buttons.Where(b => b.Button.Checked).Select(b => b.State));
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
             }
         });
     }
