@@ -147,7 +147,7 @@ public class StratumRibbonGroup(StratumRibbon ribbon, string text)
     /// groups left at 0 never fold.</summary>
     public int FoldOrder { get; set; }
 
-    public IList<StratumRibbonItem> Items { get; } = new List<StratumRibbonItem>();
+    public IList<StratumRibbonItem> Items { get; } = new StratumRibbon.TitleItems(ribbon);
 
     public StratumRibbonButton AddButton(string text, EventHandler click, bool large)
     {
@@ -478,8 +478,8 @@ public class StratumRibbon : Control, IStratumSkinned
     /// <summary>Marks a laid-out group's frame, for its caption and separator.</summary>
     sealed record GroupFrame(StratumRibbonGroup Group);
 
-    /// <summary>The title items; each added one is tied to the ribbon so changes redraw it.</summary>
-    sealed class TitleItems(StratumRibbon ribbon) : Collection<StratumRibbonItem>
+    /// <summary>The title items, and a group's; each added one is tied to the ribbon so changes redraw it.</summary>
+    internal sealed class TitleItems(StratumRibbon ribbon) : Collection<StratumRibbonItem>
     {
         protected override void InsertItem(int index, StratumRibbonItem item)
         {

@@ -264,6 +264,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ThreadState st = state;
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
+        // The hide, pin and read buttons act on the tree selection, as the state buttons do.
+        can.Click += (_, _) => ToggleHidden();
+        cao.Click += (_, _) => TogglePinned();
+        caq.Click += (_, _) => ToggleRead();
+        foreach (var b in new[] { can, cao, caq }) states.Items.Add(b);
 
         StratumRibbonGroup panels = ribbon.AddGroup(Module.Text(1928));
         panels.FoldOrder = 8;
