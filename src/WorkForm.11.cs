@@ -288,7 +288,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void SaveThreads() => SaveWorkIndex();
     void Persist() => SaveWorkIndex();
 
-    void WorkFormShown(object a, EventArgs b) => FillRibbonIcons();
+    void WorkFormShown(object a, EventArgs b)
+    {
+        FillRibbonIcons();
+        _ = checkUpdates();
+    }
 
     void CiTick(object a, EventArgs b) => PollCi();
 

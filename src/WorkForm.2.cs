@@ -310,7 +310,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         profilePicker.PickOnly = true;
         applyPickButton = pickers.AddButton(Module.Text(1957), ApplyPickClick, false);
         resetPickButton = pickers.AddButton(Module.Text(1582), ResetPickClick, false);
-        ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
+        _update = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
 
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };
         themeItem.Click += (_, _) => StratumThemeChoice.ShowMenu();

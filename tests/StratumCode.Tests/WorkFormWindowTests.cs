@@ -4,7 +4,7 @@ using ThreadState = Lorledor.Work.ThreadState;
 
 namespace StratumCode.Tests;
 
-/// <summary>The main window's tree: what the filter box lists, and the buttons that follow its selection.</summary>
+/// <summary>The main window: what the tree lists and the buttons that follow its selection, the update check.</summary>
 public partial class WorkFormTests
 {
     [Fact]
@@ -86,6 +86,26 @@ public partial class WorkFormTests
                 form.RefreshTree(null, true);
             }
         });
+    }
+
+    [Fact]
+    public void AStartAsksForANewerReleaseAndOffersIt()
+    {
+        var releases = TestEnv.NewDir("releases");
+        Directory.CreateDirectory(Path.Combine(releases, Concatenator.S173));
+        File.WriteAllText(Path.Combine(releases, Concatenator.S173, "latest.json"), "{\"version\": \"99.0.0\", \"notes\": \"Faster\"}");
+        // The day's check is made already when an earlier window stamped it.
+        File.Delete(Path.Combine(WorkIndex.Folder, Concatenator.S3034));
+        Environment.SetEnvironmentVariable("STRATUM_UPDATE_SERVER", new Uri(releases).AbsoluteUri);
+        try
+        {
+            Open(form => Assert.True(Pump(() => Field<StratumUpdateInfo?>(form, "cei")?.Version.Major == 99
+                && form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).Any(b => b.Text == Concatenator.S3035)), "no update was offered"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("STRATUM_UPDATE_SERVER", null);
+        }
     }
 
     /// <summary>A transcript of the given prompts, each answered; its session id.</summary>
