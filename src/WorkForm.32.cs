@@ -73,6 +73,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             _byId = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
             Seen.Know(fresh, !Seen.Started);
             BuildTree();
+            ReopenPinned();
             // Only pages whose session still exists are refreshed. Pages for vanished sessions
             // keep their old content.
             foreach (var p in _pages.Values)

@@ -266,8 +266,8 @@ public sealed partial class WorkForm : IWorkHost
             return;
         }
 
-        // A pinned page without a session id yet is not saved.
-        SaveSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
+        // A pinned page without a session id yet is not saved, nor the saved list before it is reopened.
+        if (pinnedIds == null) SaveSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
         SaveSetting(Store.OpenFiles, OpenFilePaths());
         SaveSetting(Store.TerminalFolders, string.Join("\n", terminals.Values.Select(t => t.Folder)));
         SaveSetting(Store.PanelState, SavedPanelState());
@@ -353,13 +353,8 @@ public sealed partial class WorkForm : IWorkHost
     /// <summary>Reopens the pinned sessions, files and terminals, then puts the dock layout and its panels back.</summary>
     private void RestoreLayout()
     {
-        var ids = LoadSetting(Store.PinnedSessions).Split(',', StringSplitOptions.RemoveEmptyEntries);
-        var found = ids.Select(SessionById).OfType<SessionInfo>().ToList();
-        if (found.Count > 0)
-        {
-            OpenSessions(found);
-        }
-
+        // The sessions are read after this, asynchronously; ReopenPinned opens these once they are.
+        pinnedIds = LoadSetting(Store.PinnedSessions).Split(',', StringSplitOptions.RemoveEmptyEntries);
         RestoreFiles();
         RestoreTerminals();
         RestorePanels();
@@ -434,6 +429,19 @@ public sealed partial class WorkForm : IWorkHost
         // skipped.
         layoutReady = true;
         PersistLayout();
+    }
+
+    /// <summary>Once the sessions are read, reopens the pinned sessions RestoreLayout found saved.</summary>
+    private void ReopenPinned()
+    {
+        if (pinnedIds is not { } ids) return;
+        pinnedIds = null;
+        var found = ids.Select(SessionById).OfType<SessionInfo>().ToList();
+        if (found.Count > 0)
+        {
+            OpenSessions(found);
+        }
+
         // Pinned ids that are not found are counted, including duplicates.
         if (found.Count < ids.Length)
         {

@@ -268,6 +268,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   readonly StratumDockPanel schedulesPanel = new("Schedules", DockSide.Right), sessionsPanel = new("Sessions", DockSide.Right), inboxPanel = new("Inbox", DockSide.Right);
   List<string>? termHistory;
   bool layoutReady, splitReady;
+  string[]? pinnedIds;
   bool explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown;
   /// <summary>Panels the saved layout can name but this window does not make; hiding them is harmless.</summary>
   readonly StratumDockPanel explorerPanel = new("Explorer", DockSide.Left), searchPanel = new("Search", DockSide.Left),

@@ -1,10 +1,11 @@
+using System.Reflection;
 using Lorledor.UI;
 using Lorledor.Work;
 using ThreadState = Lorledor.Work.ThreadState;
 
 namespace StratumCode.Tests;
 
-/// <summary>The main window: what the tree lists and the buttons that follow its selection, the update check.</summary>
+/// <summary>The main window: what the tree lists and the buttons that follow its selection, the update check, tabs after a restart.</summary>
 public partial class WorkFormTests
 {
     [Fact]
@@ -106,6 +107,24 @@ public partial class WorkFormTests
         {
             Environment.SetEnvironmentVariable("STRATUM_UPDATE_SERVER", null);
         }
+    }
+
+    [Fact]
+    public void AnOpenSessionTabComesBackInTheNextWindow()
+    {
+        var id = Session("tabs", "A returning swift");
+        Open(form =>
+        {
+            var sessions = Field<List<SessionInfo>>(form, "sessions");
+            Assert.True(Pump(() => sessions.Any(s => s.Id == id)), "the session was never read");
+            typeof(WorkForm).GetMethod("OpenSessions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [sessions.Where(s => s.Id == id).ToList()]);
+        });
+        Open(form =>
+        {
+            var pages = Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages");
+            Assert.True(Pump(() => pages.Values.Any(p => p.SessionId == id)), "the session's tab never came back");
+            pages.Single(p => p.Value.SessionId == id).Key.Close();
+        });
     }
 
     /// <summary>A transcript of the given prompts, each answered; its session id.</summary>
