@@ -454,7 +454,8 @@ public class StratumDockPanel : Control
 
     public StratumDockPanelOptions Options { get; } = new();
 
-    public StratumDockVisibility Visibility => shown ? StratumDockVisibility.Visible : StratumDockVisibility.Hidden;
+    /// <summary>Visible while shown in a dock; a panel no dock holds is hidden.</summary>
+    public StratumDockVisibility Visibility => shown && Manager is not null ? StratumDockVisibility.Visible : StratumDockVisibility.Hidden;
 
     /// <summary>Whether the panel is shown (docked or as a tab), whatever its tab group shows in front.</summary>
     public bool IsVisible => shown;
