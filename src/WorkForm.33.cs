@@ -243,5 +243,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (Seen.MarkRead(new[] { shown }))
                 FillTree(null, true);
         }
+        FollowPage(mainPage);
     }
 }
