@@ -142,11 +142,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    private void ToggleRead()
+    private void ToggleRead(TreeNode? node = null)
     {
         // A thread, product or area node expands to all of its descendant sessions. Distinct drops
-        // repeats when both a parent and its child are selected.
-        var sessions = cab.SelectedNodes
+        // repeats when both a parent and its child are selected. A node the selection does not hold counts alone.
+        var sessions = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node])
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
@@ -253,9 +253,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ccj.Text = $"{bzy.Count}{Module.ʘ(2059)}{counted}{Module.ʘ(2060)}" + hidden + found;
     }
 
-    private void ToggleHidden()
+    /// <summary>Hides or shows the selected nodes; given a node the selection does not hold, that node alone.</summary>
+    private void ToggleHidden(TreeNode? node = null)
     {
-        var keys = cab.SelectedNodes.Select(KeyOf).ToList();
+        var keys = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node]).Select(KeyOf).ToList();
         if (keys.Count == 0) { Hint(Module.ʘ(2062)); return; }
         bool unhide = keys.All(cad.Contains);
         // The snapshot is taken before the change; undo restores it whole.

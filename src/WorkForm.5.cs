@@ -287,9 +287,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Persist(); Build(preferred?.Id);
     }
 
-    private void RenameSelected()
+    private void RenameSelected(object? target = null)
     {
-        switch (Selected)
+        switch (target ?? Selected)
         {
             case WorkArea a:
                 var ra = Ask("Rename area:", a.Name);
@@ -343,9 +343,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return Transcripts.Scan().FirstOrDefault(x => x.Id == id)?.Title;
     }
 
-    private void DeleteSelected()
+    private void DeleteSelected(object? target = null)
     {
-        var n = Selected;
+        var n = target ?? Selected;
         // Counts sessions across every nested level. For example, an area whose threads hold 3 and
         // 4 sessions gives 7. -1 marks any other selection, including a session, as not deletable
         // here.
@@ -358,10 +358,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         bzx.Remove(n!); Persist(); Build();
     }
 
-    /// <summary>Set the state of the selected thread (or of the selected session's thread).</summary>
-    private void FilterByState(ThreadState s)
+    /// <summary>Set the state of the given thread, else of the selected thread (or of the selected session's thread).</summary>
+    private void FilterByState(ThreadState s, WorkThread? thread = null)
     {
-        if (SelectedThread is not { } t) { Log("Select a thread (or one of its sessions) first"); return; }
+        if ((thread ?? SelectedThread) is not { } t) { Log("Select a thread (or one of its sessions) first"); return; }
         t.State = s;
         Persist(); Build();
     }

@@ -177,19 +177,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return pick.ShowDialog(this)==DialogResult.OK?pick.SelectedPath:null;
     }
 
-    private void RenameArea(WorkArea area)=>RenameSelected();
-    private void RenameProduct(WorkProduct product)=>RenameSelected();
-    private void RenameThread(WorkThread thread)=>RenameSelected();
-    private void DeleteArea(WorkArea area)=>DeleteSelected();
-    private void DeleteProduct(WorkProduct product)=>DeleteSelected();
-    private void DeleteThread(WorkThread thread)=>DeleteSelected();
-    private void SetThreadState(WorkThread thread,ThreadState state)=>FilterByState(state);
+    private void RenameArea(WorkArea area)=>RenameSelected(area);
+    private void RenameProduct(WorkProduct product)=>RenameSelected(product);
+    private void RenameThread(WorkThread thread)=>RenameSelected(thread);
+    private void DeleteArea(WorkArea area)=>DeleteSelected(area);
+    private void DeleteProduct(WorkProduct product)=>DeleteSelected(product);
+    private void DeleteThread(WorkThread thread)=>DeleteSelected(thread);
+    private void SetThreadState(WorkThread thread,ThreadState state)=>FilterByState(state,thread);
     private void ResumeSessions(List<SessionInfo> chosen)=>OpenSessions(chosen);
     private void RenameSessions(List<SessionInfo> chosen)=>RenameSession(chosen[0]);
     private void AssignFreshThread(object? tag)=>AddThread(tag as SessionInfo);
-    private void StartChat(TreeNode node)=>ToggleRead();
+    private void StartChat(TreeNode node)=>ToggleRead(node);
     private void RunLastFolderTarget(TreeNode node)=>cam[^1].Run();
-    private void ToggleRankHidden(TreeNode node)=>ToggleHidden();
+    private void ToggleRankHidden(TreeNode node)=>ToggleHidden(node);
     private static string SessionIdOf(TreeNode node)=>KeyOf(node);
     private SessionPage? PageOf(string id)=>cce.Values.FirstOrDefault(p=>p.SessionId==id);
     private List<string> SelectedKeys()=>[.. cab.SelectedNodes.Select(KeyOf)];

@@ -5,7 +5,7 @@ using ThreadState = Lorledor.Work.ThreadState;
 
 namespace StratumCode.Tests;
 
-/// <summary>The main window: what the tree lists and the buttons that follow its selection, the update check, tabs after a restart.</summary>
+/// <summary>The main window: what the tree lists, its buttons and menu, the update check, tabs after a restart.</summary>
 public partial class WorkFormTests
 {
     [Fact]
@@ -80,6 +80,35 @@ public partial class WorkFormTests
                 tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == thread);
                 Assert.All(buttons, b => Assert.True(b.Button.Enabled));
                 Assert.Equal([ThreadState.WaitingOnYou], buttons.Where(b => b.Button.Checked).Select(b => b.State));
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+            }
+        });
+    }
+
+    [Fact]
+    public void AThreadsMenuActsOnItsThreadWhereverTheSelectionMoved()
+    {
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            Assert.True(Pump(() => Field<WorkIndex?>(form, "index") != null), "the work index was never read");
+            var index = Field<WorkIndex>(form, "index");
+            var (kites, gulls) = (new WorkThread { Name = "Kites" }, new WorkThread { Name = "Gulls" });
+            var area = new WorkArea { Name = "Sky " + Guid.NewGuid().ToString("N")[..6], Products = { new WorkProduct { Name = "Birds", Threads = { kites, gulls } } } };
+            index.Areas.Add(area);
+            try
+            {
+                form.RefreshTree(null, false);
+                TreeNode node(WorkThread t) => Nodes(tree.Nodes).Single(n => n.Tag == t);
+                tree.SelectedNode = node(kites);
+                var menu = (ContextMenuStrip)typeof(WorkForm).GetMethod("TreeMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [node(kites)])!;
+                tree.SelectedNode = node(gulls);
+                menu.Items.OfType<ToolStripItem>().Single(i => i.Text == "Mark Waiting on you").PerformClick();
+                Assert.Equal((ThreadState.WaitingOnYou, ThreadState.InProgress), (kites.State, gulls.State));
             }
             finally
             {
