@@ -265,6 +265,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ThreadState st = state;
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
+        // The hide, pin and read buttons act on the tree selection, as the state buttons do.
+        can.Click += (_, _) => ToggleHidden();
+        cao.Click += (_, _) => TogglePinned();
+        caq.Click += (_, _) => ToggleRead();
+        foreach (var b in new[] { can, cao, caq }) states.Items.Add(b);
 
         StratumRibbonGroup panels = ribbon.AddGroup(Module.Text(1928));
         panels.FoldOrder = 8;
@@ -306,7 +311,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         profilePicker.PickOnly = true;
         applyPickButton = pickers.AddButton(Module.Text(1957), ApplyPickClick, false);
         resetPickButton = pickers.AddButton(Module.Text(1582), ResetPickClick, false);
-        ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
+        _update = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
 
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };
         themeItem.Click += (_, _) => StratumThemeChoice.ShowMenu();

@@ -120,7 +120,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         string[] words = caa.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         return (string.Join(' ', words.Where(w => !cez(w))),
-            words.Where(cez).Select(w => w[3..].ToLowerInvariant()).Distinct().ToList());
+            words.Where(cez).Select(w => w[5..].ToLowerInvariant()).Distinct().ToList());
     }
 
     private void ToggleFilter(string tok)
@@ -273,9 +273,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>
-    /// An empty search matches everything; matching ignores case.
+    /// An empty search matches everything, and so does a session the word search found; matching ignores case.
     /// </summary>
-    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 ||
+    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 || cah.ContainsKey(info.Id) ||
         info.Title.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FirstPrompt.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FolderName.Contains(text, StringComparison.OrdinalIgnoreCase) ||

@@ -1,0 +1,162 @@
+using System.Reflection;
+using Lorledor.UI;
+using Lorledor.Work;
+using ThreadState = Lorledor.Work.ThreadState;
+
+namespace StratumCode.Tests;
+
+/// <summary>The main window: what the tree lists, its buttons and menu, the update check, tabs after a restart.</summary>
+public partial class WorkFormTests
+{
+    [Fact]
+    public void OnlyTokensInTheFilterListTheSessionsTheirFilterKeeps()
+    {
+        var read = Session("only", "A read weasel");
+        var unread = Session("only", "An unread stoat");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            bool listed(string id) => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
+            Assert.True(Pump(() => listed(read) && listed(unread)), "the sessions never came into the tree");
+            var sessions = Field<List<SessionInfo>>(form, "sessions");
+            Seen.MarkRead(sessions.Where(s => s.Id == read));
+            Seen.MarkUnread(sessions.Where(s => s.Id == unread));
+            var filter = Field<StratumTextBox>(form, "filterBox");
+            try
+            {
+                filter.Text = "only:unanswered";
+                Assert.True(listed(unread) && !listed(read));
+                filter.Text = "only:worked";
+                Assert.True(listed(read) && !listed(unread));
+            }
+            finally
+            {
+                filter.Text = "";
+            }
+        });
+    }
+
+    [Fact]
+    public void AWordOnlyALaterPromptHoldsListsItsSession()
+    {
+        var id = Session("words", "Tell me of zebras", "And of quokkas too");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            bool listed() => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
+            Assert.True(Pump(listed), "the session never came into the tree");
+            var filter = Field<StratumTextBox>(form, "filterBox");
+            try
+            {
+                filter.Text = "quokkas";
+                Assert.False(listed());
+                Assert.True(Pump(listed), "the word search's session never came into the tree");
+            }
+            finally
+            {
+                filter.Text = "";
+            }
+        });
+    }
+
+    [Fact]
+    public void StateButtonsFollowTheSelectedThread()
+    {
+        var id = Session("states", "A waiting wren");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            Assert.True(Pump(() => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id)), "the session never came into the tree");
+            var index = Field<WorkIndex>(form, "index");
+            var thread = new WorkThread { Name = "Wrens", State = ThreadState.WaitingOnYou, Sessions = { id } };
+            var area = new WorkArea { Name = "Birds " + id[..6], Products = { new WorkProduct { Name = "Nests", Threads = { thread } } } };
+            index.Areas.Add(area);
+            try
+            {
+                form.RefreshTree(null, false);
+                var buttons = Field<List<(ThreadState State, StratumRibbonButton Button)>>(form, "stateButtons");
+                tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == area);
+                Assert.DoesNotContain(buttons, b => b.Button.Enabled);
+                tree.SelectedNode = Nodes(tree.Nodes).Single(n => n.Tag == thread);
+                Assert.All(buttons, b => Assert.True(b.Button.Enabled));
+                Assert.Equal([ThreadState.WaitingOnYou], buttons.Where(b => b.Button.Checked).Select(b => b.State));
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+            }
+        });
+    }
+
+    [Fact]
+    public void AThreadsMenuActsOnItsThreadWhereverTheSelectionMoved()
+    {
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            Assert.True(Pump(() => Field<WorkIndex?>(form, "index") != null), "the work index was never read");
+            var index = Field<WorkIndex>(form, "index");
+            var (kites, gulls) = (new WorkThread { Name = "Kites" }, new WorkThread { Name = "Gulls" });
+            var area = new WorkArea { Name = "Sky " + Guid.NewGuid().ToString("N")[..6], Products = { new WorkProduct { Name = "Birds", Threads = { kites, gulls } } } };
+            index.Areas.Add(area);
+            try
+            {
+                form.RefreshTree(null, false);
+                TreeNode node(WorkThread t) => Nodes(tree.Nodes).Single(n => n.Tag == t);
+                tree.SelectedNode = node(kites);
+                var menu = (ContextMenuStrip)typeof(WorkForm).GetMethod("TreeMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [node(kites)])!;
+                tree.SelectedNode = node(gulls);
+                menu.Items.OfType<ToolStripItem>().Single(i => i.Text == "Mark Waiting on you").PerformClick();
+                Assert.Equal((ThreadState.WaitingOnYou, ThreadState.InProgress), (kites.State, gulls.State));
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+            }
+        });
+    }
+
+    [Fact]
+    public void AStartAsksForANewerReleaseAndOffersIt()
+    {
+        var releases = TestEnv.NewDir("releases");
+        Directory.CreateDirectory(Path.Combine(releases, Concatenator.S173));
+        File.WriteAllText(Path.Combine(releases, Concatenator.S173, "latest.json"), "{\"version\": \"99.0.0\", \"notes\": \"Faster\"}");
+        // The day's check is made already when an earlier window stamped it.
+        File.Delete(Path.Combine(WorkIndex.Folder, Concatenator.S3034));
+        Environment.SetEnvironmentVariable("STRATUM_UPDATE_SERVER", new Uri(releases).AbsoluteUri);
+        try
+        {
+            Open(form => Assert.True(Pump(() => Field<StratumUpdateInfo?>(form, "cei")?.Version.Major == 99
+                && form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).Any(b => b.Text == Concatenator.S3035)), "no update was offered"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("STRATUM_UPDATE_SERVER", null);
+        }
+    }
+
+    [Fact]
+    public void AnOpenSessionTabComesBackInTheNextWindow()
+    {
+        var id = Session("tabs", "A returning swift");
+        Open(form =>
+        {
+            var sessions = Field<List<SessionInfo>>(form, "sessions");
+            Assert.True(Pump(() => sessions.Any(s => s.Id == id)), "the session was never read");
+            typeof(WorkForm).GetMethod("OpenSessions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [sessions.Where(s => s.Id == id).ToList()]);
+        });
+        Open(form =>
+        {
+            var pages = Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages");
+            Assert.True(Pump(() => pages.Values.Any(p => p.SessionId == id)), "the session's tab never came back");
+            pages.Single(p => p.Value.SessionId == id).Key.Close();
+        });
+    }
+
+    /// <summary>A transcript of the given prompts, each answered; its session id.</summary>
+    static string Session(string project, params string[] prompts) => Path.GetFileNameWithoutExtension(
+        TestEnv.Transcript(project, [.. prompts.SelectMany(p => new[] { TestEnv.User(p), TestEnv.Assistant([TestEnv.Text("Noted.")]) })]));
+}
