@@ -745,8 +745,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     internal static bool cez(string w)
     {
-        // The prefix ToggleFilter writes; the name after it is one MatchesFilters knows, or matches anything.
-        return w.StartsWith("only:", StringComparison.OrdinalIgnoreCase);
+        // The text from index 3 on is matched, ignoring case, against the first item of each ccw
+        // entry.
+        return w.StartsWith(Module.CommandPrefix, StringComparison.OrdinalIgnoreCase) &&
+            ccw.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
     }
 
     bool ShowsSession(SessionPage page)

@@ -119,8 +119,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private (string Search, List<string> Wanted) ParseFilter()
     {
         string[] words = caa.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        return (string.Join(' ', words.Where(w => !cez(w))),
-            words.Where(cez).Select(w => w[5..].ToLowerInvariant()).Distinct().ToList());
+        // A filter token is what ToggleFilter writes: "only:" and a name MatchesFilters knows.
+        static bool only(string w) => w.StartsWith("only:", StringComparison.OrdinalIgnoreCase);
+        return (string.Join(' ', words.Where(w => !only(w))),
+            words.Where(only).Select(w => w[5..].ToLowerInvariant()).Distinct().ToList());
     }
 
     private void ToggleFilter(string tok)
