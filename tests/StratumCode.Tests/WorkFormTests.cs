@@ -133,9 +133,9 @@ public partial class WorkFormTests
     /// <summary>A transcript of one prompt, last written at the given time; its session id.</summary>
     static string Made(string project, string prompt, DateTime written)
     {
-        var path = TestEnv.Transcript(project, TestEnv.User(prompt), TestEnv.Assistant([TestEnv.Text("Noted.")]));
-        File.SetLastWriteTime(path, written);
-        return Path.GetFileNameWithoutExtension(path);
+        var id = Session(project, prompt);
+        File.SetLastWriteTime(Path.Combine(Transcripts.Root, project, id + ".jsonl"), written);
+        return id;
     }
 
     static StratumRibbonButton Button(WorkForm form, string text) =>

@@ -146,7 +146,7 @@ public partial class WorkFormTests
         {
             var sessions = Field<List<SessionInfo>>(form, "sessions");
             Assert.True(Pump(() => sessions.Any(s => s.Id == id)), "the session was never read");
-            typeof(WorkForm).GetMethod("OpenSessions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [sessions.Where(s => s.Id == id).ToList()]);
+            Call(form, "OpenSessions", sessions.Where(s => s.Id == id).ToList());
         });
         Open(form =>
         {
