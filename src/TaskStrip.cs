@@ -87,7 +87,7 @@ internal sealed class TaskStrip : Control
         if (_list == null) return new();
         var tasks = _list.Tasks;
         if (tasks.Count <= MaxVisible) return tasks.ToList();
-        var next = tasks.ToList().FindIndex(t => t.Status != "done");
+        var next = tasks.ToList().FindIndex(t => t.Status != "completed");
         // Start two before the first task not done, clamped so the window always holds eight. With
         // 12 tasks and the first not done at index 5, start is 3 and indices 3 to 10 show. When
         // every task is done, FindIndex gives -1 and the window starts at 0.
@@ -148,16 +148,16 @@ internal sealed class TaskStrip : Control
         {
             var (icon, font, color) = task.Status switch
             {
-                "done" => ("\u25CF", small, StratumTheme.DisabledText),
-                "inprogress" => ("\u270E", bold, StratumTheme.Accent),
+                "completed" => ("\u25CF", small, StratumTheme.DisabledText),
+                "in_progress" => ("\u270E", bold, StratumTheme.Accent),
                 _ => ("\u25CB", Font, StratumTheme.Text),
             };
             TextRenderer.DrawText(g, icon, Font,
                 new Rectangle(pad + LogicalToDeviceUnits(4), y,
                     LogicalToDeviceUnits(20), row),
-                task.Status == "done" ? StratumTheme.Positive : color, flags);
+                task.Status == "completed" ? StratumTheme.Positive : color, flags);
             // An in-progress task shows its active form instead of the subject.
-            string label = task.Status == "inprogress"
+            string label = task.Status == "in_progress"
                 && task.ActiveForm.Length > 0 ? task.ActiveForm : task.Subject;
             TextRenderer.DrawText(g, label, font,
                 new Rectangle(pad + LogicalToDeviceUnits(26), y,

@@ -47,3 +47,21 @@ public class TaskListTests
         Assert.Equal(new[] { ("1", "a", "completed"), ("2", "b", "pending") }, list.Tasks.Select(t => (t.Id, t.Subject, t.Status)));
     }
 }
+
+/// <summary>The task strip (TaskStrip.cs) on a list the CLI's statuses describe.</summary>
+[Collection("cli")]
+public class TaskStripTests
+{
+    [Fact]
+    public void WindowStartsTwoBeforeTheFirstTaskNotCompleted()
+    {
+        var list = new TaskList();
+        var tasks = Enumerable.Range(0, 12).Select(i => $$"""{"content":"t{{i}}","status":"{{(i < 5 ? "completed" : i == 5 ? "in_progress" : "pending")}}"}""");
+        list.Take(new Turn("Tool", "TaskList", null, "l1", null, "TaskList", $$"""{"tasks":[{{string.Join(",", tasks)}}]}"""));
+        using var strip = new TaskStrip();
+        strip.Show(list);
+        var shown = (List<WorkTask>)typeof(TaskStrip).GetMethod("Visibles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(strip, [])!;
+        Assert.Equal("t3", shown[0].Subject);
+        Assert.EndsWith("Task 5 of 12 \u2014 t5", strip.HeaderText);
+    }
+}
