@@ -59,7 +59,7 @@ internal static class Choices
     // A model id → (family, major, minor); null when it does not match.
     public static (string Family, int Major, int Minor)? Parse(string id)
     {
-        var m = Regex.Match(id, @"@(\d+)·Ö│·Ö│(\d{1,3})·ś╗(ŌīØ?\??)");
+        var m = Regex.Match(id, @"^claude-([a-z]+)-(\d+)(?:-(\d{1,3})\b)?");
         if (!m.Success) return null;
         // Minor falls back to 0 when the third group took no part in the match.
         return (m.Groups[1].Value,
