@@ -287,10 +287,10 @@ internal sealed class CiPanel : UserControl
                     // RerunAsync drops the entry so the next look reads the new run.
                     if (!logs.TryGetValue(check.RunId, out var log))
                     {
-                        // The log is asked for by folder and run id joined with "/", for example
-                        // "C:/src/app/123".
+                        // The log is asked for by folder and run id joined with "|", for example
+                        // "C:/src/app|123".
                         logReads++;
-                        log = await LogOf(folder + "/" + check.RunId);
+                        log = await LogOf(folder + "|" + check.RunId);
                         logReads--;
                         logs[check.RunId] = log;
                     }
@@ -341,7 +341,7 @@ internal sealed class CiPanel : UserControl
                 // When RunId is 0 no log is read, and the prompt is built with an empty log.
                 if (!logs.TryGetValue(check.RunId, out var log) && check.RunId > 0)
                 {
-                    log = await LogOf(folder + "/" + check.RunId);
+                    log = await LogOf(folder + "|" + check.RunId);
                     logs[check.RunId] = log;
                 }
 

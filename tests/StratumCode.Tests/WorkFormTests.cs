@@ -42,6 +42,22 @@ public class WorkFormTests
         });
     }
 
+    [Fact]
+    public void CiPanelAsksTheWindowForAFailingCheckLogByFolderAndRunId()
+    {
+        var folder = TestEnv.NewDir("ci");
+        Open(form =>
+        {
+            (string, long)? asked = null;
+            form.CiLog = (f, id) => { asked = (f, id); return Task.FromResult("Build failed."); };
+            var ci = Field<CiPanel>(form, "ciPanel");
+            typeof(CiPanel).GetField("folder", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(ci, folder);
+            ci.Show(folder, new PrState(3, "Fix", "https://example.invalid/pr/3", "fix", "main", "abc", "MERGEABLE", [new PrCheck("tests", "failure", "", 55)], []), "");
+            Assert.True(Pump(() => ci.DetailText == "Build failed."), "the log never showed: " + ci.DetailText);
+            Assert.Equal((folder, 55L), asked);
+        });
+    }
+
     static void Open(Action<WorkForm> check)
     {
         var outer = SynchronizationContext.Current;
