@@ -13,12 +13,12 @@ internal sealed class CiPanel : UserControl
     private readonly StratumLabel title = new() { Dock = DockStyle.Top, AutoSize = false, Padding = new Padding(6, 4, 6, 2) };
     private readonly StratumButton watchButton = new() { Text = "Watch", AutoSize = true, CheckOnClick = true, Enabled = false };
     private readonly StratumButton autoFixButton = new() { Text = "Auto-fix", AutoSize = true, CheckOnClick = true, Enabled = false };
-    private readonly StratumButton pullRequestButton = new() { Text = "Fix selected", AutoSize = true, Enabled = false };
+    private readonly StratumButton pullRequestButton = new() { Text = "Open pull request", AutoSize = true, Enabled = false };
     private readonly StratumButton refreshButton = new() { Text = "Refresh", AutoSize = true };
     private readonly StratumList listBox = new() { Dock = DockStyle.Top };
-    private readonly StratumButton fixButton = new() { Text = "Open selected", AutoSize = true, Enabled = false };
+    private readonly StratumButton fixButton = new() { Text = "Fix selected", AutoSize = true, Enabled = false };
     private readonly StratumButton rerunButton = new() { Text = "Re-run failed", AutoSize = true, Enabled = false };
-    private readonly StratumButton openButton = new() { Text = "Copy", AutoSize = true, Enabled = false };
+    private readonly StratumButton openButton = new() { Text = "Open selected", AutoSize = true, Enabled = false };
     private readonly BriteVanView detail = new() { Dock = DockStyle.Fill, EmptyText = "Select a check or a thread to read what it says." };
     private readonly Dictionary<long, string> logs = [];
     private readonly List<object> items = [];
