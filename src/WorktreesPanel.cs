@@ -319,9 +319,8 @@ sealed class WorktreesPanel : UserControl
     /// <summary>Remove without asking; the outcome and its message.</summary>
     internal async Task<(bool, string)> RemoveNowAsync(WorktreeState s)
     {
-        // The tree's dirty state is passed along, so the removal knows there are uncommitted
-        // changes.
-        var (ok, message) = await Task.Run(() => Worktrees.Remove(s.Tree, base0, s.Changed > 0));
+        // Never forced, as the button says: git refuses a tree with uncommitted changes and says why.
+        var (ok, message) = await Task.Run(() => Worktrees.Remove(s.Tree, base0, false));
         note = ok ? message : $"Remove failed: {message}";
         await RefreshAsync();
         Changed?.Invoke();

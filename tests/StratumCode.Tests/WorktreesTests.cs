@@ -7,7 +7,7 @@ namespace StratumCode.Tests;
 /// <summary>Git worktrees (Worktrees.cs) against real git in temporary repositories.</summary>
 public class WorktreesTests
 {
-    static (string repo, string tree) RepoWithTree()
+    internal static (string repo, string tree) RepoWithTree()
     {
         // Inside the repo, as the CLI's trees are, so git still runs from a removed tree's parent.
         var repo = Repo();
@@ -116,5 +116,27 @@ public class WorktreesTests
         Assert.Null(Worktrees.Exclude(main));
         Assert.False(Worktrees.ShowsInStatus(main));
         Assert.Single(File.ReadAllLines(Path.Combine(repo, ".git", "info", "exclude")), l => l == ".lorledor/");
+    }
+}
+
+/// <summary>The worktrees panel (WorktreesPanel.cs) on a real repository.</summary>
+[Collection("cli")]
+public class WorktreesPanelTests
+{
+    public WorktreesPanelTests() => WindowsFormsSynchronizationContext.AutoInstall = false;
+
+    [Fact]
+    public async Task RemoveKeepsATreeWithUncommittedChanges()
+    {
+        var (repo, tree) = WorktreesTests.RepoWithTree();
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "unsaved\n");
+        using var panel = new WorktreesPanel();
+        panel.Follow(repo);
+        await panel.RefreshAsync();
+
+        var (ok, _) = await panel.RemoveNowAsync(panel.States[1]);
+
+        Assert.False(ok);
+        Assert.Equal("unsaved\n", File.ReadAllText(Path.Combine(tree, "a.txt")));
     }
 }
