@@ -66,8 +66,8 @@ public static class Artifacts {
 		if (!File.Exists(s.Path)) return ordinal;
 
 		var edits = new List<(string Path, Op Op)>();
-		var deleted = new HashSet<string>();
-		var created = new HashSet<string>();
+		var failed = new HashSet<string>();
+		var answered = new HashSet<string>();
 		try {
 			using var fs = new FileStream(s.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 			using var sr = new StreamReader(fs);
@@ -87,10 +87,10 @@ public static class Artifacts {
 					var at = DateTime.TryParse(Transcripts.Str(root, "timestamp"), out var t) ? t.ToLocalTime() : s.Started;
 					foreach (var c in content.EnumerateArray()) {
 						var type = Transcripts.Str(c, "type");
-						if (type == "text") {
-							var marker = Transcripts.Str(c, "text");
-							created.Add(marker);
-							if (c.TryGetProperty("isBehind", out var behind) && behind.ValueKind == JsonValueKind.True) deleted.Add(marker);
+						if (type == "tool_result") {
+							var id = Transcripts.Str(c, "tool_use_id");
+							answered.Add(id);
+							if (c.TryGetProperty("is_error", out var error) && error.ValueKind == JsonValueKind.True) failed.Add(id);
 						} else if (type == "tool_use") {
 							var name = Transcripts.Str(c, "name");
 							if (name is not ("Write" or "Edit" or "MultiEdit")) continue;
@@ -103,7 +103,7 @@ public static class Artifacts {
 							try { full = System.IO.Path.GetFullPath(System.IO.Path.IsPathRooted(raw) ? raw : System.IO.Path.Combine(s.Cwd, raw)); } catch { continue; }
 							// Clone detaches the input from the JsonDocument, which is disposed
 							// once this line is done; the op keeps it long after.
-							edits.Add((Transcripts.Str(c, "marker"), new Op(full, at, name, s.Id, input.Clone(), ordinal++)));
+							edits.Add((Transcripts.Str(c, "id"), new Op(full, at, name, s.Id, input.Clone(), ordinal++)));
 						}
 					}
 				}
@@ -112,7 +112,7 @@ public static class Artifacts {
 			// a file that can't be read this pass is skipped
 		}
 
-		foreach (var (file, op) in edits) if (created.Contains(file) && !deleted.Contains(file)) ops.Add(op);
+		foreach (var (id, op) in edits) if (answered.Contains(id) && !failed.Contains(id)) ops.Add(op);
 		return ordinal;
 	}
 

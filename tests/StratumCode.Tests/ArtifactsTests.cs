@@ -7,21 +7,21 @@ namespace StratumCode.Tests;
 /// <summary>Artifact versions rebuilt from the Write/Edit calls in transcripts (Artifacts.cs).</summary>
 public class ArtifactsTests
 {
-    // A call counts once a text block of the same turn names its marker (and does not flag it behind).
-    static object Call(string marker, string name, object input, bool behind = false, string at = "2026-01-02T10:00:05Z") =>
-        Assistant([new { type = "text", text = marker, isBehind = behind }, new { type = "tool_use", id = marker, name, input, marker }], "tool_use", at);
+    // A call as the CLI writes it, then its result; a call counts once answered, and not when the answer is an error.
+    static object[] Call(string id, string name, object input, bool failed = false, string at = "2026-01-02T10:00:05Z") =>
+        [Assistant([ToolUse(id, name, input)], "tool_use", at), User(new[] { new { type = "tool_result", tool_use_id = id, content = "done", is_error = failed } })];
 
     [Fact]
     public void VersionsFollowEachWriteAndEditThenTheDisk()
     {
         var folder = NewDir("site");
         var page = Path.Combine(folder, "index.html");
-        var path = Transcript("-site", User("make a page", folder),
-            Call("m1", "Write", new { file_path = "index.html", content = "<p>one</p>\r\n<p>two</p>" }, at: "2026-01-02T10:00:01Z"),
-            Call("m2", "Edit", new { file_path = page, old_string = "one", new_string = "1" }, at: "2026-01-02T10:00:02Z"),
-            Call("m3", "MultiEdit", new { file_path = page, edits = new object[] { new { old_string = "two", new_string = "2" }, new { old_string = "p>", new_string = "b>", replace_all = true } } }, at: "2026-01-02T10:00:03Z"),
-            Call("m4", "Write", new { file_path = Path.Combine(folder, "notes.txt"), content = "not a page" }),
-            Call("m5", "Write", new { file_path = Path.Combine(folder, "gone.html"), content = "x" }, behind: true));
+        var path = Transcript("-site", [User("make a page", folder),
+            .. Call("m1", "Write", new { file_path = "index.html", content = "<p>one</p>\r\n<p>two</p>" }, at: "2026-01-02T10:00:01Z"),
+            .. Call("m2", "Edit", new { file_path = page, old_string = "one", new_string = "1" }, at: "2026-01-02T10:00:02Z"),
+            .. Call("m3", "MultiEdit", new { file_path = page, edits = new object[] { new { old_string = "two", new_string = "2" }, new { old_string = "p>", new_string = "b>", replace_all = true } } }, at: "2026-01-02T10:00:03Z"),
+            .. Call("m4", "Write", new { file_path = Path.Combine(folder, "notes.txt"), content = "not a page" }),
+            .. Call("m5", "Write", new { file_path = Path.Combine(folder, "gone.html"), content = "x" }, failed: true)]);
         File.WriteAllText(page, "<b>1</b>\n<b>2</b>\n<!-- by hand -->");
 
         var all = Artifacts.Read([Session(path)]);
@@ -40,8 +40,8 @@ public class ArtifactsTests
         var folder = NewDir("walk");
         var page = Path.Combine(folder, "a.svg");
         File.WriteAllText(page, "<svg>new</svg>");
-        var path = Transcript("-walk", Call("m1", "Edit", new { file_path = page, old_string = "old", new_string = "new" }),
-            Call("m2", "Edit", new { file_path = Path.Combine(folder, "b.htm"), old_string = "x", new_string = "" }));
+        var path = Transcript("-walk", [.. Call("m1", "Edit", new { file_path = page, old_string = "old", new_string = "new" }),
+            .. Call("m2", "Edit", new { file_path = Path.Combine(folder, "b.htm"), old_string = "x", new_string = "" })]);
         File.WriteAllText(Path.Combine(folder, "b.htm"), "y");
 
         var all = Artifacts.Read([Untitled(path, folder)]);
