@@ -197,10 +197,12 @@ internal sealed class ConnectorsPanel : UserControl
 
             var found = Connector.Parse(r.Out);
 
-            // the folder's own .mcp.json may list servers the command didn't report - show them too
+            // the folder's own .mcp.json may list servers the command didn't report - show them too;
+            // one hidden here the command leaves out, so it reads as rejected and can be shown again
+            var hidden = HiddenServers(dir);
             foreach (var (name, target) in ListedConnectors(dir))
                 if (found.All(c => c.Name != name))
-                    found.Add(new Connector(name, target, "Waiting for Claude - not listed here yet"));
+                    found.Add(new Connector(name, target, hidden.Contains(name) ? "Rejected - hidden in this folder" : "Waiting for Claude - not listed here yet"));
 
             // claude.ai connectors sort after the rest, and within each group names sort
             // case-insensitively.
@@ -263,6 +265,20 @@ internal sealed class ConnectorsPanel : UserControl
             }
 
         return listed;
+    }
+
+    // The project servers disabledMcpjsonServers in .claude\settings.local.json hides - a missing or unreadable file hides none.
+    static HashSet<string> HiddenServers(string dir)
+    {
+        var path = Path.Combine(dir, ".claude", "settings.local.json");
+        try
+        {
+            return new((JsonNode.Parse(File.ReadAllText(path))?["disabledMcpjsonServers"] as JsonArray)?.Select(n => n?.ToString() ?? "") ?? []);
+        }
+        catch (Exception)
+        {
+            return [];
+        }
     }
 
     void RefreshList()

@@ -58,6 +58,26 @@ public class WorkFormTests
         });
     }
 
+    [Fact]
+    public void AHiddenProjectServerReadsAsRejectedSoItsButtonShowsItAgain()
+    {
+        var folder = TestEnv.NewDir("servers");
+        File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"docs":{"command":"docs-server"}}}""");
+        var session = TestEnv.Session(TestEnv.Transcript("servers", TestEnv.User("Which servers?", folder), TestEnv.Assistant([TestEnv.Text("Docs.")])));
+        Open(form =>
+        {
+            var page = Field<SessionPage>(form, "mainPage");
+            var shown = page.ShowAsync(session);
+            Assert.True(Pump(() => shown.IsCompleted), "the session never showed");
+            var panel = Field<ConnectorsPanel>(form, "connectorsPanel");
+            panel.Follow(page);
+            var hide = panel.SetProjectServerOffAsync("docs", true);
+            Assert.True(Pump(() => hide.IsCompleted && !panel.Busy, 60000), "the list never came back");
+            panel.Select("docs");
+            Assert.Equal("Show project server", panel.ToggleCaption);
+        });
+    }
+
     static void Open(Action<WorkForm> check)
     {
         var outer = SynchronizationContext.Current;
