@@ -16,7 +16,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void ToolPanelClick(object a, EventArgs b) => OpenTerminal(ActivePage, null);
 
-    void MorePanelClick(object a, EventArgs b) => OpenBrowser(null, null, null);
+    void MorePanelClick(object a, EventArgs b) => OpenSelectedApp(null);
 
 
     #endregion
