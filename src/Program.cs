@@ -119,8 +119,6 @@ internal static class Program {
         // This is set before the demo is built and the form is created, so anything that reads
         // STRATUM_WORK_DATA from here on sees the demo folder.
         Environment.SetEnvironmentVariable("STRATUM_WORK_DATA", dataRoot);
-        // The demo's conversations sit in its projects folder, where the CLI's config folder keeps them.
-        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", dataRoot);
         SiteDemo.Build(dataRoot);
         Application.EnableVisualStyles();
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);

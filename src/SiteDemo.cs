@@ -8,9 +8,9 @@ namespace Lorledor.Work;
 /// stored the way the shell reads them, so the pictures it publishes show what this shell
 /// does rather than a mock-up of it.
 ///
-/// It builds everything under a folder of its own: two git repositories, the conversations
-/// held over them and the work index that groups them. That folder is removed and rebuilt
-/// each time, so nothing of anyone's other work is touched.
+/// It builds two git repositories and the work index that groups them under a folder of its
+/// own, and the conversations held over them in the CLI's projects folder. Each build
+/// replaces the last, so nothing of anyone's other work is touched.
 /// </summary>
 internal static class SiteDemo
 {
@@ -100,13 +100,18 @@ internal static class SiteDemo
         // Conversations are stored as the CLI stores them: a folder per project with one
         // transcript per session. The titles carry the rename line, exactly as the
         // transcripts in use do.
-        var projects = Path.Combine(home, "projects");
+        var projects = Transcripts.Root;
+        // Drive, separators and dots all become dashes, e.g. C:\demo\repos\horizon-ops becomes
+        // C--demo-repos-horizon-ops (and /tmp/demo/repos/horizon-ops -tmp-demo-repos-horizon-ops).
+        string ProjectOf(string folder) => Path.Combine(projects, folder.Replace("\\", "-").Replace("/", "-").Replace(":", "-").Replace(".", "-"));
+        // An earlier build's conversations go with the folders they were held over.
+        if (Directory.Exists(projects))
+            foreach (var old in Directory.GetDirectories(projects, Path.GetFileName(ProjectOf(home)) + "-*"))
+                Directory.Delete(old, recursive: true);
         string Session(WorkThread thread, string folder, string title, DateTime when, List<object[]> turns)
         {
             var identity = Guid.NewGuid().ToString();
-            // Drive, separators and dots all become dashes, e.g. C:\demo\repos\horizon-ops becomes
-            // C--demo-repos-horizon-ops (and /tmp/demo/repos/horizon-ops -tmp-demo-repos-horizon-ops).
-            var dir = Path.Combine(projects, folder.Replace("\\", "-").Replace("/", "-").Replace(":", "-").Replace(".", "-"));
+            var dir = ProjectOf(folder);
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, identity + ".jsonl");
             var lines = new List<string>();
