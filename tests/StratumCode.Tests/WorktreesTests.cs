@@ -125,17 +125,22 @@ public class WorktreesPanelTests
 {
     public WorktreesPanelTests() => WindowsFormsSynchronizationContext.AutoInstall = false;
 
+    // Waited for here, with no context to come back to: an awaiting test would move the collection on to another
+    // thread than the one Windows Forms posts to, and the window tests after it would wait for ever.
     [Fact]
-    public async Task RemoveKeepsATreeWithUncommittedChanges()
+    public void RemoveKeepsATreeWithUncommittedChanges()
     {
         var (repo, tree) = WorktreesTests.RepoWithTree();
         File.WriteAllText(Path.Combine(tree, "a.txt"), "unsaved\n");
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
         using var panel = new WorktreesPanel();
         panel.Follow(repo);
-        await panel.RefreshAsync();
+        panel.RefreshAsync().Wait();
 
-        var (ok, _) = await panel.RemoveNowAsync(panel.States[1]);
+        var (ok, _) = panel.RemoveNowAsync(panel.States[1]).Result;
 
+        SynchronizationContext.SetSynchronizationContext(outer);
         Assert.False(ok);
         Assert.Equal("unsaved\n", File.ReadAllText(Path.Combine(tree, "a.txt")));
     }
