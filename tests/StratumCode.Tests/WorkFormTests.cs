@@ -97,6 +97,22 @@ public partial class WorkFormTests
     }
 
     [Fact]
+    public void CiPanelAsksTheWindowForAFailingCheckLogByFolderAndRunId()
+    {
+        var folder = TestEnv.NewDir("ci");
+        Open(form =>
+        {
+            (string, long)? asked = null;
+            form.CiLog = (f, id) => { asked = (f, id); return Task.FromResult("Build failed."); };
+            var ci = Field<CiPanel>(form, "ciPanel");
+            typeof(CiPanel).GetField("folder", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(ci, folder);
+            ci.Show(folder, new PrState(3, "Fix", "https://example.invalid/pr/3", "fix", "main", "abc", "MERGEABLE", [new PrCheck("tests", "failure", "", 55)], []), "");
+            Assert.True(Pump(() => ci.DetailText == "Build failed."), "the log never showed: " + ci.DetailText);
+            Assert.Equal((folder, 55L), asked);
+        });
+    }
+
+    [Fact]
     public void CleanUpClosesTheTabsTheUserDidNotPin()
     {
         var kept = Made("cleanup", "A pinned heron", DateTime.Now.AddMinutes(-3));
@@ -143,6 +159,26 @@ public partial class WorkFormTests
 
     static void Call(object o, string name, params object[] args) =>
         o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(o, args);
+
+    [Fact]
+    public void AHiddenProjectServerReadsAsRejectedSoItsButtonShowsItAgain()
+    {
+        var folder = TestEnv.NewDir("servers");
+        File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"docs":{"command":"docs-server"}}}""");
+        var session = TestEnv.Session(TestEnv.Transcript("servers", TestEnv.User("Which servers?", folder), TestEnv.Assistant([TestEnv.Text("Docs.")])));
+        Open(form =>
+        {
+            var page = Field<SessionPage>(form, "mainPage");
+            var shown = page.ShowAsync(session);
+            Assert.True(Pump(() => shown.IsCompleted), "the session never showed");
+            var panel = Field<ConnectorsPanel>(form, "connectorsPanel");
+            panel.Follow(page);
+            var hide = panel.SetProjectServerOffAsync("docs", true);
+            Assert.True(Pump(() => hide.IsCompleted && !panel.Busy, 60000), "the list never came back");
+            panel.Select("docs");
+            Assert.Equal("Show project server", panel.ToggleCaption);
+        });
+    }
 
     static void Open(Action<WorkForm> check)
     {
