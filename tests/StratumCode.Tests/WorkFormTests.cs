@@ -71,16 +71,11 @@ public partial class WorkFormTests
     [Fact]
     public void UnreadToggleListsOnlyTheUnreadSessions()
     {
-        var read = Made("unread", "A read badger", DateTime.Now.AddMinutes(-5));
-        var unread = Made("unread", "An unread otter", DateTime.Now.AddMinutes(-4));
+        var read = Session("unread", "A read badger");
+        var unread = Session("unread", "An unread otter");
         Open(form =>
         {
-            var tree = Field<StratumTree>(form, "tree");
-            bool listed(string id) => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
-            Assert.True(Pump(() => listed(read) && listed(unread)), "the sessions never came into the tree");
-            var sessions = Field<List<SessionInfo>>(form, "sessions");
-            Seen.MarkRead(sessions.Where(s => s.Id == read));
-            Seen.MarkUnread(sessions.Where(s => s.Id == unread));
+            var listed = ReadAndUnread(form, read, unread);
             var toggle = Button(form, Lorledor.Work.Module.Text(1900));
             toggle.PerformClick();
             try
@@ -115,8 +110,8 @@ public partial class WorkFormTests
     [Fact]
     public void CleanUpClosesTheTabsTheUserDidNotPin()
     {
-        var kept = Made("cleanup", "A pinned heron", DateTime.Now.AddMinutes(-3));
-        var closed = Made("cleanup", "A passing crane", DateTime.Now.AddMinutes(-2));
+        var kept = Session("cleanup", "A pinned heron");
+        var closed = Session("cleanup", "A passing crane");
         Open(form =>
         {
             var tree = Field<StratumTree>(form, "tree");
@@ -152,6 +147,18 @@ public partial class WorkFormTests
         var id = Session(project, prompt);
         File.SetLastWriteTime(Path.Combine(Transcripts.Root, project, id + ".jsonl"), written);
         return id;
+    }
+
+    /// <summary>Waits for both sessions in the tree and marks the one read, the other unread; whether a session is listed.</summary>
+    static Func<string, bool> ReadAndUnread(WorkForm form, string read, string unread)
+    {
+        var tree = Field<StratumTree>(form, "tree");
+        bool listed(string id) => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
+        Assert.True(Pump(() => listed(read) && listed(unread)), "the sessions never came into the tree");
+        var sessions = Field<List<SessionInfo>>(form, "sessions");
+        Seen.MarkRead(sessions.Where(s => s.Id == read));
+        Seen.MarkUnread(sessions.Where(s => s.Id == unread));
+        return listed;
     }
 
     static StratumRibbonButton Button(WorkForm form, string text) =>

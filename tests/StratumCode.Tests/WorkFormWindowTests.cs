@@ -15,12 +15,7 @@ public partial class WorkFormTests
         var unread = Session("only", "An unread stoat");
         Open(form =>
         {
-            var tree = Field<StratumTree>(form, "tree");
-            bool listed(string id) => Nodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == id);
-            Assert.True(Pump(() => listed(read) && listed(unread)), "the sessions never came into the tree");
-            var sessions = Field<List<SessionInfo>>(form, "sessions");
-            Seen.MarkRead(sessions.Where(s => s.Id == read));
-            Seen.MarkUnread(sessions.Where(s => s.Id == unread));
+            var listed = ReadAndUnread(form, read, unread);
             var filter = Field<StratumTextBox>(form, "filterBox");
             try
             {
