@@ -256,7 +256,7 @@ title.Text = page == null
 + (pages.Count == 0
 ? (wholeThread.Checked
 ? "nothing has been made in this session's transcripts yet"
-: "nothing has been made in this conversation yet — untick \"Whole thread\" to widen")
+: "nothing has been made in this conversation yet — tick \"Whole thread\" to widen")
 : pages.Count + " page" + (pages.Count == 1 ? "" : "s")
 + (wholeThread.Checked ? " in the whole thread" : ""));
 }
