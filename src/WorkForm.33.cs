@@ -231,10 +231,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             SetStatus(Module.ʘ(3192));
             return;
         }
-        ShowMainPage();
-        // Captured once, so what is shown and what is bound after the await are the same entry
-        // even if the selection changes meanwhile.
+        // Captured once, before the main page comes to the front (its activation selects the page's
+        // last target), so what is shown and what is bound after the await are the entry picked.
         var selected = Selected;
+        ShowMainPage();
         await mainPage.ShowAsync(selected is SessionInfo or WorkThread ? selected : null);
         if (selected is SessionInfo shown)
         {
