@@ -640,6 +640,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void FilterTextChanged(object a, EventArgs b)
     {
         Ui(Module.SearchKey, caa.Text);
+        SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
         SearchWordsAsync();

@@ -162,6 +162,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }, true);
         unreadButton.Checked = unreadOnly;
         unreadButton.ToolTip = Module.Text(1901);
+        // One toggle per filter token MatchesFilters knows; a typed token checks its toggle too.
+        foreach (string tok in new[] { "running", "worked", "unread", "unanswered", "orphaned" })
+            ccx.Add((tok, view.AddButton(tok, (_, _) => ToggleFilter(tok), true)));
 
         string savedGrow = ReadSetting(Module.Text(1902));
         // Only the two alternative grow modes are taken from the setting. Any other value falls
@@ -265,8 +268,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ThreadState st = state;
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
-        // The hide, pin and read buttons act on the tree selection, as the state buttons do.
-        can.Click += (_, _) => ToggleHidden();
+        // The grey, pin and read buttons act on the tree selection, as the state buttons do.
+        can.Click += (_, _) => { if (cab.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
         cao.Click += (_, _) => TogglePinned();
         caq.Click += (_, _) => ToggleRead();
         foreach (var b in new[] { can, cao, caq }) states.Items.Add(b);

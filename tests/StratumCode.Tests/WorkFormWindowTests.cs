@@ -9,7 +9,7 @@ namespace StratumCode.Tests;
 public partial class WorkFormTests
 {
     [Fact]
-    public void OnlyTokensInTheFilterListTheSessionsTheirFilterKeeps()
+    public void FilterTogglesAndTypedOnlyTokensListTheSessionsTheirFilterKeeps()
     {
         var read = Session("only", "A read weasel");
         var unread = Session("only", "An unread stoat");
@@ -19,10 +19,11 @@ public partial class WorkFormTests
             var filter = Field<StratumTextBox>(form, "filterBox");
             try
             {
-                filter.Text = "only:unanswered";
-                Assert.True(listed(unread) && !listed(read));
+                Button(form, "unanswered").PerformClick();
+                Assert.True(listed(unread) && !listed(read) && Button(form, "unanswered").Checked);
                 filter.Text = "only:worked";
                 Assert.True(listed(read) && !listed(unread));
+                Assert.True(Button(form, "worked").Checked && !Button(form, "unanswered").Checked);
             }
             finally
             {
@@ -148,6 +149,40 @@ public partial class WorkFormTests
             var pages = Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages");
             Assert.True(Pump(() => pages.Values.Any(p => p.SessionId == id)), "the session's tab never came back");
             pages.Single(p => p.Value.SessionId == id).Key.Close();
+        });
+    }
+
+    [Fact]
+    public void AThreadPickedWhileASessionTabIsInFrontShowsOnTheMainPage()
+    {
+        var first = Session("pick", "A wading heron");
+        var tabbed = Session("pick", "A tabbed egret");
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            TreeNode? node(object tag) => Nodes(tree.Nodes).FirstOrDefault(n => n.Tag == tag || n.Tag is SessionInfo s && s.Id == tag as string);
+            Assert.True(Pump(() => node(first) != null && node(tabbed) != null), "the sessions never came into the tree");
+            var index = Field<WorkIndex>(form, "index");
+            var thread = new WorkThread { Name = "Waders" };
+            var area = new WorkArea { Name = "Marsh " + first[..6], Products = { new WorkProduct { Name = "Birds", Threads = { thread } } } };
+            index.Areas.Add(area);
+            var main = Field<SessionPage>(form, "mainPage");
+            try
+            {
+                form.RefreshTree(null, false);
+                tree.SelectedNode = node(first);
+                Assert.True(Pump(() => (main.Target as SessionInfo)?.Id == first), "the first session never showed");
+                Call(form, "OpenSessions", Field<List<SessionInfo>>(form, "sessions").Where(s => s.Id == tabbed).ToList());
+                tree.SelectedNode = node(tabbed);
+                tree.SelectedNode = node(thread);
+                Assert.True(Pump(() => main.Target == thread && tree.SelectedNode?.Tag == thread), "the main page or the tree left the thread");
+            }
+            finally
+            {
+                index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+                Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages").Single(p => p.Value.SessionId == tabbed).Key.Close();
+            }
         });
     }
 
