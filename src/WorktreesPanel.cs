@@ -77,7 +77,7 @@ sealed class WorktreesPanel : UserControl
         source.Click += (_, _) =>
         {
             if (Selected is { } s && Directory.Exists(s.Tree.Path))
-                Process.Start(new ProcessStartInfo("code", s.Tree.Path) { UseShellExecute = false });
+                Process.Start("code", [s.Tree.Path])?.Dispose(); // one argument, whatever spaces the path holds
         };
         merge.Click += async (_, _) => await MergeAsync();
         remove.Click += async (_, _) => await RemoveAsync();

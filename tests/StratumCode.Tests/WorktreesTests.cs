@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using Lorledor.Work;
 using static StratumCode.Tests.TestEnv;
 
@@ -143,5 +144,32 @@ public class WorktreesPanelTests
         SynchronizationContext.SetSynchronizationContext(outer);
         Assert.False(ok);
         Assert.Equal("unsaved\n", File.ReadAllText(Path.Combine(tree, "a.txt")));
+    }
+
+    [Fact]
+    public void SourceControlHandsTheEditorAPathWithSpacesAsOneArgument()
+    {
+        var (repo, _) = WorktreesTests.RepoWithTree();
+        var spaced = Path.GetFullPath(Path.Combine(repo, ".lorledor", "my tree"));
+        Worktrees.Git(repo, "worktree", "add", "-q", "-b", "spaced", spaced);
+        // A stand-in editor first on PATH writes down its arguments, one a line.
+        var bin = NewDir("editor");
+        var said = Path.Combine(bin, "said");
+        File.WriteAllText(Path.Combine(bin, "code"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{said}.new' && mv '{said}.new' '{said}'\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "code"))!.WaitForExit();
+        lock (typeof(Stubs)) Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        using var panel = new WorktreesPanel();
+        panel.Follow(repo);
+        panel.RefreshAsync().Wait();
+        SynchronizationContext.SetSynchronizationContext(outer);
+        panel.Select(panel.States.ToList().FindIndex(s => s.Tree.Path == spaced));
+
+        var source = typeof(WorktreesPanel).GetField("source", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(panel);
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(source, [EventArgs.Empty]);
+
+        for (int i = 0; i < 100 && !File.Exists(said); i++) Thread.Sleep(100);
+        Assert.Equal(new[] { spaced }, File.ReadAllLines(said));
     }
 }
