@@ -176,6 +176,8 @@ sealed class WorktreesPanel : UserControl
         });
         if (g != gen || IsDisposed)
             return; // another folder or a newer refresh has taken over this list
+        // The highlighted path is read while the row index still describes the old states.
+        var was = Selected?.Tree.Path;
         states = shown;
         base0 = baseBranch;
         this.ours = ours;
@@ -183,7 +185,7 @@ sealed class WorktreesPanel : UserControl
         // repository does not lose it.
         if (shown.FirstOrDefault()?.Tree.Path is { } own)
             keep = own;
-        SetNote();
+        SetNote(was);
     }
     /// <summary>The title: the project and its worktree count, or the last action's note.</summary>
     void SetTitle()
@@ -195,11 +197,10 @@ sealed class WorktreesPanel : UserControl
             : $"Not a git repository: {Transcripts.FriendlyFolder(f)}.";
     }
     /// <summary>One row per worktree, keeping the highlighted one where it can.</summary>
-    void SetNote()
+    void SetNote(string? keep = null)
     {
-        // The selected path must be read before the items are cleared, because clearing resets the
-        // selection. This local shadows the field of the same name.
-        var keep = Selected?.Tree.Path;
+        // The caller reads the selected path before the items are cleared, because clearing resets
+        // the selection. This parameter shadows the field of the same name.
         list.Items.Clear();
         foreach (var s in states)
         {
