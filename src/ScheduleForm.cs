@@ -168,9 +168,8 @@ internal sealed class ScheduleForm : StratumForm
         // The refresh tick and RunsText can both reach this method, so it stops once the form's
         // controls are disposed.
         if (IsDisposed) return;
-        // The index is restored, not the run. After a refill adds a newer run, the same index can
-        // point to a different entry.
-        int index = runList.SelectedIndex;
+        // The run is restored, not the index: a refill that adds a newer run moves it down a row.
+        var chosen = shownRuns.ElementAtOrDefault(runList.SelectedIndex)?.Started;
         runList.Items.Clear();
         // Newest first, capped at 200. shownRuns keeps the same order as runList, so a list index
         // picks the matching run in OnRunSelected and OnOpenRunClick.
@@ -181,7 +180,7 @@ internal sealed class ScheduleForm : StratumForm
                 + (run.Ok ? "✅" : run.Outcome == "in progress" ? "⧗" : "❌") + "  " + run.Outcome
                 + (run.Note.Length > 0 ? " — " + run.Note : "")
                 + (run.Answer.Length > 0 ? " · " + Transcripts.Shorten(run.Answer.Replace('\n', ' '), 120) : ""));
-        if (index >= 0 && index < runList.Items.Count) runList.SelectedIndex = index;
+        if (shownRuns.FindIndex(r => r.Started == chosen) is var index and >= 0) runList.SelectedIndex = index;
         if (current == null) { stateLabel.Text = _("New schedule — name, days, time and the prompt are needed."); return; }
         // A null next run means the task is not registered. A paused schedule shows the paused
         // text even when a next run exists.
@@ -204,9 +203,9 @@ internal sealed class ScheduleForm : StratumForm
         // The error is returned as well as shown, so callers outside the UI can check the result.
         // An empty string means success.
         if (error != null) { StratumMessageBox.Show(this, error, _("Schedule"), MessageBoxButtons.OK, MessageBoxIcon.Information); return error; }
-        // When editing, this is the same instance held in schedules, so its fields are changed in
-        // place and only a new schedule needs adding.
-        Schedule schedule = current ?? new Schedule();
+        // When editing, a copy under the same id takes the fields, so a failed registration leaves
+        // the instance held in schedules as it was; a saved copy replaces it.
+        Schedule schedule = current == null ? new Schedule() : new Schedule { Id = current.Id };
         schedule.Name = name;
         schedule.Prompt = prompt;
         schedule.ThreadPath = path;
@@ -223,7 +222,7 @@ internal sealed class ScheduleForm : StratumForm
             StratumMessageBox.Show(this, _("The schedule was not saved — ") + message, _("Schedule"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return message;
         }
-        if (current == null) schedules.Add(schedule);
+        if (current == null) schedules.Add(schedule); else schedules[schedules.IndexOf(current)] = schedule;
         ScheduleStore.Save(schedules);
         current = schedule;
         FillList();
