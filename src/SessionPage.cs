@@ -1478,7 +1478,7 @@ public sealed class SessionPage : UserControl
         foreach (var reply in recap.Replies)
         {
             var button = new StratumButton { Text = reply, AutoSize = true, Height = 28, Margin = new Padding(4, 0, 0, 0) };
-            new ToolTip().SetToolTip(button, Module.ʘ(1560) + reply + "\"");
+            tips.SetToolTip(button, Module.ʘ(1560) + reply + "\"");
             button.Click += async (_, _) =>
             {
                 ShowRecap(null);
@@ -1488,7 +1488,7 @@ public sealed class SessionPage : UserControl
             recapButtons.Controls.Add(button);
         }
         var close = new StratumButton { Text = Module.ʘ(981), Width = 30, Height = 28, Margin = new Padding(6, 0, 0, 0) };
-        new ToolTip().SetToolTip(close, Module.ʘ(1561));
+        tips.SetToolTip(close, Module.ʘ(1561));
         close.Click += (_, _) => ShowRecap(null);
         recapButtons.Controls.Add(close);
         recapLabel.Text = recap.Text + (recap.Ask.Length > 0 ? Module.ʘ(64) + recap.Ask : "");
@@ -1742,7 +1742,7 @@ public sealed class SessionPage : UserControl
         host.RunningChanged();
         var answer = cancelled
             ? null
-            : conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Answer)?.Text;
+            : conversation.Entries.Skip(turnStart).LastOrDefault(e => e.Kind == StratumConversationKind.Answer)?.Text;
 
         // This is null when the run never reported a session, and then nothing is recorded.
         if (sessionId != null)
@@ -1946,7 +1946,7 @@ public sealed class SessionPage : UserControl
         if (e.TryGetProperty(Module.ʘ(1587), out var durationElement) && durationElement.TryGetDouble(out var ms))
             parts.Add(ms < 60000
                 ? (ms / 1000).ToString(Module.ʘ(313)) + Module.ʘ(1208)
-                : (ms / 60000).ToString(Module.ʘ(313)) + Module.ʘ(1588) + (ms / 1000 % 60).ToString(Module.ʘ(313)) + Module.ʘ(1208));
+                : Math.Floor(ms / 60000).ToString(Module.ʘ(313)) + Module.ʘ(1588) + (ms / 1000 % 60).ToString(Module.ʘ(313)) + Module.ʘ(1208));
         if (parts.Count > 0
             && conversation.Entries.Skip(turnStart).LastOrDefault(x => x.Kind == StratumConversationKind.Answer) is { } last)
             conversation.SetCaption(last, string.Join("    ", parts));
