@@ -180,9 +180,9 @@ internal static class ToolDetail
     for (; index < num1; ++index)
     {
       // Each line counts its length plus one for the separator. The line that pushes the total
-      // past 8000 is left out.
+      // past 8000, less the separator after the last line kept, is left out.
       val2 += strArray[index].Length + 1;
-      if (val2 > 8000)
+      if (val2 - 1 > 8000)
         break;
     }
     // Text of at most 80 lines and 8000 characters is returned unchanged.
