@@ -195,11 +195,14 @@ internal static class Mentions
             ?? Walk(folder);
         var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Porcelain lines read "XY path", so the path starts at index 3. A rename "R  a.cs ->
-        // b.cs" keeps "b.cs".
+        // b.cs" keeps "b.cs", and a name with a space loses the quotes git puts round it. The
+        // paths are the repository root's, so a subfolder's prefix is cut to match ls-files, and
+        // paths outside the folder are left out.
+        string prefix = Run(folder, "rev-parse --show-prefix")?.FirstOrDefault() ?? "";
         if (Run(folder, "status --porcelain") is { } edited)
             foreach (string f in edited)
-                if (f.Length > 3)
-                    changed.Add(f[3..].Trim('"').Split(" -> ").Last().Replace('\\', '/'));
+                if (f.Length > 3 && f[3..].Split(" -> ").Last().Trim('"').Replace('\\', '/') is var path && path.StartsWith(prefix, StringComparison.Ordinal))
+                    changed.Add(path[prefix.Length..]);
         // Folders get rows too, so dropping into one is completable ("@Assets/Imagery/" browses).
         // Ancestors of tracked paths: equals enumerating the tree (empty dirs excluded either way).
         var dirs = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);

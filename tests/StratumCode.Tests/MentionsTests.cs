@@ -39,6 +39,17 @@ public class MentionsTests
     }
 
     [Fact]
+    public void FileItemsOfASubfolderPutItsOwnChangedFilesFirst()
+    {
+        var repo = Project();
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "changed\n");
+
+        var bare = Mentions.FileItems(Path.Combine(repo, "src"), "");
+        Assert.Equal(new[] { "@ab.cs", "@b.cs" }, bare.Select(i => i.Insert));
+        Assert.Equal("modified", bare[0].Description);
+    }
+
+    [Fact]
     public void RankPrefersNameStartThenNameThenPathThenLettersInOrder()
     {
         Assert.Equal(new[] { 0, 1, 2, 3, 9 }, new[] { "src/Mentions.cs", "src/AllMentions.cs", "mentions/x.cs", "Work/Mine.cs", "a.txt" }
