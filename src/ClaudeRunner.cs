@@ -307,8 +307,10 @@ public sealed class ClaudeRunner
     {
         using var p = Process.Start(Start(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), new[] { "auth", "status" }, false))!;
         p.StandardInput.Close(); // so "sign in" reports instead of waiting on us
+        // Stderr drains while stdout is read, so a full error pipe can't stall the CLI.
+        var errTask = p.StandardError.ReadToEndAsync();
         string said = await p.StandardOutput.ReadToEndAsync();
-        string err = await p.StandardError.ReadToEndAsync();
+        string err = await errTask;
         await p.WaitForExitAsync();
         // Output that isn't JSON gives null.
         try { return JsonDocument.Parse(said).RootElement.Clone(); } catch (JsonException) { return null; }
