@@ -38,9 +38,10 @@ internal sealed record LaunchConfig(string Name, string Executable, IReadOnlyLis
                     && argsElement.ValueKind == JsonValueKind.Array)
                     foreach (var arg in argsElement.EnumerateArray())
                         if (arg.ValueKind == JsonValueKind.String) args.Add(arg.GetString()!);
-                // A missing port, or one that does not fit in an int, counts as 0.
+                // A missing port, one that is not a number, or one that does not fit in an int,
+                // counts as 0.
                 var port = configuration.TryGetProperty("port", out var portElement)
-                           && portElement.TryGetInt32(out var port0) ? port0 : 0;
+                           && portElement.ValueKind == JsonValueKind.Number && portElement.TryGetInt32(out var port0) ? port0 : 0;
                 var name = Transcripts.Str(configuration, "name");
                 var executable = Transcripts.Str(configuration, "executable");
                 var url = Transcripts.Str(configuration, "url");
