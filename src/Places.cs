@@ -50,8 +50,9 @@ internal static class Places
             // Into counts as changed only past 0.001, so 0.5 and 0.5004 are the same place.
             changed = !All.TryGetValue(sessionId, out Saved? existing)
                 || existing.Entry != place.Entry || Math.Abs(existing.Into - place.Into) > 0.001 || existing.Start != place.Start;
-            // Replaced even when unchanged, so At is refreshed in memory without a write.
-            All[sessionId] = new Saved(place.Entry, place.Into, place.Start, DateTime.Now);
+            // An unchanged place keeps the recorded Into, so small steps add up until they count;
+            // its At is still refreshed in memory without a write.
+            All[sessionId] = changed ? new Saved(place.Entry, place.Into, place.Start, DateTime.Now) : existing! with { At = DateTime.Now };
         }
         if (!changed) return;
         // Keys are listed first because removing while enumerating All would throw; everything
