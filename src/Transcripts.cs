@@ -152,6 +152,7 @@ public static class Transcripts
                     firstPrompt = FirstUserText(d);
                 if (Str(d, "type") == "custom-title") customTitle = Str(d, "customTitle");
                 if (Str(d, "type") == "ai-title") aiTitle = Str(d, "aiTitle");
+                if (Str(d, "type") == "terminal-title") terminalTitle = Str(d, "terminalTitle");
             }
 
             // TAIL -- titles recorded later in the session are appended, so the
@@ -168,7 +169,7 @@ public static class Transcripts
                 {
                     // Cheap substring gates before any JSON parse -- the tail is the
                     // bulk of a long transcript and Scan() runs on every rail refresh.
-                    if (line.Contains("\"custom-title\"") || line.Contains("\"ai-title\"") || line.Contains("<title>"))
+                    if (line.Contains("\"custom-title\"") || line.Contains("\"ai-title\"") || line.Contains("\"terminal-title\"") || line.Contains("<title>"))
                     {
                         if (!TryParse(line, out var d)) continue;
 
