@@ -162,7 +162,7 @@ internal static class SiteDemo
             Ask("Where is the failed orders report?"),
             Act(Text("Reading the report module"), Use("read", "Read", new() { ["file"] = report })),
             Result("read", reportText),
-            Act(Text("Adding the summary function"), Use("edit", "Edit", new() { ["file"] = report, ["old"] = "        return failed", ["new"] = "        return failed\n\n\ndef failed_summary(orders):\n    failed = failed_orders(orders)\n    total = sum(o[\"total\"] for o in failed)\n    return f\"{len(failed)} failed, {total} total\"" })),
+            Act(Text("Adding the summary function"), Use("edit", "Edit", new() { ["file"] = report, ["old"] = "    return failed", ["new"] = "    return failed\n\ndef failed_summary(orders):\n    failed = failed_orders(orders)\n    total = sum(o[\"total\"] for o in failed)\n    return f\"{len(failed)} failed, {total} total\"" })),
             Result("edit", "The file api/order_report.py has been updated."),
             Act(Text("Done.")),
             Ask("Where is the logging module from earlier?"),
