@@ -46,7 +46,9 @@ internal sealed class WordIndex
 
     private bool IsBehind(SessionInfo a)
     {
-        return !entries.TryGetValue(a.Id, out Read? b) || b.Path != a.Path || b.Offset != a.Size;
+        // A last line with no newline yet is never counted in Offset, so a file that has not been
+        // written since the last read is not behind either.
+        return !entries.TryGetValue(a.Id, out Read? b) || b.Path != a.Path || b.Offset != a.Size && b.Ticks != a.LastWrite.Ticks;
     }
 
     /// <summary>
@@ -163,9 +165,9 @@ internal sealed class WordIndex
         }
         catch (Exception)
         {
-            // On failure the old offset and ticks are kept, so a session that has grown stays
-            // behind and is tried again next pass. A session never read before falls back to 0.
-            return new Read(session.Path, previous?.Offset ?? 0, previous?.Ticks ?? 0);
+            // On failure the word file may already hold some of this pass's turns, so the offset
+            // falls back to 0: the session stays behind and the next pass rebuilds it whole.
+            return new Read(session.Path, 0, 0);
         }
     }
 
