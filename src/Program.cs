@@ -490,12 +490,12 @@ internal static class Program {
             File.Delete(indexPath); File.Delete(indexPath + ".bak");
 
             var find = ClaudeRunner.Find();
-            // Copies whose version can't be parsed count as 0.0. The check passes when nothing is
+            // Copies whose version can't be parsed, the found one too, count as 0.0. The check passes when nothing is
             // nearby or nothing is found; otherwise the found copy must be at least as new as the
             // newest nearby one.
             var nearby = ClaudeRunner.AppCopies().Append(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "bin", "claude.exe"))
                 .Where(File.Exists).Select(p => Version.TryParse(ClaudeRunner.VersionOf(p), out var v) ? v : new Version(0, 0)).ToList();
-            var newest = nearby.Count == 0 || find == null || Version.Parse(ClaudeRunner.VersionOf(find)) >= nearby.Max();
+            var newest = nearby.Count == 0 || find == null || (Version.TryParse(ClaudeRunner.VersionOf(find), out var found) ? found : new Version(0, 0)) >= nearby.Max();
             ok(newest, $"finds {find} ({(find == null ? "" : ClaudeRunner.VersionOf(find))}), nearby [{string.Join(" ", nearby)}]");
         } catch (Exception e) {
             log.AppendLine("FAIL " + e);
