@@ -142,20 +142,22 @@ public static class Worktrees
 
       // One record per tree, in `key value` lines; records end at the blank line.
       string path = "", branch = "", head = "", lockReason = "";
-      bool locked = false, prunable = false, bare = false, any = false;
+      bool locked = false, prunable = false, bare = false, any = false, first = true;
       void @flush ()
       {
          if (  any )
          {
             // A bare entry is the repository's git directory, never a working tree, so it
-            // is skipped. The first tree listed is the main one.
+            // is skipped. The first record listed is the main tree, so a bare repository's
+            // linked trees have no main one.
             if ( !bare )
             {
                // LockedBare is a lock that carries no reason, so LockPid can never name a holder
                // for it.
-               Worktree worktree = new ( System.IO.Path.GetFullPath ( path ), branch, head, list.Count == 0, lockReason, prunable ) { LockedBare = locked && lockReason.Length == 0 };
+               Worktree worktree = new ( System.IO.Path.GetFullPath ( path ), branch, head, first, lockReason, prunable ) { LockedBare = locked && lockReason.Length == 0 };
                list.Add ( worktree );
             }
+            first = false;
          }
 
          path = branch = head = lockReason = "";
