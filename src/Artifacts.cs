@@ -24,7 +24,7 @@ public sealed record Artifact(string Path) {
 	/// </summary>
 	public bool Exists => File.Exists(Path);
 	public bool InBrowser => Ext is ".md" or ".mermaid" or ".d2";
-	public ArtifactVersion? Edited => Versions.LastOrDefault(v => v.Tool is "Edit" or "Write" or "NotebookEdit");
+	public ArtifactVersion? Edited => Versions.LastOrDefault(v => v.Tool is "Edit" or "MultiEdit" or "Write" or "NotebookEdit");
 	/// <summary>When the newest version was written – MinValue with no versions.</summary>
 	public DateTime Latest => Versions.Count == 0 ? DateTime.MinValue : Versions[^1].At;
 
@@ -286,7 +286,8 @@ public static class Artifacts {
 			using var git = System.Diagnostics.Process.Start(psi)!;
 			var output = await git.StandardOutput.ReadToEndAsync();
 			await git.WaitForExitAsync();
-			return output.Replace(left, fromLabel + " · " + name).Replace(right, toLabel + " · " + name);
+			// git names the files as given, so the "--- a" and "+++ b" header lines carry the labels.
+			return output.Replace("\n--- a\n+++ b\n", "\n--- " + fromLabel + " · " + name + "\n+++ " + toLabel + " · " + name + "\n");
 		} catch (Exception) {
 			// Any failure to run git gives an empty diff.
 			return "";
