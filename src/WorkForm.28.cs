@@ -44,7 +44,7 @@ namespace Lorledor.Work
             // the tree selection changes.
             WorkPage page = activePage;
             await System.Threading.Tasks.Task.Delay(2000);
-            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is WorkProduct);
+            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
             if (page.Target != thread) await page.ShowAsync(thread);
             bool ready = await RunOnUiAsync(() => page.IsRendered()
                 && workTree.SelectedNode != null
@@ -79,9 +79,9 @@ namespace Lorledor.Work
             // Checks that the prompt hides right away, before waiting for it.
             Check(!page.PermitShowing, Sym.Text(2952));
             bool gone = await RunOnUiAsync(() => !page.PermitShowing, 90000);
-            // Any further prompts for the same request are denied too, so the send can finish.
+            // Any further prompts for the same request are denied too, until the send finishes.
             if (gone)
-                while (page.PermitShowing)
+                while (await RunOnUiAsync(() => page.PermitShowing || send.IsCompleted, 90000) && page.PermitShowing)
                 {
                     log.AppendLine(Sym.Text(2953) + page.PermitText.Split('\r')[0] + Sym.Text(317));
                     page.DenyWith(Sym.Text(2954));
