@@ -202,7 +202,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         await testSend;
         Check(!permitShown, "Test permissions are answered without clicking and cannot linger into the next test");
-        Check(page.AllEntries.Any(e => (e.Detail?.Contains("answer_plugin_question") ?? false)
+        Check(!page.AllEntries.Any(e => (e.Detail?.Contains("answer_plugin_question") ?? false)
             || (e.Text?.Contains("answer_plugin_question") ?? false)
             || (e.Text?.Contains("plugin question") ?? false)), "Tool calls stay off the conversation");
 
