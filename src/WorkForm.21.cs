@@ -62,12 +62,13 @@ namespace Lorledor.Work
             Func<string, Task<(PrState, string)>> realRead = CiSource;
             Func<string, long, Task<string>> realLog = CiLog;
             int reads = 0;
-            // Every read reports an outage. The reads count is checked at the end to prove polling
-            // reached the source.
+            // Every read reports the checks, threads, head and merge state as the test has set them
+            // so far. The reads count is checked at the end to prove polling reached the source.
             CiSource = f =>
             {
                 reads++;
-                return Task.FromResult<(PrState, string)>((null, "simulated GitHub outage"));
+                return Task.FromResult<(PrState, string)>((new PrState(9, "Stratum code CI", "https://github.com/example/my-app/pull/9",
+                    "my-app", "main", head, mergeable, checks.ToList(), threads.ToList()), ""));
             };
             // Only check id 55 has a log. Any other id gets an empty string.
             CiLog = (f, id) => Task.FromResult(id == 55 ? "Build failed, the pool is locked." : "");
@@ -195,7 +196,7 @@ namespace Lorledor.Work
                 // Reads the first line of ci.txt back to confirm the saved entry keeps the session
                 // and seen comments.
                 CiWatchEntry inactive = CiWatchEntry.FromLine(ReadData("ci.txt").Split('\n', StringSplitOptions.None)[0]);
-                ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r12"),
+                ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r11"),
                     "the stuck comment did not wait for the dead session");
                 // Unchecking the watch must drop both the in-memory entry and its line in ci.txt.
                 dashboard.WatchChecked = false;
