@@ -99,7 +99,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          // A second click turns chapters on again, as they were at the start of the checks.
          codeButton.PerformClick();
          Check(ChaptersOn && chapters.Visible && codeButton.Checked, "settings can turn chapters on");
-         chat.FindInConversation("do not occur");
+         chat.FindInConversation("request 5,");
          Application.DoEvents();
          Check(chapters.MatchesIn(4) == 1, "find can highlight a chapter, found " + chapters.MatchesIn(4));
          chat.FindInConversation("");

@@ -47,12 +47,12 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         type("@");
         assert(c.Items.Count >= 2 && c.Items[0].Label == "config" && c.Items[0].Hint == ".git", "an empty @ ranks the thread files first, plus the directory: " + string.Join(",", c.Items.Select(i => i.Label)));
         assert(c.IsOpen, "the popup is open");
-        assert(c.Items[0].Preview?.Invoke()?.Contains("# Plan") == true, "an entry can carry its contents");
+        assert(c.Items[0].Preview?.Invoke()?.Contains("[core]") == true, "an entry can carry its contents");
         // The pause lets the popup lay out. The note below logs a pass without checking anything.
         await Task.Delay(300);
 
         note("the layout is settled");
-        assert(c.Press(Keys.Tab), "Enter accepts");
+        assert(c.Press(Keys.Enter), "Enter accepts");
         assert(box.Text == "@git/config ", "the thread is fully qualified and the cursor lands after it: " + box.Text);
         box.Text = "";
         type(":");
