@@ -74,7 +74,7 @@ namespace Lorledor.Work
             Check(WorktreeDerivation(wt, Module.ʘ(465), Module.ʘ(393))
                 == WorktreeDerivation(folder, Module.ʘ(465), Module.ʘ(393)), Module.ʘ(2471));
             Check(promptText.Contains(Module.ʘ(2472) + cwdName), Module.ʘ(2473) + promptText);
-            Check(sessionsView.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338)) || l.Contains(Module.ʘ(227))), Module.ʘ(2474) + sessionsView.ListText.Split('\n')[0]);
+            Check(sessionsView.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338))), Module.ʘ(2474) + sessionsView.ListText.Split('\n')[0]);
             sessionsView.Select(first.Id);
             Check(sessionsView.DetailText.Contains(Module.ʘ(2475) + cwdName), Module.ʘ(2476) + Transcripts.Shorten(sessionsView.DetailText.Replace('\n', '|'), 200));
             await WaitUntilAsync(() => CurrentSession(sid)?.Working == false, 120000);

@@ -99,6 +99,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 Module.ʘ(2917) + artifactView.ListText.Replace('\n', '|'));
 
             var index = artifactView.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2351));
+            // The checks below all read the plan's artifact, so without it they can't run.
+            if (index < 0) { Check(false, "the plan is not among the artifacts"); return failed; }
             artifactView.SelectPage(index);
             var artifact = artifactView.Pages[index];
             // The two agent prompts each write the plan, so it has two versions, the first and

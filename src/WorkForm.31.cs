@@ -76,7 +76,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, agentPane),
             "the selected node's web app opens in the agent pane");
         // Every later step needs this browser, so nothing more can run without it.
-        if (web is null) return failed + 1;
+        if (web is null) { autoLaunch = savedAutoLaunch; statusLabel.Text = savedStatus; return failed; }
 
         var loaded = false;
         web.Loaded += (_, _) => loaded = true;

@@ -150,7 +150,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(
                 repo != null && Directory.Exists(Path.Combine(repo, Concatenator.S1022)),
                 Concatenator.S3083 + repo);
-            await until(() => _ribbon.IsVisible && _home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399), 15000);
+            await until(() => _ribbon.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
             expect(_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + _home.ServerText.Replace('\n', '|'));
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;

@@ -95,7 +95,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			ClickConversation(point.GetValueOrDefault());
 		}
-		await WaitUntilAsync(() => file.View.Pause, 5000);
+		await WaitUntilAsync(() => file?.View.Pause == true, 5000);
 		// Clicking the same file link again must reuse the open page, not add a second one.
 		Check(_filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
 		_dockHost.ActivePanel = _chatDock;
