@@ -420,6 +420,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         foreach (var area in bzx.Areas)
         {
             var areaItem = new ToolStripMenuItem(area.Name);
+            // "Here" is this area: the selection's product when the area holds it, else its first.
+            var here = area.Products.Contains(SelectedProduct!) ? SelectedProduct : area.Products.FirstOrDefault();
             // Sessions take priority. If there are any, threads are offered for assignment;
             // otherwise products are offered for moving the threads.
             if (sessions.Count > 0)
@@ -429,7 +431,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                         { Checked = sessions.All(s => t.Sessions.Contains(s.Id)) });
                 if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
                 foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => NewThreadFor(sessions, product)); }
-                areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AddThread(sessions[0]));
+                if (here is not null) areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AssignSessions(sessions, here));
             }
             else
             {
@@ -440,13 +442,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                         { Checked = threads.All(product.Threads.Contains) });
                 }
                 if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
-                areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AddThread());
+                if (here is not null) areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AddThread(productOverride: here));
             }
             apply.DropDownItems.Add(areaItem);
         }
         if (apply.DropDownItems.Count > 0) apply.DropDownItems.Add(new ToolStripSeparator());
-        // sessions[0] is read only when the list is non-empty.
-        apply.DropDownItems.Add("New thread…", null, (_, _) => AddThread(sessions.Count > 0 ? sessions[0] : null));
+        // Every session goes to the new thread; with none, or no product selected, AddThread asks or says why.
+        apply.DropDownItems.Add("New thread…", null, (_, _) => { if (sessions.Count > 0 && SelectedProduct is { } p) AssignSessions(sessions, p); else AddThread(); });
         return apply;
     }
 

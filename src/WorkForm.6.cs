@@ -23,6 +23,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         WorkThread thread=new(){Name=name,Folder=sessions[0].Cwd};
         product.Threads.Add(thread);
         foreach(SessionInfo session in sessions)bzx.Assign(session.Id,thread);
+        AfterApply(sessions);
         return true;
     }
 

@@ -36,7 +36,7 @@ public class UiControlsTests
     }
 
     // A click with keys held, as the tree takes it from the mouse (the keys can't be held down here).
-    static void Pick(StratumTree tree, TreeNode node, Keys keys) =>
+    internal static void Pick(StratumTree tree, TreeNode node, Keys keys) =>
         typeof(StratumTree).GetMethod("Pick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tree, [node, keys]);
 
     // The theme menu's pick: applied and saved.

@@ -115,6 +115,46 @@ public partial class WorkFormTests
     }
 
     [Fact]
+    public void ASessionsMenuFilesEverySelectedSessionToTheNewThreadItNamesAndShowsIt()
+    {
+        var (otter, vole) = (Session("file", "A swimming otter"), Session("file", "A digging vole"));
+        Open(form =>
+        {
+            var tree = Field<StratumTree>(form, "tree");
+            TreeNode? node(string id) => Nodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id);
+            Assert.True(Pump(() => node(otter) != null && node(vole) != null), "the sessions never came into the tree");
+            var index = Field<WorkIndex>(form, "index");
+            var (river, field) = (new WorkProduct { Name = "River", Threads = { new WorkThread { Name = "Banks", Sessions = { otter, vole } } } }, new WorkProduct { Name = "Field" });
+            var areas = new[] { new WorkArea { Name = "Wet " + otter[..6], Products = { river } }, new WorkArea { Name = "Dry " + otter[..6], Products = { field } } };
+            index.Areas.AddRange(areas);
+            // Both sessions selected, the menu opened on the first; the item at the path clicked, naming the thread.
+            WorkThread? made(WorkProduct product, string name, params string[] path)
+            {
+                form.RefreshTree(null, false);
+                tree.SelectedNode = node(otter);
+                UiControlsTests.Pick(tree, node(vole)!, Keys.Control);
+                var menu = (ContextMenuStrip)typeof(WorkForm).GetMethod("TreeMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [node(otter)])!;
+                var item = path.Skip(1).Aggregate((ToolStripMenuItem)menu.Items.Cast<ToolStripItem>().Single(i => i.Text == path[0]),
+                    (at, text) => (ToolStripMenuItem)at.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == text));
+                Answer(name, item);
+                return product.Threads.FirstOrDefault(t => t.Name == name);
+            }
+            try
+            {
+                Assert.Equal([otter, vole], made(field, "Dens", "Select for 2…", areas[1].Name, "New thread here…")?.Sessions);
+                Assert.Equal([otter, vole], made(field, "Burrows", "Select for 2…", "New thread…")?.Sessions);
+                var given = made(field, "Holts", "Give this session a thread", areas[1].Name + " › Field…");
+                Assert.Contains(Nodes(tree.Nodes), n => n.Tag is WorkThread t && t == given);
+            }
+            finally
+            {
+                foreach (var area in areas) index.Areas.Remove(area);
+                form.RefreshTree(null, true);
+            }
+        });
+    }
+
+    [Fact]
     public void AStartAsksForANewerReleaseAndOffersIt()
     {
         var releases = TestEnv.NewDir("releases");
@@ -184,6 +224,21 @@ public partial class WorkFormTests
                 Field<Dictionary<StratumDockPanel, SessionPage>>(form, "sessionPages").Single(p => p.Value.SessionId == tabbed).Key.Close();
             }
         });
+    }
+
+    /// <summary>Clicks the item and fills the input box it opens with the text.</summary>
+    static void Answer(string text, ToolStripItem item)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<StratumForm>().FirstOrDefault(f => f.Modal) is not { } box) return;
+            timer.Dispose();
+            box.Controls.OfType<StratumTextBox>().Single().Text = text;
+            box.DialogResult = DialogResult.OK;
+        };
+        timer.Start();
+        item.PerformClick();
     }
 
     /// <summary>A transcript of the given prompts, each answered; its session id.</summary>
