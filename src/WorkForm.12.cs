@@ -138,10 +138,10 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
-        // Standard error is read and discarded, and the exit code is never looked at. Only trimmed
-        // standard output comes back.
+        // Standard error is drained alongside and discarded, so a full pipe can't stall git, and the
+        // exit code is never looked at. Only trimmed standard output comes back.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
-        _ = p.StandardError.ReadToEnd();
         p.WaitForExit();
         return result.Trim();
     }
@@ -221,6 +221,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
+        // Standard error is drained alongside, so a full pipe can't stall git before stdout ends.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
         // This waits at most 30 seconds for exit, and the output already read is returned either
         // way.
@@ -360,8 +362,9 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
+        // Standard error is drained alongside, so a full pipe can't stall git before stdout ends.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
-        _ = p.StandardError.ReadToEnd();
         p.WaitForExit();
         return result.Trim();
     }

@@ -155,6 +155,15 @@ public partial class WorkFormTests
     }
 
     [Fact]
+    public void AGitCommandThatWritesMuchToStandardErrorStillReturns()
+    {
+        var repo = TestEnv.Repo();
+        string[] args = ["checkout", "--", .. Enumerable.Range(0, 3000).Select(i => $"no-such-file-{i:D6}")];
+        foreach (var git in new Func<string, string[], string>[] { WorkForm.cfp, WorkForm.Run, WorkForm.WorktreeDerivation })
+            Assert.True(Task.Run(() => git(repo, args)).Wait(30000), "git never returned");
+    }
+
+    [Fact]
     public void AStartAsksForANewerReleaseAndOffersIt()
     {
         var releases = TestEnv.NewDir("releases");
