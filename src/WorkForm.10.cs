@@ -53,7 +53,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		if (target is WorkThread workThread)
 		{
-			return "the thread \"" + workThread.Name;
+			return "the thread \"" + workThread.Name + "\"";
 		}
 		return "this page";
 	}
@@ -377,7 +377,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else if (answer != null && answer.Length > 0)
 		{
-			notification = Transcripts.Shorten(answer.Replace("\r\n", "").Replace('\n', ' ').Trim(), 220);
+			notification = Transcripts.Shorten(answer.Replace("\r\n", " ").Replace('\n', ' ').Trim(), 220);
 		}
 		else
 		{

@@ -472,7 +472,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         // own and inherited.label must be non-null because their Length is read. An empty
         // inherited.label gives the plain "Inherit" entry.
         var inheritLabel = inherited.label.Length > 0
-            ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label)
+            ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label) + ")"
             : "Inherit";
 
         // The inherit entry is always the first choice, ahead of the inputs in list order.
