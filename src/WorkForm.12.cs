@@ -404,7 +404,11 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     /// Clone gives an element that no longer depends on the parsed document. Text that is not valid
     /// JSON throws.
     /// </summary>
-    internal static JsonElement cgk(string json) => JsonDocument.Parse(json).RootElement.Clone();
+    internal static JsonElement cgk(string json)
+    {
+        using var doc = JsonDocument.Parse(json);
+        return doc.RootElement.Clone();
+    }
     internal static async System.Threading.Tasks.Task<bool> cgl(System.Func<bool> done, int ms = 5000)
     {
         var deadline = Environment.TickCount64 + ms;

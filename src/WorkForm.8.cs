@@ -398,6 +398,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Open local…", null, (_, _) => OpenBrowser(page, null, null));
+        // Released once closed, after the clicked item's handler has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         // Below the clicked control, or at the cursor when there is none.
         menu.Show(from ?? this, from is null ? PointToClient(Cursor.Position) : new Point(0, from.Height));
     }
