@@ -133,8 +133,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         rootIcon = LoadIcon(Module.Text(1889), out bool found);
         iconsMissing = !found;
         folderIcon = LoadIcon(Module.Text(1890), out found);
+        iconsMissing |= !found;
         sessionIcon = LoadIcon(Module.Text(1891), out found);
+        iconsMissing |= !found;
         leafIcon = LoadIcon(Module.Text(1892), out found);
+        iconsMissing |= !found;
         PrepareTree();
         // Only a stored value equal to the one written for on turns this on, and any other value
         // reads as off. The same holds for unreadOnly, altView and WholeThread.

@@ -88,7 +88,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		foreach (var p in cce.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
 		// friendly name.
-		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, cce.Values.FirstOrDefault(p => p.SessionId == e.SessionId), null);
+		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, cce.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
 	}
 
 	/// <summary>Show the worktrees panel</summary>
