@@ -143,6 +143,7 @@ public partial class WorkFormTests
             {
                 Assert.Equal([otter, vole], made(field, "Dens", "Select for 2…", areas[1].Name, "New thread here…")?.Sessions);
                 Assert.Equal([otter, vole], made(field, "Burrows", "Select for 2…", "New thread…")?.Sessions);
+                Assert.Equal([otter, vole], made(river, "Lodges", "Select for 2…", areas[0].Name, "New thread in «River»…")?.Sessions);
                 var given = made(field, "Holts", "Give this session a thread", areas[1].Name + " › Field…");
                 Assert.Contains(Nodes(tree.Nodes), n => n.Tag is WorkThread t && t == given);
             }
