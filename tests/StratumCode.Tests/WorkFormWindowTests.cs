@@ -131,8 +131,13 @@ public partial class WorkFormTests
             WorkThread? made(WorkProduct product, string name, params string[] path)
             {
                 form.RefreshTree(null, false);
-                tree.SelectedNode = node(otter);
-                UiControlsTests.Pick(tree, node(vole)!, Keys.Control);
+                // The window may still redraw the tree once as it settles, which drops the selection.
+                Assert.True(Pump(() =>
+                {
+                    UiControlsTests.Pick(tree, node(otter)!, Keys.None);
+                    UiControlsTests.Pick(tree, node(vole)!, Keys.Control);
+                    return tree.SelectedNodes.Count == 2;
+                }), "the two sessions never stayed selected");
                 var menu = (ContextMenuStrip)typeof(WorkForm).GetMethod("TreeMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [node(otter)])!;
                 var item = path.Skip(1).Aggregate((ToolStripMenuItem)menu.Items.Cast<ToolStripItem>().Single(i => i.Text == path[0]),
                     (at, text) => (ToolStripMenuItem)at.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == text));
