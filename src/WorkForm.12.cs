@@ -138,10 +138,10 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
-        // Standard error is read and discarded, and the exit code is never looked at. Only trimmed
-        // standard output comes back.
+        // Standard error is drained alongside and discarded, so a full pipe can't stall git, and the
+        // exit code is never looked at. Only trimmed standard output comes back.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
-        _ = p.StandardError.ReadToEnd();
         p.WaitForExit();
         return result.Trim();
     }
@@ -221,6 +221,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
+        // Standard error is drained alongside, so a full pipe can't stall git before stdout ends.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
         // This waits at most 30 seconds for exit, and the output already read is returned either
         // way.
@@ -360,8 +362,9 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         foreach (var i in args) start.ArgumentList.Add(i);
 
         using var p = System.Diagnostics.Process.Start(start)!;
+        // Standard error is drained alongside, so a full pipe can't stall git before stdout ends.
+        _ = p.StandardError.ReadToEndAsync();
         var result = p.StandardOutput.ReadToEnd();
-        _ = p.StandardError.ReadToEnd();
         p.WaitForExit();
         return result.Trim();
     }
@@ -401,7 +404,11 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     /// Clone gives an element that no longer depends on the parsed document. Text that is not valid
     /// JSON throws.
     /// </summary>
-    internal static JsonElement cgk(string json) => JsonDocument.Parse(json).RootElement.Clone();
+    internal static JsonElement cgk(string json)
+    {
+        using var doc = JsonDocument.Parse(json);
+        return doc.RootElement.Clone();
+    }
     internal static async System.Threading.Tasks.Task<bool> cgl(System.Func<bool> done, int ms = 5000)
     {
         var deadline = Environment.TickCount64 + ms;
@@ -469,7 +476,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         // own and inherited.label must be non-null because their Length is read. An empty
         // inherited.label gives the plain "Inherit" entry.
         var inheritLabel = inherited.label.Length > 0
-            ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label)
+            ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label) + ")"
             : "Inherit";
 
         // The inherit entry is always the first choice, ahead of the inputs in list order.
