@@ -276,7 +276,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     string Title => Module.Title;
     SessionInfo? SessionOf(string id) => SessionById(id);
     void Rebuild() => Build();
-    void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AddThread(sessions[0], product);
+    void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
     SessionInfo Named(SessionInfo s) => bzx.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
     bool IsStatusCounted(SessionInfo s) => !cad.Contains(Module.ʘ(1477) + s.Id);

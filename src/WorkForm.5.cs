@@ -430,7 +430,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     areaItem.DropDownItems.Add(new ToolStripMenuItem($"{p.Name} ▸ {t.Name}", null, (_, _) => ApplyToThread(sessions, t))
                         { Checked = sessions.All(s => t.Sessions.Contains(s.Id)) });
                 if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
-                foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => AssignSessions(sessions, product)); }
+                foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => NewThreadFor(sessions, product)); }
                 if (here is not null) areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AssignSessions(sessions, here));
             }
             else
