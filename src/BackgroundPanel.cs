@@ -378,8 +378,8 @@ namespace Lorledor.Work
         async Task SendAsync()
         {
             // The Ctrl+Enter handler calls this without looking at sendButton.Enabled, so the
-            // selection, text and CanContinue checks are repeated here.
-            if (Selected is not { } s || message.Text.Trim().Length == 0 || !s.CanContinue) return;
+            // idle, selection, text and CanContinue checks are repeated here.
+            if (busy > 0 || Selected is not { } s || message.Text.Trim().Length == 0 || !s.CanContinue) return;
             var sent = message.Text.Trim();
             busy++;
             UpdateButtons();

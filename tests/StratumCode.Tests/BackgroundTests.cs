@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using Lorledor.Work;
 
 namespace StratumCode.Tests;
@@ -46,6 +48,34 @@ public class BackgroundTests
     {
         var busy = new BgSession("id", "sid", "/w", "n", "working", "", "", 7, default);
         Assert.Equal((false, "It is still working"), await Background.ContinueAsync("/nonexistent/claude", busy, "more"));
+    }
+
+    [Fact]
+    public void ASecondSendWhileTheFirstRunsSendsNothing()
+    {
+        // A CLI that notes each call and answers a second later, as a resume does.
+        var dir = TestEnv.NewDir("bg-send");
+        var exe = Path.Combine(dir, "claude");
+        File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> \"$(dirname \"$0\")/ran.txt\"\nsleep 1\necho 'backgrounded · 3fa2c1 in /w'\n");
+        Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+        using var panel = new BackgroundPanel(() => exe);
+        panel.Show([new BgSession("id", "sid", dir, "n", "idle", "", "", 0, default)]);
+        panel.SelectRow(0);
+
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            var sends = Task.WhenAll(panel.PressSend("more"), panel.PressSend("more"));
+            for (var until = DateTime.UtcNow.AddSeconds(20); !sends.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(20))
+                Application.DoEvents();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(outer);
+        }
+
+        Assert.Single(File.ReadAllLines(Path.Combine(dir, "ran.txt")));
     }
 
     [Fact]
