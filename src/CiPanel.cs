@@ -129,6 +129,8 @@ internal sealed class CiPanel : UserControl
         var f = folder;
         if (f is null || !Directory.Exists(f))
         {
+            // A read still under way is for a folder the panel has left, so it may not write back.
+            this.sequence++;
             pr = null;
             why = "";
             R();
@@ -366,9 +368,14 @@ internal sealed class CiPanel : UserControl
         if (prompt is not null)
         {
             // Whatever Fix answers becomes the title's notice, unless the watch list says a fix is
-            // still pending.
-            note = await Fix(folder!, open, prompt);
-            S();
+            // still pending, or the panel has moved to another folder meanwhile.
+            var f = folder;
+            var answer = await Fix(f!, open, prompt);
+            if (f == folder)
+            {
+                note = answer;
+                S();
+            }
         }
     }
 
@@ -380,8 +387,9 @@ internal sealed class CiPanel : UserControl
             case PrCheck { Link.Length: > 0 } check:
                 OpenUrl(check.Link);
                 break;
-            case PrThread when pr is not null:
-                OpenUrl(pr.Url + "#discussion_r");
+            case PrThread thread when pr is not null:
+                // A thread's id is its comment's own address, which jumps to the thread.
+                OpenUrl(thread.Id);
                 break;
         }
     }
@@ -403,12 +411,12 @@ internal sealed class CiPanel : UserControl
     /// <summary>Asks GitHub to run the selected check's failed jobs again</summary>
     private async Task RerunAsync()
     {
-        if (Selected is PrCheck { RunId: > 0 } check && folder is not null)
+        if (Selected is PrCheck { RunId: > 0 } check && folder is { } f)
         {
-            var refused = await CiWatch.RerunFailedAsync(folder, check.RunId);
+            var refused = await CiWatch.RerunFailedAsync(f, check.RunId);
             // A null answer from RerunFailedAsync means the rerun was accepted; otherwise the
-            // answer is the reason it was refused.
-            note = refused is null ? check.Name + " was asked to run again; the list catches up once it has." : "Not re-run: " + refused;
+            // answer is the reason it was refused. It is no notice for a folder taken up meanwhile.
+            if (f == folder) note = refused is null ? check.Name + " was asked to run again; the list catches up once it has." : "Not re-run: " + refused;
             // The cached log belongs to the failed attempt, so it is dropped before the refresh.
             logs.Remove(check.RunId);
             await RefreshAsync();

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Lorledor.Work;
 
 namespace StratumCode.Tests;
@@ -15,6 +16,22 @@ public class CiTests
         Assert.Equal("PR #12 Fix login — 2 pass, 1 fail, 1 running, CONFLICTS_WITH_main, 1 open thread", Pr("CONFLICTING", checks, 1).Summary);
         Assert.Equal("PR #12 Fix login — no checks, 2 open threads", Pr("MERGEABLE", [], 2).Summary);
         Assert.Equal("PR #12 Fix login — ", Pr("UNKNOWN", [new PrCheck("x", "queued", "", 0)], 0).Summary);
+    }
+
+    [Fact]
+    public async Task AReadForAFolderLeftForNoPageWritesNothingBack()
+    {
+        var answer = new TaskCompletionSource<(PrState?, string)>();
+        using var panel = new CiPanel { Read = _ => answer.Task };
+        typeof(CiPanel).GetField("folder", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(panel, TestEnv.NewDir("ci"));
+        var read = panel.RefreshAsync();
+
+        panel.Follow(null);
+        answer.SetResult((Pr("MERGEABLE", [], 1), ""));
+        await read;
+
+        Assert.Null(panel.Pr);
+        Assert.Equal("Pull request: no project open.", panel.TitleText);
     }
 
     [Fact]
