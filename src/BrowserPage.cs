@@ -310,13 +310,11 @@ internal sealed class BrowserPage : UserControl
             return;
         var arguments = string.Join(' ', new[] { launch.Executable }.Concat(launch.Args).Select(ArgumentText));
         var startInfo = new ProcessStartInfo("cmd") { WorkingDirectory = Folder ?? Environment.CurrentDirectory, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, StandardOutputEncoding = System.Text.Encoding.UTF8, StandardErrorEncoding = System.Text.Encoding.UTF8 };
-        startInfo.ArgumentList.Add("/s");
-        startInfo.ArgumentList.Add("/c");
         // Switches cmd's code page to UTF-8 before the command runs, so the child's output matches
         // the UTF-8 decoding set on the redirected streams; the two Python variables below do the
-        // same for Python's own streams.
-        startInfo.ArgumentList.Add("chcp 65001 >nul &");
-        startInfo.ArgumentList.Add(arguments);
+        // same for Python's own streams. /s takes the whole command in one pair of quotes and
+        // strips only those, so the arguments' own quotes reach the command as they are.
+        startInfo.Arguments = "/s /c \"chcp 65001 >nul & " + arguments + "\"";
         startInfo.Environment["PYTHONIOENCODING"] = "UTF-8";
         startInfo.Environment["PYTHONUTF8"] = "1";
         try
