@@ -122,7 +122,7 @@ internal sealed class BrowserPage : UserControl
     public string? Address => ready ? web.Source?.ToString() : pendingAddress;
     /// <summary>What a tab or page list calls this page.</summary>
     public string TabTitle => Launch is not null ? "Launch: " + Launch.Name
-        : "Page: " + (ready && web.CoreWebView2.DocumentTitle is { Length: > 0 } title ? " · " + title : "");
+        : "Page" + (ready && web.CoreWebView2.DocumentTitle is { Length: > 0 } title ? " · " + title : "");
     public event EventHandler? TitleChanged;
     /// <summary>The page has finished loading an address.</summary>
     public event EventHandler? Loaded;
@@ -374,7 +374,7 @@ internal sealed class BrowserPage : UserControl
     private void ReportError(string level, string text)
     {
         var prefix = level is "error" ? "[error] "
-            : level is "warning" ? "[warning] " : level is "Server" ? "[server] " : "[info] ";
+            : level is "warn" ? "[warning] " : level is "Server" ? "[server] " : "[info] ";
         consoleView.AppendText(prefix + text.Replace("\r\n", "\n") + '\n', 20_000);   // a page's hot loop can make these lines arbitrarily large
         if (level is "error")
         {
