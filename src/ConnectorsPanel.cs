@@ -204,6 +204,8 @@ internal sealed class ConnectorsPanel : UserControl
                 if (found.All(c => c.Name != name))
                     found.Add(new Connector(name, target, hidden.Contains(name) ? "Rejected - hidden in this folder" : "Waiting for Claude - not listed here yet"));
 
+            // The selection is read against the rows the list still shows, before they are replaced.
+            var keep = Selected?.Name;
             // claude.ai connectors sort after the rest, and within each group names sort
             // case-insensitively.
             rows = [.. found.OrderBy(c => c.ClaudeAi ? 1 : 0).ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase)];
@@ -215,7 +217,7 @@ internal sealed class ConnectorsPanel : UserControl
             if (r.Code != 0 && rows.Count == 0)
                 note = "Folder connector status unavailable - " + First(r.Err, r.Out);
 
-            RefreshList();
+            RefreshList(keep);
             RefreshHeader();
         }
         finally
@@ -281,9 +283,9 @@ internal sealed class ConnectorsPanel : UserControl
         }
     }
 
-    void RefreshList()
+    // The list rebuilds its rows - keep the selection by name (none when the rows were emptied).
+    void RefreshList(string? keep = null)
     {
-        var keep = Selected?.Name; // the list rebuilds its rows - keep the selection by name
         list.Items.Clear();
 
         foreach (var c in rows)

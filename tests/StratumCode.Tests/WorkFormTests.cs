@@ -168,7 +168,28 @@ public partial class WorkFormTests
         o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(o, args);
 
     [Fact]
-    public void AHiddenProjectServerReadsAsRejectedSoItsButtonShowsItAgain()
+    public void AHiddenProjectServerReadsAsRejectedSoItsButtonShowsItAgain() => Servers((panel, _) =>
+    {
+        var hide = panel.SetProjectServerOffAsync("docs", true);
+        Assert.True(Pump(() => hide.IsCompleted && !panel.Busy, 60000), "the list never came back");
+        panel.Select("docs");
+        Assert.Equal("Show project server", panel.ToggleCaption);
+    });
+
+    [Fact]
+    public void ARefreshKeepsTheSelectedConnectorWhenOneSortsBeforeIt() => Servers((panel, folder) =>
+    {
+        Assert.True(Pump(() => panel.Servers.Any() && !panel.Busy, 60000), "the list never came");
+        panel.Select("docs");
+        File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"alpha":{"command":"a"},"docs":{"command":"docs-server"}}}""");
+        var refresh = panel.RefreshAsync();
+        Assert.True(Pump(() => refresh.IsCompleted && !panel.Busy, 60000), "the list never came back");
+        Assert.Equal(["alpha", "docs"], panel.Servers.Select(c => c.Name));
+        Assert.Equal(1, Field<StratumList>(panel, "list").SelectedIndex);
+    });
+
+    // The connectors panel following a session in a folder whose .mcp.json lists one project server, docs.
+    static void Servers(Action<ConnectorsPanel, string> check)
     {
         var folder = TestEnv.NewDir("servers");
         File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"docs":{"command":"docs-server"}}}""");
@@ -180,10 +201,7 @@ public partial class WorkFormTests
             Assert.True(Pump(() => shown.IsCompleted), "the session never showed");
             var panel = Field<ConnectorsPanel>(form, "connectorsPanel");
             panel.Follow(page);
-            var hide = panel.SetProjectServerOffAsync("docs", true);
-            Assert.True(Pump(() => hide.IsCompleted && !panel.Busy, 60000), "the list never came back");
-            panel.Select("docs");
-            Assert.Equal("Show project server", panel.ToggleCaption);
+            check(panel, folder);
         });
     }
 
