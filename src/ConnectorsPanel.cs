@@ -216,6 +216,8 @@ internal sealed class ConnectorsPanel : UserControl
             // rows, the counts show instead.
             if (r.Code != 0 && rows.Count == 0)
                 note = "Folder connector status unavailable - " + First(r.Err, r.Out);
+            else if (note?.StartsWith("Folder connector status unavailable - ") == true)
+                note = null;
 
             RefreshList(keep);
             RefreshHeader();
