@@ -323,9 +323,14 @@ internal sealed class TerminalPage : UserControl
     command = command.Trim();
     if (command.Length == 0 || this.Running)
       return;
-    // The shell is restarted if it died, and it starts in the tracked directory.
+    // The shell is restarted if it died, and it starts in the tracked directory; the dead one's
+    // handle and streams are released first.
     if (this._shell == null || this._shell.HasExited)
+    {
+      this._shell?.Dispose();
+      this._shell = null;
       this.StartShell();
+    }
     // An exact repeat of the newest entry is not added again. History holds at most 200 entries,
     // and the oldest is dropped first.
     if (this._history.Count == 0 || this._history[this._history.Count - 1] != command)
