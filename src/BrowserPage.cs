@@ -78,6 +78,8 @@ internal sealed class BrowserPage : UserControl
         Controls.Add(console_);
         Controls.Add(bar);
         var tips = new ToolTip();
+        // The tooltip keeps its own window and the buttons; it goes with the page.
+        Disposed += (_, _) => tips.Dispose();
         tips.SetToolTip(desktop, "Stratum's own window isn't that wide — this column is, and grows and shrinks exactly as the window does from there.");
         tips.SetToolTip(console, "The page's JavaScript console — its errors, in full, under this bar: for reading them, and for copying them to the prompt.");
         tips.SetToolTip(toPrompt, "Attach a picture of the visible part of the page to your prompt.");

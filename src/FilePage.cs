@@ -78,6 +78,8 @@ internal sealed class FilePage : UserControl
         _documentLabel.Text = FullPath;
 
         var tips = new ToolTip();
+        // The tooltip keeps its own window and the buttons; it goes with the page.
+        Disposed += (_, _) => tips.Dispose();
         tips.SetToolTip(_mention, PageText.Rule(982));
         tips.SetToolTip(_outside, PageText.Rule(983));
         tips.SetToolTip(_folder, PageText.Rule(984));

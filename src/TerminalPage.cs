@@ -95,6 +95,8 @@ internal sealed class TerminalPage : UserControl
     this.Controls.Add(this._inputPanel);
     this.Controls.Add(this._header);
     ToolTip toolTip = new ToolTip();
+    // The tooltip keeps its own window and the buttons; it goes with the page.
+    this.Disposed += (_, _) => toolTip.Dispose();
     toolTip.SetToolTip(this._toPromptButton, Module.ʘ(1765));
     toolTip.SetToolTip(this._stopButton, Module.ʘ(1766));
     this._toPromptButton.Click += this.OnToPromptClick;
