@@ -394,17 +394,19 @@ internal sealed class CiPanel : UserControl
         }
     }
 
-    /// <summary>Opens an address in the browser, quietly giving up when there is none to open it</summary>
-    private static void OpenUrl(string url)
+    /// <summary>Opens an address in the browser, saying in the title when there is none to open it</summary>
+    private void OpenUrl(string url)
     {
         try
         {
             // UseShellExecute has to be true for a URL to open in the default browser;
-            // Process.Start does not do so by default. Any failure to start is ignored.
+            // Process.Start does not do so by default.
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            note = "Could not open " + url + " - " + ex.Message;
+            S();
         }
     }
 

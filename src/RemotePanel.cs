@@ -425,7 +425,7 @@ internal sealed class RemotePanel : UserControl
         return text;
     }
 
-    private static void OpenUrl(string url)
+    private void OpenUrl(string url)
     {
         try
         {
@@ -433,8 +433,10 @@ internal sealed class RemotePanel : UserControl
             // .NET tries to run the URL as an executable.
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // No handler for the address: the title says so rather than the click doing nothing.
+            SetStatus("Could not open " + url + " - " + ex.Message);
         }
     }
 
