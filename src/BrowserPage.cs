@@ -107,7 +107,8 @@ internal sealed class BrowserPage : UserControl
                     shown = new Uri(file).ToString();                  // the site root's own file, not the virtual host's
                 // Other addresses, data: and about: among them, are not handed to the shell.
                 if (shown.StartsWith("http") || shown.StartsWith("file:"))    // the launched server's own URL included
-                    Process.Start(new ProcessStartInfo(shown) { UseShellExecute = true });
+                    try { Process.Start(new ProcessStartInfo(shown) { UseShellExecute = true }); }
+                    catch (Exception failure) { ReportError("info", "Could not open " + shown + " in a browser — " + failure.Message); }    // no handler: said, not a crash
             }
         };
         StratumTheme.Changed += Theme;
