@@ -5,6 +5,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>Claude's background sessions (Background.cs): the list the CLI prints, their states, and their logs made plain.</summary>
+[Collection("cli")]
 public class BackgroundTests
 {
     [Fact]

@@ -4,6 +4,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>Watched pull requests: the PR summary line (PrWatcher.cs) and the saved watch list entries (CiWatchEntry.cs).</summary>
+[Collection("cli")]
 public class CiTests
 {
     static PrState Pr(string mergeable, PrCheck[] checks, int threads) => new(12, "Fix login", "u", "fix", "main", "abc", mergeable, checks,

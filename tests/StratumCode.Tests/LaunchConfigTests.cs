@@ -5,6 +5,7 @@ using Lorledor.Work;
 namespace StratumCode.Tests;
 
 /// <summary>Launch configurations read from a folder's .vscode/launch.json (LaunchConfig.cs), and the server a browser page launches from one (BrowserPage.cs).</summary>
+[Collection("cli")]
 public class LaunchConfigTests
 {
     [Fact]
