@@ -78,6 +78,8 @@ internal sealed class BrowserPage : UserControl
         Controls.Add(console_);
         Controls.Add(bar);
         var tips = new ToolTip();
+        // The tooltip keeps its own window and the buttons; it goes with the page.
+        Disposed += (_, _) => tips.Dispose();
         tips.SetToolTip(desktop, "Stratum's own window isn't that wide — this column is, and grows and shrinks exactly as the window does from there.");
         tips.SetToolTip(console, "The page's JavaScript console — its errors, in full, under this bar: for reading them, and for copying them to the prompt.");
         tips.SetToolTip(toPrompt, "Attach a picture of the visible part of the page to your prompt.");
@@ -105,7 +107,8 @@ internal sealed class BrowserPage : UserControl
                     shown = new Uri(file).ToString();                  // the site root's own file, not the virtual host's
                 // Other addresses, data: and about: among them, are not handed to the shell.
                 if (shown.StartsWith("http") || shown.StartsWith("file:"))    // the launched server's own URL included
-                    Process.Start(new ProcessStartInfo(shown) { UseShellExecute = true });
+                    try { Process.Start(new ProcessStartInfo(shown) { UseShellExecute = true }); }
+                    catch (Exception failure) { ReportError("info", "Could not open " + shown + " in a browser — " + failure.Message); }    // no handler: said, not a crash
             }
         };
         StratumTheme.Changed += Theme;
@@ -122,7 +125,7 @@ internal sealed class BrowserPage : UserControl
     public string? Address => ready ? web.Source?.ToString() : pendingAddress;
     /// <summary>What a tab or page list calls this page.</summary>
     public string TabTitle => Launch is not null ? "Launch: " + Launch.Name
-        : "Page: " + (ready && web.CoreWebView2.DocumentTitle is { Length: > 0 } title ? " · " + title : "");
+        : "Page" + (ready && web.CoreWebView2.DocumentTitle is { Length: > 0 } title ? " · " + title : "");
     public event EventHandler? TitleChanged;
     /// <summary>The page has finished loading an address.</summary>
     public event EventHandler? Loaded;
@@ -310,13 +313,11 @@ internal sealed class BrowserPage : UserControl
             return;
         var arguments = string.Join(' ', new[] { launch.Executable }.Concat(launch.Args).Select(ArgumentText));
         var startInfo = new ProcessStartInfo("cmd") { WorkingDirectory = Folder ?? Environment.CurrentDirectory, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, StandardOutputEncoding = System.Text.Encoding.UTF8, StandardErrorEncoding = System.Text.Encoding.UTF8 };
-        startInfo.ArgumentList.Add("/s");
-        startInfo.ArgumentList.Add("/c");
         // Switches cmd's code page to UTF-8 before the command runs, so the child's output matches
         // the UTF-8 decoding set on the redirected streams; the two Python variables below do the
-        // same for Python's own streams.
-        startInfo.ArgumentList.Add("chcp 65001 >nul &");
-        startInfo.ArgumentList.Add(arguments);
+        // same for Python's own streams. /s takes the whole command in one pair of quotes and
+        // strips only those, so the arguments' own quotes reach the command as they are.
+        startInfo.Arguments = "/s /c \"chcp 65001 >nul & " + arguments + "\"";
         startInfo.Environment["PYTHONIOENCODING"] = "UTF-8";
         startInfo.Environment["PYTHONUTF8"] = "1";
         try
@@ -376,7 +377,7 @@ internal sealed class BrowserPage : UserControl
     private void ReportError(string level, string text)
     {
         var prefix = level is "error" ? "[error] "
-            : level is "warning" ? "[warning] " : level is "Server" ? "[server] " : "[info] ";
+            : level is "warn" ? "[warning] " : level is "Server" ? "[server] " : "[info] ";
         consoleView.AppendText(prefix + text.Replace("\r\n", "\n") + '\n', 20_000);   // a page's hot loop can make these lines arbitrarily large
         if (level is "error")
         {
