@@ -18,7 +18,7 @@ public sealed class StratumSingleInstance : IDisposable
     /// <summary>The claim on <paramref name="name"/>, or null when another process holds it (which is then asked to come forward).</summary>
     public static StratumSingleInstance? Claim(string name)
     {
-        var listener = new TcpListener(IPAddress.Loopback, PortOf(name)) { ExclusiveAddressUse = true };
+        var listener = new TcpListener(IPAddress.Loopback, PortOf(name));
         try
         {
             listener.Start();
