@@ -471,7 +471,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static void cgr(StratumRibbonEditor box, (string input, string label)[] list, (string input, string label) inherited, string own, string what)
+    internal static void cgr(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
     {
         // own and inherited.label must be non-null because their Length is read. An empty
         // inherited.label gives the plain "Inherit" entry.
@@ -479,8 +479,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             ? "Inherit " + inherited.input + " (" + Choices.LabelOf(list, inherited.label) + ")"
             : "Inherit";
 
-        // The inherit entry is always the first choice, ahead of the inputs in list order.
-        box.Choices = list.Select(x => x.input).Prepend(inheritLabel).ToArray();
+        // The inherit entry is always the first choice, ahead of the labels in list order.
+        box.Choices = list.Select(x => x.label).Prepend(inheritLabel).ToArray();
         // An empty own value selects the inherit entry.
         box.EditValue = own.Length > 0 ? Choices.LabelOf(list, own) : inheritLabel;
         box.ToolTip = what + ", or inherit";

@@ -185,6 +185,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             foreach (var s in probes) { await Background.StopAsync(exe, s); await Background.RemoveAsync(exe, s); }
             // Any error while deleting this file is swallowed so that cleanup continues.
             try { File.Delete(Path.Combine(folder, ".codex-ide-smoke.txt")); } catch (Exception) { }
+            // The throwaway area leaves the tree and the index, which the probe's sessions saved it into.
+            workspace.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
+            RefreshTree(null, true);
         }
         return failed;
     }

@@ -204,6 +204,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Loops over a snapshot because closing a panel may change browserPages.
             foreach (var kv in browserPages.ToList())
                 kv.Key.Close();
+            // The scratch area leaves the tree and the index, which the sends saved it into.
+            workIndex.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
+            RebuildTree(null, true);
             try
             {
                 // Cleanup errors are swallowed so they cannot hide the failure count being
