@@ -147,7 +147,7 @@ public class StratumRibbonGroup(StratumRibbon ribbon, string text)
     /// groups left at 0 never fold.</summary>
     public int FoldOrder { get; set; }
 
-    public IList<StratumRibbonItem> Items { get; } = new StratumRibbon.TitleItems(ribbon);
+    public IList<StratumRibbonItem> Items { get; } = new StratumRibbon.TiedItems(ribbon);
 
     public StratumRibbonButton AddButton(string text, EventHandler click, bool large)
     {
@@ -187,7 +187,7 @@ public class StratumRibbon : Control, IStratumSkinned
 
     public StratumRibbon()
     {
-        TitleBarItems = new TitleItems(this);
+        TitleBarItems = new TiedItems(this);
         DoubleBuffered = true;
         SetStyle(ControlStyles.ResizeRedraw, true);
         Height = TabRow + Body;
@@ -479,7 +479,7 @@ public class StratumRibbon : Control, IStratumSkinned
     sealed record GroupFrame(StratumRibbonGroup Group);
 
     /// <summary>The title items, and a group's; each added one is tied to the ribbon so changes redraw it.</summary>
-    internal sealed class TitleItems(StratumRibbon ribbon) : Collection<StratumRibbonItem>
+    internal sealed class TiedItems(StratumRibbon ribbon) : Collection<StratumRibbonItem>
     {
         protected override void InsertItem(int index, StratumRibbonItem item)
         {
