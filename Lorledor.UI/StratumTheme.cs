@@ -55,7 +55,7 @@ public sealed class StratumTheme
     public static void Apply(StratumTheme theme)
     {
         Current = theme;
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) Skin(form);
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) Skin(form);
         Changed?.Invoke(null, EventArgs.Empty);
     }
 
