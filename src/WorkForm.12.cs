@@ -88,7 +88,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private SessionInfo ʘǁǀǂ(string id) => bzz[id];
 
-    private static void cfa(bool ok, string what, ref od run)
+    private static void cfa(bool ok, string what, ref CheckRun run)
     {
         run.log.AppendLine((ok ? "ok: " : "FAILED: ") + what);
         if (!ok) run.failed++;

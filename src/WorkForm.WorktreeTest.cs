@@ -13,7 +13,7 @@ namespace Lorledor.Work
 
     public sealed partial class WorkForm: Lorledor.UI.StratumRibbonForm, IWorkHost
     {
-        struct od
+        struct CheckRun
         {
             public StringBuilder log; public int failed;
         }
