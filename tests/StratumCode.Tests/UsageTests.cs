@@ -3,7 +3,7 @@ using Lorledor.Work;
 
 namespace StratumCode.Tests;
 
-/// <summary>Rate-limit usage and connector lists (Lorledor.cs).</summary>
+/// <summary>Rate-limit usage and connector lists (UsageAndConnectors.cs).</summary>
 public class UsageTests
 {
     [Fact]

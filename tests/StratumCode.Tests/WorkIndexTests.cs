@@ -3,7 +3,7 @@ using Lorledor.Work;
 
 namespace StratumCode.Tests;
 
-/// <summary>The work index (Lorledor.WorkIndex.cs): its data folder, saving, loading and assigning sessions to threads.</summary>
+/// <summary>The work index (WorkIndex.cs): its data folder, saving, loading and assigning sessions to threads.</summary>
 public class WorkIndexTests
 {
     static (WorkIndex index, WorkThread a, WorkThread b) Sample()
