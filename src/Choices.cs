@@ -87,7 +87,7 @@ internal static class Choices
             yield return c.Chrome == "on" ? "--chrome" : "--no-chrome";
     }
 
-    // StopCause (┬¦8.3) ŌåÆ a human concern word for the non-success view.
+    // StopCause → a human concern word for the non-success view.
     public static string FastReason(string reason) => reason switch
     {
         "user_cancel" => "cancelled",
