@@ -122,7 +122,7 @@ public static class Artifacts {
 	/// Transcript strings and disk text are both brought to LF so ordinal matching isn't thrown off
 	/// by line endings.
 	/// </summary>
-	static string N(string s) => s.Replace("\r\n", "\n");
+	static string ToLf(string s) => s.Replace("\r\n", "\n");
 
 	static List<(string Old, string New, bool All)> Changes(Op op) {
 		var list = new List<(string Old, string New, bool All)>();
@@ -132,7 +132,7 @@ public static class Artifacts {
 		return list;
 	}
 
-	static string? Rev(string text, string oldStr, string newStr, bool replaceAll) {
+	static string? Substitute(string text, string oldStr, string newStr, bool replaceAll) {
 		// An empty search string would match at index 0 and insert text, so it counts as not
 		// applying.
 		if (oldStr.Length == 0) return null;
@@ -143,7 +143,7 @@ public static class Artifacts {
 	}
 
 	// takes one call's changes back out, last first, to get the text as it was before the call
-	static string? RevOp(string? text, Op op) {
+	static string? Unapply(string? text, Op op) {
 		if (text is null || op.Tool == "Write") return null;
 		var changes = Changes(op);
 		// Changes within one call apply in order, so they come back out last first; later changes
@@ -153,17 +153,17 @@ public static class Artifacts {
 			// An empty new string leaves nothing to search for, so where the change went can't be
 			// found and the walk gives up.
 			if (newStr.Length == 0) return null;
-			text = Rev(text, newStr, oldStr, all);
+			text = Substitute(text, newStr, oldStr, all);
 			if (text is null) return null;
 		}
 		return text;
 	}
 
 	static string? Apply(Op op, string? text) {
-		if (op.Tool == "Write") return N(Transcripts.Str(op.Input, "content"));
+		if (op.Tool == "Write") return ToLf(Transcripts.Str(op.Input, "content"));
 		if (text is null) return null;
 		foreach (var (oldStr, newStr, all) in Changes(op)) {
-			text = Rev(text, oldStr, newStr, all);
+			text = Substitute(text, oldStr, newStr, all);
 			if (text is null) return null;
 		}
 		return text;
@@ -174,13 +174,13 @@ public static class Artifacts {
 			var info = new FileInfo(path);
 			// Files of 8,000,000 bytes or more count as unreadable. That skips the walk back from
 			// disk and the "Now" version.
-			return info.Exists && info.Length < 8_000_000 ? N(File.ReadAllText(path)) : null;
+			return info.Exists && info.Length < 8_000_000 ? ToLf(File.ReadAllText(path)) : null;
 		} catch {
 			return null;
 		}
 	}
 
-	static string FirstContent(Op op) {
+	static string Describe(Op op) {
 		if (op.Tool == "Write") return "Wrote the whole file";
 		if (op.Tool == "Edit") return "One edit";
 		return $"{Changes(op).Count} edits at once";
@@ -208,7 +208,7 @@ public static class Artifacts {
 			var rev = current;
 			for (var i = ops.Count - 1; i >= 0; i--) {
 				states[i] = rev;
-				rev = RevOp(rev, ops[i]);
+				rev = Unapply(rev, ops[i]);
 			}
 			baseline = rev;
 			haveOriginal = true;
@@ -218,7 +218,7 @@ public static class Artifacts {
 		if (haveOriginal) a.Versions.Add(new ArtifactVersion(0, ops[0].At.AddSeconds(-1), "Original", ops[0].SessionId, baseline, baseline is null ? "The original, unseen" : "The original, before Work began"));
 
 		for (var i = 0; i < ops.Count; i++)
-			a.Versions.Add(new ArtifactVersion(i + 1, ops[i].At, ops[i].Tool, ops[i].SessionId, states[i], states[i] is null ? FirstContent(ops[i]) + " (failed to apply against the other saved versions)" : FirstContent(ops[i])));
+			a.Versions.Add(new ArtifactVersion(i + 1, ops[i].At, ops[i].Tool, ops[i].SessionId, states[i], states[i] is null ? Describe(ops[i]) + " (failed to apply against the other saved versions)" : Describe(ops[i])));
 
 		// the file may have moved on since (other sessions, manual edits) without any of this
 		var last = a.Versions[^1];
@@ -297,6 +297,6 @@ public static class Artifacts {
 	}
 
 	internal static (string Old, string New, bool All) Edit(JsonElement e) =>
-		(N(Transcripts.Str(e, "old_string")), N(Transcripts.Str(e, "new_string")),
+		(ToLf(Transcripts.Str(e, "old_string")), ToLf(Transcripts.Str(e, "new_string")),
 		 e.TryGetProperty("replace_all", out var all) && all.ValueKind == JsonValueKind.True);
 }
