@@ -32,19 +32,19 @@ internal static class Mentions
     {
         if (folder == null || !Directory.Exists(folder))
             return [];
-        Listing after = ListingOf(folder);
+        Listing listing = ListingOf(folder);
         // The insert quotes paths that contain spaces, so the quotes are dropped before matching.
         query = query.Trim('"').Replace('\\', '/');
         IEnumerable<string> ranked = query.Length == 0
-            ? after.Changed.OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
-                .Concat(after.Paths.Where(p => !after.Changed.Contains(p)))
-            : after.Paths.Union(after.Changed, StringComparer.OrdinalIgnoreCase).Select(p => (p, Rank(p, query)))
+            ? listing.Changed.OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
+                .Concat(listing.Paths.Where(p => !listing.Changed.Contains(p)))
+            : listing.Paths.Union(listing.Changed, StringComparer.OrdinalIgnoreCase).Select(p => (p, Rank(p, query)))
                 .Where(x => x.Item2 < 9)
                 .OrderBy(x => x.Item2)
-                .ThenBy(x => !after.Changed.Contains(x.p))
+                .ThenBy(x => !listing.Changed.Contains(x.p))
                 .ThenBy(x => x.p.Length).Select(x => x.p);
         // Only the first MaxShown rows are built, and each preview is read lazily.
-        return ranked.Take(MaxShown).Select(p => FileItem(folder, p, after.Changed.Contains(p))).ToList();
+        return ranked.Take(MaxShown).Select(p => FileItem(folder, p, listing.Changed.Contains(p))).ToList();
     }
 
     /// <summary>Resolve a clicked "@path" to (absolute path, 1-based line) — the line a
@@ -182,11 +182,10 @@ internal static class Mentions
     /// <summary>The listing for a folder, reused while it is younger than 30 seconds.</summary>
     private static Listing ListingOf(string folder)
     {
-        Dictionary<string, Listing> cache = Mentions.cache;
         // The git calls run outside the lock. Two misses on one folder each build a listing, and
         // the later store replaces the earlier.
         lock (cache)
-            if (Mentions.cache.TryGetValue(folder, out Listing hit)
+            if (cache.TryGetValue(folder, out Listing hit)
                 && (DateTime.UtcNow - hit.Read).TotalSeconds < 30)
                 return hit;
         // Run gives null outside a repo or on failure, and only then does the walk run. A repo
@@ -214,7 +213,7 @@ internal static class Mentions
         // bare-query order still shows them first.
         var rows = new Listing(DateTime.UtcNow, dirs.Concat(tracked).ToList(), changed);
         lock (cache)
-            Mentions.cache[folder] = rows;
+            cache[folder] = rows;
         return rows;
     }
 
@@ -314,7 +313,7 @@ internal static class Mentions
         }
 
         if (commands == null)
-            return [new StratumCompletionItem(C.Busy + " loading Claude commands…", "/" + query, "fetching…")];
+            return [new StratumCompletionItem(CompletionGlyphs.Busy + " loading Claude commands…", "/" + query, "fetching…")];
         var showlist = commands.Select(c => new { c = c, rank = c.Name.StartsWith(query,StringComparison.OrdinalIgnoreCase) ? 0
                                                                : c.Name.Contains(query, StringComparison.OrdinalIgnoreCase) ? 1 
                                                                : c.Description.Contains(query, StringComparison.OrdinalIgnoreCase) ? 2 : 9})
@@ -386,7 +385,7 @@ internal static class Mentions
 }
 
 /// <summary>Glyphs the completion lists show in front of their text.</summary>
-static class C
+static class CompletionGlyphs
 {
     /// <summary>Shown while a list is still being fetched.</summary>
     public const string Busy = "⏳";
