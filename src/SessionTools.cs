@@ -47,25 +47,25 @@ public static class SessionTools
         var hasId = message.TryGetProperty("id", out var id);
         // Cloned so the id can still be used after the document the message was parsed from is
         // disposed.
-        var id0 = hasId ? id.Clone() : (object?)null;
+        var replyId = hasId ? id.Clone() : (object?)null;
         message.TryGetProperty("params", out var p);
         switch (Transcripts.Str(message, "method"))
         {
             case "initialize":
-                return Rpc(id0, new
+                return Rpc(replyId, new
                 {
                     protocolVersion = Transcripts.Str(p, "protocolVersion") is { Length: > 0 } v ? v : "2024-11-05",
                     capabilities = new { tools = new { } },
                     serverInfo = new { name = Server, version = "1" },
                 });
             case "tools/list":
-                return Rpc(id0, new { tools = Tools });
+                return Rpc(replyId, new { tools = Tools });
             case "tools/call":
                 var name = Transcripts.Str(p, "name");
                 // A tools/call carries the bare name this server listed, not the prefixed one.
                 if (name != "set_session_title")
                 {
-                    return Rpc(id0, Answer("There is no tool named " + name + ".", true));
+                    return Rpc(replyId, Answer("There is no tool named " + name + ".", true));
                 }
                 // TryGetProperty throws on a non-object, so absent or odd params leave args as
                 // default instead.
@@ -74,16 +74,16 @@ public static class SessionTools
                 {
                     // Whatever setTitle returns is the text the model reads; a throw becomes a
                     // tool error with its message instead of a JSON-RPC error.
-                    return Rpc(id0, Answer(await setTitle(Transcripts.Str(args, "sessionId"), Transcripts.Str(args, "title")), false));
+                    return Rpc(replyId, Answer(await setTitle(Transcripts.Str(args, "sessionId"), Transcripts.Str(args, "title")), false));
                 }
                 catch (Exception e)
                 {
-                    return Rpc(id0, Answer(e.Message, true));
+                    return Rpc(replyId, Answer(e.Message, true));
                 }
             default:
                 // A message without an id is a notification and must get no error, so it gets an
                 // empty result.
-                return hasId ? new { jsonrpc = "2.0", id = id0, error = new { code = -32601, message = "Not implemented by this responder: " + Transcripts.Str(message, "method") } } : Rpc(id0, new { });
+                return hasId ? new { jsonrpc = "2.0", id = replyId, error = new { code = -32601, message = "Not implemented by this responder: " + Transcripts.Str(message, "method") } } : Rpc(replyId, new { });
         }
     }
 
