@@ -41,10 +41,10 @@ internal static class SiteDemo
             Directory.Delete(home, recursive: true);
         }
         var repo = Path.Combine(home, "repos", "horizon-ops");
-        var basePath = Path.Combine(home, "repos", "vault-notes");
+        var notesRepo = Path.Combine(home, "repos", "vault-notes");
         Directory.CreateDirectory(Path.Combine(repo, "api"));
         Directory.CreateDirectory(Path.Combine(repo, "web"));
-        Directory.CreateDirectory(basePath);
+        Directory.CreateDirectory(notesRepo);
 
         var report = Path.Combine(repo, "api", "order_report.py");
         var reportText = """
@@ -60,7 +60,7 @@ internal static class SiteDemo
                 return {"status": "ok"}
             """);
         File.WriteAllText(Path.Combine(repo, "status.html"), "<h1>Status</h1>\n");
-        File.WriteAllText(Path.Combine(basePath, "runbook.md"), "# On-call runbook\n");
+        File.WriteAllText(Path.Combine(notesRepo, "runbook.md"), "# On-call runbook\n");
 
         // Real git repositories with a committed state plus edits in flight, so the work
         // view reads genuine changes.
@@ -71,7 +71,7 @@ internal static class SiteDemo
         Worktrees.Git(repo, "-c", "user.name=Maya", "-c", "user.email=maya@example.com",
             "commit", "-q", "-m", "Order status report");
         // vault-notes gets no commit, so its runbook stays untracked.
-        Worktrees.Git(basePath, "init", "-q", "-b", "main");
+        Worktrees.Git(notesRepo, "init", "-q", "-b", "main");
         // Rewriting the file after the commit leaves it modified against HEAD. log_module.py,
         // written below, is new and untracked, so the work view has both kinds of change.
         File.WriteAllText(report, """
@@ -153,7 +153,7 @@ internal static class SiteDemo
         var threadA = Demo("Order reporting", repo, ThreadState.InProgress);
         var threadB = Demo("Logging", repo, ThreadState.InProgress);
         var threadC = Demo("Load demo", repo, ThreadState.Finished);
-        var threadD = Demo("Backup job", basePath, ThreadState.InProgress);
+        var threadD = Demo("Backup job", notesRepo, ThreadState.InProgress);
         index.Areas.Add(new() { Name = "Order Reporting", Products = { new() { Name = "horizon-ops", Threads = { threadA, threadB, threadC } } } });
         index.Areas.Add(new() { Name = "Channel Backup", Products = { new() { Name = "vault-notes", Threads = { threadD } } } });
 
@@ -182,7 +182,7 @@ internal static class SiteDemo
         [Ask("Is there a log file yet?"), Act(Text("Not yet; the handler writes to it from the next deploy."))]);
         Session(threadC, repo, "Flask demo for the load test", now.AddDays(-4),
         [Ask("Where is the HTTP demo?"), Act(Text("The same repository, behind the trigger run command."))]);
-        Session(threadD, basePath, "Backup job", now.AddDays(-2),
+        Session(threadD, notesRepo, "Backup job", now.AddDays(-2),
         [Ask("How does the notes sync work?"), Act(Text("A job posts each change to the notes channel."))]);
 
         // Save is handed a path inside this folder, so the folder is created first.
