@@ -31,10 +31,10 @@ internal sealed class TaskList
     /// <summary>
     /// Maps a TaskCreate's tool_use id to the task still waiting for the number its answer reports.
     /// </summary>
-    private readonly Dictionary<string, WorkTask> _made = [];
+    private readonly Dictionary<string, WorkTask> _awaitingNumber = [];
 
     /// <summary>The task number a tool writes in its answer.</summary>
-    private static readonly Regex Made = new(@"task #?(\d+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static readonly Regex TaskNumber = new(@"task #?(\d+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public IReadOnlyList<WorkTask> Tasks => _tasks;
     /// <summary>
@@ -50,7 +50,7 @@ internal sealed class TaskList
     public void Clear()
     {
         _tasks.Clear();
-        _made.Clear();
+        _awaitingNumber.Clear();
     }
 
     /// <summary>Folds one turn in, returning whether it said anything about the tasks.</summary>
@@ -58,11 +58,11 @@ internal sealed class TaskList
     {
         // the tools' own answers: a create is answered with the new task's number, so a
         // task created without one is found again by its tool_use and given that number here
-        if (t.Who == "Tool result" && t.Id is not null && _made.Remove(t.Id, out var made))
+        if (t.Who == "Tool result" && t.Id is not null && _awaitingNumber.Remove(t.Id, out var waiting))
         {
-            if (Made.Match(t.Text) is { Success: true } m)
+            if (TaskNumber.Match(t.Text) is { Success: true } m)
             {
-                made.Id = m.Groups[1].Value;
+                waiting.Id = m.Groups[1].Value;
             }
             return true;
         }
@@ -82,37 +82,37 @@ internal sealed class TaskList
         {
             // Unparsable input returns false and leaves the list as it was.
             using var doc = JsonDocument.Parse(t.Input);
-            var a = doc.RootElement;
+            var input = doc.RootElement;
             switch (t.Name)
             {
                 case "TaskCreate":
                     // Until a number arrives, the id is "#" plus the tool_use id, which never
                     // equals the digits-only number an update names.
-                    var task = new WorkTask { Id = "#" + t.Id, Subject = Str(a, "subject"), ActiveForm = Str(a, "activeForm"), LastToolId = t.Id! };
+                    var task = new WorkTask { Id = "#" + t.Id, Subject = Str(input, "subject"), ActiveForm = Str(input, "activeForm"), LastToolId = t.Id! };
                     if (task.Subject.Length == 0)
                     {
-                        task.Subject = Str(a, "description");
+                        task.Subject = Str(input, "description");
                     }
                     _tasks.Add(task);
                     // When the answer is already on this turn, the number is taken at once and
-                    // nothing is left waiting in _made.
-                    if (t.Detail is { } re && Made.Match(re) is { Success: true } m2)
+                    // nothing is left waiting in _awaitingNumber.
+                    if (t.Detail is { } answer && TaskNumber.Match(answer) is { Success: true } m2)
                     {
                         task.Id = m2.Groups[1].Value;
                     }
                     else if (t.Id is not null)
                     {
-                        _made[t.Id] = task;
+                        _awaitingNumber[t.Id] = task;
                     }
                     return true;
                 case "TaskUpdate":
                     // An update for an unknown id changes nothing and reports false.
-                    var existing = _tasks.FirstOrDefault(x => x.Id == Str(a, "taskId"));
+                    var existing = _tasks.FirstOrDefault(x => x.Id == Str(input, "taskId"));
                     if (existing is null)
                     {
                         return false;
                     }
-                    var status = Str(a, "status");
+                    var status = Str(input, "status");
                     if (status == "deleted")
                     {
                         _tasks.Remove(existing);
@@ -124,11 +124,11 @@ internal sealed class TaskList
                     {
                         existing.Status = status;
                     }
-                    if (Str(a, "subject") is { Length: > 0 } sub)
+                    if (Str(input, "subject") is { Length: > 0 } sub)
                     {
                         existing.Subject = sub;
                     }
-                    if (Str(a, "activeForm") is { Length: > 0 } form)
+                    if (Str(input, "activeForm") is { Length: > 0 } form)
                     {
                         existing.ActiveForm = form;
                     }
@@ -137,12 +137,12 @@ internal sealed class TaskList
                 default:
                     // A TaskList call replaces the whole list and drops any creates still waiting
                     // for their number.
-                    if (!a.TryGetProperty("tasks", out var all) || all.ValueKind != JsonValueKind.Array)
+                    if (!input.TryGetProperty("tasks", out var all) || all.ValueKind != JsonValueKind.Array)
                     {
                         return false;
                     }
                     _tasks.Clear();
-                    _made.Clear();
+                    _awaitingNumber.Clear();
                     var i = 0;
                     foreach (var item in all.EnumerateArray())
                     {
@@ -167,8 +167,8 @@ internal sealed class TaskList
     /// <summary>What a field holds, as text, or empty for anything that is neither text nor
     /// a number or is absent; numbers as their own JSON, so a task id given as a number
     /// still matches.</summary>
-    private static string Str(JsonElement a, string key)
-        => a.ValueKind != JsonValueKind.Object || !a.TryGetProperty(key, out var v)
+    private static string Str(JsonElement element, string key)
+        => element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(key, out var v)
             ? ""
             : v.ValueKind switch
             {
