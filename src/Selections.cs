@@ -10,7 +10,7 @@ internal static class Selections
 {
     const int Cap = 500;
     static Dictionary<string, Saved>? cache;
-    static readonly string File = Path.Combine(WorkIndex.Folder, "selections.json");
+    static readonly string FilePath = Path.Combine(WorkIndex.Folder, "selections.json");
 
     /// <summary>
     /// A missing or unreadable file starts an empty set.
@@ -24,8 +24,8 @@ internal static class Selections
     {
         try
         {
-            return System.IO.File.Exists(File)
-                ? JsonSerializer.Deserialize<Dictionary<string, Saved>>(System.IO.File.ReadAllText(File))
+            return File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<Dictionary<string, Saved>>(File.ReadAllText(FilePath))
                 : null;
         }
         catch (Exception) { return null; }
@@ -55,11 +55,11 @@ internal static class Selections
         try
         {
             Directory.CreateDirectory(WorkIndex.Folder);
-            var tmp = File + ".tmp";
-            System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(All));
+            var tmp = FilePath + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(All));
             // Writing a temp file and then replacing keeps a crash mid-write from leaving a
             // truncated selections file.
-            System.IO.File.Move(tmp, File, true);
+            File.Move(tmp, FilePath, true);
         }
         catch (Exception) { }
     }
