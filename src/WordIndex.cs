@@ -44,11 +44,11 @@ internal sealed class WordIndex
         return sessions.Count(IsBehind);
     }
 
-    private bool IsBehind(SessionInfo a)
+    private bool IsBehind(SessionInfo session)
     {
         // A last line with no newline yet is never counted in Offset, so a file that has not been
         // written since the last read is not behind either.
-        return !entries.TryGetValue(a.Id, out Read? b) || b.Path != a.Path || b.Offset != a.Size && b.Ticks != a.LastWrite.Ticks;
+        return !entries.TryGetValue(session.Id, out Read? last) || last.Path != session.Path || last.Offset != session.Size && last.Ticks != session.LastWrite.Ticks;
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ internal sealed class WordIndex
     /// </summary>
     private static Read Take(SessionInfo session, Read? previous)
     {
-        string word = Path.Combine(Folder, session.Id + ".txt");
+        string wordFile = Path.Combine(Folder, session.Id + ".txt");
         try
         {
             using FileStream stream = new(session.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -118,12 +118,12 @@ internal sealed class WordIndex
 
             // The writer below appends, so a restart from 0 has to drop the old word file first or
             // its turns would appear twice.
-            if (from == 0 && File.Exists(word))
-                File.Delete(word);
+            if (from == 0 && File.Exists(wordFile))
+                File.Delete(wordFile);
 
             stream.Seek(from, SeekOrigin.Begin);
 
-            using StreamWriter writer = new(word, append: true, new UTF8Encoding(false));
+            using StreamWriter writer = new(wordFile, append: true, new UTF8Encoding(false));
 
             byte[] buffer = new byte[64 * 1024];
             MemoryStream line = new();
@@ -245,16 +245,16 @@ internal sealed class WordIndex
 
         await Task.Run(() => Parallel.ForEach(sessions, session =>
         {
-            string word = Path.Combine(Folder, session.Id + ".txt");
+            string wordFile = Path.Combine(Folder, session.Id + ".txt");
 
-            if (!File.Exists(word))
+            if (!File.Exists(wordFile))
                 return;
 
             string text;
 
             try
             {
-                text = File.ReadAllText(word);
+                text = File.ReadAllText(wordFile);
             }
             catch (Exception)
             {
