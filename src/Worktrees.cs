@@ -117,15 +117,15 @@ public static class Worktrees
       // Single characters are dropped, and letters outside a to z never match. "Fix the login bug"
       // gives "fix-the-login-bug-" plus four hex digits.
       IEnumerable<string> words = Regex.Matches ( prompt.ToLowerInvariant (), @"[a-z0-9]+" ).Select ( m => m.Value ).Where ( w => w.Length > 1 ).Take ( 4 );
-      string words_ = string.Join ( '-', words );
-      if ( words_.Length > 32 )
+      string name = string.Join ( '-', words );
+      if ( name.Length > 32 )
       {
          // Trimming the dash keeps the cut from ending in one before the dash added below.
-         words_ = words_.Substring ( 0, 32 ).TrimEnd ( '-' );
+         name = name.Substring ( 0, 32 ).TrimEnd ( '-' );
       }
 
       // With no usable words the name starts with "work-".
-      return ( words_.Length > 0 ? words_ + '-' : "work-" ) + Guid.NewGuid ().ToString ( "N" ).Substring ( 0, 4 );
+      return ( name.Length > 0 ? name + '-' : "work-" ) + Guid.NewGuid ().ToString ( "N" ).Substring ( 0, 4 );
    }
 
    /// <summary>
@@ -143,7 +143,7 @@ public static class Worktrees
       // One record per tree, in `key value` lines; records end at the blank line.
       string path = "", branch = "", head = "", lockReason = "";
       bool locked = false, prunable = false, bare = false, any = false, first = true;
-      void @flush ()
+      void flush ()
       {
          if (  any )
          {
@@ -168,7 +168,7 @@ public static class Worktrees
          string line = raw.TrimEnd ( '\r' );
          if ( line.Length == 0 )
          {
-            @flush ();
+            flush ();
             continue;
          }
 
@@ -211,7 +211,7 @@ public static class Worktrees
       }
 
       // The last record may not be followed by a blank line.
-      @flush ();
+      flush ();
 
       return list;
    }
@@ -239,17 +239,16 @@ public static class Worktrees
          {
             // parts[0] counts commits only in the base branch, the left side of "...", and
             // parts[1] commits only in this branch.
-            int.TryParse ( parts[0], out ahead );
-            int.TryParse ( parts[1], out behind );
+            int.TryParse ( parts[0], out behind );
+            int.TryParse ( parts[1], out ahead );
          }
 
          // Merged when the branch holds no commit the base branch lacks.
-         merged = behind == 0;
+         merged = ahead == 0;
       }
 
-      // The locals go in as behind then ahead, so the record's Ahead gets the branch-only count
-      // and Behind the base-only count.
-      return new WorktreeState ( w, changed, behind, ahead, merged );
+      // The record's Ahead gets the branch-only count and Behind the base-only count.
+      return new WorktreeState ( w, changed, ahead, behind, merged );
    }
 
    /// <summary>
@@ -264,7 +263,7 @@ public static class Worktrees
          return main.Path + " has its own changes. Commit or stash them first.";
       }
 
-      var (code, out_, err) = Git ( main.Path, "merge", "--no-edit", w.Branch );
+      var (code, output, err) = Git ( main.Path, "merge", "--no-edit", w.Branch );
       if ( code == 0 )
       {
          return null;
@@ -272,7 +271,7 @@ public static class Worktrees
 
       // The abort's own result is ignored; the merge error is what gets reported.
       Git ( main.Path, "merge", "--abort" );
-      return "Merge stopped: " + First ( err, out_ );
+      return "Merge stopped: " + First ( err, output );
    }
 
    /// <summary>
@@ -305,10 +304,10 @@ public static class Worktrees
 
       args.Add ( w.Path );
       // Git runs from the parent folder because the tree's own folder is being deleted.
-      var (code, out_, err) = Git ( System.IO.Directory.GetParent ( w.Path )?.FullName ?? "", [ .. args ] );
+      var (code, output, err) = Git ( System.IO.Directory.GetParent ( w.Path )?.FullName ?? "", [ .. args ] );
       if ( code != 0 )
       {
-         return (false, First ( err, out_ ));
+         return (false, First ( err, output ));
       }
 
       // The branch is deleted only when it is merged into the base branch; otherwise it is kept.
@@ -340,8 +339,8 @@ public static class Worktrees
    /// </summary>
    public static string? Unlock ( Worktree w )
    {
-      var (code, out_, error) = Git ( w.Path, "worktree", "unlock", w.Path );
-      return code != 0 ? First ( error, out_ ) : null;
+      var (code, output, error) = Git ( w.Path, "worktree", "unlock", w.Path );
+      return code != 0 ? First ( error, output ) : null;
    }
 
    /// <summary>
@@ -360,13 +359,13 @@ public static class Worktrees
    /// </summary>
    public static string? Exclude ( Worktree main )
    {
-      var (code , out_ , err) = Git ( main.Path , "rev-parse" , "--git-common-dir" );
+      var (code , output , err) = Git ( main.Path , "rev-parse" , "--git-common-dir" );
       if ( code != 0 )
       {
-         return First ( err , out_ );
+         return First ( err , output );
       }
 
-      string common = out_.Trim ();
+      string common = output.Trim ();
       // Without --path-format=absolute git may print a path relative to the tree.
       if ( !System.IO.Path.IsPathRooted ( common ) )
       {
