@@ -46,7 +46,7 @@ public sealed class Schedule
     public static IEnumerable<DayOfWeek> Order(IEnumerable<DayOfWeek> days) => days.Distinct().OrderBy(d => ((int)d + 6) % 7);
     /// <summary>24-hour, local time, Windows' clock.</summary>
     public string Time { get; set; } = "09:00";
-    /// <summary>Active=false unticks the task instead of deleting it — the schedule keeps its place.</summary>
+    /// <summary>Enabled=false unticks the task instead of deleting it — the schedule keeps its place.</summary>
     public bool Enabled { get; set; } = true;
     /// <summary>The task's name in Windows' scheduler.</summary>
     public string TaskName => "Stratum schedule " + Id;
