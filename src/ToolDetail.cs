@@ -26,26 +26,26 @@ internal static class ToolDetail
       input.ValueKind != JsonValueKind.Object
     )
       return Module.ʘ(74);
-    string normalized = Transcripts.Str(block, Module.ʘ(57));
+    string tool = Transcripts.Str(block, Module.ʘ(57));
     StringBuilder body = new StringBuilder();
-    if (!(normalized == Module.ʘ(1460)))
+    if (!(tool == Module.ʘ(1460)))
     {
-      if (!(normalized == Module.ʘ(1507)))
+      if (!(tool == Module.ʘ(1507)))
       {
-        if (!(normalized == Module.ʘ(59)))
+        if (!(tool == Module.ʘ(59)))
         {
-          if (!(normalized == Module.ʘ(60)))
+          if (!(tool == Module.ʘ(60)))
           {
-            if (!(normalized == Module.ʘ(58)))
+            if (!(tool == Module.ʘ(58)))
             {
-              if (!(normalized == Module.ʘ(1706)))
+              if (!(tool == Module.ʘ(1706)))
               {
-                string str = JsonSerializer.Serialize(input, new JsonSerializerOptions
+                string json = JsonSerializer.Serialize(input, new JsonSerializerOptions
                 {
                   WriteIndented = true,
                   Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 });
-                body.Append(Fence(ToolDetail.Clip(str), Module.ʘ(849)));
+                body.Append(Fence(Clip(json), Module.ʘ(849)));
               }
               else
               {
@@ -62,7 +62,7 @@ internal static class ToolDetail
             else
             {
               body.Append(Code(Transcripts.Str(input, Module.ʘ(62)))).Append(Module.ʘ(642))
-                  .Append(Fence(ToolDetail.Clip(Transcripts.Str(input, Module.ʘ(50))), Module.ʘ(74)));
+                  .Append(Fence(Clip(Transcripts.Str(input, Module.ʘ(50))), Module.ʘ(74)));
             }
           }
           else
@@ -70,11 +70,11 @@ internal static class ToolDetail
             body.Append(Code(Transcripts.Str(input, Module.ʘ(62)))).Append(Module.ʘ(642));
             // Each entry of the array becomes its own diff, all inside one fence.
             if (
-              input.TryGetProperty(Module.ʘ(66), out JsonElement jsonElement) &&
-              jsonElement.ValueKind == JsonValueKind.Array
+              input.TryGetProperty(Module.ʘ(66), out JsonElement entries) &&
+              entries.ValueKind == JsonValueKind.Array
             )
               body.Append(Fence(
-                string.Join(Module.ʘ(65), jsonElement.EnumerateArray()
+                string.Join(Module.ʘ(65), entries.EnumerateArray()
                   .Select(e => Diff(Transcripts.Str(e, Module.ʘ(83)), Transcripts.Str(e, Module.ʘ(84))))),
                 Module.ʘ(90)));
           }
@@ -105,41 +105,41 @@ internal static class ToolDetail
   /// <summary>A tool block's output, clipped, in a fenced block.</summary>
   public static string Output(JsonElement block)
   {
-    StringBuilder stringBuilder = new StringBuilder();
-    int num = 0;
-    if (block.TryGetProperty(Module.ʘ(50), out JsonElement jsonElement))
+    StringBuilder text = new StringBuilder();
+    int others = 0;
+    if (block.TryGetProperty(Module.ʘ(50), out JsonElement content))
     {
-      if (jsonElement.ValueKind == JsonValueKind.String)
+      if (content.ValueKind == JsonValueKind.String)
       {
-        stringBuilder.Append(jsonElement.GetString());
+        text.Append(content.GetString());
       }
-      else if (jsonElement.ValueKind == JsonValueKind.Array)
+      else if (content.ValueKind == JsonValueKind.Array)
       {
         // Text parts are joined with newlines. Parts of one other kind are not shown, only
         // counted.
-        foreach (JsonElement j in jsonElement.EnumerateArray())
+        foreach (JsonElement part in content.EnumerateArray())
         {
-          if (Transcripts.Str(j, Module.ʘ(52)) == Module.ʘ(336))
+          if (Transcripts.Str(part, Module.ʘ(52)) == Module.ʘ(336))
           {
-            if (stringBuilder.Length > 0)
-              stringBuilder.Append('\n');
-            stringBuilder.Append(Transcripts.Str(j, Module.ʘ(336)));
+            if (text.Length > 0)
+              text.Append('\n');
+            text.Append(Transcripts.Str(part, Module.ʘ(336)));
           }
-          else if (Transcripts.Str(j, Module.ʘ(52)) == Module.ʘ(781))
-            ++num;
+          else if (Transcripts.Str(part, Module.ʘ(52)) == Module.ʘ(781))
+            ++others;
         }
       }
     }
     bool flag = Transcripts.Str(block, Module.ʘ(55)) == Module.ʘ(33);
-    string str = stringBuilder.ToString().TrimEnd();
-    StringBuilder target = new StringBuilder(Module.ʘ(1806)).Append(flag ? Module.ʘ(1808) : Module.ʘ(1807))
+    string output = text.ToString().TrimEnd();
+    StringBuilder body = new StringBuilder(Module.ʘ(1806)).Append(flag ? Module.ʘ(1808) : Module.ʘ(1807))
                              .Append(Module.ʘ(1809));
-    if (num > 0)
-      target.Append(num == 1 ? Module.ʘ(1812) : Module.ʘ(1810) + num + Module.ʘ(1811));
-    target.Append(Module.ʘ(642));
+    if (others > 0)
+      body.Append(others == 1 ? Module.ʘ(1812) : Module.ʘ(1810) + others + Module.ʘ(1811));
+    body.Append(Module.ʘ(642));
     // Empty output gets a placeholder rather than an empty fence.
-    target.Append(str.Length == 0 ? Module.ʘ(1813) : ToolDetail.Fence(ToolDetail.Clip(str), Module.ʘ(74)));
-    return target.ToString();
+    body.Append(output.Length == 0 ? Module.ʘ(1813) : Fence(Clip(output), Module.ʘ(74)));
+    return body.ToString();
   }
 
   private static string Code(string text)
@@ -151,14 +151,14 @@ internal static class ToolDetail
 
   private static string Diff(string oldText, string newText)
   {
-    StringBuilder stringBuilder = new StringBuilder();
+    StringBuilder diff = new StringBuilder();
     // The diff lists every old line, then every new line, with no matching. For example, old
     // "a\nb" and new "a" give "-a\n-b\n+a".
-    foreach (string str in Lines(oldText))
-      stringBuilder.Append('-').Append(str).Append('\n');
-    foreach (string str in Lines(newText))
-      stringBuilder.Append('+').Append(str).Append('\n');
-    return ToolDetail.Clip(stringBuilder.ToString().TrimEnd('\n'));
+    foreach (string line in Lines(oldText))
+      diff.Append('-').Append(line).Append('\n');
+    foreach (string line in Lines(newText))
+      diff.Append('+').Append(line).Append('\n');
+    return Clip(diff.ToString().TrimEnd('\n'));
   }
 
   private static IEnumerable<string> Lines(string text)
@@ -173,50 +173,46 @@ internal static class ToolDetail
   internal static string Clip(string s)
   {
     s = s.Replace(Module.ʘ(64), Module.ʘ(65));
-    string[] strArray = s.Split('\n', StringSplitOptions.None);
-    int num1 = Math.Min(strArray.Length, 80);
-    int val2 = 0;
+    string[] lines = s.Split('\n', StringSplitOptions.None);
+    int limit = Math.Min(lines.Length, MaxLines);
+    int length = 0;
     int index = 0;
-    for (; index < num1; ++index)
+    for (; index < limit; ++index)
     {
       // Each line counts its length plus one for the separator. The line that pushes the total
       // past 8000, less the separator after the last line kept, is left out.
-      val2 += strArray[index].Length + 1;
-      if (val2 - 1 > 8000)
+      length += lines[index].Length + 1;
+      if (length - 1 > MaxChars)
         break;
     }
     // Text of at most 80 lines and 8000 characters is returned unchanged.
-    if (index >= strArray.Length && s.Length <= 8000)
+    if (index >= lines.Length && s.Length <= MaxChars)
       return s;
     // At least one line is kept. A single line over 8000 characters is cut at 8000 and marked.
-    int num2 = Math.Max(1, index);
-    string str1 = string.Join(Module.ʘ(65), strArray.Take(num2));
-    if (str1.Length > 8000)
-      str1 = str1.Substring(0, 8000) + Module.ʘ(1816);
+    int kept = Math.Max(1, index);
+    string clipped = string.Join(Module.ʘ(65), lines.Take(kept));
+    if (clipped.Length > MaxChars)
+      clipped = clipped.Substring(0, MaxChars) + Module.ʘ(1816);
     // The number of dropped lines is appended, e.g. 100 short lines keep 80 and note 20.
-    int num3 = strArray.Length - num2;
-    if (num3 != 0)
-    {
-      string str2 = str1;
-      string str3 = Module.ʘ(1817) + num3 + Module.ʘ(1818) + (num3 == 1 ? Module.ʘ(74) : Module.ʘ(120));
-      return str2 + str3;
-    }
-    return str1;
+    int dropped = lines.Length - kept;
+    if (dropped != 0)
+      return clipped + Module.ʘ(1817) + dropped + Module.ʘ(1818) + (dropped == 1 ? Module.ʘ(74) : Module.ʘ(120));
+    return clipped;
   }
 
   internal static string Fence(string body, string lang)
   {
-    int val1 = 0;
-    int num = 0;
+    int longest = 0;
+    int run = 0;
     foreach (char ch in body)
     {
       // The fence is one backtick longer than the longest backtick run in the body, with a minimum
       // of 3. A body with a run of 4 gets a fence of 5, so the body cannot close the fence early.
-      num = ch == '`' ? num + 1 : 0;
-      val1 = Math.Max(val1, num);
+      run = ch == '`' ? run + 1 : 0;
+      longest = Math.Max(longest, run);
     }
-    string str = new string('`', Math.Max(3, val1 + 1));
-    return str + lang + Module.ʘ(65) + body + Module.ʘ(65) + str;
+    string fence = new string('`', Math.Max(3, longest + 1));
+    return fence + lang + Module.ʘ(65) + body + Module.ʘ(65) + fence;
   }
 
   private static string Escape(string text) => text.Replace(Module.ʘ(1672), Module.ʘ(1819)).Replace(Module.ʘ(884), Module.ʘ(1820));
