@@ -43,14 +43,13 @@ internal sealed class TerminalPage : UserControl
   {
     this._output = new StratumCodeView {Dock = DockStyle.Fill, EmptyText = Module.ʘ(1763)};
     this._header = new Panel {Dock = DockStyle.Top, Height = 34, Padding = new Padding(8, 4, 8, 4)};
-    StratumLabel stratumLabel = new StratumLabel
+    this._title = new StratumLabel
     {
       Dock = DockStyle.Fill,
       AutoSize = false
     };
-    stratumLabel.TextAlign = ContentAlignment.MiddleLeft;
-    stratumLabel.AutoEllipsis = true;
-    this._title = stratumLabel;
+    this._title.TextAlign = ContentAlignment.MiddleLeft;
+    this._title.AutoEllipsis = true;
     this._toPromptButton = new StratumButton
     {
       Text = Module.ʘ(1764),
@@ -141,9 +140,7 @@ internal sealed class TerminalPage : UserControl
 
   private void OnThemeChanged(object? sender, EventArgs e)
   {
-    Color back;
-    this._header.BackColor = back = this._inputPanel.BackColor = StratumTheme.EditorBack;
-    this.BackColor = back;
+    this.BackColor = this._header.BackColor = this._inputPanel.BackColor = StratumTheme.EditorBack;
   }
 
   /// <summary>
@@ -256,28 +253,28 @@ internal sealed class TerminalPage : UserControl
 
   private void HandleLine(string line, bool error)
   {
-    int num = line.IndexOf(Module.ʘ(1781), StringComparison.Ordinal);
-    if (!error && num >= 0)
+    int tokenAt = line.IndexOf(Module.ʘ(1781), StringComparison.Ordinal);
+    if (!error && tokenAt >= 0)
     {
       // Up to three space-separated fields follow the token: status, exit code, directory. The
       // split limit keeps spaces inside the directory, e.g. "x 0 C:\My Dir" gives a directory of
       // "C:\My Dir".
-      string[] strArray = line.Substring(num + Module.ʘ(1781).Length).Trim().Split(' ', 3, StringSplitOptions.None);
-      bool flag = strArray.Length != 0 && strArray[0] == Module.ʘ(33);
+      string[] fields = line.Substring(tokenAt + Module.ʘ(1781).Length).Trim().Split(' ', 3, StringSplitOptions.None);
+      bool ok = fields.Length != 0 && fields[0] == Module.ʘ(33);
       int? exitCode;
       // A missing or unparseable exit code becomes null.
-      if (strArray.Length <= 1 || !int.TryParse(strArray[1], out int result))
+      if (fields.Length <= 1 || !int.TryParse(fields[1], out int result))
         exitCode = null;
       else
         exitCode = result;
       // An empty directory field keeps the previous directory.
-      if (strArray.Length > 2 && strArray[2].Length > 0)
-        this._cwd = strArray[2];
+      if (fields.Length > 2 && fields[2].Length > 0)
+        this._cwd = fields[2];
       // Output printed without a trailing newline shares the token's line, so the text before the
       // token is kept.
-      if (num > 0)
-        this.Write(line.Substring(0, num), false);
-      this.Finish(flag, exitCode);
+      if (tokenAt > 0)
+        this.Write(line.Substring(0, tokenAt), false);
+      this.Finish(ok, exitCode);
     }
     else
     {
@@ -405,21 +402,20 @@ internal sealed class TerminalPage : UserControl
   public string PromptText()
   {
     // Trailing blank output is trimmed and '\r' is stripped from each line.
-    List<string> list = (_lastOutput.ToString().TrimEnd().Split('\n', StringSplitOptions.None)).Select(l => l.TrimEnd('\r')).ToList();
-    string str1;
-    if (list.Count <= 120)
+    List<string> lines = (_lastOutput.ToString().TrimEnd().Split('\n', StringSplitOptions.None)).Select(l => l.TrimEnd('\r')).ToList();
+    string dropped;
+    if (lines.Count <= 120)
     {
-      str1 = Module.ʘ(74);
+      dropped = Module.ʘ(74);
     }
     else
     {
       // Only the last 120 lines are kept. For example, 150 lines drops 30 and notes that count.
-      str1 = Module.ʘ(1790) + (list.Count - 120) + Module.ʘ(1791);
+      dropped = Module.ʘ(1790) + (lines.Count - 120) + Module.ʘ(1791);
     }
-    string str2 = str1;
-    string str3 = string.Join(Module.ʘ(65), list.Skip(Math.Max(0, list.Count - 120)));
+    string kept = string.Join(Module.ʘ(65), lines.Skip(Math.Max(0, lines.Count - 120)));
     return Module.ʘ(1792) + this._lastCommand + Module.ʘ(1793) + this._cwd + Module.ʘ(1794) + this._lastExit +
-           Module.ʘ(1795) + str2 + str3 + Module.ʘ(1796);
+           Module.ʘ(1795) + dropped + kept + Module.ʘ(1796);
   }
 
   private void SendToPrompt()
