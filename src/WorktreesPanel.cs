@@ -4,10 +4,10 @@ using Lorledor.UI;
 namespace Lorledor.Work;
 
 /// <summary>
-/// The <c>Worktrees</c> view on the Explorer bar (Design/Work/WORKTREES.md § Surfaces). One git
+/// The <c>Worktrees</c> view on the Explorer bar. One git
 /// query returns the working tree and every worktree of the repo it sits in; this lists that set,
-/// names the folder each §9 session is working in and can open it, and carries the everyday
-/// maintenance of this build farm (the AUTOM.md "full project → work on → merge back").
+/// names the folder each session is working in and can open it, and carries the everyday
+/// maintenance of this build farm ("full project → work on → merge back").
 /// </summary>
 sealed class WorktreesPanel : UserControl
 {
@@ -16,24 +16,24 @@ sealed class WorktreesPanel : UserControl
     readonly StratumButton openSession, terminal, source, merge, remove, unlock, exclude;
     List<WorktreeState> states = [];
     string? folder;
-    string base0 = "";
-    bool ours;
+    string baseBranch = "";
+    bool offerExclude;
     string? note;
     /// <summary>
     /// The main checkout the last refresh found. It stands in when the followed folder is gone
     /// from disk, so the panel does not forget which repository it was looking at.
     /// </summary>
-    string? keep;
+    string? lastMain;
     /// <summary>Superseded refreshes are dropped, not painted.</summary>
-    int gen;
+    int generation;
 
-    /// <summary>The sessions a folder holds — MainForm's §9 index.</summary>
+    /// <summary>The sessions a folder holds — the main window's index.</summary>
     public Func<string, IReadOnlyList<SessionInfo>> SessionsIn = _ => Array.Empty<SessionInfo>();
     /// <summary>Jump to a session that lives in this folder.</summary>
     public Action<SessionInfo> OpenSession = _ => { };
     /// <summary>Run <c>cd &lt;folder&gt;</c> in a fresh terminal — Explorer's Open-Terminal-Here.</summary>
     public Action<string> OpenTerminalAt = _ => { };
-    /// <summary>Whether a session is load-bearing right now (MainForm's §9 <c>Busy</c>).</summary>
+    /// <summary>Whether a session is load-bearing right now (the main window's <c>Busy</c>).</summary>
     public Func<string, bool> Busy = _ => false;
     /// <summary>Raised after a merge or a removal that may have changed the set (keeps the tab label honest).</summary>
     public event Action? Changed;
@@ -108,7 +108,7 @@ sealed class WorktreesPanel : UserControl
         SetTitle();
     }
 
-    void OnThemeChanged(object? s, EventArgs e)
+    void OnThemeChanged(object? sender, EventArgs e)
     {
         if (IsDisposed)
             return;
@@ -126,7 +126,7 @@ sealed class WorktreesPanel : UserControl
     WorktreeState? Selected => list.SelectedIndex >= 0 && list.SelectedIndex < states.Count ? states[list.SelectedIndex] : null;
 
     /// <summary>
-    /// Follow the §11 working folder. Repainting with nothing new would cost a <c>git</c> round trip
+    /// Follow the working folder. Repainting with nothing new would cost a <c>git</c> round trip
     /// and flicker the list every time focus moves.
     /// </summary>
     public bool Follow(string? folder)
@@ -149,24 +149,24 @@ sealed class WorktreesPanel : UserControl
         // Each refresh takes a new generation number. A refresh whose result comes back after a
         // newer one has started is dropped, so a slow git query for an old folder never paints
         // over the current one.
-        int g = ++gen;
+        int mine = ++generation;
         string? follow = folder;
         // When the followed folder is gone from disk, the last known main checkout is read
         // instead, so the list still shows that repository.
-        if (follow is not null && !Directory.Exists(follow) && keep is not null && Directory.Exists(keep))
-            follow = keep;
+        if (follow is not null && !Directory.Exists(follow) && lastMain is not null && Directory.Exists(lastMain))
+            follow = lastMain;
         // No folder, or no readable fallback: the list is emptied and the title says so. This path
         // finishes synchronously, so it needs no generation check.
         if (follow is null || !Directory.Exists(follow))
         {
             states.Clear();
-            SetNote();
+            FillList();
             return;
         }
         // The git queries run off the UI thread. The first entry is taken as the main checkout,
         // and its branch becomes the base every other worktree is compared against. An empty
         // result gives an empty base, and the merge caption then falls back to "main".
-        var (shown, baseBranch, ours) = await Task.Run(() =>
+        var (shown, baseBranch, offerExclude) = await Task.Run(() =>
         {
             var tree = Worktrees.List(follow);
             string baseBranch = tree.FirstOrDefault()?.Branch ?? "";
@@ -174,18 +174,18 @@ sealed class WorktreesPanel : UserControl
             // and main's branch count still shows in the status bar.
             return (tree.Select(w => Worktrees.StateOf(w, baseBranch)).ToList(), baseBranch, tree.Count > 1 && tree[0] is { } m && Worktrees.ShowsInStatus(m));
         });
-        if (g != gen || IsDisposed)
+        if (mine != generation || IsDisposed)
             return; // another folder or a newer refresh has taken over this list
         // The highlighted path is read while the row index still describes the old states.
         var was = Selected?.Tree.Path;
         states = shown;
-        base0 = baseBranch;
-        this.ours = ours;
+        this.baseBranch = baseBranch;
+        this.offerExclude = offerExclude;
         // Only a non-empty result replaces the fallback, so visiting a folder that is not a
         // repository does not lose it.
         if (shown.FirstOrDefault()?.Tree.Path is { } own)
-            keep = own;
-        SetNote(was);
+            lastMain = own;
+        FillList(was);
     }
     /// <summary>The title: the project and its worktree count, or the last action's note.</summary>
     void SetTitle()
@@ -193,14 +193,14 @@ sealed class WorktreesPanel : UserControl
         title.Text = folder is not { } f
             ? "No working folder."
             : states.Count > 0
-                ? $"Project: {Path.GetFileName(states[0].Tree.Path)}\r\n{note ?? $"{states.Count - 1} worktree(s) besides main, base branch {base0}"}"
+                ? $"Project: {Path.GetFileName(states[0].Tree.Path)}\r\n{note ?? $"{states.Count - 1} worktree(s) besides main, base branch {baseBranch}"}"
             : $"Not a git repository: {Transcripts.FriendlyFolder(f)}.";
     }
     /// <summary>One row per worktree, keeping the highlighted one where it can.</summary>
-    void SetNote(string? keep = null)
+    void FillList(string? keep = null)
     {
         // The caller reads the selected path before the items are cleared, because clearing resets
-        // the selection. This parameter shadows the field of the same name.
+        // the selection.
         list.Items.Clear();
         foreach (var s in states)
         {
@@ -216,13 +216,13 @@ sealed class WorktreesPanel : UserControl
                            (w.Prunable || !Directory.Exists(w.Path) ? "   missing on disk" : ""));
         }
         int at = keep is null ? -1 : states.FindIndex(s => s.Tree.Path == keep);
-        // Land on a worktree other than the main one — the thing one came here to read (WORKTREES.md §1).
+        // Land on a worktree other than the main one — the thing one came here to read.
         list.SelectedIndex = at >= 0 ? at : states.Count > 1 ? 1 : states.Count - 1;
-        exclude.Visible = ours;
+        exclude.Visible = offerExclude;
         SetTitle();
         UpdateActions();
     }
-    /// <summary>What the selected worktree is, and what Merge would do, per the §1 caveats.</summary>
+    /// <summary>What the selected worktree is, and what Merge would do, with its caveats.</summary>
     void UpdateDetail()
     {
         var s = Selected;
@@ -237,8 +237,8 @@ sealed class WorktreesPanel : UserControl
         // runs out of range.
         detail.Text = w.Path + "\r\nbranch " + w.Branch + " at " + (w.Head.Length >= 8 ? w.Head[..8] : w.Head) +
             (w.Main ? "\r\nThe project's main checkout — the fold target: merge lands here, in place."
-                    : "\r\n" + (s.Ahead > 0 ? $"{s.Ahead} commit{(s.Ahead == 1 ? "" : "s")} ahead of {base0}" : $"Nothing ahead of {base0} to merge") +
-                      (s.Behind > 0 ? $", {base0} is {s.Behind} ahead" : "") + ".") +
+                    : "\r\n" + (s.Ahead > 0 ? $"{s.Ahead} commit{(s.Ahead == 1 ? "" : "s")} ahead of {baseBranch}" : $"Nothing ahead of {baseBranch} to merge") +
+                      (s.Behind > 0 ? $", {baseBranch} is {s.Behind} ahead" : "") + ".") +
             (s.Changed > 0 ? $"\r\n{s.Changed} uncommitted change{(s.Changed == 1 ? "" : "s")} in the tree." : "") +
             (w.StaleLock ? $"\r\nThe lock here names PID {w.LockPid}, which is no longer running (WORKTREES.md §1.5) — the claim is nobody's. Unlock releases it."
                 : w.Locked ? "\r\nLocked: " + w.LockReason : "") +
@@ -256,12 +256,12 @@ sealed class WorktreesPanel : UserControl
         // or the lock names no positive PID. Unlock needs a lock that is stale or names PID 0.
         remove.Enabled = s is { Tree.Main: false } && (!s.Tree.Locked || s.Tree.StaleLock || s.Tree.LockPid <= 0);
         unlock.Enabled = s is { Tree.Locked: true } && (s.Tree.StaleLock || s.Tree.LockPid == 0);
-        merge.Text = $"Merge into {(base0.Length > 0 ? base0 : "main")}{(s?.Ahead > 0 ? $" ({s.Ahead})" : "")}…";
+        merge.Text = $"Merge into {(baseBranch.Length > 0 ? baseBranch : "main")}{(s?.Ahead > 0 ? $" ({s.Ahead})" : "")}…";
         UpdateDetail();
     }
     void Open()
     { if (Selected is { } s && SessionsIn(s.Tree.Path).FirstOrDefault() is { } x) OpenSession(x); }
-    /// <summary>§2's in-place fold: one confirmation, then the merge runs in main's own
+    /// <summary>The in-place fold: one confirmation, then the merge runs in main's own
     /// checkout — the folder keeps its branch.</summary>
     async Task MergeAsync()
     {
@@ -273,7 +273,7 @@ sealed class WorktreesPanel : UserControl
         if (target is null)
             return;
         string dirty = s.Changed > 0 ? $"\r\n\r\nIt has {s.Changed} uncommitted change{(s.Changed == 1 ? "" : "s")}; they stay in the worktree, out of the merge, and cannot be lost." : "";
-        if (Lorledor.UI.StratumMessageBox.Show(this, $"Merge {s.Tree.Branch} ({s.Ahead} commit{(s.Ahead == 1 ? "" : "s")}) into {base0} at {target.Path}?{dirty}",
+        if (StratumMessageBox.Show(this, $"Merge {s.Tree.Branch} ({s.Ahead} commit{(s.Ahead == 1 ? "" : "s")}) into {baseBranch} at {target.Path}?{dirty}",
             "Worktrees", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
             return;
         await MergeNowAsync(s);
@@ -287,7 +287,7 @@ sealed class WorktreesPanel : UserControl
         if (target is null)
             return "No main checkout to merge into.";
         string? result = await Task.Run(() => Worktrees.Merge(target, s.Tree));
-        note = result is null ? $"Merged {s.Tree.Branch} into {base0}." : $"Merge failed: {result}";
+        note = result is null ? $"Merged {s.Tree.Branch} into {baseBranch}." : $"Merge failed: {result}";
         // The refresh is awaited before Changed is raised, so handlers that read States see the
         // set after the merge. Changed is raised even when the merge failed.
         await RefreshAsync();
@@ -308,11 +308,11 @@ sealed class WorktreesPanel : UserControl
         }
         string dirty = s.Changed > 0 ? $"\r\n\r\nIt has {s.Changed} uncommitted change{(s.Changed == 1 ? "" : "s")}; 'Remove' without --force refuses dirty trees." : "";
         string ahead = s.Ahead > 0
-            ? $"\r\n\r\nBranch {s.Tree.Branch} is {s.Ahead} commit{(s.Ahead == 1 ? "" : "s")} ahead of {base0} — not merged yet."
-            : $"\r\n\r\nBranch {s.Tree.Branch} has nothing ahead of {base0}; the branch stays.";
+            ? $"\r\n\r\nBranch {s.Tree.Branch} is {s.Ahead} commit{(s.Ahead == 1 ? "" : "s")} ahead of {baseBranch} — not merged yet."
+            : $"\r\n\r\nBranch {s.Tree.Branch} has nothing ahead of {baseBranch}; the branch stays.";
         int opened = SessionsIn(s.Tree.Path).Count;
         string sessions = opened > 0 ? $"\r\n\r\n{opened} session{(opened == 1 ? "" : "s")} still point at this folder and will lose it." : "";
-        if (Lorledor.UI.StratumMessageBox.Show(this, $"Remove worktree {s.Tree.Name}?\r\n{s.Tree.Path}{dirty}{ahead}{sessions}",
+        if (StratumMessageBox.Show(this, $"Remove worktree {s.Tree.Name}?\r\n{s.Tree.Path}{dirty}{ahead}{sessions}",
             "Worktrees", MessageBoxButtons.YesNo, s.Changed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
             return;
         await RemoveNowAsync(s);
@@ -321,7 +321,7 @@ sealed class WorktreesPanel : UserControl
     internal async Task<(bool, string)> RemoveNowAsync(WorktreeState s)
     {
         // Never forced, as the button says: git refuses a tree with uncommitted changes and says why.
-        var (ok, message) = await Task.Run(() => Worktrees.Remove(s.Tree, base0, false));
+        var (ok, message) = await Task.Run(() => Worktrees.Remove(s.Tree, baseBranch, false));
         note = ok ? message : $"Remove failed: {message}";
         await RefreshAsync();
         Changed?.Invoke();
