@@ -90,7 +90,7 @@ internal sealed class CiPanel : UserControl
         // Run once by hand so the current theme applies before any change is announced.
         StratumTheme_Changed(null, EventArgs.Empty);
         // With no folder yet, the title reads "Pull request: no project open."
-        S();
+        ShowTitle();
     }
 
     /// <summary>What is selected: a check or a thread</summary>
@@ -116,7 +116,7 @@ internal sealed class CiPanel : UserControl
         pr = null;
         why = "";
         note = null;
-        R();
+        ShowPullRequest();
         _ = RefreshAsync();
         return true;
     }
@@ -133,7 +133,7 @@ internal sealed class CiPanel : UserControl
             this.sequence++;
             pr = null;
             why = "";
-            R();
+            ShowPullRequest();
             return;
         }
 
@@ -151,7 +151,7 @@ internal sealed class CiPanel : UserControl
 
         pr = p;
         why = reason;
-        R();
+        ShowPullRequest();
     }
 
     /// <summary>Applies a pull request read another way, notices and all</summary>
@@ -167,11 +167,11 @@ internal sealed class CiPanel : UserControl
 
         this.pr = pr;
         this.why = why;
-        R();
+        ShowPullRequest();
     }
 
     /// <summary>Writes what the panel is about, and what watching it would do</summary>
-    private void S()
+    private void ShowTitle()
     {
         // Only one notice follows the summary: a pending fix first, then the last note, then the
         // watch state. Without a pull request, the reason the read gave is shown, or "no answer."
@@ -186,7 +186,7 @@ internal sealed class CiPanel : UserControl
     }
 
     /// <summary>Lays out the list and the detail for the pull request the panel has</summary>
-    private void R()
+    private void ShowPullRequest()
     {
         // Remembers what is selected by kind and identity, not by position, so a poll that brings
         // a new check does not look like a new selection to the detail.
@@ -245,10 +245,10 @@ internal sealed class CiPanel : UserControl
         if (items.Count == 0)
         {
             detail.Text = "";
-            D();
+            UpdateButtons();
         }
 
-        S();
+        ShowTitle();
     }
 
     /// <summary>A stable name for an item, so one poll with new checks in it keeps the selection where it was</summary>
@@ -261,7 +261,7 @@ internal sealed class CiPanel : UserControl
     };
 
     /// <summary>Buttons that only make sense for the item that is selected</summary>
-    private void D()
+    private void UpdateButtons()
     {
         var selected = Selected;
         // Auto-fix can only be switched while the folder is watched.
@@ -275,7 +275,7 @@ internal sealed class CiPanel : UserControl
     /// <summary>Reads a run's log the first time a failing check is selected</summary>
     private async Task DetailAsync()
     {
-        D();
+        UpdateButtons();
         // Same guard for the detail. If the selection moves while a log is read, the log is still
         // cached, but it is not shown over the newer selection's text.
         var sequence = ++detailSequence;
@@ -374,7 +374,7 @@ internal sealed class CiPanel : UserControl
             if (f == folder)
             {
                 note = answer;
-                S();
+                ShowTitle();
             }
         }
     }
@@ -406,7 +406,7 @@ internal sealed class CiPanel : UserControl
         catch (Exception ex)
         {
             note = "Could not open " + url + " - " + ex.Message;
-            S();
+            ShowTitle();
         }
     }
 
@@ -429,10 +429,10 @@ internal sealed class CiPanel : UserControl
     internal PrState? Pr => pr;
 
     /// <summary>Whether a read of the pull request is under way, for the probes that wait for the panel to settle</summary>
-    internal bool DotBusy => reads > 0;
+    internal bool Reading => reads > 0;
 
     /// <summary>Whether a run's log is being read, for the probes that wait for the panel to settle</summary>
-    internal bool BadgeBusy => logReads > 0;
+    internal bool ReadingLog => logReads > 0;
 
     /// <summary>What the panel says at the top, for the probes that only count one control in the panel</summary>
     internal string TitleText => title.Text;
@@ -501,9 +501,9 @@ internal sealed class CiPanel : UserControl
         if (!loading && folder is not null)
         {
             // The page goes along with the folder so the watch list knows which session the watch
-            // belongs to. D runs afterwards because auto-fix is only enabled while watching.
+            // belongs to. UpdateButtons runs afterwards because auto-fix is only enabled while watching.
             SetWatch(folder, open, watchButton.Checked);
-            D();
+            UpdateButtons();
         }
     }
 

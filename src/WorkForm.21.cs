@@ -29,7 +29,7 @@ namespace Lorledor.Work
             }
             // Lets the dashboard settle first so a refresh in progress does not overwrite the
             // state read next.
-            await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 20000);
+            await Wait(() => dashboard.Reading == false && dashboard.ReadingLog == false, 20000);
             PrState summary;
             string summaryError;
             (summary, summaryError) = await CiWatch.ReadAsync(AppContext.BaseDirectory);
@@ -97,7 +97,7 @@ namespace Lorledor.Work
             {
                 selectedPage = "home";
                 leftTree.SelectedNode = AllNodes(leftTree.Nodes).First(n => n.Tag is WorkThread wt && Remote.Norm(wt.Folder) == folder);
-                await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 30000);
+                await Wait(() => dashboard.Reading == false && dashboard.ReadingLog == false, 30000);
                 SeedClosedCi();
                 await sessionView.TestSend("go");
                 await Wait(() => sessionView.SessionId != null && sessionView.Busy == false, 180000);
@@ -105,7 +105,7 @@ namespace Lorledor.Work
                 log.AppendLine("  session, " + session);
                 ok(session != null, "the session baton never came back");
                 RefreshServer();
-                await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 10000);
+                await Wait(() => dashboard.Reading == false && dashboard.ReadingLog == false, 10000);
                 ok(badgePanel.Visibility == StratumDockVisibility.Show
                     && dashboard.TitleText.Contains("tests") && dashboard.TitleText.Contains("test result"),
                     "the badge is not the log of the broken CI - " + dashboard.TitleText.Replace('\n', '|'));
