@@ -458,7 +458,7 @@ internal sealed class RemotePanel : UserControl
     internal bool StartEnabled => startButton.Enabled;
     internal bool StopEnabled => stopButton.Enabled;
 
-    internal void Refresh2()
+    internal void RefreshNow()
     {
         RefreshAll();
     }

@@ -155,7 +155,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;
             Remote.Pretend(delivered, folder, DateTime.Now, Concatenator.S3086);
-            _home.Refresh2();
+            _home.RefreshNow();
             expect(_home.ServerText.StartsWith(Concatenator.S3087) && _home.StopEnabled, Concatenator.S3088 + _home.ServerText.Replace('\n', '|'));
             var made = await latest();
             log.AppendLine(Concatenator.S2425 + made);
@@ -169,11 +169,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(made != null && thread.Sessions.Contains(made) && Drafts.Of(Concatenator.S2016 + made) == Concatenator.S553, Concatenator.S3092);
             var node = made == null ? null : AllNodes(_tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
             expect(node != null && node.Text.StartsWith(Concatenator.S2017), Concatenator.S3093 + node?.Text);
-            _home.Refresh2();
+            _home.RefreshNow();
             expect(_home.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + _home.ServerText.Replace('\n', '|'));
             // After the server stops, the next session must not be linked to the thread.
             Remote.StopServer(folder);
-            _home.Refresh2();
+            _home.RefreshNow();
             expect(_home.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + _home.ServerText.Replace('\n', '|'));
             var gone_ = await latest();
             log.AppendLine(Concatenator.S2425 + gone_);
