@@ -29,12 +29,12 @@ internal sealed class BrowserPage : UserControl
     private readonly StratumButton console = new() { Text = "Console", Dock = DockStyle.Left, Width = 100 };
     private readonly StratumButton open = new() { Text = "Open in browser ↗", Dock = DockStyle.Left, Width = 100 };
     /// <summary>The column the page is shown in — 0 for the full width, 1 and 2 for 375 and 768 logical pixels of it.</summary>
-    private int width;
+    private int widthStep;
     private readonly WebView2 web = new() { Dock = DockStyle.Fill };
     /// <summary>What the column is wedged between — a shade off the bar and the console, so the page reads as its own thing.</summary>
     private readonly Panel browserFrame = new() { Dock = DockStyle.Fill };
     private readonly Panel bar = new() { Dock = DockStyle.Top, Height = 34, Padding = new(6, 4, 6, 4) };
-    private readonly Panel console_ = new() { Dock = DockStyle.Bottom, Height = 160, Visible = false };
+    private readonly Panel consolePanel = new() { Dock = DockStyle.Bottom, Height = 160, Visible = false };
     /// <summary>
     /// The splitter keeps the console at least 60 pixels tall and leaves at least 120 for the rest.
     /// </summary>
@@ -67,15 +67,15 @@ internal sealed class BrowserPage : UserControl
         consoleBar.Controls.AddRange([errorsToPrompt, clearConsole]);
         // consoleBar is added after consoleView, so it docks to the top first and consoleView
         // fills below it.
-        console_.Controls.Add(consoleView);
-        console_.Controls.Add(consoleBar);
+        consolePanel.Controls.Add(consoleView);
+        consolePanel.Controls.Add(consoleBar);
         browserFrame.Controls.Add(web);
-        // Docking lays out the last-added control first, so bar takes the full top edge, console_
+        // Docking lays out the last-added control first, so bar takes the full top edge, consolePanel
         // the bottom edge, the splitter sits just above it and browserFrame fills the rest;
-        // swapping console_ and the splitter would put the splitter under the console.
+        // swapping consolePanel and the splitter would put the splitter under the console.
         Controls.Add(browserFrame);
         Controls.Add(consoleSplitter);
-        Controls.Add(console_);
+        Controls.Add(consolePanel);
         Controls.Add(bar);
         var tips = new ToolTip();
         // The tooltip keeps its own window and the buttons; it goes with the page.
@@ -84,7 +84,7 @@ internal sealed class BrowserPage : UserControl
         tips.SetToolTip(console, "The page's JavaScript console — its errors, in full, under this bar: for reading them, and for copying them to the prompt.");
         tips.SetToolTip(toPrompt, "Attach a picture of the visible part of the page to your prompt.");
         tips.SetToolTip(open, "Open the page itself in a real browser — the way to inspect it properly.");
-        this.address.KeyDown += Address_Down;
+        this.address.KeyDown += AddressKeyDown;
         // CoreWebView2 is null until the engine is up, hence the ready check.
         back.Click += (_, _) => { if (ready && web.CoreWebView2.CanGoBack) web.CoreWebView2.GoBack(); };
         forward.Click += (_, _) => { if (ready && web.CoreWebView2.CanGoForward) web.CoreWebView2.GoForward(); };
@@ -92,8 +92,8 @@ internal sealed class BrowserPage : UserControl
         toPrompt.Click += async (_, _) => await PictureToPromptAsync();
         browserFrame.Resize += (_, _) => FitWidth();
         // Cycles 0 → 1 → 2 → 0: full width, then 375, then 768.
-        desktop.Click += (_, _) => { width = (width + 1) % 3; FitWidth(); };
-        console.Click += (_, _) => ShowConsole(!console_.Visible);
+        desktop.Click += (_, _) => { widthStep = (widthStep + 1) % 3; FitWidth(); };
+        console.Click += (_, _) => ShowConsole(!consolePanel.Visible);
         errorsToPrompt.Click += (_, _) => ErrorsToPrompt();
         clearConsole.Click += (_, _) => { consoleView.Text = ""; errors.Clear(); RefreshConsoleTab(); };
         open.Click += (_, _) =>
@@ -140,7 +140,7 @@ internal sealed class BrowserPage : UserControl
     private async Task StartAsync(string? address)
     {
         if (Launch is not null)
-            Launch_(Launch);     // the server goes up while the engine does
+            StartServer(Launch);     // the server goes up while the engine does
         CoreWebView2Environment environment;
         try
         {
@@ -307,7 +307,7 @@ internal sealed class BrowserPage : UserControl
     private string? KeepFile(Uri? mapped) => mapped is null || keepRoot is null || mapped.Host != SiteHost
         ? null : Path.Combine(keepRoot, Uri.UnescapeDataString(mapped.AbsolutePath.TrimStart('/')).Replace('/', Path.DirectorySeparatorChar));
     /// <summary>Starts the launched server, its output going to this view's console.</summary>
-    private void Launch_(LaunchConfig launch)
+    private void StartServer(LaunchConfig launch)
     {
         if (launch.Executable.Length == 0)
             return;
@@ -383,7 +383,7 @@ internal sealed class BrowserPage : UserControl
         {
             errors.Add(text);
             RefreshConsoleTab();
-            if (!console_.Visible)
+            if (!consolePanel.Visible)
                 console.Invalidate();
         }
     }
@@ -397,15 +397,15 @@ internal sealed class BrowserPage : UserControl
     /// <summary>Shows or hides the console under the page — what the console button toggles.</summary>
     public void ShowConsole(bool show)
     {
-        console_.Visible = consoleSplitter.Visible = show;
+        consolePanel.Visible = consoleSplitter.Visible = show;
         console.Checked = show;
     }
     /// <summary>Narrows the page's column to the chosen width, centred, with the frame's shade either side.</summary>
     private void FitWidth()
     {
         // Logical pixels scaled to the screen, so at 200% the tablet column is 1536 device pixels.
-        var contentWidth = width switch { 1 => LogicalToDeviceUnits(375), 2 => LogicalToDeviceUnits(768), _ => 0 };
-        desktop.Text = width switch { 1 => "iPhone width", 2 => "Tablet width", _ => "Desktop width" };
+        var contentWidth = widthStep switch { 1 => LogicalToDeviceUnits(375), 2 => LogicalToDeviceUnits(768), _ => 0 };
+        desktop.Text = widthStep switch { 1 => "iPhone width", 2 => "Tablet width", _ => "Desktop width" };
         // E.g. a 1000-pixel frame and a 375-pixel column leave (1000 − 375) / 2 = 312 on each
         // side; a frame no wider than the column gets no padding and the page fills it.
         var side = contentWidth is not 0 && contentWidth < browserFrame.ClientSize.Width
@@ -553,7 +553,7 @@ internal sealed class BrowserPage : UserControl
         }
         base.Dispose(disposing);
     }
-    private void Address_Down(object? sender, KeyEventArgs e)
+    private void AddressKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode == Keys.Enter)
         {
