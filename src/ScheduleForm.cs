@@ -154,12 +154,12 @@ internal sealed class ScheduleForm : StratumForm
 
     /// <summary>Ticks the chosen mode's button and explains the mode: a thread run appears
     /// in the list until it finishes, a headless run hides its thread.</summary>
-    private void ShowMode(string a)
+    private void ShowMode(string mode)
     {
         // Any mode other than "headless" shows as thread.
-        threadButton.Checked = a != "headless";
-        headlessButton.Checked = a == "headless";
-        modeLabel.Text = a == "headless" ? _("Headless — nothing is added to the list; the run is only kept for review.") : _("Mode: a thread");
+        threadButton.Checked = mode != "headless";
+        headlessButton.Checked = mode == "headless";
+        modeLabel.Text = mode == "headless" ? _("Headless — nothing is added to the list; the run is only kept for review.") : _("Mode: a thread");
     }
 
     /// <summary>Refills the run-history list from this schedule's run log.</summary>
@@ -303,26 +303,26 @@ internal sealed class ScheduleForm : StratumForm
     /// ElementAtOrDefault returns null for -1, so clearing the selection blanks the pane for a new
     /// schedule.
     /// </summary>
-    private void OnScheduleSelected(object a, EventArgs b) => Edit(Mine.ElementAtOrDefault(scheduleList.SelectedIndex));
-    private void OnNewClick(object a, EventArgs b)
+    private void OnScheduleSelected(object sender, EventArgs e) => Edit(Mine.ElementAtOrDefault(scheduleList.SelectedIndex));
+    private void OnNewClick(object sender, EventArgs e)
     {
         scheduleList.SelectedIndex = -1;
         Edit(null);
         nameBox.Focus();
     }
-    private void OnDeleteClick(object a, EventArgs b) => Delete();
-    private void OnThreadModeClick(object a, EventArgs b) => ShowMode("thread");
-    private void OnHeadlessModeClick(object a, EventArgs b) => ShowMode("headless");
-    private void OnActiveChanged(object a, EventArgs b) => activeButton.Text = activeButton.Checked ? _("Active") : _("Paused");
-    private void OnSaveClick(object a, EventArgs b) => SaveNow();
-    private void OnRunNowClick(object a, EventArgs b) => RunNow();
+    private void OnDeleteClick(object sender, EventArgs e) => Delete();
+    private void OnThreadModeClick(object sender, EventArgs e) => ShowMode("thread");
+    private void OnHeadlessModeClick(object sender, EventArgs e) => ShowMode("headless");
+    private void OnActiveChanged(object sender, EventArgs e) => activeButton.Text = activeButton.Checked ? _("Active") : _("Paused");
+    private void OnSaveClick(object sender, EventArgs e) => SaveNow();
+    private void OnRunNowClick(object sender, EventArgs e) => RunNow();
     /// <summary>
     /// The button is enabled only when the selected run has a non-empty SessionId.
     /// </summary>
-    private void OnRunSelected(object a, EventArgs b) => openButton.Enabled = shownRuns.ElementAtOrDefault(runList.SelectedIndex)?.SessionId?.Length > 0;
+    private void OnRunSelected(object sender, EventArgs e) => openButton.Enabled = shownRuns.ElementAtOrDefault(runList.SelectedIndex)?.SessionId?.Length > 0;
 
     /// <summary>Opens the selected run's session in the main window, closing this window.</summary>
-    private void OnOpenRunClick(object a, EventArgs b)
+    private void OnOpenRunClick(object sender, EventArgs e)
     {
         if (shownRuns.ElementAtOrDefault(runList.SelectedIndex) is { SessionId: { Length: > 0 } id })
         {
@@ -332,9 +332,9 @@ internal sealed class ScheduleForm : StratumForm
         }
     }
 
-    private void OnRefreshTick(object a, EventArgs b) => FillRuns();
+    private void OnRefreshTick(object sender, EventArgs e) => FillRuns();
     /// <summary>
     /// Ownership is an exact, case-sensitive match on the thread path string.
     /// </summary>
-    private bool IsMine(Schedule a) => a.ThreadPath == path;
+    private bool IsMine(Schedule schedule) => schedule.ThreadPath == path;
 }
