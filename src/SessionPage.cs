@@ -733,7 +733,7 @@ public sealed class SessionPage : UserControl
         if (edited) input[Module.ʘ(796)] = planBox.Text.Replace(Module.ʘ(64), Module.ʘ(65));
         host.SetMode(mode);
         // The mode id stands in when the mode isn't in the list.
-        var label = ClaudeRunner.Modes.FirstOrDefault(m => m.Item1 == mode).Item2 ?? mode;
+        var label = ClaudeRunner.Modes.FirstOrDefault(m => m.Id == mode).Label ?? mode;
         AddInfo(Module.ʘ(1522) + (edited ? Module.ʘ(1523) : "") + Module.ʘ(1524) + label + Module.ʘ(146));
         Answer(new
         {
@@ -818,7 +818,7 @@ public sealed class SessionPage : UserControl
     {
         if (disposing)
         {
-            // Theme.Changed is static; unsubscribing stops it from calling into, and holding on
+            // StratumTheme.Changed is static; unsubscribing stops it from calling into, and holding on
             // to, a disposed page.
             StratumTheme.Changed -= ApplyTheme;
             // Cancelling ends a running turn; the tail of SendAsync checks IsDisposed before
@@ -1043,7 +1043,7 @@ public sealed class SessionPage : UserControl
         placeId = null;
         Target = target;
         (target as WorkThread)?.Page = this;
-        SideOfId = target is SessionInfo s0 && host.Index.SideOf.TryGetValue(s0.Id, out var sid) ? sid : null;
+        SideOfId = target is SessionInfo session && host.Index.SideOf.TryGetValue(session.Id, out var sideOf) ? sideOf : null;
         ForkNext = false;
         // Drafts are restored once per page, and only into an empty prompt and picture row, so
         // anything typed before the first show isn't overwritten.
@@ -1113,7 +1113,7 @@ public sealed class SessionPage : UserControl
                     // placeId is set last, so the GoTo, Select and match restore above aren't
                     // written straight back.
                     placeId = info.Id;
-                    SetContext(context?.Item1 ?? 0, context?.Item2 ?? "");
+                    SetContext(context?.Tokens ?? 0, context?.Model ?? "");
                 }
                 catch (Exception ex)
                 {
@@ -1177,7 +1177,7 @@ public sealed class SessionPage : UserControl
         foreach (var t in turns) tasks.Take(t);
         taskStrip.Show(tasks);
         conversation.GoTo(place);
-        SetContext(context?.Item1 ?? 0, context?.Item2 ?? "");
+        SetContext(context?.Tokens ?? 0, context?.Model ?? "");
     }
 
     public void Refresh(SessionInfo fresh)
@@ -1196,10 +1196,10 @@ public sealed class SessionPage : UserControl
     {
         if (Target is not SessionInfo info) return;
 
-        var thread = host.Index.ThreadOf(info.Id) is { } t && host.Index.Owner(t) is (var area, var product)
+        var filed = host.Index.ThreadOf(info.Id) is { } t && host.Index.Owner(t) is (var area, var product)
             ? $"{area.Name} / {product.Name} / {t.Name}"
             : "session folder";
-        var text = info.Title + Module.ʘ(64) + thread + "    " + info.FolderName
+        var text = info.Title + Module.ʘ(64) + filed + "    " + info.FolderName
             + (info.Branch.Length > 0 ? "    " + info.Branch : "")
             + "    " + $"{info.Started:yyyy-MM-dd HH:mm}" + Module.ʘ(492) + $"{info.LastWrite:yyyy-MM-dd HH:mm}";
         header.Text = text + (host.BackgroundOf(info.Id) is { } bg
