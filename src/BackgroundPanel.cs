@@ -61,7 +61,7 @@ namespace Lorledor.Work
         // Session directory → whether it is one of the cli's own worktrees. A session's
         // directory never changes under it, so the answer is computed once and held for the
         // panel's lifetime.
-        readonly Dictionary<string, bool> worktreeById =
+        readonly Dictionary<string, bool> worktreeByCwd =
             new(StringComparer.OrdinalIgnoreCase);
 
         // Fires when the user asks to open a session's transcript (the Open button or a
@@ -192,8 +192,8 @@ namespace Lorledor.Work
             // The path test runs first, so only directories that look like session worktrees reach
             // the cached IsCliWorktree call.
             if (!Worktrees.IsSessionWorktree(cwd)) return false;
-            if (!worktreeById.TryGetValue(cwd, out var yes))
-                worktreeById[cwd] = yes = Worktrees.IsCliWorktree(cwd);
+            if (!worktreeByCwd.TryGetValue(cwd, out var yes))
+                worktreeByCwd[cwd] = yes = Worktrees.IsCliWorktree(cwd);
             return yes;
         }
 
@@ -262,7 +262,7 @@ namespace Lorledor.Work
         internal async Task<bool> RemoveNowAsync(BgSession s)
         {
             // Checking for a cli worktree runs off the UI thread so the panel does not freeze.
-            bool keep = await Task.Run(() => Worktrees.IsCliWorktree(s.Cwd));
+            bool cliWorktree = await Task.Run(() => Worktrees.IsCliWorktree(s.Cwd));
             // The worktree check happens before removal because the note afterwards reports
             // whether that directory survived.
             bool ok = await DoneAsync(async () =>
@@ -281,10 +281,10 @@ namespace Lorledor.Work
                 return await Background.RemoveAsync(exe(), s);
             }, "Removed " + s.Name + ".");
             // Non-short-circuit & on two bools gives the same result as &&.
-            if (ok & keep)
+            if (ok & cliWorktree)
             {
                 // Drops the cached answer so a later session at the same path is checked again.
-                worktreeById.Remove(s.Cwd);
+                worktreeByCwd.Remove(s.Cwd);
                 // Appends to the note that DoneAsync just set.
                 note += Directory.Exists(s.Cwd)
                     ? " Its worktree " + s.Cwd + " is still on disk - free it from the Recycle bin."
