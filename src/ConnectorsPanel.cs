@@ -87,8 +87,8 @@ internal sealed class ConnectorsPanel : UserControl
                 sharedScope.Checked = ReferenceEquals(b, sharedScope);
                 userScope.Checked = ReferenceEquals(b, userScope);
             };
-        nameBox.TextChanged += (_, _) => RefreshAuthState();
-        targetBox.TextChanged += (_, _) => RefreshAuthState();
+        nameBox.TextChanged += (_, _) => UpdateButtons();
+        targetBox.TextChanged += (_, _) => UpdateButtons();
         addButton.Click += async (_, _) =>
         {
             if (folder is null)
@@ -185,7 +185,7 @@ internal sealed class ConnectorsPanel : UserControl
 
         // This is a counter rather than a flag because refreshes and operations can overlap.
         busy++;
-        RefreshAuthState();
+        UpdateButtons();
         title.Text = "Connectors - " + Transcripts.FriendlyFolder(dir) + " - checking";
         try
         {
@@ -225,7 +225,7 @@ internal sealed class ConnectorsPanel : UserControl
         finally
         {
             busy--;
-            RefreshAuthState();
+            UpdateButtons();
         }
     }
 
@@ -302,7 +302,7 @@ internal sealed class ConnectorsPanel : UserControl
         else
             detail.Text = rows.Count == 0 ? "" : "Choose a connector.";
 
-        RefreshAuthState();
+        UpdateButtons();
     }
 
     /// <summary>
@@ -338,7 +338,7 @@ internal sealed class ConnectorsPanel : UserControl
     {
         // Cleared first so that Remove and the toggle wait for this connector's own scope line.
         scopeLine = "";
-        RefreshAuthState();
+        UpdateButtons();
 
         var c = Selected;
         if (c is null || folder is null)
@@ -364,7 +364,7 @@ internal sealed class ConnectorsPanel : UserControl
         // Substring(6) skips "Scope:", so "Scope: User config" gives "User config". An empty value
         // keeps Remove disabled.
         scopeLine = lines.FirstOrDefault(l => l.StartsWith("Scope:"))?.Substring(6).Trim() ?? "";
-        RefreshAuthState();
+        UpdateButtons();
     }
 
     bool ProjectServer
@@ -378,7 +378,7 @@ internal sealed class ConnectorsPanel : UserControl
         }
     }
 
-    void RefreshAuthState()
+    void UpdateButtons()
     {
         var idle = busy == 0 && folder is not null;
         var c = Selected;
@@ -601,7 +601,7 @@ internal sealed class ConnectorsPanel : UserControl
     async Task<bool> RunAndRefreshAsync(Func<Task<(int Code, string Out, string Err)>> run, string done)
     {
         busy++;
-        RefreshAuthState();
+        UpdateButtons();
 
         bool ok;
         try
@@ -612,7 +612,7 @@ internal sealed class ConnectorsPanel : UserControl
         }
         finally
         {
-            // busy drops before the refresh so that the RefreshAuthState calls the refresh makes
+            // busy drops before the refresh so that the UpdateButtons calls the refresh makes
             // can re-enable the buttons.
             busy--;
         }
