@@ -98,7 +98,7 @@ internal sealed class FilePage : UserControl
         _search.KeyDown += (_, e) =>
         {
             // Shift+Enter steps through matches backwards.
-            if (e.KeyCode == Keys.Enter) { if (_goToLine) GoingToALine(); else _view.FindNext(e.Shift ? -1 : 1); e.Handled = e.SuppressKeyPress = true; }
+            if (e.KeyCode == Keys.Enter) { if (_goToLine) GoToTypedLine(); else _view.FindNext(e.Shift ? -1 : 1); e.Handled = e.SuppressKeyPress = true; }
             else if (e.KeyCode == Keys.Escape) { CloseSearch(); e.Handled = e.SuppressKeyPress = true; }
             else if (e.KeyCode == Keys.C && e.Alt) { _caseSensitive.Checked = !_caseSensitive.Checked; e.Handled = e.SuppressKeyPress = true; }
         };
@@ -106,8 +106,8 @@ internal sealed class FilePage : UserControl
         _next.Click += (_, _) => _view.FindNext(1);
         _close.Click += (_, _) => CloseSearch();
         _caseSensitive.CheckedChanged += (_, _) => _view.MatchCase = _caseSensitive.Checked;
-        _view.FindChanged += (_, _) => Counted();
-        // The timer fires once. Soon restarts it on every watcher event, so a burst of events
+        _view.FindChanged += (_, _) => ShowMatchCount();
+        // The timer fires once. ReloadSoon restarts it on every watcher event, so a burst of events
         // gives one read 300 ms after the last.
         _reload.Tick += (_, _) => { _reload.Stop(); Reload(); };
         StratumTheme.Changed += Skin;
@@ -175,7 +175,7 @@ internal sealed class FilePage : UserControl
             // once closed.
             void again(object _, FileSystemEventArgs __)
             {
-                try { BeginInvoke(new Action(Soon)); } catch (InvalidOperationException) { }
+                try { BeginInvoke(new Action(ReloadSoon)); } catch (InvalidOperationException) { }
             }
             _watcher.Changed += again;
             _watcher.Created += again;
@@ -186,7 +186,7 @@ internal sealed class FilePage : UserControl
         catch (Exception) { _watcher = null; }
     }
 
-    private void Soon()
+    private void ReloadSoon()
     {
         // The page can be disposed between queuing this call and running it.
         if (IsDisposed) return;
@@ -258,7 +258,7 @@ internal sealed class FilePage : UserControl
         _search.Inner.SelectAll();
     }
 
-    private void GoingToALine()
+    private void GoToTypedLine()
     {
         if (int.TryParse(_search.Text.Trim(), out var line)) { _view.GoToLine(line); CloseSearch(); _view.Focus(); }
         else _searchCount.Text = PageText.Rule(998);
@@ -275,7 +275,7 @@ internal sealed class FilePage : UserControl
     }
 
     /// <summary>Shows which match is current among all of them, and turns the arrows off when there is none.</summary>
-    private void Counted()
+    private void ShowMatchCount()
     {
         // In go-to-line mode the label holds line messages, so match counts must not overwrite
         // them.
@@ -294,7 +294,7 @@ internal sealed class FilePage : UserControl
     // Exposed so a test can read the count and drive find, go to line and mention.
     public string FindCountText => _searchCount.Text;
     internal void TestFind(string words) { OpenFind(); _search.Text = words; }
-    internal void TestGoTo(string number) { OpenFind(goTo: true); _search.Text = number; GoingToALine(); }
+    internal void TestGoTo(string number) { OpenFind(goTo: true); _search.Text = number; GoToTypedLine(); }
     internal void PressMention() => Mention();
 
     /// <summary>Ctrl+F finds inside this viewer, Ctrl+G goes to a line; F3 next, Shift+F3 before.</summary>
