@@ -203,7 +203,7 @@ pages = Artifacts.Read(sessions);
 list.Items.Clear();
 foreach (var page in pages)
 {
-list.Items.Add(Ext(page) + " " + page.Name + "    " + page.Made + " version"
+list.Items.Add(KindMark(page) + " " + page.Name + "    " + page.Made + " version"
 + (page.Made == 1 ? "" : "s") + "  " + page.Latest.ToString("g")
 + (page.Exists ? "" : "  (deleted)") + "    " + Transcripts.FriendlyFolder(
 Path.GetDirectoryName(page.Path) ?? ""));
@@ -233,7 +233,7 @@ ShowVersions();
 }
 ShowSelectedPage();
 }
-static string Ext(Artifact a) => a.Ext switch
+static string KindMark(Artifact a) => a.Ext switch
 {
 ".md" => "<",
 ".html" or ".htm" => "[",
