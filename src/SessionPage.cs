@@ -1955,14 +1955,14 @@ public sealed class SessionPage : UserControl
         // The mismatch note needs the chosen model to be one of the listed models.
         if (choice.Model.Length > 0 && turnModel is { Length: > 0 } usedModel
             && Choices.Parse(usedModel) is { } parsed
-            && Choices.Models.Any(IsChosenModel) && parsed.Item1 != choice.Model)
+            && Choices.Models.Any(IsChosenModel) && parsed.Family != choice.Model)
             AddInfo(Choices.LabelOf(Choices.Models, choice.Model) + Module.ʘ(1591) + ShortModel(usedModel) + Module.ʘ(1592)
                 + (host.Mode == Module.ʘ(796) ? Module.ʘ(1593) : Module.ʘ(146)));
         if (choice.Chrome == "on" && chromeState != Module.ʘ(1594))
             AddInfo(chromeState == null ? Module.ʘ(1597) : Module.ʘ(1595) + chromeState + Module.ʘ(1596));
     }
 
-    private bool IsChosenModel((string, string) model) => model.Item2 == choice.Model;
+    private bool IsChosenModel((string Label, string Alias) model) => model.Alias == choice.Model;
 
     private string? PickFolder(string description)
     {
