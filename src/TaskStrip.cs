@@ -124,7 +124,7 @@ internal sealed class TaskStrip : Control
         int pad = LogicalToDeviceUnits(10), row = Row;
         int y = LogicalToDeviceUnits(4);
         using var bold = new Font(Font, FontStyle.Bold);
-        using var small = new Font(Font, FontStyle.Strikeout);
+        using var struck = new Font(Font, FontStyle.Strikeout);
         var flags = TextFormatFlags.Left | TextFormatFlags.VerticalCenter
                   | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix
                   | TextFormatFlags.SingleLine;
@@ -148,7 +148,7 @@ internal sealed class TaskStrip : Control
         {
             var (icon, font, color) = task.Status switch
             {
-                "completed" => ("\u25CF", small, StratumTheme.DisabledText),
+                "completed" => ("\u25CF", struck, StratumTheme.DisabledText),
                 "in_progress" => ("\u270E", bold, StratumTheme.Accent),
                 _ => ("\u25CB", Font, StratumTheme.Text),
             };
