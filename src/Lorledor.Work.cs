@@ -52,9 +52,9 @@ namespace Lorledor.Work
                 await cfr(() => thread.Page != null, 30000);
                 ǃǂʘ();
                 ǃǃǃ();
-                check(!cbw.Checked && host.WorktreeName(thread, root, "test") == null, "Worktree starts off: " + cbw.ToolTip);
+                check(!worktreeButton.Checked && host.WorktreeName(thread, root, "test") == null, "Worktree starts off: " + worktreeButton.ToolTip);
                 WorktreeClicked();
-                check(thread.Worktree == "on" && cbw.Checked && cbw.ToolTip.Contains("On: new sessions"), "Worktree: on: " + cbw.ToolTip);
+                check(thread.Worktree == "on" && worktreeButton.Checked && worktreeButton.ToolTip.Contains("On: new sessions"), "Worktree: on: " + worktreeButton.ToolTip);
                 // Six hex characters of a new GUID keep parallel or repeated runs from sharing a
                 // folder.
                 var fresh = Path.Combine(Path.GetTempPath(), "work-e2e-" + Guid.NewGuid().ToString("N").Substring(0, 6));

@@ -125,10 +125,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// running, or a form without an executable path, is skipped.</summary>
     private async Task RefreshSessionsAsync()
     {
-        if (cdu) return;
+        if (refreshingSessions) return;
         var exe = bzw.ExePath;
         if (exe == null || IsDisposed) return;
-        cdu = true;
+        refreshingSessions = true;
         try
         {
             try
@@ -160,10 +160,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     }
                     else if (session.Blocked)
                     {
-                        // cdv is false on the first pass, so sessions already blocked at startup
+                        // sessionsListed is false on the first pass, so sessions already blocked at startup
                         // are not reported. After that, only a transition into blocked is
                         // reported.
-                        if (cdv && (!before.TryGetValue(id, out var old) || !old.Blocked))
+                        if (sessionsListed && (!before.TryGetValue(id, out var old) || !old.Blocked))
                             notify.Add((session, true));
                     }
                     else if (session.Alive && cdw.TryGetValue(id, out var seen))
@@ -178,7 +178,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     }
                 }
                 // Set after the first full pass so later passes report blocked transitions.
-                cdv = true;
+                sessionsListed = true;
                 if (changed)
                 {
                     ʘǃ(null, true);
@@ -241,7 +241,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             // Runs on every exit path, including the early returns, so a failed or abandoned pass
             // never blocks later ones.
-            cdu = false;
+            refreshingSessions = false;
         }
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		Choice choice = OwnChoice(target);
 		// While this is true, ChoiceEdited returns at once, so setting the editors here is not
 		// taken as a user edit. The finally block clears it even if a setter throws.
-		ceo = true;
+		showingChoices = true;
 		try
 		{
 			cgr(cek, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
@@ -87,7 +87,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		finally
 		{
-			ceo = false;
+			showingChoices = false;
 		}
 	}
 
@@ -119,7 +119,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	/// <summary>The toolbar changed a page's setting.</summary>
 	private void ChoiceEdited()
 	{
-		if (ceo)
+		if (showingChoices)
 		{
 			return;
 		}
@@ -192,15 +192,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	bool IWorkHost.IsOpenElsewhere(string id)
 	{
-		return ccu.Contains(id);
+		return openElsewhere.Contains(id);
 	}
 
-	HashSet<string> IWorkHost.Ours => ccq;
+	HashSet<string> IWorkHost.Ours => ownedSessions;
 
 	/// <summary>After a turn: lists the sessions again, re-reads the one sent to, and keeps it ours so cleanup leaves it.</summary>
 	async Task IWorkHost.AfterSendAsync(string sessionId, bool select)
 	{
-		ccq.Add(sessionId);
+		ownedSessions.Add(sessionId);
 		await ShowSessionAsync(sessionId, select);
 	}
 
@@ -282,7 +282,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public long? WindowFor(string model)
 	{
-		if (!ceq.TryGetValue(model, out var value))
+		if (!modelWindows.TryGetValue(model, out var value))
 		{
 			return null;
 		}
@@ -292,10 +292,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	public void RememberWindow(string model, long window)
 	{
 		// Writes only on a new or changed window, not on every report.
-		if (!ceq.TryGetValue(model, out var value) || value != window)
+		if (!modelWindows.TryGetValue(model, out var value) || value != window)
 		{
-			ceq[model] = window;
-			WriteSetting("ModelWindows", JsonSerializer.Serialize(ceq));
+			modelWindows[model] = window;
+			WriteSetting("ModelWindows", JsonSerializer.Serialize(modelWindows));
 		}
 	}
 
@@ -397,23 +397,23 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void Notify(string title, string text, SessionPage page, string? sessionId = null)
 	{
-		if (cer == null)
+		if (trayIcon == null)
 		{
-			cer = new NotifyIcon
+			trayIcon = new NotifyIcon
 			{
 				Text = "Stratum",
 				Icon = base.Icon ?? SystemIcons.Application
 			};
-			cer.BalloonTipClicked += ǂǁǀǂ;
-			cer.Click += ǃǁǀǂ;
+			trayIcon.BalloonTipClicked += ǂǁǀǂ;
+			trayIcon.Click += ǃǁǀǂ;
 		}
 		// Each note replaces the page and session id that a click on the balloon opens.
-		ces = page;
-		cct = sessionId;
+		trayTarget = page;
+		traySessionId = sessionId;
 		LastNote = title + " — " + text;
 		// Shown only while a note is pending. Activation and opening the note hide it again.
-		cer.Visible = true;
-		cer.ShowBalloonTip(8000, title, text, ToolTipIcon.None);
+		trayIcon.Visible = true;
+		trayIcon.ShowBalloonTip(8000, title, text, ToolTipIcon.None);
 		SessionPage.Flash(this);
 	}
 
@@ -424,7 +424,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			WindowState = FormWindowState.Normal;
 		}
 		Activate();
-		SessionPage? p = ces;
+		SessionPage? p = trayTarget;
 		// If the noted page is closed, the session id, when given, is used instead.
 		if (p != null && !p.IsDisposed)
 		{
@@ -439,25 +439,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else
 		{
-			string? text = cct;
+			string? text = traySessionId;
 			if (text != null)
 			{
 				ʘǃ(text, false);
 				ǃǂʘ();
 			}
 		}
-		if (cer != null)
+		if (trayIcon != null)
 		{
-			cer.Visible = false;
+			trayIcon.Visible = false;
 		}
 	}
 
 	protected override void OnActivated(EventArgs e)
 	{
 		base.OnActivated(e);
-		if (cer != null)
+		if (trayIcon != null)
 		{
-			cer.Visible = false;
+			trayIcon.Visible = false;
 		}
 	}
 
@@ -476,7 +476,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	public void RunningChanged()
 	{
 		HoldAwake();
-		ccf.Enabled = ActivePage.Running;
+		stopButton.Enabled = ActivePage.Running;
 		foreach (var (panel, page) in cce)
 		{
 			// caz's panel is skipped here. Its title goes to cba below, with two leading spaces.
@@ -513,7 +513,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void ShowPageState(SessionPage page)
 	{
-		if (caw)
+		if (fillingTree)
 		{
 			return;
 		}
@@ -536,7 +536,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			return;
 		}
 		// True only while the selection is set from here.
-		cev = true;
+		selectingFromPage = true;
 		try
 		{
 			cab.SelectedNode = node;
@@ -544,7 +544,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		finally
 		{
-			cev = false;
+			selectingFromPage = false;
 		}
 	}
 
@@ -559,14 +559,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			StratumMessageBox.Show("Stratum could not read " + WorkIndex.IndexPath + ": " + ex.Message, "Stratum");
 			// From here on every save is refused, so the empty index returned below never
 			// overwrites the file that could not be read.
-			cew = true;
+			indexUnreadable = true;
 			return new WorkIndex();
 		}
 	}
 
 	private void SaveWorkIndex()
 	{
-		if (cew)
+		if (indexUnreadable)
 		{
 			SetStatus("Not saved: the folder's index could not be read, and was left alone.");
 			return;
@@ -591,15 +591,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			string lines = "work.lines." + b;
 			int value;
 			// Per-session values live under keys ending in b. A missing or unparsable one falls
-			// back to the global cey or cex.
-			page.BoxLines = (int.TryParse(Drafts.Of(lines), out value) ? value : cey);
+			// back to the global defaultBoxLines or defaultZoom.
+			page.BoxLines = (int.TryParse(Drafts.Of(lines), out value) ? value : defaultBoxLines);
 			page.BoxLinesChanged += delegate
 			{
 				Drafts.Set(lines, page.BoxLines.ToString());
 			};
 			string key = "work.zoom." + b;
 			int value2;
-			page.Zoom = (int.TryParse(Drafts.Of(key), out value2) ? value2 : cex);
+			page.Zoom = (int.TryParse(Drafts.Of(key), out value2) ? value2 : defaultZoom);
 			page.ZoomChanged += delegate
 			{
 				Drafts.Set(key, page.Zoom.ToString());
@@ -607,22 +607,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else
 		{
-			page.BoxLines = cey;
-			cey = page.BoxLines;
+			page.BoxLines = defaultBoxLines;
+			defaultBoxLines = page.BoxLines;
 			page.BoxLinesChanged += delegate
 			{
-				cey = page.BoxLines;
+				defaultBoxLines = page.BoxLines;
 				// The default of 4 lines is stored as empty, as is zoom 100 below.
-				WriteSetting("WorkBoxLines", (cey == 4) ? "" : cey.ToString());
+				WriteSetting("WorkBoxLines", (defaultBoxLines == 4) ? "" : defaultBoxLines.ToString());
 			};
-			page.Zoom = cex;
-			cex = page.Zoom;
+			page.Zoom = defaultZoom;
+			defaultZoom = page.Zoom;
 			page.ZoomChanged += delegate
 			{
-				if (page.Zoom != cex)
+				if (page.Zoom != defaultZoom)
 				{
-					cex = page.Zoom;
-					WriteSetting("WorkZoom", (cex == 100) ? "" : cex.ToString());
+					defaultZoom = page.Zoom;
+					WriteSetting("WorkZoom", (defaultZoom == 100) ? "" : defaultZoom.ToString());
 				}
 			};
 		}
@@ -672,7 +672,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		cck.Text = text;
 	}
 
-	private static readonly (string Name, string On, string Off)[] ccw = new (string, string, string)[5]
+	private static readonly (string Name, string On, string Off)[] toggleIcons = new (string, string, string)[5]
 	{
 		("SplitOn", StratumIcons.ShellLayout, StratumIcons.ShellLayout1),
 		("ChatsOn", StratumIcons.RightPanelOpen, StratumIcons.RightPanelClose),
@@ -706,10 +706,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void ViewButtonClick(object? sender, EventArgs e)
 	{
-		car = !car;
-		cav.Checked = car;
+		showAll = !showAll;
+		cav.Checked = showAll;
 		// Stored as "on", or empty when off.
-		WriteSetting("WorkShowAll", car ? "on" : "");
+		WriteSetting("WorkShowAll", showAll ? "on" : "");
 		ʘǃ(null, false);
 	}
 

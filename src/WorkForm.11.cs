@@ -196,7 +196,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ShowSelection() => UpdateTreeButtons();
     void UpdateButtons() => UpdateTreeButtons();
     void ShowPreview() => _ = OpenSelectedAsync();
-    bool loading => caw;
     static void Trace(string key, string value) => WriteSetting(key, value);
     static string NodePath(TreeNode n) => NodeKey(n);
     static string ǁʘǀǁ(string key) => ReadSetting(key);
@@ -211,7 +210,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ǂǁǃ() => SaveCiWatch();
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
     void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
-    void NoteSentTo(string sessionId) => ccq.Add(sessionId);
+    void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
     Task RefreshBackgroundAsync() => RefreshSessionsAsync();
     void StatusText(string text) => SetStatus(text);
@@ -279,7 +278,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
     SessionInfo Named(SessionInfo s) => bzx.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
-    bool IsStatusCounted(SessionInfo s) => !cad.Contains(Module.ʘ(1477) + s.Id);
+    bool IsStatusCounted(SessionInfo s) => !hiddenKeys.Contains(Module.ʘ(1477) + s.Id);
 
     /// <summary>The thread a "thread:area|name" key names, with its product.</summary>
     (WorkProduct Product, WorkThread Thread)? FindThread(string key) =>
@@ -367,8 +366,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void DebugClicked(object a, EventArgs b)
     {
-        caj = cal.Checked;
-        Ui("Debug", caj ? "1" : "");
+        findOnOpen = cal.Checked;
+        Ui("Debug", findOnOpen ? "1" : "");
         cai = "";
         SearchWordsAsync();
     }
@@ -387,9 +386,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     int SessionsMadeIn(string folder)
     {
-        // The folder is normalized before comparing, while the ccb values are compared as they are
+        // The folder is normalized before comparing, while the fromRemote values are compared as they are
         // stored.
-        return ccb.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
+        return fromRemote.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
     }
 
     void OpenArtifactInBrowser(string id, SessionPage host) { OpenPageFile(id, host, false); }
@@ -595,11 +594,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         Ribbon.Minimized = UiValue(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
         // The ribbon handlers are attached only after the stored tab and minimized state are
-        // applied, so restoring does not write those values back. cef is set last, once loading is
+        // applied, so restoring does not write those values back. ribbonRestored is set last, once loading is
         // done.
         Ribbon.SelectedPageChanged += RibbonPageChanged;
         Ribbon.MinimizedChanged += RibbonMinimizedChanged;
-        cef = true;
+        ribbonRestored = true;
         LoadUsage();
         _ = RefreshAccountAsync();
     }
@@ -619,7 +618,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Image? NodeImageOf(TreeNode node)
     {
         if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
-        return BusyFrame(cdc);
+        return BusyFrame(busyTick);
     }
 
     void WorkFormClosed(object a, FormClosedEventArgs b)
@@ -628,7 +627,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ccc.Dispose();
         cda.Dispose();
         cdb.Dispose();
-        cer?.Dispose();
+        trayIcon?.Dispose();
         // Releases the system keep-awake request if one is still held when the window closes.
         if (AwakeHeld) SetThreadExecutionState(0x80000000u);
     }
@@ -650,31 +649,31 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void TreeAfterExpand(object a, TreeViewEventArgs b)
     {
-        // Expand and collapse are ignored while caw is set.
-        if (caw || b.Node == null) return;
+        // Expand and collapse are ignored while fillingTree is set.
+        if (fillingTree || b.Node == null) return;
 
-        // While a search is active, expand and collapse changes go into cdg instead of the saved
-        // set cac. cac is written back only when it actually changed.
+        // While a search is active, expand and collapse changes go into collapsedInSearch instead of the saved
+        // set expandedKeys. expandedKeys is written back only when it actually changed.
         if (caa.Text.Trim().Length > 0)
         {
-            cdg.Remove(NodeKey(b.Node));
+            collapsedInSearch.Remove(NodeKey(b.Node));
             return;
         }
 
-        if (cac.Add(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+        if (expandedKeys.Add(NodeKey(b.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeAfterCollapse(object a, TreeViewEventArgs b)
     {
-        if (caw || b.Node == null) return;
+        if (fillingTree || b.Node == null) return;
 
         if (caa.Text.Trim().Length > 0)
         {
-            cdg.Add(NodeKey(b.Node));
+            collapsedInSearch.Add(NodeKey(b.Node));
             return;
         }
 
-        if (cac.Remove(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+        if (expandedKeys.Remove(NodeKey(b.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeKeyDown(object a, KeyEventArgs b)
@@ -746,10 +745,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     internal static bool cez(string w)
     {
-        // The text from index 3 on is matched, ignoring case, against the first item of each ccw
+        // The text from index 3 on is matched, ignoring case, against the first item of each toggleIcons
         // entry.
         return w.StartsWith(Module.CommandPrefix, StringComparison.OrdinalIgnoreCase) &&
-            ccw.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
+            toggleIcons.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
     }
 
     bool ShowsSession(SessionPage page)

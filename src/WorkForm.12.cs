@@ -101,8 +101,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     private void ǁǁǀǂ(object sender, FormClosedEventArgs e)
     {
         // The field is cleared after disposal so a repeated call finds null and does nothing.
-        cej?.Dispose();
-        cej = null;
+        releaseOnClose?.Dispose();
+        releaseOnClose = null;
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   private async void TreeAfterSelect(object sender, TreeViewEventArgs e)
   {
       // Selections raised while loading are ignored.
-      if (loading)
+      if (fillingTree)
           return;
       if (e.Node != null)
           Trace(Module.ʘ(1991), NodePath(e.Node));

@@ -117,7 +117,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         StratumRibbonGroup session = ribbon.AddGroup("Session");
         session.FoldOrder = 2;
         session.AddButton("New chat", NewChatClick, true);
-        cbw = session.AddButton("Worktree", WorktreeClicked, true);
+        worktreeButton = session.AddButton("Worktree", WorktreeClicked, true);
         session.AddButton("New & grow", NewAndGrowClick, true);
         session.AddButton("Resume", ResumeClick, true);
         session.AddButton("Fork", ForkClick, true);
@@ -167,7 +167,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         unreadButton.ToolTip = Module.Text(1901);
         // One toggle per filter token MatchesFilters knows; a typed token checks its toggle too.
         foreach (string tok in new[] { "running", "worked", "unread", "unanswered", "orphaned" })
-            ccx.Add((tok, view.AddButton(tok, (_, _) => ToggleFilter(tok), true)));
+            filterButtons.Add((tok, view.AddButton(tok, (_, _) => ToggleFilter(tok), true)));
 
         string savedGrow = ReadSetting(Module.Text(1902));
         // Only the two alternative grow modes are taken from the setting. Any other value falls
@@ -272,10 +272,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
         // The grey, pin and read buttons act on the tree selection, as the state buttons do.
-        can.Click += (_, _) => { if (cab.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
-        cao.Click += (_, _) => TogglePinned();
-        caq.Click += (_, _) => ToggleRead();
-        foreach (var b in new[] { can, cao, caq }) states.Items.Add(b);
+        hideToggle.Click += (_, _) => { if (cab.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
+        pinToggle.Click += (_, _) => TogglePinned();
+        readToggle.Click += (_, _) => ToggleRead();
+        foreach (var b in new[] { hideToggle, pinToggle, readToggle }) states.Items.Add(b);
 
         StratumRibbonGroup panels = ribbon.AddGroup(Module.Text(1928));
         panels.FoldOrder = 8;

@@ -20,7 +20,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         try
         {
             var all = sessions;
-            var held = new HashSet<string>(heldIds, StringComparer.OrdinalIgnoreCase);
+            var held = new HashSet<string>(ownedSessions, StringComparer.OrdinalIgnoreCase);
             foreach (var (id, background) in backgroundById)
             {
                 if (background.Alive)
@@ -66,7 +66,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             workingIds = working;
             // With this filter active, the tree's membership depends on the working set, so it is
             // rebuilt; otherwise a repaint suffices.
-            if (treeFilter.Contains(Strings.Get(2304)))
+            if (activeFilters.Contains(Strings.Get(2304)))
                 RebuildTree(null, false);
             else
                 sessionTree.Invalidate();

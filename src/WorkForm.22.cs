@@ -109,6 +109,6 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
     /// <summary>Replaces the saved expanded-rows setting (JSON text, empty for none) and the set the tree expands by.</summary>
     string ExpandedKeys
     {
-        set { WriteSetting(Module.ExpandedKey, value); cac = LoadSet(Module.ExpandedKey, out _); }
+        set { WriteSetting(Module.ExpandedKey, value); expandedKeys = LoadSet(Module.ExpandedKey, out _); }
     }
 }

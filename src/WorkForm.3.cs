@@ -135,14 +135,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void SyncFilterButtons()
     {
         List<string> on = ParseFilter().Wanted;
-        foreach ((string tok, StratumRibbonButton? item) in ccx)
+        foreach ((string tok, StratumRibbonButton? item) in filterButtons)
         {
             item.Checked = on.Contains(tok);
         }
     }
 
     private bool IsRunning(SessionInfo s) =>
-        ccz.Contains(s.Id) || cce.Values.Any(p => p.Running && p.SessionId == s.Id);
+        workingIds.Contains(s.Id) || cce.Values.Any(p => p.Running && p.SessionId == s.Id);
 
     private void AnimateRunning()
     {
@@ -152,7 +152,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         bool anyRunning = false;
         // Cycles 0, 1, 2, matching the three cached frames.
-        cdc = (cdc + 1) % 3;
+        busyTick = (busyTick + 1) % 3;
         foreach (TreeNode node in ǁǀǂ(cab.Nodes))
         {
             if (node.Tag is SessionInfo s && IsRunning(s))
@@ -178,17 +178,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private Image BusyFrame(int a)
     {
         // A theme accent change rebuilds the frames and disposes the old bitmaps first.
-        if (cde is null || cdf != StratumTheme.Accent)
+        if (busyFrames is null || busyFramesTint != StratumTheme.Accent)
         {
-            if (cde is not null)
+            if (busyFrames is not null)
             {
-                foreach (Image f in cde)
+                foreach (Image f in busyFrames)
                 {
                     f.Dispose();
                 }
             }
-            cdf = StratumTheme.Accent;
-            cde = new Image[3];
+            busyFramesTint = StratumTheme.Accent;
+            busyFrames = new Image[3];
             for (int k = 0; k < 3; k++)
             {
                 Bitmap b = new(16, 16);
@@ -196,17 +196,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 for (int i = 0; i < 3; i++)
                 {
-                    using SolidBrush br = new(i == k ? cdf : Color.FromArgb(90, cdf));
+                    using SolidBrush br = new(i == k ? busyFramesTint : Color.FromArgb(90, busyFramesTint));
                     float d = i == k ? 2.4f : 1.9f;
                     // Dot centres sit at x = 3, 8, 13 and y = 8; the lit dot has radius 2.4, the
                     // others 1.9 at alpha 90.
                     g.FillEllipse(br, 3f + (i * 5) - d, 8f - d, 2f * d, 2f * d);
                 }
-                cde[k] = b;
+                busyFrames[k] = b;
             }
         }
         // The modulo lets callers pass an ever-growing counter.
-        return cde[a % cde.Length];
+        return busyFrames[a % busyFrames.Length];
     }
 
     private bool IsDone(SessionInfo info) =>
@@ -214,11 +214,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         bzx.ThreadOf(info.Id)?.State == ThreadState.Finished;
 
     private bool IsUnanswered(SessionInfo info) =>
-        ccv.Contains(info.Id) || caf.Contains("#" + info.Id) || ǂʘ(info);
+        needsInputKeys.Contains(info.Id) || pinnedKeys.Contains("#" + info.Id) || ǂʘ(info);
 
     private bool IsOrphaned(SessionInfo info)
     {
-        if (cad.Contains("#" + info.Id))
+        if (hiddenKeys.Contains("#" + info.Id))
         {
             return true;
         }
@@ -227,7 +227,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // area and product holding its thread decide.
         if (thread == null)
         {
-            return cad.Contains("@root") || cad.Contains("folder:" + info.FolderName);
+            return hiddenKeys.Contains("@root") || hiddenKeys.Contains("folder:" + info.FolderName);
         }
         foreach (WorkArea area in bzx.Areas)
         {
@@ -235,9 +235,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 if (product.Threads.Contains(thread))
                 {
-                    return cad.Contains("work:" + area.Name)
-                        || cad.Contains("product:" + area.Name + "/" + product.Name)
-                        || cad.Contains("thread:" + area.Name + "/" + thread.Name);
+                    return hiddenKeys.Contains("work:" + area.Name)
+                        || hiddenKeys.Contains("product:" + area.Name + "/" + product.Name)
+                        || hiddenKeys.Contains("thread:" + area.Name + "/" + thread.Name);
                 }
             }
         }
@@ -248,7 +248,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Every active filter must hold, so an empty set matches every session and an unknown word
     /// matches anything.
     /// </summary>
-    private bool MatchesFilters(SessionInfo info) => ccy.All(f => f switch
+    private bool MatchesFilters(SessionInfo info) => activeFilters.All(f => f switch
     {
         "running" => IsRunning(info),
         "worked" => !IsDone(info) && !IsUnanswered(info),
@@ -266,9 +266,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         string sched = ccr.TryGetValue(info.Id, out ScheduleRun? hit)
             ? "%" + (hit.Ok ? 10 : 11) + " " : "";
         string side = bzx.SideOf.ContainsKey(info.Id) ? "▸" + " " : "";
-        // "!" is shown only for sessions in ccu that are neither in ccq nor running in the
+        // "!" is shown only for sessions in openElsewhere that are neither in ownedSessions nor running in the
         // background; otherwise a recent write shows "●".
-        string state = ccu.Contains(info.Id) && !ccq.Contains(info.Id) && !cds.ContainsKey(info.Id)
+        string state = openElsewhere.Contains(info.Id) && !ownedSessions.Contains(info.Id) && !cds.ContainsKey(info.Id)
             ? "!"
             : (info.RecentlyWritten ? "●" : "");
         return $"{branch}{draft}{background}{sched}{side}{state}{info.Title}\n{info.LastWrite:yyyy-MM-dd HH:mm}";

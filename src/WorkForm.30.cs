@@ -8,9 +8,9 @@ public sealed partial class WorkForm
     {
         // Returns while an earlier pass is still awaiting, so overlapping calls never run two
         // passes at once; the finally always clears the flag, even on an exception.
-        if (cdx)
+        if (pollingCi)
             return;
-        cdx = true;
+        pollingCi = true;
         try
         {
             // Loops over a copy because the awaits below let other code change cbs mid-loop.
@@ -46,7 +46,7 @@ public sealed partial class WorkForm
         }
         finally
         {
-            cdx = false;
+            pollingCi = false;
         }
     }
 }

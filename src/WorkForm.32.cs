@@ -67,7 +67,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // The fields are replaced before the tree is rebuilt, so an exception further down
             // leaves new data with an old tree.
             _all = fresh;
-            _open = open;
+            openElsewhere = open;
             _archived = archived;
             // Duplicate Ids keep their first entry, so ToDictionary never throws on repeats.
             _byId = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());

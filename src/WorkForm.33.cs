@@ -187,7 +187,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (page == null)
             return Module.ʘ(3187);
         // Sessions this instance owns are never refused here, even when marked busy.
-        if (id != null && id.Length > 0 && !ownedSessions.Contains(id) && busySessions.Contains(id))
+        if (id != null && id.Length > 0 && !ownedSessions.Contains(id) && openElsewhere.Contains(id))
             return Module.ʘ(3188);
         if (page.HasDraft)
             return Module.ʘ(3189);

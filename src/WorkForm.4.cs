@@ -30,21 +30,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // pin state.
         var moved = new HashSet<string>(moves.Select(m => "thread:" + bzx.Owner(m.Thread).Value.Item1.Name + "|" + m.Thread.Name));
         // The undo restores this whole snapshot rather than reversing each key.
-        var before = new HashSet<string>(caf);
+        var before = new HashSet<string>(pinnedKeys);
         foreach (var key in keys.Where(k => !moved.Contains(k)))
         {
-            if (unpin) caf.Remove(key); else caf.Add(key);
+            if (unpin) pinnedKeys.Remove(key); else pinnedKeys.Add(key);
         }
-        SaveSet("pinned", caf);
+        SaveSet("pinned", pinnedKeys);
         // ToList runs every move now. A lazy Select would move nothing until the undo list was
         // enumerated.
         var undoMoves = moves.Select(m => Realize(m.Thread, m.From, m.To)).ToList();
         if (moves.Count > 0) Rebuild();
         PushTreeUndo(unpin ? $"{Module.ʘ(2039)}{keys.Count}" : $"{Module.ʘ(2038)}{keys.Count}", () =>
         {
-            caf.Clear();
-            caf.UnionWith(before);
-            SaveSet("pinned", caf);
+            pinnedKeys.Clear();
+            pinnedKeys.UnionWith(before);
+            SaveSet("pinned", pinnedKeys);
             // Runs after the pinned set is restored, so each inverse re-keys from the new area
             // name back to the old one.
             foreach (var undo in undoMoves) undo();
@@ -76,7 +76,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private bool IsPinned(string key)
     {
-        if (caf.Contains(key)) return true;
+        if (pinnedKeys.Contains(key)) return true;
         // A thread in a personal area that has a shared counterpart counts as pinned even when its
         // key is absent from the set.
         return FindThread(key) is { } found && bzx.Owner(found.Item2) is { } owner && OpposingOf(owner.Item1) != null;
@@ -99,11 +99,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         string oldKey = "thread:" + a.Name + "|" + t.Name, newKey = "thread:" + to.Name + "|" + t.Name;
         var remapped = new List<HashSet<string>>();
         // Only sets that held the old key are recorded, so the undo re-keys exactly those.
-        foreach (var set in new[] { cae, cad, caf })
+        foreach (var set in new[] { greyedKeys, hiddenKeys, pinnedKeys })
             if (set.Remove(oldKey)) { set.Add(newKey); remapped.Add(set); }
-        SaveSet(Module.ʘ(1891), cae);
-        SaveSet("hidden", cad);
-        SaveSet("pinned", caf);
+        SaveSet(Module.ʘ(1891), greyedKeys);
+        SaveSet("hidden", hiddenKeys);
+        SaveSet("pinned", pinnedKeys);
         var target = p;
         return () =>
         {
@@ -112,9 +112,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Guards against adding the thread twice to its original product.
             if (!from.Threads.Contains(t)) from.Threads.Add(t);
             foreach (var set in remapped) { set.Remove(newKey); set.Add(oldKey); }
-            SaveSet(Module.ʘ(1891), cae);
-            SaveSet("hidden", cad);
-            SaveSet("pinned", caf);
+            SaveSet(Module.ʘ(1891), greyedKeys);
+            SaveSet("hidden", hiddenKeys);
+            SaveSet("pinned", pinnedKeys);
         };
     }
 
@@ -122,22 +122,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void MigratePinned()
     {
         int moved = 0;
-        // Copied because the loop removes keys from caf, and Realize also changes it.
-        foreach (var key in caf.Where(k => k.StartsWith("thread:")).ToList())
+        // Copied because the loop removes keys from pinnedKeys, and Realize also changes it.
+        foreach (var key in pinnedKeys.Where(k => k.StartsWith("thread:")).ToList())
         {
             if (FindThread(key) is not { } found || bzx.Owner(found.Item2) is not { } owner) continue;
             var to = InnerOf(owner.Item1);
             if (to == null) continue;
             // Removed before Realize so the key is not re-keyed into the personal area, where the
             // area itself marks the pin.
-            caf.Remove(key);
+            pinnedKeys.Remove(key);
             // The inverse is discarded, so this migration cannot be undone.
             Realize(found.Item2, owner.Item2, to);
             moved++;
         }
         if (moved > 0)
         {
-            SaveSet("pinned", caf);
+            SaveSet("pinned", pinnedKeys);
             Rebuild();
         }
     }
@@ -161,19 +161,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void UpdateTreeButtons()
     {
-        if (can is null) return;
+        if (hideToggle is null) return;
         var keys = SelectedThreadKeys();
         string count = keys.Count > 1 ? $"{Module.ʘ(367)}{keys.Count}{Module.ʘ(317)}" : Module.ʘ(74);
-        can.Text = (keys.Count > 0 && keys.All(cae.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
-        can.Enabled = keys.Count > 0;
-        cao.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
-        cao.Enabled = keys.Count > 0;
+        hideToggle.Text = (keys.Count > 0 && keys.All(greyedKeys.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
+        hideToggle.Enabled = keys.Count > 0;
+        pinToggle.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
+        pinToggle.Enabled = keys.Count > 0;
         var sessions = cab.SelectedNodes
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
-        caq.Text = sessions.Count > 0 && !sessions.Any(Seen.Unread) ? Module.ʘ(2055) : Module.ʘ(1887);
-        caq.Enabled = sessions.Count > 0;
+        readToggle.Text = sessions.Count > 0 && !sessions.Any(Seen.Unread) ? Module.ʘ(2055) : Module.ʘ(1887);
+        readToggle.Enabled = sessions.Count > 0;
         UpdateStateButtons();
     }
 
@@ -199,7 +199,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void SessionShown(SessionPage p, SessionInfo s)
     {
-        if (caj && cai.Length > 0 && cah.ContainsKey(s.Id)) p.FindInConversation(cai);
+        if (findOnOpen && cai.Length > 0 && cah.ContainsKey(s.Id)) p.FindInConversation(cai);
     }
 
     internal Dictionary<string, int> WordHits => cah;
@@ -234,7 +234,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private TreeNode MarkHidden(TreeNode node, string key)
     {
-        if (cad.Contains(key))
+        if (hiddenKeys.Contains(key))
         {
             node.ForeColor = StratumTheme.DisabledText;
             node.Text += Module.ʘ(2058);
@@ -246,7 +246,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (bzy.Count == 0) return;
         int counted = bzy.Count(IsStatusCounted);
-        string hidden = cad.Count > 0 ? $"{Module.ʘ(233)}{cad.Count}{Module.ʘ(2061)}" : Module.ʘ(74);
+        string hidden = hiddenKeys.Count > 0 ? $"{Module.ʘ(233)}{hiddenKeys.Count}{Module.ʘ(2061)}" : Module.ʘ(74);
         string found = caa.Text.Trim().Length > 0
             ? $"{Module.ʘ(233)}{AllNodes(cab.Nodes).Count(n => n.Tag is SessionInfo)}{Module.ʘ(999)}"
             : Module.ʘ(74);
@@ -258,20 +258,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         var keys = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node]).Select(KeyOf).ToList();
         if (keys.Count == 0) { Hint(Module.ʘ(2062)); return; }
-        bool unhide = keys.All(cad.Contains);
+        bool unhide = keys.All(hiddenKeys.Contains);
         // The snapshot is taken before the change; undo restores it whole.
-        var hiddenBefore = new HashSet<string>(cad);
+        var hiddenBefore = new HashSet<string>(hiddenKeys);
         PushTreeUndo(unhide ? $"{Module.ʘ(2039)}{keys.Count}" : $"{Module.ʘ(2063)}{keys.Count}", () =>
         {
-            cad.Clear();
-            cad.UnionWith(hiddenBefore);
-            SaveSet("hidden", cad);
+            hiddenKeys.Clear();
+            hiddenKeys.UnionWith(hiddenBefore);
+            SaveSet("hidden", hiddenKeys);
         });
         foreach (var key in keys)
         {
-            if (unhide) cad.Remove(key); else cad.Add(key);
+            if (unhide) hiddenKeys.Remove(key); else hiddenKeys.Add(key);
         }
-        SaveSet("hidden", cad);
+        SaveSet("hidden", hiddenKeys);
         Refresh(null, false);
         Hint(unhide ? $"{keys.Count}{Module.ʘ(2065)}" : $"{keys.Count}{Module.ʘ(2064)}");
     }

@@ -132,8 +132,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // With nothing named, the session selected now stays selected.
         select ??= (cab.SelectedNode?.Tag as SessionInfo)?.Id;
         var (search, wanted) = ParseFilter();
-        ccy.Clear();
-        ccy.UnionWith(wanted);
+        activeFilters.Clear();
+        activeFilters.UnionWith(wanted);
         var filed = new HashSet<string>();
         TreeNode add(TreeNodeCollection nodes, string text, object tag)
         {
@@ -141,9 +141,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             n.Tag = tag;
             return MarkHidden(n, KeyOf(n));
         }
-        bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!cad.Contains(Module.ʘ(1477) + s.Id) || car) && (!unreadOnly || Seen.Unread(s));
+        bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!hiddenKeys.Contains(Module.ʘ(1477) + s.Id) || showAll) && (!unreadOnly || Seen.Unread(s));
         // Expand and collapse events are ignored while the nodes are rebuilt.
-        caw = true;
+        fillingTree = true;
         cab.BeginUpdate();
         try
         {
@@ -174,14 +174,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 var dn = add(all.Nodes, name, name);
                 foreach (var s in day) add(dn.Nodes, RowText(s), s);
             }
-            foreach (var n in AllNodes(cab.Nodes).Where(n => cac.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
+            foreach (var n in AllNodes(cab.Nodes).Where(n => expandedKeys.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
             if (select != null && AllNodes(cab.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == select) is { } hit)
                 cab.SelectedNode = hit;
         }
         finally
         {
             cab.EndUpdate();
-            caw = false;
+            fillingTree = false;
         }
         UpdateStatus();
         UpdateTreeButtons();
@@ -198,10 +198,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Loads the saved pinned, hidden, greyed and expanded sets the tree is drawn with.</summary>
     private void PrepareTree()
     {
-        cad = LoadSet("hidden", out _);
-        caf = LoadSet("pinned", out _);
-        cae = LoadSet(Module.ʘ(1891), out _);
-        cac = LoadSet(Module.ExpandedKey, out _);
+        hiddenKeys = LoadSet("hidden", out _);
+        pinnedKeys = LoadSet("pinned", out _);
+        greyedKeys = LoadSet(Module.ʘ(1891), out _);
+        expandedKeys = LoadSet(Module.ExpandedKey, out _);
     }
 
     private void ApplyFilter() => RefreshTree(null, false);

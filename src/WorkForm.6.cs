@@ -133,9 +133,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             // When the right-clicked node is part of the tree selection, every selected node
             // counts; otherwise only this node. The label reads "Show" only when every one of
-            // these ids is already in cad.
+            // these ids is already in hiddenKeys.
             List<string>ids=cab.IsNodeSelected(node)?[.. cab.SelectedNodes.Select(SessionIdOf)]:[SessionIdOf(node)];
-            bool allHidden=ids.All(cad.Contains);
+            bool allHidden=ids.All(hiddenKeys.Contains);
             // String-tagged nodes reach here with an empty menu, so the separator is left out to
             // avoid a leading one.
             if(menu.Items.Count>0)menu.Items.Add(new ToolStripSeparator());
@@ -147,9 +147,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 // node's id.
                 List<string>greyIds=SelectedKeys().Contains(SessionIdOf(node))?SelectedKeys():[SessionIdOf(node)];
                 string count=greyIds.Count>1?$" ({greyIds.Count})":"";
-                menu.Items.Add((greyIds.All(cae.Contains)?"Don't grey in Last user input, Newest and Recent":"Grey in Last user input, Newest and Recent")+count,null,(_,_)=>ToggleRankGreyed(node));
+                menu.Items.Add((greyIds.All(greyedKeys.Contains)?"Don't grey in Last user input, Newest and Recent":"Grey in Last user input, Newest and Recent")+count,null,(_,_)=>ToggleRankGreyed(node));
                 menu.Items.Add((greyIds.All(NeedsInput)?"Clear needs input":"Mark as needing input")+count,null,(_,_)=>ToggleNeedsInput(node));
-                menu.Items.Add(caq.Text,null,(_,_)=>StartChat(node));
+                menu.Items.Add(readToggle.Text,null,(_,_)=>StartChat(node));
                 // cam[^1] is the last entry, and the item appears only when cam is non-empty.
                 if(cam.Count>0)menu.Items.Add("Open in "+cam[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
             }
@@ -195,7 +195,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private SessionPage? PageOf(string id)=>cce.Values.FirstOrDefault(p=>p.SessionId==id);
     private List<string> SelectedKeys()=>[.. cab.SelectedNodes.Select(KeyOf)];
     private List<string> SelectedThreadKeys()=>[.. cab.SelectedNodes.Where(n=>n.Tag is WorkThread).Select(KeyOf)];
-    private bool NeedsInput(string key)=>ccv.Contains(key);
+    private bool NeedsInput(string key)=>needsInputKeys.Contains(key);
 
     private void RemoveSessions(List<SessionInfo> chosen)
     {
@@ -203,9 +203,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Persist();Build();
     }
 
-    private void ToggleRankGreyed(TreeNode node)=>ToggleKeys(node,cae,Module.ʘ(1891));
+    private void ToggleRankGreyed(TreeNode node)=>ToggleKeys(node,greyedKeys,Module.ʘ(1891));
 
-    private void ToggleNeedsInput(TreeNode node)=>ToggleKeys(node,ccv,null);
+    private void ToggleNeedsInput(TreeNode node)=>ToggleKeys(node,needsInputKeys,null);
 
     /// <summary>Puts the node's keys (the selection's, when it holds the node) in the set, or takes them out when all are in.</summary>
     private void ToggleKeys(TreeNode node,HashSet<string> set,string? saveAs)
@@ -268,13 +268,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if(cbc.Visibility!=StratumDockVisibility.Visible)cbc.Show();
         // Docking and width are applied only on the first show, so later calls leave the panel
         // where it now is.
-        if(!cdq)
+        if(!changesDocked)
         {
             cbc.DockTo(StratumDockingStyle.Left);
             // 460 logical pixels scale with DPI; at 150% this is 690 device pixels.
             cbc.Width=LogicalToDeviceUnits(460);
 
-            cdq=true;
+            changesDocked=true;
             SetStatus("Changes","Ready");
         }
     }
@@ -297,7 +297,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void ShowConnectors()
     {
         if(cbe.Visibility!=StratumDockVisibility.Visible)cbe.Show();
-        if(!cbf)
+        if(!connectorsDocked)
         {
             // Only a visible changes panel that is docked, not floating, takes the connectors
             // panel as a tab.
@@ -308,7 +308,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 cbe.Width=LogicalToDeviceUnits(460);
             }
 
-            cbf=true;
+            connectorsDocked=true;
             SetStatus("Connectors","Ready");
         }
         cay.ActivePanel=cbe;
@@ -321,7 +321,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void ShowPlugins()
     {
         if(cbh.Visibility!=StratumDockVisibility.Visible)cbh.Show();
-        if(!cbi)
+        if(!pluginsDocked)
         {
             // Array order sets the preference: connectors first, then changes, each only when
             // visible and docked.
@@ -334,7 +334,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 cbh.Width=LogicalToDeviceUnits(460);
             }
 
-            cbi=true;
+            pluginsDocked=true;
             SetStatus("Plugins","Ready");
         }
         cay.ActivePanel=cbh;

@@ -54,7 +54,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// panel in this list order as a tab. Otherwise it docks right at 460 logical pixels, which
 		// is 690 device pixels at 150% scaling. The flag and the saved layout value keep this from
 		// running again.
-		if (!cbr) { var tab = new[] { cbc, cbu, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbq.DockAsTab(tab); else { cbq.DockTo(StratumDockingStyle.Right); cbq.Width = LogicalToDeviceUnits(460); }; cbr = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
+		if (!ciDocked) { var tab = new[] { cbc, cbu, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbq.DockAsTab(tab); else { cbq.DockTo(StratumDockingStyle.Right); cbq.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
 		cay.ActivePanel = cbq;
 		// When Follow returns false, a refresh starts and is not awaited.
 		if (!cbp.Follow(ActivePage)) _ = cbp.RefreshAsync();
@@ -95,7 +95,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void ShowWorktreesPanel() {
 		if (cbu.Visibility != StratumDockVisibility.Visible) cbu.Show();
 		// Same first-time docking as the CI panel, but the CI panel is not a tab candidate.
-		if (!cbv) { var tab = new[] { cbc, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbu.DockAsTab(tab); else { cbu.DockTo(StratumDockingStyle.Right); cbu.Width = LogicalToDeviceUnits(460); }; cbv = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
+		if (!worktreesDocked) { var tab = new[] { cbc, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbu.DockAsTab(tab); else { cbu.DockTo(StratumDockingStyle.Right); cbu.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
 		cay.ActivePanel = cbu;
 		if (!cbo.Follow(ActivePage.PageFolder)) _ = cbo.RefreshAsync();
 	}
@@ -138,11 +138,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>sets the main-copy button's state and tooltip from the active page's worktree reading</summary>
 	void SyncMainCopyButton() {
 		// Without the button there is nothing to sync.
-		if (cbw is null) return;
+		if (worktreeButton is null) return;
 		var (main, branch) = WorktreeState(ActivePage.Target);
-		cbw.Checked = main;
+		worktreeButton.Checked = main;
 		WorkThread? t = PanelThread(ActivePage.Target);
-		cbw.ToolTip = (main ? Module.ʘ(2201) : Module.ʘ(2200)) + Module.ʘ(2202) + branch + Module.ʘ(2203) + (main ? Module.ʘ(1106) : Module.ʘ(1107)) + (t is not null ? Module.ʘ(2115) + t.Name + Module.ʘ(146) : Module.ʘ(2204));
+		worktreeButton.ToolTip = (main ? Module.ʘ(2201) : Module.ʘ(2200)) + Module.ʘ(2202) + branch + Module.ʘ(2203) + (main ? Module.ʘ(1106) : Module.ʘ(1107)) + (t is not null ? Module.ʘ(2115) + t.Name + Module.ʘ(146) : Module.ʘ(2204));
 	}
 	/// <summary>the name for a new worktree of a folder - nothing while the main copy is not in use or the folder has no repository top</summary>
 	string? IWorkHost.WorktreeName(object? target, string folder, string prompt) {
@@ -159,7 +159,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>Show the artifacts panel</summary>
 	void ShowArtifactsPanel() {
 		if (cbx.Visibility != StratumDockVisibility.Visible) cbx.Show();
-		if (!cby) { var tab = new[] { cbc, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbx.DockAsTab(tab); else { cbx.DockTo(StratumDockingStyle.Right); cbx.Width = LogicalToDeviceUnits(460); }; cby = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
+		if (!artifactsDocked) { var tab = new[] { cbc, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbx.DockAsTab(tab); else { cbx.DockTo(StratumDockingStyle.Right); cbx.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
 		cay.ActivePanel = cbx;
 		// Unlike the CI and worktree panels, this always reloads.
 		cbn.Follow(ActivePage); cbn.Reload(true);

@@ -140,7 +140,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 // Sessions started here, running in the background or started by a schedule are
                 // never adopted.
-                if (startedHere.Contains(s.Id) || bgLive.ContainsKey(s.Id) || scheduleBySession.ContainsKey(s.Id)
+                if (ownedSessions.Contains(s.Id) || bgLive.ContainsKey(s.Id) || scheduleBySession.ContainsKey(s.Id)
                     || !Remote.MadeBy(srv, s)) continue;
                 // If two servers claim one session, the later server in the list wins.
                 fromRemote[s.Id] = srv.Folder;

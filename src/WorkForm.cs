@@ -9,10 +9,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   /// With the default comparer these sets are ordinal and case-sensitive, so paths that differ only
   /// in letter case are kept as separate entries.
   /// </summary>
-  HashSet<string> cae = new HashSet<string>();
-  HashSet<string> caf   = new HashSet<string>();
-  HashSet<string> cac     = new HashSet<string>();
-  HashSet<string> cad  = new HashSet<string>();
+  HashSet<string> greyedKeys = new HashSet<string>();
+  HashSet<string> pinnedKeys = new HashSet<string>();
+  HashSet<string> expandedKeys = new HashSet<string>();
+  HashSet<string> hiddenKeys = new HashSet<string>();
   bool             dirty, saving;
   StratumRibbonButton compactButton, autoCompactButton, deskAwakeButton;
   bool             busy;
@@ -23,28 +23,28 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   readonly StratumDockPanel   mainPanel    = new StratumDockPanel("Works", DockSide.Left), changesDock = new StratumDockPanel("Changes", DockSide.Right), connectorsDock = new StratumDockPanel("Console", DockSide.Bottom);
   bool             missingPanel;
   readonly StratumDockPanel   pluginsDock = new StratumDockPanel("Setup", DockSide.Left);
-  bool             cbf;
+  bool             connectorsDocked;
   readonly BackgroundPanel    backgroundPanel;
   readonly StratumDockPanel   backgroundDock = new StratumDockPanel("Update", DockSide.Left);
-  bool             cbi;
+  bool             pluginsDocked;
   readonly StratumDockPanel   remoteDock = new StratumDockPanel("License", DockSide.Left);
-  bool             cbr;
+  bool             ciDocked;
   readonly StratumDockPanel   artifactsDock    = new StratumDockPanel("Guide", DockSide.Left);
-  bool             cbv;
-  StratumRibbonButton? cbw;
+  bool             worktreesDocked;
+  StratumRibbonButton? worktreeButton;
   readonly StratumDockPanel   worktreesDock  = new StratumDockPanel("Arms", DockSide.Left);
-  bool             cby;
+  bool             artifactsDocked;
   readonly StratumDockPanel   ciDock = new StratumDockPanel("Approvals", DockSide.Left);
-  bool             cdq;
+  bool             changesDocked;
   readonly StratumRibbonButton webViewButton, diagramsButton;
   SessionPage           sessionPage => mainPage;
   readonly StratumStatusPanel statusText, statusDetail;
   readonly UsageBar           firstUsage, secondUsage, thirdUsage;
   string          devSummary = "";
   int             devRepeat;
-  bool            car;
-  Image[]?        cde;
-  Color           cdf;
+  bool            showAll;
+  Image[]?        busyFrames;
+  Color           busyFramesTint;
   bool            flashing;
   string?         turnFolder, questionSource;
   int?            answeredCode;
@@ -74,7 +74,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
   internal const string StillWorks = "The tree, reading every conversation, Words, Find, and the Changes panel keep working. Sending to Claude, side, background and scheduled sessions, Remote and Write message need a licence.";
 
-  NotifyIcon? cer;
+  NotifyIcon? trayIcon;
   /// <summary>
   /// SendMessage is synchronous and blocks until the target window has handled the message.
   /// </summary>
@@ -100,7 +100,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   const uint esContinuous = 0x80000000, esSystemRequired = 0x00000001;
   bool keepAwake;
   bool softLaptop;
-  SessionPage? ces;
+  SessionPage? trayTarget;
 
   // The same fields under the names the other partial files use for them.
   WorkIndex bzx => index ??= LoadIndex();
@@ -175,28 +175,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   SessionPage currentSession => activePage;
   StratumTree chats => tree;
   ClaudeRunner cli => claude;
-  HashSet<string> hiddenSessions => cad;
+  HashSet<string> hiddenSessions => hiddenKeys;
   Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
   Dictionary<string, SessionInfo> sessionsById => sessionsByKey;
   Dictionary<string, BgSession> bgLive => backgroundById;
   List<BgSession> runningBg => backgroundSessions;
   Dictionary<string, ScheduleRun> scheduleBySession => scheduleRuns;
-  HashSet<string> startedHere => ccq;
-  Dictionary<string, string> fromRemote => ccb;
   StratumDockPanel editorPanel => mainPanel;
   RemotePanel remote => remotePanel;
   BackgroundPanel background => backgroundPanel;
   ArtifactsPanel artifacts => artifactsPanel;
   ref List<SessionInfo> _all => ref sessions;
-  ref HashSet<string> _open => ref ccu;
   ref Dictionary<string, SessionInfo> _byId => ref sessionsByKey;
   Dictionary<StratumDockPanel, SessionPage> _pages => sessionPages;
   bool _searching => caa.Text.Trim().Length > 0;
   ref StratumUpdateInfo? _found => ref cei;
-  ref HashSet<string> workingIds => ref ccz;
-  HashSet<string> treeFilter => ccy;
   StratumTree sessionTree => tree;
-  HashSet<string> heldIds => ccq;
   ClaudeRunner agent => claude;
   Timer workingTimer => watchTimer;
   // The window's parts under the names the self-tests use for them.
@@ -230,8 +224,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   WordIndex scanner => titleIndex;
   bool findOpen => caa.Text.Trim().Length > 0;
   Dictionary<string, CiWatchEntry> ciWatch => ciWatches;
-  HashSet<string> ownedSessions => ccq;
-  HashSet<string> busySessions => ccu;
   ClaudeRunner backgroundTool => claude;
   ref string permissionMode => ref mode;
   StratumDockManager dockManager => dock;
@@ -278,20 +270,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumRibbonButton? chatsButton => layoutButton;
   /// <summary>The newest id seen of each model family.</summary>
   readonly Dictionary<string, string> rememberedModels = new();
-  bool caj, caw, cdu, cdv, cdx, cef, ceo, cev, cew;
+  bool findOnOpen, fillingTree, refreshingSessions, sessionsListed, pollingCi, ribbonRestored, showingChoices, selectingFromPage, indexUnreadable;
   /// <summary>The hide, pin and read buttons: their labels follow the tree selection and the tree menu shows them.</summary>
-  readonly StratumRibbonButton can = new(""), cao = new(""), caq = new("");
-  readonly Dictionary<string, string> ccb = new();
-  readonly HashSet<string> ccq = new(), ccv = new(), ccy = new(), cdg = new();
-  HashSet<string> ccu = new(), ccz = new();
-  string? cct;
-  readonly List<(string Tok, StratumRibbonButton? Item)> ccx = [];
-  int cdc;
-  IDisposable? cej;
-  readonly Dictionary<string, long> ceq = new();
-  int cex = int.TryParse(ReadSetting("WorkZoom"), out var zoom) ? zoom : 100, cey = int.TryParse(ReadSetting("WorkBoxLines"), out var lines) ? lines : 4;
+  readonly StratumRibbonButton hideToggle = new(""), pinToggle = new(""), readToggle = new("");
+  readonly Dictionary<string, string> fromRemote = new();
+  readonly HashSet<string> ownedSessions = new(), needsInputKeys = new(), activeFilters = new(), collapsedInSearch = new();
+  HashSet<string> openElsewhere = new(), workingIds = new();
+  string? traySessionId;
+  readonly List<(string Tok, StratumRibbonButton? Item)> filterButtons = [];
+  int busyTick;
+  IDisposable? releaseOnClose;
+  readonly Dictionary<string, long> modelWindows = new();
+  int defaultZoom = int.TryParse(ReadSetting("WorkZoom"), out var zoom) ? zoom : 100, defaultBoxLines = int.TryParse(ReadSetting("WorkBoxLines"), out var lines) ? lines : 4;
   /// <summary>Kept in step with the active page's run even where no ribbon group shows it.</summary>
-  readonly StratumRibbonButton ccf = new("Stop");
+  readonly StratumRibbonButton stopButton = new("Stop");
   bool previewMode;
   /// <summary>The setting keys of the layout, the pages and the model choice; where another file reads the
   /// same setting under its own key, that key.</summary>
