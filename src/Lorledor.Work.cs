@@ -25,7 +25,7 @@ namespace Lorledor.Work
         internal async Task<int> WorktreeTestAsync(StringBuilder log, string folder)
         {
             var failed = 0;
-            await cfr(() => !cab.LabelEdit && !cab.InvokeRequired, 20000);
+            await cfr(() => !tree.LabelEdit && !tree.InvokeRequired, 20000);
             // The trailing backslash is trimmed so the StartsWith test on the session's working
             // directory below matches.
             var root = Path.GetFullPath(folder).TrimEnd('\\');
@@ -36,10 +36,10 @@ namespace Lorledor.Work
             cfs(root, "commit", "-qm", "init");
             // Saved here and restored in the finally block, so a thrown exception still puts it
             // back.
-            var saved = ccp;
+            var saved = permissionMode;
 
             var thread = new WorkThread { Name = "e2e", Folder = root, Model = "claude-test", Effort = "medium" };
-            bzx.Areas.Add(new WorkArea { Name = "e2e", Products = { new WorkProduct { Name = "e2e product", Threads = { thread } } } });
+            workIndex.Areas.Add(new WorkArea { Name = "e2e", Products = { new WorkProduct { Name = "e2e product", Threads = { thread } } } });
             ʘǃ(null, false);
             IWorkHost host = this;
 
@@ -47,8 +47,8 @@ namespace Lorledor.Work
             void check(bool ok, string about) { log.AppendLine((ok ? "PASS " : "FAIL ") + about); if (!ok) failed++; }
             try
             {
-                ccp = "test-settings"; //   no dialog modal in the test run
-                cab.SelectedNode = ǁǀǂ(cab.Nodes).First(n => n.Text.StartsWith(thread.Name));
+                permissionMode = "test-settings"; //   no dialog modal in the test run
+                tree.SelectedNode = ǁǀǂ(tree.Nodes).First(n => n.Text.StartsWith(thread.Name));
                 await cfr(() => thread.Page != null, 30000);
                 ǃǂʘ();
                 ǃǃǃ();
@@ -63,9 +63,9 @@ namespace Lorledor.Work
                 check(host.WorktreeName(thread, fresh, "test") == null, "Apply now writes nothing without a repo");
                 // A non-recursive delete throws if anything was written into the folder.
                 Directory.Delete(fresh);
-                await caz.TestSend("log what sessions already exist"); //   completion lands as a turn
-                await cfr(() => caz.SessionId != null, 180000);
-                var sid = caz.SessionId;
+                await mainPage.TestSend("log what sessions already exist"); //   completion lands as a turn
+                await cfr(() => mainPage.SessionId != null, 180000);
+                var sid = mainPage.SessionId;
                 log.AppendLine("++sid " + sid);
                 var info = sid != null ? SessionById(sid) : null;
                 check(info != null && Worktrees.IsSessionWorktree(info.Cwd) && info.Cwd.StartsWith(root, StringComparison.OrdinalIgnoreCase), "session in its own worktree: " + info?.Cwd);
@@ -73,53 +73,53 @@ namespace Lorledor.Work
                 // session was found.
                 var cwd = info?.Cwd ?? "";
                 check(File.Exists(Path.Combine(cwd, ".mcp.json")) && !File.Exists(Path.Combine(root, ".mcp.json")), "worktree carries the same .mcp.json (copied at creation)");
-                check(caz.AllEntries.Any(e => e.Text.StartsWith("Instruct agent ")), "instruction is one collapsible entry");
-                var node = sid == null ? null : ǁǀǂ(cab.Nodes).FirstOrDefault(n => n.Name == sid);
+                check(mainPage.AllEntries.Any(e => e.Text.StartsWith("Instruct agent ")), "instruction is one collapsible entry");
+                var node = sid == null ? null : ǁǀǂ(tree.Nodes).FirstOrDefault(n => n.Name == sid);
                 check(node != null && node.Text.StartsWith("Untitled thread"), "named by the split: " + node?.Text);
                 ʘǂǃ();
-                await cfr(() => cbu.Visibility == Lorledor.UI.StratumDockVisibility.Show && cbo.States.Count == 2, 15000);
-                log.AppendLine("++dock " + cbo.TitleText.Replace('\n', '|') + " rows " + cbo.ListText.Replace('\n', '|'));
-                check(cbu.Visibility == Lorledor.UI.StratumDockVisibility.Show && cbo.States.Count == 2 && cbo.States[0].Tree.Main,
-                    "dock shown, main under the product: " + cbo.ListText.Replace('\n', '|'));
+                await cfr(() => worktreesDock.Visibility == Lorledor.UI.StratumDockVisibility.Show && worktreesPanel.States.Count == 2, 15000);
+                log.AppendLine("++dock " + worktreesPanel.TitleText.Replace('\n', '|') + " rows " + worktreesPanel.ListText.Replace('\n', '|'));
+                check(worktreesDock.Visibility == Lorledor.UI.StratumDockVisibility.Show && worktreesPanel.States.Count == 2 && worktreesPanel.States[0].Tree.Main,
+                    "dock shown, main under the product: " + worktreesPanel.ListText.Replace('\n', '|'));
                 // Row 1 is the session's worktree; ElementAtOrDefault gives null instead of
                 // throwing when the dock has fewer rows.
-                var wt = cbo.States.ElementAtOrDefault(1);
-                check(wt != null && wt.Changed == 1 && wt.Ahead == 0 && cbo.ListText.Contains("uncommitted") && cbo.ListText.Contains("upstream"),
+                var wt = worktreesPanel.States.ElementAtOrDefault(1);
+                check(wt != null && wt.Changed == 1 && wt.Ahead == 0 && worktreesPanel.ListText.Contains("uncommitted") && worktreesPanel.ListText.Contains("upstream"),
                     "dock row 3: commit then commit and push");
-                check(wt != null && wt.Tree.StaleLock && cbo.UnlockEnabled, "crashed agent's hold outranks merge: " + wt?.Tree.LockReason);
-                check(cbo.ExcludeShown, "stale agent is offered dismissal");
-                cbo.PressExclude(); // the ribbon's one button: dismiss
-                await cfr(() => !cbo.ExcludeShown, 10000);
+                check(wt != null && wt.Tree.StaleLock && worktreesPanel.UnlockEnabled, "crashed agent's hold outranks merge: " + wt?.Tree.LockReason);
+                check(worktreesPanel.ExcludeShown, "stale agent is offered dismissal");
+                worktreesPanel.PressExclude(); // the ribbon's one button: dismiss
+                await cfr(() => !worktreesPanel.ExcludeShown, 10000);
                 // Dismissing must leave no .claude changes showing in the main repository's
                 // status.
-                check(!cbo.ExcludeShown && !cfs(root, "status", "--porcelain").Item2.Contains(".claude"), "dismiss held, sandboxed holds");
+                check(!worktreesPanel.ExcludeShown && !cfs(root, "status", "--porcelain").Item2.Contains(".claude"), "dismiss held, sandboxed holds");
                 // Committing the pending change leaves the worktree one commit ahead with nothing
                 // changed, which is what enables Merge.
                 cfs(cwd, "add", "-A");
                 cfs(cwd, "commit", "-qm", "next");
-                await cbo.RefreshAsync();
-                wt = cbo.States.ElementAtOrDefault(1);
-                check(wt != null && wt.Ahead == 1 && wt.Changed == 0 && cbo.MergeEnabled && cbo.MergeCaption == "Merge",
-                    "dock row 3: commit then merge: " + cbo.MergeCaption);
-                var merged = await cbo.MergeNowAsync(wt);
+                await worktreesPanel.RefreshAsync();
+                wt = worktreesPanel.States.ElementAtOrDefault(1);
+                check(wt != null && wt.Ahead == 1 && wt.Changed == 0 && worktreesPanel.MergeEnabled && worktreesPanel.MergeCaption == "Merge",
+                    "dock row 3: commit then merge: " + worktreesPanel.MergeCaption);
+                var merged = await worktreesPanel.MergeNowAsync(wt);
                 // A null result means success, and .mcp.json reaches the main folder only through
                 // the merged commit.
                 check(merged == null && File.Exists(Path.Combine(root, ".mcp.json")), "merged & deleted: " + (merged ?? "(ok)"));
-                wt = cbo.States.ElementAtOrDefault(1);
+                wt = worktreesPanel.States.ElementAtOrDefault(1);
                 check(wt != null && wt.Ahead == 0, "merged, nothing ahead");
                 if (info != null)
                 {
-                    await caz.ShowAsync(SessionById(info.Id) ?? info);
-                    await caz.TestSend("log again");
-                    await cfr(() => !caz.Busy, 180000);
+                    await mainPage.ShowAsync(SessionById(info.Id) ?? info);
+                    await mainPage.TestSend("log again");
+                    await cfr(() => !mainPage.Busy, 180000);
                     check(Worktrees.List(root).Count == 2, "worktrees after the second turn: " + Worktrees.List(root).Count.ToString());
                 }
-                await cbo.RefreshAsync();
+                await worktreesPanel.RefreshAsync();
                 // Selecting the top row makes RemoveEnabled report on the host row.
-                cbo.Select(0); // the remove cycle - the top host is never removable
-                check(!cbo.RemoveEnabled, "dock: the top host is never removable");
-                wt = cbo.States.ElementAtOrDefault(1);
-                var (removedOk, removed) = await cbo.RemoveNowAsync(wt);
+                worktreesPanel.Select(0); // the remove cycle - the top host is never removable
+                check(!worktreesPanel.RemoveEnabled, "dock: the top host is never removable");
+                wt = worktreesPanel.States.ElementAtOrDefault(1);
+                var (removedOk, removed) = await worktreesPanel.RemoveNowAsync(wt);
                 check(removedOk && !Directory.Exists(cwd) && removed.Contains("deleted"), "dock removed, dir deleted: " + removed);
                 // wt still holds the removed row, so its branch name is still available.
                 check(!cfs(root, "branch").Item2.Contains(wt.Tree.Branch), "branch also deleted");
@@ -130,10 +130,10 @@ namespace Lorledor.Work
                 File.WriteAllText(Path.Combine(wref, "n.txt"), "test");
                 cfs(wref, "add", "-A");
                 cfs(wref, "commit", "-qm", "review");
-                await cbo.RefreshAsync();
-                var review = cbo.States.FirstOrDefault(x => x.Tree.Name == "e2e-wt");
+                await worktreesPanel.RefreshAsync();
+                var review = worktreesPanel.States.FirstOrDefault(x => x.Tree.Name == "e2e-wt");
                 check(review != null && review.Ahead == 1, "plain worktree appeared");
-                var (reviewOk, reviewRemoved) = await cbo.RemoveNowAsync(review);
+                var (reviewOk, reviewRemoved) = await worktreesPanel.RemoveNowAsync(review);
                 // Unlike the session's branch above, a review branch with commits is kept while
                 // its folder is removed.
                 check(reviewOk && !Directory.Exists(wref) && reviewRemoved.Contains("kept") && cfs(root, "branch").Item2.Contains("e2e-branch"),
@@ -144,7 +144,7 @@ namespace Lorledor.Work
             }
             finally
             {
-                ccp = saved;
+                permissionMode = saved;
             }
             return failed;
         }

@@ -30,76 +30,76 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ".lorledor", "Lorledor.Scratch", "plugins", "file", "Console");
         // Recorded before the install so cleanup only deletes a folder this run created.
         var scratch = Directory.Exists(source);
-        await UntilAsync(() => cbg.Available.Count > 100, 20000);
+        await UntilAsync(() => pluginsPanel.Available.Count > 100, 20000);
         // Makes the folder absolute, so the control file, the capture and the preset all resolve
         // under the same directory.
         folder = Path.GetFullPath(folder);
         var thread = new WorkThread { Name = "Rise", Folder = folder };
-        bzx.Areas.Add(new WorkArea
+        workIndex.Areas.Add(new WorkArea
         {
             Name = "Rise",
             Products = { new WorkProduct { Name = "product.cs", Threads = { thread } } }
         });
         ʘǃ(null, false);
-        cab.SelectedNode = Descendants(cab.Nodes).First(node => node.Tag == thread);
+        tree.SelectedNode = Descendants(tree.Nodes).First(node => node.Tag == thread);
         await UntilAsync(() => thread.Page != null, 30000);
         ǃǀǃ();
-        await UntilAsync(() => cbh.Visibility == StratumDockVisibility.Visible, 60000);
-        Check(cbh.Visibility == StratumDockVisibility.Visible, "rise: plugins panel did not show");
-        Check(cbg.Available.Count > 100, $"rise: catalog lists only {cbg.Available.Count} plugins");
-        log.AppendLine("installed: " + string.Join(", ", cbg.Installed.Select(p => $"{p.Id} ({p.Scope})")));
-        Check(cbg.Installed.All(p => !string.IsNullOrEmpty(p.Scope)), "rise: an installed plugin carries no scope");
-        Check(cbg.TitleText.Contains("enabled") || cbg.Installed.Count(p => p.Enabled) == 0,
-            "rise: plugins title lacks the enabled count: " + cbg.TitleText.Replace('\n', '|'));
+        await UntilAsync(() => pluginsDock.Visibility == StratumDockVisibility.Visible, 60000);
+        Check(pluginsDock.Visibility == StratumDockVisibility.Visible, "rise: plugins panel did not show");
+        Check(pluginsPanel.Available.Count > 100, $"rise: catalog lists only {pluginsPanel.Available.Count} plugins");
+        log.AppendLine("installed: " + string.Join(", ", pluginsPanel.Installed.Select(p => $"{p.Id} ({p.Scope})")));
+        Check(pluginsPanel.Installed.All(p => !string.IsNullOrEmpty(p.Scope)), "rise: an installed plugin carries no scope");
+        Check(pluginsPanel.TitleText.Contains("enabled") || pluginsPanel.Installed.Count(p => p.Enabled) == 0,
+            "rise: plugins title lacks the enabled count: " + pluginsPanel.TitleText.Replace('\n', '|'));
         // Stops early rather than install over, and later uninstall, a console plugin that was
         // already present.
-        if (cbg.Installed.Any(p => p.Id == "console"))
+        if (pluginsPanel.Installed.Any(p => p.Id == "console"))
         {
             Check(false, "rise: fixture plugin was already installed");
             return failed;
         }
-        cbg.Search("console");
-        Check(cbg.ListText.Contains("Console"), "rise: Give listing lacks the package");
-        cbg.Select("console");
-        await UntilAsync(() => cbg.DetailText.Length > 0 && cbg.InstallEnabled, 30000);
-        Check(cbg.DetailText.Contains("Distillate") && cbg.DetailText.Contains("Plugins") && cbg.InstallEnabled,
-            "rise: package detail is missing its distillate or plugin summary or install disabled: " + cbg.DetailText.Replace('\n', '|'));
-        await cfx(cbg.InstallNowAsync("console", "engine"));
-        var fixture = cbg.Installed.FirstOrDefault(p => p.Id == "console");
+        pluginsPanel.Search("console");
+        Check(pluginsPanel.ListText.Contains("Console"), "rise: Give listing lacks the package");
+        pluginsPanel.Select("console");
+        await UntilAsync(() => pluginsPanel.DetailText.Length > 0 && pluginsPanel.InstallEnabled, 30000);
+        Check(pluginsPanel.DetailText.Contains("Distillate") && pluginsPanel.DetailText.Contains("Plugins") && pluginsPanel.InstallEnabled,
+            "rise: package detail is missing its distillate or plugin summary or install disabled: " + pluginsPanel.DetailText.Replace('\n', '|'));
+        await cfx(pluginsPanel.InstallNowAsync("console", "engine"));
+        var fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         // The title counts assume two plugins were installed before the fixture. The uninstall
         // check expects the count to drop back to 2.
         Check(fixture != null && fixture.Enabled && fixture.Scope == "engine"
-              && cbg.TitleText.Contains("3 plugins"),
-            $"rise: always-on install in the engine area failed ({fixture?.Scope}): {cbg.TitleText.Replace('\n', '|')}");
-        Check(cbg.ListText.Contains("Console") && cbg.ListText.Contains("Uninstall") && cbg.Cost("console") > 0,
-            "rise: installed Give listing lacks the uninstall control or the cost: " + cbg.ListText.Replace('\n', '|'));
-        await UntilAsync(() => cbg.DetailText.Contains("Installed"), 15000);
-        Check(cbg.DetailText.Contains("Installed") && cbg.DetailText.Contains("Scope"),
-            $"rise: installed package detail lacks its status or scope:{string.Join("\n", cbg.DetailText.Split('\n').Take(4))}");
-        Check(cbg.ToggleCaption == "Turn off here", "rise: shipped package did not list always-on");
-        await cfx(cbg.TurnHereAsync("console", false));
+              && pluginsPanel.TitleText.Contains("3 plugins"),
+            $"rise: always-on install in the engine area failed ({fixture?.Scope}): {pluginsPanel.TitleText.Replace('\n', '|')}");
+        Check(pluginsPanel.ListText.Contains("Console") && pluginsPanel.ListText.Contains("Uninstall") && pluginsPanel.Cost("console") > 0,
+            "rise: installed Give listing lacks the uninstall control or the cost: " + pluginsPanel.ListText.Replace('\n', '|'));
+        await UntilAsync(() => pluginsPanel.DetailText.Contains("Installed"), 15000);
+        Check(pluginsPanel.DetailText.Contains("Installed") && pluginsPanel.DetailText.Contains("Scope"),
+            $"rise: installed package detail lacks its status or scope:{string.Join("\n", pluginsPanel.DetailText.Split('\n').Take(4))}");
+        Check(pluginsPanel.ToggleCaption == "Turn off here", "rise: shipped package did not list always-on");
+        await cfx(pluginsPanel.TurnHereAsync("console", false));
         var control = Path.Combine(folder, ".lorledor", "updates.cs");
-        fixture = cbg.Installed.FirstOrDefault(p => p.Id == "console");
+        fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         // Turning the plugin off here is expected to write an XXX- mark into the thread folder's
         // updates file.
         Check(fixture != null && !fixture.Enabled && File.ReadAllText(control).Contains("XXX-"),
               "rise: always-off install did not stop the background in its engine area");
         // Reselects the package so the toggle caption reflects the new off state.
-        cbg.Select("console");
-        Check(cbg.ToggleCaption == "Turn on here", "rise: off-here install did not list turn-on");
-        await cfx(cbg.TurnHereAsync("console", true));
-        fixture = cbg.Installed.FirstOrDefault(p => p.Id == "console");
+        pluginsPanel.Select("console");
+        Check(pluginsPanel.ToggleCaption == "Turn on here", "rise: off-here install did not list turn-on");
+        await cfx(pluginsPanel.TurnHereAsync("console", true));
+        fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         Check(fixture != null && fixture.Enabled, "rise: always-on install from the always-off state failed");
         // The dockable just painted, so its client matches the export exactly.
         Application.DoEvents();
-        using (var capture = new Bitmap(cbg.Width, cbg.Height))
+        using (var capture = new Bitmap(pluginsPanel.Width, pluginsPanel.Height))
         {
-            cbg.DrawToBitmap(capture, new Rectangle(0, 0, cbg.Width, cbg.Height));
+            pluginsPanel.DrawToBitmap(capture, new Rectangle(0, 0, pluginsPanel.Width, pluginsPanel.Height));
             capture.Save(Path.Combine(folder, "plugins.png"));
         }
-        await cfx(cbg.UninstallNowAsync("console", "engine"));
-        Check(cbg.Installed.All(p => p.Id != "console") && cbg.TitleText.Contains("2 plugins"),
-            "rise: uninstall removed the wrong plugin set: " + cbg.TitleText.Replace('\n', '|'));
+        await cfx(pluginsPanel.UninstallNowAsync("console", "engine"));
+        Check(pluginsPanel.Installed.All(p => p.Id != "console") && pluginsPanel.TitleText.Contains("2 plugins"),
+            "rise: uninstall removed the wrong plugin set: " + pluginsPanel.TitleText.Replace('\n', '|'));
         // Deletion errors are ignored. Cleanup must not fail the test.
         if (!scratch && Directory.Exists(source)) { try { Directory.Delete(source, true); } catch (Exception) { } }
         // A preset file counts its package entries per marker.
@@ -126,7 +126,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private async Task RefreshSessionsAsync()
     {
         if (refreshingSessions) return;
-        var exe = bzw.ExePath;
+        var exe = claude.ExePath;
         if (exe == null || IsDisposed) return;
         refreshingSessions = true;
         try
@@ -135,28 +135,28 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 var sessions = await Background.ListAsync(exe);
                 if (sessions == null || IsDisposed) return;
-                var before = cds;
-                cdr = sessions;
+                var before = backgroundById;
+                backgroundSessions = sessions;
                 // Sessions with an empty id are dropped. When several entries share an id, the
                 // alive one wins, then the latest started, so each id maps to exactly one session.
-                cds = sessions
+                backgroundById = sessions
                     .Where(b => b.SessionId.Length > 0)
                     .GroupBy(b => b.SessionId)
                     .ToDictionary(g => g.Key, g => g.OrderByDescending(b => b.Alive).ThenByDescending(b => b.Started).First());
-                cbj.Show(sessions);
+                backgroundPanel.Show(sessions);
                 // Only the count and the Alive, Working and Blocked flags count as a change. Other
                 // differences do not trigger the view and page refresh below.
-                var changed = cds.Count != before.Count
-                              || cds.Any(pair => !before.TryGetValue(pair.Key, out var old)
+                var changed = backgroundById.Count != before.Count
+                              || backgroundById.Any(pair => !before.TryGetValue(pair.Key, out var old)
                                                  || old.Alive != pair.Value.Alive
                                                  || old.Working != pair.Value.Working
                                                  || old.Blocked != pair.Value.Blocked);
                 var notify = new List<(BgSession Session, bool Blocked)>();
-                foreach (var (id, session) in cds)
+                foreach (var (id, session) in backgroundById)
                 {
                     if (session.Working)
                     {
-                        cdw[id] = (DateTime.Now, true);
+                        backgroundSeen[id] = (DateTime.Now, true);
                     }
                     else if (session.Blocked)
                     {
@@ -166,14 +166,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                         if (sessionsListed && (!before.TryGetValue(id, out var old) || !old.Blocked))
                             notify.Add((session, true));
                     }
-                    else if (session.Alive && cdw.TryGetValue(id, out var seen))
+                    else if (session.Alive && backgroundSeen.TryGetValue(id, out var seen))
                     {
                         // A session seen working that is now alive but neither working nor blocked
-                        // is reported as finished once. Removing it from cdw stops repeat reports.
+                        // is reported as finished once. Removing it from backgroundSeen stops repeat reports.
                         if (seen.Item2 || DateTime.Now - seen.Item1 > TimeSpan.FromSeconds(8))
                         {
                             notify.Add((session, false));
-                            cdw.Remove(id);
+                            backgroundSeen.Remove(id);
                         }
                     }
                 }
@@ -182,33 +182,33 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 if (changed)
                 {
                     ʘǃ(null, true);
-                    foreach (var page in cce.Values)
+                    foreach (var page in sessionPages.Values)
                     {
                         var sessionId = page.SessionId;
-                        if (sessionId != null && cds.ContainsKey(sessionId) && bzz.TryGetValue(sessionId, out var info))
+                        if (sessionId != null && backgroundById.ContainsKey(sessionId) && sessionsByKey.TryGetValue(sessionId, out var info))
                             page.Refresh(Named(info));
                     }
                 }
                 var grown = new List<SessionInfo>();
                 var unknownAlive = false;
-                foreach (var (sessionId, session) in cds)
+                foreach (var (sessionId, session) in backgroundById)
                 {
-                    if (!bzz.TryGetValue(sessionId, out var info))
+                    if (!sessionsByKey.TryGetValue(sessionId, out var info))
                     {
                         unknownAlive |= session.Alive;
                     }
-                    else if (cce.Values.Any(p => p.SessionId == sessionId))
+                    else if (sessionPages.Values.Any(p => p.SessionId == sessionId))
                     {
                         var file = new FileInfo(info.Path);
                         var size = file.Exists ? file.Length : 0L;
                         // The first sighting only records the size. Growth is reported from the
                         // second pass on. A missing log file counts as size 0.
-                        if (cdt.TryGetValue(sessionId, out var last) && last != size)
+                        if (backgroundSizes.TryGetValue(sessionId, out var last) && last != size)
                             grown.Add(info with { Size = size, LastWrite = DateTime.Now });
-                        cdt[sessionId] = size;
+                        backgroundSizes[sessionId] = size;
                     }
                 }
-                var running = cce.Values.Any(p => p.Running);
+                var running = sessionPages.Values.Any(p => p.Running);
                 // Skipped while any page is running. Otherwise it runs once per pass when an
                 // unknown alive session exists or something is to be reported.
                 if ((unknownAlive || notify.Count > 0) && !running) await ǀ();
@@ -221,13 +221,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 }
                 foreach (var info in grown)
                 {
-                    // ToList snapshots the matching pages so the loop does not enumerate cce
+                    // ToList snapshots the matching pages so the loop does not enumerate sessionPages
                     // across the await.
-                    foreach (var page in cce.Values.Where(p => p.SessionId == info.Id).ToList())
+                    foreach (var page in sessionPages.Values.Where(p => p.SessionId == info.Id).ToList())
                     {
-                        // Prefers the bzz entry as it stands now, falling back to the size-stamped
+                        // Prefers the sessionsByKey entry as it stands now, falling back to the size-stamped
                         // copy.
-                        try { await page.FollowAsync(bzz.TryGetValue(info.Id, out var current) ? current : info); }
+                        try { await page.FollowAsync(sessionsByKey.TryGetValue(info.Id, out var current) ? current : info); }
                         catch (Exception ex) { LastBackgroundError = ex.ToString(); }
                     }
                 }

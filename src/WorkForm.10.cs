@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	/// <summary>Shows the shown page's settings in the toolbar.</summary>
 	private void ShowChoices()
 	{
-		if (cek == null)
+		if (modelPicker == null)
 		{
 			return;
 		}
@@ -72,18 +72,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		showingChoices = true;
 		try
 		{
-			cgr(cek, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
-			cgr(cel, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
+			cgr(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
+			cgr(profilePicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
 			bool value = ChoiceFor(target).Fast == "on";
-			cem.Checked = value;
+			applyPickButton.Checked = value;
 			var (text, text2) = WhereFrom(target, (Choice c) => c.Fast);
 			// The source level is named only when this target has no value of its own and some
 			// level supplies one.
-			cem.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
+			applyPickButton.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
 			bool value2 = ChoiceFor(target).Chrome == "on";
-			cen.Checked = value2;
+			resetPickButton.Checked = value2;
 			var (text3, text4) = WhereFrom(target, (Choice c) => c.Chrome);
-			cen.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
+			resetPickButton.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
 		}
 		finally
 		{
@@ -128,8 +128,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// Only model and effort come from the editors. Fast and chrome keep the page's own values.
 		Choice b = choice with
 		{
-			Model = Choices.ValueOf(ModelList, cek.EditValue as string ?? ""),
-			Effort = Choices.ValueOf(Choices.Efforts, cel.EditValue as string ?? "")
+			Model = Choices.ValueOf(ModelList, modelPicker.EditValue as string ?? ""),
+			Effort = Choices.ValueOf(Choices.Efforts, profilePicker.EditValue as string ?? "")
 		};
 		// Nothing is saved or announced when the editors hold what is already stored.
 		if (b == choice)
@@ -177,13 +177,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		SetStatus(text2 + v2);
 	}
 
-	WorkIndex IWorkHost.Index => bzx;
+	WorkIndex IWorkHost.Index => workIndex;
 
-	IReadOnlyList<SessionInfo> IWorkHost.Sessions => bzy;
+	IReadOnlyList<SessionInfo> IWorkHost.Sessions => sessions;
 
 	public SessionInfo? SessionById(string id)
 	{
-		if (!bzz.TryGetValue(id, out var value))
+		if (!sessionsByKey.TryGetValue(id, out var value))
 		{
 			return null;
 		}
@@ -217,11 +217,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			// An empty title drops the stored name, so the session shows its own title again.
 			if (title.Length == 0)
 			{
-				bzx.Names.Remove(id);
+				workIndex.Names.Remove(id);
 			}
 			else
 			{
-				bzx.Names[id] = title;
+				workIndex.Names[id] = title;
 			}
 			SaveWorkIndex();
 		}
@@ -253,11 +253,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	{
 		double fiveHour = cgs(usage.FiveHour, usage.FiveHourResets).Item1;
 		double sevenDay = cgs(usage.SevenDay, usage.SevenDayResets).Item1;
-		ccm.Value = fiveHour;
-		ccn.Value = sevenDay;
+		secondUsage.Value = fiveHour;
+		thirdUsage.Value = sevenDay;
 		// A negative share means no data has arrived yet.
-		ccm.ToolTip = !(usage.FiveHour < 0.0) ? $"{fiveHour:0}% used, resetting {usage.FiveHourResets:t}." : "Awaiting data.";
-		ccn.ToolTip = !(usage.SevenDay < 0.0) ? $"{sevenDay:0}% used, resetting {usage.SevenDayResets:ddd d MMM, HH:mm}." : "Awaiting data.";
+		secondUsage.ToolTip = !(usage.FiveHour < 0.0) ? $"{fiveHour:0}% used, resetting {usage.FiveHourResets:t}." : "Awaiting data.";
+		thirdUsage.ToolTip = !(usage.SevenDay < 0.0) ? $"{sevenDay:0}% used, resetting {usage.SevenDayResets:ddd d MMM, HH:mm}." : "Awaiting data.";
 	}
 
 	private void LoadUsage()
@@ -312,18 +312,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// Zero or negative tokens clear the meter with -1 and empty text.
 		if (page.ContextTokens <= 0)
 		{
-			ccl.Value = -1.0;
-			ccl.ValueText = "";
-			ccl.ToolTip = "Nothing sent yet.";
+			firstUsage.Value = -1.0;
+			firstUsage.ValueText = "";
+			firstUsage.ToolTip = "Nothing sent yet.";
 			return;
 		}
 		long? window = WindowFor(page.ContextModel);
 		// With the window unknown, 200,000 is assumed, or 1,000,000 once the tokens pass 200,000.
 		// For example, 250,000 tokens give 0.25 and "250k / 1M".
 		long size = window ?? ((page.ContextTokens > 200000) ? 1000000 : 200000);
-		ccl.Value = (double)page.ContextTokens / (double)size;
-		ccl.ValueText = Short(page.ContextTokens) + " / " + Short(size);
-		ccl.ToolTip = $"{page.ContextTokens:#,0} of {size:#,0} tokens this answer, in {page.TabTitle.TrimStart('⏳', ' ')}" + ((page.ContextModel.Length > 0) ? (", on " + page.ContextModel) : "") + (window.HasValue ? "." : "'s window size is not known, so this assumes \r\nthe usual 200,000, or 1M where an answer already passed it.");
+		firstUsage.Value = (double)page.ContextTokens / (double)size;
+		firstUsage.ValueText = Short(page.ContextTokens) + " / " + Short(size);
+		firstUsage.ToolTip = $"{page.ContextTokens:#,0} of {size:#,0} tokens this answer, in {page.TabTitle.TrimStart('⏳', ' ')}" + ((page.ContextModel.Length > 0) ? (", on " + page.ContextModel) : "") + (window.HasValue ? "." : "'s window size is not known, so this assumes \r\nthe usual 200,000, or 1M where an answer already passed it.");
 	}
 
 	/// <summary>
@@ -359,9 +359,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	public void AnswerEnded(SessionPage page, string answer, bool stopped)
 	{
 		ǁʘǃ(page, stopped);
-		if (cbu.Visibility == StratumDockVisibility.Visible)
+		if (worktreesDock.Visibility == StratumDockVisibility.Visible)
 		{
-			cbo.RefreshAsync();
+			worktreesPanel.RefreshAsync();
 		}
 		// No note while this window is active (unless PretendBehind is set) or once it is
 		// disposed.
@@ -428,7 +428,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// If the noted page is closed, the session id, when given, is used instead.
 		if (p != null && !p.IsDisposed)
 		{
-			if (p == caz)
+			if (p == mainPage)
 			{
 				ǃǂʘ();
 			}
@@ -465,7 +465,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	{
 		// Held only when the setting allows it and some live page is running. The system call is
 		// made only when that changes.
-		bool flag = AwakeOn && cce.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
+		bool flag = AwakeOn && sessionPages.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
 		if (flag != AwakeHeld)
 		{
 			SetThreadExecutionState(flag ? 2147483649u : 2147483648u);
@@ -477,20 +477,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	{
 		HoldAwake();
 		stopButton.Enabled = ActivePage.Running;
-		foreach (var (panel, page) in cce)
+		foreach (var (panel, page) in sessionPages)
 		{
-			// caz's panel is skipped here. Its title goes to cba below, with two leading spaces.
-			if (page != caz)
+			// mainPage's panel is skipped here. Its title goes to mainPanel below, with two leading spaces.
+			if (page != mainPage)
 			{
 				panel.Text = page.TabTitle;
 				panel.Hint = page.TabHint;
 			}
 		}
-		cba.TabText = "  " + caz.TabTitle;
-		SessionPage sessionPage = ccd;
+		mainPanel.TabText = "  " + mainPage.TabTitle;
+		SessionPage sessionPage = activePage;
 		if (sessionPage != null && !sessionPage.Running && !sessionPage.IsDisposed)
 		{
-			cbb.AnswerFinished(sessionPage);
+			changesPanel.AnswerFinished(sessionPage);
 		}
 	}
 
@@ -502,12 +502,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			return t.Folder;
 		}
-		string? cwd = t.Sessions.Where(bzz.ContainsKey).Select<string, SessionInfo>(ʘǁǀǂ).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
+		string? cwd = t.Sessions.Where(sessionsByKey.ContainsKey).Select<string, SessionInfo>(ʘǁǀǂ).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
 		if (cwd != null && cwd.Length > 0)
 		{
 			return cwd;
 		}
-		string? folder = bzx.Owner(t)?.Item1.DefaultFolder;
+		string? folder = workIndex.Owner(t)?.Item1.DefaultFolder;
 		return (folder != null && folder.Length > 0) ? folder : null;
 	}
 
@@ -521,17 +521,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		TreeNode? node;
 		if (target is SessionInfo session)
 		{
-			node = ǁǀǂ(cab.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
+			node = ǁǀǂ(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
 		}
 		else if (target is WorkThread thread)
 		{
-			node = ǁǀǂ(cab.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
+			node = ǁǀǂ(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
 		}
 		else
 		{
 			node = null;
 		}
-		if (node == null || cab.SelectedNode == node)
+		if (node == null || tree.SelectedNode == node)
 		{
 			return;
 		}
@@ -539,7 +539,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		selectingFromPage = true;
 		try
 		{
-			cab.SelectedNode = node;
+			tree.SelectedNode = node;
 			node.EnsureVisible();
 		}
 		finally
@@ -573,7 +573,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		try
 		{
-			bzx.Save();
+			workIndex.Save();
 		}
 		catch (Exception ex)
 		{
@@ -669,7 +669,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void SetStatus(string text)
 	{
-		cck.Text = text;
+		statusText.Text = text;
 	}
 
 	private static readonly (string Name, string On, string Off)[] toggleIcons = new (string, string, string)[5]
@@ -707,7 +707,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	private void ViewButtonClick(object? sender, EventArgs e)
 	{
 		showAll = !showAll;
-		cav.Checked = showAll;
+		viewButton.Checked = showAll;
 		// Stored as "on", or empty when off.
 		WriteSetting("WorkShowAll", showAll ? "on" : "");
 		ʘǃ(null, false);
@@ -715,7 +715,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void LayoutClick(object? sender, EventArgs e)
 	{
-		ShowChats(cee.Panel1Collapsed);
+		ShowChats(split.Panel1Collapsed);
 	}
 
 }

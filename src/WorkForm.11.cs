@@ -103,17 +103,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (pick.ShowDialog(this) == DialogResult.OK) OpenFile(pick.FileName, 0, ActivePage);
     }
 
-    void CloseActiveClick(object a, EventArgs b) => cay.ActivePanel?.Close();
+    void CloseActiveClick(object a, EventArgs b) => dock.ActivePanel?.Close();
 
     /// <summary>Closes the session tabs that are neither pinned, running nor the main page.</summary>
     void CleanUpClick(object a, EventArgs b)
     {
-        foreach (var (panel, page) in cce.ToList())
-            if (page != caz && !page.Running && !PinnedInTree(page)) panel.Close();
+        foreach (var (panel, page) in sessionPages.ToList())
+            if (page != mainPage && !page.Running && !PinnedInTree(page)) panel.Close();
     }
 
     /// <summary>Whether the user pinned the page's thread in the tree (a page of its own for a session is not pinned by that alone).</summary>
-    bool PinnedInTree(SessionPage page) => page.SessionId is { } id && bzx.ThreadOf(id) is { } t && bzx.Owner(t) is { } owner
+    bool PinnedInTree(SessionPage page) => page.SessionId is { } id && workIndex.ThreadOf(id) is { } t && workIndex.Owner(t) is { } owner
         && IsPinned("thread:" + owner.area.Name + "|" + t.Name);
 
     void ChangesClick(object a, EventArgs b) => ShowChanges();
@@ -126,7 +126,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void RemoteClick(object a, EventArgs b) => OpenRemote();
 
-    void SessionPanelClick(object a, EventArgs b) => cay.ActivePanel = cba;
+    void SessionPanelClick(object a, EventArgs b) => dock.ActivePanel = mainPanel;
 
     void ArtifactsClick(object a, EventArgs b) => ShowArtifactsPanel();
 
@@ -150,11 +150,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         UpdateUsageTitle();
         SetStatus((usageTitleButton.ToolTip ?? "").Replace("\n", "   "));
-        if (ccm.Value < 0 && ccn.Value < 0) await SignInAndRefreshAsync();
+        if (secondUsage.Value < 0 && thirdUsage.Value < 0) await SignInAndRefreshAsync();
     }
 
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
-    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
+    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { firstUsage, secondUsage, thirdUsage }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
     // Status messages under the names the other files use.
     void Hint(string text) => SetStatus(text);
@@ -181,11 +181,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void PageActivated(SessionPage page) => FollowPage(page);
 
-    void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != caz;
+    void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
 
-    void ShowSessionList() => cee.Panel1Collapsed = false;
+    void ShowSessionList() => split.Panel1Collapsed = false;
 
-    void ClearMatches() => cah.Clear();
+    void ClearMatches() => nodeCounts.Clear();
 
     void OpenBgSession(BgSession s)
     {
@@ -218,7 +218,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
     void BuildString(string? select, bool persist) => RefreshTree(select, persist);
     /// <summary>Points the changes panel at the page in front (its folder), as selecting a thread does.</summary>
-    void SyncRepository(bool local = false) => cbb.Follow(ActivePage);
+    void SyncRepository(bool local = false) => changesPanel.Follow(ActivePage);
     bool showLocal;
 
     /// <summary>The window as it is drawn, saved as a PNG in the folder.</summary>
@@ -247,8 +247,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string setting(string key) => ReadSetting(key);
     static string ReadPreference(string key) => ReadSetting(key);
     static void SetSetting(string key, string value) => WriteSetting(key, value);
-    BgSession? FindSession(string id) => cds.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
-    TreeNode? FindSessionNode(string id) => AllNodes(cab.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
+    BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
+    TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
     Task ǀ() => RefreshAsync();
     void ǃǀǃ() => ShowPlugins();
     void ʘǂǃ() => ShowWorktreesPanel();
@@ -256,13 +256,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void Select(string sessionId) => RefreshTree(sessionId, false);
     void Sync() => SaveLayout();
     void SaveJobs() => SaveWorkIndex();
-    Task RefreshWorktreesAsync() => cbo.RefreshAsync();
+    Task RefreshWorktreesAsync() => worktreesPanel.RefreshAsync();
     void UpdateRunning() => RunningChanged();
     void FillTree(string? select, bool keep) => RefreshTree(select, false);
     (string Query, bool Words) FindQuery() => (ParseFilter().Search, true);
-    void CancelEdit() { if (cab.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
-    void CloseMenus() => cab.ContextMenuStrip?.Close();
-    void ShowMainPage() => cay.ActivePanel = cba;
+    void CancelEdit() { if (tree.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
+    void CloseMenus() => tree.ContextMenuStrip?.Close();
+    void ShowMainPage() => dock.ActivePanel = mainPanel;
     void BindPage(SessionPage page, SessionInfo shown) => SessionShown(page, shown);
     void RefreshCounts() => UpdateStatus();
     void ShowPage() => UpdateTreeButtons();
@@ -276,13 +276,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     SessionInfo? SessionOf(string id) => SessionById(id);
     void Rebuild() => Build();
     void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
-    SessionInfo Named(SessionInfo s) => bzx.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
+    SessionInfo Named(SessionInfo s) => workIndex.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
     bool IsStatusCounted(SessionInfo s) => !hiddenKeys.Contains(Module.ʘ(1477) + s.Id);
 
     /// <summary>The thread a "thread:area|name" key names, with its product.</summary>
     (WorkProduct Product, WorkThread Thread)? FindThread(string key) =>
-        bzx.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
+        workIndex.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
             .Select(t => ((WorkProduct, WorkThread)?)(p, t)))).FirstOrDefault();
     StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
     void TrackSession(SessionPage page, string id) => AttachPage(page, id);
@@ -366,21 +366,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void DebugClicked(object a, EventArgs b)
     {
-        findOnOpen = cal.Checked;
+        findOnOpen = groupButton.Checked;
         Ui("Debug", findOnOpen ? "1" : "");
-        cai = "";
+        currentKey = "";
         SearchWordsAsync();
     }
 
-    string ClaudeExe() { return bzw.ExePath ?? ""; }
+    string ClaudeExe() { return claude.ExePath ?? ""; }
 
     void OpenBackground(BgSession a) { OpenBgSession(a); }
 
     #endregion
 
-    string BackgroundFolder() { return bzw.ExePath ?? ""; }
+    string BackgroundFolder() { return claude.ExePath ?? ""; }
 
-    string CurrentMode() { return ccp; }
+    string CurrentMode() { return permissionMode; }
 
     bool IsLicensed(string path) { return ((IWorkHost)this).Licensed(path); }
 
@@ -408,7 +408,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     bool IsFolderBusy(string folder)
     {
-        return cce.Values.Any(p => p.Running && p.PageFolder is { } f &&
+        return sessionPages.Values.Any(p => p.Running && p.PageFolder is { } f &&
             string.Equals(Remote.Norm(f), Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
     }
 
@@ -427,12 +427,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     CiWatchEntry? CiEntryFor(string path)
     {
-        return cbs.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
+        return ciWatches.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
     }
 
     void SetCiAutoFix(string path, bool on)
     {
-        if (!cbs.TryGetValue(Remote.Norm(path), out var entry)) return;
+        if (!ciWatches.TryGetValue(Remote.Norm(path), out var entry)) return;
         entry.AutoFix = on;
         SaveCiWatch();
         PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
@@ -448,24 +448,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void PageTitleChanged(object a, EventArgs b)
     {
         // The display and ribbon are refreshed only when the main page is the active one.
-        if (ccd == caz)
+        if (activePage == mainPage)
         {
-            ShowPageState(caz);
+            ShowPageState(mainPage);
             UpdateRibbon();
         }
     }
 
     void MainTitleChanged(object a, EventArgs b)
     {
-        cba.TabText = Module.MainTabPrefix + caz.TabTitle;
+        mainPanel.TabText = Module.MainTabPrefix + mainPage.TabTitle;
     }
 
     void DockClosingPanel(object a, StratumDockPanelCancelEventArgs b)
     {
-        if (!cce.TryGetValue(b.Panel, out var page)) return;
+        if (!sessionPages.TryGetValue(b.Panel, out var page)) return;
 
-        // The main page caz can never be closed, so its close is always cancelled.
-        if (page == caz)
+        // The main page can never be closed, so its close is always cancelled.
+        if (page == mainPage)
         {
             b.Cancel = true;
             return;
@@ -483,27 +483,27 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // File, terminal and browser panels each own their content. Each branch removes the entry
         // from its own map, drops the panel from the dock, then disposes the panel before its
         // content.
-        if (cdz.Remove(b.Panel, out var file))
+        if (filePages.Remove(b.Panel, out var file))
         {
-            cay.RemovePanel(b.Panel);
+            dock.RemovePanel(b.Panel);
             b.Panel.Dispose();
             file.Dispose();
             SaveLayout();
             return;
         }
 
-        if (ceb.Remove(b.Panel, out var terminal))
+        if (terminalPages.Remove(b.Panel, out var terminal))
         {
-            cay.RemovePanel(b.Panel);
+            dock.RemovePanel(b.Panel);
             b.Panel.Dispose();
             terminal.Dispose();
             SaveLayout();
             return;
         }
 
-        if (cea.Remove(b.Panel, out var browser))
+        if (browserPages.Remove(b.Panel, out var browser))
         {
-            cay.RemovePanel(b.Panel);
+            dock.RemovePanel(b.Panel);
             b.Panel.Dispose();
             browser.Dispose();
             SaveLayout();
@@ -512,14 +512,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // The main page is never torn down here, even though PanelClosing already refuses to close
         // it.
-        if (!cce.Remove(b.Panel, out var session) || session == caz) return;
+        if (!sessionPages.Remove(b.Panel, out var session) || session == mainPage) return;
 
         // The draft is kept before Stop, while the page still holds it. The session object is not
         // disposed, only its panel. RunningChanged runs last because the set of running pages has
         // shrunk.
         session.KeepDraft();
         session.Stop();
-        cay.RemovePanel(b.Panel);
+        dock.RemovePanel(b.Panel);
         b.Panel.Dispose();
         SaveLayout();
         RunningChanged();
@@ -527,9 +527,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void DockActivePanelChanged(object a, StratumDockPanelEventArgs b)
     {
-        if (cay.ActivePanel is { } panel && cce.TryGetValue(panel, out var page))
+        if (dock.ActivePanel is { } panel && sessionPages.TryGetValue(panel, out var page))
         {
-            ccd = page;
+            activePage = page;
             ShowPageState(page);
             UpdateRibbon();
             PageActivated(page);
@@ -564,7 +564,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void WorkFormClosing(object a, FormClosingEventArgs b)
     {
         // Every page stores its place and draft before the layout and window state are written.
-        foreach (var page in cce.Values)
+        foreach (var page in sessionPages.Values)
         {
             page.KeepPlace();
             page.KeepDraft();
@@ -573,9 +573,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SaveLayout();
         SaveWindowPlace();
         SaveSplitter();
-        if (cab.TopNode != null) Ui(Module.TreeTopKey, NodeKey(cab.TopNode));
+        if (tree.TopNode != null) Ui(Module.TreeTopKey, NodeKey(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
-        Ui(Module.TreeScrollKey, cab.ScrollX > 0 ? cab.ScrollX.ToString() : "");
+        Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
 
     void WorkFormResizeEnd(object a, EventArgs b) => SaveWindowPlace();
@@ -585,8 +585,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
         RestoreSplitter();
         // The sidebar starts hidden only when the stored value is exactly "1".
-        cee.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
-        if (ceg != null) ceg.Checked = !cee.Panel1Collapsed;
+        split.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
+        if (layoutButton != null) layoutButton.Checked = !split.Panel1Collapsed;
 
         var tab = UiValue(Module.RibbonTabKey);
         var page = Ribbon.Pages.FirstOrDefault(p => p.Text == tab);
@@ -623,10 +623,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void WorkFormClosed(object a, FormClosedEventArgs b)
     {
-        cco.Dispose();
-        ccc.Dispose();
-        cda.Dispose();
-        cdb.Dispose();
+        pollTimer.Dispose();
+        ciTimer.Dispose();
+        refreshTimer.Dispose();
+        watchTimer.Dispose();
         trayIcon?.Dispose();
         // Releases the system keep-awake request if one is still held when the window closes.
         if (AwakeHeld) SetThreadExecutionState(0x80000000u);
@@ -638,7 +638,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void FilterTextChanged(object a, EventArgs b)
     {
-        Ui(Module.SearchKey, caa.Text);
+        Ui(Module.SearchKey, filterBox.Text);
         SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
@@ -654,7 +654,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // While a search is active, expand and collapse changes go into collapsedInSearch instead of the saved
         // set expandedKeys. expandedKeys is written back only when it actually changed.
-        if (caa.Text.Trim().Length > 0)
+        if (filterBox.Text.Trim().Length > 0)
         {
             collapsedInSearch.Remove(NodeKey(b.Node));
             return;
@@ -667,7 +667,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (fillingTree || b.Node == null) return;
 
-        if (caa.Text.Trim().Length > 0)
+        if (filterBox.Text.Trim().Length > 0)
         {
             collapsedInSearch.Add(NodeKey(b.Node));
             return;
@@ -697,15 +697,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // A right-click selects the node only if it is not already selected, so an existing
         // multi-selection survives.
-        if (b.Node != null && !cab.IsNodeSelected(b.Node)) cab.SelectedNode = b.Node;
-        TreeMenu(b.Node)?.Show(cab, b.Location);
+        if (b.Node != null && !tree.IsNodeSelected(b.Node)) tree.SelectedNode = b.Node;
+        TreeMenu(b.Node)?.Show(tree, b.Location);
     }
 
     void TreeMouseUp(object a, MouseEventArgs b)
     {
         // A right-click on empty tree space opens the menu with no node.
-        if (b.Button == MouseButtons.Right && cab.GetNodeAt(b.Location) == null)
-            TreeMenu(null)?.Show(cab, b.Location);
+        if (b.Button == MouseButtons.Right && tree.GetNodeAt(b.Location) == null)
+            TreeMenu(null)?.Show(tree, b.Location);
     }
 
     void TreeItemDrag(object a, ItemDragEventArgs b)
@@ -725,7 +725,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (b.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
             DropTarget(b) is not { } target) return;
 
-        bzx.Assign(session.Id, target.Item1);
+        workIndex.Assign(session.Id, target.Item1);
         SaveThreads();
         RefreshTree(session.Id, false);
     }
@@ -734,7 +734,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     bool IsClaudeExe(string path)
     {
-        return string.Equals(path, bzw.ExePath, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(path, claude.ExePath, StringComparison.OrdinalIgnoreCase);
     }
 
     void ǂʘʘǁ(string id)
@@ -753,13 +753,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     bool ShowsSession(SessionPage page)
     {
-        return page.Visible && page.SessionId is { } id && bzz.ContainsKey(id);
+        return page.Visible && page.SessionId is { } id && sessionsByKey.ContainsKey(id);
     }
 
     SessionInfo SessionOf(SessionPage page)
     {
-        // The session id must be present in bzz, or the indexer throws. ShowsSession checks this.
-        return bzz[page.SessionId];
+        // The session id must be present in sessionsByKey, or the indexer throws. ShowsSession checks this.
+        return sessionsByKey[page.SessionId];
     }
 
     void ShowScanProgress((int, int) counts)
@@ -771,6 +771,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     DateTime LastWrite(string id)
     {
-        return bzz[id].LastWrite;
+        return sessionsByKey[id].LastWrite;
     }
 }

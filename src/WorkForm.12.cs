@@ -72,21 +72,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    private bool ǂǀǀǂ(SessionInfo session) => bzx.ThreadOf(session.Id) != null;
-    private string ǃǀǀǂ(string id) => bzz[id].Cwd;
+    private bool ǂǀǀǂ(SessionInfo session) => workIndex.ThreadOf(session.Id) != null;
+    private string ǃǀǀǂ(string id) => sessionsByKey[id].Cwd;
 
     private SessionInfo ʘǀǀǂ(SessionInfo session)
     {
         // A name replaces the title only when it is non-empty. The with expression returns a copy
         // and leaves session as it was.
-        return bzx.Names.TryGetValue(session.Id, out var database) && database.Length > 0
+        return workIndex.Names.TryGetValue(session.Id, out var database) && database.Length > 0
             ? session with { Title = database }
             : session;
     }
 
     private SessionInfo ǀǁǀǂ(string id) => SessionById(id);
 
-    private SessionInfo ʘǁǀǂ(string id) => bzz[id];
+    private SessionInfo ʘǁǀǂ(string id) => sessionsByKey[id];
 
     private static void cfa(bool ok, string what, ref od run)
     {
@@ -110,11 +110,11 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     /// </summary>
     private async void StartNewSession()
     {
-        cab.SelectedNode = null;
-        await caz.ShowAsync(null);
+        tree.SelectedNode = null;
+        await mainPage.ShowAsync(null);
         ǃǂʘ();
         // The prompt is focused only after ShowAsync has finished and ǃǂʘ has run.
-        caz.FocusPrompt();
+        mainPage.FocusPrompt();
     }
 
     internal static async System.Threading.Tasks.Task<bool> WaitUntil(System.Func<bool> done, int ms = 15000)

@@ -21,7 +21,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // The probe waits until the workspace, tree, search box and prompt attach button are ready
         // before touching any UI.
-        await WaitForAsync(() => (workspace != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
+        await WaitForAsync(() => (workIndex != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
             && promptPane.AttachEnabled, 20000);
         // The folder path is made absolute and any trailing backslash is removed before it is
         // stored on the thread.
@@ -40,7 +40,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Effort = "low"
         };
         // The throwaway area wraps the probe thread so that it shows up in the thread tree.
-        workspace.Areas.Add(new WorkArea
+        workIndex.Areas.Add(new WorkArea
         {
             Name = "_work_probe",
             Products = { new WorkProduct { Name = "_work_probe", Threads = { thread } } }
@@ -186,7 +186,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Any error while deleting this file is swallowed so that cleanup continues.
             try { File.Delete(Path.Combine(folder, ".codex-ide-smoke.txt")); } catch (Exception) { }
             // The throwaway area leaves the tree and the index, which the probe's sessions saved it into.
-            workspace.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
+            workIndex.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
             RefreshTree(null, true);
         }
         return failed;
@@ -194,7 +194,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // The window's parts under the names this self-test uses for them.
     ClaudeRunner settings => claude;
-    ref string scenario => ref mode;
+    ref string scenario => ref permissionMode;
     StratumTextBox prmFind => filterBox;
     Dictionary<string, SessionInfo> sessionFiles => sessionsByKey;
 

@@ -39,7 +39,7 @@ namespace Lorledor.Work
 
             var thread = new WorkThread { Name = Module.ʘ(2463), Folder = folder,
                 Model = Module.ʘ(579), Effort = Module.ʘ(581), Worktree = Module.ʘ(553) };
-            workspace.Areas.Add(new WorkArea { Name = Module.ʘ(2463), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
+            workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2463), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
             CommitRun(null, false);
             try
             {
@@ -138,7 +138,7 @@ namespace Lorledor.Work
         {
             if (item is SessionInfo session)
             {
-                var thread = workspace.ThreadOf(session.Id);
+                var thread = workIndex.ThreadOf(session.Id);
                 if (thread != null) { yield return (Module.ʘ(2488), ChoiceOf(thread)); }
             }
             if (item is SessionInfo || item is WorkThread)
@@ -148,7 +148,7 @@ namespace Lorledor.Work
         }
 
         // The window's parts under the names this self-test uses for them.
-        ref string dataHome => ref mode;
+        ref string dataHome => ref permissionMode;
         Dictionary<string, SessionInfo> sessionIndex => sessionsByKey;
         SessionInfo? TranscriptOf(string id) => SessionById(id);
         void CommitRun(string? select, bool persist) => RefreshTree(select, persist);

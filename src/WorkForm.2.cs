@@ -53,7 +53,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     readonly List<(ThreadState State, StratumRibbonButton Button)> stateButtons = [];
     readonly List<(string Arg, StratumRibbonButton Button)> modeButtons = [];
     readonly System.Windows.Forms.Timer refreshTimer = new() { Interval = 60000 };
-    string mode = Module.Text(793);
+    string permissionMode = Module.Text(793);
 
     readonly System.Collections.Generic.HashSet<string> pendingRebuilds = new();
     Dictionary<string, ScheduleRun> scheduleRuns = [];
@@ -101,7 +101,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         chatState = ReadChatState();
         // Mode survives launches; an unknown value reads as the default mode.
         string m = ReadSetting(Module.Text(1876));
-        mode = m is [_, ..] && ClaudeRunner.Modes.Any(x => x.Item1 == m) ? m : Module.Text(793);
+        permissionMode = m is [_, ..] && ClaudeRunner.Modes.Any(x => x.Item1 == m) ? m : Module.Text(793);
         Text = StratumVersion.Title("Work");
         // The handler is kept in a local so the very same delegate is removed on close; otherwise
         // the licensing event would keep the closed form reachable and go on calling into it.
@@ -272,7 +272,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
         // The grey, pin and read buttons act on the tree selection, as the state buttons do.
-        hideToggle.Click += (_, _) => { if (cab.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
+        hideToggle.Click += (_, _) => { if (tree.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
         pinToggle.Click += (_, _) => TogglePinned();
         readToggle.Click += (_, _) => ToggleRead();
         foreach (var b in new[] { hideToggle, pinToggle, readToggle }) states.Items.Add(b);
@@ -542,7 +542,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         tree.DragOver += TreeDragOver;
         tree.DragDrop += TreeDragDrop;
 
-        SetMode(mode);
+        SetMode(permissionMode);
         LoadSessions();
         UpdateStateButtons();
         // RestoreLayout runs only after every dock panel has been added and named and the dock

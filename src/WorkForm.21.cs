@@ -219,7 +219,7 @@ namespace Lorledor.Work
 
         // The window's parts under the names this self-test uses for them.
         Timer boardTimer => ciTimer;
-        WorkIndex board => bzx;
+        WorkIndex board => workIndex;
         StratumDockPanel badgePanel => ciDock;
         void Remember(string? select, bool persist) => ʘǃ(select, persist);
         static string ReadData(string name) => ReadSetting(name);
@@ -229,12 +229,12 @@ namespace Lorledor.Work
         void RefreshServer() => ShowCiPanel();
 
         /// <summary>Starts the CI panel closed, so RefreshServer is what opens it.</summary>
-        void SeedClosedCi() => cbq.Hide();
+        void SeedClosedCi() => ciDock.Hide();
 
         /// <summary>The page in front: "home" for the main page, else its panel's name; "home" brings the main page up.</summary>
         string selectedPage
         {
-            get => cay.ActivePanel == cba ? "home" : cay.ActivePanel?.Name ?? "";
+            get => dock.ActivePanel == mainPanel ? "home" : dock.ActivePanel?.Name ?? "";
             set { if (value == "home") ShowMainPage(); }
         }
     }

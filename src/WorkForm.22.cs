@@ -34,7 +34,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         File.WriteAllText(Path.Combine(folder, ".git", "plan.md"), "# Plan\nShip the dynamic prompt.\n");
         File.WriteAllText(Path.Combine(folder, "notes.md"), "## Notes\nRemember the file panel.\n");
         thread = new WorkThread { Name = "autocomplete", Folder = folder, Model = "sonnet", Effort = "medium" };
-        store.Areas.Add(new WorkArea { Name = "autocomplete", Products = { new WorkProduct { Name = "Stratum", Threads = { thread } } } });
+        workIndex.Areas.Add(new WorkArea { Name = "autocomplete", Products = { new WorkProduct { Name = "Stratum", Threads = { thread } } } });
         Reload(null, false);
         // Must run after Reload, because it searches the rebuilt tree for the node tagged with
         // this thread.

@@ -33,7 +33,7 @@ namespace Lorledor.Work
             File.WriteAllText(path.Combine(state.Folder, Module.ʘ(2675)), Module.ʘ(2676));
             File.WriteAllText(path.Combine(state.Folder, Module.ʘ(909)), Module.ʘ(2677));
             state.Thread = new WorkThread { Name = Module.ʘ(2678), Folder = state.Folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
-            store.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
+            workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
             // The tree is rebuilt first because First throws if no node matches the new thread.
             RebuildTree(null, false);
             threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(state.IsTestThreadNode);

@@ -39,7 +39,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // This folder does not exist until the worktree is added further down, so this thread must
         // not be selected before then.
         WorkThread thread2 = new() { Name = "vega-linked", Folder = wt };
-        workspace.Areas.Add(new WorkArea { Name = "vega", Products = { new WorkProduct { Name = "main", Threads = { thread, thread2 } } } });
+        workIndex.Areas.Add(new WorkArea { Name = "vega", Products = { new WorkProduct { Name = "main", Threads = { thread, thread2 } } } });
         BuildString(null, false);
         // Windows paths compare case-insensitively. First throws if the tree has no matching node.
         threadTree.SelectedNode = Nodes(threadTree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.Equals(repo, StringComparison.OrdinalIgnoreCase));
@@ -111,7 +111,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (here is not null)
         {
             WorkThread thread3 = new() { Name = "Lorledor Forms", Folder = here };
-            workspace.Areas[^1].Products[0].Threads.Add(thread3);
+            workIndex.Areas[^1].Products[0].Threads.Add(thread3);
             BuildString(null, false);
             threadTree.SelectedNode = Nodes(threadTree.Nodes).First(n => ReferenceEquals(n.Tag, thread3));
             await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);

@@ -43,7 +43,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         File.WriteAllText(notesFile, Module.ʘ(2901));
         // The model and the pages setting are captured here so the finally block can put them back
         // whatever fails in between.
-        var oldModel = modelName;
+        var oldModel = permissionMode;
         var pagesOn = PagesOn;
         SetSetting(Module.ʘ(2206), Module.ʘ(74));
         var thread = new WorkThread { Name = Module.ʘ(2902), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
@@ -56,7 +56,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // later checks go through shown.Value.
             KeyValuePair<StratumDockPanel, BrowserPage> shown = default;
             BrowserPage? copy = null;
-            modelName = Module.ʘ(790);
+            permissionMode = Module.ʘ(790);
             planTree.SelectedNode = AllNodes(planTree.Nodes).First(n => n.Tag == thread);
             await WaitUntil(() => sessionPage.Visible, 30000);
             ShowWorkPage();
@@ -199,7 +199,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         finally
         {
-            modelName = oldModel;
+            permissionMode = oldModel;
             SetSetting(Module.ʘ(2206), pagesOn ? Module.ʘ(74) : Module.ʘ(1106));
             // Loops over a snapshot because closing a panel may change browserPages.
             foreach (var kv in browserPages.ToList())

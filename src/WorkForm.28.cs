@@ -31,7 +31,7 @@ namespace Lorledor.Work
                 Model = Sym.Text(579),
                 Effort = Sym.Text(581)
             };
-            catalog.Areas.Add(new WorkArea
+            workIndex.Areas.Add(new WorkArea
             {
                 Name = Sym.Text(2941),
                 Products = { new WorkProduct { Name = Sym.Text(2422), Threads = { thread } } }

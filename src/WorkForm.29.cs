@@ -173,8 +173,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // The window's parts under the plan self-test's names.
     ClaudeRunner Codex => claude;
-    WorkIndex project => bzx;
-    ref string activeIntent => ref mode;
+    WorkIndex project => workIndex;
+    ref string activeIntent => ref permissionMode;
     List<(string Arg, StratumRibbonButton Button)> intentButtons => modeButtons;
     void ReloadAreas(string? select, bool persist) => RefreshTree(select, persist);
     Task ShowSessionsPanel() { ShowSessionList(); return Task.CompletedTask; }

@@ -7,7 +7,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void NoteScheduleRuns()
     {
         List<Schedule> schedules = ScheduleStore.Load();
-        ccs = schedules.Where(s => s.Enabled).Select(s => s.ThreadPath).ToHashSet();
+        scheduleOn = schedules.Where(s => s.Enabled).Select(s => s.ThreadPath).ToHashSet();
         var runs = new Dictionary<string, ScheduleRun>();
         bool assigned = false;
         string stored = ǁʘǀǁ("ScheduleNoted");
@@ -23,7 +23,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         (Schedule ScheduleOf, ScheduleRun RunOf)? latest = null;
         foreach (Schedule s in schedules)
         {
-            WorkThread thread = bzx.Threads.FirstOrDefault(x => ScheduledRun.PathOf(bzx, x) == s.ThreadPath);
+            WorkThread thread = workIndex.Threads.FirstOrDefault(x => ScheduledRun.PathOf(workIndex, x) == s.ThreadPath);
             foreach (ScheduleRun r in ScheduleStore.Runs(s.Id))
             {
                 if (r.SessionId.Length > 0)
@@ -32,9 +32,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     runs[r.SessionId] = r;
                     // A session already in a thread is never moved; runs whose schedule path
                     // matches no thread are not assigned.
-                    if (thread != null && bzx.ThreadOf(r.SessionId) == null)
+                    if (thread != null && workIndex.ThreadOf(r.SessionId) == null)
                     {
-                        bzx.Assign(r.SessionId, thread);
+                        workIndex.Assign(r.SessionId, thread);
                         assigned = true;
                     }
                 }
@@ -49,7 +49,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 }
             }
         }
-        ccr = runs;
+        scheduleRuns = runs;
         // Called once after all schedules are read, and only if some session was assigned.
         if (assigned)
         {
@@ -86,8 +86,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // A thread node comes first, then the thread of a selected session, then the active page's
         // target.
-        WorkThread a = cab.SelectedNode?.Tag as WorkThread ?? (cab.SelectedNode?.Tag is SessionInfo s
-            ? bzx.ThreadOf(s.Id) : null) ?? (ActivePage.Target is SessionInfo p ? bzx.ThreadOf(p.Id) : ActivePage.Target as WorkThread);
+        WorkThread a = tree.SelectedNode?.Tag as WorkThread ?? (tree.SelectedNode?.Tag is SessionInfo s
+            ? workIndex.ThreadOf(s.Id) : null) ?? (ActivePage.Target is SessionInfo p ? workIndex.ThreadOf(p.Id) : ActivePage.Target as WorkThread);
         if (a == null)
         {
             _ = StratumMessageBox.Show(this, "Select a thread first - the schedule is its.",
@@ -106,7 +106,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private ScheduleForm CreateScheduleForm(WorkThread a, string b)
     {
-        return new ScheduleForm(a, ScheduledRun.PathOf(bzx, a), b, ǂʘʘǁ);
+        return new ScheduleForm(a, ScheduledRun.PathOf(workIndex, a), b, ǂʘʘǁ);
     }
 
     internal static string Marker(ThreadState s) => s switch
@@ -118,7 +118,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private (string Search, List<string> Wanted) ParseFilter()
     {
-        string[] words = caa.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string[] words = filterBox.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // A filter token is what ToggleFilter writes: "only:" and a name MatchesFilters knows.
         static bool only(string w) => w.StartsWith("only:", StringComparison.OrdinalIgnoreCase);
         return (string.Join(' ', words.Where(w => !only(w))),
@@ -128,7 +128,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void ToggleFilter(string tok)
     {
         (string search, List<string> on) = ParseFilter();
-        caa.Text = (on.Contains(tok)
+        filterBox.Text = (on.Contains(tok)
             ? search : "only:" + tok + "  " + search).Trim();
     }
 
@@ -142,18 +142,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     private bool IsRunning(SessionInfo s) =>
-        workingIds.Contains(s.Id) || cce.Values.Any(p => p.Running && p.SessionId == s.Id);
+        workingIds.Contains(s.Id) || sessionPages.Values.Any(p => p.Running && p.SessionId == s.Id);
 
     private void AnimateRunning()
     {
-        if (!cab.Visible || cab.IsDisposed)
+        if (!tree.Visible || tree.IsDisposed)
         {
             return;
         }
         bool anyRunning = false;
         // Cycles 0, 1, 2, matching the three cached frames.
         busyTick = (busyTick + 1) % 3;
-        foreach (TreeNode node in ǁǀǂ(cab.Nodes))
+        foreach (TreeNode node in ǁǀǂ(tree.Nodes))
         {
             if (node.Tag is SessionInfo s && IsRunning(s))
             {
@@ -162,14 +162,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 {
                     // Repaints only the strip of that row across the full width, not the whole
                     // tree.
-                    cab.Invalidate(new Rectangle(0, node.Bounds.Y, cab.ClientSize.Width, node.Bounds.Height));
+                    tree.Invalidate(new Rectangle(0, node.Bounds.Y, tree.ClientSize.Width, node.Bounds.Height));
                 }
             }
         }
-        // The timer stops once neither a tree row nor any entry in cce is running.
-        if (!anyRunning && !cce.Values.Any(p => p.Running))
+        // The timer stops once neither a tree row nor any entry in sessionPages is running.
+        if (!anyRunning && !sessionPages.Values.Any(p => p.Running))
         {
-            cdb.Stop();
+            watchTimer.Stop();
         }
     }
 
@@ -211,7 +211,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private bool IsDone(SessionInfo info) =>
         info.Title.StartsWith("✓") || info.Title.StartsWith("Unanswered") ||
-        bzx.ThreadOf(info.Id)?.State == ThreadState.Finished;
+        workIndex.ThreadOf(info.Id)?.State == ThreadState.Finished;
 
     private bool IsUnanswered(SessionInfo info) =>
         needsInputKeys.Contains(info.Id) || pinnedKeys.Contains("#" + info.Id) || ǂʘ(info);
@@ -222,14 +222,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             return true;
         }
-        WorkThread thread = bzx.ThreadOf(info.Id);
+        WorkThread thread = workIndex.ThreadOf(info.Id);
         // A session with no thread is checked against the root and its folder; otherwise the first
         // area and product holding its thread decide.
         if (thread == null)
         {
             return hiddenKeys.Contains("@root") || hiddenKeys.Contains("folder:" + info.FolderName);
         }
-        foreach (WorkArea area in bzx.Areas)
+        foreach (WorkArea area in workIndex.Areas)
         {
             foreach (WorkProduct product in area.Products)
             {
@@ -262,13 +262,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         string branch = Worktrees.IsSessionWorktree(info.Cwd) ? "⑂" : "";
         string draft = (Drafts.Of("session:" + info.Id) ?? "").Length == 0 ? "+" : "";
-        string background = cds.TryGetValue(info.Id, out BgSession? bg) ? bg.Mark + "  " : "";
-        string sched = ccr.TryGetValue(info.Id, out ScheduleRun? hit)
+        string background = backgroundById.TryGetValue(info.Id, out BgSession? bg) ? bg.Mark + "  " : "";
+        string sched = scheduleRuns.TryGetValue(info.Id, out ScheduleRun? hit)
             ? "%" + (hit.Ok ? 10 : 11) + " " : "";
-        string side = bzx.SideOf.ContainsKey(info.Id) ? "▸" + " " : "";
+        string side = workIndex.SideOf.ContainsKey(info.Id) ? "▸" + " " : "";
         // "!" is shown only for sessions in openElsewhere that are neither in ownedSessions nor running in the
         // background; otherwise a recent write shows "●".
-        string state = openElsewhere.Contains(info.Id) && !ownedSessions.Contains(info.Id) && !cds.ContainsKey(info.Id)
+        string state = openElsewhere.Contains(info.Id) && !ownedSessions.Contains(info.Id) && !backgroundById.ContainsKey(info.Id)
             ? "!"
             : (info.RecentlyWritten ? "●" : "");
         return $"{branch}{draft}{background}{sched}{side}{state}{info.Title}\n{info.LastWrite:yyyy-MM-dd HH:mm}";
@@ -277,7 +277,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>
     /// An empty search matches everything, and so does a session the word search found; matching ignores case.
     /// </summary>
-    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 || cah.ContainsKey(info.Id) ||
+    private bool MatchesSearch(SessionInfo info, string text) => text.Length == 0 || nodeCounts.ContainsKey(info.Id) ||
         info.Title.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FirstPrompt.Contains(text, StringComparison.OrdinalIgnoreCase) ||
         info.FolderName.Contains(text, StringComparison.OrdinalIgnoreCase) ||

@@ -13,8 +13,8 @@ public sealed partial class WorkForm
         pollingCi = true;
         try
         {
-            // Loops over a copy because the awaits below let other code change cbs mid-loop.
-            foreach (var e in cbs.Values.ToList())
+            // Loops over a copy because the awaits below let other code change ciWatches mid-loop.
+            foreach (var e in ciWatches.Values.ToList())
             {
                 if (!Directory.Exists(e.Folder))
                 {
@@ -41,7 +41,7 @@ public sealed partial class WorkForm
                 }
                 if (e.Pending != null)
                     await ǂǂǃ(e);
-                cbp.Show(e.Folder, state, why);
+                ciPanel.Show(e.Folder, state, why);
             }
         }
         finally

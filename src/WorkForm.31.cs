@@ -54,7 +54,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         var thread = new WorkThread { Name = "selftest", Folder = folder };
 
-        workModel.Areas.Add(new WorkArea
+        workIndex.Areas.Add(new WorkArea
         {
             Name = "selftest",
             Products = { new WorkProduct { Name = "main", Threads = { thread } } }

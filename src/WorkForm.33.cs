@@ -30,7 +30,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A full path, so this folder compares equal to the one the schedules carry.
         folder = Path.GetFullPath(folder);
         var thread = new WorkThread { Name = Module.ʘ(3155), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
-        model.Areas.Add(new WorkArea { Name = Module.ʘ(3155), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
+        workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3155), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
         SaveWork();
         FillTree(null, false);
         // Every schedule added here is unregistered in the finally block, even when a check

@@ -31,7 +31,7 @@ namespace Lorledor.Work
             // Normalised so that the comparison with mainPage.Folder at the wait below matches.
             folder = Path.GetFullPath(folder);
             var thread = new WorkThread { Name = Module.ʘ(3193), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
-            workspace.Areas.Add(new WorkArea { Name = Module.ʘ(3193), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
+            workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3193), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
             RefreshTree(null, false);
             threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => n.Tag == thread);
             await PollAsync(() => mainPage.Folder == folder, 15000);
@@ -62,8 +62,8 @@ namespace Lorledor.Work
             // The null test comes first so a missing id is counted as a failure before any lookup
             // uses it.
             Check(side.SessionId != null && side.SessionId != parent, Module.ʘ(3200) + side.SessionId);
-            Check(side.SessionId != null && workspace.SideOf.TryGetValue(side.SessionId, out string sideParent) && sideParent == parent, Module.ʘ(3201));
-            Check(side.SessionId != null && workspace.ThreadOf(side.SessionId) == thread, Module.ʘ(3202));
+            Check(side.SessionId != null && workIndex.SideOf.TryGetValue(side.SessionId, out string sideParent) && sideParent == parent, Module.ʘ(3201));
+            Check(side.SessionId != null && workIndex.ThreadOf(side.SessionId) == thread, Module.ʘ(3202));
             await PollAsync(() => Transcript().Contains(Module.ʘ(3203)), 5000);
             Check(Transcript().Contains(Module.ʘ(3203)) && Transcript().Contains(Module.ʘ(2412), StringComparison.OrdinalIgnoreCase), Module.ʘ(3204) + Transcript().Replace('\n', ' '));
 
@@ -82,7 +82,7 @@ namespace Lorledor.Work
             string reply = forked.Conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Assistant)?.Text ?? Module.ʘ(74);
             Check(forked.SessionId != null && forked.SessionId != parent && forked.SessionId != side.SessionId, Module.ʘ(3209) + forked.SessionId);
             Check(reply.Contains(Module.ʘ(2413), StringComparison.OrdinalIgnoreCase), Module.ʘ(3210) + reply);
-            Check(forked.SessionId != null && workspace.SideOf.TryGetValue(forked.SessionId, out string forkParent) && forkParent == parent, Module.ʘ(3211));
+            Check(forked.SessionId != null && workIndex.SideOf.TryGetValue(forked.SessionId, out string forkParent) && forkParent == parent, Module.ʘ(3211));
             // The marker checked at 63 must appear exactly twice in the parent transcript, once
             // for the side session and once for the fork, so splitting on it gives 3 pieces.
             await PollAsync(() => Transcript().Split(Module.ʘ(3203), StringSplitOptions.None).Length == 3, 5000);

@@ -24,8 +24,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         var failed = 0;
         void check(bool ok, string about) { log.AppendLine((ok ? "PASS " : "FAIL ") + about); if (!ok) failed++; }
-        check(await WaitUntil(() => bzy.Count > 0, 30000), "sessions are read: " + bzy.Count);
-        check(bzy.All(s => AllNodes(cab.Nodes).Any(n => n.Tag is SessionInfo t && t.Id == s.Id) || !MatchesFilters(s)), "every session has a row in the tree");
+        check(await WaitUntil(() => sessions.Count > 0, 30000), "sessions are read: " + sessions.Count);
+        check(sessions.All(s => AllNodes(tree.Nodes).Any(n => n.Tag is SessionInfo t && t.Id == s.Id) || !MatchesFilters(s)), "every session has a row in the tree");
         return failed;
     }
 
@@ -51,7 +51,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         PretendBehind = true;
         try
         {
-            Notify("Notify test", "a note", caz);
+            Notify("Notify test", "a note", mainPage);
             check(!NotifyOn || LastNote == "Notify test — a note", "the note is shown: " + LastNote);
         }
         finally { PretendBehind = false; }
@@ -64,8 +64,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         var failed = 0;
         void check(bool ok, string about) { log.AppendLine((ok ? "PASS " : "FAIL ") + about); if (!ok) failed++; }
-        check(await WaitUntil(() => cce.ContainsKey(cba), 10000), "the main page has its panel");
-        check(cbc.Visibility == StratumDockVisibility.Visible, "the changes panel is shown");
+        check(await WaitUntil(() => sessionPages.ContainsKey(mainPanel), 10000), "the main page has its panel");
+        check(changesDock.Visibility == StratumDockVisibility.Visible, "the changes panel is shown");
         using var shot = new Bitmap(Width, Height);
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(picture);

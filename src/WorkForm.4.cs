@@ -18,7 +18,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var moves = new List<(WorkThread Thread, WorkProduct From, WorkArea To)>();
         foreach (var key in keys)
         {
-            if (FindThread(key) is not { } found || bzx.Owner(found.Item2) is not { } owner) continue;
+            if (FindThread(key) is not { } found || workIndex.Owner(found.Item2) is not { } owner) continue;
             // Unpinning moves a thread from a personal area back to its shared area, and pinning
             // moves a shared thread into the personal one. A null target means the thread's pin
             // state is kept only in the pinned set.
@@ -28,7 +28,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Built before Realize runs, so the keys still carry the original area names. Threads that
         // move are left out of the pinned-set toggle because the area they land in records their
         // pin state.
-        var moved = new HashSet<string>(moves.Select(m => "thread:" + bzx.Owner(m.Thread).Value.Item1.Name + "|" + m.Thread.Name));
+        var moved = new HashSet<string>(moves.Select(m => "thread:" + workIndex.Owner(m.Thread).Value.Item1.Name + "|" + m.Thread.Name));
         // The undo restores this whole snapshot rather than reversing each key.
         var before = new HashSet<string>(pinnedKeys);
         foreach (var key in keys.Where(k => !moved.Contains(k)))
@@ -64,14 +64,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var area = a;
         // An area already ending in " (Personal)" has no inner area. The suffix is matched
         // case-insensitively.
-        return !area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase) ? bzx.Areas.FirstOrDefault(b => b.Name.Equals(area.Name + " (Personal)", StringComparison.OrdinalIgnoreCase)) : null;
+        return !area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase) ? workIndex.Areas.FirstOrDefault(b => b.Name.Equals(area.Name + " (Personal)", StringComparison.OrdinalIgnoreCase)) : null;
     }
     private WorkArea? OpposingOf(WorkArea a)
     {
         if (!a.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase)) return null;
         var area = a;
         // Finds the shared area whose name plus " (Personal)" equals this area's name.
-        return bzx.Areas.FirstOrDefault(b => area.Name.Equals(b.Name + " (Personal)", StringComparison.OrdinalIgnoreCase));
+        return workIndex.Areas.FirstOrDefault(b => area.Name.Equals(b.Name + " (Personal)", StringComparison.OrdinalIgnoreCase));
     }
 
     private bool IsPinned(string key)
@@ -79,7 +79,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (pinnedKeys.Contains(key)) return true;
         // A thread in a personal area that has a shared counterpart counts as pinned even when its
         // key is absent from the set.
-        return FindThread(key) is { } found && bzx.Owner(found.Item2) is { } owner && OpposingOf(owner.Item1) != null;
+        return FindThread(key) is { } found && workIndex.Owner(found.Item2) is { } owner && OpposingOf(owner.Item1) != null;
     }
 
     /// <summary>Moves a thread into the target area's product of the same name (creating it
@@ -87,7 +87,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private Action Realize(WorkThread t, WorkProduct from, WorkArea to)
     {
         // First throws if no area holds the source product.
-        var a = bzx.Areas.First(x => x.Products.Contains(from));
+        var a = workIndex.Areas.First(x => x.Products.Contains(from));
         var p = to.Products.FirstOrDefault(x => x.Name.Equals(from.Name, StringComparison.OrdinalIgnoreCase));
         // Remembered so the undo removes the product only when this move created it and it is
         // empty again.
@@ -125,7 +125,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Copied because the loop removes keys from pinnedKeys, and Realize also changes it.
         foreach (var key in pinnedKeys.Where(k => k.StartsWith("thread:")).ToList())
         {
-            if (FindThread(key) is not { } found || bzx.Owner(found.Item2) is not { } owner) continue;
+            if (FindThread(key) is not { } found || workIndex.Owner(found.Item2) is not { } owner) continue;
             var to = InnerOf(owner.Item1);
             if (to == null) continue;
             // Removed before Realize so the key is not re-keyed into the personal area, where the
@@ -146,7 +146,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // A thread, product or area node expands to all of its descendant sessions. Distinct drops
         // repeats when both a parent and its child are selected. A node the selection does not hold counts alone.
-        var sessions = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node])
+        var sessions = (node is null || tree.IsNodeSelected(node) ? tree.SelectedNodes : [node])
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
@@ -168,7 +168,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         hideToggle.Enabled = keys.Count > 0;
         pinToggle.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
         pinToggle.Enabled = keys.Count > 0;
-        var sessions = cab.SelectedNodes
+        var sessions = tree.SelectedNodes
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
@@ -180,18 +180,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Records the undo of a tree change; the oldest entries drop past 30.</summary>
     private void PushTreeUndo(string label, Action undo)
     {
-        cam.Add((label, undo));
+        queuedActions.Add((label, undo));
         // Only the 30 most recent changes stay undoable.
-        if (cam.Count > 30) cam.RemoveAt(0);
+        if (queuedActions.Count > 30) queuedActions.RemoveAt(0);
     }
 
     /// <summary>Undo the last tree change.</summary>
     internal void UndoTree()
     {
-        if (cam.Count == 0) { Hint("Nothing to undo."); return; }
+        if (queuedActions.Count == 0) { Hint("Nothing to undo."); return; }
         // Undo is last in, first out.
-        var (label, undo) = cam[^1];
-        cam.RemoveAt(cam.Count - 1);
+        var (label, undo) = queuedActions[^1];
+        queuedActions.RemoveAt(queuedActions.Count - 1);
         undo();
         Refresh(null, persist: false);
         Hint("Undid: " + label + ".");
@@ -199,25 +199,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void SessionShown(SessionPage p, SessionInfo s)
     {
-        if (findOnOpen && cai.Length > 0 && cah.ContainsKey(s.Id)) p.FindInConversation(cai);
+        if (findOnOpen && currentKey.Length > 0 && nodeCounts.ContainsKey(s.Id)) p.FindInConversation(currentKey);
     }
 
-    internal Dictionary<string, int> WordHits => cah;
+    internal Dictionary<string, int> WordHits => nodeCounts;
 
-    internal WordIndex Words => cag;
+    internal WordIndex Words => titleIndex;
 
     private void SetGrowMode(string sort)
     {
-        cas = sort;
-        foreach (var (text, button) in cat) button.Checked = text == sort;
+        growMode = sort;
+        foreach (var (text, button) in growButtons) button.Checked = text == sort;
         WriteSetting(Module.ʘ(1902), sort);
         Refresh(null, false);
     }
 
     private IEnumerable<T> Sorted<T>(IEnumerable<T> items, Func<T, DateTime> time, Func<T, string> name)
     {
-        if (cas == Module.ʘ(1903)) return items.OrderBy(time);
-        if (cas == Module.ʘ(57)) return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
+        if (growMode == Module.ʘ(1903)) return items.OrderBy(time);
+        if (growMode == Module.ʘ(57)) return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
         // Any other sort value orders newest first.
         return items.OrderByDescending(time);
     }
@@ -225,12 +225,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private IEnumerable<T> SortedByName<T>(IEnumerable<T> items, Func<T, string> name)
     {
         // Sorts other than by name keep the input order.
-        if (cas != Module.ʘ(57)) return items;
+        if (growMode != Module.ʘ(57)) return items;
         return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
     }
 
     private DateTime LatestOf(WorkThread t) =>
-        t.Sessions.Where(bzz.ContainsKey).Select(SessionTime).DefaultIfEmpty(DateTime.MinValue).Max();
+        t.Sessions.Where(sessionsByKey.ContainsKey).Select(SessionTime).DefaultIfEmpty(DateTime.MinValue).Max();
 
     private TreeNode MarkHidden(TreeNode node, string key)
     {
@@ -244,19 +244,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void UpdateStatus()
     {
-        if (bzy.Count == 0) return;
-        int counted = bzy.Count(IsStatusCounted);
+        if (sessions.Count == 0) return;
+        int counted = sessions.Count(IsStatusCounted);
         string hidden = hiddenKeys.Count > 0 ? $"{Module.ʘ(233)}{hiddenKeys.Count}{Module.ʘ(2061)}" : Module.ʘ(74);
-        string found = caa.Text.Trim().Length > 0
-            ? $"{Module.ʘ(233)}{AllNodes(cab.Nodes).Count(n => n.Tag is SessionInfo)}{Module.ʘ(999)}"
+        string found = filterBox.Text.Trim().Length > 0
+            ? $"{Module.ʘ(233)}{AllNodes(tree.Nodes).Count(n => n.Tag is SessionInfo)}{Module.ʘ(999)}"
             : Module.ʘ(74);
-        ccj.Text = $"{bzy.Count}{Module.ʘ(2059)}{counted}{Module.ʘ(2060)}" + hidden + found;
+        statusDetail.Text = $"{sessions.Count}{Module.ʘ(2059)}{counted}{Module.ʘ(2060)}" + hidden + found;
     }
 
     /// <summary>Hides or shows the selected nodes; given a node the selection does not hold, that node alone.</summary>
     private void ToggleHidden(TreeNode? node = null)
     {
-        var keys = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node]).Select(KeyOf).ToList();
+        var keys = (node is null || tree.IsNodeSelected(node) ? tree.SelectedNodes : [node]).Select(KeyOf).ToList();
         if (keys.Count == 0) { Hint(Module.ʘ(2062)); return; }
         bool unhide = keys.All(hiddenKeys.Contains);
         // The snapshot is taken before the change; undo restores it whole.

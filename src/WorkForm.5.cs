@@ -56,7 +56,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Distinct working folders of a thread's sessions (own first-wins names):
     /// trailing separators collapse, so C:\A and C:\A\ are one folder counted twice.</summary>
     internal List<(string Path, int Count)> FoldersOf(WorkThread t) =>
-        t.Sessions.Where(bzz.ContainsKey).Select(id => bzz[id].Cwd).Where(c => c.Length > 0)
+        t.Sessions.Where(sessionsByKey.ContainsKey).Select(id => sessionsByKey[id].Cwd).Where(c => c.Length > 0)
             .GroupBy(c => c.TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
             .Select(g => (g.First(), g.Count())).ToList();
@@ -105,7 +105,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // e.X and e.Y are screen coordinates. The walk goes up from the hovered node, so a drop on
         // a session row lands on its thread. A node with no matching ancestor returns null.
-        for (var n = cab.GetNodeAt(cab.PointToClient(new Point(e.X, e.Y))); n is not null; n = n.Parent)
+        for (var n = tree.GetNodeAt(tree.PointToClient(new Point(e.X, e.Y))); n is not null; n = n.Parent)
         {
             if (n.Tag is WorkThread t) return (t, true);                                        // thread row
             if (n.Tag is string s && (s == AllTag || s.StartsWith(DatesPrefix))) return (null, true); // Sessions / date group
@@ -118,7 +118,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private static string DatesPrefix => Module.ʘ(2025);
 
     private static DateTime SessionTime(SessionInfo s) => s.LastWrite;
-    private DateTime SessionTime(string id) => SessionTime(bzz[id]);
+    private DateTime SessionTime(string id) => SessionTime(sessionsByKey[id]);
 
     /// <summary>Every node under nodes, depth first, parents before their children.</summary>
     internal static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes) =>
@@ -130,7 +130,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (persist) SaveWorkIndex();
         // With nothing named, the session selected now stays selected.
-        select ??= (cab.SelectedNode?.Tag as SessionInfo)?.Id;
+        select ??= (tree.SelectedNode?.Tag as SessionInfo)?.Id;
         var (search, wanted) = ParseFilter();
         activeFilters.Clear();
         activeFilters.UnionWith(wanted);
@@ -144,13 +144,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         bool shown(SessionInfo s) => MatchesFilters(s) && MatchesSearch(s, search) && (!hiddenKeys.Contains(Module.ʘ(1477) + s.Id) || showAll) && (!unreadOnly || Seen.Unread(s));
         // Expand and collapse events are ignored while the nodes are rebuilt.
         fillingTree = true;
-        cab.BeginUpdate();
+        tree.BeginUpdate();
         try
         {
-            cab.Nodes.Clear();
-            foreach (var area in bzx.Areas)
+            tree.Nodes.Clear();
+            foreach (var area in workIndex.Areas)
             {
-                var an = add(cab.Nodes, area.Name, area);
+                var an = add(tree.Nodes, area.Name, area);
                 foreach (var product in SortedByName(area.Products, p => p.Name))
                 {
                     var pn = add(an.Nodes, product.Name, product);
@@ -160,27 +160,27 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                         tn.Tag = thread;
                         tn.Name = area.Name;
                         MarkHidden(tn, KeyOf(tn));
-                        var held = thread.Sessions.Where(bzz.ContainsKey).Select(id => bzz[id]).ToList();
+                        var held = thread.Sessions.Where(sessionsByKey.ContainsKey).Select(id => sessionsByKey[id]).ToList();
                         filed.UnionWith(held.Select(s => s.Id));
                         foreach (var s in Sorted(DisplaySessions(held).Where(shown), SessionTime, s => s.Title)) add(tn.Nodes, RowText(s), s);
                     }
                 }
             }
-            var all = add(cab.Nodes, AllTag, AllTag);
-            var loose = DisplaySessions(bzy.Where(s => !filed.Contains(s.Id)).ToList()).Where(shown);
+            var all = add(tree.Nodes, AllTag, AllTag);
+            var loose = DisplaySessions(sessions.Where(s => !filed.Contains(s.Id)).ToList()).Where(shown);
             foreach (var day in Sorted(loose, SessionTime, s => s.Title).GroupBy(s => SessionTime(s).Date))
             {
                 var name = DatesPrefix + day.Key.ToString("yyyy-MM-dd");
                 var dn = add(all.Nodes, name, name);
                 foreach (var s in day) add(dn.Nodes, RowText(s), s);
             }
-            foreach (var n in AllNodes(cab.Nodes).Where(n => expandedKeys.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
-            if (select != null && AllNodes(cab.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == select) is { } hit)
-                cab.SelectedNode = hit;
+            foreach (var n in AllNodes(tree.Nodes).Where(n => expandedKeys.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
+            if (select != null && AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == select) is { } hit)
+                tree.SelectedNode = hit;
         }
         finally
         {
-            cab.EndUpdate();
+            tree.EndUpdate();
             fillingTree = false;
         }
         UpdateStatus();
@@ -231,18 +231,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private string ReadChatState() => ReadSetting(nameof(chatState));
 
-    private object? Selected => cab.SelectedNode?.Tag;
+    private object? Selected => tree.SelectedNode?.Tag;
     private WorkThread? SelectedThread => Selected switch
     {
         WorkThread t => t,
-        SessionInfo s => bzx.ThreadOf(s.Id),
+        SessionInfo s => workIndex.ThreadOf(s.Id),
         _ => null
     };
     private WorkProduct? SelectedProduct => Selected switch
     {
         WorkProduct p => p,
-        WorkThread t => bzx.Owner(t) is var o ? o?.product : null,
-        SessionInfo s when bzx.ThreadOf(s.Id) is { } t2 => bzx.Owner(t2) is var o ? o?.product : null,
+        WorkThread t => workIndex.Owner(t) is var o ? o?.product : null,
+        SessionInfo s when workIndex.ThreadOf(s.Id) is { } t2 => workIndex.Owner(t2) is var o ? o?.product : null,
         _ => null
     };
     /// <summary>The Area owning the current selection — at any level (session → its
@@ -250,8 +250,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private WorkArea? SelectedArea => Selected switch
     {
         WorkArea a => a,
-        WorkProduct p => bzx.Areas.FirstOrDefault(ar => ar.Products.Contains(p)),
-        _ => SelectedProduct is { } sp ? bzx.Areas.FirstOrDefault(ar => ar.Products.Contains(sp)) : null
+        WorkProduct p => workIndex.Areas.FirstOrDefault(ar => ar.Products.Contains(p)),
+        _ => SelectedProduct is { } sp ? workIndex.Areas.FirstOrDefault(ar => ar.Products.Contains(sp)) : null
     };
 
     private string? Ask(string prompt, string current = "")
@@ -263,7 +263,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void AddCodebase()
     {
         if (Ask("Name for the new area (it will be this folder's new folder name; keep the existing spelling unless you want a rename):", "") is not { } n) return;
-        bzx.Areas.Add(new WorkArea { Name = n });
+        workIndex.Areas.Add(new WorkArea { Name = n });
         Persist(); Build();
     }
 
@@ -283,7 +283,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (Ask($"Thread for {product.Name}:", preferred?.Title ?? "") is not { } n) return;
         var t = new WorkThread { Name = n, Folder = preferred?.Cwd ?? "" };
         product.Threads.Add(t);
-        if (preferred is not null) bzx.Assign(preferred.Id, t);
+        if (preferred is not null) workIndex.Assign(preferred.Id, t);
         Persist(); Build(preferred?.Id);
     }
 
@@ -311,7 +311,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// With no custom names, the same list instance comes back unchanged.
     /// </summary>
     private List<SessionInfo> DisplaySessions(List<SessionInfo> list) =>
-        bzx.Names.Count == 0 ? list : list.Select(s => Named(s)).ToList();
+        workIndex.Names.Count == 0 ? list : list.Select(s => Named(s)).ToList();
 
     /// <summary>Set (or clear) the session's display name, persist it, and repaint — optionally
     /// selecting that session. `given` skips the prompt; `select` false keeps the current selection.</summary>
@@ -322,16 +322,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         v = v.Trim();
         // A name equal to the scanned title is removed rather than stored, so Names holds only
         // real overrides.
-        if (v.Length == 0 || v == ScannedTitle(s.Id)) bzx.Names.Remove(s.Id); else bzx.Names[s.Id] = v;
+        if (v.Length == 0 || v == ScannedTitle(s.Id)) workIndex.Names.Remove(s.Id); else workIndex.Names[s.Id] = v;
         Persist();
         // The cache keeps the scan-time snapshot; the name just changed, so re-sync it at once.
         SessionInfo? scanned;
         // A blank name falls back to the scanned title. If the scan no longer finds the session,
         // the cached title is kept.
-        var named = bzz.TryGetValue(s.Id, out scanned) ? scanned with { Title = v.Length > 0 ? v : ScannedTitle(s.Id) ?? scanned.Title } : null;
-        // The cache, the bzy list and every open page showing this session must all carry the same
+        var named = sessionsByKey.TryGetValue(s.Id, out scanned) ? scanned with { Title = v.Length > 0 ? v : ScannedTitle(s.Id) ?? scanned.Title } : null;
+        // The cache, the sessions list and every open page showing this session must all carry the same
         // record.
-        if (named is not null) { bzz[s.Id] = named; var i = bzy.FindIndex(x => x.Id == s.Id); if (i >= 0) bzy[i] = named; foreach (var p in cce.Values) if (p.SessionId == s.Id) p.Refresh(named); }
+        if (named is not null) { sessionsByKey[s.Id] = named; var i = sessions.FindIndex(x => x.Id == s.Id); if (i >= 0) sessions[i] = named; foreach (var p in sessionPages.Values) if (p.SessionId == s.Id) p.Refresh(named); }
         Build(select ? s.Id : null);
         Log(v.Length == 0 ? "Restored the session's name" : $"Renamed → {v}");
     }
@@ -355,7 +355,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (StratumMessageBox.Show(this, $"Delete {what} and unassign its {cnt} session(s)?", Title,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
         // n is non-null here, since cnt >= 0 only for the three types above.
-        bzx.Remove(n!); Persist(); Build();
+        workIndex.Remove(n!); Persist(); Build();
     }
 
     /// <summary>Set the state of the given thread, else of the selected thread (or of the selected session's thread).</summary>
@@ -369,40 +369,40 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void UpdateStateButtons()
     {
         var t = SelectedThread;                                 // null selection = all greyed
-        foreach (var (s, b) in cch) { b.Enabled = t != null; b.Checked = t != null && t.State == s; }
+        foreach (var (s, b) in stateButtons) { b.Enabled = t != null; b.Checked = t != null && t.State == s; }
     }
 
     /// <summary>Chapters column width, clamped to 120–600, saved, and applied to every
     /// chapters-bearing page.</summary>
     public int ChaptersWidth
     {
-        get => cdp;
+        get => chapterHeight;
         set
         {
             // For example, 700 becomes 600 and 50 becomes 120.
-            cdp = Math.Clamp(value, 120, 600);
+            chapterHeight = Math.Clamp(value, 120, 600);
             // A width of 220 is saved as an empty value rather than as a number.
-            SetMeta("Chapters width", cdp == 220 ? "" : cdp.ToString());
-            foreach (var p in ChapterPages()) p.ShowChapters(ChaptersOn, cdp);
+            SetMeta("Chapters width", chapterHeight == 220 ? "" : chapterHeight.ToString());
+            foreach (var p in ChapterPages()) p.ShowChapters(ChaptersOn, chapterHeight);
         }
     }
 
     /// <summary>Every chapters-bearing page: the launchpad plus each viewer.</summary>
-    private IEnumerable<SessionPage> ChapterPages() => new[] { caz }.Concat(cce.Values).Where(p => p != null).Distinct();
+    private IEnumerable<SessionPage> ChapterPages() => new[] { mainPage }.Concat(sessionPages.Values).Where(p => p != null).Distinct();
 
     /// <summary>Switch the work mode, tick its ribbon button and remember it.</summary>
     public void SetMode(string mode)
     {
-        ccp = mode;
+        permissionMode = mode;
         // A mode with no matching button leaves every button unchecked.
-        foreach (var (m, b) in cci) b.Checked = m == mode;
+        foreach (var (m, b) in modeButtons) b.Checked = m == mode;
         SetMeta("Work mode", mode);
     }
 
     private List<WorkThread> ChosenThreads(WorkThread target)
     {
         // The distinct selected threads — only when the target is one of them.
-        var selected = cab.SelectedNodes.Select(n => n.Tag).OfType<WorkThread>().Distinct().ToList();
+        var selected = tree.SelectedNodes.Select(n => n.Tag).OfType<WorkThread>().Distinct().ToList();
         // The multi-selection is used only when the clicked thread is part of it. Otherwise just
         // the clicked thread is acted on.
         return selected.Contains(target) ? selected : new List<WorkThread> { target };     // otherwise just this thread
@@ -417,7 +417,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         string what = sessions.Count > 0
             ? (n == 1 ? "this session" : $"these {n} sessions")
             : (n == 1 ? "the selected thread" : $"these {n} selected threads");
-        foreach (var area in bzx.Areas)
+        foreach (var area in workIndex.Areas)
         {
             var areaItem = new ToolStripMenuItem(area.Name);
             // "Here" is this area: the selection's product when the area holds it, else its first.
@@ -454,7 +454,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void ApplyToThread(List<SessionInfo> sessions, WorkThread t)
     {
-        foreach (var s in sessions) bzx.Assign(s.Id, t);
+        foreach (var s in sessions) workIndex.Assign(s.Id, t);
         AfterApply(sessions);
     }
 
@@ -463,8 +463,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Requires at least one session, because sessions[0] is read. The rebuild reselects that
         // first session, and the log line names only its thread.
         Persist(); Build(sessions[0].Id);
-        var tgt = bzx.ThreadOf(sessions[0].Id);
-        var o = tgt is not null ? bzx.Owner(tgt) : null;
+        var tgt = workIndex.ThreadOf(sessions[0].Id);
+        var o = tgt is not null ? workIndex.Owner(tgt) : null;
         Log($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.area.Name} ▸ {o?.product.Name} ▸ {tgt?.Name}");
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // in "/a" and "/b".
         WorkThread thread=new(){Name=name,Folder=sessions[0].Cwd};
         product.Threads.Add(thread);
-        foreach(SessionInfo session in sessions)bzx.Assign(session.Id,thread);
+        foreach(SessionInfo session in sessions)workIndex.Assign(session.Id,thread);
         AfterApply(sessions);
         return true;
     }
@@ -37,7 +37,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 // The thread is removed from every change branch in every code base, so it ends up
                 // in exactly one.
-                foreach(WorkArea area in bzx.Areas)
+                foreach(WorkArea area in workIndex.Areas)
                     foreach(WorkProduct other in area.Products)other.Threads.Remove(thread);
                 product.Threads.Add(thread);
             }
@@ -46,7 +46,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SaveIndex();
         RebuildTree(null,false);
         // With no owning code base the name is null and the note shows an empty code base name.
-        WorkArea? owner=bzx.Areas.FirstOrDefault(a=>a.Products.Contains(product));
+        WorkArea? owner=workIndex.Areas.FirstOrDefault(a=>a.Products.Contains(product));
         ShowNote($"{threads.Count} {(threads.Count==1?"thread":"threads")} moved to {owner?.Name} › {product.Name}.");
     }
 
@@ -114,13 +114,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             menu.Items.Add(MoveToMenu(chosen,[]));
             // Give the selected sessions one new thread in a change branch.
             ToolStripMenuItem giveMove=new("Give this session a thread");
-            foreach(WorkArea codebase in bzx.Areas)foreach(WorkProduct branch in codebase.Products)
+            foreach(WorkArea codebase in workIndex.Areas)foreach(WorkProduct branch in codebase.Products)
                 giveMove.DropDownItems.Add(codebase.Name+" › "+branch.Name+"…",null,(_,_)=>AssignSessions(chosen,branch));
             // Disabled when no code base has any change branch.
             giveMove.Enabled=giveMove.DropDownItems.Count>0;
             menu.Items.Add(giveMove);
             // Offered only when the session is already filed to a thread.
-            if(bzx.ThreadOf(((SessionInfo)tag).Id)is not null)menu.Items.Add("Give it a fresh thread…",null,(_,_)=>AssignFreshThread(tag));
+            if(workIndex.ThreadOf(((SessionInfo)tag).Id)is not null)menu.Items.Add("Give it a fresh thread…",null,(_,_)=>AssignFreshThread(tag));
             menu.Items.Add(new ToolStripSeparator());
             ThreadFolderItem(menu,"Windows Explorer",((SessionInfo)tag).Cwd);
             menu.Items.Add("Remove from codebase",null,(_,_)=>RemoveSessions(chosen));
@@ -134,7 +134,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // When the right-clicked node is part of the tree selection, every selected node
             // counts; otherwise only this node. The label reads "Show" only when every one of
             // these ids is already in hiddenKeys.
-            List<string>ids=cab.IsNodeSelected(node)?[.. cab.SelectedNodes.Select(SessionIdOf)]:[SessionIdOf(node)];
+            List<string>ids=tree.IsNodeSelected(node)?[.. tree.SelectedNodes.Select(SessionIdOf)]:[SessionIdOf(node)];
             bool allHidden=ids.All(hiddenKeys.Contains);
             // String-tagged nodes reach here with an empty menu, so the separator is left out to
             // avoid a leading one.
@@ -150,8 +150,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 menu.Items.Add((greyIds.All(greyedKeys.Contains)?"Don't grey in Last user input, Newest and Recent":"Grey in Last user input, Newest and Recent")+count,null,(_,_)=>ToggleRankGreyed(node));
                 menu.Items.Add((greyIds.All(NeedsInput)?"Clear needs input":"Mark as needing input")+count,null,(_,_)=>ToggleNeedsInput(node));
                 menu.Items.Add(readToggle.Text,null,(_,_)=>StartChat(node));
-                // cam[^1] is the last entry, and the item appears only when cam is non-empty.
-                if(cam.Count>0)menu.Items.Add("Open in "+cam[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
+                // queuedActions[^1] is the last entry, and the item appears only when queuedActions is non-empty.
+                if(queuedActions.Count>0)menu.Items.Add("Open in "+queuedActions[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
             }
         }
         return menu;
@@ -189,17 +189,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void RenameSessions(List<SessionInfo> chosen)=>RenameSession(chosen[0]);
     private void AssignFreshThread(object? tag)=>AddThread(tag as SessionInfo);
     private void StartChat(TreeNode node)=>ToggleRead(node);
-    private void RunLastFolderTarget(TreeNode node)=>cam[^1].Run();
+    private void RunLastFolderTarget(TreeNode node)=>queuedActions[^1].Run();
     private void ToggleRankHidden(TreeNode node)=>ToggleHidden(node);
     private static string SessionIdOf(TreeNode node)=>KeyOf(node);
-    private SessionPage? PageOf(string id)=>cce.Values.FirstOrDefault(p=>p.SessionId==id);
-    private List<string> SelectedKeys()=>[.. cab.SelectedNodes.Select(KeyOf)];
-    private List<string> SelectedThreadKeys()=>[.. cab.SelectedNodes.Where(n=>n.Tag is WorkThread).Select(KeyOf)];
+    private SessionPage? PageOf(string id)=>sessionPages.Values.FirstOrDefault(p=>p.SessionId==id);
+    private List<string> SelectedKeys()=>[.. tree.SelectedNodes.Select(KeyOf)];
+    private List<string> SelectedThreadKeys()=>[.. tree.SelectedNodes.Where(n=>n.Tag is WorkThread).Select(KeyOf)];
     private bool NeedsInput(string key)=>needsInputKeys.Contains(key);
 
     private void RemoveSessions(List<SessionInfo> chosen)
     {
-        foreach(SessionInfo s in chosen)bzx.ThreadOf(s.Id)?.Sessions.Remove(s.Id);
+        foreach(SessionInfo s in chosen)workIndex.ThreadOf(s.Id)?.Sessions.Remove(s.Id);
         Persist();Build();
     }
 
@@ -237,7 +237,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 if(ActiveFile is {} file)file.OpenFind(false);
                 else ActivePage.OpenFind();
                 return true;
-            case Keys.Control|Keys.B:ShowChats(cee.Panel1Collapsed);return true;
+            case Keys.Control|Keys.B:ShowChats(split.Panel1Collapsed);return true;
             case Keys.Control|Keys.Shift|Keys.G:ShowChanges();return true;
             case Keys.Control|Keys.Shift|Keys.A:ShowArtifacts();return true;
             case Keys.Control|Keys.Oemtilde:OpenTerminal(ActivePage,null);return true;
@@ -254,25 +254,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>
-    /// Fallback order: the page of the active dock panel, then ccd while it is not disposed, then
-    /// caz.
+    /// Fallback order: the page of the active dock panel, then activePage while it is not disposed, then
+    /// mainPage.
     /// </summary>
-    private SessionPage ActivePage=>cay.ActivePanel is {} panel&&cce.TryGetValue(panel,out SessionPage? page)
+    private SessionPage ActivePage=>dock.ActivePanel is {} panel&&sessionPages.TryGetValue(panel,out SessionPage? page)
         ? page
-        : ccd is {IsDisposed:false}live?live:caz;
+        : activePage is {IsDisposed:false}live?live:mainPage;
 
     /// <summary>Shows the changes panel, docked at the side the first time.</summary>
     private void ShowChanges()
     {
         FollowPage(ActivePage);
-        if(cbc.Visibility!=StratumDockVisibility.Visible)cbc.Show();
+        if(changesDock.Visibility!=StratumDockVisibility.Visible)changesDock.Show();
         // Docking and width are applied only on the first show, so later calls leave the panel
         // where it now is.
         if(!changesDocked)
         {
-            cbc.DockTo(StratumDockingStyle.Left);
+            changesDock.DockTo(StratumDockingStyle.Left);
             // 460 logical pixels scale with DPI; at 150% this is 690 device pixels.
-            cbc.Width=LogicalToDeviceUnits(460);
+            changesDock.Width=LogicalToDeviceUnits(460);
 
             changesDocked=true;
             SetStatus("Changes","Ready");
@@ -282,13 +282,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Points every visible side panel at the given session.</summary>
     private void FollowPage(SessionPage page)
     {
-        cbb.Follow(page);
-        if(cbe.Visibility==StratumDockVisibility.Visible)cbd.Follow(page);
-        if(cbh.Visibility==StratumDockVisibility.Visible)cbg.Follow(page);
-        if(cbz.Visibility==StratumDockVisibility.Visible)FollowWork(page);
-        if(cbx.Visibility==StratumDockVisibility.Visible)cbn.Follow(page);
-        if(cbu.Visibility==StratumDockVisibility.Visible)cbo.Follow(page.PageFolder);
-        if(cbq.Visibility==StratumDockVisibility.Visible)cbp.Follow(page);
+        changesPanel.Follow(page);
+        if(connectorsDock.Visibility==StratumDockVisibility.Visible)connectorsPanel.Follow(page);
+        if(pluginsDock.Visibility==StratumDockVisibility.Visible)pluginsPanel.Follow(page);
+        if(remoteDock.Visibility==StratumDockVisibility.Visible)FollowWork(page);
+        if(artifactsDock.Visibility==StratumDockVisibility.Visible)artifactsPanel.Follow(page);
+        if(worktreesDock.Visibility==StratumDockVisibility.Visible)worktreesPanel.Follow(page.PageFolder);
+        if(ciDock.Visibility==StratumDockVisibility.Visible)ciPanel.Follow(page);
         UpdateRibbonState();
     }
 
@@ -296,54 +296,54 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// when that is docked, otherwise docked at the side.</summary>
     private void ShowConnectors()
     {
-        if(cbe.Visibility!=StratumDockVisibility.Visible)cbe.Show();
+        if(connectorsDock.Visibility!=StratumDockVisibility.Visible)connectorsDock.Show();
         if(!connectorsDocked)
         {
             // Only a visible changes panel that is docked, not floating, takes the connectors
             // panel as a tab.
-            if(cbc.Visibility==StratumDockVisibility.Visible&&cbc.FloatForm is null)cbe.DockAsTab(cbc);
+            if(changesDock.Visibility==StratumDockVisibility.Visible&&changesDock.FloatForm is null)connectorsDock.DockAsTab(changesDock);
             else
             {
-                cbe.DockTo(StratumDockingStyle.Left);
-                cbe.Width=LogicalToDeviceUnits(460);
+                connectorsDock.DockTo(StratumDockingStyle.Left);
+                connectorsDock.Width=LogicalToDeviceUnits(460);
             }
 
             connectorsDocked=true;
             SetStatus("Connectors","Ready");
         }
-        cay.ActivePanel=cbe;
+        dock.ActivePanel=connectorsDock;
         // When Follow returns false, the panel is refreshed directly instead.
-        if(!cbd.Follow(ActivePage))cbd.RefreshAsync();
+        if(!connectorsPanel.Follow(ActivePage))connectorsPanel.RefreshAsync();
     }
 
     /// <summary>Shows the plugins panel - the first time as a tab beside the connectors or
     /// changes panel when one is docked, otherwise docked at the side.</summary>
     private void ShowPlugins()
     {
-        if(cbh.Visibility!=StratumDockVisibility.Visible)cbh.Show();
+        if(pluginsDock.Visibility!=StratumDockVisibility.Visible)pluginsDock.Show();
         if(!pluginsDocked)
         {
             // Array order sets the preference: connectors first, then changes, each only when
             // visible and docked.
-            StratumDockPanel? place=new[]{cbe,cbc}
+            StratumDockPanel? place=new[]{connectorsDock,changesDock}
                 .FirstOrDefault(p=>p.Visibility==StratumDockVisibility.Visible&&p.FloatForm is null);
-            if(place is not null)cbh.DockAsTab(place);
+            if(place is not null)pluginsDock.DockAsTab(place);
             else
             {
-                cbh.DockTo(StratumDockingStyle.Left);
-                cbh.Width=LogicalToDeviceUnits(460);
+                pluginsDock.DockTo(StratumDockingStyle.Left);
+                pluginsDock.Width=LogicalToDeviceUnits(460);
             }
 
             pluginsDocked=true;
             SetStatus("Plugins","Ready");
         }
-        cay.ActivePanel=cbh;
-        if(!cbg.Follow(ActivePage))cbg.RefreshAsync();
+        dock.ActivePanel=pluginsDock;
+        if(!pluginsPanel.Follow(ActivePage))pluginsPanel.RefreshAsync();
     }
 
     internal string? LastBackgroundNote {get;private set;}
     internal string? LastBackgroundError {get;private set;}
 
     /// <summary>Remembers when the connector was last seen, and that it is not busy.</summary>
-    private void RememberConnector(string key)=>cdw[key]=(DateTime.Now,false);
+    private void RememberConnector(string key)=>backgroundSeen[key]=(DateTime.Now,false);
 }

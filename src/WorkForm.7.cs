@@ -49,18 +49,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>Show the CI-watch panel</summary>
 	void ShowCiPanel() {
 		// The panel is shown before it is docked.
-		if (cbq.Visibility != StratumDockVisibility.Visible) cbq.Show();
+		if (ciDock.Visibility != StratumDockVisibility.Visible) ciDock.Show();
 		// Docking happens only the first time. The panel joins the first visible, non-floating
 		// panel in this list order as a tab. Otherwise it docks right at 460 logical pixels, which
 		// is 690 device pixels at 150% scaling. The flag and the saved layout value keep this from
 		// running again.
-		if (!ciDocked) { var tab = new[] { cbc, cbu, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbq.DockAsTab(tab); else { cbq.DockTo(StratumDockingStyle.Right); cbq.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
-		cay.ActivePanel = cbq;
+		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
+		dock.ActivePanel = ciDock;
 		// When Follow returns false, a refresh starts and is not awaited.
-		if (!cbp.Follow(ActivePage)) _ = cbp.RefreshAsync();
+		if (!ciPanel.Follow(ActivePage)) _ = ciPanel.RefreshAsync();
 	}
 	/// <summary>save the set of folders being CI-watched</summary>
-	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), cbs.Values.Select(e => e.ToLine())));
+	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
 
 	/// <summary>text safe for the watch's comma/pipe/newline format</summary>
 	static string CiSafe(string t) => t.Replace(',', '_').Replace('|', '_').Replace('\n', ' ');
@@ -69,13 +69,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void SetCiWatch(string folder, SessionPage? page, bool on) {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
-		if (!on) { cbs.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
-		var g = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = cbp.Pr, LastLook = DateTime.Now };
+		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
+		var g = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
 		// Keys pass through CiSafe so they fit the saved line format. The entry starts with every
 		// key of the current pull request already in Seen.
 		if (g.Last is not null) g.Seen.AddRange(CiWatch.Compare(null, g.Last).Select(x => CiSafe(x.Key)));
 		// This replaces any earlier entry for the same folder and saves it at once.
-		cbs[norm] = g; SaveCiWatch(); Toast(Module.ʘ(2189) + (g.Last is not null ? Module.ʘ(2190) + g.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
+		ciWatches[norm] = g; SaveCiWatch(); Toast(Module.ʘ(2189) + (g.Last is not null ? Module.ʘ(2190) + g.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
@@ -85,34 +85,34 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		CiTold.Add(told);
 		Toast(Module.ʘ(2193) + told);
 		// Pages without a session id never get the note, even when the entry's id is also empty.
-		foreach (var p in cce.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
+		foreach (var p in sessionPages.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
 		// friendly name.
-		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, cce.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
+		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
 	}
 
 	/// <summary>Show the worktrees panel</summary>
 	void ShowWorktreesPanel() {
-		if (cbu.Visibility != StratumDockVisibility.Visible) cbu.Show();
+		if (worktreesDock.Visibility != StratumDockVisibility.Visible) worktreesDock.Show();
 		// Same first-time docking as the CI panel, but the CI panel is not a tab candidate.
-		if (!worktreesDocked) { var tab = new[] { cbc, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbu.DockAsTab(tab); else { cbu.DockTo(StratumDockingStyle.Right); cbu.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
-		cay.ActivePanel = cbu;
-		if (!cbo.Follow(ActivePage.PageFolder)) _ = cbo.RefreshAsync();
+		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
+		dock.ActivePanel = worktreesDock;
+		if (!worktreesPanel.Follow(ActivePage.PageFolder)) _ = worktreesPanel.RefreshAsync();
 	}
 
 	/// <summary>the sessions whose working folder is the given folder, newest first</summary>
 	IReadOnlyList<SessionInfo> SessionsInFolder(string folder) {
 		string f = Remote.Norm(folder);
 		// Sessions with an empty working folder are skipped. The comparison ignores case.
-		return bzy.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
+		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
 	}
 
 	/// <summary>the thread a session or thread target belongs to</summary>
-	WorkThread? PanelThread(object? a) => a is SessionInfo i ? bzx.ThreadOf(i.Id) : a as WorkThread;
+	WorkThread? PanelThread(object? a) => a is SessionInfo i ? workIndex.ThreadOf(i.Id) : a as WorkThread;
 
 	/// <summary>(Main is whether the main copy is used, Branch is the text naming the worktree)</summary>
 	(bool Main, string Branch) WorktreeState(object? a) {
-		var t = a is SessionInfo i ? bzx.ThreadOf(i.Id) : a as WorkThread;
+		var t = a is SessionInfo i ? workIndex.ThreadOf(i.Id) : a as WorkThread;
 		// Only a thread with a non-empty Worktree decides here. Everything else falls back to the
 		// saved layout setting.
 		if (t is { Worktree: { Length: > 0 } w }) return (t.Worktree == Module.ʘ(553), Module.ʘ(2099) + t.Name);
@@ -122,7 +122,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>switches the active page's thread, or the default, between the main copy and a worktree</summary>
 	internal void WorktreeClicked() {
 		object? target = ActivePage.Target;
-		var t = target is SessionInfo i ? bzx.ThreadOf(i.Id) : target as WorkThread;
+		var t = target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 		// The state is read before the change, and the lines below store its opposite.
 		bool main = WorktreeState(target).Main;
 		if (t is not null) {
@@ -158,18 +158,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 
 	/// <summary>Show the artifacts panel</summary>
 	void ShowArtifactsPanel() {
-		if (cbx.Visibility != StratumDockVisibility.Visible) cbx.Show();
-		if (!artifactsDocked) { var tab = new[] { cbc, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbx.DockAsTab(tab); else { cbx.DockTo(StratumDockingStyle.Right); cbx.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
-		cay.ActivePanel = cbx;
+		if (artifactsDock.Visibility != StratumDockVisibility.Visible) artifactsDock.Show();
+		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
+		dock.ActivePanel = artifactsDock;
 		// Unlike the CI and worktree panels, this always reloads.
-		cbn.Follow(ActivePage); cbn.Reload(true);
+		artifactsPanel.Follow(ActivePage); artifactsPanel.Reload(true);
 	}
 
 	/// <summary>the sessions of a page's thread, or else the page's own session</summary>
 	IReadOnlyList<SessionInfo> ArtifactSessions(SessionPage? p, bool important) {
 		object? target = p?.Target;
 		// When important is false, a session page never resolves to its thread.
-		WorkThread? t = target is SessionInfo i ? (important ? bzx.ThreadOf(i.Id) : null) : target as WorkThread;
+		WorkThread? t = target is SessionInfo i ? (important ? workIndex.ThreadOf(i.Id) : null) : target as WorkThread;
 		// Ids that SessionOf cannot resolve are dropped.
 		if (t is not null) return t.Sessions.Select(SessionOf).OfType<SessionInfo>().ToList();
 		// The current copy from SessionById is preferred. A null page gives an empty list.

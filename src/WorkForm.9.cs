@@ -488,7 +488,7 @@ public sealed partial class WorkForm : IWorkHost
 
     ClaudeRunner IWorkHost.Cli => cli;
 
-    string IWorkHost.Mode => mode;
+    string IWorkHost.Mode => permissionMode;
 
     private (string, string)[] ModelList => Choices.ModelsAsSeen(rememberedModels);
 

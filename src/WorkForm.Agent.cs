@@ -44,7 +44,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			Name = Module.ʘ(2376),
 			Folder = folder
 		};
-		_workspace.Areas.Add(new WorkArea
+		workIndex.Areas.Add(new WorkArea
 		{
 			Name = Module.ʘ(2376),
 			Products = { 
@@ -189,7 +189,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		// Removes the temporary area by name and refreshes the tree so the sample project does not
 		// stay in the workspace.
-		_workspace.Areas.RemoveAll((WorkArea a) => a.Name == Module.ʘ(2376));
+		workIndex.Areas.RemoveAll((WorkArea a) => a.Name == Module.ʘ(2376));
 		RefreshTree(null, false);
 		return failed;
 		// Records pass or fail under a shared prefix. Only failures increase the returned count.
