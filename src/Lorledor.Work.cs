@@ -25,22 +25,22 @@ namespace Lorledor.Work
         internal async Task<int> WorktreeTestAsync(StringBuilder log, string folder)
         {
             var failed = 0;
-            await cfr(() => !tree.LabelEdit && !tree.InvokeRequired, 20000);
+            await CheckUntilAsync(() => !tree.LabelEdit && !tree.InvokeRequired, 20000);
             // The trailing backslash is trimmed so the StartsWith test on the session's working
             // directory below matches.
             var root = Path.GetFullPath(folder).TrimEnd('\\');
             Directory.CreateDirectory(root);
             // A seeded repo, so merge works without a remote.
-            cfs(root, "init", "-q", "-b", "main");
-            File.WriteAllText(Path.Combine(root, "README.md"), "# test\n"); cfs(root, "add", "-A");
-            cfs(root, "commit", "-qm", "init");
+            SafeGit(root, "init", "-q", "-b", "main");
+            File.WriteAllText(Path.Combine(root, "README.md"), "# test\n"); SafeGit(root, "add", "-A");
+            SafeGit(root, "commit", "-qm", "init");
             // Saved here and restored in the finally block, so a thrown exception still puts it
             // back.
             var saved = permissionMode;
 
             var thread = new WorkThread { Name = "e2e", Folder = root, Model = "claude-test", Effort = "medium" };
             workIndex.Areas.Add(new WorkArea { Name = "e2e", Products = { new WorkProduct { Name = "e2e product", Threads = { thread } } } });
-            ʘǃ(null, false);
+            RefreshTree(null, false);
             IWorkHost host = this;
 
             // Counts a failure instead of throwing, so the later steps still run and report.
@@ -48,10 +48,10 @@ namespace Lorledor.Work
             try
             {
                 permissionMode = "test-settings"; //   no dialog modal in the test run
-                tree.SelectedNode = ǁǀǂ(tree.Nodes).First(n => n.Text.StartsWith(thread.Name));
-                await cfr(() => thread.Page != null, 30000);
-                ǃǂʘ();
-                ǃǃǃ();
+                tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Text.StartsWith(thread.Name));
+                await CheckUntilAsync(() => thread.Page != null, 30000);
+                ShowMainPage();
+                SyncMainCopyButton();
                 check(!worktreeButton.Checked && host.WorktreeName(thread, root, "test") == null, "Worktree starts off: " + worktreeButton.ToolTip);
                 WorktreeClicked();
                 check(thread.Worktree == "on" && worktreeButton.Checked && worktreeButton.ToolTip.Contains("On: new sessions"), "Worktree: on: " + worktreeButton.ToolTip);
@@ -64,7 +64,7 @@ namespace Lorledor.Work
                 // A non-recursive delete throws if anything was written into the folder.
                 Directory.Delete(fresh);
                 await mainPage.TestSend("log what sessions already exist"); //   completion lands as a turn
-                await cfr(() => mainPage.SessionId != null, 180000);
+                await CheckUntilAsync(() => mainPage.SessionId != null, 180000);
                 var sid = mainPage.SessionId;
                 log.AppendLine("++sid " + sid);
                 var info = sid != null ? SessionById(sid) : null;
@@ -74,10 +74,10 @@ namespace Lorledor.Work
                 var cwd = info?.Cwd ?? "";
                 check(File.Exists(Path.Combine(cwd, ".mcp.json")) && !File.Exists(Path.Combine(root, ".mcp.json")), "worktree carries the same .mcp.json (copied at creation)");
                 check(mainPage.AllEntries.Any(e => e.Text.StartsWith("Instruct agent ")), "instruction is one collapsible entry");
-                var node = sid == null ? null : ǁǀǂ(tree.Nodes).FirstOrDefault(n => n.Name == sid);
+                var node = sid == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Name == sid);
                 check(node != null && node.Text.StartsWith("Untitled thread"), "named by the split: " + node?.Text);
-                ʘǂǃ();
-                await cfr(() => worktreesDock.Visibility == Lorledor.UI.StratumDockVisibility.Show && worktreesPanel.States.Count == 2, 15000);
+                ShowWorktreesPanel();
+                await CheckUntilAsync(() => worktreesDock.Visibility == Lorledor.UI.StratumDockVisibility.Show && worktreesPanel.States.Count == 2, 15000);
                 log.AppendLine("++dock " + worktreesPanel.TitleText.Replace('\n', '|') + " rows " + worktreesPanel.ListText.Replace('\n', '|'));
                 check(worktreesDock.Visibility == Lorledor.UI.StratumDockVisibility.Show && worktreesPanel.States.Count == 2 && worktreesPanel.States[0].Tree.Main,
                     "dock shown, main under the product: " + worktreesPanel.ListText.Replace('\n', '|'));
@@ -89,14 +89,14 @@ namespace Lorledor.Work
                 check(wt != null && wt.Tree.StaleLock && worktreesPanel.UnlockEnabled, "crashed agent's hold outranks merge: " + wt?.Tree.LockReason);
                 check(worktreesPanel.ExcludeShown, "stale agent is offered dismissal");
                 worktreesPanel.PressExclude(); // the ribbon's one button: dismiss
-                await cfr(() => !worktreesPanel.ExcludeShown, 10000);
+                await CheckUntilAsync(() => !worktreesPanel.ExcludeShown, 10000);
                 // Dismissing must leave no .claude changes showing in the main repository's
                 // status.
-                check(!worktreesPanel.ExcludeShown && !cfs(root, "status", "--porcelain").Item2.Contains(".claude"), "dismiss held, sandboxed holds");
+                check(!worktreesPanel.ExcludeShown && !SafeGit(root, "status", "--porcelain").Item2.Contains(".claude"), "dismiss held, sandboxed holds");
                 // Committing the pending change leaves the worktree one commit ahead with nothing
                 // changed, which is what enables Merge.
-                cfs(cwd, "add", "-A");
-                cfs(cwd, "commit", "-qm", "next");
+                SafeGit(cwd, "add", "-A");
+                SafeGit(cwd, "commit", "-qm", "next");
                 await worktreesPanel.RefreshAsync();
                 wt = worktreesPanel.States.ElementAtOrDefault(1);
                 check(wt != null && wt.Ahead == 1 && wt.Changed == 0 && worktreesPanel.MergeEnabled && worktreesPanel.MergeCaption == "Merge",
@@ -111,7 +111,7 @@ namespace Lorledor.Work
                 {
                     await mainPage.ShowAsync(SessionById(info.Id) ?? info);
                     await mainPage.TestSend("log again");
-                    await cfr(() => !mainPage.Busy, 180000);
+                    await CheckUntilAsync(() => !mainPage.Busy, 180000);
                     check(Worktrees.List(root).Count == 2, "worktrees after the second turn: " + Worktrees.List(root).Count.ToString());
                 }
                 await worktreesPanel.RefreshAsync();
@@ -122,21 +122,21 @@ namespace Lorledor.Work
                 var (removedOk, removed) = await worktreesPanel.RemoveNowAsync(wt);
                 check(removedOk && !Directory.Exists(cwd) && removed.Contains("deleted"), "dock removed, dir deleted: " + removed);
                 // wt still holds the removed row, so its branch name is still available.
-                check(!cfs(root, "branch").Item2.Contains(wt.Tree.Branch), "branch also deleted");
+                check(!SafeGit(root, "branch").Item2.Contains(wt.Tree.Branch), "branch also deleted");
                 // Made with plain git under the same worktrees folder, not by a session, so it
                 // counts as a review worktree.
                 var wref = Path.Combine(root, ".claude", "worktrees", "e2e-wt"); // a plain worktree alongside (not ours)
-                cfs(root, "worktree", "add", "-q", "-b", "e2e-branch", wref);
+                SafeGit(root, "worktree", "add", "-q", "-b", "e2e-branch", wref);
                 File.WriteAllText(Path.Combine(wref, "n.txt"), "test");
-                cfs(wref, "add", "-A");
-                cfs(wref, "commit", "-qm", "review");
+                SafeGit(wref, "add", "-A");
+                SafeGit(wref, "commit", "-qm", "review");
                 await worktreesPanel.RefreshAsync();
                 var review = worktreesPanel.States.FirstOrDefault(x => x.Tree.Name == "e2e-wt");
                 check(review != null && review.Ahead == 1, "plain worktree appeared");
                 var (reviewOk, reviewRemoved) = await worktreesPanel.RemoveNowAsync(review);
                 // Unlike the session's branch above, a review branch with commits is kept while
                 // its folder is removed.
-                check(reviewOk && !Directory.Exists(wref) && reviewRemoved.Contains("kept") && cfs(root, "branch").Item2.Contains("e2e-branch"),
+                check(reviewOk && !Directory.Exists(wref) && reviewRemoved.Contains("kept") && SafeGit(root, "branch").Item2.Contains("e2e-branch"),
                     "remove on a review worktree with commits: " + reviewRemoved);
                 // The second click turns the setting back off.
                 WorktreeClicked();

@@ -40,10 +40,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Name = "Rise",
             Products = { new WorkProduct { Name = "product.cs", Threads = { thread } } }
         });
-        ʘǃ(null, false);
+        RefreshTree(null, false);
         tree.SelectedNode = Descendants(tree.Nodes).First(node => node.Tag == thread);
         await UntilAsync(() => thread.Page != null, 30000);
-        ǃǀǃ();
+        ShowPlugins();
         await UntilAsync(() => pluginsDock.Visibility == StratumDockVisibility.Visible, 60000);
         Check(pluginsDock.Visibility == StratumDockVisibility.Visible, "rise: plugins panel did not show");
         Check(pluginsPanel.Available.Count > 100, $"rise: catalog lists only {pluginsPanel.Available.Count} plugins");
@@ -64,7 +64,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await UntilAsync(() => pluginsPanel.DetailText.Length > 0 && pluginsPanel.InstallEnabled, 30000);
         Check(pluginsPanel.DetailText.Contains("Distillate") && pluginsPanel.DetailText.Contains("Plugins") && pluginsPanel.InstallEnabled,
             "rise: package detail is missing its distillate or plugin summary or install disabled: " + pluginsPanel.DetailText.Replace('\n', '|'));
-        await cfx(pluginsPanel.InstallNowAsync("console", "engine"));
+        await Guarded(pluginsPanel.InstallNowAsync("console", "engine"));
         var fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         // The title counts assume two plugins were installed before the fixture. The uninstall
         // check expects the count to drop back to 2.
@@ -77,7 +77,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(pluginsPanel.DetailText.Contains("Installed") && pluginsPanel.DetailText.Contains("Scope"),
             $"rise: installed package detail lacks its status or scope:{string.Join("\n", pluginsPanel.DetailText.Split('\n').Take(4))}");
         Check(pluginsPanel.ToggleCaption == "Turn off here", "rise: shipped package did not list always-on");
-        await cfx(pluginsPanel.TurnHereAsync("console", false));
+        await Guarded(pluginsPanel.TurnHereAsync("console", false));
         var control = Path.Combine(folder, ".lorledor", "updates.cs");
         fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         // Turning the plugin off here is expected to write an XXX- mark into the thread folder's
@@ -87,7 +87,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Reselects the package so the toggle caption reflects the new off state.
         pluginsPanel.Select("console");
         Check(pluginsPanel.ToggleCaption == "Turn on here", "rise: off-here install did not list turn-on");
-        await cfx(pluginsPanel.TurnHereAsync("console", true));
+        await Guarded(pluginsPanel.TurnHereAsync("console", true));
         fixture = pluginsPanel.Installed.FirstOrDefault(p => p.Id == "console");
         Check(fixture != null && fixture.Enabled, "rise: always-on install from the always-off state failed");
         // The dockable just painted, so its client matches the export exactly.
@@ -97,7 +97,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             pluginsPanel.DrawToBitmap(capture, new Rectangle(0, 0, pluginsPanel.Width, pluginsPanel.Height));
             capture.Save(Path.Combine(folder, "plugins.png"));
         }
-        await cfx(pluginsPanel.UninstallNowAsync("console", "engine"));
+        await Guarded(pluginsPanel.UninstallNowAsync("console", "engine"));
         Check(pluginsPanel.Installed.All(p => p.Id != "console") && pluginsPanel.TitleText.Contains("2 plugins"),
             "rise: uninstall removed the wrong plugin set: " + pluginsPanel.TitleText.Replace('\n', '|'));
         // Deletion errors are ignored. Cleanup must not fail the test.
@@ -181,7 +181,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 sessionsListed = true;
                 if (changed)
                 {
-                    ʘǃ(null, true);
+                    RefreshTree(null, true);
                     foreach (var page in sessionPages.Values)
                     {
                         var sessionId = page.SessionId;
@@ -211,12 +211,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 var running = sessionPages.Values.Any(p => p.Running);
                 // Skipped while any page is running. Otherwise it runs once per pass when an
                 // unknown alive session exists or something is to be reported.
-                if ((unknownAlive || notify.Count > 0) && !running) await ǀ();
+                if ((unknownAlive || notify.Count > 0) && !running) await RefreshAsync();
                 foreach (var (session, blocked) in notify)
                 {
                     // Each report fails on its own and is recorded, so the remaining reports still
                     // go out.
-                    try { ǃǀʘ(session, blocked); }
+                    try { ReportBackgroundSession(session, blocked); }
                     catch (Exception ex) { LastBackgroundError = ex.ToString(); }
                 }
                 foreach (var info in grown)

@@ -19,7 +19,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		if (target is WorkThread thread)
 		{
-			return ǂǀǀǁ(thread);
+			return ThreadChoice(thread);
 		}
 		return GlobalChoice;
 	}
@@ -72,8 +72,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		showingChoices = true;
 		try
 		{
-			cgr(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
-			cgr(profilePicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
+			ShowChoicesIn(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
+			ShowChoicesIn(profilePicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
 			bool value = ChoiceFor(target).Fast == "on";
 			applyPickButton.Checked = value;
 			var (text, text2) = WhereFrom(target, (Choice c) => c.Fast);
@@ -251,8 +251,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void ShowUsageBars(Usage usage)
 	{
-		double fiveHour = cgs(usage.FiveHour, usage.FiveHourResets).Item1;
-		double sevenDay = cgs(usage.SevenDay, usage.SevenDayResets).Item1;
+		double fiveHour = CurrentShare(usage.FiveHour, usage.FiveHourResets).Item1;
+		double sevenDay = CurrentShare(usage.SevenDay, usage.SevenDayResets).Item1;
 		secondUsage.Value = fiveHour;
 		thirdUsage.Value = sevenDay;
 		// A negative share means no data has arrived yet.
@@ -358,7 +358,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public void AnswerEnded(SessionPage page, string answer, bool stopped)
 	{
-		ǁʘǃ(page, stopped);
+		OpenTurnPages(page, stopped);
 		if (worktreesDock.Visibility == StratumDockVisibility.Visible)
 		{
 			worktreesPanel.RefreshAsync();
@@ -404,8 +404,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 				Text = "Stratum",
 				Icon = base.Icon ?? SystemIcons.Application
 			};
-			trayIcon.BalloonTipClicked += ǂǁǀǂ;
-			trayIcon.Click += ǃǁǀǂ;
+			trayIcon.BalloonTipClicked += TrayBalloonClicked;
+			trayIcon.Click += TrayIconClicked;
 		}
 		// Each note replaces the page and session id that a click on the balloon opens.
 		trayTarget = page;
@@ -417,7 +417,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		SessionPage.Flash(this);
 	}
 
-	private void ǀǃǀǁ()
+	private void OpenNotedPage()
 	{
 		if (WindowState == FormWindowState.Minimized)
 		{
@@ -430,7 +430,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			if (p == mainPage)
 			{
-				ǃǂʘ();
+				ShowMainPage();
 			}
 			else
 			{
@@ -442,8 +442,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			string? text = traySessionId;
 			if (text != null)
 			{
-				ʘǃ(text, false);
-				ǃǂʘ();
+				RefreshTree(text, false);
+				ShowMainPage();
 			}
 		}
 		if (trayIcon != null)
@@ -502,7 +502,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			return t.Folder;
 		}
-		string? cwd = t.Sessions.Where(sessionsByKey.ContainsKey).Select<string, SessionInfo>(ʘǁǀǂ).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
+		string? cwd = t.Sessions.Where(sessionsByKey.ContainsKey).Select<string, SessionInfo>(KnownSession).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
 		if (cwd != null && cwd.Length > 0)
 		{
 			return cwd;
@@ -521,11 +521,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		TreeNode? node;
 		if (target is SessionInfo session)
 		{
-			node = ǁǀǂ(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
+			node = AllNodes(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
 		}
 		else if (target is WorkThread thread)
 		{
-			node = ǁǀǂ(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
+			node = AllNodes(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
 		}
 		else
 		{
@@ -710,7 +710,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		viewButton.Checked = showAll;
 		// Stored as "on", or empty when off.
 		WriteSetting("WorkShowAll", showAll ? "on" : "");
-		ʘǃ(null, false);
+		RefreshTree(null, false);
 	}
 
 	private void LayoutClick(object? sender, EventArgs e)

@@ -198,16 +198,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ShowPreview() => _ = OpenSelectedAsync();
     static void Trace(string key, string value) => WriteSetting(key, value);
     static string NodePath(TreeNode n) => NodeKey(n);
-    static string ǁʘǀǁ(string key) => ReadSetting(key);
-    static void ǂʘǀǁ(string key, string value) => WriteSetting(key, value);
-    void ʘǃǀǁ() => RefreshTree(null, true);
-    void ǃʘǀǁ(string text) => SetStatus(text);
-    void ʘǂǀǁ(string title, string text, SessionPage page, string? sessionId) => Notify(title, text, page, sessionId);
-    bool ǂʘ(SessionInfo s) => Seen.Unread(s);
-    void ǃǂʘ() => ShowMainPage();
-    void ǃǃǃ() => SyncMainCopyButton();
-    static string ǃǁǃ(string key) => CiSafe(key);
-    void ǂǁǃ() => SaveCiWatch();
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
     void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
     void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
@@ -230,7 +220,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
     internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
-    static Choice ChoiceOf(WorkThread thread) => ǂǀǀǁ(thread);
+    static Choice ChoiceOf(WorkThread thread) => ThreadChoice(thread);
     ScheduleForm OpenSchedules(WorkThread thread, string folder) => CreateScheduleForm(thread, folder);
     Task Reload() => RefreshAsync();
     void Reload(string? select, bool persist) => RefreshTree(select, persist);
@@ -249,9 +239,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static void SetSetting(string key, string value) => WriteSetting(key, value);
     BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
     TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
-    Task ǀ() => RefreshAsync();
-    void ǃǀǃ() => ShowPlugins();
-    void ʘǂǃ() => ShowWorktreesPanel();
     void ShowSession(string? sessionId, bool select) => RefreshTree(select ? sessionId : null, false);
     void Select(string sessionId) => RefreshTree(sessionId, false);
     void Sync() => SaveLayout();
@@ -300,7 +287,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
     }
     Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    void addCiEvent(CiWatchEntry e, CiEvent x) => ǀǂǃ(e, x);
     static string Cwd(string path) => Remote.Norm(path);
     void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
     Task SearchWordsAsync() => GrowSessions();
@@ -737,13 +723,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return string.Equals(path, claude.ExePath, StringComparison.OrdinalIgnoreCase);
     }
 
-    void ǂʘʘǁ(string id)
+    void ScheduleChanged(string id)
     {
         ReloadSessions();
         RefreshTree(id, false);
     }
 
-    internal static bool cez(string w)
+    internal static bool IsToggleCommand(string w)
     {
         // The text from index 3 on is matched, ignoring case, against the first item of each toggleIcons
         // entry.

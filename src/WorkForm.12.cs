@@ -72,10 +72,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    private bool ǂǀǀǂ(SessionInfo session) => workIndex.ThreadOf(session.Id) != null;
-    private string ǃǀǀǂ(string id) => sessionsByKey[id].Cwd;
+    private bool HasThread(SessionInfo session) => workIndex.ThreadOf(session.Id) != null;
+    private string CwdOf(string id) => sessionsByKey[id].Cwd;
 
-    private SessionInfo ʘǀǀǂ(SessionInfo session)
+    private SessionInfo NamedIfSet(SessionInfo session)
     {
         // A name replaces the title only when it is non-empty. The with expression returns a copy
         // and leaves session as it was.
@@ -84,21 +84,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             : session;
     }
 
-    private SessionInfo ǀǁǀǂ(string id) => SessionById(id);
+    private SessionInfo KnownSession(string id) => sessionsByKey[id];
 
-    private SessionInfo ʘǁǀǂ(string id) => sessionsByKey[id];
-
-    private static void cfa(bool ok, string what, ref od run)
+    private static void RecordCheck(bool ok, string what, ref od run)
     {
         run.log.AppendLine((ok ? "ok: " : "FAILED: ") + what);
         if (!ok) run.failed++;
     }
 
-private void ǂǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+private void TrayBalloonClicked(object sender, EventArgs e) => OpenNotedPage();
 
-private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
 
-    private void ǁǁǀǂ(object sender, FormClosedEventArgs e)
+    private void ReleaseOnClosed(object sender, FormClosedEventArgs e)
     {
         // The field is cleared after disposal so a repeated call finds null and does nothing.
         releaseOnClose?.Dispose();
@@ -112,8 +110,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     {
         tree.SelectedNode = null;
         await mainPage.ShowAsync(null);
-        ǃǂʘ();
-        // The prompt is focused only after ShowAsync has finished and ǃǂʘ has run.
+        ShowMainPage();
+        // The prompt is focused only after ShowAsync has finished and ShowMainPage has run.
         mainPage.FocusPrompt();
     }
 
@@ -157,13 +155,13 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static Win.ToolStripMenuItem cff(Win.ToolStripItemCollection items, string text)
+    internal static Win.ToolStripMenuItem FindMenuItem(Win.ToolStripItemCollection items, string text)
         => items.OfType<Win.ToolStripMenuItem>().FirstOrDefault(i => i.Text == text);
 
-    internal static Win.ToolStripMenuItem cfg(Win.ToolStripMenuItem m, string text)
-        => m == null ? null : cff(m.DropDownItems, text);
+    internal static Win.ToolStripMenuItem FindSubItem(Win.ToolStripMenuItem m, string text)
+        => m == null ? null : FindMenuItem(m.DropDownItems, text);
 
-    internal static string cfh(string p)
+    internal static string NormOrAsIs(string p)
     {
         // Any exception from Remote.Norm returns the path unchanged.
         try { return Remote.Norm(p); } catch (Exception) { return p; }
@@ -180,7 +178,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static SessionInfo cfj(string cwd, int minutes = 0, string entry = "cli")
+    internal static SessionInfo TestSession(string cwd, int minutes = 0, string entry = "cli")
         => new("s", "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entry);
 
     internal static async System.Threading.Tasks.Task<bool> Bool(System.Func<bool> done, int ms = 30000)
@@ -215,7 +213,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         try { await t; } catch (Exception) { }
     }
 
-    internal static string cfp(string dir, params string[] args)
+    internal static string RunGitTimed(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         foreach (var i in args) start.ArgumentList.Add(i);
@@ -240,7 +238,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<bool> cfr(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> CheckUntilAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         // Unlike its siblings, this loop checks the deadline first and makes one last done() call
@@ -252,7 +250,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
         return done();
     }
-    internal static (int code, string output, string error) cfs(string where, params string[] args)
+    internal static (int code, string output, string error) SafeGit(string where, params string[] args)
         => Worktrees.Git(where, ["-c", "safe.directory=*", "-c", "advice.addIgnoredFile=false", .. args]);
 
     internal static async System.Threading.Tasks.Task<bool> UntilAsync(System.Func<bool> done, int ms = 30000)
@@ -295,10 +293,6 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             if (Environment.TickCount64 > deadline) return false;
             await System.Threading.Tasks.Task.Delay(25);
         }
-    }
-    internal static async System.Threading.Tasks.Task cfx(System.Threading.Tasks.Task t)
-    {
-        try { await t; } catch (Exception) { }
     }
     internal static async System.Threading.Tasks.Task<bool> cfy(System.Func<bool> done, int ms = 30000)
     {
@@ -399,12 +393,12 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static string cgj(object o) => System.Text.Json.JsonSerializer.Serialize(o);
+    internal static string ToJson(object o) => System.Text.Json.JsonSerializer.Serialize(o);
     /// <summary>
     /// Clone gives an element that no longer depends on the parsed document. Text that is not valid
     /// JSON throws.
     /// </summary>
-    internal static JsonElement cgk(string json)
+    internal static JsonElement ParseJson(string json)
     {
         using var doc = JsonDocument.Parse(json);
         return doc.RootElement.Clone();
@@ -471,7 +465,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static void cgr(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
+    internal static void ShowChoicesIn(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
     {
         // own and inherited.label must be non-null because their Length is read. An empty
         // inherited.label gives the plain "Inherit" entry.
@@ -487,7 +481,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     }
 
     // A share whose reset time has already passed counts as a fresh, empty window.
-    internal static (double share, string text) cgs(double share, DateTime resets)
+    internal static (double share, string text) CurrentShare(double share, DateTime resets)
     {
         if (share < 0) return (-1, "");
         // DateTime comparison ignores Kind, so resets is read as local time against DateTime.Now.

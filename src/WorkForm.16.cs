@@ -5,7 +5,7 @@ namespace Lorledor.Work;
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
     // Sends at most five automatic fix prompts per watched entry and day.
-    private async Task ǁǂǃ(CiWatchEntry e, PrState pr, CiEvent ev)
+    private async Task AutoFixAsync(CiWatchEntry e, PrState pr, CiEvent ev)
     {
         // Resets the counter when the stored day isn't today, so the cap counts per local calendar
         // day.
@@ -17,7 +17,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Checked before fetching any log, so an entry over the cap only records a notice.
         if (e.SentToday >= 5)
         {
-            addCiEvent(e, new CiEvent(Module.ʘ(1804), Module.ʘ(74),
+            ReportCiEvent(e, new CiEvent(Module.ʘ(1804), Module.ʘ(74),
                 $"{Module.ʘ(2417)}{5}{Module.ʘ(2418)}{pr.Number}{Module.ʘ(2419)}"));
             return;
         }

@@ -221,7 +221,7 @@ namespace Lorledor.Work
         Timer boardTimer => ciTimer;
         WorkIndex board => workIndex;
         StratumDockPanel badgePanel => ciDock;
-        void Remember(string? select, bool persist) => ʘǃ(select, persist);
+        void Remember(string? select, bool persist) => RefreshTree(select, persist);
         static string ReadData(string name) => ReadSetting(name);
         static void WriteData(string name, string text) => WriteSetting(name, text);
 

@@ -10,7 +10,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         scheduleOn = schedules.Where(s => s.Enabled).Select(s => s.ThreadPath).ToHashSet();
         var runs = new Dictionary<string, ScheduleRun>();
         bool assigned = false;
-        string stored = ǁʘǀǁ("ScheduleNoted");
+        string stored = ReadSetting("ScheduleNoted");
         // A missing or unparsable mark falls back to now. Only an empty mark is saved, so runs
         // that ended before the first call are never announced.
         DateTime noted = DateTime.TryParse(stored, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsed)
@@ -18,7 +18,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             : DateTime.Now;
         if (stored.Length == 0)
         {
-            ǂʘǀǁ("ScheduleNoted", noted.ToString("O"));
+            WriteSetting("ScheduleNoted", noted.ToString("O"));
         }
         (Schedule ScheduleOf, ScheduleRun RunOf)? latest = null;
         foreach (Schedule s in schedules)
@@ -53,24 +53,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Called once after all schedules are read, and only if some session was assigned.
         if (assigned)
         {
-            ʘǃǀǁ();
+            IndexChanged();
         }
         if (latest is { } news)
         {
             // Moving the mark to the announced run's end means each run is announced once; the
             // next call only picks runs that ended later.
-            ǂʘǀǁ("ScheduleNoted", news.RunOf.Ended.ToString("O"));
+            WriteSetting("ScheduleNoted", news.RunOf.Ended.ToString("O"));
             string note = (news.RunOf.Ok ? "" : news.RunOf.Outcome + "  ")
                 + (news.RunOf.Note.Length > 0 ? news.RunOf.Note + "  " : "")
                 + Transcripts.Shorten(news.RunOf.Answer.Replace('\n', ' '), 200);
-            ǃʘǀǁ($"Scheduled Work: {news.ScheduleOf.Name} at {news.RunOf.Started:O}"
+            SetStatus($"Scheduled Work: {news.ScheduleOf.Name} at {news.RunOf.Started:O}"
                 + $" ({(news.RunOf.Ok ? "ok" : news.RunOf.Outcome)})");
             LastScheduleNote = news.ScheduleOf.Name + ":  " + note;
             // The notification is only raised when this window is not the active one, or
             // PretendBehind is set.
             if (NotifyOn && (ActiveForm != this || PretendBehind))
             {
-                ʘǂǀǁ("Scheduled Work: " + news.ScheduleOf.Name + "  " + (news.RunOf.Ok ? "succeeded" : news.RunOf.Outcome),
+                Notify("Scheduled Work: " + news.ScheduleOf.Name + "  " + (news.RunOf.Ok ? "succeeded" : news.RunOf.Outcome),
                     note.Trim().Length > 0 ? note.Trim() : "Completed.", null,
                     news.RunOf.SessionId);
             }
@@ -106,7 +106,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private ScheduleForm CreateScheduleForm(WorkThread a, string b)
     {
-        return new ScheduleForm(a, ScheduledRun.PathOf(workIndex, a), b, ǂʘʘǁ);
+        return new ScheduleForm(a, ScheduledRun.PathOf(workIndex, a), b, ScheduleChanged);
     }
 
     internal static string Marker(ThreadState s) => s switch
@@ -153,7 +153,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         bool anyRunning = false;
         // Cycles 0, 1, 2, matching the three cached frames.
         busyTick = (busyTick + 1) % 3;
-        foreach (TreeNode node in ǁǀǂ(tree.Nodes))
+        foreach (TreeNode node in AllNodes(tree.Nodes))
         {
             if (node.Tag is SessionInfo s && IsRunning(s))
             {
@@ -214,7 +214,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         workIndex.ThreadOf(info.Id)?.State == ThreadState.Finished;
 
     private bool IsUnanswered(SessionInfo info) =>
-        needsInputKeys.Contains(info.Id) || pinnedKeys.Contains("#" + info.Id) || ǂʘ(info);
+        needsInputKeys.Contains(info.Id) || pinnedKeys.Contains("#" + info.Id) || Seen.Unread(info);
 
     private bool IsOrphaned(SessionInfo info)
     {

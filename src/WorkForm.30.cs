@@ -31,13 +31,13 @@ public sealed partial class WorkForm
                     e.Last = state;
                     foreach (var change in changes)
                     {
-                        e.Seen.Add(ǃǁǃ(change.Key));
-                        ǀǂǃ(e, change);
+                        e.Seen.Add(CiSafe(change.Key));
+                        ReportCiEvent(e, change);
                         if (e.AutoFix && change.Kind != "deployments")
-                            await ǁǂǃ(e, state, change);
+                            await AutoFixAsync(e, state, change);
                     }
                     if (changes.Count > 0)
-                        ǂǁǃ();
+                        SaveCiWatch();
                 }
                 if (e.Pending != null)
                     await ǂǂǃ(e);

@@ -213,7 +213,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     // The window's parts under the names this self-test uses for them.
     WorkIndex _index => workIndex;
     StratumDockPanel _ribbon => remoteDock;
-    void loadTree() => ʘǃ(null, false);
+    void loadTree() => RefreshTree(null, false);
     void UpdateUi() => UpdateButtons();
     void UpdateTabs() => FollowPage(ActivePage);
 

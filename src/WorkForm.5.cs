@@ -189,10 +189,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // The same refresh under the names the other files call it by.
     internal void RebuildTree(string? select, bool persist) => RefreshTree(select, persist);
-    private void ʘǃ(string? select, bool persist) => RefreshTree(select, persist);
     private void Refresh(string? select, bool persist) => RefreshTree(select, persist);
     private void Build(string? select = null) => RefreshTree(select, false);
-    private static IEnumerable<TreeNode> ǁǀǂ(TreeNodeCollection nodes) => AllNodes(nodes);
     private static string NodeKey(TreeNode n) => KeyOf(n);
 
     /// <summary>Loads the saved pinned, hidden, greyed and expanded sets the tree is drawn with.</summary>

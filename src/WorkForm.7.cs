@@ -79,7 +79,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
-	void ǀǂǃ(CiWatchEntry e, CiEvent x) {
+	void ReportCiEvent(CiWatchEntry e, CiEvent x) {
 		// The suffix is added only when AutoFix is on and the kind is one of these three.
 		string told = x.Text + (e.AutoFix && (x.Kind == Module.ʘ(704) || x.Kind == Module.ʘ(620) || x.Kind == Module.ʘ(712)) ? Module.ʘ(2192) : Module.ʘ(74));
 		CiTold.Add(told);

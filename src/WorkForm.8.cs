@@ -58,7 +58,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// opens the browser pages the session's last turn produced beside its page — three
     /// at most.
     /// </summary>
-    void ǁʘǃ(SessionPage page, bool first)
+    void OpenTurnPages(SessionPage page, bool first)
     {
         // The artifacts list refreshes only while its panel is on screen.
         if (artifactsDock.Visibility == StratumDockVisibility.Visible)
@@ -185,7 +185,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Reports a background session that finished its turn or waits for an answer: a note
     /// on its parent's pages, the status bar, and a notification while the form is behind.
     /// </summary>
-    void ǃǀʘ(BgSession s, bool waiting)
+    void ReportBackgroundSession(BgSession s, bool waiting)
     {
         // the closing text the final output is read from
         string? fromTranscript = null;
