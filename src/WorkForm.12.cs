@@ -284,72 +284,12 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<bool> cfw(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cfy(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
     internal static async System.Threading.Tasks.Task WithTimeout(System.Threading.Tasks.Task t)
     {
         try { await t; } catch (Exception) { }
     }
-    internal static async System.Threading.Tasks.Task<bool> cga(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgb(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgc(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
     internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage b, string s)
         => await b.RunScriptAsync(s);
-    internal static async System.Threading.Tasks.Task<bool> cge(System.Func<bool> done, int ms = 8000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
     internal static string WorktreeDerivation(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -362,36 +302,6 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
         p.WaitForExit();
         return result.Trim();
     }
-    internal static async System.Threading.Tasks.Task<bool> cgg(System.Func<bool> done, int ms = 120000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgh(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgi(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
 
     internal static string ToJson(object o) => System.Text.Json.JsonSerializer.Serialize(o);
     /// <summary>
@@ -403,66 +313,10 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
         using var doc = JsonDocument.Parse(json);
         return doc.RootElement.Clone();
     }
-    internal static async System.Threading.Tasks.Task<bool> cgl(System.Func<bool> done, int ms = 5000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgm(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    /// <summary>
-    /// This returns the same way on success and on timeout, so callers must test their condition
-    /// again if they need to know which.
-    /// </summary>
-    internal static async System.Threading.Tasks.Task cgn(System.Func<bool> done, int ms = 10000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-
-    internal static async System.Threading.Tasks.Task cgo(System.Func<bool> done, int ms)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
 
     internal static async System.Threading.Tasks.Task PauseAsync(int ms)
     {
         await System.Threading.Tasks.Task.Delay(ms);
-    }
-
-    internal static async System.Threading.Tasks.Task cgq(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
     }
 
     internal static void ShowChoicesIn(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
