@@ -180,17 +180,6 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
 
     internal static SessionInfo TestSession(string cwd, int minutes = 0, string entry = "cli")
         => new("s", "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entry);
-
-    internal static async System.Threading.Tasks.Task<bool> Bool(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(10);
-        }
-    }
     internal static async System.Threading.Tasks.Task Guarded(System.Threading.Tasks.Task t)
     {
         // Every exception from t is swallowed, including cancellation.
@@ -273,20 +262,6 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
             if (Environment.TickCount64 > deadline) return false;
             await System.Threading.Tasks.Task.Delay(25);
         }
-    }
-    internal static async System.Threading.Tasks.Task<bool> until(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task WithTimeout(System.Threading.Tasks.Task t)
-    {
-        try { await t; } catch (Exception) { }
     }
     internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage b, string s)
         => await b.RunScriptAsync(s);

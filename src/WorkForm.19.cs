@@ -27,7 +27,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
       }
       string Row(string role, object content) =>
          JsonSerializer.Serialize(new Dictionary<string, object?> { ["role"] = role, ["content"] = content });
-      await Bool(() => changes.RevertEnabled, 20000);
+      await WaitForAsync(() => changes.RevertEnabled, 20000);
       folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
       var repo = Path.Combine(folder, "repo");
       Directory.CreateDirectory(repo);
@@ -77,12 +77,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          Check(entry != null, "Resources entry");
          tree.SelectedNode = entry;
          var chapters = chat.Chapters;
-         await Bool(() => chapters.Chapters.Count == 12, 15000);
+         await WaitForAsync(() => chapters.Chapters.Count == 12, 15000);
          Check(ChaptersOn && chapters.Visible, "chapters stay open after inner reload");
          Check(chapters.Chapters.Count == 12, "all chapters available from Planning " + chapters.Chapters.Count);
          Check(chapters.Chapters[1].Title == "Do It", $"Doing chapter title was {chapters.Chapters[1].Title}");
          Check(chapters.Chapters[1].Tools == 1 && chapters.Chapters[0].Tools == 0, "per-chapter tool counts");
-         await Bool(() => chapters.CurrentChapter == 11, 3000);
+         await WaitForAsync(() => chapters.CurrentChapter == 11, 3000);
          Check(chapters.CurrentChapter == 11, $"follow re-armed after scrolling, chapter {chapters.CurrentChapter}");
          chapters.ShowChapter(1);
          // Lets pending window messages run before CurrentChapter is read.
@@ -109,11 +109,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          }
          ApplyTheme();
          await changes.RefreshNowAsync();
-         await Bool(() => changes.TitleText.Contains("Revert repository"), 15000);
+         await WaitForAsync(() => changes.TitleText.Contains("Revert repository"), 15000);
          var markup = changes.RowMarkup(changes.RowOf("src/a.txt")) ?? "";
          Check(Regex.IsMatch(markup, "<del>-image 1</del>\\s*\\n\\s*<ins>\\+image 1</ins><br>"), $"revert confirmation must separate delete and insert markup: {markup}");
          changes.SelectRow(changes.RowOf("src/a.txt"));
-         await Bool(() => changes.RevertCaption == "Restore" && changes.RevertEnabled, 15000);
+         await WaitForAsync(() => changes.RevertCaption == "Restore" && changes.RevertEnabled, 15000);
          Check(changes.RevertCaption == "Restore" && changes.RevertEnabled, "selected file revert caption was " + changes.RevertCaption);
          Check(changes.GoEditEnabled, "go to edit is allowed from a file diff");
          changes.GoToEditNow();
@@ -132,16 +132,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          // missing. Only folders made by this run then end up in made and get deleted.
          var before = Directory.Exists(ChangesPanel.RevertFolder) ? Directory.GetDirectories(ChangesPanel.RevertFolder).ToHashSet() : new HashSet<string>();
          await changes.RevertAsync();
-         await Bool(() => changes.RowOf("src/a.txt") < 0 && changes.UndoRevertShown, 15000);
+         await WaitForAsync(() => changes.RowOf("src/a.txt") < 0 && changes.UndoRevertShown, 15000);
          made.AddRange((Directory.Exists(ChangesPanel.RevertFolder) ? Directory.GetDirectories(ChangesPanel.RevertFolder) : []).Where(d => !before.Contains(d)));
          Check(File.ReadAllText(change).Replace("\r\n", "\n") == "first\n", "revert restored all files");
          Check(made.Count == 1 && File.ReadAllText(Path.Combine(made[0], "src/a.txt")) == "second while agent works\n", "before never captured pre-go-to-edit state");
          Check(changes.RowOf("src/a.txt") < 0 && changes.UndoRevertShown && changes.TitleText.Contains("Undo revert"), $"revert review {changes.TitleText.Replace('\n', '|')}");
          await changes.UndoRevertAsync();
-         await Bool(() => changes.RowOf("src/a.txt") >= 0 && !changes.UndoRevertShown, 15000);
+         await WaitForAsync(() => changes.RowOf("src/a.txt") >= 0 && !changes.UndoRevertShown, 15000);
          Check(File.ReadAllText(change) == "second while agent works\n" && changes.RowOf("src/a.txt") >= 0 && !changes.UndoRevertShown, "undo restored selected file");
          changes.SelectRow(changes.RowOf("mine/work/keep.txt"));
-         await Bool(() => changes.RevertEnabled, 15000);
+         await WaitForAsync(() => changes.RevertEnabled, 15000);
          asked = null;
          // Declines the prompt; its text is still recorded for the check below.
          changes.AnswerFor = prompt => {
@@ -149,14 +149,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
             return false;
          };
          await changes.RevertAsync();
-         await Bool(() => changes.UndoRevertShown, 15000);
+         await WaitForAsync(() => changes.UndoRevertShown, 15000);
          // There is no existence check here. If RevertFolder is missing, GetDirectories throws and
          // the exception is rethrown after cleanup.
          made.AddRange(Directory.GetDirectories(ChangesPanel.RevertFolder).Where(d => !before.Contains(d)));
          Check((asked?.Contains("reserved generated") ?? false) && !File.Exists(keep), "reserved warning still listed for cancel");
          Check(!changes.GoEditEnabled || changes.RowOf("mine/work/keep.txt") < 0, "reserved generated files leave session");
          await changes.UndoRevertAsync();
-         await Bool(() => !changes.UndoRevertShown, 15000);
+         await WaitForAsync(() => !changes.UndoRevertShown, 15000);
          Check(File.Exists(keep) && File.ReadAllText(keep) == "work meanwhile\n", "undo restores reserved file");
          changes.AnswerFor = null;
       } catch (Exception ex) { crash = ex; }

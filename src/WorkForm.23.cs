@@ -48,7 +48,7 @@ namespace Lorledor.Work
             state.Check(serversPanel.ApproveEnabled && serversPanel.TitleText.Contains(Module.ʘ(2681)), Module.ʘ(2682) + serversPanel.TitleText.Replace('\n', '|'));
             state.Log.AppendLine(Module.ʘ(2683) + string.Join(Module.ʘ(1787), serversPanel.Servers.Where(c => c.ClaudeAi).Select(c => c.Name + Module.ʘ(117) + c.Status)));
 
-            await WithTimeout(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
+            await Guarded(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
             Connector added = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2363));
             state.Check(added != null && added.Connected && serversPanel.TitleText.Contains(Module.ʘ(2685)), Module.ʘ(2686) + added?.Status + Module.ʘ(1541) + serversPanel.TitleText.Replace('\n', '|'));
             state.Check(added?.ToolPrefix == Module.ʘ(2687), Module.ʘ(2688));
@@ -71,7 +71,7 @@ namespace Lorledor.Work
 
             SetMode(Module.ʘ(793));
             serversPanel.Follow(agentDock);
-            await WithTimeout(serversPanel.RefreshAsync());
+            await Guarded(serversPanel.RefreshAsync());
             state.Check(serversPanel.UsedBy(Module.ʘ(2363)) == 1 && serversPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + serversPanel.UsedBy(Module.ʘ(2363)));
 
             serversPanel.Select(Module.ʘ(2363));
@@ -82,19 +82,19 @@ namespace Lorledor.Work
             await WaitUntil(state.ClaudeAiDetailShown, 15000);
             state.Check(serversPanel.ToggleEnabled && serversPanel.ToggleCaption == Module.ʘ(898), Module.ʘ(2696));
 
-            await WithTimeout(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
+            await Guarded(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
             // The server is looked up again so the check sees the list as it stands after the
             // call.
             claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             state.Check(claudeAi != null && claudeAi.Rejected, Module.ʘ(2697));
             state.Check(File.ReadAllText(path.Combine(state.Folder, Module.ʘ(909))).Contains(Module.ʘ(2362)), Module.ʘ(2698));
 
-            await WithTimeout(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
+            await Guarded(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
             claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             // Switching back on should return the server to Pending, not Connected.
             state.Check(claudeAi != null && claudeAi.Pending, Module.ʘ(2699));
 
-            await WithTimeout(serversPanel.RemoveNowAsync(Module.ʘ(2363), Module.ʘ(932)));
+            await Guarded(serversPanel.RemoveNowAsync(Module.ʘ(2363), Module.ʘ(932)));
             state.Check(serversPanel.Servers.All(c => c.Name != Module.ʘ(2363)) && serversPanel.TitleText.Contains(Module.ʘ(2700)), Module.ʘ(2701));
 
             // Pending paint and layout are flushed so the screenshot shows the final state.

@@ -107,7 +107,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (!ok)
                 failed++;
         }
-        await until(() => WorkIndex.Folders.All(Repo.Valid), 20000);
+        await UntilAsync(() => WorkIndex.Folders.All(Repo.Valid), 20000);
         folder = Path.GetFullPath(folder);
         // The folder is kept as one normalised string without a trailing backslash. The thread,
         // Pretend and both StopServer calls all use that same string.
@@ -124,7 +124,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             // Selecting a product must open the product page, not one of its threads.
             _tree.SelectedNode = AllNodes(_tree.Nodes).First(n => n.Tag is WorkProduct {Name: Concatenator.S2422});
-            await until(() => _tree.SelectedNode.Tag is WorkProduct {Name: Concatenator.S2422}, 30000);
+            await UntilAsync(() => _tree.SelectedNode.Tag is WorkProduct {Name: Concatenator.S2422}, 30000);
             UpdateUi();
             UpdateTabs();
             expect(
@@ -150,7 +150,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(
                 repo != null && Directory.Exists(Path.Combine(repo, Concatenator.S1022)),
                 Concatenator.S3083 + repo);
-            await until(() => _ribbon.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
+            await UntilAsync(() => _ribbon.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
             expect(_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + _home.ServerText.Replace('\n', '|'));
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;
@@ -225,7 +225,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static async Task<string?> latest()
     {
         SessionInfo? newest = null;
-        await until(() => (newest = Transcripts.Scan().Where(s => s.Started > DateTime.Now.AddMinutes(-1)).OrderByDescending(s => s.Started).FirstOrDefault()) != null, 60000);
+        await UntilAsync(() => (newest = Transcripts.Scan().Where(s => s.Started > DateTime.Now.AddMinutes(-1)).OrderByDescending(s => s.Started).FirstOrDefault()) != null, 60000);
         return newest?.Id;
     }
 
