@@ -73,17 +73,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		try
 		{
 			ShowChoicesIn(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
-			ShowChoicesIn(profilePicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
+			ShowChoicesIn(effortPicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
 			bool value = ChoiceFor(target).Fast == "on";
-			applyPickButton.Checked = value;
+			fastButton.Checked = value;
 			var (text, text2) = WhereFrom(target, (Choice c) => c.Fast);
 			// The source level is named only when this target has no value of its own and some
 			// level supplies one.
-			applyPickButton.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
+			fastButton.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
 			bool value2 = ChoiceFor(target).Chrome == "on";
-			resetPickButton.Checked = value2;
+			chromeButton.Checked = value2;
 			var (text3, text4) = WhereFrom(target, (Choice c) => c.Chrome);
-			resetPickButton.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
+			chromeButton.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
 		}
 		finally
 		{
@@ -129,7 +129,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		Choice b = choice with
 		{
 			Model = Choices.ValueOf(ModelList, modelPicker.EditValue as string ?? ""),
-			Effort = Choices.ValueOf(Choices.Efforts, profilePicker.EditValue as string ?? "")
+			Effort = Choices.ValueOf(Choices.Efforts, effortPicker.EditValue as string ?? "")
 		};
 		// Nothing is saved or announced when the editors hold what is already stored.
 		if (b == choice)

@@ -33,7 +33,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region View
 
-    void ResetPickClick(object a, EventArgs b) => ChromeClicked();
+    void ChromeClick(object a, EventArgs b) => ChromeClicked();
 
     #endregion
 
@@ -136,9 +136,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void ModelPicked(object a, EventArgs b) => ChoiceEdited();
 
-    void ProfilePicked(object a, EventArgs b) => ChoiceEdited();
+    void EffortPicked(object a, EventArgs b) => ChoiceEdited();
 
-    void ApplyPickClick(object a, EventArgs b) => FastClicked();
+    void FastClick(object a, EventArgs b) => FastClicked();
 
     void StartSchedule(string kind) => OpenSchedule();
 

@@ -87,7 +87,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     int recentDepth = 4;
     // Set and read by the constructor and the handlers it wires.
     SessionPage activePage;
-    StratumRibbonButton viewButton, altViewButton, openFileButton, closeActiveButton, layoutButton, applyPickButton, resetPickButton;
+    StratumRibbonButton viewButton, altViewButton, openFileButton, closeActiveButton, layoutButton, fastButton, chromeButton;
     bool unreadOnly, groupByThread, altView, iconsMissing;
     Image? rootIcon, folderIcon, sessionIcon, leafIcon;
     string? restoreFolder, restoreSession;
@@ -272,10 +272,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
         // The grey, pin and read buttons act on the tree selection, as the state buttons do.
-        hideToggle.Click += (_, _) => { if (tree.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
+        greyToggle.Click += (_, _) => { if (tree.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
         pinToggle.Click += (_, _) => TogglePinned();
         readToggle.Click += (_, _) => ToggleRead();
-        foreach (var b in new[] { hideToggle, pinToggle, readToggle }) states.Items.Add(b);
+        foreach (var b in new[] { greyToggle, pinToggle, readToggle }) states.Items.Add(b);
 
         StratumRibbonGroup panels = ribbon.AddGroup(Module.Text(1928));
         panels.FoldOrder = 8;
@@ -313,10 +313,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         pickers.FoldOrder = 10;
         modelPicker = pickers.AddEditor(Module.Text(1955), StratumEditorKind.ComboBox, 160, null, ModelPicked);
         modelPicker.PickOnly = true;
-        profilePicker = pickers.AddEditor(Module.Text(1956), StratumEditorKind.ComboBox, 160, null, ProfilePicked);
-        profilePicker.PickOnly = true;
-        applyPickButton = pickers.AddButton(Module.Text(1957), ApplyPickClick, false);
-        resetPickButton = pickers.AddButton(Module.Text(1582), ResetPickClick, false);
+        effortPicker = pickers.AddEditor(Module.Text(1956), StratumEditorKind.ComboBox, 160, null, EffortPicked);
+        effortPicker.PickOnly = true;
+        fastButton = pickers.AddButton(Module.Text(1957), FastClick, false);
+        chromeButton = pickers.AddButton(Module.Text(1582), ChromeClick, false);
         _update = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
 
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };

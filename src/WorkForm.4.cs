@@ -161,11 +161,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void UpdateTreeButtons()
     {
-        if (hideToggle is null) return;
+        if (greyToggle is null) return;
         var keys = SelectedThreadKeys();
         string count = keys.Count > 1 ? $"{Module.ʘ(367)}{keys.Count}{Module.ʘ(317)}" : Module.ʘ(74);
-        hideToggle.Text = (keys.Count > 0 && keys.All(greyedKeys.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
-        hideToggle.Enabled = keys.Count > 0;
+        greyToggle.Text = (keys.Count > 0 && keys.All(greyedKeys.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
+        greyToggle.Enabled = keys.Count > 0;
         pinToggle.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
         pinToggle.Enabled = keys.Count > 0;
         var sessions = tree.SelectedNodes

@@ -68,7 +68,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   StratumRibbonButton? cancelButton;
   StratumUpdateInfo?   cei;
   StratumLicenceDialog? licenceDialog;
-  StratumRibbonEditor? modelPicker, profilePicker;
+  StratumRibbonEditor? modelPicker, effortPicker;
   StratumRibbonButton? buildButton, agentButton;
   bool                skipSnap;
 
@@ -200,8 +200,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   /// <summary>The newest id seen of each model family.</summary>
   readonly Dictionary<string, string> rememberedModels = new();
   bool findOnOpen, fillingTree, refreshingSessions, sessionsListed, pollingCi, ribbonRestored, showingChoices, selectingFromPage, indexUnreadable;
-  /// <summary>The hide, pin and read buttons: their labels follow the tree selection and the tree menu shows them.</summary>
-  readonly StratumRibbonButton hideToggle = new(""), pinToggle = new(""), readToggle = new("");
+  /// <summary>The grey, pin and read buttons: their labels follow the tree selection and the tree menu shows them.</summary>
+  readonly StratumRibbonButton greyToggle = new(""), pinToggle = new(""), readToggle = new("");
   readonly Dictionary<string, string> fromRemote = new();
   readonly HashSet<string> ownedSessions = new(), needsInputKeys = new(), activeFilters = new(), collapsedInSearch = new();
   HashSet<string> openElsewhere = new(), workingIds = new();
