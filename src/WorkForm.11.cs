@@ -12,50 +12,50 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
     #region Puck's commands
 
-    void Stop(object a, EventArgs b) => ActivePage.Stop();
+    void Stop(object sender, EventArgs e) => ActivePage.Stop();
 
-    void ToolPanelClick(object a, EventArgs b) => OpenTerminal(ActivePage, null);
+    void ToolPanelClick(object sender, EventArgs e) => OpenTerminal(ActivePage, null);
 
-    void MorePanelClick(object a, EventArgs b) => OpenSelectedApp(null);
+    void MorePanelClick(object sender, EventArgs e) => OpenSelectedApp(null);
 
 
     #endregion
 
     #region Work menu
 
-    void NewChatClick(object a, EventArgs b) => StartNewSession();
+    void NewChatClick(object sender, EventArgs e) => StartNewSession();
 
 
-    void WorktreeClicked(object a, EventArgs b) => WorktreeClicked();
+    void WorktreeClicked(object sender, EventArgs e) => WorktreeClicked();
 
 
     #endregion
 
     #region View
 
-    void ChromeClick(object a, EventArgs b) => ChromeClicked();
+    void ChromeClick(object sender, EventArgs e) => ChromeClicked();
 
     #endregion
 
     #region Ribbon buttons
 
     // Each does what its button's label and tooltip say, through the Show…/Open… methods beside it.
-    void ResumeClick(object a, EventArgs b) => OpenSelectedSessions();
+    void ResumeClick(object sender, EventArgs e) => OpenSelectedSessions();
 
-    async void ForkClick(object a, EventArgs b) => await AddForkAsync(ActivePage, true);
+    async void ForkClick(object sender, EventArgs e) => await AddForkAsync(ActivePage, true);
 
-    async void SidePanelClick(object a, EventArgs b) => await AddForkAsync(ActivePage, false);
+    async void SidePanelClick(object sender, EventArgs e) => await AddForkAsync(ActivePage, false);
 
-    async void GrowClick(object a, EventArgs b) => await GrowSessions();
+    async void GrowClick(object sender, EventArgs e) => await GrowSessions();
 
     /// <summary>Asks the active session to compact its context, as the CLI's own command does.</summary>
-    async void CompactHostClick(object a, EventArgs b)
+    async void CompactHostClick(object sender, EventArgs e)
     {
         ActivePage.PromptBox.Text = "/compact";
         await ActivePage.SendNowAsync();
     }
 
-    void AutoCompactClick(object a, EventArgs b)
+    void AutoCompactClick(object sender, EventArgs e)
     {
         ApplyAutoCompact(!autoCompactButton.Checked);
         WriteSetting(Store.AutoCompact, autoCompactButton.Checked ? State.Yes : "");
@@ -69,7 +69,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>Restarts the transcript watcher and reads the sessions and the background sessions again.</summary>
-    async void DeskAwakeClick(object a, EventArgs b)
+    async void DeskAwakeClick(object sender, EventArgs e)
     {
         watcher?.Dispose();
         watcher = null;
@@ -78,7 +78,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await RefreshBackgroundAsync();
     }
 
-    void AltViewClick(object a, EventArgs b)
+    void AltViewClick(object sender, EventArgs e)
     {
         altView = !altView;
         altViewButton.Checked = altView;
@@ -86,27 +86,27 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         RefreshTree(null, false);
     }
 
-    void ChapterHeightClick(object a, EventArgs b)
+    void ChapterHeightClick(object sender, EventArgs e)
     {
         if (Ask("Chapters width (120-600):", ChaptersWidth.ToString()) is { } v && int.TryParse(v, out var width))
             ChaptersWidth = width;
     }
 
-    void TabNameClick(object a, EventArgs b)
+    void TabNameClick(object sender, EventArgs e)
     {
         if (ActivePage.SessionId is { } id && SessionById(id) is { } s) RenameSession(s);
     }
 
-    void OpenFileClick(object a, EventArgs b)
+    void OpenFileClick(object sender, EventArgs e)
     {
         using var pick = new OpenFileDialog();
         if (pick.ShowDialog(this) == DialogResult.OK) OpenFile(pick.FileName, 0, ActivePage);
     }
 
-    void CloseActiveClick(object a, EventArgs b) => dock.ActivePanel?.Close();
+    void CloseActiveClick(object sender, EventArgs e) => dock.ActivePanel?.Close();
 
     /// <summary>Closes the session tabs that are neither pinned, running nor the main page.</summary>
-    void CleanUpClick(object a, EventArgs b)
+    void CleanUpClick(object sender, EventArgs e)
     {
         foreach (var (panel, page) in sessionPages.ToList())
             if (page != mainPage && !page.Running && !PinnedInTree(page)) panel.Close();
@@ -116,37 +116,37 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     bool PinnedInTree(SessionPage page) => page.SessionId is { } id && workIndex.ThreadOf(id) is { } t && workIndex.Owner(t) is { } owner
         && IsPinned("thread:" + owner.area.Name + "|" + t.Name);
 
-    void ChangesClick(object a, EventArgs b) => ShowChanges();
+    void ChangesClick(object sender, EventArgs e) => ShowChanges();
 
-    void ConnectorsClick(object a, EventArgs b) => ShowConnectors();
+    void ConnectorsClick(object sender, EventArgs e) => ShowConnectors();
 
-    void PluginsClick(object a, EventArgs b) => ShowPlugins();
+    void PluginsClick(object sender, EventArgs e) => ShowPlugins();
 
-    void BackgroundClick(object a, EventArgs b) => OpenBackground();
+    void BackgroundClick(object sender, EventArgs e) => OpenBackground();
 
-    void RemoteClick(object a, EventArgs b) => OpenRemote();
+    void RemoteClick(object sender, EventArgs e) => OpenRemote();
 
-    void SessionPanelClick(object a, EventArgs b) => dock.ActivePanel = mainPanel;
+    void SessionPanelClick(object sender, EventArgs e) => dock.ActivePanel = mainPanel;
 
-    void ArtifactsClick(object a, EventArgs b) => ShowArtifactsPanel();
+    void ArtifactsClick(object sender, EventArgs e) => ShowArtifactsPanel();
 
-    void WorktreesClick(object a, EventArgs b) => ShowWorktreesPanel();
+    void WorktreesClick(object sender, EventArgs e) => ShowWorktreesPanel();
 
-    void CiClick(object a, EventArgs b) => ShowCiPanel();
+    void CiClick(object sender, EventArgs e) => ShowCiPanel();
 
-    void ModelPicked(object a, EventArgs b) => ChoiceEdited();
+    void ModelPicked(object sender, EventArgs e) => ChoiceEdited();
 
-    void EffortPicked(object a, EventArgs b) => ChoiceEdited();
+    void EffortPicked(object sender, EventArgs e) => ChoiceEdited();
 
-    void FastClick(object a, EventArgs b) => FastClicked();
+    void FastClick(object sender, EventArgs e) => FastClicked();
 
     void StartSchedule(string kind) => OpenSchedule();
 
     /// <summary>The title bar's recap item is the ribbon's Recap toggle: one setting, both checks.</summary>
-    void TitleRecapClick(object a, EventArgs b) => recapButton.PerformClick();
+    void TitleRecapClick(object sender, EventArgs e) => recapButton.PerformClick();
 
     /// <summary>Shows the usage figures as they are now; before any have come (they come to a signed-in account), signs in.</summary>
-    async void UsageTitleClick(object a, EventArgs b)
+    async void UsageTitleClick(object sender, EventArgs e)
     {
         UpdateUsageTitle();
         SetStatus((usageTitleButton.ToolTip ?? "").Replace("\n", "   "));
@@ -171,7 +171,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string LoadSetting(string key) => ReadSetting(key);
     static void SaveSetting(string key, string value) => WriteSetting(key, value);
 
-    async void NewAndGrowClick(object a, EventArgs b)
+    async void NewAndGrowClick(object sender, EventArgs e)
     {
         StartNewSession();
         await GrowSessions();
@@ -299,21 +299,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void SaveThreads() => SaveWorkIndex();
     void Persist() => SaveWorkIndex();
 
-    void WorkFormShown(object a, EventArgs b)
+    void WorkFormShown(object sender, EventArgs e)
     {
         FillRibbonIcons();
         _ = checkUpdates();
     }
 
-    void CiTick(object a, EventArgs b) => PollCi();
+    void CiTick(object sender, EventArgs e) => PollCi();
 
-    async void PollTick(object a, EventArgs b) => await RefreshSessionsAsync();
+    async void PollTick(object sender, EventArgs e) => await RefreshSessionsAsync();
 
-    void RefreshTick(object a, EventArgs b) => LoadSessions();
+    void RefreshTick(object sender, EventArgs e) => LoadSessions();
 
-    void WatchTick(object a, EventArgs b) => AnimateRunning();
+    void WatchTick(object sender, EventArgs e) => AnimateRunning();
 
-    void DebounceTick(object a, EventArgs b)
+    void DebounceTick(object sender, EventArgs e)
     {
         debounceTimer.Stop();
         LoadSessions();
@@ -336,7 +336,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Updates and help
 
-    void MiscClick(object a, EventArgs b)
+    void MiscClick(object sender, EventArgs e)
     {
         // When an update offer is pending, it is shown instead of the about dialog.
         if (cei is { } offer)
@@ -350,7 +350,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         about.ShowDialog(this);
     }
 
-    void DebugClicked(object a, EventArgs b)
+    void DebugClicked(object sender, EventArgs e)
     {
         findOnOpen = groupButton.Checked;
         Ui("Debug", findOnOpen ? "1" : "");
@@ -431,7 +431,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Pages
 
-    void PageTitleChanged(object a, EventArgs b)
+    void PageTitleChanged(object sender, EventArgs e)
     {
         // The display and ribbon are refreshed only when the main page is the active one.
         if (activePage == mainPage)
@@ -441,19 +441,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    void MainTitleChanged(object a, EventArgs b)
+    void MainTitleChanged(object sender, EventArgs e)
     {
         mainPanel.TabText = Module.MainTabPrefix + mainPage.TabTitle;
     }
 
-    void DockClosingPanel(object a, StratumDockPanelCancelEventArgs b)
+    void DockClosingPanel(object sender, StratumDockPanelCancelEventArgs e)
     {
-        if (!sessionPages.TryGetValue(b.Panel, out var page)) return;
+        if (!sessionPages.TryGetValue(e.Panel, out var page)) return;
 
         // The main page can never be closed, so its close is always cancelled.
         if (page == mainPage)
         {
-            b.Cancel = true;
+            e.Cancel = true;
             return;
         }
 
@@ -461,36 +461,36 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // open.
         if (page.Running && StratumMessageBox.Show(this, Module.CloseRunningPrefix + page.TabTitle + Module.CloseRunningSuffix,
                 Module.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
-            b.Cancel = true;
+            e.Cancel = true;
     }
 
-    void DockClosedPanel(object a, StratumDockPanelEventArgs b)
+    void DockClosedPanel(object sender, StratumDockPanelEventArgs e)
     {
         // File, terminal and browser panels each own their content. Each branch removes the entry
         // from its own map, drops the panel from the dock, then disposes the panel before its
         // content.
-        if (filePages.Remove(b.Panel, out var file))
+        if (filePages.Remove(e.Panel, out var file))
         {
-            dock.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             file.Dispose();
             SaveLayout();
             return;
         }
 
-        if (terminalPages.Remove(b.Panel, out var terminal))
+        if (terminalPages.Remove(e.Panel, out var terminal))
         {
-            dock.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             terminal.Dispose();
             SaveLayout();
             return;
         }
 
-        if (browserPages.Remove(b.Panel, out var browser))
+        if (browserPages.Remove(e.Panel, out var browser))
         {
-            dock.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             browser.Dispose();
             SaveLayout();
             return;
@@ -498,20 +498,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // The main page is never torn down here, even though PanelClosing already refuses to close
         // it.
-        if (!sessionPages.Remove(b.Panel, out var session) || session == mainPage) return;
+        if (!sessionPages.Remove(e.Panel, out var session) || session == mainPage) return;
 
         // The draft is kept before Stop, while the page still holds it. The session object is not
         // disposed, only its panel. RunningChanged runs last because the set of running pages has
         // shrunk.
         session.KeepDraft();
         session.Stop();
-        dock.RemovePanel(b.Panel);
-        b.Panel.Dispose();
+        dock.RemovePanel(e.Panel);
+        e.Panel.Dispose();
         SaveLayout();
         RunningChanged();
     }
 
-    void DockActivePanelChanged(object a, StratumDockPanelEventArgs b)
+    void DockActivePanelChanged(object sender, StratumDockPanelEventArgs e)
     {
         if (dock.ActivePanel is { } panel && sessionPages.TryGetValue(panel, out var page))
         {
@@ -533,21 +533,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
     }
 
-    void DockEndDocking(object a, StratumDockingEventArgs b) => SaveLayoutLater();
+    void DockEndDocking(object sender, StratumDockingEventArgs e) => SaveLayoutLater();
 
-    void DockEndSizing(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockEndSizing(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
-    void DockVisibilityChanged(object a, StratumDockVisibilityEventArgs b) => SaveLayoutLater();
+    void DockVisibilityChanged(object sender, StratumDockVisibilityEventArgs e) => SaveLayoutLater();
 
-    void DockActiveChildChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockActiveChildChanged(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
-    void DockTabOrderChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockTabOrderChanged(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
     #endregion
 
     #region Window state
 
-    void WorkFormClosing(object a, FormClosingEventArgs b)
+    void WorkFormClosing(object sender, FormClosingEventArgs e)
     {
         // Every page stores its place and draft before the layout and window state are written.
         foreach (var page in sessionPages.Values)
@@ -564,9 +564,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
 
-    void WorkFormResizeEnd(object a, EventArgs b) => SaveWindowPlace();
+    void WorkFormResizeEnd(object sender, EventArgs e) => SaveWindowPlace();
 
-    void WorkFormLoad(object a, EventArgs b)
+    void WorkFormLoad(object sender, EventArgs e)
     {
         StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
         RestoreSplitter();
@@ -589,17 +589,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         _ = RefreshAccountAsync();
     }
 
-    void RibbonPageChanged(object a, EventArgs b)
+    void RibbonPageChanged(object sender, EventArgs e)
     {
         Ui(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
     }
 
-    void RibbonMinimizedChanged(object a, EventArgs b)
+    void RibbonMinimizedChanged(object sender, EventArgs e)
     {
         Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
-    void SplitMoved(object a, SplitterEventArgs b) => SaveSplitter();
+    void SplitMoved(object sender, SplitterEventArgs e) => SaveSplitter();
 
     Image? NodeImageOf(TreeNode node)
     {
@@ -607,7 +607,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         return BusyFrame(busyTick);
     }
 
-    void WorkFormClosed(object a, FormClosedEventArgs b)
+    void WorkFormClosed(object sender, FormClosedEventArgs e)
     {
         pollTimer.Dispose();
         ciTimer.Dispose();
@@ -622,7 +622,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Session tree
 
-    void FilterTextChanged(object a, EventArgs b)
+    void FilterTextChanged(object sender, EventArgs e)
     {
         Ui(Module.SearchKey, filterBox.Text);
         SyncFilterButtons();
@@ -631,85 +631,85 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SearchWordsAsync();
     }
 
-    void TreeSelectionChanged(object a, EventArgs b) => ShowSelection();
+    void TreeSelectionChanged(object sender, EventArgs e) => ShowSelection();
 
-    void TreeAfterExpand(object a, TreeViewEventArgs b)
+    void TreeAfterExpand(object sender, TreeViewEventArgs e)
     {
         // Expand and collapse are ignored while fillingTree is set.
-        if (fillingTree || b.Node == null) return;
+        if (fillingTree || e.Node == null) return;
 
         // While a search is active, expand and collapse changes go into collapsedInSearch instead of the saved
         // set expandedKeys. expandedKeys is written back only when it actually changed.
         if (filterBox.Text.Trim().Length > 0)
         {
-            collapsedInSearch.Remove(NodeKey(b.Node));
+            collapsedInSearch.Remove(NodeKey(e.Node));
             return;
         }
 
-        if (expandedKeys.Add(NodeKey(b.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Add(NodeKey(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
-    void TreeAfterCollapse(object a, TreeViewEventArgs b)
+    void TreeAfterCollapse(object sender, TreeViewEventArgs e)
     {
-        if (fillingTree || b.Node == null) return;
+        if (fillingTree || e.Node == null) return;
 
         if (filterBox.Text.Trim().Length > 0)
         {
-            collapsedInSearch.Add(NodeKey(b.Node));
+            collapsedInSearch.Add(NodeKey(e.Node));
             return;
         }
 
-        if (expandedKeys.Remove(NodeKey(b.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Remove(NodeKey(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
-    void TreeKeyDown(object a, KeyEventArgs b)
+    void TreeKeyDown(object sender, KeyEventArgs e)
     {
-        if (b.Control && b.KeyCode == Keys.Z)
+        if (e.Control && e.KeyCode == Keys.Z)
         {
             UndoTree();
-            b.Handled = true;
+            e.Handled = true;
         }
     }
 
-    void TreeNodeDoubleClick(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeDoubleClick(object sender, TreeNodeMouseClickEventArgs e)
     {
-        if (b.Button == MouseButtons.Left && b.Node?.Tag is SessionInfo session)
+        if (e.Button == MouseButtons.Left && e.Node?.Tag is SessionInfo session)
             OpenSessions(new[] { session });
     }
 
-    void TreeNodeClick(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeClick(object sender, TreeNodeMouseClickEventArgs e)
     {
-        if (b.Button != MouseButtons.Right) return;
+        if (e.Button != MouseButtons.Right) return;
 
         // A right-click selects the node only if it is not already selected, so an existing
         // multi-selection survives.
-        if (b.Node != null && !tree.IsNodeSelected(b.Node)) tree.SelectedNode = b.Node;
-        TreeMenu(b.Node)?.Show(tree, b.Location);
+        if (e.Node != null && !tree.IsNodeSelected(e.Node)) tree.SelectedNode = e.Node;
+        TreeMenu(e.Node)?.Show(tree, e.Location);
     }
 
-    void TreeMouseUp(object a, MouseEventArgs b)
+    void TreeMouseUp(object sender, MouseEventArgs e)
     {
         // A right-click on empty tree space opens the menu with no node.
-        if (b.Button == MouseButtons.Right && tree.GetNodeAt(b.Location) == null)
-            TreeMenu(null)?.Show(tree, b.Location);
+        if (e.Button == MouseButtons.Right && tree.GetNodeAt(e.Location) == null)
+            TreeMenu(null)?.Show(tree, e.Location);
     }
 
-    void TreeItemDrag(object a, ItemDragEventArgs b)
+    void TreeItemDrag(object sender, ItemDragEventArgs e)
     {
-        if (b.Item is TreeNode node && node.Tag is SessionInfo)
+        if (e.Item is TreeNode node && node.Tag is SessionInfo)
             DoDragDrop(node, DragDropEffects.Move);
     }
 
-    void TreeDragOver(object a, DragEventArgs b)
+    void TreeDragOver(object sender, DragEventArgs e)
     {
-        b.Effect = DropTarget(b).HasValue ? DragDropEffects.Move : DragDropEffects.None;
+        e.Effect = DropTarget(e).HasValue ? DragDropEffects.Move : DragDropEffects.None;
     }
 
-    void TreeDragDrop(object a, DragEventArgs b)
+    void TreeDragDrop(object sender, DragEventArgs e)
     {
         // The drop is applied only when a session node is dropped on a valid target.
-        if (b.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
-            DropTarget(b) is not { } target) return;
+        if (e.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
+            DropTarget(e) is not { } target) return;
 
         workIndex.Assign(session.Id, target.Item1);
         SaveThreads();
