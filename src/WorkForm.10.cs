@@ -583,21 +583,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private static string SettingsPath => Path.Combine(WorkIndex.Folder, "work-settings.json");
 
-	private void AttachPage(SessionPage a, string? b = null)
+	private void AttachPage(SessionPage page, string? sessionId = null)
 	{
-		SessionPage page = a;
-		if (b != null)
+		if (sessionId != null)
 		{
-			string lines = "work.lines." + b;
+			string lines = "work.lines." + sessionId;
 			int value;
-			// Per-session values live under keys ending in b. A missing or unparsable one falls
+			// Per-session values live under keys ending in sessionId. A missing or unparsable one falls
 			// back to the global defaultBoxLines or defaultZoom.
 			page.BoxLines = (int.TryParse(Drafts.Of(lines), out value) ? value : defaultBoxLines);
 			page.BoxLinesChanged += delegate
 			{
 				Drafts.Set(lines, page.BoxLines.ToString());
 			};
-			string key = "work.zoom." + b;
+			string key = "work.zoom." + sessionId;
 			int value2;
 			page.Zoom = (int.TryParse(Drafts.Of(key), out value2) ? value2 : defaultZoom);
 			page.ZoomChanged += delegate

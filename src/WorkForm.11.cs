@@ -360,7 +360,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     string ClaudeExe() { return claude.ExePath ?? ""; }
 
-    void OpenBackground(BgSession a) { OpenBgSession(a); }
+    void OpenBackground(BgSession session) { OpenBgSession(session); }
 
     #endregion
 

@@ -263,8 +263,8 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage b, string s)
-        => await b.RunScriptAsync(s);
+    internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage page, string script)
+        => await page.RunScriptAsync(script);
     internal static string WorktreeDerivation(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };

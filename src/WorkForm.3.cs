@@ -104,9 +104,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         _ = f.ShowDialog(this);
     }
 
-    private ScheduleForm CreateScheduleForm(WorkThread a, string b)
+    private ScheduleForm CreateScheduleForm(WorkThread thread, string folder)
     {
-        return new ScheduleForm(a, ScheduledRun.PathOf(workIndex, a), b, ScheduleChanged);
+        return new ScheduleForm(thread, ScheduledRun.PathOf(workIndex, thread), folder, ScheduleChanged);
     }
 
     internal static string Marker(ThreadState s) => s switch
@@ -175,7 +175,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // One frame of the thinking pips: the three accent dots, the lit one counting up,
     // cached per theme and per frame.
-    private Image BusyFrame(int a)
+    private Image BusyFrame(int tick)
     {
         // A theme accent change rebuilds the frames and disposes the old bitmaps first.
         if (busyFrames is null || busyFramesTint != StratumTheme.Accent)
@@ -206,7 +206,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             }
         }
         // The modulo lets callers pass an ever-growing counter.
-        return busyFrames[a % busyFrames.Length];
+        return busyFrames[tick % busyFrames.Length];
     }
 
     private bool IsDone(SessionInfo info) =>

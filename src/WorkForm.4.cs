@@ -59,17 +59,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Hint($"{keys.Count}{Module.ʘ(117)}{(unpin ? Module.ʘ(2044) : "pinned")}{Module.ʘ(169)}{where}{Module.ʘ(2045)}{(keys.Count == 1 ? Module.ʘ(2047) : Module.ʘ(2046))}{Module.ʘ(2048)}");
     }
 
-    private WorkArea? InnerOf(WorkArea a)
+    private WorkArea? InnerOf(WorkArea area)
     {
-        var area = a;
         // An area already ending in " (Personal)" has no inner area. The suffix is matched
         // case-insensitively.
         return !area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase) ? workIndex.Areas.FirstOrDefault(b => b.Name.Equals(area.Name + " (Personal)", StringComparison.OrdinalIgnoreCase)) : null;
     }
-    private WorkArea? OpposingOf(WorkArea a)
+    private WorkArea? OpposingOf(WorkArea area)
     {
-        if (!a.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase)) return null;
-        var area = a;
+        if (!area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase)) return null;
         // Finds the shared area whose name plus " (Personal)" equals this area's name.
         return workIndex.Areas.FirstOrDefault(b => area.Name.Equals(b.Name + " (Personal)", StringComparison.OrdinalIgnoreCase));
     }

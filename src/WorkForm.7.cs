@@ -108,11 +108,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	}
 
 	/// <summary>the thread a session or thread target belongs to</summary>
-	WorkThread? PanelThread(object? a) => a is SessionInfo i ? workIndex.ThreadOf(i.Id) : a as WorkThread;
+	WorkThread? PanelThread(object? target) => target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 
 	/// <summary>(Main is whether the main copy is used, Branch is the text naming the worktree)</summary>
-	(bool Main, string Branch) WorktreeState(object? a) {
-		var t = a is SessionInfo i ? workIndex.ThreadOf(i.Id) : a as WorkThread;
+	(bool Main, string Branch) WorktreeState(object? target) {
+		var t = target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 		// Only a thread with a non-empty Worktree decides here. Everything else falls back to the
 		// saved layout setting.
 		if (t is { Worktree: { Length: > 0 } w }) return (t.Worktree == Module.ʘ(553), Module.ʘ(2099) + t.Name);

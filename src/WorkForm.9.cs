@@ -520,5 +520,5 @@ public sealed partial class WorkForm : IWorkHost
 
     private static Choice GlobalChoice => new(LoadSetting(Store.Model), LoadSetting(Store.Effort), LoadSetting(Store.Fast), LoadSetting(Store.Chrome));
 
-    private static Choice ThreadChoice(WorkThread? a) => a == null ? Choice.None : new Choice(a.Model, a.Effort, a.Fast, a.Chrome);
+    private static Choice ThreadChoice(WorkThread? thread) => thread == null ? Choice.None : new Choice(thread.Model, thread.Effort, thread.Fast, thread.Chrome);
 }
