@@ -74,16 +74,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			ShowChoicesIn(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
 			ShowChoicesIn(effortPicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
-			bool value = ChoiceFor(target).Fast == "on";
-			fastButton.Checked = value;
-			var (text, text2) = WhereFrom(target, (Choice c) => c.Fast);
+			bool fastOn = ChoiceFor(target).Fast == "on";
+			fastButton.Checked = fastOn;
+			var (fastFrom, fastValue) = WhereFrom(target, (Choice c) => c.Fast);
 			// The source level is named only when this target has no value of its own and some
 			// level supplies one.
-			fastButton.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
-			bool value2 = ChoiceFor(target).Chrome == "on";
-			chromeButton.Checked = value2;
-			var (text3, text4) = WhereFrom(target, (Choice c) => c.Chrome);
-			chromeButton.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
+			fastButton.ToolTip = (fastOn ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && fastValue.Length > 0) ? ", from " + fastFrom : "") + "\r\nClick to turn " + (fastOn ? "off" : "on") + ".";
+			bool chromeOn = ChoiceFor(target).Chrome == "on";
+			chromeButton.Checked = chromeOn;
+			var (chromeFrom, chromeValue) = WhereFrom(target, (Choice c) => c.Chrome);
+			chromeButton.ToolTip = (chromeOn ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && chromeValue.Length > 0) ? ", from " + chromeFrom : "") + "\r\nClick to turn " + (chromeOn ? "off" : "on") + ", for the browser to use you signed in.";
 		}
 		finally
 		{
@@ -126,21 +126,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		object target = ActivePage.Target;
 		Choice choice = OwnChoice(target);
 		// Only model and effort come from the editors. Fast and chrome keep the page's own values.
-		Choice b = choice with
+		Choice edited = choice with
 		{
 			Model = Choices.ValueOf(ModelList, modelPicker.EditValue as string ?? ""),
 			Effort = Choices.ValueOf(Choices.Efforts, effortPicker.EditValue as string ?? "")
 		};
 		// Nothing is saved or announced when the editors hold what is already stored.
-		if (b == choice)
+		if (edited == choice)
 		{
 			return;
 		}
-		SaveChoice(target, b);
-		Choice e = ChoiceFor(target);
-		string text = ((e.Model.Length > 0) ? Choices.LabelOf(ModelList, e.Model) : "Default");
-		string v = ((e.Effort.Length > 0) ? (Choices.LabelOf(Choices.Efforts, e.Effort).ToLowerInvariant() + " effort") : "Default effort");
-		SetStatus(text + " " + v + ", for " + Describe(target) + ".");
+		SaveChoice(target, edited);
+		Choice effective = ChoiceFor(target);
+		string model = ((effective.Model.Length > 0) ? Choices.LabelOf(ModelList, effective.Model) : "Default");
+		string effort = ((effective.Effort.Length > 0) ? (Choices.LabelOf(Choices.Efforts, effective.Effort).ToLowerInvariant() + " effort") : "Default effort");
+		SetStatus(model + " " + effort + ", for " + Describe(target) + ".");
 		// Refreshes after the editor's change event has finished, not inside it.
 		BeginInvoke(new Action(ShowChoices));
 	}
@@ -151,30 +151,30 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		object target = ActivePage.Target;
 		// Toggles against the effective value, not the page's own one, and writes the result at
 		// the page's own level. An inherited "on" thus becomes an own "off".
-		bool flag = ChoiceFor(target).Fast == "on";
+		bool wasOn = ChoiceFor(target).Fast == "on";
 		SaveChoice(target, OwnChoice(target) with
 		{
-			Fast = flag ? "off" : "on"
+			Fast = wasOn ? "off" : "on"
 		});
 		ShowChoices();
-		string v = (flag ? "off" : "on");
-		SetStatus("Fast mode " + v + ", for " + Describe(target) + ".");
+		string now = (wasOn ? "off" : "on");
+		SetStatus("Fast mode " + now + ", for " + Describe(target) + ".");
 	}
 
 	/// <summary>The browser toggled for the shown page's settings.</summary>
 	internal void ChromeClicked()
 	{
 		object target = ActivePage.Target;
-		bool flag = ChoiceFor(target).Chrome == "on";
+		bool wasOn = ChoiceFor(target).Chrome == "on";
 		SaveChoice(target, OwnChoice(target) with
 		{
-			Chrome = flag ? "off" : "on"
+			Chrome = wasOn ? "off" : "on"
 		});
 		ShowChoices();
-		string v = (flag ? "off" : "on");
-		string text2 = "Chrome " + v + ", for " + Describe(target) + ".";
-		string v2 = (flag ? "" : " The next prompt opens it.");
-		SetStatus(text2 + v2);
+		string now = (wasOn ? "off" : "on");
+		string status = "Chrome " + now + ", for " + Describe(target) + ".";
+		string hint = (wasOn ? "" : " The next prompt opens it.");
+		SetStatus(status + hint);
 	}
 
 	WorkIndex IWorkHost.Index => workIndex;
@@ -183,11 +183,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public SessionInfo? SessionById(string id)
 	{
-		if (!sessionsByKey.TryGetValue(id, out var value))
+		if (!sessionsByKey.TryGetValue(id, out var session))
 		{
 			return null;
 		}
-		return value;
+		return session;
 	}
 
 	bool IWorkHost.IsOpenElsewhere(string id)
@@ -265,10 +265,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// A missing or unreadable saved value is ignored and leaves the bars as they are.
 		try
 		{
-			string text = ReadSetting("LastUsage");
-			if (text != null && text.Length > 0)
+			string saved = ReadSetting("LastUsage");
+			if (saved != null && saved.Length > 0)
 			{
-				Usage? usage = JsonSerializer.Deserialize<Usage>(text);
+				Usage? usage = JsonSerializer.Deserialize<Usage>(saved);
 				if (usage != null)
 				{
 					ShowUsageBars(usage);
@@ -439,10 +439,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else
 		{
-			string? text = traySessionId;
-			if (text != null)
+			string? sessionId = traySessionId;
+			if (sessionId != null)
 			{
-				RefreshTree(text, false);
+				RefreshTree(sessionId, false);
 				ShowMainPage();
 			}
 		}
@@ -465,11 +465,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	{
 		// Held only when the setting allows it and some live page is running. The system call is
 		// made only when that changes.
-		bool flag = AwakeOn && sessionPages.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
-		if (flag != AwakeHeld)
+		bool hold = AwakeOn && sessionPages.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
+		if (hold != AwakeHeld)
 		{
-			SetThreadExecutionState(flag ? 2147483649u : 2147483648u);
-			AwakeHeld = flag;
+			SetThreadExecutionState(hold ? esContinuous | esSystemRequired : esContinuous);
+			AwakeHeld = hold;
 		}
 	}
 
@@ -588,17 +588,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		if (sessionId != null)
 		{
 			string lines = "work.lines." + sessionId;
-			int value;
+			int boxLines;
 			// Per-session values live under keys ending in sessionId. A missing or unparsable one falls
 			// back to the global defaultBoxLines or defaultZoom.
-			page.BoxLines = (int.TryParse(Drafts.Of(lines), out value) ? value : defaultBoxLines);
+			page.BoxLines = (int.TryParse(Drafts.Of(lines), out boxLines) ? boxLines : defaultBoxLines);
 			page.BoxLinesChanged += delegate
 			{
 				Drafts.Set(lines, page.BoxLines.ToString());
 			};
 			string key = "work.zoom." + sessionId;
-			int value2;
-			page.Zoom = (int.TryParse(Drafts.Of(key), out value2) ? value2 : defaultZoom);
+			int zoom;
+			page.Zoom = (int.TryParse(Drafts.Of(key), out zoom) ? zoom : defaultZoom);
 			page.ZoomChanged += delegate
 			{
 				Drafts.Set(key, page.Zoom.ToString());
@@ -636,8 +636,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			if (File.Exists(SettingsPath))
 			{
-				Dictionary<string, string>? dictionary = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
-				if (dictionary != null && dictionary.TryGetValue(name, out var value))
+				Dictionary<string, string>? settings = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
+				if (settings != null && settings.TryGetValue(name, out var value))
 				{
 					return value;
 				}
@@ -656,10 +656,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			// Rewrites the whole file on each call. Any failure is swallowed, so the value may not
 			// persist, and an unreadable file is left unchanged.
-			Dictionary<string, string> dictionary = (File.Exists(SettingsPath) ? (JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new Dictionary<string, string>()) : new Dictionary<string, string>());
-			dictionary[name] = value;
+			Dictionary<string, string> settings = (File.Exists(SettingsPath) ? (JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new Dictionary<string, string>()) : new Dictionary<string, string>());
+			settings[name] = value;
 			Directory.CreateDirectory(WorkIndex.Folder);
-			File.WriteAllText(SettingsPath, JsonSerializer.Serialize(dictionary));
+			File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
 		}
 		catch (Exception)
 		{

@@ -615,7 +615,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         watchTimer.Dispose();
         trayIcon?.Dispose();
         // Releases the system keep-awake request if one is still held when the window closes.
-        if (AwakeHeld) SetThreadExecutionState(0x80000000u);
+        if (AwakeHeld) SetThreadExecutionState(esContinuous);
     }
 
     #endregion

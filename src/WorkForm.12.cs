@@ -79,8 +79,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // A name replaces the title only when it is non-empty. The with expression returns a copy
         // and leaves session as it was.
-        return workIndex.Names.TryGetValue(session.Id, out var database) && database.Length > 0
-            ? session with { Title = database }
+        return workIndex.Names.TryGetValue(session.Id, out var name) && name.Length > 0
+            ? session with { Title = name }
             : session;
     }
 

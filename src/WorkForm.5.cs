@@ -37,7 +37,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     // Only six content folders are listed. For example, 9 folders give six lines
                     // plus "… and 3 more".
                     line.Append(folders.Count == 1 ? "\nContent folder:" : $"\nContent folders ({folders.Count}):");
-                    foreach (var (name, n2) in folders.Take(6)) line.Append("\n  ").Append(name).Append(n2 > 1 ? $"  ×{n2}" : "");
+                    foreach (var (name, count) in folders.Take(6)) line.Append("\n  ").Append(name).Append(count > 1 ? $"  ×{count}" : "");
                     if (folders.Count > 6) line.Append($"\n  … and {folders.Count - 6} more");
                 }
                 return line.ToString();
@@ -240,7 +240,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         WorkProduct p => p,
         WorkThread t => workIndex.Owner(t) is var o ? o?.product : null,
-        SessionInfo s when workIndex.ThreadOf(s.Id) is { } t2 => workIndex.Owner(t2) is var o ? o?.product : null,
+        SessionInfo s when workIndex.ThreadOf(s.Id) is { } thread => workIndex.Owner(thread) is var o ? o?.product : null,
         _ => null
     };
     /// <summary>The Area owning the current selection — at any level (session → its
