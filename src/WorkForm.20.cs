@@ -69,12 +69,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (activeFilters.Contains(Strings.Get(2304)))
                 RebuildTree(null, false);
             else
-                sessionTree.Invalidate();
+                tree.Invalidate();
 
             if (workingIds.Count > 0 || sessionPages.Values.Any(p => p.Running))
-                workingTimer.Start();
+                watchTimer.Start();
             else
-                workingTimer.Stop();
+                watchTimer.Stop();
         }
         catch (Exception)
         {

@@ -14,7 +14,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         var prompt = from.PromptBox.Text.Trim();
         if (prompt.Length == 0) { Flash("That session has no prompt to run."); from.FocusPrompt(); return null; }
-        var exe = backgroundTool.ExePath;
+        var exe = claude.ExePath;
         if (exe is null) { Flash("The background helper is missing."); return null; }
         if (!((IWorkHost)this).Licensed("Work runs sessions")) return null;
 
@@ -98,7 +98,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var thread = fork ? from.Target : (from.Target as SessionInfo) is { } info ? workIndex.ThreadOf(info.Id) : from.Target as WorkThread;
 
         var page = new SessionPage(this, createSessionNow: true) { FolderOverride = from.PageFolder };
-        var panel = dockManager.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
+        var panel = dock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
         // The name is "Tab_" plus the first 8 hex digits of a dashless GUID, for example
         // Tab_3f2a9c1b.
         panel.Name = "Tab_" + Guid.NewGuid().ToString("N")[..8];
@@ -110,7 +110,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A floating source tab cannot host a neighbour, so the new tab joins the main panel
         // instead.
         if (current.Key is { } source && source.FloatForm is null) panel.DockTo(source, StratumDockingStyle.Right);
-        else panel.DockAsTab(mainDockPanel);
+        else panel.DockAsTab(mainPanel);
         if (panel.ParentPanel is { } group) group.TabsPosition = StratumDockTabsPosition.Top;
         await page.ShowAsync(thread);
 
@@ -120,7 +120,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         page.ForkNext = fork;
         page.PromptBox.Text = prompt;
         from.PromptBox.Text = "";
-        dockManager.ActivePanel = panel;
+        dock.ActivePanel = panel;
         Sync();
         Flash(fork ? "Forked - the new session carries what is there" : "A new tab that shares what this one knows");
         page.SendNowAsync();
@@ -176,18 +176,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // This waits up to 20 s for the tree to fill, since the selection below looks up the new
         // thread's node there.
-        await WaitUntilAsync(() => projectTree.Nodes.Count > 0, 20000);
+        await WaitUntilAsync(() => tree.Nodes.Count > 0, 20000);
 
         Directory.CreateDirectory(folder);
         var thread = new WorkThread { Name = "Self test", Folder = folder, Model = "sonnet", Effort = "low" };
         workIndex.Areas.Add(new WorkArea { Name = "Self test", Products = { new WorkProduct { Name = "Checks", Threads = { thread } } } });
         ShowSession(null, false);
         // First throws if the node for the new thread is not in the tree.
-        projectTree.SelectedNode = WorkForm.AllThreadNodes(projectTree.Nodes).First(n => n.Tag == thread);
+        tree.SelectedNode = WorkForm.AllThreadNodes(tree.Nodes).First(n => n.Tag == thread);
         // The default mode is set so a file write would raise a permission prompt unless test
         // permissions are answered automatically.
         permissionMode = "default";
-        var page = currentPage;
+        var page = activePage;
         var permitShown = false;
         // The send is deliberately not awaited yet, so the loop below can watch for and deny
         // permission prompts while it runs.
@@ -214,9 +214,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // memory.
         Check(id is not null && WorkIndex.Load().Names.GetValueOrDefault(id) == title, "...and it is saved, not only held while this page is open");
         Check(id is not null && SessionById(id)?.Title == title
-                && (WorkForm.AllThreadNodes(projectTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text.Contains(title) ?? false),
+                && (WorkForm.AllThreadNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text.Contains(title) ?? false),
             "The project list shows it under a thread too, not only the tab: "
-                + (id is not null ? WorkForm.AllThreadNodes(projectTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text : ""));
+                + (id is not null ? WorkForm.AllThreadNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text : ""));
         Check(page.TabTitle.Contains(title), "The page took that name as its title: " + page.TabTitle);
         // This is the number of failed checks; 0 means all passed.
         return failed;

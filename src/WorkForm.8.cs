@@ -140,7 +140,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 // Sessions started here, running in the background or started by a schedule are
                 // never adopted.
-                if (ownedSessions.Contains(s.Id) || bgLive.ContainsKey(s.Id) || scheduleBySession.ContainsKey(s.Id)
+                if (ownedSessions.Contains(s.Id) || backgroundById.ContainsKey(s.Id) || scheduleRuns.ContainsKey(s.Id)
                     || !Remote.MadeBy(srv, s)) continue;
                 // If two servers claim one session, the later server in the list wins.
                 fromRemote[s.Id] = srv.Folder;
@@ -177,7 +177,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             StateStore.SaveText(State.BackgroundShown, State.Yes);
         }
         dock.ActivePanel = backgroundDock;
-        background.Show(runningBg);
+        background.Show(backgroundSessions);
         RefreshBackgroundAsync();
     }
 
@@ -191,7 +191,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         string? fromTranscript = null;
         // Only finished turns read the transcript, from its last 40 entries. A read failure falls
         // back to "signalled completion".
-        if (!waiting && sessionsById.TryGetValue(s.SessionId, out var live))
+        if (!waiting && sessionsByKey.TryGetValue(s.SessionId, out var live))
             try { fromTranscript = Transcripts.ReadConversation(live.Path, 40).LastOrDefault(t => t.Who == Transcripts.Assistant)?.Text; }
             catch { }
 
@@ -215,7 +215,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     BgSession? IWorkHost.BackgroundOf(string sessionId)
     {
         // An entry with an empty Id counts as no background session.
-        if (!bgLive.TryGetValue(sessionId, out var s) || s.Id.Length <= 0) return null;
+        if (!backgroundById.TryGetValue(sessionId, out var s) || s.Id.Length <= 0) return null;
         return s;
     }
 
@@ -301,7 +301,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Docks beside the active docked page of any kind, else in the editor panel.
         var host = target != null && (pages.ContainsKey(target) || filePages.ContainsKey(target)
             || terminalPages.ContainsKey(target) || browserPages.ContainsKey(target)) && target.FloatForm == null
-            ? target : editorPanel;
+            ? target : mainPanel;
         panel.DockAsTab(host);
         var tabs = panel.ParentPanel;
         if (tabs != null) tabs.TabsPosition = StratumDockTabsPosition.Top;
@@ -368,7 +368,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Unlike OpenBrowser, only session and file pages host a new editor tab.
         var host = active is not null && (pages.ContainsKey(active) || filePages.ContainsKey(active))
             && active.FloatForm == null
-            ? active : editorPanel;
+            ? active : mainPanel;
         panel.DockAsTab(host);
         var tabs = panel.ParentPanel;
         if (tabs != null) tabs.TabsPosition = StratumDockTabsPosition.Top;

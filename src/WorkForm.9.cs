@@ -25,7 +25,7 @@ public sealed partial class WorkForm : IWorkHost
         folder = Path.GetFullPath(folder);
 
         // A folder that already has a terminal gets that one brought to the front, not a second one beside it.
-        var running = terminals.FirstOrDefault(kv => string.Equals(kv.Value.Folder, folder, StringComparison.OrdinalIgnoreCase));
+        var running = terminalPages.FirstOrDefault(kv => string.Equals(kv.Value.Folder, folder, StringComparison.OrdinalIgnoreCase));
         if (running.Value is { } open)
         {
             if (from != null)
@@ -34,31 +34,31 @@ public sealed partial class WorkForm : IWorkHost
                 open.From = from;
             }
 
-            terminalDock.ActivePanel = running.Key;
+            dock.ActivePanel = running.Key;
             open.FocusInput();
             return open;
         }
 
         var terminal = new TerminalPage(this, folder, TermHistory) { From = from };
-        var panel = terminalDock.AddPanel(StratumDockingStyle.Fill, terminal, terminal.TabTitle);
+        var panel = dock.AddPanel(StratumDockingStyle.Fill, terminal, terminal.TabTitle);
         panel.Name = "terminal:" + folder;
         panel.Hint = "Terminal - " + folder;
-        terminals[panel] = terminal;
+        terminalPages[panel] = terminal;
 
         // A command that ran goes in the history, for the next terminal and the next run to recall.
         terminal.CommandDone += (_, _) => SaveSetting(Store.TerminalHistory, string.Join("\n", TermHistory));
 
         // Docks beside the active session, file or terminal tab when one is docked; otherwise in the editor region.
-        var dockTarget = terminalDock.ActivePanel is { } active && (sessionPages.ContainsKey(active) || filePanels.ContainsKey(active) || terminals.ContainsKey(active)) && active.FloatForm == null
+        var dockTarget = dock.ActivePanel is { } active && (sessionPages.ContainsKey(active) || filePages.ContainsKey(active) || terminalPages.ContainsKey(active)) && active.FloatForm == null
             ? active
-            : editors;
+            : mainPanel;
         panel.DockAsTab(dockTarget);
         if (panel.ParentPanel is { } paneTabs)
         {
             paneTabs.TabsPosition = StratumDockTabsPosition.Bottom;
         }
 
-        terminalDock.ActivePanel = panel;
+        dock.ActivePanel = panel;
         terminal.FocusInput();
         PersistLayout();
         return terminal;
@@ -80,13 +80,13 @@ public sealed partial class WorkForm : IWorkHost
     }
 
     /// <summary>The terminals that are open, whether or not they are shown.</summary>
-    internal IReadOnlyCollection<TerminalPage> TerminalPages => terminals.Values;
+    internal IReadOnlyCollection<TerminalPage> TerminalPages => terminalPages.Values;
 
     /// <summary>
     /// The files that are open, as a `path|top line` PER LINE, so a restarted window gets the same files back at the
     /// same place.
     /// </summary>
-    private string OpenFilePaths() => string.Join("\n", filePanels.Values.Select(f => f.FullPath + "|" + f.View.TopLine));
+    private string OpenFilePaths() => string.Join("\n", filePages.Values.Select(f => f.FullPath + "|" + f.View.TopLine));
 
     private void RestoreFiles()
     {
@@ -108,14 +108,14 @@ public sealed partial class WorkForm : IWorkHost
     }
 
     /// <summary>The file showing in the active pane, or null if there isn't one.</summary>
-    private FilePage? ActiveFile => terminalDock.ActivePanel is { } panel && filePanels.TryGetValue(panel, out var file) ? file : null;
+    private FilePage? ActiveFile => dock.ActivePanel is { } panel && filePages.TryGetValue(panel, out var file) ? file : null;
 
     /// <summary>The files that are open.</summary>
-    internal IReadOnlyCollection<FilePage> FilePages => filePanels.Values;
+    internal IReadOnlyCollection<FilePage> FilePages => filePages.Values;
 
     private void ShowEditors()
     {
-        terminalDock.ActivePanel = editors;
+        dock.ActivePanel = mainPanel;
     }
 
     /// <summary>The sessions selected in the chats tree.</summary>
@@ -129,7 +129,7 @@ public sealed partial class WorkForm : IWorkHost
 
         var keys = chats.SelectedNodes.Select(NodeKey).ToList();
         // The button reads "Unhide" only when every selected node is hidden.
-        var allHidden = keys.Count > 0 && keys.All(hiddenSessions.Contains);
+        var allHidden = keys.Count > 0 && keys.All(hiddenKeys.Contains);
         hideButton.Text = (allHidden ? "Unhide" : "Hide") + (keys.Count <= 1 ? string.Empty : $" ({keys.Count})");
         hideButton.Enabled = keys.Count > 0;
         RefreshChatCommands();
@@ -191,7 +191,7 @@ public sealed partial class WorkForm : IWorkHost
             }
 
             var page = new SessionPage(this, true);
-            var panel = terminalDock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
+            var panel = dock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
             panel.Name = "session:" + info.Id;
             sessionPages[panel] = page;
             TrackSession(page, info.Id);
@@ -207,7 +207,7 @@ public sealed partial class WorkForm : IWorkHost
                 }
 
                 PersistLayout();
-                if (currentSession == page)
+                if (activePage == page)
                 {
                     ShowSessionInfo(page);
                     RefreshRibbon();
@@ -216,9 +216,9 @@ public sealed partial class WorkForm : IWorkHost
 
             // Unlike terminals, a session docks beside the active tab only when that tab is a
             // session.
-            var dockTarget = terminalDock.ActivePanel is { } active && sessionPages.ContainsKey(active) && active.FloatForm == null
+            var dockTarget = dock.ActivePanel is { } active && sessionPages.ContainsKey(active) && active.FloatForm == null
                 ? active
-                : editors;
+                : mainPanel;
             panel.DockAsTab(dockTarget);
             if (panel.ParentPanel is { } paneTabs)
             {
@@ -234,14 +234,14 @@ public sealed partial class WorkForm : IWorkHost
 
         if (last != null)
         {
-            terminalDock.ActivePanel = last;
+            dock.ActivePanel = last;
         }
 
         // The home page is reset when the session it holds now has a tab of its own, unless it is
         // running.
-        if (homePage.SessionId is { } homeId && FindSessionPage(homeId) != null && !homePage.Running)
+        if (mainPage.SessionId is { } homeId && FindSessionPage(homeId) != null && !mainPage.Running)
         {
-            homePage.ShowAsync(null);
+            mainPage.ShowAsync(null);
         }
 
         if (Seen.MarkRead(selected))
@@ -269,13 +269,13 @@ public sealed partial class WorkForm : IWorkHost
         // A pinned page without a session id yet is not saved, nor the saved list before it is reopened.
         if (pinnedIds == null) SaveSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
         SaveSetting(Store.OpenFiles, OpenFilePaths());
-        SaveSetting(Store.TerminalFolders, string.Join("\n", terminals.Values.Select(t => t.Folder)));
+        SaveSetting(Store.TerminalFolders, string.Join("\n", terminalPages.Values.Select(t => t.Folder)));
         SaveSetting(Store.PanelState, SavedPanelState());
         // If serialising the layout fails, the stored layout is left as it was. The settings above
         // are already written.
         try
         {
-            SaveSetting(Store.Layout, terminalDock.SaveLayoutToString());
+            SaveSetting(Store.Layout, dock.SaveLayoutToString());
         }
         catch (Exception)
         {
@@ -291,15 +291,15 @@ public sealed partial class WorkForm : IWorkHost
             SaveChatsWidth();
         }
 
-        chatSplit.Panel1Collapsed = !show;
+        split.Panel1Collapsed = !show;
         if (show && splitReady)
         {
             RestoreChatsWidth();
         }
 
-        if (chatsButton != null)
+        if (layoutButton != null)
         {
-            chatsButton.Checked = show;
+            layoutButton.Checked = show;
         }
 
         // An empty value means the chats are shown.
@@ -313,18 +313,18 @@ public sealed partial class WorkForm : IWorkHost
         ActivePage.FocusPrompt();
     }
 
-    internal bool ChatsShown => !chatSplit.Panel1Collapsed;
+    internal bool ChatsShown => !split.Panel1Collapsed;
 
     private void SaveChatsWidth()
     {
-        if (!splitReady || chatSplit.Panel1Collapsed)
+        if (!splitReady || split.Panel1Collapsed)
         {
             return;
         }
 
         // The width is stored in 96-dpi logical units. For example, 630 px at 144 dpi is stored as
         // 420.
-        SaveSetting(Store.ChatsWidth, ((int)Math.Round(chatSplit.SplitterDistance * 96d / DeviceDpi)).ToString(CultureInfo.InvariantCulture));
+        SaveSetting(Store.ChatsWidth, ((int)Math.Round(split.SplitterDistance * 96d / DeviceDpi)).ToString(CultureInfo.InvariantCulture));
     }
 
     private void RestoreChatsWidth()
@@ -334,8 +334,8 @@ public sealed partial class WorkForm : IWorkHost
         // The widest setting is kept at 150 logical units or more, so the bounds passed to
         // Math.Clamp never cross. At 96 dpi in a 1000 px split, the width is held between 150 and
         // 700.
-        var widest = Math.Max(LogicalToDeviceUnits(150), chatSplit.Width - LogicalToDeviceUnits(300));
-        chatSplit.SplitterDistance = Math.Clamp(distance, LogicalToDeviceUnits(150), widest);
+        var widest = Math.Max(LogicalToDeviceUnits(150), split.Width - LogicalToDeviceUnits(300));
+        split.SplitterDistance = Math.Clamp(distance, LogicalToDeviceUnits(150), widest);
     }
 
     private void SaveWindowPlace()
@@ -367,7 +367,7 @@ public sealed partial class WorkForm : IWorkHost
             explorerShown = LoadSetting(Store.ExplorerShown) == "1";
             try
             {
-                if (!terminalDock.RestoreLayoutFromString(layout))
+                if (!dock.RestoreLayoutFromString(layout))
                 {
                     Tell("The saved layout could not be restored.");
                 }
@@ -450,7 +450,7 @@ public sealed partial class WorkForm : IWorkHost
         }
     }
 
-    private StratumDockPanel FindFilePanel(FilePage page) => filePanels.First(kv => kv.Value == page).Key;
+    private StratumDockPanel FindFilePanel(FilePage page) => filePages.First(kv => kv.Value == page).Key;
 
     bool IWorkHost.Licensed(string what)
     {

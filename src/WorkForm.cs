@@ -104,22 +104,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
   // The same fields under the names the other partial files use for them.
   WorkIndex workIndex => index ??= LoadIndex();
-  StratumDockManager terminalDock => dock;
-  SplitContainer chatSplit => split;
-  Dictionary<StratumDockPanel, TerminalPage> terminals => terminalPages;
-  Dictionary<StratumDockPanel, FilePage> filePanels => filePages;
-  StratumDockPanel editors => mainPanel;
-  SessionPage homePage => mainPage;
-  SessionPage currentSession => activePage;
   StratumTree chats => tree;
   ClaudeRunner cli => claude;
-  HashSet<string> hiddenSessions => hiddenKeys;
   Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
-  Dictionary<string, SessionInfo> sessionsById => sessionsByKey;
-  Dictionary<string, BgSession> bgLive => backgroundById;
-  List<BgSession> runningBg => backgroundSessions;
-  Dictionary<string, ScheduleRun> scheduleBySession => scheduleRuns;
-  StratumDockPanel editorPanel => mainPanel;
   RemotePanel remote => remotePanel;
   BackgroundPanel background => backgroundPanel;
   ArtifactsPanel artifacts => artifactsPanel;
@@ -128,9 +115,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   Dictionary<StratumDockPanel, SessionPage> _pages => sessionPages;
   bool _searching => filterBox.Text.Trim().Length > 0;
   ref StratumUpdateInfo? _found => ref cei;
-  StratumTree sessionTree => tree;
   ClaudeRunner agent => claude;
-  Timer workingTimer => watchTimer;
   // The window's parts under the names the self-tests use for them.
   ChangesPanel repositoryPage => changesPanel;
   ChangesPanel changes => changesPanel;
@@ -142,7 +127,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   BackgroundPanel sessionsView => backgroundPanel;
   StratumTree threadTree => tree;
   StratumTree workTree => tree;
-  StratumTree projectTree => tree;
   StratumTree planTree => tree;
   StratumTree _tree => tree;
   SessionPage agentPane => mainPage;
@@ -161,10 +145,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   WordIndex scanner => titleIndex;
   bool findOpen => filterBox.Text.Trim().Length > 0;
   Dictionary<string, CiWatchEntry> ciWatch => ciWatches;
-  ClaudeRunner backgroundTool => claude;
-  StratumDockManager dockManager => dock;
-  StratumDockPanel mainDockPanel => mainPanel;
-  SessionPage currentPage => activePage;
   BackgroundPanel sessionList => backgroundPanel;
   StratumTree _threadTree => tree;
   StratumTree leftTree => tree;
@@ -196,7 +176,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     gitPanel = new("Git", DockSide.Left), agentsPanel = new("Agents", DockSide.Left), outputPanel = new("Output", DockSide.Bottom),
     problemsPanel = new("Problems", DockSide.Bottom), previewPanel = new("Preview", DockSide.Right), notesPanel = new("Notes", DockSide.Right);
   StratumRibbonButton? openButton, hideButton;
-  StratumRibbonButton? chatsButton => layoutButton;
   /// <summary>The newest id seen of each model family.</summary>
   readonly Dictionary<string, string> rememberedModels = new();
   bool findOnOpen, fillingTree, refreshingSessions, sessionsListed, pollingCi, ribbonRestored, showingChoices, selectingFromPage, indexUnreadable;
