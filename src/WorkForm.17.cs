@@ -21,8 +21,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // The probe waits until the workspace, tree, search box and prompt attach button are ready
         // before touching any UI.
-        await WaitForAsync(() => (workIndex != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
-            && promptPane.AttachEnabled, 20000);
+        await WaitForAsync(() => (workIndex != null) && tree.IsHandleCreated && prmFind.IsHandleCreated
+            && mainPage.AttachEnabled, 20000);
         // The folder path is made absolute and any trailing backslash is removed before it is
         // stored on the thread.
         folder = Path.GetFullPath(folder).TrimEnd('\\');
@@ -51,18 +51,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             scenario = "intro-1";
             // First throws if no tree node carries the probe thread, so the thread must already be
             // in the refreshed tree.
-            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
                 thread.Name));
-            await WaitForAsync(() => promptPane.Visible && threadTree.Nodes[0].TreeView != null
-                && !string.IsNullOrEmpty(promptPane.HeaderText), 30000);
-            promptPane.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
+            await WaitForAsync(() => mainPage.Visible && tree.Nodes[0].TreeView != null
+                && !string.IsNullOrEmpty(mainPage.HeaderText), 30000);
+            mainPage.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
                 + "about a polite squirrel demanding service at a coffee shop. "
                 + "Do not modify any files.";
-            var firstTask = StartBackgroundAsync(promptPane);
+            var firstTask = StartBackgroundAsync(mainPage);
             await Guarded(firstTask);
             var first = firstTask.Result;
             if (first != null) { probes.Add(first); }
-            Check(first != null && first.SessionId?.Length > 0 && promptPane.PromptBox.Text.Length == 0,
+            Check(first != null && first.SessionId?.Length > 0 && mainPage.PromptBox.Text.Length == 0,
                 $"send-to-background ran (Id={first?.Id} state={first?.StateText}");
             // The remaining checks all depend on this session, so the probe gives up here with the
             // failures counted so far.
@@ -85,15 +85,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(NodeHas(node, "Idle") && !node.Text.Contains(".new"),
                 $"the saved chat record is the session file ({node?.Text}");
             ReplayBackgroundLog(FindSession(sid));
-            await WaitForAsync(() => promptPane.SessionId == sid && TerminalText().Contains("Background id"), 20000);
-            Check(promptPane.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
+            await WaitForAsync(() => mainPage.SessionId == sid && TerminalText().Contains("Background id"), 20000);
+            Check(mainPage.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
             chatPane.Select(first.Id);
             await Guarded(chatPane.PressLogs());
             Check(chatPane.DetailText.Contains("Encounter") && chatPane.DetailText.Contains("Background id")
                 && !chatPane.DetailText.Contains("Raw JSON session record"),
                 "the chat pane selects a view and shows the session reply once loaded: "
                 + Transcripts.Shorten(chatPane.DetailText.Replace('\n', '|'), 160));
-            await Guarded(promptPane.TestSend("(probe log)"));
+            await Guarded(mainPage.TestSend("(probe log)"));
             Check(TerminalText().Contains("(probe log)"), "the log probe was submitted");
             // Split yields one more piece than there are markers, so a length above 2 means the
             // marker appears at least twice: "a X b X c" gives 3 pieces.
@@ -119,11 +119,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             node = FindSessionNode(sid);
             Check(NodeHas(node, "Stopped"), "thread list shows a stopped session: " + node?.Text);
             scenario = "intro-2";
-            promptPane.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
+            mainPage.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
             // The second session starts only after the first is no longer alive, or after the
             // 30-second wait.
             await WaitForAsync(() => FindSession(sid) is not { Alive: true }, 30000);
-            var askingTask = StartBackgroundAsync(promptPane);
+            var askingTask = StartBackgroundAsync(mainPage);
             await Guarded(askingTask);
             var asking = askingTask.Result;
             if (asking != null)

@@ -27,7 +27,7 @@ namespace Lorledor.Work
                 else { failed += 1; log.AppendLine(Module.Ț(7, 2363) + message); }
             }
             // Nodes can only be selected once the tree's handle exists.
-            await WaitUntilAsync(() => ((TreeView)threadTree).IsHandleCreated, 20000);
+            await WaitUntilAsync(() => ((TreeView)tree).IsHandleCreated, 20000);
             // Trimmed and made absolute so the plain session's folder can be compared to it later,
             // ignoring case.
             folder = Path.GetFullPath(folder).TrimEnd('\\');
@@ -44,13 +44,13 @@ namespace Lorledor.Work
             try
             {
             dataHome = Module.ʘ(796);
-            var treeView = (TreeView)threadTree;
+            var treeView = (TreeView)tree;
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)prompt.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => ((Control)mainPage.PromptBox).Enabled, 30000);
 
             // Launched session in the thread's worktree.
-            ((Control)prompt.PromptBox).Text = Module.ʘ(2464);
-            var start = StartBackgroundAsync(prompt);
+            ((Control)mainPage.PromptBox).Text = Module.ʘ(2464);
+            var start = StartBackgroundAsync(mainPage);
             await SettleAsync(start);
             // Read straight after the start, before later steps change the status label.
             var promptText = statusLabel.Text;
@@ -89,11 +89,11 @@ namespace Lorledor.Work
             // second session starts in the folder itself.
             thread.Worktree = Module.ʘ(313);
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)prompt.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => ((Control)mainPage.PromptBox).Enabled, 30000);
 
             // Plain second session, started in the folder itself.
-            ((Control)prompt.PromptBox).Text = Module.ʘ(2479);
-            var startPlain = StartBackgroundAsync(prompt);
+            ((Control)mainPage.PromptBox).Text = Module.ʘ(2479);
+            var startPlain = StartBackgroundAsync(mainPage);
             await SettleAsync(startPlain);
             var plain = startPlain.Result;
             if (plain != null) { sessions.Add(plain); log.AppendLine(Module.ʘ(2425) + plain.SessionId); }

@@ -96,12 +96,12 @@ namespace Lorledor.Work
             try
             {
                 selectedPage = "home";
-                leftTree.SelectedNode = AllNodes(leftTree.Nodes).First(n => n.Tag is WorkThread wt && Remote.Norm(wt.Folder) == folder);
+                tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread wt && Remote.Norm(wt.Folder) == folder);
                 await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 30000);
                 SeedClosedCi();
-                await sessionView.TestSend("go");
-                await Wait(() => sessionView.SessionId != null && sessionView.Busy == false, 180000);
-                string session = sessionView.SessionId;
+                await mainPage.TestSend("go");
+                await Wait(() => mainPage.SessionId != null && mainPage.Busy == false, 180000);
+                string session = mainPage.SessionId;
                 log.AppendLine("  session, " + session);
                 ok(session != null, "the session baton never came back");
                 RefreshServer();
@@ -130,7 +130,7 @@ namespace Lorledor.Work
                 await PollCiAsync();
                 ok(CiTold.Count == told + 1 && CiTold[^1].Contains("now passing"),
                     "the now green CI was never announced, " + CiTold.LastOrDefault());
-                ok(sessionView.AllEntries.Any(x => x.Text.Contains("stuck on this one")),
+                ok(mainPage.AllEntries.Any(x => x.Text.Contains("stuck on this one")),
                     "the review comment from a person was not found");
                 ok(dashboard.ListText.StartsWith("Repair ready, tests failing"),
                     "the badge did not show the repair ready and the cause - " + dashboard.ListText.Replace('\n', '|'));
@@ -164,15 +164,15 @@ namespace Lorledor.Work
                 ok(dashboard.ListText.StartsWith("Sent"), "dashboard did not say the repair went out");
                 // Text already in the prompt box must hold the next comment back rather than
                 // overwrite it.
-                sessionView.PromptBox.Text = "here is my own words";
+                mainPage.PromptBox.Text = "here is my own words";
                 threads.Add(new PrThread("pat-sample", "Did you see my note above?", 0, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r11"));
                 await PollCiAsync();
                 CiWatchEntry near = ciWatches[Remote.Norm(folder)];
                 ok(sent.Count == 3 && near.Pending != null && dashboard.TitleText.Contains("Waiting for human"),
                     "the badge did not mark the comment as one the session was asked for, " + dashboard.TitleText.Replace('\n', '|'));
-                ok(sessionView.PromptBox.Text == "here is my own words", "the text already in the prompt box was disturbed");
+                ok(mainPage.PromptBox.Text == "here is my own words", "the text already in the prompt box was disturbed");
                 // Clearing the box releases the held comment on the next poll.
-                sessionView.PromptBox.Text = "";
+                mainPage.PromptBox.Text = "";
                 await PollCiAsync();
                 ok(sent.Count == 4 && sent[^1].Contains("Did you see my note above?") && near.Pending == null,
                     "the held comment was not told once, the way the blocked session asked");

@@ -36,7 +36,7 @@ namespace Lorledor.Work
             workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
             // The tree is rebuilt first because First throws if no node matches the new thread.
             RebuildTree(null, false);
-            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(state.IsTestThreadNode);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(state.IsTestThreadNode);
             await WaitUntil(state.ThreadLoaded, 30000);
 
             OpenProjectServers();
@@ -54,23 +54,23 @@ namespace Lorledor.Work
             state.Check(added?.ToolPrefix == Module.ʘ(2687), Module.ʘ(2688));
 
             SetMode(Module.ʘ(787));
-            agentDock.PromptBox.Text = Module.ʘ(2689);
+            mainPage.PromptBox.Text = Module.ʘ(2689);
             // This call is not awaited, so the send stays in flight while the permission prompt is
             // answered; progress is polled instead.
-            agentDock.SendNowAsync();
+            mainPage.SendNowAsync();
             await WaitUntil(state.PermitOrAnswer, 120000);
             // This is captured before pressing Allow, because the check below requires that the
             // prompt appeared.
-            bool permitShown = agentDock.PermitShowing;
+            bool permitShown = mainPage.PermitShowing;
             if (permitShown)
-                agentDock.PressAllowOnce();
+                mainPage.PressAllowOnce();
             await WaitUntil(state.AnswerReceived, 120000);
             // The fallback keeps Contains from seeing null when no assistant entry exists.
-            string answer = agentDock.Conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Assistant)?.Text ?? Module.ʘ(74);
+            string answer = mainPage.Conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Assistant)?.Text ?? Module.ʘ(74);
             state.Check(permitShown && answer.Contains(Module.ʘ(2690)), Module.ʘ(2691) + answer);
 
             SetMode(Module.ʘ(793));
-            serversPanel.Follow(agentDock);
+            serversPanel.Follow(mainPage);
             await Guarded(serversPanel.RefreshAsync());
             state.Check(serversPanel.UsedBy(Module.ʘ(2363)) == 1 && serversPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + serversPanel.UsedBy(Module.ʘ(2363)));
 
@@ -115,8 +115,8 @@ namespace Lorledor.Work
                 && parsed[1].Target == Module.ʘ(2706)
                 && parsed[1].Status == Module.ʘ(2707), Module.ʘ(2708));
 
-            state.Log.AppendLine(Module.ʘ(2425) + agentDock.SessionId);
-            agentDock.PromptBox.Text = Module.ʘ(74);
+            state.Log.AppendLine(Module.ʘ(2425) + mainPage.SessionId);
+            mainPage.PromptBox.Text = Module.ʘ(74);
             return state.Failed;
         }
 
@@ -140,11 +140,11 @@ namespace Lorledor.Work
 
             internal bool Ready() => Form.Visible;
             internal bool IsTestThreadNode(TreeNode node) => node.Tag == Thread;
-            internal bool ThreadLoaded() => Form.agentDock.Target == Thread;
+            internal bool ThreadLoaded() => Form.mainPage.Target == Thread;
             internal bool ServersListed() => !Form.serversPanel.Busy && Form.serversPanel.Servers.Count > 0;
-            internal bool PermitOrAnswer() => Form.agentDock.PermitShowing || AnswerReceived();
-            internal bool AnswerReceived() => !Form.agentDock.Running
-                && Form.agentDock.Conversation.Entries.Any(e => e.Kind == StratumConversationKind.Assistant);
+            internal bool PermitOrAnswer() => Form.mainPage.PermitShowing || AnswerReceived();
+            internal bool AnswerReceived() => !Form.mainPage.Running
+                && Form.mainPage.Conversation.Entries.Any(e => e.Kind == StratumConversationKind.Assistant);
 
             /// <summary>Selecting a server shows its name, target and status at once; the rest
             /// (its use in this conversation) comes once the CLI has answered.</summary>

@@ -42,7 +42,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         workIndex.Areas.Add(new WorkArea { Name = "vega", Products = { new WorkProduct { Name = "main", Threads = { thread, thread2 } } } });
         BuildString(null, false);
         // Windows paths compare case-insensitively. First throws if the tree has no matching node.
-        threadTree.SelectedNode = Nodes(threadTree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.Equals(repo, StringComparison.OrdinalIgnoreCase));
+        tree.SelectedNode = Nodes(tree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.Equals(repo, StringComparison.OrdinalIgnoreCase));
         await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
         SyncRepository();
         await repositoryPage.RefreshNowAsync();
@@ -92,7 +92,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A new branch is required because git refuses to check out main in a second worktree
         // while the first one has it.
         Run(repo, "worktree", "add", "-q", "-b", "written-while-viewing", wt);
-        threadTree.SelectedNode = Nodes(threadTree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.EndsWith("linked", StringComparison.OrdinalIgnoreCase));
+        tree.SelectedNode = Nodes(tree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.EndsWith("linked", StringComparison.OrdinalIgnoreCase));
         await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
         SyncRepository(showLocal);
 
@@ -113,7 +113,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             WorkThread thread3 = new() { Name = "Lorledor Forms", Folder = here };
             workIndex.Areas[^1].Products[0].Threads.Add(thread3);
             BuildString(null, false);
-            threadTree.SelectedNode = Nodes(threadTree.Nodes).First(n => ReferenceEquals(n.Tag, thread3));
+            tree.SelectedNode = Nodes(tree.Nodes).First(n => ReferenceEquals(n.Tag, thread3));
             await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
             await repositoryPage.RefreshNowAsync();
             // Logged only, not asserted, because the result depends on whatever repository hosts

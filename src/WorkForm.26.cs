@@ -31,7 +31,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
               && Ribbon.TitleBarItems.All(i => i is StratumRibbonButton && i.Image != null),
             Module.ʘ(2843) + string.Join(Module.ʘ(233), titles));
         Check(!Ribbon.Pages.SelectMany(p => p.Groups).Any(g => g.Text == Module.ʘ(1960)), Module.ʘ(2844));
-        Check(_chatPanel.SendButton.ImageName == Module.ʘ(1479) && StratumImages.Exists(Module.ʘ(1479)), Module.ʘ(2845));
+        Check(mainPage.SendButton.ImageName == Module.ʘ(1479) && StratumImages.Exists(Module.ʘ(1479)), Module.ʘ(2845));
         Check(Icon != null && StratumForm.DefaultIcon != null && Icon.Handle == StratumForm.DefaultIcon.Handle, Module.ʘ(2846));
         // The hide and restore checks below start from a shown chat panel.
         if (!ChatsShown) ShowChats(true);
@@ -96,7 +96,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 {
                     DrawToBitmap(zoomed, new Rectangle(0, 0, zoomed.Width, zoomed.Height));
                     zoomed.Save(Path.Combine(folder, Module.ʘ(2856) + tag + Module.ʘ(974)));
-                    var send = _chatPanel.SendButton;
+                    var send = mainPage.SendButton;
                     using (var btn = new Bitmap(Math.Max(1, send.Width), Math.Max(1, send.Height)))
                     {
                         send.DrawToBitmap(btn, new Rectangle(0, 0, btn.Width, btn.Height));

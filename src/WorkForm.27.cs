@@ -57,7 +57,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             KeyValuePair<StratumDockPanel, BrowserPage> shown = default;
             BrowserPage? copy = null;
             permissionMode = Module.ʘ(790);
-            planTree.SelectedNode = AllNodes(planTree.Nodes).First(n => n.Tag == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag == thread);
             await WaitUntil(() => sessionPage.Visible, 30000);
             ShowWorkPage();
             // The first prompt must add exactly one browser page. The second prompt edits the same
@@ -168,7 +168,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
             // Selecting a child of the thread starts a fresh session. The wait for a null id makes
             // sure the old one has been let go before sending.
-            planTree.SelectedNode = AllNodes(planTree.Nodes).First(n => n.Parent != null && n.Parent.Tag == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Parent != null && n.Parent.Tag == thread);
             await WaitUntil(() => sessionPage.SessionId == null, 30000);
             await sessionPage.TestSend(Module.ʘ(2935));
             await WaitUntil(() => sessionPage.SessionId != null && sessionPage.SessionId != sid, 180000);

@@ -38,17 +38,17 @@ namespace Lorledor.Work
             });
             CurrentThreads = null;
             RefreshTree(null, false);
-            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            tree.SelectedNode = Descendants(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
             permissionMode = Sym.Text(787);
             // Keeps hold of the page that opened for the thread, so later steps use it even after
             // the tree selection changes.
             WorkPage page = activePage;
             await System.Threading.Tasks.Task.Delay(2000);
-            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            tree.SelectedNode = Descendants(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
             if (page.Target != thread) await page.ShowAsync(thread);
             bool ready = await RunOnUiAsync(() => page.IsRendered()
-                && workTree.SelectedNode != null
-                && ((IWorkTreeNode)workTree.SelectedNode.Tag!).Thread == thread, 10000);
+                && tree.SelectedNode != null
+                && ((IWorkTreeNode)tree.SelectedNode.Tag!).Thread == thread, 10000);
             if (!ready)
             {
                 Check(false, Sym.Text(2942) + page.TabTitle);

@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         });
         RebuildTree(null, false);
         // The selected node is what OpenSelectedApp(null) opens.
-        workTree.SelectedNode = AllNodes(workTree.Nodes).First(nd => ReferenceEquals(nd.Tag, thread));
+        tree.SelectedNode = AllNodes(tree.Nodes).First(nd => ReferenceEquals(nd.Tag, thread));
 
         // Each wait has a time limit, and the check after it tests the condition again, so a
         // timeout shows up as FAIL.
@@ -73,7 +73,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         OpenSelectedApp(null);
         var web = browsers.Values.FirstOrDefault();
-        Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, agentPane),
+        Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, mainPage),
             "the selected node's web app opens in the agent pane");
         // Every later step needs this browser, so nothing more can run without it.
         if (web is null) { autoLaunch = savedAutoLaunch; statusLabel.Text = savedStatus; return failed; }
@@ -111,15 +111,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(web.WidthCaption == "full" && web.FrameSide == 0, "two more presses bring the page back to full width");
 
         // Clear the box so the Contains checks see only text this test adds.
-        agentPane.PromptBox.Text = "";
+        mainPage.PromptBox.Text = "";
         var pictured = await web.PictureToPromptAsync();
-        await WaitUntilAsync(() => agentPane.PictureCount > 0, 3000);
-        Check(pictured && agentPane.PictureCount == 1 &&
-              agentPane.PromptBox.Text.Contains($"screenshot of http://localhost:{47123}/"),
-            "the screenshot is attached and named in the prompt — " + agentPane.PromptBox.Text);
+        await WaitUntilAsync(() => mainPage.PictureCount > 0, 3000);
+        Check(pictured && mainPage.PictureCount == 1 &&
+              mainPage.PromptBox.Text.Contains($"screenshot of http://localhost:{47123}/"),
+            "the screenshot is attached and named in the prompt — " + mainPage.PromptBox.Text);
 
         web.ErrorsToPrompt();
-        Check(agentPane.PromptBox.Text.Contains("console errors") && agentPane.PromptBox.Text.Contains("badge.test"),
+        Check(mainPage.PromptBox.Text.Contains("console errors") && mainPage.PromptBox.Text.Contains("badge.test"),
             "the errors are IN the box as text, under a line the message stays above");
 
         using (var ms = new MemoryStream())
@@ -152,7 +152,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         Check(browsers.Count == 0 & refused, "closing the web app stopped its console server");
 
-        var filePage = OpenBrowser(agentPane, null, "Default.htm", null);
+        var filePage = OpenBrowser(mainPage, null, "Default.htm", null);
         var fileLoaded = false;
         filePage.Loaded += (_, _) => fileLoaded = true;
         await WaitUntilAsync(() => fileLoaded, 15000);
@@ -184,7 +184,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(BrowserPage.SiteRoot(pagePath) == siteRoot, "a page under a site resolves to the site's root — " + BrowserPage.SiteRoot(pagePath));
         Check(BrowserPage.SiteRoot(Path.Combine(folder, "Default.htm")) == null, "a loose page file has no site root");
 
-        var served = OpenPageFile(pagePath, agentPane, false);
+        var served = OpenPageFile(pagePath, mainPage, false);
         var servedLoaded = false;
         served.Loaded += (_, _) => servedLoaded = true;
         await WaitUntilAsync(() => servedLoaded, 15000);
@@ -199,7 +199,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(firstAnswerOk, "the served page ran the site's script — " + again);
         // A reused browser keeps the page's file URI, and reopening returns the same instance
         // without adding a browser.
-        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, agentPane, false), served) && browsers.Count == 1,
+        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, mainPage, false), served) && browsers.Count == 1,
             "opening the same page file again reuses its browser");
 
         servedLoaded = false;
@@ -211,7 +211,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         HostFormOf(served).Close();
         await WaitUntilAsync(() => served.IsDisposed, 3000);
 
-        agentPane.PromptBox.Text = "";
+        mainPage.PromptBox.Text = "";
         autoLaunch = savedAutoLaunch;
         statusLabel.Text = savedStatus;
         return failed;

@@ -123,8 +123,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         try
         {
             // Selecting a product must open the product page, not one of its threads.
-            _tree.SelectedNode = AllNodes(_tree.Nodes).First(n => n.Tag is WorkProduct {Name: Concatenator.S2422});
-            await UntilAsync(() => _tree.SelectedNode.Tag is WorkProduct {Name: Concatenator.S2422}, 30000);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkProduct {Name: Concatenator.S2422});
+            await UntilAsync(() => tree.SelectedNode.Tag is WorkProduct {Name: Concatenator.S2422}, 30000);
             UpdateUi();
             UpdateTabs();
             expect(
@@ -167,7 +167,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             else
                 log.AppendLine(Concatenator.S3091 + made);
             expect(made != null && thread.Sessions.Contains(made) && Drafts.Of(Concatenator.S2016 + made) == Concatenator.S553, Concatenator.S3092);
-            var node = made == null ? null : AllNodes(_tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
+            var node = made == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
             expect(node != null && node.Text.StartsWith(Concatenator.S2017), Concatenator.S3093 + node?.Text);
             _home.Refresh2();
             expect(_home.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + _home.ServerText.Replace('\n', '|'));

@@ -33,7 +33,7 @@ namespace Lorledor.Work
             var thread = new WorkThread { Name = Module.ʘ(3193), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
             workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3193), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
             RefreshTree(null, false);
-            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => n.Tag == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag == thread);
             await PollAsync(() => mainPage.Folder == folder, 15000);
 
             mainPage.PromptBox.Text = Module.ʘ(3194);
@@ -67,8 +67,8 @@ namespace Lorledor.Work
             await PollAsync(() => Transcript().Contains(Module.ʘ(3203)), 5000);
             Check(Transcript().Contains(Module.ʘ(3203)) && Transcript().Contains(Module.ʘ(2412), StringComparison.OrdinalIgnoreCase), Module.ʘ(3204) + Transcript().Replace('\n', ' '));
 
-            await PollAsync(() => AllNodes(threadTree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == side.SessionId), 10000);
-            TreeNode sideNode = AllNodes(threadTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == side.SessionId);
+            await PollAsync(() => AllNodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == side.SessionId), 10000);
+            TreeNode sideNode = AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == side.SessionId);
             SessionInfo parentInfo = sideNode?.Parent?.Tag as SessionInfo;
             Check(parentInfo != null && parentInfo.Id == parent && sideNode.Text.StartsWith(Module.ʘ(3205)), Module.ʘ(3206) + sideNode?.Text);
 
@@ -134,13 +134,13 @@ namespace Lorledor.Work
             await WaitUntilAsync(() => IsHandleCreated, 20000);
 
             await ReloadSessionsAsync();
-            threadTree.ExpandAll();
-            TreeNode node = AllNodes(threadTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == session);
+            tree.ExpandAll();
+            TreeNode node = AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == session);
             if (node == null) return 1;
 
-            threadTree.SelectedNode = node;
+            tree.SelectedNode = node;
             await WaitUntilAsync(() => mainPage.SessionId == session, 20000);
-            threadTree.TopNode = threadTree.Nodes[0];
+            tree.TopNode = tree.Nodes[0];
             OpenBackgroundDrawer();
             await WaitUntilAsync(() => sessionList.RowCount > 0, 20000);
             sessionList.SelectRow(0);

@@ -119,7 +119,7 @@ public sealed partial class WorkForm : IWorkHost
     }
 
     /// <summary>The sessions selected in the chats tree.</summary>
-    private List<SessionInfo> SelectedSessions() => chats.SelectedNodes.Select(n => n.Tag).OfType<SessionInfo>().ToList();
+    private List<SessionInfo> SelectedSessions() => tree.SelectedNodes.Select(n => n.Tag).OfType<SessionInfo>().ToList();
 
     private void UpdateSelectionButtons()
     {
@@ -127,7 +127,7 @@ public sealed partial class WorkForm : IWorkHost
         openButton.Text = count <= 1 ? "Open" : $"Open ({count})";
         openButton.Enabled = count > 0;
 
-        var keys = chats.SelectedNodes.Select(NodeKey).ToList();
+        var keys = tree.SelectedNodes.Select(NodeKey).ToList();
         // The button reads "Unhide" only when every selected node is hidden.
         var allHidden = keys.Count > 0 && keys.All(hiddenKeys.Contains);
         hideButton.Text = (allHidden ? "Unhide" : "Hide") + (keys.Count <= 1 ? string.Empty : $" ({keys.Count})");
@@ -306,7 +306,7 @@ public sealed partial class WorkForm : IWorkHost
         SaveSetting(Store.ChatsHidden, show ? string.Empty : "1");
         if (show)
         {
-            chats.Focus();
+            tree.Focus();
             return;
         }
 

@@ -59,9 +59,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		RefreshTree(null, false);
 		// First throws if RefreshTree produced no node for this folder, so the thread must already
 		// be in the workspace.
-		_threadTree.SelectedNode = Enumerable.First(AllNodes(_threadTree.Nodes), (TreeNode node) => node.Tag is WorkThread workThread && object.Equals(workThread.Folder, folder));
+		tree.SelectedNode = Enumerable.First(AllNodes(tree.Nodes), (TreeNode node) => node.Tag is WorkThread workThread && object.Equals(workThread.Folder, folder));
 		await WaitUntilAsync(() => ActiveFolder?.Thread == thread, 5000);
-		StratumConversation conversation = _chatPanel.Conversation;
+		StratumConversation conversation = mainPage.Conversation;
 		conversation.SetEntries(new StratumConversationEntry[1]
 		{
 			new StratumConversationEntry(StratumConversationKind.System, Module.ʘ(2733))
@@ -122,9 +122,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(317));
 			Check(file.View.TopLine == topBefore && file.View.MarkedLine == 10, defaultInterpolatedStringHandler3.ToStringAndClear());
 			file.View.SelectLines(3, 5);
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			file.PressMention();
-			Check(_chatPanel.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + _chatPanel.PromptBox.Text);
+			Check(mainPage.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + mainPage.PromptBox.Text);
 			SaveSession();
 			Check(ReadSetting(Module.ʘ(2237)).StartsWith(path + Module.ʘ(116)), Module.ʘ(2758) + ReadSetting(Module.ʘ(2237)));
 			FindFilePanel(file).Close();
@@ -134,7 +134,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			SaveSession();
 			Check(_filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
 		}
-		TerminalPage term = OpenTerminal(_chatPanel);
+		TerminalPage term = OpenTerminal(mainPage);
 		Check(term != null && _terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
 		if (term != null)
 		{
@@ -170,10 +170,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			// set by the earlier commands.
 			bool ran = await RunInTerminalAsync(term, Module.ʘ(2778), 30000);
 			Check(ran && term.LastOutput.Trim() == Module.ʘ(2779) && term.Cwd.EndsWith(Module.ʘ(2767), StringComparison.OrdinalIgnoreCase), Module.ʘ(2780) + term.LastOutput.Trim() + Module.ʘ(2769) + term.Cwd);
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			term.TestToPrompt();
-			Check(_chatPanel.PromptBox.Text.Contains(Module.ʘ(2781)) && _chatPanel.PromptBox.Text.Contains(Module.ʘ(2782)), Module.ʘ(2783) + _chatPanel.PromptBox.Text.Replace(Module.ʘ(64), Module.ʘ(397)).Replace(Module.ʘ(65), Module.ʘ(397)));
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			Check(mainPage.PromptBox.Text.Contains(Module.ʘ(2781)) && mainPage.PromptBox.Text.Contains(Module.ʘ(2782)), Module.ʘ(2783) + mainPage.PromptBox.Text.Replace(Module.ʘ(64), Module.ʘ(397)).Replace(Module.ʘ(65), Module.ʘ(397)));
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			// History is checked both in memory and in the persisted setting.
 			Check(TermHistory.Contains(Module.ʘ(2778)) && ReadSetting(Module.ʘ(2233)).Contains(Module.ʘ(2772)), Module.ʘ(2784));
 			await Task.Delay(200);

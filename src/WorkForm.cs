@@ -104,7 +104,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
   // The same fields under the names the other partial files use for them.
   WorkIndex workIndex => index ??= LoadIndex();
-  StratumTree chats => tree;
   ClaudeRunner cli => claude;
   Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
   RemotePanel remote => remotePanel;
@@ -125,15 +124,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   RemotePanel _home => remotePanel;
   BackgroundPanel chatPane => backgroundPanel;
   BackgroundPanel sessionsView => backgroundPanel;
-  StratumTree threadTree => tree;
-  StratumTree workTree => tree;
-  StratumTree planTree => tree;
-  StratumTree _tree => tree;
-  SessionPage agentPane => mainPage;
-  SessionPage _chatPanel => mainPage;
-  SessionPage promptPane => mainPage;
-  SessionPage sessionView => mainPage;
-  SessionPage agentDock => mainPage;
   Dictionary<StratumDockPanel, BrowserPage> browsers => browserPages;
   Dictionary<StratumDockPanel, FilePage> _filePages => filePages;
   Dictionary<StratumDockPanel, TerminalPage> _terminalPages => terminalPages;
@@ -146,9 +136,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   bool findOpen => filterBox.Text.Trim().Length > 0;
   Dictionary<string, CiWatchEntry> ciWatch => ciWatches;
   BackgroundPanel sessionList => backgroundPanel;
-  StratumTree _threadTree => tree;
-  StratumTree leftTree => tree;
-  StratumTree areaTree => tree;
   StratumStatusPanel _statusLabel => statusText;
   StratumDockManager _dockHost => dock;
   StratumDockPanel _chatDock => mainPanel;
@@ -159,7 +146,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   SplitContainer _mainSplit => split;
   Control _editorHost => dockHost;
   StratumRibbonButton _chatsButton => layoutButton;
-  SessionPage prompt => mainPage;
   // Fields only those files use.
   int findTick;
   HashSet<string> _archived = new();
