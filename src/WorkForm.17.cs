@@ -70,8 +70,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             var sid = first.SessionId;
             log.AppendLine("Session " + sid);
             Check(thread.Sessions.Contains(sid), "session is owned by the thread list");
-            Check(chatDock.Visibility == StratumDockVisibility.Auto && chatPane.Sessions.Any(s => s.Id == sid),
-                $"chat pane follows the selected list -> \"{chatPane.ListText.Split('\n')[0]}");
+            Check(backgroundDock.Visibility == StratumDockVisibility.Auto && backgroundPanel.Sessions.Any(s => s.Id == sid),
+                $"chat pane follows the selected list -> \"{backgroundPanel.ListText.Split('\n')[0]}");
             await WaitForAsync(() => { var s = FindSession(sid); return s != null && s.Alive && !s.Working; }, 120000);
             var replied = FindSession(sid);
             Check(replied != null && replied.Alive && !replied.Working, "session completed a reply: "
@@ -87,12 +87,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ReplayBackgroundLog(FindSession(sid));
             await WaitForAsync(() => mainPage.SessionId == sid && TerminalText().Contains("Background id"), 20000);
             Check(mainPage.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
-            chatPane.Select(first.Id);
-            await Guarded(chatPane.PressLogs());
-            Check(chatPane.DetailText.Contains("Encounter") && chatPane.DetailText.Contains("Background id")
-                && !chatPane.DetailText.Contains("Raw JSON session record"),
+            backgroundPanel.Select(first.Id);
+            await Guarded(backgroundPanel.PressLogs());
+            Check(backgroundPanel.DetailText.Contains("Encounter") && backgroundPanel.DetailText.Contains("Background id")
+                && !backgroundPanel.DetailText.Contains("Raw JSON session record"),
                 "the chat pane selects a view and shows the session reply once loaded: "
-                + Transcripts.Shorten(chatPane.DetailText.Replace('\n', '|'), 160));
+                + Transcripts.Shorten(backgroundPanel.DetailText.Replace('\n', '|'), 160));
             await Guarded(mainPage.TestSend("(probe log)"));
             Check(TerminalText().Contains("(probe log)"), "the log probe was submitted");
             // Split yields one more piece than there are markers, so a length above 2 means the
@@ -102,10 +102,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(backgroundSessions.Count(s => s.Id != "outside_echo" && s.Blocked
                 && s.WaitingFor.Length == 1) == 1, "the model's standing permission ask is " + string.Join(
                 "; ", backgroundSessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
-            await WaitForAsync(() => chatPane.PressesWaiting().Split("\n").Length > 2, 60000);
-            chatPane.Select(first.Id);
-            await Guarded(chatPane.PressSend("Yes, delete the spoken replays file I asked you to."));
-            Check(chatPane.TitleText.Contains("Resolved"), "send resolved the permission ask: " + chatPane.TitleText.Replace('\n', '|'));
+            await WaitForAsync(() => backgroundPanel.PressesWaiting().Split("\n").Length > 2, 60000);
+            backgroundPanel.Select(first.Id);
+            await Guarded(backgroundPanel.PressSend("Yes, delete the spoken replays file I asked you to."));
+            Check(backgroundPanel.TitleText.Contains("Resolved"), "send resolved the permission ask: " + backgroundPanel.TitleText.Replace('\n', '|'));
             // The same count rule applies: at least two "Background id " markers must appear in
             // the terminal text.
             await WaitForAsync(() => TerminalText().Split("Background id ", StringSplitOptions.None).Length > 2, 120000);
@@ -146,8 +146,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 "a question was sent to the terminal");
             if (asking != null)
             {
-                chatPane.Select(asking.Id);
-                Check(chatPane.AttachEnabled && !chatPane.SendEnabledFor("Yes"), "the paperclip is ready: attach content without sending yet");
+                backgroundPanel.Select(asking.Id);
+                Check(backgroundPanel.AttachEnabled && !backgroundPanel.SendEnabledFor("Yes"), "the paperclip is ready: attach content without sending yet");
             }
             // A GUID in "N" format is 32 hex digits; the first 6 make a short folder name that is
             // unlikely to collide.
@@ -160,7 +160,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             try { Directory.Delete(proof, true); } catch (Exception) { }
             Check(pickError == null && pickOutput.Contains(" delivered the file to the popup"),
                 "the file-browse popup was answered: " + pickOutput);
-            await Guarded(chatPane.RemoveNowAsync(FindSession(sid) ?? first));
+            await Guarded(backgroundPanel.RemoveNowAsync(FindSession(sid) ?? first));
             await RefreshSessionsAsync();
             await WaitForAsync(() => !backgroundSessions.Any(s => s.SessionId == sid), 10000);
             Check(!backgroundSessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
@@ -171,9 +171,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Application.DoEvents();
             // The bitmap matches the pane's current size, and the using block disposes it once the
             // file is saved.
-            using (var grab = new Bitmap(chatPane.Width, chatPane.Height))
+            using (var grab = new Bitmap(backgroundPanel.Width, backgroundPanel.Height))
             {
-                chatPane.DrawToBitmap(grab, new Rectangle(0, 0, chatPane.Width, chatPane.Height));
+                backgroundPanel.DrawToBitmap(grab, new Rectangle(0, 0, backgroundPanel.Width, backgroundPanel.Height));
                 grab.Save(Path.Combine(Path.GetTempPath(), "_work-probe.png"));
             }
         }

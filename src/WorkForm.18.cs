@@ -53,7 +53,7 @@ namespace Lorledor.Work
             var start = StartBackgroundAsync(mainPage);
             await SettleAsync(start);
             // Read straight after the start, before later steps change the status label.
-            var promptText = statusLabel.Text;
+            var promptText = statusText.Text;
             var first = start.Result;
             if (first != null) { sessions.Add(first); }
             Check(first != null && (first.SessionId?.Length > 0), Module.ʘ(2424) + first?.Id);
@@ -74,9 +74,9 @@ namespace Lorledor.Work
             Check(WorktreeDerivation(wt, Module.ʘ(465), Module.ʘ(393))
                 == WorktreeDerivation(folder, Module.ʘ(465), Module.ʘ(393)), Module.ʘ(2471));
             Check(promptText.Contains(Module.ʘ(2472) + cwdName), Module.ʘ(2473) + promptText);
-            Check(sessionsView.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338))), Module.ʘ(2474) + sessionsView.ListText.Split('\n')[0]);
-            sessionsView.Select(first.Id);
-            Check(sessionsView.DetailText.Contains(Module.ʘ(2475) + cwdName), Module.ʘ(2476) + Transcripts.Shorten(sessionsView.DetailText.Replace('\n', '|'), 200));
+            Check(backgroundPanel.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338))), Module.ʘ(2474) + backgroundPanel.ListText.Split('\n')[0]);
+            backgroundPanel.Select(first.Id);
+            Check(backgroundPanel.DetailText.Contains(Module.ʘ(2475) + cwdName), Module.ʘ(2476) + Transcripts.Shorten(backgroundPanel.DetailText.Replace('\n', '|'), 200));
             await WaitUntilAsync(() => CurrentSession(sid)?.Working == false, 120000);
             var current = CurrentSession(sid);
             Check(current != null && current.Alive && !current.Working, Module.ʘ(2428) + CurrentSession(sid)?.StateText);
@@ -106,11 +106,11 @@ namespace Lorledor.Work
             await WaitUntilAsync(() => plain == null || CurrentSession(plain.SessionId)?.Working == false, 60000);
 
             // Remove the launched session together with its worktree.
-            await SettleAsync(sessionsView.RemoveNowAsync(CurrentSession(sid) ?? first));
+            await SettleAsync(backgroundPanel.RemoveNowAsync(CurrentSession(sid) ?? first));
             await WaitUntilAsync(() => !Directory.Exists(wt), 15000);
-            Check(!Directory.Exists(wt), Module.ʘ(2481) + sessionsView.TitleText.Replace('\n', '|'));
+            Check(!Directory.Exists(wt), Module.ʘ(2481) + backgroundPanel.TitleText.Replace('\n', '|'));
             Check(WorktreeDerivation(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
-            Check(sessionsView.TitleText.Contains(Module.ʘ(2485)), Module.ʘ(2486));
+            Check(backgroundPanel.TitleText.Contains(Module.ʘ(2485)), Module.ʘ(2486));
             // The index is expected to keep this session's entry after removal.
             Check(sessionIndex.ContainsKey(sid), Module.ʘ(2487));
             }

@@ -27,7 +27,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
       }
       string Row(string role, object content) =>
          JsonSerializer.Serialize(new Dictionary<string, object?> { ["role"] = role, ["content"] = content });
-      await WaitForAsync(() => changes.RevertEnabled, 20000);
+      await WaitForAsync(() => changesPanel.RevertEnabled, 20000);
       folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
       var repo = Path.Combine(folder, "repo");
       Directory.CreateDirectory(repo);
@@ -108,57 +108,57 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
             scenarioShot.Save(Path.Combine(folder, "scenario.png"));
          }
          ApplyTheme();
-         await changes.RefreshNowAsync();
-         await WaitForAsync(() => changes.TitleText.Contains("Revert repository"), 15000);
-         var markup = changes.RowMarkup(changes.RowOf("src/a.txt")) ?? "";
+         await changesPanel.RefreshNowAsync();
+         await WaitForAsync(() => changesPanel.TitleText.Contains("Revert repository"), 15000);
+         var markup = changesPanel.RowMarkup(changesPanel.RowOf("src/a.txt")) ?? "";
          Check(Regex.IsMatch(markup, "<del>-image 1</del>\\s*\\n\\s*<ins>\\+image 1</ins><br>"), $"revert confirmation must separate delete and insert markup: {markup}");
-         changes.SelectRow(changes.RowOf("src/a.txt"));
-         await WaitForAsync(() => changes.RevertCaption == "Restore" && changes.RevertEnabled, 15000);
-         Check(changes.RevertCaption == "Restore" && changes.RevertEnabled, "selected file revert caption was " + changes.RevertCaption);
-         Check(changes.GoEditEnabled, "go to edit is allowed from a file diff");
-         changes.GoToEditNow();
+         changesPanel.SelectRow(changesPanel.RowOf("src/a.txt"));
+         await WaitForAsync(() => changesPanel.RevertCaption == "Restore" && changesPanel.RevertEnabled, 15000);
+         Check(changesPanel.RevertCaption == "Restore" && changesPanel.RevertEnabled, "selected file revert caption was " + changesPanel.RevertCaption);
+         Check(changesPanel.GoEditEnabled, "go to edit is allowed from a file diff");
+         changesPanel.GoToEditNow();
          var selectedAgo = chat.Chapters.Conversation.Selection is { } selection ? chat.AllEntries.ElementAtOrDefault(selection.Entry) : null;
-         Check(changes.GoEditCaption == "Back" && selectedAgo?.Text == "Conversation has now split into 2" && selectedAgo.Expanded, $"split stayed collapsed {changes.GoEditCaption} {selectedAgo?.Text}");
+         Check(changesPanel.GoEditCaption == "Back" && selectedAgo?.Text == "Conversation has now split into 2" && selectedAgo.Expanded, $"split stayed collapsed {changesPanel.GoEditCaption} {selectedAgo?.Text}");
          string? asked = null;
-         changes.AnswerFor = prompt => {
+         changesPanel.AnswerFor = prompt => {
             asked = prompt;
             return true;
          };
-         await changes.RevertAsync();
+         await changesPanel.RevertAsync();
          Check(asked != null && asked.StartsWith("Restore all changes to:") && asked.Contains("src/a.txt") && asked.Contains("notes/change.txt") && asked.Contains("untracked/scratch.txt"), $"confirmed all files, preserving old case: {asked?.Replace('\n', '|')}");
          Check(File.ReadAllText(change) == "second while agent works\n", "only the selected file is restored");
-         changes.AnswerFor = _ => true;
+         changesPanel.AnswerFor = _ => true;
          // Records the revert folders that already exist, or an empty set if the folder is
          // missing. Only folders made by this run then end up in made and get deleted.
          var before = Directory.Exists(ChangesPanel.RevertFolder) ? Directory.GetDirectories(ChangesPanel.RevertFolder).ToHashSet() : new HashSet<string>();
-         await changes.RevertAsync();
-         await WaitForAsync(() => changes.RowOf("src/a.txt") < 0 && changes.UndoRevertShown, 15000);
+         await changesPanel.RevertAsync();
+         await WaitForAsync(() => changesPanel.RowOf("src/a.txt") < 0 && changesPanel.UndoRevertShown, 15000);
          made.AddRange((Directory.Exists(ChangesPanel.RevertFolder) ? Directory.GetDirectories(ChangesPanel.RevertFolder) : []).Where(d => !before.Contains(d)));
          Check(File.ReadAllText(change).Replace("\r\n", "\n") == "first\n", "revert restored all files");
          Check(made.Count == 1 && File.ReadAllText(Path.Combine(made[0], "src/a.txt")) == "second while agent works\n", "before never captured pre-go-to-edit state");
-         Check(changes.RowOf("src/a.txt") < 0 && changes.UndoRevertShown && changes.TitleText.Contains("Undo revert"), $"revert review {changes.TitleText.Replace('\n', '|')}");
-         await changes.UndoRevertAsync();
-         await WaitForAsync(() => changes.RowOf("src/a.txt") >= 0 && !changes.UndoRevertShown, 15000);
-         Check(File.ReadAllText(change) == "second while agent works\n" && changes.RowOf("src/a.txt") >= 0 && !changes.UndoRevertShown, "undo restored selected file");
-         changes.SelectRow(changes.RowOf("mine/work/keep.txt"));
-         await WaitForAsync(() => changes.RevertEnabled, 15000);
+         Check(changesPanel.RowOf("src/a.txt") < 0 && changesPanel.UndoRevertShown && changesPanel.TitleText.Contains("Undo revert"), $"revert review {changesPanel.TitleText.Replace('\n', '|')}");
+         await changesPanel.UndoRevertAsync();
+         await WaitForAsync(() => changesPanel.RowOf("src/a.txt") >= 0 && !changesPanel.UndoRevertShown, 15000);
+         Check(File.ReadAllText(change) == "second while agent works\n" && changesPanel.RowOf("src/a.txt") >= 0 && !changesPanel.UndoRevertShown, "undo restored selected file");
+         changesPanel.SelectRow(changesPanel.RowOf("mine/work/keep.txt"));
+         await WaitForAsync(() => changesPanel.RevertEnabled, 15000);
          asked = null;
          // Declines the prompt; its text is still recorded for the check below.
-         changes.AnswerFor = prompt => {
+         changesPanel.AnswerFor = prompt => {
             asked = prompt;
             return false;
          };
-         await changes.RevertAsync();
-         await WaitForAsync(() => changes.UndoRevertShown, 15000);
+         await changesPanel.RevertAsync();
+         await WaitForAsync(() => changesPanel.UndoRevertShown, 15000);
          // There is no existence check here. If RevertFolder is missing, GetDirectories throws and
          // the exception is rethrown after cleanup.
          made.AddRange(Directory.GetDirectories(ChangesPanel.RevertFolder).Where(d => !before.Contains(d)));
          Check((asked?.Contains("reserved generated") ?? false) && !File.Exists(keep), "reserved warning still listed for cancel");
-         Check(!changes.GoEditEnabled || changes.RowOf("mine/work/keep.txt") < 0, "reserved generated files leave session");
-         await changes.UndoRevertAsync();
-         await WaitForAsync(() => !changes.UndoRevertShown, 15000);
+         Check(!changesPanel.GoEditEnabled || changesPanel.RowOf("mine/work/keep.txt") < 0, "reserved generated files leave session");
+         await changesPanel.UndoRevertAsync();
+         await WaitForAsync(() => !changesPanel.UndoRevertShown, 15000);
          Check(File.Exists(keep) && File.ReadAllText(keep) == "work meanwhile\n", "undo restores reserved file");
-         changes.AnswerFor = null;
+         changesPanel.AnswerFor = null;
       } catch (Exception ex) { crash = ex; }
       // Cleanup errors are ignored so they cannot replace the returned count or the captured
       // exception.

@@ -87,11 +87,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private async Task RefreshAccountAsync()
     {
-        if (agent.ExePath == null)
+        if (claude.ExePath == null)
             return;
         try
         {
-            var status = await agent.AuthStatusAsync();
+            var status = await claude.AuthStatusAsync();
             if (status is JsonElement element && Transcripts.Str(element, Strings.Get(2544)) == Strings.Get(33))
             {
                 SetStatus($"{Strings.Get(2545)}{Transcripts.Str(element, Strings.Get(2546))}{Strings.Get(233)}{Transcripts.Str(element, Strings.Get(2547))}{Strings.Get(154)}");

@@ -29,7 +29,7 @@ namespace Lorledor.Work
             }
             // Lets the dashboard settle first so a refresh in progress does not overwrite the
             // state read next.
-            await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 20000);
+            await Wait(() => ciPanel.DotBusy == false && ciPanel.BadgeBusy == false, 20000);
             PrState summary;
             string summaryError;
             (summary, summaryError) = await CiWatch.ReadAsync(AppContext.BaseDirectory);
@@ -97,7 +97,7 @@ namespace Lorledor.Work
             {
                 selectedPage = "home";
                 tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread wt && Remote.Norm(wt.Folder) == folder);
-                await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 30000);
+                await Wait(() => ciPanel.DotBusy == false && ciPanel.BadgeBusy == false, 30000);
                 SeedClosedCi();
                 await mainPage.TestSend("go");
                 await Wait(() => mainPage.SessionId != null && mainPage.Busy == false, 180000);
@@ -105,18 +105,18 @@ namespace Lorledor.Work
                 log.AppendLine("  session, " + session);
                 ok(session != null, "the session baton never came back");
                 RefreshServer();
-                await Wait(() => dashboard.DotBusy == false && dashboard.BadgeBusy == false, 10000);
+                await Wait(() => ciPanel.DotBusy == false && ciPanel.BadgeBusy == false, 10000);
                 ok(badgePanel.Visibility == StratumDockVisibility.Show
-                    && dashboard.TitleText.Contains("tests") && dashboard.TitleText.Contains("test result"),
-                    "the badge is not the log of the broken CI - " + dashboard.TitleText.Replace('\n', '|'));
-                ok(dashboard.ListText.Split('\n', StringSplitOptions.None).Length == 2
-                    && dashboard.ListText.Contains("Stratum code is stuck on this one.")
-                    && dashboard.ListText.Contains("Fix it."),
-                    "the badge is not the list of items needing a reply - " + dashboard.ListText.Replace('\n', '|'));
-                dashboard.Select(0);
-                ok(dashboard.FixEnabled == false && dashboard.RerunEnabled == false,
+                    && ciPanel.TitleText.Contains("tests") && ciPanel.TitleText.Contains("test result"),
+                    "the badge is not the log of the broken CI - " + ciPanel.TitleText.Replace('\n', '|'));
+                ok(ciPanel.ListText.Split('\n', StringSplitOptions.None).Length == 2
+                    && ciPanel.ListText.Contains("Stratum code is stuck on this one.")
+                    && ciPanel.ListText.Contains("Fix it."),
+                    "the badge is not the list of items needing a reply - " + ciPanel.ListText.Replace('\n', '|'));
+                ciPanel.Select(0);
+                ok(ciPanel.FixEnabled == false && ciPanel.RerunEnabled == false,
                     "the repair and rerun buttons are on a passing CI");
-                dashboard.WatchChecked = true;
+                ciPanel.WatchChecked = true;
                 ok(ciWatches.ContainsKey(Remote.Norm(folder)) && ciWatches[Remote.Norm(folder)].SessionId == session
                     && ReadData("ci.txt").Contains(session ?? "0123"),
                     "the record of the open CI did not follow it");
@@ -132,24 +132,24 @@ namespace Lorledor.Work
                     "the now green CI was never announced, " + CiTold.LastOrDefault());
                 ok(mainPage.AllEntries.Any(x => x.Text.Contains("stuck on this one")),
                     "the review comment from a person was not found");
-                ok(dashboard.ListText.StartsWith("Repair ready, tests failing"),
-                    "the badge did not show the repair ready and the cause - " + dashboard.ListText.Replace('\n', '|'));
+                ok(ciPanel.ListText.StartsWith("Repair ready, tests failing"),
+                    "the badge did not show the repair ready and the cause - " + ciPanel.ListText.Replace('\n', '|'));
                 // Auto repair is still off, so polling alone must not send anything.
                 ok(sent.Count == 0, "a message was sent to a CI without auto repair on");
-                dashboard.Select(0);
-                await Wait(() => dashboard.FixEnabled && dashboard.RerunEnabled
-                    && dashboard.DetailText.Contains("view-test-results"), 5000);
-                ok(dashboard.FixEnabled && dashboard.RerunEnabled && dashboard.DetailText.Contains("view-test-results"),
+                ciPanel.Select(0);
+                await Wait(() => ciPanel.FixEnabled && ciPanel.RerunEnabled
+                    && ciPanel.DetailText.Contains("view-test-results"), 5000);
+                ok(ciPanel.FixEnabled && ciPanel.RerunEnabled && ciPanel.DetailText.Contains("view-test-results"),
                     "the failing CI did not open the repair and rerun buttons");
-                await dashboard.PressFix();
+                await ciPanel.PressFix();
                 ok(sent.Count == 1 && sent[0].Contains("runs rerun-failed 123")
                     && sent[0].Contains("be1837f266cd") && sent[0].Contains("view-test-results")
                     && sent[0].Contains("gh pr checks my-app --watch"),
                     "the repair message left out the results view or the rerun step");
-                ok(dashboard.NoteText?.StartsWith("Sent") ?? false, "the repair button left no note, " + dashboard.NoteText);
+                ok(ciPanel.NoteText?.StartsWith("Sent") ?? false, "the repair button left no note, " + ciPanel.NoteText);
                 await PollCiAsync();
                 ok(CiTold.Count == told + 1, "a session already told of the failing tests was told again");
-                dashboard.AutoFixChecked = true;
+                ciPanel.AutoFixChecked = true;
                 ok(ciWatches[Remote.Norm(folder)].AutoFix
                     && ReadData("ci.txt").Contains("autofix=1"), "the auto repair choice was not remembered");
                 threads.Add(new PrThread("doc-reviewer",
@@ -161,15 +161,15 @@ namespace Lorledor.Work
                 ok(sent.Any(x => x.Contains("view-test-results") && x.Contains("runs rerun-failed 123") && x.Contains("gh pr checks my-app --watch")),
                     "the automatic repair message carried the wrong steps");
                 ok(sent.Any(x => x.Contains("the review comment from doc-reviewer")), "no repair message carried the new comment");
-                ok(dashboard.ListText.StartsWith("Sent"), "dashboard did not say the repair went out");
+                ok(ciPanel.ListText.StartsWith("Sent"), "dashboard did not say the repair went out");
                 // Text already in the prompt box must hold the next comment back rather than
                 // overwrite it.
                 mainPage.PromptBox.Text = "here is my own words";
                 threads.Add(new PrThread("pat-sample", "Did you see my note above?", 0, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r11"));
                 await PollCiAsync();
                 CiWatchEntry near = ciWatches[Remote.Norm(folder)];
-                ok(sent.Count == 3 && near.Pending != null && dashboard.TitleText.Contains("Waiting for human"),
-                    "the badge did not mark the comment as one the session was asked for, " + dashboard.TitleText.Replace('\n', '|'));
+                ok(sent.Count == 3 && near.Pending != null && ciPanel.TitleText.Contains("Waiting for human"),
+                    "the badge did not mark the comment as one the session was asked for, " + ciPanel.TitleText.Replace('\n', '|'));
                 ok(mainPage.PromptBox.Text == "here is my own words", "the text already in the prompt box was disturbed");
                 // Clearing the box releases the held comment on the next poll.
                 mainPage.PromptBox.Text = "";
@@ -199,7 +199,7 @@ namespace Lorledor.Work
                 ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r11"),
                     "the stuck comment did not wait for the dead session");
                 // Unchecking the watch must drop both the in-memory entry and its line in ci.txt.
-                dashboard.WatchChecked = false;
+                ciPanel.WatchChecked = false;
                 ok(ciWatches.ContainsKey(Remote.Norm(folder)) == false && !ReadData("ci.txt").Contains(session ?? "0123"),
                     "the watch record still holds the finished CI");
                 ok(reads > 0, "no CI read ever ran, " + reads.ToString());

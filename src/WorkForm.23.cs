@@ -42,15 +42,15 @@ namespace Lorledor.Work
             OpenProjectServers();
             await WaitUntil(state.ServersListed, 30000);
 
-            state.Check(serversDock.Visibility == StratumDockVisibility.Visible, Module.ʘ(2679));
-            Connector claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            state.Check(connectorsDock.Visibility == StratumDockVisibility.Visible, Module.ʘ(2679));
+            Connector claudeAi = connectorsPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             state.Check(claudeAi != null && claudeAi.Pending, Module.ʘ(2680) + claudeAi?.Status);
-            state.Check(serversPanel.ApproveEnabled && serversPanel.TitleText.Contains(Module.ʘ(2681)), Module.ʘ(2682) + serversPanel.TitleText.Replace('\n', '|'));
-            state.Log.AppendLine(Module.ʘ(2683) + string.Join(Module.ʘ(1787), serversPanel.Servers.Where(c => c.ClaudeAi).Select(c => c.Name + Module.ʘ(117) + c.Status)));
+            state.Check(connectorsPanel.ApproveEnabled && connectorsPanel.TitleText.Contains(Module.ʘ(2681)), Module.ʘ(2682) + connectorsPanel.TitleText.Replace('\n', '|'));
+            state.Log.AppendLine(Module.ʘ(2683) + string.Join(Module.ʘ(1787), connectorsPanel.Servers.Where(c => c.ClaudeAi).Select(c => c.Name + Module.ʘ(117) + c.Status)));
 
-            await Guarded(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
-            Connector added = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2363));
-            state.Check(added != null && added.Connected && serversPanel.TitleText.Contains(Module.ʘ(2685)), Module.ʘ(2686) + added?.Status + Module.ʘ(1541) + serversPanel.TitleText.Replace('\n', '|'));
+            await Guarded(connectorsPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
+            Connector added = connectorsPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2363));
+            state.Check(added != null && added.Connected && connectorsPanel.TitleText.Contains(Module.ʘ(2685)), Module.ʘ(2686) + added?.Status + Module.ʘ(1541) + connectorsPanel.TitleText.Replace('\n', '|'));
             state.Check(added?.ToolPrefix == Module.ʘ(2687), Module.ʘ(2688));
 
             SetMode(Module.ʘ(787));
@@ -70,39 +70,39 @@ namespace Lorledor.Work
             state.Check(permitShown && answer.Contains(Module.ʘ(2690)), Module.ʘ(2691) + answer);
 
             SetMode(Module.ʘ(793));
-            serversPanel.Follow(mainPage);
-            await Guarded(serversPanel.RefreshAsync());
-            state.Check(serversPanel.UsedBy(Module.ʘ(2363)) == 1 && serversPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + serversPanel.UsedBy(Module.ʘ(2363)));
+            connectorsPanel.Follow(mainPage);
+            await Guarded(connectorsPanel.RefreshAsync());
+            state.Check(connectorsPanel.UsedBy(Module.ʘ(2363)) == 1 && connectorsPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + connectorsPanel.UsedBy(Module.ʘ(2363)));
 
-            serversPanel.Select(Module.ʘ(2363));
+            connectorsPanel.Select(Module.ʘ(2363));
             await WaitUntil(state.AddedDetailShown, 15000);
-            state.Check(serversPanel.DetailText.Contains(Module.ʘ(2694)) && serversPanel.DetailText.Contains(Module.ʘ(2411)), Module.ʘ(2695) + serversPanel.DetailText.Replace('\n', '|'));
+            state.Check(connectorsPanel.DetailText.Contains(Module.ʘ(2694)) && connectorsPanel.DetailText.Contains(Module.ʘ(2411)), Module.ʘ(2695) + connectorsPanel.DetailText.Replace('\n', '|'));
 
-            serversPanel.Select(Module.ʘ(2362));
+            connectorsPanel.Select(Module.ʘ(2362));
             await WaitUntil(state.ClaudeAiDetailShown, 15000);
-            state.Check(serversPanel.ToggleEnabled && serversPanel.ToggleCaption == Module.ʘ(898), Module.ʘ(2696));
+            state.Check(connectorsPanel.ToggleEnabled && connectorsPanel.ToggleCaption == Module.ʘ(898), Module.ʘ(2696));
 
-            await Guarded(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
+            await Guarded(connectorsPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
             // The server is looked up again so the check sees the list as it stands after the
             // call.
-            claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            claudeAi = connectorsPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             state.Check(claudeAi != null && claudeAi.Rejected, Module.ʘ(2697));
             state.Check(File.ReadAllText(path.Combine(state.Folder, Module.ʘ(909))).Contains(Module.ʘ(2362)), Module.ʘ(2698));
 
-            await Guarded(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
-            claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
+            await Guarded(connectorsPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
+            claudeAi = connectorsPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             // Switching back on should return the server to Pending, not Connected.
             state.Check(claudeAi != null && claudeAi.Pending, Module.ʘ(2699));
 
-            await Guarded(serversPanel.RemoveNowAsync(Module.ʘ(2363), Module.ʘ(932)));
-            state.Check(serversPanel.Servers.All(c => c.Name != Module.ʘ(2363)) && serversPanel.TitleText.Contains(Module.ʘ(2700)), Module.ʘ(2701));
+            await Guarded(connectorsPanel.RemoveNowAsync(Module.ʘ(2363), Module.ʘ(932)));
+            state.Check(connectorsPanel.Servers.All(c => c.Name != Module.ʘ(2363)) && connectorsPanel.TitleText.Contains(Module.ʘ(2700)), Module.ʘ(2701));
 
             // Pending paint and layout are flushed so the screenshot shows the final state.
             Application.DoEvents();
             // A panel with zero width or height makes the Bitmap constructor throw.
-            using (var shot = new Bitmap(serversPanel.Width, serversPanel.Height))
+            using (var shot = new Bitmap(connectorsPanel.Width, connectorsPanel.Height))
             {
-                serversPanel.DrawToBitmap(shot, new Rectangle(0, 0, serversPanel.Width, serversPanel.Height));
+                connectorsPanel.DrawToBitmap(shot, new Rectangle(0, 0, connectorsPanel.Width, connectorsPanel.Height));
                 shot.Save(path.Combine(state.Folder, Module.ʘ(2702)));
             }
 
@@ -141,14 +141,14 @@ namespace Lorledor.Work
             internal bool Ready() => Form.Visible;
             internal bool IsTestThreadNode(TreeNode node) => node.Tag == Thread;
             internal bool ThreadLoaded() => Form.mainPage.Target == Thread;
-            internal bool ServersListed() => !Form.serversPanel.Busy && Form.serversPanel.Servers.Count > 0;
+            internal bool ServersListed() => !Form.connectorsPanel.Busy && Form.connectorsPanel.Servers.Count > 0;
             internal bool PermitOrAnswer() => Form.mainPage.PermitShowing || AnswerReceived();
             internal bool AnswerReceived() => !Form.mainPage.Running
                 && Form.mainPage.Conversation.Entries.Any(e => e.Kind == StratumConversationKind.Assistant);
 
             /// <summary>Selecting a server shows its name, target and status at once; the rest
             /// (its use in this conversation) comes once the CLI has answered.</summary>
-            internal bool AddedDetailShown() => Form.serversPanel.DetailText.Contains("Used in this conversation");
+            internal bool AddedDetailShown() => Form.connectorsPanel.DetailText.Contains("Used in this conversation");
             internal bool ClaudeAiDetailShown() => AddedDetailShown();
         }
     }

@@ -19,7 +19,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         bool expected (bool pass, string detail) { if (!pass) { failed++; log.AppendLine("FAIL " + detail); } return pass; }
 
         // Nothing below may touch the page until its handle exists.
-        await Wait(() => repositoryPage.IsHandleCreated, 20000);
+        await Wait(() => changesPanel.IsHandleCreated, 20000);
         folder = Path.GetFullPath(folder);
         string repo = Path.Combine(folder, "vega"), bare = Path.Combine(folder, "remote.git"), wt = Path.Combine(folder, "linked");
         Directory.CreateDirectory(repo);
@@ -43,64 +43,64 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         BuildString(null, false);
         // Windows paths compare case-insensitively. First throws if the tree has no matching node.
         tree.SelectedNode = Nodes(tree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.Equals(repo, StringComparison.OrdinalIgnoreCase));
-        await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
+        await Wait(() => changesPanel.IsHandleCreated && !changesPanel.Busy, 8000);
         SyncRepository();
-        await repositoryPage.RefreshNowAsync();
-        expected(repositoryPage.TitleText.Contains("main - Lorledor"), "title " + repositoryPage.TitleText.Replace('\n', '|'));
-        expected(repositoryPage.GitLineText.StartsWith("Lorledor\nGitHub"), "long git label " + repositoryPage.GitLineText.Replace('\n', '|'));
-        expected(repositoryPage.GitLineText.Contains("%"), "divergence missing from git label");
-        expected(repositoryPage.PushCaption == "Push" && !repositoryPage.PushEnabled && !repositoryPage.PrEnabled, $"clean push state, push '{repositoryPage.PushCaption}' pr {repositoryPage.PrEnabled}");
-        expected(repositoryPage.CommitsCaption == "Commits", "Commits caption on feature " + repositoryPage.CommitsCaption);
+        await changesPanel.RefreshNowAsync();
+        expected(changesPanel.TitleText.Contains("main - Lorledor"), "title " + changesPanel.TitleText.Replace('\n', '|'));
+        expected(changesPanel.GitLineText.StartsWith("Lorledor\nGitHub"), "long git label " + changesPanel.GitLineText.Replace('\n', '|'));
+        expected(changesPanel.GitLineText.Contains("%"), "divergence missing from git label");
+        expected(changesPanel.PushCaption == "Push" && !changesPanel.PushEnabled && !changesPanel.PrEnabled, $"clean push state, push '{changesPanel.PushCaption}' pr {changesPanel.PrEnabled}");
+        expected(changesPanel.CommitsCaption == "Commits", "Commits caption on feature " + changesPanel.CommitsCaption);
 
         File.AppendAllText(Path.Combine(repo, "COMMIT_EDITMSG"), "native check draft\n");
         File.WriteAllText(Path.Combine(repo, "main.rs"), "fn main() { println!(\"changed\"); }\n");
-        await repositoryPage.RefreshNowAsync();
-        expected(repositoryPage.FilesCaption == "Changes" && repositoryPage.CommitCaption == "Commit main", $"change panel captions {repositoryPage.FilesCaption} / {repositoryPage.CommitCaption}");
+        await changesPanel.RefreshNowAsync();
+        expected(changesPanel.FilesCaption == "Changes" && changesPanel.CommitCaption == "Commit main", $"change panel captions {changesPanel.FilesCaption} / {changesPanel.CommitCaption}");
         // Pending file changes alone must not enable Commit.
-        expected(!repositoryPage.CommitEnabled, "Commit enabled with an empty message");
+        expected(!changesPanel.CommitEnabled, "Commit enabled with an empty message");
 
-        await repositoryPage.WriteMessageAsync();
+        await changesPanel.WriteMessageAsync();
         // Only the first line of the drafted message is compared, because git's %s yields the
         // subject.
-        string written = repositoryPage.Message.Trim(), subject = written.Split('\n')[0].Trim();
+        string written = changesPanel.Message.Trim(), subject = written.Split('\n')[0].Trim();
         expected(subject.Length is > 0 and < 100, "native draft subject " + written.Replace("\"", "'"));
-        expected(repositoryPage.CommitEnabled, "Commit disabled with a message");
-        await repositoryPage.CommitAsync();
+        expected(changesPanel.CommitEnabled, "Commit disabled with a message");
+        await changesPanel.CommitAsync();
         expected(Run(repo, "log", "-1", "--pretty=%s") == subject, "native commit " + Run(repo, "log", "-1", "--pretty=%s"));
         // ↑1 means one local commit is not yet on origin.
-        expected(repositoryPage.FilesCaption == "Checks" && repositoryPage.TitleText.Contains("↑1"), "checks panel after commit " + repositoryPage.TitleText.Replace('\n', '|'));
-        expected(repositoryPage.GitLineText.StartsWith("Lorledor\nGitHub") && repositoryPage.PushCaption == "Push" && repositoryPage.PushEnabled, $"push enabled {repositoryPage.GitLineText.Replace('\n', '|')} / {repositoryPage.PushCaption}");
-        repositoryPage.ShowCommits(true);
+        expected(changesPanel.FilesCaption == "Checks" && changesPanel.TitleText.Contains("↑1"), "checks panel after commit " + changesPanel.TitleText.Replace('\n', '|'));
+        expected(changesPanel.GitLineText.StartsWith("Lorledor\nGitHub") && changesPanel.PushCaption == "Push" && changesPanel.PushEnabled, $"push enabled {changesPanel.GitLineText.Replace('\n', '|')} / {changesPanel.PushCaption}");
+        changesPanel.ShowCommits(true);
         // Two rows: the seed commit and the one just made.
-        expected(repositoryPage.CommitsCaption == "Commits" && repositoryPage.ListCount == 2, "Commits caption " + repositoryPage.CommitsCaption);
-        repositoryPage.SelectRow(0);
+        expected(changesPanel.CommitsCaption == "Commits" && changesPanel.ListCount == 2, "Commits caption " + changesPanel.CommitsCaption);
+        changesPanel.SelectRow(0);
         // Selecting a row loads its diff asynchronously, so wait for both the added line and the
         // context line.
-        await Wait(() => repositoryPage.DiffText.Contains("+native check draft") && repositoryPage.DiffText.Contains("seed stray message line one"), 8000);
-        expected(repositoryPage.DiffText.Contains("main.rs") && repositoryPage.DiffText.Contains("seed stray message line one"), "historical diff missing");
+        await Wait(() => changesPanel.DiffText.Contains("+native check draft") && changesPanel.DiffText.Contains("seed stray message line one"), 8000);
+        expected(changesPanel.DiffText.Contains("main.rs") && changesPanel.DiffText.Contains("seed stray message line one"), "historical diff missing");
         // Lets pending layout and paint finish before the page is captured.
         await Task.Delay(200);
         Application.DoEvents();
-        using (Bitmap bitmap = new(repositoryPage.Width, repositoryPage.Height)) { repositoryPage.DrawToBitmap(bitmap, new Rectangle(0, 0, repositoryPage.Width, repositoryPage.Height)); bitmap.Save(Path.Combine(folder, "pinned.png")); }
+        using (Bitmap bitmap = new(changesPanel.Width, changesPanel.Height)) { changesPanel.DrawToBitmap(bitmap, new Rectangle(0, 0, changesPanel.Width, changesPanel.Height)); bitmap.Save(Path.Combine(folder, "pinned.png")); }
 
-        await repositoryPage.PushAsync();
+        await changesPanel.PushAsync();
         // Reads main directly from the bare remote to prove the push arrived.
         expected(Run(folder, "-C", bare, "log", "-1", "--pretty=%s", "main") == subject, "origin received");
-        expected(repositoryPage.GitLineText.StartsWith("Lorledor\nGitHub") && repositoryPage.PushCaption == "Push", "clean push " + repositoryPage.GitLineText.Replace('\n', '|'));
+        expected(changesPanel.GitLineText.StartsWith("Lorledor\nGitHub") && changesPanel.PushCaption == "Push", "clean push " + changesPanel.GitLineText.Replace('\n', '|'));
 
-        repositoryPage.ShowCommits(false);
+        changesPanel.ShowCommits(false);
         // A new branch is required because git refuses to check out main in a second worktree
         // while the first one has it.
         Run(repo, "worktree", "add", "-q", "-b", "written-while-viewing", wt);
         tree.SelectedNode = Nodes(tree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.EndsWith("linked", StringComparison.OrdinalIgnoreCase));
-        await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
+        await Wait(() => changesPanel.IsHandleCreated && !changesPanel.Busy, 8000);
         SyncRepository(showLocal);
 
-        await repositoryPage.RefreshNowAsync();
-        expected(repositoryPage.TitleText.Contains("written-while-viewing") && repositoryPage.GitLineText.StartsWith("Lorledor\nGitHub"), "feature push " + repositoryPage.GitLineText.Replace('\n', '|'));
-        expected(repositoryPage.PushEnabled, "Push disabled on feature");
-        await repositoryPage.PushAsync();
-        expected(repositoryPage.GitLineText.Contains("github.com"), "forge label " + repositoryPage.GitLineText.Replace('\n', '|'));
+        await changesPanel.RefreshNowAsync();
+        expected(changesPanel.TitleText.Contains("written-while-viewing") && changesPanel.GitLineText.StartsWith("Lorledor\nGitHub"), "feature push " + changesPanel.GitLineText.Replace('\n', '|'));
+        expected(changesPanel.PushEnabled, "Push disabled on feature");
+        await changesPanel.PushAsync();
+        expected(changesPanel.GitLineText.Contains("github.com"), "forge label " + changesPanel.GitLineText.Replace('\n', '|'));
         string summary = ChangesPanel.Summarise("{\"base\":{\"ref\":\"main\"},\"head\":{\"ref\":\"written-while-viewing\"}}");
         expected(summary == "Create PR to main from written-while-viewing", "native PR summary " + summary);
 
@@ -114,11 +114,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             workIndex.Areas[^1].Products[0].Threads.Add(thread3);
             BuildString(null, false);
             tree.SelectedNode = Nodes(tree.Nodes).First(n => ReferenceEquals(n.Tag, thread3));
-            await Wait(() => repositoryPage.IsHandleCreated && !repositoryPage.Busy, 8000);
-            await repositoryPage.RefreshNowAsync();
+            await Wait(() => changesPanel.IsHandleCreated && !changesPanel.Busy, 8000);
+            await changesPanel.RefreshNowAsync();
             // Logged only, not asserted, because the result depends on whatever repository hosts
             // the build.
-            log.AppendLine("self repo  " + repositoryPage.GitLineText.Replace('\n', '|') + "  " + repositoryPage.PrCaption + (repositoryPage.PrEnabled ? " (PR)" : " (no PR)"));
+            log.AppendLine("self repo  " + changesPanel.GitLineText.Replace('\n', '|') + "  " + changesPanel.PrCaption + (changesPanel.PrEnabled ? " (PR)" : " (no PR)"));
         }
         // --force removes the worktree even if it still has changes.
         Run(repo, "worktree", "remove", "--force", wt);

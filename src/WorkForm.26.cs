@@ -38,21 +38,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await Task.Delay(200);
         // Capture the layout while chats are shown, so the hide check can require a wider editor
         // and the restore check can compare splitter positions.
-        var splitter = _mainSplit.SplitterDistance;
-        var chatWidth = _editorHost.Width;
+        var splitter = split.SplitterDistance;
+        var chatWidth = dockHost.Width;
         // 0x100 is WM_KEYDOWN, so Ctrl+B goes through the same shortcut routing as a real key
         // press.
         var keyMessage = new Message { Msg = 0x100 };
         ProcessCmdKey(ref keyMessage, Keys.Control | Keys.B);
         await Task.Delay(200);
-        Check(!ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(553) && _editorHost.Width > chatWidth && _chatsButton?.Checked == false,
-            $"{Module.ʘ(2847)}{chatWidth}{Module.ʘ(516)}{_editorHost.Width}{Module.ʘ(2848)}");
+        Check(!ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(553) && dockHost.Width > chatWidth && layoutButton?.Checked == false,
+            $"{Module.ʘ(2847)}{chatWidth}{Module.ʘ(516)}{dockHost.Width}{Module.ʘ(2848)}");
 
-        _chatsButton!.PerformClick();                                            // …and the gear restores it
+        layoutButton!.PerformClick();                                            // …and the gear restores it
         await Task.Delay(200);
         // Allow 2 px of drift, since the restored splitter may land a pixel or two off.
-        Check(ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(74) && Math.Abs(_mainSplit.SplitterDistance - splitter) <= 2 && _chatsButton.Checked,
-            $"{Module.ʘ(2849)}{splitter}{Module.ʘ(516)}{_mainSplit.SplitterDistance}");
+        Check(ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(74) && Math.Abs(split.SplitterDistance - splitter) <= 2 && layoutButton.Checked,
+            $"{Module.ʘ(2849)}{splitter}{Module.ʘ(516)}{split.SplitterDistance}");
 
         // The folder must exist before the first screenshot is saved.
         Directory.CreateDirectory(folder);
@@ -71,8 +71,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // A negative value means there is no reading, so the check passes. Otherwise the gauge
         // must show the clamped percentage, e.g. 0.834 gives 83 and 1.2 gives 100.
-        Check(_usageMeter.Value < 0 || _usageMeter.Panel.Progress == (int)Math.Round(Math.Clamp(_usageMeter.Value, 0d, 1d) * 100),
-            Module.ʘ(2853) + _usageMeter.Figure);
+        Check(firstUsage.Value < 0 || firstUsage.Panel.Progress == (int)Math.Round(Math.Clamp(firstUsage.Value, 0d, 1d) * 100),
+            Module.ʘ(2853) + firstUsage.Figure);
         var originalTheme = StratumTheme.Current;
         try
         {

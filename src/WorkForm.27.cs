@@ -77,7 +77,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             await WaitUntil(() => shown.Value?.Visible == true, 15000);
             Check(browserPages.Count == pagesBefore + 1 && shown.Value != null, Module.ʘ(2907) + shown.Value?.Address);
 
-            var sessionPanel = sessionPanels.FirstOrDefault(kv => kv.Value == sessionPage).Key;
+            var sessionPanel = sessionPages.FirstOrDefault(kv => kv.Value == sessionPage).Key;
             var page = shown.Value;
             var pageRect = page != null ? page.RectangleToScreen(page.ClientRectangle) : Rectangle.Empty;
             var sessionRect = sessionPage.RectangleToScreen(sessionPage.ClientRectangle);
@@ -93,27 +93,27 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(browserPages.Count == pagesBefore + 1, Module.ʘ(2915));
 
             ShowArtifacts();
-            await WaitUntil(() => artifactView.Pages.Count > 0, 10000);
-            log.AppendLine(Module.ʘ(2916) + artifactView.TitleText.Replace('\n', '|') + Module.ʘ(1541) + artifactView.ListText.Replace('\n', '|'));
-            Check(artifactPanel.Visibility == StratumDockVisibility.Visible && artifactView.Pages.Count == 2,
-                Module.ʘ(2917) + artifactView.ListText.Replace('\n', '|'));
+            await WaitUntil(() => artifactsPanel.Pages.Count > 0, 10000);
+            log.AppendLine(Module.ʘ(2916) + artifactsPanel.TitleText.Replace('\n', '|') + Module.ʘ(1541) + artifactsPanel.ListText.Replace('\n', '|'));
+            Check(artifactsDock.Visibility == StratumDockVisibility.Visible && artifactsPanel.Pages.Count == 2,
+                Module.ʘ(2917) + artifactsPanel.ListText.Replace('\n', '|'));
 
-            var index = artifactView.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2351));
+            var index = artifactsPanel.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2351));
             // The checks below all read the plan's artifact, so without it they can't run.
             if (index < 0) { Check(false, "the plan is not among the artifacts"); return failed; }
-            artifactView.SelectPage(index);
-            var artifact = artifactView.Pages[index];
+            artifactsPanel.SelectPage(index);
+            var artifact = artifactsPanel.Pages[index];
             // The two agent prompts each write the plan, so it has two versions, the first and
             // second replies in that order.
             Check(artifact.Made == 2
                   && (artifact.Versions[0].Content?.Contains(Module.ʘ(2904)) ?? false)
                   && (artifact.Versions[1].Content?.Contains(Module.ʘ(2912)) ?? false),
-                Module.ʘ(2918) + artifactView.VersionsText.Replace('\n', '|'));
-            await WaitUntil(() => artifactView.DiffText.Length > 0, 10000);
-            Check(artifactView.DiffText.Contains(Module.ʘ(2919)) && artifactView.DiffText.Contains(Module.ʘ(2920)), Module.ʘ(2921));
+                Module.ʘ(2918) + artifactsPanel.VersionsText.Replace('\n', '|'));
+            await WaitUntil(() => artifactsPanel.DiffText.Length > 0, 10000);
+            Check(artifactsPanel.DiffText.Contains(Module.ʘ(2919)) && artifactsPanel.DiffText.Contains(Module.ʘ(2920)), Module.ʘ(2921));
 
-            var notesIndex = artifactView.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2352));
-            var notes = notesIndex >= 0 ? artifactView.Pages[notesIndex] : null;
+            var notesIndex = artifactsPanel.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2352));
+            var notes = notesIndex >= 0 ? artifactsPanel.Pages[notesIndex] : null;
             Check(notes != null
                   && notes.Versions[0].Tool == Module.ʘ(45)
                   && notes.Versions[0].Content == Module.ʘ(2901)
@@ -124,19 +124,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // This edit is made outside the agent. After the reload it must appear as a new last
             // version credited to a different tool.
             File.WriteAllText(planFile, Module.ʘ(2923));
-            artifactView.Reload(true);
-            index = artifactView.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2351));
-            artifactView.SelectPage(index);
-            artifact = artifactView.Pages[index];
+            artifactsPanel.Reload(true);
+            index = artifactsPanel.Pages.ToList().FindIndex(a => a.Name == Module.ʘ(2351));
+            artifactsPanel.SelectPage(index);
+            artifact = artifactsPanel.Pages[index];
             Check(artifact.Versions[^1].Tool == Module.ʘ(46) && artifact.Versions[^1].Content.Contains(Module.ʘ(2355)),
-                Module.ʘ(2924) + artifactView.VersionsText.Split('\n')[0]);
+                Module.ʘ(2924) + artifactsPanel.VersionsText.Split('\n')[0]);
             // The position passed here and the version number expected differ, so this checks how
             // list positions map to version numbers.
-            artifactView.SelectVersion(2);
-            Check(artifactView.CurrentVersion?.Number == 1, Module.ʘ(2925) + artifactView.CurrentVersion?.Note);
+            artifactsPanel.SelectVersion(2);
+            Check(artifactsPanel.CurrentVersion?.Number == 1, Module.ʘ(2925) + artifactsPanel.CurrentVersion?.Note);
 
             var pagesBeforeView = browserPages.Count;
-            artifactView.PressView();
+            artifactsPanel.PressView();
             copy = null;
             // The lambda assigns copy, so when the wait ends it already holds the first page that
             // is not the plan page.
@@ -149,22 +149,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(copyPath.Length > 0 && File.ReadAllText(copyPath).Contains(Module.ʘ(2904)) && copyPath.StartsWith(WorkIndex.Folder, StringComparison.OrdinalIgnoreCase),
                 Module.ʘ(2927) + copyPath);
 
-            artifactView.SetCompare(true);
-            await WaitUntil(() => artifactView.DiffText.Length > 0, 10000);
-            Check(artifactView.DiffText.Contains(Module.ʘ(2919)) && artifactView.DiffText.Contains(Module.ʘ(2928)), Module.ʘ(2929) + artifactView.DetailText);
-            artifactView.SetCompare(false);
+            artifactsPanel.SetCompare(true);
+            await WaitUntil(() => artifactsPanel.DiffText.Length > 0, 10000);
+            Check(artifactsPanel.DiffText.Contains(Module.ʘ(2919)) && artifactsPanel.DiffText.Contains(Module.ʘ(2928)), Module.ʘ(2929) + artifactsPanel.DetailText);
+            artifactsPanel.SetCompare(false);
 
-            Check(artifactView.RestoreEnabled, Module.ʘ(2930));
+            Check(artifactsPanel.RestoreEnabled, Module.ʘ(2930));
             // Restoring version 1 must first save the outside edit into the copy folder, as
             // checked next.
-            var error = artifactView.RestoreNow(artifact, artifact.Versions.First(v => v.Number == 1));
+            var error = artifactsPanel.RestoreNow(artifact, artifact.Versions.First(v => v.Number == 1));
             Check(error == null && File.ReadAllText(planFile).Contains(Module.ʘ(2904)), Module.ʘ(2931) + (error ?? File.ReadAllText(planFile)));
             var copies = Directory.GetFiles(Artifacts.CopyFolder(planFile), Module.ʘ(2932));
             Check(copies.Any(k => File.ReadAllText(k).Contains(Module.ʘ(2355))),
                 Module.ʘ(2933) + string.Join(Module.ʘ(233), copies.Select(Path.GetFileName)));
-            Check(artifactView.VersionsText.Contains(Module.ʘ(2356))
-                  && artifactView.VersionsText.Split('\n').Any(l => l.StartsWith(Module.ʘ(2356)) && l.Contains(Module.ʘ(2357))),
-                Module.ʘ(2934) + artifactView.VersionsText.Replace('\n', '|'));
+            Check(artifactsPanel.VersionsText.Contains(Module.ʘ(2356))
+                  && artifactsPanel.VersionsText.Split('\n').Any(l => l.StartsWith(Module.ʘ(2356)) && l.Contains(Module.ʘ(2357))),
+                Module.ʘ(2934) + artifactsPanel.VersionsText.Replace('\n', '|'));
 
             // Selecting a child of the thread starts a fresh session. The wait for a null id makes
             // sure the old one has been let go before sending.
@@ -181,16 +181,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (sid != null && sessionsByKey.TryGetValue(sid, out var info))
             {
                 await sessionPage.ShowAsync(info);
-                artifactView.WholeThread = false;
-                artifactView.Follow(sessionPage);
-                artifactView.Reload(true);
-                Check(artifactView.Pages.Count == 2 && artifactView.Pages.All(a => a.Name != Module.ʘ(2358)), Module.ʘ(2937));
-                artifactView.WholeThread = true;
-                Check(artifactView.Pages.Count == 3
-                      && artifactView.Pages.Any(a => a.Name == Module.ʘ(2358))
-                      && artifactView.TitleText.Contains(Module.ʘ(2938)),
-                    Module.ʘ(2939) + artifactView.ListText.Replace('\n', '|'));
-                artifactView.WholeThread = false;
+                artifactsPanel.WholeThread = false;
+                artifactsPanel.Follow(sessionPage);
+                artifactsPanel.Reload(true);
+                Check(artifactsPanel.Pages.Count == 2 && artifactsPanel.Pages.All(a => a.Name != Module.ʘ(2358)), Module.ʘ(2937));
+                artifactsPanel.WholeThread = true;
+                Check(artifactsPanel.Pages.Count == 3
+                      && artifactsPanel.Pages.Any(a => a.Name == Module.ʘ(2358))
+                      && artifactsPanel.TitleText.Contains(Module.ʘ(2938)),
+                    Module.ʘ(2939) + artifactsPanel.ListText.Replace('\n', '|'));
+                artifactsPanel.WholeThread = false;
             }
             else
             {

@@ -30,9 +30,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // Close browsers left from earlier runs, so that FirstOrDefault and the browsers.Count
         // checks below see only this test's pages.
-        foreach (var stale in browsers.Values.ToList())
+        foreach (var stale in browserPages.Values.ToList())
             HostFormOf(stale).Close();
-        await WaitUntilAsync(() => browsers.Count == 0, 3000);
+        await WaitUntilAsync(() => browserPages.Count == 0, 3000);
 
         File.WriteAllText(Path.Combine(folder, "Default.htm"),
             "<!doctype html><title>badge.test</title><body><h1>SELFTEST 47123</h1><p>Work forms earns a badge here.</p>");
@@ -47,9 +47,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             "@echo off\r\necho console listening on http://localhost:" + 47123 + "\r\npause\r\n");
 
         // These are put back at the end, after the last page has closed.
-        var savedStatus = statusLabel.Text;
+        var savedStatus = statusText.Text;
         var savedAutoLaunch = autoLaunch;
-        statusLabel.Text = "";
+        statusText.Text = "";
         autoLaunch = false;
 
         var thread = new WorkThread { Name = "selftest", Folder = folder };
@@ -72,11 +72,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             "folder seeded with one console launch config, got " + string.Join(", ", cfgs));
 
         OpenSelectedApp(null);
-        var web = browsers.Values.FirstOrDefault();
+        var web = browserPages.Values.FirstOrDefault();
         Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, mainPage),
             "the selected node's web app opens in the agent pane");
         // Every later step needs this browser, so nothing more can run without it.
-        if (web is null) { autoLaunch = savedAutoLaunch; statusLabel.Text = savedStatus; return failed; }
+        if (web is null) { autoLaunch = savedAutoLaunch; statusText.Text = savedStatus; return failed; }
 
         var loaded = false;
         web.Loaded += (_, _) => loaded = true;
@@ -150,7 +150,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 refused = true;
             }
         }
-        Check(browsers.Count == 0 & refused, "closing the web app stopped its console server");
+        Check(browserPages.Count == 0 & refused, "closing the web app stopped its console server");
 
         var filePage = OpenBrowser(mainPage, null, "Default.htm", null);
         var fileLoaded = false;
@@ -199,7 +199,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(firstAnswerOk, "the served page ran the site's script — " + again);
         // A reused browser keeps the page's file URI, and reopening returns the same instance
         // without adding a browser.
-        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, mainPage, false), served) && browsers.Count == 1,
+        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, mainPage, false), served) && browserPages.Count == 1,
             "opening the same page file again reuses its browser");
 
         servedLoaded = false;
@@ -213,7 +213,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         mainPage.PromptBox.Text = "";
         autoLaunch = savedAutoLaunch;
-        statusLabel.Text = savedStatus;
+        statusText.Text = savedStatus;
         return failed;
     }
 
@@ -225,5 +225,5 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The pages' shared state the preview self-test reads: "watch" is "dir:&lt;folder&gt;|" for each folder an
     /// open page watches, empty when none does.</summary>
     string ReadBridgeState(string key) =>
-        key == "watch" ? string.Concat(browsers.Values.Select(b => b.WatchedFolder).OfType<string>().Select(f => "dir:" + f + "|")) : "";
+        key == "watch" ? string.Concat(browserPages.Values.Select(b => b.WatchedFolder).OfType<string>().Select(f => "dir:" + f + "|")) : "";
 }

@@ -66,19 +66,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             fresh = Demo(fresh);
             // The fields are replaced before the tree is rebuilt, so an exception further down
             // leaves new data with an old tree.
-            _all = fresh;
+            sessions = fresh;
             openElsewhere = open;
             _archived = archived;
             // Duplicate Ids keep their first entry, so ToDictionary never throws on repeats.
-            _byId = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
+            sessionsByKey = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
             Seen.Know(fresh, !Seen.Started);
             BuildTree();
             ReopenPinned();
             // Only pages whose session still exists are refreshed. Pages for vanished sessions
             // keep their old content.
-            foreach (var p in _pages.Values)
+            foreach (var p in sessionPages.Values)
             {
-                if (p.SessionId is string id && _byId.TryGetValue(id, out var s))
+                if (p.SessionId is string id && sessionsByKey.TryGetValue(id, out var s))
                     p.Refresh(Named(s));
             }
             RefreshCounts();
@@ -128,8 +128,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             UpdateUi();
             UpdateTabs();
             expect(
-                _ribbon.Visibility == StratumDockVisibility.Visible && _home.ServerText.Contains(Concatenator.S3066) && _home.StartEnabled,
-                Concatenator.S3067 + _home.ServerText.Replace('\n', '|'));
+                _ribbon.Visibility == StratumDockVisibility.Visible && remotePanel.ServerText.Contains(Concatenator.S3066) && remotePanel.StartEnabled,
+                Concatenator.S3067 + remotePanel.ServerText.Replace('\n', '|'));
             var social = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
             expect(social == Concatenator.S3056, Concatenator.S3068 + social);
             var cloud = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2422, Concatenator.S793, Concatenator.S74, true));
@@ -150,47 +150,47 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(
                 repo != null && Directory.Exists(Path.Combine(repo, Concatenator.S1022)),
                 Concatenator.S3083 + repo);
-            await UntilAsync(() => _ribbon.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
-            expect(_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + _home.ServerText.Replace('\n', '|'));
+            await UntilAsync(() => _ribbon.IsVisible && (remotePanel.ServerText.Contains(Concatenator.S2398) || remotePanel.ServerText.Contains(Concatenator.S2399)), 15000);
+            expect(remotePanel.ServerText.Contains(Concatenator.S2398) || remotePanel.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + remotePanel.ServerText.Replace('\n', '|'));
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;
             Remote.Pretend(delivered, folder, DateTime.Now, Concatenator.S3086);
-            _home.Refresh2();
-            expect(_home.ServerText.StartsWith(Concatenator.S3087) && _home.StopEnabled, Concatenator.S3088 + _home.ServerText.Replace('\n', '|'));
+            remotePanel.Refresh2();
+            expect(remotePanel.ServerText.StartsWith(Concatenator.S3087) && remotePanel.StopEnabled, Concatenator.S3088 + remotePanel.ServerText.Replace('\n', '|'));
             var made = await latest();
             log.AppendLine(Concatenator.S2425 + made);
             // Reloading first ensures _byId and the thread's sessions include the session just
             // created.
             await Reload();
-            if (made != null && _byId.TryGetValue(made, out var session))
+            if (made != null && sessionsByKey.TryGetValue(made, out var session))
                 log.AppendLine(Concatenator.S3089 + session.Cwd + Concatenator.S397 + session.Started.ToString(Concatenator.S1761) + Concatenator.S397 + session.Entrypoint + Concatenator.S3090 + string.Join(Concatenator.S759, Remote.Servers.Select(x => x.Folder + Concatenator.S111 + x.Since.ToString(Concatenator.S1761) + Concatenator.S111 + x.Running)));
             else
                 log.AppendLine(Concatenator.S3091 + made);
             expect(made != null && thread.Sessions.Contains(made) && Drafts.Of(Concatenator.S2016 + made) == Concatenator.S553, Concatenator.S3092);
             var node = made == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
             expect(node != null && node.Text.StartsWith(Concatenator.S2017), Concatenator.S3093 + node?.Text);
-            _home.Refresh2();
-            expect(_home.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + _home.ServerText.Replace('\n', '|'));
+            remotePanel.Refresh2();
+            expect(remotePanel.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + remotePanel.ServerText.Replace('\n', '|'));
             // After the server stops, the next session must not be linked to the thread.
             Remote.StopServer(folder);
-            _home.Refresh2();
-            expect(_home.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + _home.ServerText.Replace('\n', '|'));
+            remotePanel.Refresh2();
+            expect(remotePanel.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + remotePanel.ServerText.Replace('\n', '|'));
             var gone_ = await latest();
             log.AppendLine(Concatenator.S2425 + gone_);
             await Reload();
             expect(gone_ != null && !thread.Sessions.Contains(gone_) && Drafts.Of(Concatenator.S2016 + gone_) != Concatenator.S553, Concatenator.S3097);
-            expect(_home.Link(Concatenator.S3059).StartsWith(Concatenator.S3098), Concatenator.S3099);
-            var link = _home.Link(Concatenator.S3100);
-            expect(link.StartsWith(Concatenator.S3101) && thread.Cloud.Count == 1 && _home.CloudText.Contains(Concatenator.S3102), Concatenator.S3103 + link);
+            expect(remotePanel.Link(Concatenator.S3059).StartsWith(Concatenator.S3098), Concatenator.S3099);
+            var link = remotePanel.Link(Concatenator.S3100);
+            expect(link.StartsWith(Concatenator.S3101) && thread.Cloud.Count == 1 && remotePanel.CloudText.Contains(Concatenator.S3102), Concatenator.S3103 + link);
             expect(WorkIndex.Load().Threads.Any(t => t.Name == Concatenator.S2336 && t.Cloud.Any(c => c.Id == Concatenator.S2337)), Concatenator.S3104);
-            expect(_home.Link(Concatenator.S2337).Contains(Concatenator.S3105), Concatenator.S3106);
-            _home.Select(0);
-            await _home.PressSend(Concatenator.S2454);
+            expect(remotePanel.Link(Concatenator.S2337).Contains(Concatenator.S3105), Concatenator.S3106);
+            remotePanel.Select(0);
+            await remotePanel.PressSend(Concatenator.S2454);
             var caught = thread.Cloud.FirstOrDefault();
-            expect(caught != null && caught.LastResult.StartsWith(Concatenator.S3107) && caught.SentAt != null && _home.DetailText.Contains(Concatenator.S3109), Concatenator.S3110 + caught?.LastResult);
+            expect(caught != null && caught.LastResult.StartsWith(Concatenator.S3107) && caught.SentAt != null && remotePanel.DetailText.Contains(Concatenator.S3109), Concatenator.S3110 + caught?.LastResult);
             expect(Remote.CloudId(Concatenator.S3111) == Concatenator.S3111 && Remote.CloudId(Concatenator.S1526) == null, Concatenator.S3112);
             if (caught != null)
-                _home.UnlinkNow(caught);
+                remotePanel.UnlinkNow(caught);
             expect(thread.Cloud.Count == 0, Concatenator.S3113);
         }
         finally

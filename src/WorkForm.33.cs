@@ -136,10 +136,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // was shown, so typing the first letter causes no repaint.
         if (!findOpen || query.Length < 2)
         {
-            if (findCounts.Count > 0 || findText.Length > 0)
+            if (nodeCounts.Count > 0 || currentKey.Length > 0)
             {
-                findCounts = new Dictionary<string, int>();
-                findText = Module.ʘ(74);
+                nodeCounts = new Dictionary<string, int>();
+                currentKey = Module.ʘ(74);
                 FillTree(null, true);
             }
             return;
@@ -148,15 +148,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A newer search started while waiting — it shows its own results.
         if (tick != findTick) return;
         var list = sessions.ToList();
-        scanner.Forget(list.Select(s => s.Id));
-        if (scanner.Behind(list) > 0)
-            await scanner.UpdateAsync(list, new Progress<(int, int)>(ShowScanProgress));
+        titleIndex.Forget(list.Select(s => s.Id));
+        if (titleIndex.Behind(list) > 0)
+            await titleIndex.UpdateAsync(list, new Progress<(int, int)>(ShowScanProgress));
         // Updating the scanner can take long, so the tick is checked again before the search.
         if (tick != findTick) return;
-        var counts = await scanner.FindAsync(list, query);
+        var counts = await titleIndex.FindAsync(list, query);
         if (tick != findTick) return;
-        findCounts = counts;
-        findText = query;
+        nodeCounts = counts;
+        currentKey = query;
         FillTree(null, true);
         SetStatus(counts.Count != 0
             ? Module.ʘ(138) + query + Module.ʘ(3183) + counts.Values.Sum() + Module.ʘ(3184) + counts.Count + Module.ʘ(3185)
@@ -170,18 +170,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     async Task<string> CiInsertAsync(string folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch)
     {
         if (e == null)
-            e = ciWatch.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
+            e = ciWatches.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
         var id = page?.SessionId ?? e?.SessionId;
         if (page == null && id != null && id.Length > 0)
         {
-            page = pages.Values.FirstOrDefault(p => p.SessionId == id);
+            page = sessionPages.Values.FirstOrDefault(p => p.SessionId == id);
             if (page == null && SessionById(id) is SessionInfo session)
             {
                 OpenSessions(new[] { session });
                 // A short pause before the second lookup; if the page still isn't in pages, the
                 // refusal below is returned.
                 await Task.Delay(50);
-                page = pages.Values.FirstOrDefault(p => p.SessionId == id);
+                page = sessionPages.Values.FirstOrDefault(p => p.SessionId == id);
             }
         }
         if (page == null)

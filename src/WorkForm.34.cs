@@ -56,7 +56,7 @@ namespace Lorledor.Work
             Check(side != null && mainPage.PromptBox.Text.Length == 0, Module.ʘ(3198));
             if (side == null) return failed;
 
-            StratumDockPanel panel = pagesByPanel.First(p => p.Value == side).Key;
+            StratumDockPanel panel = sessionPages.First(p => p.Value == side).Key;
             Check(!panel.IsTab, Module.ʘ(3199));
             await PollAsync(() => side.SessionId != null, 120000);
             // The null test comes first so a missing id is counted as a failure before any lookup
@@ -91,9 +91,9 @@ namespace Lorledor.Work
             log.AppendLine(Module.ʘ(2425) + string.Join(Module.ʘ(117), new string[] { parent, side.SessionId, forked.SessionId }));
             // ToList takes a snapshot first, because closing a panel takes it out of pagesByPanel,
             // as the wait below relies on.
-            foreach (var entry in pagesByPanel.Where(p => p.Value == side || p.Value == forked).ToList())
+            foreach (var entry in sessionPages.Where(p => p.Value == side || p.Value == forked).ToList())
                 entry.Key.Close();
-            await PollAsync(() => !pagesByPanel.ContainsValue(side) && !pagesByPanel.ContainsValue(forked), 3000);
+            await PollAsync(() => !sessionPages.ContainsValue(side) && !sessionPages.ContainsValue(forked), 3000);
 
             // Leaves the prompt box in a known state for later runs.
             mainPage.PromptBox.Text = Module.ʘ(74);
@@ -104,11 +104,11 @@ namespace Lorledor.Work
         {
             // Without an agent executable there is nothing to sign in with, so this returns
             // quietly.
-            if (agent.ExePath == null) return;
+            if (claude.ExePath == null) return;
             SetStatus(Module.ʘ(3213));
             try
             {
-                await agent.SignInAsync();
+                await claude.SignInAsync();
             }
             catch (Exception ex)
             {
@@ -142,8 +142,8 @@ namespace Lorledor.Work
             await WaitUntilAsync(() => mainPage.SessionId == session, 20000);
             tree.TopNode = tree.Nodes[0];
             OpenBackgroundDrawer();
-            await WaitUntilAsync(() => sessionList.RowCount > 0, 20000);
-            sessionList.SelectRow(0);
+            await WaitUntilAsync(() => backgroundPanel.RowCount > 0, 20000);
+            backgroundPanel.SelectRow(0);
             await PauseAsync(2500);
 
             SetStatus(Module.ʘ(74));

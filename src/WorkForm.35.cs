@@ -81,7 +81,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await RefreshWorktreesAsync();
         await RefreshAsync();
         UpdateRunning();
-        if (entry is not null) sessionList.Select(entry.Id);
+        if (entry is not null) backgroundPanel.Select(entry.Id);
         return entry;
     }
 
@@ -102,11 +102,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // The name is "Tab_" plus the first 8 hex digits of a dashless GUID, for example
         // Tab_3f2a9c1b.
         panel.Name = "Tab_" + Guid.NewGuid().ToString("N")[..8];
-        pages[panel] = page;
+        sessionPages[panel] = page;
         page.TitleChanged += (_, _) => panel.Text = page.TabTitle;
         // A new tab is placed where the eye goes: beside the one the user is working in,
         // joining that tab's group rather than opening a group of its own.
-        var current = pages.FirstOrDefault(e => e.Key.ContainsFocus);
+        var current = sessionPages.FirstOrDefault(e => e.Key.ContainsFocus);
         // A floating source tab cannot host a neighbour, so the new tab joins the main panel
         // instead.
         if (current.Key is { } source && source.FloatForm is null) panel.DockTo(source, StratumDockingStyle.Right);

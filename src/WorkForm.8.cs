@@ -29,7 +29,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var page = OpenBrowser(from, null, url, Path.GetDirectoryName(Path.GetFullPath(path)));
         // If `from` has no panel, the pattern fails. If its panel floats, the page also stays
         // where OpenBrowser put it, as a tab among the pages.
-        if (beside && from is not null && pages.FirstOrDefault(kv => kv.Value == from).Key is { } owner
+        if (beside && from is not null && sessionPages.FirstOrDefault(kv => kv.Value == from).Key is { } owner
                 && owner.FloatForm == null)
         {
             var panel = PanelOf(page);
@@ -62,7 +62,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // The artifacts list refreshes only while its panel is on screen.
         if (artifactsDock.Visibility == StratumDockVisibility.Visible)
-            artifacts.Reload(force: true);
+            artifactsPanel.Reload(force: true);
 
         if (!PagesOn || page.Target is not SessionInfo target) return;
         try
@@ -121,7 +121,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             WorkThread t => t,
             _ => null,
         };
-        remote.Follow(page, thread, thread == null ? null : ScheduledRun.PathOf(index, thread));
+        remotePanel.Follow(page, thread, thread == null ? null : ScheduledRun.PathOf(index, thread));
     }
 
     /// <summary>
@@ -177,7 +177,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             StateStore.SaveText(State.BackgroundShown, State.Yes);
         }
         dock.ActivePanel = backgroundDock;
-        background.Show(backgroundSessions);
+        backgroundPanel.Show(backgroundSessions);
         RefreshBackgroundAsync();
     }
 
@@ -201,7 +201,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
               : "signalled completion";
         // A side session's note goes to every page open on its parent session.
         if (index.SideOf.TryGetValue(s.SessionId, out var parent))
-            foreach (var owner in pages.Values.Where(p => p.SessionId == parent))
+            foreach (var owner in sessionPages.Values.Where(p => p.SessionId == parent))
                 owner.AddNote("🗨 output for " + s.Name + ": " + text);
         StatusText("Session " + s.Name + ": " + (waiting ? "is waiting for you" : "signalled completion"));
         LastBackgroundNote = s.Name + "'s " + (waiting ? "question" : "output");
@@ -230,7 +230,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     SessionPage? FindSessionPage(string id)
     {
-        return pages.Values.FirstOrDefault(p => p.Pinned && p.SessionId == id);
+        return sessionPages.Values.FirstOrDefault(p => p.Pinned && p.SessionId == id);
     }
 
 
@@ -299,7 +299,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         page.TitleChanged += (_, _) => { panel.Text = page.TabTitle; PagesChanged(); };
         var target = dock.ActivePanel;
         // Docks beside the active docked page of any kind, else in the editor panel.
-        var host = target != null && (pages.ContainsKey(target) || filePages.ContainsKey(target)
+        var host = target != null && (sessionPages.ContainsKey(target) || filePages.ContainsKey(target)
             || terminalPages.ContainsKey(target) || browserPages.ContainsKey(target)) && target.FloatForm == null
             ? target : mainPanel;
         panel.DockAsTab(host);
@@ -327,7 +327,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     StratumDockPanel PanelOf(SessionPage page)
     {
-        return pages.First(kv => kv.Value == page).Key;
+        return sessionPages.First(kv => kv.Value == page).Key;
     }
 
     /// <summary>
@@ -336,7 +336,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     public void ActivatePage(SessionPage page)
     {
         // Guards PanelOf, which throws for a page without a panel.
-        if (pages.ContainsValue(page)) dock.ActivePanel = PanelOf(page);
+        if (sessionPages.ContainsValue(page)) dock.ActivePanel = PanelOf(page);
     }
     /// <summary>
     /// Opens a file in an editor tab and goes to <paramref name="line"/>. `from` is the page
@@ -366,7 +366,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // dock beside the active session or file page, else in the editor's first panel
         var active = dock.ActivePanel;
         // Unlike OpenBrowser, only session and file pages host a new editor tab.
-        var host = active is not null && (pages.ContainsKey(active) || filePages.ContainsKey(active))
+        var host = active is not null && (sessionPages.ContainsKey(active) || filePages.ContainsKey(active))
             && active.FloatForm == null
             ? active : mainPanel;
         panel.DockAsTab(host);

@@ -486,7 +486,7 @@ public sealed partial class WorkForm : IWorkHost
         licenceDialog?.Close();
     }
 
-    ClaudeRunner IWorkHost.Cli => cli;
+    ClaudeRunner IWorkHost.Cli => claude;
 
     string IWorkHost.Mode => permissionMode;
 

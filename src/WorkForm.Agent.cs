@@ -75,7 +75,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			ClickConversation(point.GetValueOrDefault());
 		}
 		await WaitUntilAsync(() => !conversation.SuppressScroll, 5000);
-		FilePage file = Enumerable.FirstOrDefault(_filePages.Values);
+		FilePage file = Enumerable.FirstOrDefault(filePages.Values);
 		Check(file != null && string.Equals(file.FullPath, path, StringComparison.OrdinalIgnoreCase), Module.ʘ(2739) + file?.FullPath);
 		Check(ActiveFile == file, Module.ʘ(2740));
 		bool ask = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
@@ -89,7 +89,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		SaveSnapshot(Module.ʘ(2744), file);
 		// The chat dock is brought forward again before each link lookup, because opening the file
 		// may have activated another panel.
-		_dockHost.ActivePanel = _chatDock;
+		dock.ActivePanel = mainPanel;
 		point = FindConversationPoint(Module.ʘ(2633));
 		if (point.HasValue)
 		{
@@ -97,14 +97,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		await WaitUntilAsync(() => file?.View.Pause == true, 5000);
 		// Clicking the same file link again must reuse the open page, not add a second one.
-		Check(_filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
-		_dockHost.ActivePanel = _chatDock;
+		Check(filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
+		dock.ActivePanel = mainPanel;
 		point = FindConversationPoint(Module.ʘ(2736));
 		if (point.HasValue)
 		{
 			ClickConversation(point.GetValueOrDefault());
 		}
-		Check(_filePages.Count == 1 && _statusLabel.Text.StartsWith(Module.ʘ(2746)), Module.ʘ(2747) + _statusLabel.Text);
+		Check(filePages.Count == 1 && statusText.Text.StartsWith(Module.ʘ(2746)), Module.ʘ(2747) + statusText.Text);
 		if (file != null)
 		{
 			file.TestFind(Module.ʘ(2748));
@@ -130,12 +130,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			FindFilePanel(file).Close();
 			// Waits for the page to close before saving, so the second save no longer lists the
 			// file.
-			await WaitUntilAsync(() => _filePages.Count == 0, 5000);
+			await WaitUntilAsync(() => filePages.Count == 0, 5000);
 			SaveSession();
-			Check(_filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
+			Check(filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
 		}
 		TerminalPage term = OpenTerminal(mainPage);
-		Check(term != null && _terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
+		Check(term != null && terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
 		if (term != null)
 		{
 			Check(await RunInTerminalAsync(term, Module.ʘ(2761), 30000), Module.ʘ(2762));
@@ -180,12 +180,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			SaveSnapshot(Module.ʘ(2785), term);
 			SaveSession();
 			Check(ReadSetting(Module.ʘ(2236)) == folder, Module.ʘ(2786));
-			_terminalPages.First().Key.Close();
+			terminalPages.First().Key.Close();
 			// Waits for the page count and the saved setting together, because closing may update
 			// them at different times.
-			await WaitUntilAsync(() => _terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
+			await WaitUntilAsync(() => terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
 			SaveSession();
-			Check(_terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
+			Check(terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
 		}
 		// Removes the temporary area by name and refreshes the tree so the sample project does not
 		// stay in the workspace.

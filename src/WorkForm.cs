@@ -104,48 +104,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
   // The same fields under the names the other partial files use for them.
   WorkIndex workIndex => index ??= LoadIndex();
-  ClaudeRunner cli => claude;
-  Dictionary<StratumDockPanel, SessionPage> pages => sessionPages;
-  RemotePanel remote => remotePanel;
-  BackgroundPanel background => backgroundPanel;
-  ArtifactsPanel artifacts => artifactsPanel;
-  ref List<SessionInfo> _all => ref sessions;
-  ref Dictionary<string, SessionInfo> _byId => ref sessionsByKey;
-  Dictionary<StratumDockPanel, SessionPage> _pages => sessionPages;
   bool _searching => filterBox.Text.Trim().Length > 0;
   ref StratumUpdateInfo? _found => ref cei;
-  ClaudeRunner agent => claude;
-  // The window's parts under the names the self-tests use for them.
-  ChangesPanel repositoryPage => changesPanel;
-  ChangesPanel changes => changesPanel;
-  ArtifactsPanel artifactView => artifactsPanel;
-  CiPanel dashboard => ciPanel;
-  ConnectorsPanel serversPanel => connectorsPanel;
-  RemotePanel _home => remotePanel;
-  BackgroundPanel chatPane => backgroundPanel;
-  BackgroundPanel sessionsView => backgroundPanel;
-  Dictionary<StratumDockPanel, BrowserPage> browsers => browserPages;
-  Dictionary<StratumDockPanel, FilePage> _filePages => filePages;
-  Dictionary<StratumDockPanel, TerminalPage> _terminalPages => terminalPages;
-  Dictionary<StratumDockPanel, SessionPage> pagesByPanel => sessionPages;
-  UsageBar _usageMeter => firstUsage;
-  StratumStatusPanel statusLabel => statusText;
-  ref Dictionary<string, int> findCounts => ref nodeCounts;
-  ref string findText => ref currentKey;
-  WordIndex scanner => titleIndex;
   bool findOpen => filterBox.Text.Trim().Length > 0;
-  Dictionary<string, CiWatchEntry> ciWatch => ciWatches;
-  BackgroundPanel sessionList => backgroundPanel;
-  StratumStatusPanel _statusLabel => statusText;
-  StratumDockManager _dockHost => dock;
-  StratumDockPanel _chatDock => mainPanel;
-  StratumDockPanel chatDock => backgroundDock;
-  StratumDockPanel serversDock => connectorsDock;
-  StratumDockPanel artifactPanel => artifactsDock;
-  Dictionary<StratumDockPanel, SessionPage> sessionPanels => sessionPages;
-  SplitContainer _mainSplit => split;
-  Control _editorHost => dockHost;
-  StratumRibbonButton _chatsButton => layoutButton;
   // Fields only those files use.
   int findTick;
   HashSet<string> _archived = new();
