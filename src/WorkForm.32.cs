@@ -85,7 +85,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             ShowPage();
             saveIndex();
             // Running searches are repeated so their results match the reloaded sessions.
-            if (_searching)
+            if (searching)
                 SearchWordsAsync();
         }
         catch (Exception err)

@@ -134,7 +134,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var query = FindQuery().Item1;
         // Queries under two characters clear the results. The tree is refilled only if something
         // was shown, so typing the first letter causes no repaint.
-        if (!findOpen || query.Length < 2)
+        if (!searching || query.Length < 2)
         {
             if (nodeCounts.Count > 0 || currentKey.Length > 0)
             {

@@ -102,11 +102,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   bool softLaptop;
   SessionPage? trayTarget;
 
-  // The same fields under the names the other partial files use for them.
+  // The work index, read on first use.
   WorkIndex workIndex => index ??= LoadIndex();
-  bool _searching => filterBox.Text.Trim().Length > 0;
+  bool searching => filterBox.Text.Trim().Length > 0;
   ref StratumUpdateInfo? _found => ref cei;
-  bool findOpen => filterBox.Text.Trim().Length > 0;
   // Fields only those files use.
   int findTick;
   HashSet<string> _archived = new();
