@@ -41,7 +41,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Products = { new WorkProduct { Name = "product.cs", Threads = { thread } } }
         });
         RefreshTree(null, false);
-        tree.SelectedNode = Descendants(tree.Nodes).First(node => node.Tag == thread);
+        tree.SelectedNode = AllNodes(tree.Nodes).First(node => node.Tag == thread);
         await UntilAsync(() => thread.Page != null, 30000);
         ShowPlugins();
         await UntilAsync(() => pluginsDock.Visibility == StratumDockVisibility.Visible, 60000);

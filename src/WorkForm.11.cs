@@ -177,8 +177,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await GrowSessions();
     }
 
-    void UpdateRibbon() => ShowChoices();
-
     void PageActivated(SessionPage page) => FollowPage(page);
 
     void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
@@ -191,22 +189,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (SessionById(s.SessionId) is { } info) OpenSessions(new[] { info });
     }
-
-    // The same members under the names the other files call them by.
-    void ShowSelection() => UpdateTreeButtons();
-    void UpdateButtons() => UpdateTreeButtons();
     void ShowPreview() => _ = OpenSelectedAsync();
-    static void Trace(string key, string value) => WriteSetting(key, value);
-    static string NodePath(TreeNode n) => NodeKey(n);
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
     void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
     void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
     Task RefreshBackgroundAsync() => RefreshSessionsAsync();
-    void StatusText(string text) => SetStatus(text);
-    static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
-    void BuildString(string? select, bool persist) => RefreshTree(select, persist);
     /// <summary>Points the changes panel at the page in front (its folder), as selecting a thread does.</summary>
     void SyncRepository(bool local = false) => changesPanel.Follow(ActivePage);
     bool showLocal;
@@ -218,50 +207,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
     }
-    internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
     void BuildTree() => RefreshTree(null, false);
-    static Choice ChoiceOf(WorkThread thread) => ThreadChoice(thread);
-    ScheduleForm OpenSchedules(WorkThread thread, string folder) => CreateScheduleForm(thread, folder);
     Task Reload() => RefreshAsync();
     void Reload(string? select, bool persist) => RefreshTree(select, persist);
-    Task ReloadSessionsAsync() => RefreshAsync();
-    Task RescanAsync() => RefreshAsync();
-    void OpenBackgroundDrawer() => OpenBackground();
-    void ShowWorkPage() => ShowMainPage();
-    void OpenProjectServers() => ShowConnectors();
-    void SaveWork() => SaveWorkIndex();
-    void SaveSession() => SaveWorkIndex();
-    BgSession? CurrentSession(string id) => FindSession(id);
     string ConversationText() => string.Join("\n", ActivePage.AllEntries.Select(e => e.Text));
-    Task<SessionPage?> StartSideAsync(SessionPage from, bool fork) => AddForkAsync(from, fork);
-    static string setting(string key) => ReadSetting(key);
-    static string ReadPreference(string key) => ReadSetting(key);
-    static void SetSetting(string key, string value) => WriteSetting(key, value);
     BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
     TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
     void ShowSession(string? sessionId, bool select) => RefreshTree(select ? sessionId : null, false);
     void Select(string sessionId) => RefreshTree(sessionId, false);
-    void Sync() => SaveLayout();
-    void SaveJobs() => SaveWorkIndex();
     Task RefreshWorktreesAsync() => worktreesPanel.RefreshAsync();
-    void UpdateRunning() => RunningChanged();
     void FillTree(string? select, bool keep) => RefreshTree(select, false);
     (string Query, bool Words) FindQuery() => (ParseFilter().Search, true);
     void CancelEdit() { if (tree.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
     void CloseMenus() => tree.ContextMenuStrip?.Close();
     void ShowMainPage() => dock.ActivePanel = mainPanel;
-    void BindPage(SessionPage page, SessionInfo shown) => SessionShown(page, shown);
-    void RefreshCounts() => UpdateStatus();
-    void ShowPage() => UpdateTreeButtons();
-    void saveIndex() => SaveWorkIndex();
-    void ReadStatus(string text) => SetStatus(text);
     /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
     static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
     static string SavedLayout(string key) => ReadSetting(key);
-    static void SetMeta(string key, string value) => WriteSetting(key, value);
     string Title => Module.Title;
     SessionInfo? SessionOf(string id) => SessionById(id);
-    void Rebuild() => Build();
     void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
     SessionInfo Named(SessionInfo s) => workIndex.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
@@ -271,12 +235,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     (WorkProduct Product, WorkThread Thread)? FindThread(string key) =>
         workIndex.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
             .Select(t => ((WorkProduct, WorkThread)?)(p, t)))).FirstOrDefault();
-    StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
-    void TrackSession(SessionPage page, string id) => AttachPage(page, id);
-    void ShowSessionInfo(SessionPage page) => ShowPageState(page);
-    void RefreshRibbon() => ShowChoices();
-    void RefreshChats(string? select, bool persist) => RefreshTree(select, persist);
-    void RefreshChatCommands() => UpdateTreeButtons();
     void LicenceDialogClosed(object? sender, FormClosedEventArgs e) => licenceDialog = null;
     /// <summary>Which of the side panels were shown, one flag each, as the saved layout keeps them.</summary>
     string SavedPanelState() => string.Concat(new[] { explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown }.Select(b => b ? '1' : '0'));
@@ -437,7 +395,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (activePage == mainPage)
         {
             ShowPageState(mainPage);
-            UpdateRibbon();
+            ShowChoices();
         }
     }
 
@@ -517,7 +475,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             activePage = page;
             ShowPageState(page);
-            UpdateRibbon();
+            ShowChoices();
             PageActivated(page);
         }
 
@@ -559,7 +517,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SaveLayout();
         SaveWindowPlace();
         SaveSplitter();
-        if (tree.TopNode != null) Ui(Module.TreeTopKey, NodeKey(tree.TopNode));
+        if (tree.TopNode != null) Ui(Module.TreeTopKey, KeyOf(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
         Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
@@ -631,7 +589,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SearchWordsAsync();
     }
 
-    void TreeSelectionChanged(object sender, EventArgs e) => ShowSelection();
+    void TreeSelectionChanged(object sender, EventArgs e) => UpdateTreeButtons();
 
     void TreeAfterExpand(object sender, TreeViewEventArgs e)
     {
@@ -642,11 +600,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // set expandedKeys. expandedKeys is written back only when it actually changed.
         if (filterBox.Text.Trim().Length > 0)
         {
-            collapsedInSearch.Remove(NodeKey(e.Node));
+            collapsedInSearch.Remove(KeyOf(e.Node));
             return;
         }
 
-        if (expandedKeys.Add(NodeKey(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Add(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeAfterCollapse(object sender, TreeViewEventArgs e)
@@ -655,11 +613,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         if (filterBox.Text.Trim().Length > 0)
         {
-            collapsedInSearch.Add(NodeKey(e.Node));
+            collapsedInSearch.Add(KeyOf(e.Node));
             return;
         }
 
-        if (expandedKeys.Remove(NodeKey(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Remove(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeKeyDown(object sender, KeyEventArgs e)

@@ -53,11 +53,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       if (fillingTree)
           return;
       if (e.Node != null)
-          Trace(Module.ʘ(1991), NodePath(e.Node));
+          WriteSetting(Module.ʘ(1991), KeyOf(e.Node));
       if (previewMode)
       {
           ShowPreview();
-          UpdateButtons();
+          UpdateTreeButtons();
           return;
       }
       await OpenSelectedAsync();

@@ -60,11 +60,11 @@ namespace Lorledor.Work
             if (first == null) { return failed; }
             var sid = first.SessionId;
             log.AppendLine(Module.ʘ(2425) + sid);
-            await WaitUntilAsync(() => CurrentSession(sid)?.Cwd != null, 30000);
+            await WaitUntilAsync(() => FindSession(sid)?.Cwd != null, 30000);
 
             // Falls back to a fixed value when no working folder appeared, so the path checks
             // below fail instead of throwing on null.
-            var wt = CurrentSession(sid)?.Cwd ?? Module.ʘ(74);
+            var wt = FindSession(sid)?.Cwd ?? Module.ʘ(74);
             var cwdName = Path.GetFileName(wt.TrimEnd('\\'));
             log.AppendLine(Module.ʘ(2465) + wt);
             Check(Worktrees.IsCliWorktree(wt), Module.ʘ(2466) + wt);
@@ -77,12 +77,12 @@ namespace Lorledor.Work
             Check(backgroundPanel.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338))), Module.ʘ(2474) + backgroundPanel.ListText.Split('\n')[0]);
             backgroundPanel.Select(first.Id);
             Check(backgroundPanel.DetailText.Contains(Module.ʘ(2475) + cwdName), Module.ʘ(2476) + Transcripts.Shorten(backgroundPanel.DetailText.Replace('\n', '|'), 200));
-            await WaitUntilAsync(() => CurrentSession(sid)?.Working == false, 120000);
-            var current = CurrentSession(sid);
-            Check(current != null && current.Alive && !current.Working, Module.ʘ(2428) + CurrentSession(sid)?.StateText);
+            await WaitUntilAsync(() => FindSession(sid)?.Working == false, 120000);
+            var current = FindSession(sid);
+            Check(current != null && current.Alive && !current.Working, Module.ʘ(2428) + FindSession(sid)?.StateText);
             await WaitUntilAsync(() => TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) == true, 15000);
             Check(TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) ?? false, Module.ʘ(2477) + TranscriptOf(sid)?.Text);
-            AddStreamSibling(CurrentSession(sid));
+            AddStreamSibling(FindSession(sid));
             await WaitUntilAsync(() => ConversationText().Contains(Module.ʘ(2338)), 20000);
             Check(ConversationText().Contains(Module.ʘ(2338)), Module.ʘ(2478));
             // The thread's worktree setting is changed before its node is selected again, so the
@@ -99,14 +99,14 @@ namespace Lorledor.Work
             if (plain != null) { sessions.Add(plain); log.AppendLine(Module.ʘ(2425) + plain.SessionId); }
             // Returns true at once when the plain session did not start, so the wait does not run
             // to its full timeout.
-            await WaitUntilAsync(() => plain == null || CurrentSession(plain.SessionId)?.Cwd != null, 30000);
+            await WaitUntilAsync(() => plain == null || FindSession(plain.SessionId)?.Cwd != null, 30000);
             // The live session's folder is used first, then the one from the start result.
-            var plainCwd = plain == null ? Module.ʘ(74) : CurrentSession(plain.SessionId)?.Cwd ?? plain.Cwd;
+            var plainCwd = plain == null ? Module.ʘ(74) : FindSession(plain.SessionId)?.Cwd ?? plain.Cwd;
             Check(plain != null && plainCwd.TrimEnd('\\').Equals(folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2480) + plainCwd);
-            await WaitUntilAsync(() => plain == null || CurrentSession(plain.SessionId)?.Working == false, 60000);
+            await WaitUntilAsync(() => plain == null || FindSession(plain.SessionId)?.Working == false, 60000);
 
             // Remove the launched session together with its worktree.
-            await SettleAsync(backgroundPanel.RemoveNowAsync(CurrentSession(sid) ?? first));
+            await SettleAsync(backgroundPanel.RemoveNowAsync(FindSession(sid) ?? first));
             await WaitUntilAsync(() => !Directory.Exists(wt), 15000);
             Check(!Directory.Exists(wt), Module.ʘ(2481) + backgroundPanel.TitleText.Replace('\n', '|'));
             Check(WorktreeDerivation(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
@@ -139,7 +139,7 @@ namespace Lorledor.Work
             if (item is SessionInfo session)
             {
                 var thread = workIndex.ThreadOf(session.Id);
-                if (thread != null) { yield return (Module.ʘ(2488), ChoiceOf(thread)); }
+                if (thread != null) { yield return (Module.ʘ(2488), ThreadChoice(thread)); }
             }
             if (item is SessionInfo || item is WorkThread)
             {

@@ -91,11 +91,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          ChaptersWidth = 300;
          // Allows one pixel for device-unit rounding. The stored setting must stay 240 while the
          // panel is 300 wide.
-         Check(Math.Abs(chapters.Width - chapters.LogicalToDeviceUnits(300)) <= 1 && setting("ChaptersWidth") == "240", $"wide chapters must not change the window setting, saw {chapters.Width}");
+         Check(Math.Abs(chapters.Width - chapters.LogicalToDeviceUnits(300)) <= 1 && ReadSetting("ChaptersWidth") == "240", $"wide chapters must not change the window setting, saw {chapters.Width}");
          ChaptersWidth = 240;
          var codeButton = Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text == "Code Chapters");
          codeButton.PerformClick();
-         Check(!ChaptersOn && !chapters.Visible && setting("CodeChapters") == "Off", "settings can turn chapters off");
+         Check(!ChaptersOn && !chapters.Visible && ReadSetting("CodeChapters") == "Off", "settings can turn chapters off");
          // A second click turns chapters on again, as they were at the start of the checks.
          codeButton.PerformClick();
          Check(ChaptersOn && chapters.Visible && codeButton.Checked, "settings can turn chapters on");

@@ -16,7 +16,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Dictionary<string, int> nodeCounts = new();
     string currentKey = Module.Text(74);
     readonly StratumButton groupButton = new() { Text = "Group", AutoSize = true, CheckOnClick = true, Dock = DockStyle.Right };
-    readonly List<(string Arg, Action Run)> queuedActions = [];
+    readonly List<(string Arg, Action Run)> treeUndo = [];
 
     string growMode = Module.Text(1875);
 
@@ -161,7 +161,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             unreadOnly = !unreadOnly;
             unreadButton.Checked = unreadOnly;
             WriteSetting(Module.Text(1893), unreadOnly ? Module.Text(553) : Module.Text(74));
-            RebuildTree(null, false);
+            RefreshTree(null, false);
         }, true);
         unreadButton.Checked = unreadOnly;
         unreadButton.ToolTip = Module.Text(1901);
@@ -223,7 +223,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             chaptersButton.Checked = ChaptersOn;
             WriteSetting(Module.Text(1912), ChaptersOn ? Module.Text(74) : Module.Text(1106));
             // Toggling applies at once to every open session page, not only to pages opened later.
-            foreach (SessionPage page in OpenSessionPages())
+            foreach (SessionPage page in ChapterPages())
                 page.ShowChapters(ChaptersOn, chapterHeight);
         }, true);
         chaptersButton.Checked = ChaptersOn;
@@ -247,7 +247,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             WriteSetting(Module.Text(2296), AwakeOn ? Module.Text(1106) : Module.Text(74));
             awakeButton.Checked = AwakeOn;
-            ApplyAwake();
+            HoldAwake();
         }, true);
         awakeButton.Checked = AwakeOn;
         awakeButton.ToolTip = Module.Text(1921);

@@ -67,7 +67,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // With this filter active, the tree's membership depends on the working set, so it is
             // rebuilt; otherwise a repaint suffices.
             if (activeFilters.Contains(Strings.Get(2304)))
-                RebuildTree(null, false);
+                RefreshTree(null, false);
             else
                 tree.Invalidate();
 

@@ -35,11 +35,11 @@ namespace Lorledor.Work
             state.Thread = new WorkThread { Name = Module.ʘ(2678), Folder = state.Folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
             workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
             // The tree is rebuilt first because First throws if no node matches the new thread.
-            RebuildTree(null, false);
+            RefreshTree(null, false);
             tree.SelectedNode = AllNodes(tree.Nodes).First(state.IsTestThreadNode);
             await WaitUntil(state.ThreadLoaded, 30000);
 
-            OpenProjectServers();
+            ShowConnectors();
             await WaitUntil(state.ServersListed, 30000);
 
             state.Check(connectorsDock.Visibility == StratumDockVisibility.Visible, Module.ʘ(2679));

@@ -40,7 +40,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // not be selected before then.
         WorkThread thread2 = new() { Name = "vega-linked", Folder = wt };
         workIndex.Areas.Add(new WorkArea { Name = "vega", Products = { new WorkProduct { Name = "main", Threads = { thread, thread2 } } } });
-        BuildString(null, false);
+        RefreshTree(null, false);
         // Windows paths compare case-insensitively. First throws if the tree has no matching node.
         tree.SelectedNode = Nodes(tree.Nodes).First(n => ((WorkThread) n.Tag!).Folder.Equals(repo, StringComparison.OrdinalIgnoreCase));
         await Wait(() => changesPanel.IsHandleCreated && !changesPanel.Busy, 8000);
@@ -112,7 +112,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             WorkThread thread3 = new() { Name = "Lorledor Forms", Folder = here };
             workIndex.Areas[^1].Products[0].Threads.Add(thread3);
-            BuildString(null, false);
+            RefreshTree(null, false);
             tree.SelectedNode = Nodes(tree.Nodes).First(n => ReferenceEquals(n.Tag, thread3));
             await Wait(() => changesPanel.IsHandleCreated && !changesPanel.Busy, 8000);
             await changesPanel.RefreshNowAsync();

@@ -45,13 +45,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var keyMessage = new Message { Msg = 0x100 };
         ProcessCmdKey(ref keyMessage, Keys.Control | Keys.B);
         await Task.Delay(200);
-        Check(!ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(553) && dockHost.Width > chatWidth && layoutButton?.Checked == false,
+        Check(!ChatsShown && ReadSetting(Module.ʘ(2256)) == Module.ʘ(553) && dockHost.Width > chatWidth && layoutButton?.Checked == false,
             $"{Module.ʘ(2847)}{chatWidth}{Module.ʘ(516)}{dockHost.Width}{Module.ʘ(2848)}");
 
         layoutButton!.PerformClick();                                            // …and the gear restores it
         await Task.Delay(200);
         // Allow 2 px of drift, since the restored splitter may land a pixel or two off.
-        Check(ChatsShown && ReadPreference(Module.ʘ(2256)) == Module.ʘ(74) && Math.Abs(split.SplitterDistance - splitter) <= 2 && layoutButton.Checked,
+        Check(ChatsShown && ReadSetting(Module.ʘ(2256)) == Module.ʘ(74) && Math.Abs(split.SplitterDistance - splitter) <= 2 && layoutButton.Checked,
             $"{Module.ʘ(2849)}{splitter}{Module.ʘ(516)}{split.SplitterDistance}");
 
         // The folder must exist before the first screenshot is saved.

@@ -45,10 +45,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // whatever fails in between.
         var oldModel = permissionMode;
         var pagesOn = PagesOn;
-        SetSetting(Module.ʘ(2206), Module.ʘ(74));
+        WriteSetting(Module.ʘ(2206), Module.ʘ(74));
         var thread = new WorkThread { Name = Module.ʘ(2902), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
         workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2902), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
-        RebuildTree(null, false);
+        RefreshTree(null, false);
         try
         {
             string? sid = null;
@@ -59,7 +59,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             permissionMode = Module.ʘ(790);
             tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag == thread);
             await WaitUntil(() => sessionPage.Visible, 30000);
-            ShowWorkPage();
+            ShowMainPage();
             // The first prompt must add exactly one browser page. The second prompt edits the same
             // file and must not add another, so both checks compare against this count.
             var pagesBefore = browserPages.Count;
@@ -92,7 +92,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(File.ReadAllText(planFile).Contains(Module.ʘ(2912)) && File.ReadAllText(notesFile).Contains(Module.ʘ(2913)), Module.ʘ(2914));
             Check(browserPages.Count == pagesBefore + 1, Module.ʘ(2915));
 
-            ShowArtifacts();
+            ShowArtifactsPanel();
             await WaitUntil(() => artifactsPanel.Pages.Count > 0, 10000);
             log.AppendLine(Module.ʘ(2916) + artifactsPanel.TitleText.Replace('\n', '|') + Module.ʘ(1541) + artifactsPanel.ListText.Replace('\n', '|'));
             Check(artifactsDock.Visibility == StratumDockVisibility.Visible && artifactsPanel.Pages.Count == 2,
@@ -200,13 +200,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         finally
         {
             permissionMode = oldModel;
-            SetSetting(Module.ʘ(2206), pagesOn ? Module.ʘ(74) : Module.ʘ(1106));
+            WriteSetting(Module.ʘ(2206), pagesOn ? Module.ʘ(74) : Module.ʘ(1106));
             // Loops over a snapshot because closing a panel may change browserPages.
             foreach (var kv in browserPages.ToList())
                 kv.Key.Close();
             // The scratch area leaves the tree and the index, which the sends saved it into.
             workIndex.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
-            RebuildTree(null, true);
+            RefreshTree(null, true);
             try
             {
                 // Cleanup errors are swallowed so they cannot hide the failure count being

@@ -38,13 +38,13 @@ namespace Lorledor.Work
             });
             CurrentThreads = null;
             RefreshTree(null, false);
-            tree.SelectedNode = Descendants(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
             permissionMode = Sym.Text(787);
             // Keeps hold of the page that opened for the thread, so later steps use it even after
             // the tree selection changes.
             WorkPage page = activePage;
             await System.Threading.Tasks.Task.Delay(2000);
-            tree.SelectedNode = Descendants(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
             if (page.Target != thread) await page.ShowAsync(thread);
             bool ready = await RunOnUiAsync(() => page.IsRendered()
                 && tree.SelectedNode != null

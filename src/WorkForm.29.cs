@@ -41,7 +41,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var thread = new WorkThread { Name = Labels.TestThread, Folder = folder, Model = "gpt-5.5", Effort = "medium" };
         project.Areas.Add(new WorkArea { Name = Labels.TestThread, Products = { new WorkProduct { Name = Labels.RecordingArea, Threads = { thread } } } });
         ReloadAreas(null, false);
-        ((TreeView)tree).SelectedNode = Descendants(((TreeView)tree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
+        ((TreeView)tree).SelectedNode = AllNodes(((TreeView)tree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
         SetMode(Labels.ModeHome);
         WorkTabPage page = activePage;
 

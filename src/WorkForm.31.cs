@@ -59,7 +59,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Name = "selftest",
             Products = { new WorkProduct { Name = "main", Threads = { thread } } }
         });
-        RebuildTree(null, false);
+        RefreshTree(null, false);
         // The selected node is what OpenSelectedApp(null) opens.
         tree.SelectedNode = AllNodes(tree.Nodes).First(nd => ReferenceEquals(nd.Tag, thread));
 

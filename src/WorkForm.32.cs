@@ -43,7 +43,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 _update.Text = Concatenator.S3035;
                 _update.ToolTip = $"{Concatenator.S3036}{info.Version}{Concatenator.S3037}";
                 Ribbon.Invalidate();
-                ReadStatus($"{Concatenator.S3036}{info.Version}{Concatenator.S3061}");
+                SetStatus($"{Concatenator.S3036}{info.Version}{Concatenator.S3061}");
             }
             catch (Exception err)
             {
@@ -81,16 +81,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 if (p.SessionId is string id && sessionsByKey.TryGetValue(id, out var s))
                     p.Refresh(Named(s));
             }
-            RefreshCounts();
-            ShowPage();
-            saveIndex();
+            UpdateStatus();
+            UpdateTreeButtons();
+            SaveWorkIndex();
             // Running searches are repeated so their results match the reloaded sessions.
             if (searching)
                 SearchWordsAsync();
         }
         catch (Exception err)
         {
-            ReadStatus(Concatenator.S3062 + err.Message);
+            SetStatus(Concatenator.S3062 + err.Message);
         }
     }
 
@@ -117,7 +117,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // thread.
         _index.Areas.Add(new WorkArea { Name = Concatenator.S2336, Products = {new WorkProduct { Name = Concatenator.S2422, Threads = {thread}}} });
         loadTree();
-        saveIndex();
+        SaveWorkIndex();
         // Declared outside the try so the finally block can end the process on any exit path.
         Process? delivered = null;
         try
@@ -214,7 +214,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     WorkIndex _index => workIndex;
     StratumDockPanel _ribbon => remoteDock;
     void loadTree() => RefreshTree(null, false);
-    void UpdateUi() => UpdateButtons();
+    void UpdateUi() => UpdateTreeButtons();
     void UpdateTabs() => FollowPage(ActivePage);
 
     /// <summary>A transcript begun in the given folder, minutes from now, by the given entrypoint, for the MadeBy checks.</summary>

@@ -31,14 +31,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         folder = Path.GetFullPath(folder);
         var thread = new WorkThread { Name = Module.ʘ(3155), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
         workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3155), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
-        SaveWork();
+        SaveWorkIndex();
         FillTree(null, false);
         // Every schedule added here is unregistered in the finally block, even when a check
         // throws.
         var created = new List<Schedule>();
         try
         {
-            var form = OpenSchedules(thread, folder);
+            var form = CreateScheduleForm(thread, folder);
             form.Show(this);
             form.Fill(Module.ʘ(3156), Module.ʘ(3157), Module.ʘ(787), Module.ʘ(3158), new[] { DayOfWeek.Monday, DayOfWeek.Friday });
             var saved = form.SaveNow();
@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(form.RunsText.Contains(Module.ʘ(3170)), Module.ʘ(3171) + form.RunsText.Split('\n')[0]);
             // The tree is rescanned before the run's session is looked for in the thread's
             // sessions.
-            await RescanAsync();
+            await RefreshAsync();
             Check(run != null && thread.Sessions.Contains(run.SessionId), Module.ʘ(3172));
             var node = run == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == run.SessionId);
             Check(node != null && node.Text.StartsWith(Module.ʘ(2019)) && AllNodes(tree.Nodes).Any(n => n.Tag == thread), Module.ʘ(3173) + node?.Text);
@@ -93,7 +93,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // The in-process run is expected to return exit code 3.
             Check(code == 3 && planRun != null && planRun.Outcome == Module.ʘ(704) && planRun.Note.Contains(Module.ʘ(3179)), Module.ʘ(3180) + planRun?.Note);
 
-            var again = OpenSchedules(thread, folder);
+            var again = CreateScheduleForm(thread, folder);
             again.Show(this);
             // Lets the form lay out and paint before it is drawn to the bitmap.
             Application.DoEvents();
@@ -238,7 +238,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await mainPage.ShowAsync(selected is SessionInfo or WorkThread ? selected : null);
         if (selected is SessionInfo shown)
         {
-            BindPage(mainPage, shown);
+            SessionShown(mainPage, shown);
             // The tree is refilled only when MarkRead reports a change.
             if (Seen.MarkRead(new[] { shown }))
                 FillTree(null, true);

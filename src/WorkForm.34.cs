@@ -46,12 +46,12 @@ namespace Lorledor.Work
             if (parent == null) return failed;
 
             mainPage.PromptBox.Text = Module.ʘ(74);
-            SessionPage empty = await StartSideAsync(mainPage, false);
+            SessionPage empty = await AddForkAsync(mainPage, false);
             // With this prompt no side page should open; a null result is the pass.
             Check(empty == null, Module.ʘ(3196));
 
             mainPage.PromptBox.Text = Module.ʘ(3197);
-            SessionPage side = await StartSideAsync(mainPage, false);
+            SessionPage side = await AddForkAsync(mainPage, false);
             // Starting a side session should also clear the parent's prompt box.
             Check(side != null && mainPage.PromptBox.Text.Length == 0, Module.ʘ(3198));
             if (side == null) return failed;
@@ -73,7 +73,7 @@ namespace Lorledor.Work
             Check(parentInfo != null && parentInfo.Id == parent && sideNode.Text.StartsWith(Module.ʘ(3205)), Module.ʘ(3206) + sideNode?.Text);
 
             mainPage.PromptBox.Text = Module.ʘ(3207);
-            SessionPage forked = await StartSideAsync(mainPage, true);
+            SessionPage forked = await AddForkAsync(mainPage, true);
             Check(forked != null, Module.ʘ(3208));
             if (forked == null) return failed;
 
@@ -133,7 +133,7 @@ namespace Lorledor.Work
             StratumTheme.Apply(StratumTheme.Light);
             await WaitUntilAsync(() => IsHandleCreated, 20000);
 
-            await ReloadSessionsAsync();
+            await RefreshAsync();
             tree.ExpandAll();
             TreeNode node = AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == session);
             if (node == null) return 1;
@@ -141,7 +141,7 @@ namespace Lorledor.Work
             tree.SelectedNode = node;
             await WaitUntilAsync(() => mainPage.SessionId == session, 20000);
             tree.TopNode = tree.Nodes[0];
-            OpenBackgroundDrawer();
+            OpenBackground();
             await WaitUntilAsync(() => backgroundPanel.RowCount > 0, 20000);
             backgroundPanel.SelectRow(0);
             await PauseAsync(2500);

@@ -73,14 +73,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Select(entry.SessionId);
             if (thread is not null) workIndex.Assign(entry.SessionId, thread);
             if (threadId is not null) workIndex.SideOf[entry.SessionId] = threadId;
-            SaveJobs();
+            SaveWorkIndex();
         }
         var runningAs = worktree is null ? "" : $" in its own worktree, {worktree} (worktree-{worktree})";
         if (threadId is not null) from.AddNote($"Background session is running{runningAs}. {Transcripts.Shorten(prompt.Replace('\n', ' '), 120)}");
         Flash($"Session {id} ({Transcripts.FriendlyFolder(folder)}{runningAs}) - the conversation shows it being reviewed");
         await RefreshWorktreesAsync();
         await RefreshAsync();
-        UpdateRunning();
+        RunningChanged();
         if (entry is not null) backgroundPanel.Select(entry.Id);
         return entry;
     }
@@ -121,7 +121,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         page.PromptBox.Text = prompt;
         from.PromptBox.Text = "";
         dock.ActivePanel = panel;
-        Sync();
+        SaveLayout();
         Flash(fork ? "Forked - the new session carries what is there" : "A new tab that shares what this one knows");
         page.SendNowAsync();
         return page;
@@ -183,7 +183,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         workIndex.Areas.Add(new WorkArea { Name = "Self test", Products = { new WorkProduct { Name = "Checks", Threads = { thread } } } });
         ShowSession(null, false);
         // First throws if the node for the new thread is not in the tree.
-        tree.SelectedNode = WorkForm.AllThreadNodes(tree.Nodes).First(n => n.Tag == thread);
+        tree.SelectedNode = WorkForm.AllNodes(tree.Nodes).First(n => n.Tag == thread);
         // The default mode is set so a file write would raise a permission prompt unless test
         // permissions are answered automatically.
         permissionMode = "default";
@@ -214,9 +214,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // memory.
         Check(id is not null && WorkIndex.Load().Names.GetValueOrDefault(id) == title, "...and it is saved, not only held while this page is open");
         Check(id is not null && SessionById(id)?.Title == title
-                && (WorkForm.AllThreadNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text.Contains(title) ?? false),
+                && (WorkForm.AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text.Contains(title) ?? false),
             "The project list shows it under a thread too, not only the tab: "
-                + (id is not null ? WorkForm.AllThreadNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text : ""));
+                + (id is not null ? WorkForm.AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == id)?.Text : ""));
         Check(page.TabTitle.Contains(title), "The page took that name as its title: " + page.TabTitle);
         // This is the number of failed checks; 0 means all passed.
         return failed;

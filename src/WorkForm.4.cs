@@ -39,7 +39,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // ToList runs every move now. A lazy Select would move nothing until the undo list was
         // enumerated.
         var undoMoves = moves.Select(m => Realize(m.Thread, m.From, m.To)).ToList();
-        if (moves.Count > 0) Rebuild();
+        if (moves.Count > 0) Build();
         PushTreeUndo(unpin ? $"{Module.ʘ(2039)}{keys.Count}" : $"{Module.ʘ(2038)}{keys.Count}", () =>
         {
             pinnedKeys.Clear();
@@ -48,9 +48,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Runs after the pinned set is restored, so each inverse re-keys from the new area
             // name back to the old one.
             foreach (var undo in undoMoves) undo();
-            if (undoMoves.Count > 0) Rebuild();
+            if (undoMoves.Count > 0) Build();
         });
-        Refresh(null, false);
+        RefreshTree(null, false);
         string where = moves.Count == 0
             ? (unpin ? Module.ʘ(2043) : Module.ʘ(2042))
             : moves.Select(m => m.To.Name).Distinct().Count() == 1 && moves.Count == keys.Count
@@ -136,7 +136,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (moved > 0)
         {
             SaveSet("pinned", pinnedKeys);
-            Rebuild();
+            Build();
         }
     }
 
@@ -152,7 +152,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // If any session is unread, all are marked read; otherwise all are marked unread.
         bool markRead = sessions.Any(Seen.Unread);
         if (markRead) Seen.MarkRead(sessions); else Seen.MarkUnread(sessions);
-        Refresh(null, false);
+        RefreshTree(null, false);
         UpdateTreeButtons();
         Hint(markRead ? $"{sessions.Count}{Module.ʘ(2052)}" : $"{sessions.Count}{Module.ʘ(2051)}");
     }
@@ -178,20 +178,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Records the undo of a tree change; the oldest entries drop past 30.</summary>
     private void PushTreeUndo(string label, Action undo)
     {
-        queuedActions.Add((label, undo));
+        treeUndo.Add((label, undo));
         // Only the 30 most recent changes stay undoable.
-        if (queuedActions.Count > 30) queuedActions.RemoveAt(0);
+        if (treeUndo.Count > 30) treeUndo.RemoveAt(0);
     }
 
     /// <summary>Undo the last tree change.</summary>
     internal void UndoTree()
     {
-        if (queuedActions.Count == 0) { Hint("Nothing to undo."); return; }
+        if (treeUndo.Count == 0) { Hint("Nothing to undo."); return; }
         // Undo is last in, first out.
-        var (label, undo) = queuedActions[^1];
-        queuedActions.RemoveAt(queuedActions.Count - 1);
+        var (label, undo) = treeUndo[^1];
+        treeUndo.RemoveAt(treeUndo.Count - 1);
         undo();
-        Refresh(null, persist: false);
+        RefreshTree(null, persist: false);
         Hint("Undid: " + label + ".");
     }
 
@@ -209,7 +209,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         growMode = sort;
         foreach (var (text, button) in growButtons) button.Checked = text == sort;
         WriteSetting(Module.ʘ(1902), sort);
-        Refresh(null, false);
+        RefreshTree(null, false);
     }
 
     private IEnumerable<T> Sorted<T>(IEnumerable<T> items, Func<T, DateTime> time, Func<T, string> name)
@@ -270,7 +270,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (unhide) hiddenKeys.Remove(key); else hiddenKeys.Add(key);
         }
         SaveSet("hidden", hiddenKeys);
-        Refresh(null, false);
+        RefreshTree(null, false);
         Hint(unhide ? $"{keys.Count}{Module.ʘ(2065)}" : $"{keys.Count}{Module.ʘ(2064)}");
     }
 

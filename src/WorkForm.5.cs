@@ -174,7 +174,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 var dn = add(all.Nodes, name, name);
                 foreach (var s in day) add(dn.Nodes, RowText(s), s);
             }
-            foreach (var n in AllNodes(tree.Nodes).Where(n => expandedKeys.Contains(NodeKey(n)) || search.Length > 0).ToList()) n.Expand();
+            foreach (var n in AllNodes(tree.Nodes).Where(n => expandedKeys.Contains(KeyOf(n)) || search.Length > 0).ToList()) n.Expand();
             if (select != null && AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == select) is { } hit)
                 tree.SelectedNode = hit;
         }
@@ -186,12 +186,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         UpdateStatus();
         UpdateTreeButtons();
     }
-
-    // The same refresh under the names the other files call it by.
-    internal void RebuildTree(string? select, bool persist) => RefreshTree(select, persist);
-    private void Refresh(string? select, bool persist) => RefreshTree(select, persist);
     private void Build(string? select = null) => RefreshTree(select, false);
-    private static string NodeKey(TreeNode n) => KeyOf(n);
 
     /// <summary>Loads the saved pinned, hidden, greyed and expanded sets the tree is drawn with.</summary>
     private void PrepareTree()
@@ -203,10 +198,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     private void ApplyFilter() => RefreshTree(null, false);
-
-    private void ApplyAwake() => HoldAwake();
-
-    private IEnumerable<SessionPage> OpenSessionPages() => ChapterPages();
 
     private void GroupToggled(object? sender, EventArgs e)
     {
@@ -380,7 +371,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // For example, 700 becomes 600 and 50 becomes 120.
             chapterHeight = Math.Clamp(value, 120, 600);
             // A width of 220 is saved as an empty value rather than as a number.
-            SetMeta("Chapters width", chapterHeight == 220 ? "" : chapterHeight.ToString());
+            WriteSetting("Chapters width", chapterHeight == 220 ? "" : chapterHeight.ToString());
             foreach (var p in ChapterPages()) p.ShowChapters(ChaptersOn, chapterHeight);
         }
     }
@@ -394,7 +385,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         permissionMode = mode;
         // A mode with no matching button leaves every button unchecked.
         foreach (var (m, b) in modeButtons) b.Checked = m == mode;
-        SetMeta("Work mode", mode);
+        WriteSetting("Work mode", mode);
     }
 
     private List<WorkThread> ChosenThreads(WorkThread target)

@@ -44,10 +44,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
 
         SaveIndex();
-        RebuildTree(null,false);
+        RefreshTree(null,false);
         // With no owning code base the name is null and the note shows an empty code base name.
         WorkArea? owner=workIndex.Areas.FirstOrDefault(a=>a.Products.Contains(product));
-        ShowNote($"{threads.Count} {(threads.Count==1?"thread":"threads")} moved to {owner?.Name} › {product.Name}.");
+        SetStatus($"{threads.Count} {(threads.Count==1?"thread":"threads")} moved to {owner?.Name} › {product.Name}.");
     }
 
     private ContextMenuStrip? TreeMenu(TreeNode? node)
@@ -59,14 +59,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             menu.Items.Add("New change branch…",null,(_,_)=>AddProduct());
             menu.Items.Add("Default folder "+(area.DefaultFolder.Length>0?Transcripts.FriendlyFolder(area.DefaultFolder):"(not set)")+"…",null,(_,_)=>PickAreaFolder(area));
-            menu.Items.Add("Rename…",null,(_,_)=>RenameArea(area));
-            menu.Items.Add("Delete",null,(_,_)=>DeleteArea(area));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameSelected(area));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteSelected(area));
         }
         else if(tag is WorkProduct product)
         {
             menu.Items.Add("Add thread…",null,(_,_)=>AddThread(productOverride: product));
-            menu.Items.Add("Rename…",null,(_,_)=>RenameProduct(product));
-            menu.Items.Add("Delete",null,(_,_)=>DeleteProduct(product));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameSelected(product));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteSelected(product));
         }
         else if(tag is WorkThread thread)
         {
@@ -94,8 +94,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(MoveToMenu([],ChosenThreads(thread)));
-            menu.Items.Add("Rename…",null,(_,_)=>RenameThread(thread));
-            menu.Items.Add("Delete",null,(_,_)=>DeleteThread(thread));
+            menu.Items.Add("Rename…",null,(_,_)=>RenameSelected(thread));
+            menu.Items.Add("Delete",null,(_,_)=>DeleteSelected(thread));
         }
         else if(tag is SessionInfo)
         {
@@ -108,7 +108,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
             // For one session the label reads "Open in a new window" when it already has a page,
             // "Open here" otherwise.
-            menu.Items.Add(chosen.Count<=1?(PageOf(((SessionInfo)tag).Id)is not null?"Open in a new window":"Open here"):$"Open these ({chosen.Count})",null,(_,_)=>ResumeSessions(chosen));
+            menu.Items.Add(chosen.Count<=1?(PageOf(((SessionInfo)tag).Id)is not null?"Open in a new window":"Open here"):$"Open these ({chosen.Count})",null,(_,_)=>OpenSessions(chosen));
             if(chosen.Count==1)menu.Items.Add("Rename…",null,(_,_)=>RenameSessions(chosen));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(MoveToMenu(chosen,[]));
@@ -134,24 +134,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // When the right-clicked node is part of the tree selection, every selected node
             // counts; otherwise only this node. The label reads "Show" only when every one of
             // these ids is already in hiddenKeys.
-            List<string>ids=tree.IsNodeSelected(node)?[.. tree.SelectedNodes.Select(SessionIdOf)]:[SessionIdOf(node)];
+            List<string>ids=tree.IsNodeSelected(node)?[.. tree.SelectedNodes.Select(KeyOf)]:[KeyOf(node)];
             bool allHidden=ids.All(hiddenKeys.Contains);
             // String-tagged nodes reach here with an empty menu, so the separator is left out to
             // avoid a leading one.
             if(menu.Items.Count>0)menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add((allHidden?"Show in Last user input, Newest and Recent":"Hide in Last user input, Newest and Recent")+(ids.Count>1?$" ({ids.Count})":""),null,(_,_)=>ToggleRankHidden(node));
+            menu.Items.Add((allHidden?"Show in Last user input, Newest and Recent":"Hide in Last user input, Newest and Recent")+(ids.Count>1?$" ({ids.Count})":""),null,(_,_)=>ToggleHidden(node));
             if(node.Tag is SessionInfo||node.Tag is WorkThread)
             {
                 // The grey and needs-input toggles use SelectedKeys rather than the tree
                 // selection, with the same rule: the selection counts only when it holds this
                 // node's id.
-                List<string>greyIds=SelectedKeys().Contains(SessionIdOf(node))?SelectedKeys():[SessionIdOf(node)];
+                List<string>greyIds=SelectedKeys().Contains(KeyOf(node))?SelectedKeys():[KeyOf(node)];
                 string count=greyIds.Count>1?$" ({greyIds.Count})":"";
                 menu.Items.Add((greyIds.All(greyedKeys.Contains)?"Don't grey in Last user input, Newest and Recent":"Grey in Last user input, Newest and Recent")+count,null,(_,_)=>ToggleRankGreyed(node));
                 menu.Items.Add((greyIds.All(NeedsInput)?"Clear needs input":"Mark as needing input")+count,null,(_,_)=>ToggleNeedsInput(node));
-                menu.Items.Add(readToggle.Text,null,(_,_)=>StartChat(node));
-                // queuedActions[^1] is the last entry, and the item appears only when queuedActions is non-empty.
-                if(queuedActions.Count>0)menu.Items.Add("Open in "+queuedActions[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
+                menu.Items.Add(readToggle.Text,null,(_,_)=>ToggleRead(node));
+                // treeUndo[^1] is the last entry, and the item appears only when treeUndo is non-empty.
+                if(treeUndo.Count>0)menu.Items.Add("Open in "+treeUndo[^1].Item1+"…",null,(_,_)=>RunLastFolderTarget(node));
             }
         }
         return menu;
@@ -177,21 +177,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         using FolderBrowserDialog pick=new(){SelectedPath=current};
         return pick.ShowDialog(this)==DialogResult.OK?pick.SelectedPath:null;
     }
-
-    private void RenameArea(WorkArea area)=>RenameSelected(area);
-    private void RenameProduct(WorkProduct product)=>RenameSelected(product);
-    private void RenameThread(WorkThread thread)=>RenameSelected(thread);
-    private void DeleteArea(WorkArea area)=>DeleteSelected(area);
-    private void DeleteProduct(WorkProduct product)=>DeleteSelected(product);
-    private void DeleteThread(WorkThread thread)=>DeleteSelected(thread);
     private void SetThreadState(WorkThread thread,ThreadState state)=>FilterByState(state,thread);
-    private void ResumeSessions(List<SessionInfo> chosen)=>OpenSessions(chosen);
     private void RenameSessions(List<SessionInfo> chosen)=>RenameSession(chosen[0]);
     private void AssignFreshThread(object? tag)=>AddThread(tag as SessionInfo);
-    private void StartChat(TreeNode node)=>ToggleRead(node);
-    private void RunLastFolderTarget(TreeNode node)=>queuedActions[^1].Run();
-    private void ToggleRankHidden(TreeNode node)=>ToggleHidden(node);
-    private static string SessionIdOf(TreeNode node)=>KeyOf(node);
+    private void RunLastFolderTarget(TreeNode node)=>treeUndo[^1].Run();
     private SessionPage? PageOf(string id)=>sessionPages.Values.FirstOrDefault(p=>p.SessionId==id);
     private List<string> SelectedKeys()=>[.. tree.SelectedNodes.Select(KeyOf)];
     private List<string> SelectedThreadKeys()=>[.. tree.SelectedNodes.Where(n=>n.Tag is WorkThread).Select(KeyOf)];
@@ -210,21 +199,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Puts the node's keys (the selection's, when it holds the node) in the set, or takes them out when all are in.</summary>
     private void ToggleKeys(TreeNode node,HashSet<string> set,string? saveAs)
     {
-        List<string> keys=SelectedKeys().Contains(SessionIdOf(node))?SelectedKeys():[SessionIdOf(node)];
+        List<string> keys=SelectedKeys().Contains(KeyOf(node))?SelectedKeys():[KeyOf(node)];
         if(keys.All(set.Contains))set.ExceptWith(keys);else set.UnionWith(keys);
         if(saveAs!=null)SaveSet(saveAs,set);
-        Refresh(null,false);
+        RefreshTree(null,false);
     }
 
     private void OpenInNewWindow(SessionInfo? session)
     {
         if(session is null)StartNewSession();else OpenSessions([session]);
     }
-
-    private void ShowArtifacts()=>ShowArtifactsPanel();
-    private void FollowWork(SessionPage page)=>FollowRemote(page);
-    private void UpdateRibbonState()=>UpdateRibbon();
-    private void ShowNote(string text)=>SetStatus(text);
     private void SetStatus(string what,string state)=>SetStatus(what+": "+state);
 
     protected override bool ProcessCmdKey(ref Message msg,Keys keyData)
@@ -239,7 +223,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 return true;
             case Keys.Control|Keys.B:ShowChats(split.Panel1Collapsed);return true;
             case Keys.Control|Keys.Shift|Keys.G:ShowChanges();return true;
-            case Keys.Control|Keys.Shift|Keys.A:ShowArtifacts();return true;
+            case Keys.Control|Keys.Shift|Keys.A:ShowArtifactsPanel();return true;
             case Keys.Control|Keys.Oemtilde:OpenTerminal(ActivePage,null);return true;
             case Keys.Control|Keys.Shift|Keys.P:OpenFolder(ActivePage.PageFolder);return true;
             case Keys.Control|Keys.O:OpenFileClick(this,EventArgs.Empty);return true;
@@ -285,11 +269,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         changesPanel.Follow(page);
         if(connectorsDock.Visibility==StratumDockVisibility.Visible)connectorsPanel.Follow(page);
         if(pluginsDock.Visibility==StratumDockVisibility.Visible)pluginsPanel.Follow(page);
-        if(remoteDock.Visibility==StratumDockVisibility.Visible)FollowWork(page);
+        if(remoteDock.Visibility==StratumDockVisibility.Visible)FollowRemote(page);
         if(artifactsDock.Visibility==StratumDockVisibility.Visible)artifactsPanel.Follow(page);
         if(worktreesDock.Visibility==StratumDockVisibility.Visible)worktreesPanel.Follow(page.PageFolder);
         if(ciDock.Visibility==StratumDockVisibility.Visible)ciPanel.Follow(page);
-        UpdateRibbonState();
+        ShowChoices();
     }
 
     /// <summary>Shows the AI chat links panel - the first time as a tab beside the changes panel

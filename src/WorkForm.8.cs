@@ -81,9 +81,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             LastPagesOpened = arts.Select(m => m.Path).ToList();
             // Capped at three. beside keeps the session page active.
             foreach (var md in arts.Take(3)) OpenPageFile(md.Path, page, beside: true);
-            if (arts.Count > 3) StatusText($"{arts.Count} artifacts produced — see the Artifacts panel 🗀");
+            if (arts.Count > 3) SetStatus($"{arts.Count} artifacts produced — see the Artifacts panel 🗀");
         }
-        catch (Exception ex) { StatusText("Artifacts: " + ex.Message); }
+        catch (Exception ex) { SetStatus("Artifacts: " + ex.Message); }
     }
 
 
@@ -203,7 +203,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (index.SideOf.TryGetValue(s.SessionId, out var parent))
             foreach (var owner in sessionPages.Values.Where(p => p.SessionId == parent))
                 owner.AddNote("🗨 output for " + s.Name + ": " + text);
-        StatusText("Session " + s.Name + ": " + (waiting ? "is waiting for you" : "signalled completion"));
+        SetStatus("Session " + s.Name + ": " + (waiting ? "is waiting for you" : "signalled completion"));
         LastBackgroundNote = s.Name + "'s " + (waiting ? "question" : "output");
         // Notifies only while another window is active, or when PretendBehind is set. The body is
         // cut to 200 characters with newlines flattened.

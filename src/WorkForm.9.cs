@@ -127,12 +127,12 @@ public sealed partial class WorkForm : IWorkHost
         openButton.Text = count <= 1 ? "Open" : $"Open ({count})";
         openButton.Enabled = count > 0;
 
-        var keys = tree.SelectedNodes.Select(NodeKey).ToList();
+        var keys = tree.SelectedNodes.Select(KeyOf).ToList();
         // The button reads "Unhide" only when every selected node is hidden.
         var allHidden = keys.Count > 0 && keys.All(hiddenKeys.Contains);
         hideButton.Text = (allHidden ? "Unhide" : "Hide") + (keys.Count <= 1 ? string.Empty : $" ({keys.Count})");
         hideButton.Enabled = keys.Count > 0;
-        RefreshChatCommands();
+        UpdateTreeButtons();
     }
 
     private void OpenSelectedSessions()
@@ -186,7 +186,7 @@ public sealed partial class WorkForm : IWorkHost
             // one brought up.
             if (FindSessionPage(info.Id) is { } existing)
             {
-                last = SessionPanelOf(existing);
+                last = PanelOf(existing);
                 continue;
             }
 
@@ -194,7 +194,7 @@ public sealed partial class WorkForm : IWorkHost
             var panel = dock.AddPanel(StratumDockingStyle.Fill, page, page.TabTitle);
             panel.Name = "session:" + info.Id;
             sessionPages[panel] = page;
-            TrackSession(page, info.Id);
+            AttachPage(page, info.Id);
             // A new session may get its id only later, so the panel name and the saved pinned ids
             // follow the title change.
             page.TitleChanged += (_, _) =>
@@ -209,8 +209,8 @@ public sealed partial class WorkForm : IWorkHost
                 PersistLayout();
                 if (activePage == page)
                 {
-                    ShowSessionInfo(page);
-                    RefreshRibbon();
+                    ShowPageState(page);
+                    ShowChoices();
                 }
             };
 
@@ -246,7 +246,7 @@ public sealed partial class WorkForm : IWorkHost
 
         if (Seen.MarkRead(selected))
         {
-            RefreshChats(null, true);
+            RefreshTree(null, true);
         }
 
         PersistLayout();
@@ -514,7 +514,7 @@ public sealed partial class WorkForm : IWorkHost
         // BeginInvoke needs a window handle. Before one exists, the ribbon is not refreshed here.
         if (IsHandleCreated)
         {
-            BeginInvoke(new Action(RefreshRibbon));
+            BeginInvoke(new Action(ShowChoices));
         }
     }
 

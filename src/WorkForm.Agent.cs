@@ -125,13 +125,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			mainPage.PromptBox.Text = Module.ʘ(74);
 			file.PressMention();
 			Check(mainPage.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + mainPage.PromptBox.Text);
-			SaveSession();
+			SaveWorkIndex();
 			Check(ReadSetting(Module.ʘ(2237)).StartsWith(path + Module.ʘ(116)), Module.ʘ(2758) + ReadSetting(Module.ʘ(2237)));
 			FindFilePanel(file).Close();
 			// Waits for the page to close before saving, so the second save no longer lists the
 			// file.
 			await WaitUntilAsync(() => filePages.Count == 0, 5000);
-			SaveSession();
+			SaveWorkIndex();
 			Check(filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
 		}
 		TerminalPage term = OpenTerminal(mainPage);
@@ -178,13 +178,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			Check(TermHistory.Contains(Module.ʘ(2778)) && ReadSetting(Module.ʘ(2233)).Contains(Module.ʘ(2772)), Module.ʘ(2784));
 			await Task.Delay(200);
 			SaveSnapshot(Module.ʘ(2785), term);
-			SaveSession();
+			SaveWorkIndex();
 			Check(ReadSetting(Module.ʘ(2236)) == folder, Module.ʘ(2786));
 			terminalPages.First().Key.Close();
 			// Waits for the page count and the saved setting together, because closing may update
 			// them at different times.
 			await WaitUntilAsync(() => terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
-			SaveSession();
+			SaveWorkIndex();
 			Check(terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
 		}
 		// Removes the temporary area by name and refreshes the tree so the sample project does not
