@@ -1,4 +1,0 @@
-using System.Text.Json;
-using Lorledor.UI;
-
-namespace Lorledor.Work;
