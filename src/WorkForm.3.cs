@@ -86,21 +86,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // A thread node comes first, then the thread of a selected session, then the active page's
         // target.
-        WorkThread a = tree.SelectedNode?.Tag as WorkThread ?? (tree.SelectedNode?.Tag is SessionInfo s
+        WorkThread thread = tree.SelectedNode?.Tag as WorkThread ?? (tree.SelectedNode?.Tag is SessionInfo s
             ? workIndex.ThreadOf(s.Id) : null) ?? (ActivePage.Target is SessionInfo p ? workIndex.ThreadOf(p.Id) : ActivePage.Target as WorkThread);
-        if (a == null)
+        if (thread == null)
         {
             _ = StratumMessageBox.Show(this, "Select a thread first - the schedule is its.",
                 "Schedule", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
             return;
         }
-        if (FolderFor(a) is not { } dir || !Directory.Exists(dir))
+        if (FolderFor(thread) is not { } dir || !Directory.Exists(dir))
         {
-            _ = StratumMessageBox.Show(this, $"{a.Name} is over work that isn't here any more.",
+            _ = StratumMessageBox.Show(this, $"{thread.Name} is over work that isn't here any more.",
                 "Schedule", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
             return;
         }
-        using ScheduleForm f = CreateScheduleForm(a, dir);
+        using ScheduleForm f = CreateScheduleForm(thread, dir);
         _ = f.ShowDialog(this);
     }
 

@@ -85,7 +85,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private Action Realize(WorkThread t, WorkProduct from, WorkArea to)
     {
         // First throws if no area holds the source product.
-        var a = workIndex.Areas.First(x => x.Products.Contains(from));
+        var fromArea = workIndex.Areas.First(x => x.Products.Contains(from));
         var p = to.Products.FirstOrDefault(x => x.Name.Equals(from.Name, StringComparison.OrdinalIgnoreCase));
         // Remembered so the undo removes the product only when this move created it and it is
         // empty again.
@@ -94,7 +94,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         from.Threads.Remove(t);
         p.Threads.Add(t);
         // the state sets key threads by area and name, so the move re-keys them
-        string oldKey = "thread:" + a.Name + "|" + t.Name, newKey = "thread:" + to.Name + "|" + t.Name;
+        string oldKey = "thread:" + fromArea.Name + "|" + t.Name, newKey = "thread:" + to.Name + "|" + t.Name;
         var remapped = new List<HashSet<string>>();
         // Only sets that held the old key are recorded, so the undo re-keys exactly those.
         foreach (var set in new[] { greyedKeys, hiddenKeys, pinnedKeys })

@@ -70,12 +70,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
 		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
-		var g = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
+		var entry = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
 		// Keys pass through CiSafe so they fit the saved line format. The entry starts with every
 		// key of the current pull request already in Seen.
-		if (g.Last is not null) g.Seen.AddRange(CiWatch.Compare(null, g.Last).Select(x => CiSafe(x.Key)));
+		if (entry.Last is not null) entry.Seen.AddRange(CiWatch.Compare(null, entry.Last).Select(x => CiSafe(x.Key)));
 		// This replaces any earlier entry for the same folder and saves it at once.
-		ciWatches[norm] = g; SaveCiWatch(); Toast(Module.ʘ(2189) + (g.Last is not null ? Module.ʘ(2190) + g.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
+		ciWatches[norm] = entry; SaveCiWatch(); Toast(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
