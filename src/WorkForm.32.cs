@@ -37,11 +37,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 var info = await StratumUpdate.CheckAsync(Concatenator.S173, StratumUpdate.Current());
                 // The form may have been disposed, or the ribbon button may be absent, by the time
                 // the await returns.
-                if (info == null || IsDisposed || _update == null)
+                if (info == null || IsDisposed || updateButton == null)
                     return;
-                _found = info;
-                _update.Text = Concatenator.S3035;
-                _update.ToolTip = $"{Concatenator.S3036}{info.Version}{Concatenator.S3037}";
+                foundUpdate = info;
+                updateButton.Text = Concatenator.S3035;
+                updateButton.ToolTip = $"{Concatenator.S3036}{info.Version}{Concatenator.S3037}";
                 Ribbon.Invalidate();
                 SetStatus($"{Concatenator.S3036}{info.Version}{Concatenator.S3061}");
             }
@@ -68,7 +68,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // leaves new data with an old tree.
             sessions = fresh;
             openElsewhere = open;
-            _archived = archived;
+            archivedIds = archived;
             // Duplicate Ids keep their first entry, so ToDictionary never throws on repeats.
             sessionsByKey = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
             Seen.Know(fresh, !Seen.Started);

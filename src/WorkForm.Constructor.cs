@@ -317,7 +317,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         effortPicker.PickOnly = true;
         fastButton = pickers.AddButton(Module.Text(1957), FastClick, false);
         chromeButton = pickers.AddButton(Module.Text(1582), ChromeClick, false);
-        _update = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
+        updateButton = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
 
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };
         themeItem.Click += (_, _) => StratumThemeChoice.ShowMenu();

@@ -297,7 +297,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void MiscClick(object sender, EventArgs e)
     {
         // When an update offer is pending, it is shown instead of the about dialog.
-        if (cei is { } offer)
+        if (foundUpdate is { } offer)
         {
             StratumUpdate.OfferAsync(this, offer, Module.Title, StratumUpdate.Current());
             return;

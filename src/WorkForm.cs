@@ -66,6 +66,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   bool                 sideSeqQueued;
   StratumRibbonButton? pasteButton;
   StratumRibbonButton? cancelButton;
+  /// <summary>The newer release the update server offers (foundUpdate); a window test reads it by this name.</summary>
   StratumUpdateInfo?   cei;
   StratumLicenceDialog? licenceDialog;
   StratumRibbonEditor? modelPicker, effortPicker;
@@ -105,11 +106,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   // The work index, read on first use.
   WorkIndex workIndex => index ??= LoadIndex();
   bool searching => filterBox.Text.Trim().Length > 0;
-  ref StratumUpdateInfo? _found => ref cei;
+  ref StratumUpdateInfo? foundUpdate => ref cei;
   // Fields only those files use.
   int findTick;
-  HashSet<string> _archived = new();
-  StratumRibbonButton? _update;
+  HashSet<string> archivedIds = new();
+  StratumRibbonButton? updateButton;
   bool refreshingWorking;
   bool remoteShown = StateStore.LoadText(State.RemoteShown) == State.Yes, backgroundShown = StateStore.LoadText(State.BackgroundShown) == State.Yes;
   readonly StratumDockPanel schedulesPanel = new("Schedules", DockSide.Right), sessionsPanel = new("Sessions", DockSide.Right), inboxPanel = new("Inbox", DockSide.Right);
