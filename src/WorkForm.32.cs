@@ -72,7 +72,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Duplicate Ids keep their first entry, so ToDictionary never throws on repeats.
             sessionsByKey = fresh.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
             Seen.Know(fresh, !Seen.Started);
-            BuildTree();
+            Build();
             ReopenPinned();
             // Only pages whose session still exists are refreshed. Pages for vanished sessions
             // keep their old content.

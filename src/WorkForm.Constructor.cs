@@ -500,7 +500,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // the handler; ApplyFilter below then applies it once.
         filterBox.Text = ReadSetting(Module.Text(1990));
         filterBox.TextChanged += FilterTextChanged;
-        ApplyFilter();
+        Build();
 
         string folder = ReadSetting(Module.Text(1991));
         // The list pattern needs at least one character, so a null or empty setting means there is

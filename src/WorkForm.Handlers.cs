@@ -75,7 +75,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         watcher = null;
         StartWatchers();
         LoadSessions();
-        await RefreshBackgroundAsync();
+        await RefreshSessionsAsync();
     }
 
     void AltViewClick(object sender, EventArgs e)
@@ -194,7 +194,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
     void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
-    Task RefreshBackgroundAsync() => RefreshSessionsAsync();
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
     /// <summary>Points the changes panel at the page in front (its folder), as selecting a thread does.</summary>
     void SyncRepository(bool local = false) => changesPanel.Follow(ActivePage);
@@ -207,7 +206,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
     }
-    void BuildTree() => RefreshTree(null, false);
     Task Reload() => RefreshAsync();
     void Reload(string? select, bool persist) => RefreshTree(select, persist);
     string ConversationText() => string.Join("\n", ActivePage.AllEntries.Select(e => e.Text));

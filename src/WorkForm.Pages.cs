@@ -178,7 +178,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         dock.ActivePanel = backgroundDock;
         backgroundPanel.Show(backgroundSessions);
-        RefreshBackgroundAsync();
+        RefreshSessionsAsync();
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     public void BackgroundChanged(string sentTo)
     {
         if (sentTo != null) NoteSentTo(sentTo);
-        RefreshBackgroundAsync();
+        RefreshSessionsAsync();
     }
 
     /// <summary>

@@ -197,8 +197,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         expandedKeys = LoadSet(Module.ExpandedKey, out _);
     }
 
-    private void ApplyFilter() => RefreshTree(null, false);
-
     private void GroupToggled(object? sender, EventArgs e)
     {
         groupByThread = groupButton.Checked;
