@@ -107,7 +107,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   WorkIndex workIndex => index ??= LoadIndex();
   bool searching => filterBox.Text.Trim().Length > 0;
   ref StratumUpdateInfo? foundUpdate => ref cei;
-  // Fields only those files use.
+  // Fields only the other pieces use.
   int findTick;
   HashSet<string> archivedIds = new();
   StratumRibbonButton? updateButton;
