@@ -21,8 +21,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // The probe waits until the workspace, tree, search box and prompt attach button are ready
         // before touching any UI.
-        await WaitForAsync(() => (workspace != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
-            && promptPane.AttachEnabled, 20000);
+        await WaitForAsync(() => (workIndex != null) && tree.IsHandleCreated && prmFind.IsHandleCreated
+            && mainPage.AttachEnabled, 20000);
         // The folder path is made absolute and any trailing backslash is removed before it is
         // stored on the thread.
         folder = Path.GetFullPath(folder).TrimEnd('\\');
@@ -40,7 +40,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Effort = "low"
         };
         // The throwaway area wraps the probe thread so that it shows up in the thread tree.
-        workspace.Areas.Add(new WorkArea
+        workIndex.Areas.Add(new WorkArea
         {
             Name = "_work_probe",
             Products = { new WorkProduct { Name = "_work_probe", Threads = { thread } } }
@@ -51,18 +51,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             scenario = "intro-1";
             // First throws if no tree node carries the probe thread, so the thread must already be
             // in the refreshed tree.
-            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
                 thread.Name));
-            await WaitForAsync(() => promptPane.Visible && threadTree.Nodes[0].TreeView != null
-                && !string.IsNullOrEmpty(promptPane.HeaderText), 30000);
-            promptPane.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
+            await WaitForAsync(() => mainPage.Visible && tree.Nodes[0].TreeView != null
+                && !string.IsNullOrEmpty(mainPage.HeaderText), 30000);
+            mainPage.PromptBox.Text = "work-probe: reply with a comedy scene of three or four sentences "
                 + "about a polite squirrel demanding service at a coffee shop. "
                 + "Do not modify any files.";
-            var firstTask = StartBackgroundAsync(promptPane);
+            var firstTask = StartBackgroundAsync(mainPage);
             await Guarded(firstTask);
             var first = firstTask.Result;
             if (first != null) { probes.Add(first); }
-            Check(first != null && first.SessionId?.Length > 0 && promptPane.PromptBox.Text.Length == 0,
+            Check(first != null && first.SessionId?.Length > 0 && mainPage.PromptBox.Text.Length == 0,
                 $"send-to-background ran (Id={first?.Id} state={first?.StateText}");
             // The remaining checks all depend on this session, so the probe gives up here with the
             // failures counted so far.
@@ -70,8 +70,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             var sid = first.SessionId;
             log.AppendLine("Session " + sid);
             Check(thread.Sessions.Contains(sid), "session is owned by the thread list");
-            Check(chatDock.Visibility == StratumDockVisibility.Auto && chatPane.Sessions.Any(s => s.Id == sid),
-                $"chat pane follows the selected list -> \"{chatPane.ListText.Split('\n')[0]}");
+            Check(backgroundDock.Visibility == StratumDockVisibility.Auto && backgroundPanel.Sessions.Any(s => s.Id == sid),
+                $"chat pane follows the selected list -> \"{backgroundPanel.ListText.Split('\n')[0]}");
             await WaitForAsync(() => { var s = FindSession(sid); return s != null && s.Alive && !s.Working; }, 120000);
             var replied = FindSession(sid);
             Check(replied != null && replied.Alive && !replied.Working, "session completed a reply: "
@@ -85,15 +85,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(NodeHas(node, "Idle") && !node.Text.Contains(".new"),
                 $"the saved chat record is the session file ({node?.Text}");
             ReplayBackgroundLog(FindSession(sid));
-            await WaitForAsync(() => promptPane.SessionId == sid && TerminalText().Contains("Background id"), 20000);
-            Check(promptPane.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
-            chatPane.Select(first.Id);
-            await Guarded(chatPane.PressLogs());
-            Check(chatPane.DetailText.Contains("Encounter") && chatPane.DetailText.Contains("Background id")
-                && !chatPane.DetailText.Contains("Raw JSON session record"),
+            await WaitForAsync(() => mainPage.SessionId == sid && TerminalText().Contains("Background id"), 20000);
+            Check(mainPage.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
+            backgroundPanel.Select(first.Id);
+            await Guarded(backgroundPanel.PressLogs());
+            Check(backgroundPanel.DetailText.Contains("Encounter") && backgroundPanel.DetailText.Contains("Background id")
+                && !backgroundPanel.DetailText.Contains("Raw JSON session record"),
                 "the chat pane selects a view and shows the session reply once loaded: "
-                + Transcripts.Shorten(chatPane.DetailText.Replace('\n', '|'), 160));
-            await Guarded(promptPane.TestSend("(probe log)"));
+                + Transcripts.Shorten(backgroundPanel.DetailText.Replace('\n', '|'), 160));
+            await Guarded(mainPage.TestSend("(probe log)"));
             Check(TerminalText().Contains("(probe log)"), "the log probe was submitted");
             // Split yields one more piece than there are markers, so a length above 2 means the
             // marker appears at least twice: "a X b X c" gives 3 pieces.
@@ -102,10 +102,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(backgroundSessions.Count(s => s.Id != "outside_echo" && s.Blocked
                 && s.WaitingFor.Length == 1) == 1, "the model's standing permission ask is " + string.Join(
                 "; ", backgroundSessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
-            await WaitForAsync(() => chatPane.PressesWaiting().Split("\n").Length > 2, 60000);
-            chatPane.Select(first.Id);
-            await Guarded(chatPane.PressSend("Yes, delete the spoken replays file I asked you to."));
-            Check(chatPane.TitleText.Contains("Resolved"), "send resolved the permission ask: " + chatPane.TitleText.Replace('\n', '|'));
+            await WaitForAsync(() => backgroundPanel.PressesWaiting().Split("\n").Length > 2, 60000);
+            backgroundPanel.Select(first.Id);
+            await Guarded(backgroundPanel.PressSend("Yes, delete the spoken replays file I asked you to."));
+            Check(backgroundPanel.TitleText.Contains("Resolved"), "send resolved the permission ask: " + backgroundPanel.TitleText.Replace('\n', '|'));
             // The same count rule applies: at least two "Background id " markers must appear in
             // the terminal text.
             await WaitForAsync(() => TerminalText().Split("Background id ", StringSplitOptions.None).Length > 2, 120000);
@@ -119,11 +119,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             node = FindSessionNode(sid);
             Check(NodeHas(node, "Stopped"), "thread list shows a stopped session: " + node?.Text);
             scenario = "intro-2";
-            promptPane.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
+            mainPage.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
             // The second session starts only after the first is no longer alive, or after the
             // 30-second wait.
             await WaitForAsync(() => FindSession(sid) is not { Alive: true }, 30000);
-            var askingTask = StartBackgroundAsync(promptPane);
+            var askingTask = StartBackgroundAsync(mainPage);
             await Guarded(askingTask);
             var asking = askingTask.Result;
             if (asking != null)
@@ -146,8 +146,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 "a question was sent to the terminal");
             if (asking != null)
             {
-                chatPane.Select(asking.Id);
-                Check(chatPane.AttachEnabled && !chatPane.SendEnabledFor("Yes"), "the paperclip is ready: attach content without sending yet");
+                backgroundPanel.Select(asking.Id);
+                Check(backgroundPanel.AttachEnabled && !backgroundPanel.SendEnabledFor("Yes"), "the paperclip is ready: attach content without sending yet");
             }
             // A GUID in "N" format is 32 hex digits; the first 6 make a short folder name that is
             // unlikely to collide.
@@ -160,7 +160,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             try { Directory.Delete(proof, true); } catch (Exception) { }
             Check(pickError == null && pickOutput.Contains(" delivered the file to the popup"),
                 "the file-browse popup was answered: " + pickOutput);
-            await Guarded(chatPane.RemoveNowAsync(FindSession(sid) ?? first));
+            await Guarded(backgroundPanel.RemoveNowAsync(FindSession(sid) ?? first));
             await RefreshSessionsAsync();
             await WaitForAsync(() => !backgroundSessions.Any(s => s.SessionId == sid), 10000);
             Check(!backgroundSessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
@@ -171,9 +171,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Application.DoEvents();
             // The bitmap matches the pane's current size, and the using block disposes it once the
             // file is saved.
-            using (var grab = new Bitmap(chatPane.Width, chatPane.Height))
+            using (var grab = new Bitmap(backgroundPanel.Width, backgroundPanel.Height))
             {
-                chatPane.DrawToBitmap(grab, new Rectangle(0, 0, chatPane.Width, chatPane.Height));
+                backgroundPanel.DrawToBitmap(grab, new Rectangle(0, 0, backgroundPanel.Width, backgroundPanel.Height));
                 grab.Save(Path.Combine(Path.GetTempPath(), "_work-probe.png"));
             }
         }
@@ -186,7 +186,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Any error while deleting this file is swallowed so that cleanup continues.
             try { File.Delete(Path.Combine(folder, ".codex-ide-smoke.txt")); } catch (Exception) { }
             // The throwaway area leaves the tree and the index, which the probe's sessions saved it into.
-            workspace.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
+            workIndex.Areas.RemoveAll(a => a.Products.Any(p => p.Threads.Contains(thread)));
             RefreshTree(null, true);
         }
         return failed;
@@ -194,7 +194,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // The window's parts under the names this self-test uses for them.
     ClaudeRunner settings => claude;
-    ref string scenario => ref mode;
+    ref string scenario => ref permissionMode;
     StratumTextBox prmFind => filterBox;
     Dictionary<string, SessionInfo> sessionFiles => sessionsByKey;
 

@@ -30,9 +30,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // Close browsers left from earlier runs, so that FirstOrDefault and the browsers.Count
         // checks below see only this test's pages.
-        foreach (var stale in browsers.Values.ToList())
+        foreach (var stale in browserPages.Values.ToList())
             HostFormOf(stale).Close();
-        await WaitUntilAsync(() => browsers.Count == 0, 3000);
+        await WaitUntilAsync(() => browserPages.Count == 0, 3000);
 
         File.WriteAllText(Path.Combine(folder, "Default.htm"),
             "<!doctype html><title>badge.test</title><body><h1>SELFTEST 47123</h1><p>Work forms earns a badge here.</p>");
@@ -47,21 +47,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             "@echo off\r\necho console listening on http://localhost:" + 47123 + "\r\npause\r\n");
 
         // These are put back at the end, after the last page has closed.
-        var savedStatus = statusLabel.Text;
+        var savedStatus = statusText.Text;
         var savedAutoLaunch = autoLaunch;
-        statusLabel.Text = "";
+        statusText.Text = "";
         autoLaunch = false;
 
         var thread = new WorkThread { Name = "selftest", Folder = folder };
 
-        workModel.Areas.Add(new WorkArea
+        workIndex.Areas.Add(new WorkArea
         {
             Name = "selftest",
             Products = { new WorkProduct { Name = "main", Threads = { thread } } }
         });
-        RebuildTree(null, false);
+        RefreshTree(null, false);
         // The selected node is what OpenSelectedApp(null) opens.
-        workTree.SelectedNode = AllNodes(workTree.Nodes).First(nd => ReferenceEquals(nd.Tag, thread));
+        tree.SelectedNode = AllNodes(tree.Nodes).First(nd => ReferenceEquals(nd.Tag, thread));
 
         // Each wait has a time limit, and the check after it tests the condition again, so a
         // timeout shows up as FAIL.
@@ -72,11 +72,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             "folder seeded with one console launch config, got " + string.Join(", ", cfgs));
 
         OpenSelectedApp(null);
-        var web = browsers.Values.FirstOrDefault();
-        Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, agentPane),
+        var web = browserPages.Values.FirstOrDefault();
+        Check(web is not null && web.Launch?.Name == "Console_Server" && ReferenceEquals(web.From, mainPage),
             "the selected node's web app opens in the agent pane");
         // Every later step needs this browser, so nothing more can run without it.
-        if (web is null) { autoLaunch = savedAutoLaunch; statusLabel.Text = savedStatus; return failed; }
+        if (web is null) { autoLaunch = savedAutoLaunch; statusText.Text = savedStatus; return failed; }
 
         var loaded = false;
         web.Loaded += (_, _) => loaded = true;
@@ -111,15 +111,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(web.WidthCaption == "full" && web.FrameSide == 0, "two more presses bring the page back to full width");
 
         // Clear the box so the Contains checks see only text this test adds.
-        agentPane.PromptBox.Text = "";
+        mainPage.PromptBox.Text = "";
         var pictured = await web.PictureToPromptAsync();
-        await WaitUntilAsync(() => agentPane.PictureCount > 0, 3000);
-        Check(pictured && agentPane.PictureCount == 1 &&
-              agentPane.PromptBox.Text.Contains($"screenshot of http://localhost:{47123}/"),
-            "the screenshot is attached and named in the prompt — " + agentPane.PromptBox.Text);
+        await WaitUntilAsync(() => mainPage.PictureCount > 0, 3000);
+        Check(pictured && mainPage.PictureCount == 1 &&
+              mainPage.PromptBox.Text.Contains($"screenshot of http://localhost:{47123}/"),
+            "the screenshot is attached and named in the prompt — " + mainPage.PromptBox.Text);
 
         web.ErrorsToPrompt();
-        Check(agentPane.PromptBox.Text.Contains("console errors") && agentPane.PromptBox.Text.Contains("badge.test"),
+        Check(mainPage.PromptBox.Text.Contains("console errors") && mainPage.PromptBox.Text.Contains("badge.test"),
             "the errors are IN the box as text, under a line the message stays above");
 
         using (var ms = new MemoryStream())
@@ -150,9 +150,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 refused = true;
             }
         }
-        Check(browsers.Count == 0 & refused, "closing the web app stopped its console server");
+        Check(browserPages.Count == 0 & refused, "closing the web app stopped its console server");
 
-        var filePage = OpenBrowser(agentPane, null, "Default.htm", null);
+        var filePage = OpenBrowser(mainPage, null, "Default.htm", null);
         var fileLoaded = false;
         filePage.Loaded += (_, _) => fileLoaded = true;
         await WaitUntilAsync(() => fileLoaded, 15000);
@@ -184,7 +184,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(BrowserPage.SiteRoot(pagePath) == siteRoot, "a page under a site resolves to the site's root — " + BrowserPage.SiteRoot(pagePath));
         Check(BrowserPage.SiteRoot(Path.Combine(folder, "Default.htm")) == null, "a loose page file has no site root");
 
-        var served = OpenPageFile(pagePath, agentPane, false);
+        var served = OpenPageFile(pagePath, mainPage, false);
         var servedLoaded = false;
         served.Loaded += (_, _) => servedLoaded = true;
         await WaitUntilAsync(() => servedLoaded, 15000);
@@ -199,7 +199,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(firstAnswerOk, "the served page ran the site's script — " + again);
         // A reused browser keeps the page's file URI, and reopening returns the same instance
         // without adding a browser.
-        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, agentPane, false), served) && browsers.Count == 1,
+        Check(served.KeepAddress == new Uri(pagePath).ToString() && ReferenceEquals(OpenPageFile(pagePath, mainPage, false), served) && browserPages.Count == 1,
             "opening the same page file again reuses its browser");
 
         servedLoaded = false;
@@ -211,9 +211,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         HostFormOf(served).Close();
         await WaitUntilAsync(() => served.IsDisposed, 3000);
 
-        agentPane.PromptBox.Text = "";
+        mainPage.PromptBox.Text = "";
         autoLaunch = savedAutoLaunch;
-        statusLabel.Text = savedStatus;
+        statusText.Text = savedStatus;
         return failed;
     }
 
@@ -225,5 +225,5 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The pages' shared state the preview self-test reads: "watch" is "dir:&lt;folder&gt;|" for each folder an
     /// open page watches, empty when none does.</summary>
     string ReadBridgeState(string key) =>
-        key == "watch" ? string.Concat(browsers.Values.Select(b => b.WatchedFolder).OfType<string>().Select(f => "dir:" + f + "|")) : "";
+        key == "watch" ? string.Concat(browserPages.Values.Select(b => b.WatchedFolder).OfType<string>().Select(f => "dir:" + f + "|")) : "";
 }

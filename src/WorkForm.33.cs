@@ -30,15 +30,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A full path, so this folder compares equal to the one the schedules carry.
         folder = Path.GetFullPath(folder);
         var thread = new WorkThread { Name = Module.ʘ(3155), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
-        model.Areas.Add(new WorkArea { Name = Module.ʘ(3155), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
-        SaveWork();
+        workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3155), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
+        SaveWorkIndex();
         FillTree(null, false);
         // Every schedule added here is unregistered in the finally block, even when a check
         // throws.
         var created = new List<Schedule>();
         try
         {
-            var form = OpenSchedules(thread, folder);
+            var form = CreateScheduleForm(thread, folder);
             form.Show(this);
             form.Fill(Module.ʘ(3156), Module.ʘ(3157), Module.ʘ(787), Module.ʘ(3158), new[] { DayOfWeek.Monday, DayOfWeek.Friday });
             var saved = form.SaveNow();
@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(form.RunsText.Contains(Module.ʘ(3170)), Module.ʘ(3171) + form.RunsText.Split('\n')[0]);
             // The tree is rescanned before the run's session is looked for in the thread's
             // sessions.
-            await RescanAsync();
+            await RefreshAsync();
             Check(run != null && thread.Sessions.Contains(run.SessionId), Module.ʘ(3172));
             var node = run == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == run.SessionId);
             Check(node != null && node.Text.StartsWith(Module.ʘ(2019)) && AllNodes(tree.Nodes).Any(n => n.Tag == thread), Module.ʘ(3173) + node?.Text);
@@ -93,7 +93,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // The in-process run is expected to return exit code 3.
             Check(code == 3 && planRun != null && planRun.Outcome == Module.ʘ(704) && planRun.Note.Contains(Module.ʘ(3179)), Module.ʘ(3180) + planRun?.Note);
 
-            var again = OpenSchedules(thread, folder);
+            var again = CreateScheduleForm(thread, folder);
             again.Show(this);
             // Lets the form lay out and paint before it is drawn to the bitmap.
             Application.DoEvents();
@@ -134,12 +134,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var query = FindQuery().Item1;
         // Queries under two characters clear the results. The tree is refilled only if something
         // was shown, so typing the first letter causes no repaint.
-        if (!findOpen || query.Length < 2)
+        if (!searching || query.Length < 2)
         {
-            if (findCounts.Count > 0 || findText.Length > 0)
+            if (nodeCounts.Count > 0 || currentKey.Length > 0)
             {
-                findCounts = new Dictionary<string, int>();
-                findText = Module.ʘ(74);
+                nodeCounts = new Dictionary<string, int>();
+                currentKey = Module.ʘ(74);
                 FillTree(null, true);
             }
             return;
@@ -148,15 +148,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A newer search started while waiting — it shows its own results.
         if (tick != findTick) return;
         var list = sessions.ToList();
-        scanner.Forget(list.Select(s => s.Id));
-        if (scanner.Behind(list) > 0)
-            await scanner.UpdateAsync(list, new Progress<(int, int)>(ShowScanProgress));
+        titleIndex.Forget(list.Select(s => s.Id));
+        if (titleIndex.Behind(list) > 0)
+            await titleIndex.UpdateAsync(list, new Progress<(int, int)>(ShowScanProgress));
         // Updating the scanner can take long, so the tick is checked again before the search.
         if (tick != findTick) return;
-        var counts = await scanner.FindAsync(list, query);
+        var counts = await titleIndex.FindAsync(list, query);
         if (tick != findTick) return;
-        findCounts = counts;
-        findText = query;
+        nodeCounts = counts;
+        currentKey = query;
         FillTree(null, true);
         SetStatus(counts.Count != 0
             ? Module.ʘ(138) + query + Module.ʘ(3183) + counts.Values.Sum() + Module.ʘ(3184) + counts.Count + Module.ʘ(3185)
@@ -170,24 +170,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     async Task<string> CiInsertAsync(string folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch)
     {
         if (e == null)
-            e = ciWatch.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
+            e = ciWatches.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
         var id = page?.SessionId ?? e?.SessionId;
         if (page == null && id != null && id.Length > 0)
         {
-            page = pages.Values.FirstOrDefault(p => p.SessionId == id);
+            page = sessionPages.Values.FirstOrDefault(p => p.SessionId == id);
             if (page == null && SessionById(id) is SessionInfo session)
             {
                 OpenSessions(new[] { session });
                 // A short pause before the second lookup; if the page still isn't in pages, the
                 // refusal below is returned.
                 await Task.Delay(50);
-                page = pages.Values.FirstOrDefault(p => p.SessionId == id);
+                page = sessionPages.Values.FirstOrDefault(p => p.SessionId == id);
             }
         }
         if (page == null)
             return Module.ʘ(3187);
         // Sessions this instance owns are never refused here, even when marked busy.
-        if (id != null && id.Length > 0 && !ownedSessions.Contains(id) && busySessions.Contains(id))
+        if (id != null && id.Length > 0 && !ownedSessions.Contains(id) && openElsewhere.Contains(id))
             return Module.ʘ(3188);
         if (page.HasDraft)
             return Module.ʘ(3189);
@@ -238,7 +238,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await mainPage.ShowAsync(selected is SessionInfo or WorkThread ? selected : null);
         if (selected is SessionInfo shown)
         {
-            BindPage(mainPage, shown);
+            SessionShown(mainPage, shown);
             // The tree is refilled only when MarkRead reports a change.
             if (Seen.MarkRead(new[] { shown }))
                 FillTree(null, true);

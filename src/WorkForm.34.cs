@@ -31,9 +31,9 @@ namespace Lorledor.Work
             // Normalised so that the comparison with mainPage.Folder at the wait below matches.
             folder = Path.GetFullPath(folder);
             var thread = new WorkThread { Name = Module.ʘ(3193), Folder = folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
-            workspace.Areas.Add(new WorkArea { Name = Module.ʘ(3193), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
+            workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(3193), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
             RefreshTree(null, false);
-            threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => n.Tag == thread);
+            tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag == thread);
             await PollAsync(() => mainPage.Folder == folder, 15000);
 
             mainPage.PromptBox.Text = Module.ʘ(3194);
@@ -46,34 +46,34 @@ namespace Lorledor.Work
             if (parent == null) return failed;
 
             mainPage.PromptBox.Text = Module.ʘ(74);
-            SessionPage empty = await StartSideAsync(mainPage, false);
+            SessionPage empty = await AddForkAsync(mainPage, false);
             // With this prompt no side page should open; a null result is the pass.
             Check(empty == null, Module.ʘ(3196));
 
             mainPage.PromptBox.Text = Module.ʘ(3197);
-            SessionPage side = await StartSideAsync(mainPage, false);
+            SessionPage side = await AddForkAsync(mainPage, false);
             // Starting a side session should also clear the parent's prompt box.
             Check(side != null && mainPage.PromptBox.Text.Length == 0, Module.ʘ(3198));
             if (side == null) return failed;
 
-            StratumDockPanel panel = pagesByPanel.First(p => p.Value == side).Key;
+            StratumDockPanel panel = sessionPages.First(p => p.Value == side).Key;
             Check(!panel.IsTab, Module.ʘ(3199));
             await PollAsync(() => side.SessionId != null, 120000);
             // The null test comes first so a missing id is counted as a failure before any lookup
             // uses it.
             Check(side.SessionId != null && side.SessionId != parent, Module.ʘ(3200) + side.SessionId);
-            Check(side.SessionId != null && workspace.SideOf.TryGetValue(side.SessionId, out string sideParent) && sideParent == parent, Module.ʘ(3201));
-            Check(side.SessionId != null && workspace.ThreadOf(side.SessionId) == thread, Module.ʘ(3202));
+            Check(side.SessionId != null && workIndex.SideOf.TryGetValue(side.SessionId, out string sideParent) && sideParent == parent, Module.ʘ(3201));
+            Check(side.SessionId != null && workIndex.ThreadOf(side.SessionId) == thread, Module.ʘ(3202));
             await PollAsync(() => Transcript().Contains(Module.ʘ(3203)), 5000);
             Check(Transcript().Contains(Module.ʘ(3203)) && Transcript().Contains(Module.ʘ(2412), StringComparison.OrdinalIgnoreCase), Module.ʘ(3204) + Transcript().Replace('\n', ' '));
 
-            await PollAsync(() => AllNodes(threadTree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == side.SessionId), 10000);
-            TreeNode sideNode = AllNodes(threadTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == side.SessionId);
+            await PollAsync(() => AllNodes(tree.Nodes).Any(n => (n.Tag as SessionInfo)?.Id == side.SessionId), 10000);
+            TreeNode sideNode = AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == side.SessionId);
             SessionInfo parentInfo = sideNode?.Parent?.Tag as SessionInfo;
             Check(parentInfo != null && parentInfo.Id == parent && sideNode.Text.StartsWith(Module.ʘ(3205)), Module.ʘ(3206) + sideNode?.Text);
 
             mainPage.PromptBox.Text = Module.ʘ(3207);
-            SessionPage forked = await StartSideAsync(mainPage, true);
+            SessionPage forked = await AddForkAsync(mainPage, true);
             Check(forked != null, Module.ʘ(3208));
             if (forked == null) return failed;
 
@@ -82,7 +82,7 @@ namespace Lorledor.Work
             string reply = forked.Conversation.Entries.LastOrDefault(e => e.Kind == StratumConversationKind.Assistant)?.Text ?? Module.ʘ(74);
             Check(forked.SessionId != null && forked.SessionId != parent && forked.SessionId != side.SessionId, Module.ʘ(3209) + forked.SessionId);
             Check(reply.Contains(Module.ʘ(2413), StringComparison.OrdinalIgnoreCase), Module.ʘ(3210) + reply);
-            Check(forked.SessionId != null && workspace.SideOf.TryGetValue(forked.SessionId, out string forkParent) && forkParent == parent, Module.ʘ(3211));
+            Check(forked.SessionId != null && workIndex.SideOf.TryGetValue(forked.SessionId, out string forkParent) && forkParent == parent, Module.ʘ(3211));
             // The marker checked at 63 must appear exactly twice in the parent transcript, once
             // for the side session and once for the fork, so splitting on it gives 3 pieces.
             await PollAsync(() => Transcript().Split(Module.ʘ(3203), StringSplitOptions.None).Length == 3, 5000);
@@ -91,9 +91,9 @@ namespace Lorledor.Work
             log.AppendLine(Module.ʘ(2425) + string.Join(Module.ʘ(117), new string[] { parent, side.SessionId, forked.SessionId }));
             // ToList takes a snapshot first, because closing a panel takes it out of pagesByPanel,
             // as the wait below relies on.
-            foreach (var entry in pagesByPanel.Where(p => p.Value == side || p.Value == forked).ToList())
+            foreach (var entry in sessionPages.Where(p => p.Value == side || p.Value == forked).ToList())
                 entry.Key.Close();
-            await PollAsync(() => !pagesByPanel.ContainsValue(side) && !pagesByPanel.ContainsValue(forked), 3000);
+            await PollAsync(() => !sessionPages.ContainsValue(side) && !sessionPages.ContainsValue(forked), 3000);
 
             // Leaves the prompt box in a known state for later runs.
             mainPage.PromptBox.Text = Module.ʘ(74);
@@ -104,11 +104,11 @@ namespace Lorledor.Work
         {
             // Without an agent executable there is nothing to sign in with, so this returns
             // quietly.
-            if (agent.ExePath == null) return;
+            if (claude.ExePath == null) return;
             SetStatus(Module.ʘ(3213));
             try
             {
-                await agent.SignInAsync();
+                await claude.SignInAsync();
             }
             catch (Exception ex)
             {
@@ -133,17 +133,17 @@ namespace Lorledor.Work
             StratumTheme.Apply(StratumTheme.Light);
             await WaitUntilAsync(() => IsHandleCreated, 20000);
 
-            await ReloadSessionsAsync();
-            threadTree.ExpandAll();
-            TreeNode node = AllNodes(threadTree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == session);
+            await RefreshAsync();
+            tree.ExpandAll();
+            TreeNode node = AllNodes(tree.Nodes).FirstOrDefault(n => (n.Tag as SessionInfo)?.Id == session);
             if (node == null) return 1;
 
-            threadTree.SelectedNode = node;
+            tree.SelectedNode = node;
             await WaitUntilAsync(() => mainPage.SessionId == session, 20000);
-            threadTree.TopNode = threadTree.Nodes[0];
-            OpenBackgroundDrawer();
-            await WaitUntilAsync(() => sessionList.RowCount > 0, 20000);
-            sessionList.SelectRow(0);
+            tree.TopNode = tree.Nodes[0];
+            OpenBackground();
+            await WaitUntilAsync(() => backgroundPanel.RowCount > 0, 20000);
+            backgroundPanel.SelectRow(0);
             await PauseAsync(2500);
 
             SetStatus(Module.ʘ(74));

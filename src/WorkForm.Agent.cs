@@ -44,7 +44,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			Name = Module.ʘ(2376),
 			Folder = folder
 		};
-		_workspace.Areas.Add(new WorkArea
+		workIndex.Areas.Add(new WorkArea
 		{
 			Name = Module.ʘ(2376),
 			Products = { 
@@ -59,9 +59,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		RefreshTree(null, false);
 		// First throws if RefreshTree produced no node for this folder, so the thread must already
 		// be in the workspace.
-		_threadTree.SelectedNode = Enumerable.First(AllNodes(_threadTree.Nodes), (TreeNode node) => node.Tag is WorkThread workThread && object.Equals(workThread.Folder, folder));
+		tree.SelectedNode = Enumerable.First(AllNodes(tree.Nodes), (TreeNode node) => node.Tag is WorkThread workThread && object.Equals(workThread.Folder, folder));
 		await WaitUntilAsync(() => ActiveFolder?.Thread == thread, 5000);
-		StratumConversation conversation = _chatPanel.Conversation;
+		StratumConversation conversation = mainPage.Conversation;
 		conversation.SetEntries(new StratumConversationEntry[1]
 		{
 			new StratumConversationEntry(StratumConversationKind.System, Module.ʘ(2733))
@@ -75,7 +75,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			ClickConversation(point.GetValueOrDefault());
 		}
 		await WaitUntilAsync(() => !conversation.SuppressScroll, 5000);
-		FilePage file = Enumerable.FirstOrDefault(_filePages.Values);
+		FilePage file = Enumerable.FirstOrDefault(filePages.Values);
 		Check(file != null && string.Equals(file.FullPath, path, StringComparison.OrdinalIgnoreCase), Module.ʘ(2739) + file?.FullPath);
 		Check(ActiveFile == file, Module.ʘ(2740));
 		bool ask = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
@@ -89,7 +89,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		SaveSnapshot(Module.ʘ(2744), file);
 		// The chat dock is brought forward again before each link lookup, because opening the file
 		// may have activated another panel.
-		_dockHost.ActivePanel = _chatDock;
+		dock.ActivePanel = mainPanel;
 		point = FindConversationPoint(Module.ʘ(2633));
 		if (point.HasValue)
 		{
@@ -97,14 +97,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		await WaitUntilAsync(() => file?.View.Pause == true, 5000);
 		// Clicking the same file link again must reuse the open page, not add a second one.
-		Check(_filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
-		_dockHost.ActivePanel = _chatDock;
+		Check(filePages.Count == 1 && ActiveFile == file, Module.ʘ(2745));
+		dock.ActivePanel = mainPanel;
 		point = FindConversationPoint(Module.ʘ(2736));
 		if (point.HasValue)
 		{
 			ClickConversation(point.GetValueOrDefault());
 		}
-		Check(_filePages.Count == 1 && _statusLabel.Text.StartsWith(Module.ʘ(2746)), Module.ʘ(2747) + _statusLabel.Text);
+		Check(filePages.Count == 1 && statusText.Text.StartsWith(Module.ʘ(2746)), Module.ʘ(2747) + statusText.Text);
 		if (file != null)
 		{
 			file.TestFind(Module.ʘ(2748));
@@ -122,20 +122,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(317));
 			Check(file.View.TopLine == topBefore && file.View.MarkedLine == 10, defaultInterpolatedStringHandler3.ToStringAndClear());
 			file.View.SelectLines(3, 5);
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			file.PressMention();
-			Check(_chatPanel.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + _chatPanel.PromptBox.Text);
-			SaveSession();
+			Check(mainPage.PromptBox.Text.Trim() == Module.ʘ(2756), Module.ʘ(2757) + mainPage.PromptBox.Text);
+			SaveWorkIndex();
 			Check(ReadSetting(Module.ʘ(2237)).StartsWith(path + Module.ʘ(116)), Module.ʘ(2758) + ReadSetting(Module.ʘ(2237)));
 			FindFilePanel(file).Close();
 			// Waits for the page to close before saving, so the second save no longer lists the
 			// file.
-			await WaitUntilAsync(() => _filePages.Count == 0, 5000);
-			SaveSession();
-			Check(_filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
+			await WaitUntilAsync(() => filePages.Count == 0, 5000);
+			SaveWorkIndex();
+			Check(filePages.Count == 0 && ReadSetting(Module.ʘ(2237)) == Module.ʘ(74), Module.ʘ(2759));
 		}
-		TerminalPage term = OpenTerminal(_chatPanel);
-		Check(term != null && _terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
+		TerminalPage term = OpenTerminal(mainPage);
+		Check(term != null && terminalPages.Count == 1 && string.Equals(term.Folder, folder, StringComparison.OrdinalIgnoreCase), Module.ʘ(2760) + term?.Folder);
 		if (term != null)
 		{
 			Check(await RunInTerminalAsync(term, Module.ʘ(2761), 30000), Module.ʘ(2762));
@@ -170,26 +170,26 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			// set by the earlier commands.
 			bool ran = await RunInTerminalAsync(term, Module.ʘ(2778), 30000);
 			Check(ran && term.LastOutput.Trim() == Module.ʘ(2779) && term.Cwd.EndsWith(Module.ʘ(2767), StringComparison.OrdinalIgnoreCase), Module.ʘ(2780) + term.LastOutput.Trim() + Module.ʘ(2769) + term.Cwd);
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			term.TestToPrompt();
-			Check(_chatPanel.PromptBox.Text.Contains(Module.ʘ(2781)) && _chatPanel.PromptBox.Text.Contains(Module.ʘ(2782)), Module.ʘ(2783) + _chatPanel.PromptBox.Text.Replace(Module.ʘ(64), Module.ʘ(397)).Replace(Module.ʘ(65), Module.ʘ(397)));
-			_chatPanel.PromptBox.Text = Module.ʘ(74);
+			Check(mainPage.PromptBox.Text.Contains(Module.ʘ(2781)) && mainPage.PromptBox.Text.Contains(Module.ʘ(2782)), Module.ʘ(2783) + mainPage.PromptBox.Text.Replace(Module.ʘ(64), Module.ʘ(397)).Replace(Module.ʘ(65), Module.ʘ(397)));
+			mainPage.PromptBox.Text = Module.ʘ(74);
 			// History is checked both in memory and in the persisted setting.
 			Check(TermHistory.Contains(Module.ʘ(2778)) && ReadSetting(Module.ʘ(2233)).Contains(Module.ʘ(2772)), Module.ʘ(2784));
 			await Task.Delay(200);
 			SaveSnapshot(Module.ʘ(2785), term);
-			SaveSession();
+			SaveWorkIndex();
 			Check(ReadSetting(Module.ʘ(2236)) == folder, Module.ʘ(2786));
-			_terminalPages.First().Key.Close();
+			terminalPages.First().Key.Close();
 			// Waits for the page count and the saved setting together, because closing may update
 			// them at different times.
-			await WaitUntilAsync(() => _terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
-			SaveSession();
-			Check(_terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
+			await WaitUntilAsync(() => terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), 5000);
+			SaveWorkIndex();
+			Check(terminalPages.Count == 0 && ReadSetting(Module.ʘ(2236)) == Module.ʘ(74), Module.ʘ(2759));
 		}
 		// Removes the temporary area by name and refreshes the tree so the sample project does not
 		// stay in the workspace.
-		_workspace.Areas.RemoveAll((WorkArea a) => a.Name == Module.ʘ(2376));
+		workIndex.Areas.RemoveAll((WorkArea a) => a.Name == Module.ʘ(2376));
 		RefreshTree(null, false);
 		return failed;
 		// Records pass or fail under a shared prefix. Only failures increase the returned count.

@@ -72,37 +72,35 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
     }
 
-    private bool ǂǀǀǂ(SessionInfo session) => bzx.ThreadOf(session.Id) != null;
-    private string ǃǀǀǂ(string id) => bzz[id].Cwd;
+    private bool HasThread(SessionInfo session) => workIndex.ThreadOf(session.Id) != null;
+    private string CwdOf(string id) => sessionsByKey[id].Cwd;
 
-    private SessionInfo ʘǀǀǂ(SessionInfo session)
+    private SessionInfo NamedIfSet(SessionInfo session)
     {
         // A name replaces the title only when it is non-empty. The with expression returns a copy
         // and leaves session as it was.
-        return bzx.Names.TryGetValue(session.Id, out var database) && database.Length > 0
-            ? session with { Title = database }
+        return workIndex.Names.TryGetValue(session.Id, out var name) && name.Length > 0
+            ? session with { Title = name }
             : session;
     }
 
-    private SessionInfo ǀǁǀǂ(string id) => SessionById(id);
+    private SessionInfo KnownSession(string id) => sessionsByKey[id];
 
-    private SessionInfo ʘǁǀǂ(string id) => bzz[id];
-
-    private static void cfa(bool ok, string what, ref CheckRun run)
+    private static void RecordCheck(bool ok, string what, ref CheckRun run)
     {
         run.log.AppendLine((ok ? "ok: " : "FAILED: ") + what);
         if (!ok) run.failed++;
     }
 
-private void ǂǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+private void TrayBalloonClicked(object sender, EventArgs e) => OpenNotedPage();
 
-private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
+private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
 
-    private void ǁǁǀǂ(object sender, FormClosedEventArgs e)
+    private void ReleaseOnClosed(object sender, FormClosedEventArgs e)
     {
         // The field is cleared after disposal so a repeated call finds null and does nothing.
-        cej?.Dispose();
-        cej = null;
+        releaseOnClose?.Dispose();
+        releaseOnClose = null;
     }
 
     /// <summary>
@@ -110,11 +108,11 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     /// </summary>
     private async void StartNewSession()
     {
-        cab.SelectedNode = null;
-        await caz.ShowAsync(null);
-        ǃǂʘ();
-        // The prompt is focused only after ShowAsync has finished and ǃǂʘ has run.
-        caz.FocusPrompt();
+        tree.SelectedNode = null;
+        await mainPage.ShowAsync(null);
+        ShowMainPage();
+        // The prompt is focused only after ShowAsync has finished and ShowMainPage has run.
+        mainPage.FocusPrompt();
     }
 
     internal static async System.Threading.Tasks.Task<bool> WaitUntil(System.Func<bool> done, int ms = 15000)
@@ -157,13 +155,13 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static Win.ToolStripMenuItem cff(Win.ToolStripItemCollection items, string text)
+    internal static Win.ToolStripMenuItem FindMenuItem(Win.ToolStripItemCollection items, string text)
         => items.OfType<Win.ToolStripMenuItem>().FirstOrDefault(i => i.Text == text);
 
-    internal static Win.ToolStripMenuItem cfg(Win.ToolStripMenuItem m, string text)
-        => m == null ? null : cff(m.DropDownItems, text);
+    internal static Win.ToolStripMenuItem FindSubItem(Win.ToolStripMenuItem m, string text)
+        => m == null ? null : FindMenuItem(m.DropDownItems, text);
 
-    internal static string cfh(string p)
+    internal static string NormOrAsIs(string p)
     {
         // Any exception from Remote.Norm returns the path unchanged.
         try { return Remote.Norm(p); } catch (Exception) { return p; }
@@ -180,19 +178,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
     }
 
-    internal static SessionInfo cfj(string cwd, int minutes = 0, string entry = "cli")
+    internal static SessionInfo TestSession(string cwd, int minutes = 0, string entry = "cli")
         => new("s", "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entry);
-
-    internal static async System.Threading.Tasks.Task<bool> Bool(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(10);
-        }
-    }
     internal static async System.Threading.Tasks.Task Guarded(System.Threading.Tasks.Task t)
     {
         // Every exception from t is swallowed, including cancellation.
@@ -215,7 +202,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         try { await t; } catch (Exception) { }
     }
 
-    internal static string cfp(string dir, params string[] args)
+    internal static string RunGitTimed(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         foreach (var i in args) start.ArgumentList.Add(i);
@@ -240,7 +227,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<bool> cfr(System.Func<bool> done, int ms = 30000)
+    internal static async System.Threading.Tasks.Task<bool> CheckUntilAsync(System.Func<bool> done, int ms = 30000)
     {
         var deadline = Environment.TickCount64 + ms;
         // Unlike its siblings, this loop checks the deadline first and makes one last done() call
@@ -252,7 +239,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         }
         return done();
     }
-    internal static (int code, string output, string error) cfs(string where, params string[] args)
+    internal static (int code, string output, string error) SafeGit(string where, params string[] args)
         => Worktrees.Git(where, ["-c", "safe.directory=*", "-c", "advice.addIgnoredFile=false", .. args]);
 
     internal static async System.Threading.Tasks.Task<bool> UntilAsync(System.Func<bool> done, int ms = 30000)
@@ -276,86 +263,8 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
             await System.Threading.Tasks.Task.Delay(25);
         }
     }
-    internal static async System.Threading.Tasks.Task<bool> until(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cfw(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task cfx(System.Threading.Tasks.Task t)
-    {
-        try { await t; } catch (Exception) { }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cfy(System.Func<bool> done, int ms = 30000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task WithTimeout(System.Threading.Tasks.Task t)
-    {
-        try { await t; } catch (Exception) { }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cga(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgb(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgc(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage b, string s)
-        => await b.RunScriptAsync(s);
-    internal static async System.Threading.Tasks.Task<bool> cge(System.Func<bool> done, int ms = 8000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
+    internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage page, string script)
+        => await page.RunScriptAsync(script);
     internal static string WorktreeDerivation(string dir, params string[] args)
     {
         var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -368,91 +277,16 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         p.WaitForExit();
         return result.Trim();
     }
-    internal static async System.Threading.Tasks.Task<bool> cgg(System.Func<bool> done, int ms = 120000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgh(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgi(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
 
-    internal static string cgj(object o) => System.Text.Json.JsonSerializer.Serialize(o);
+    internal static string ToJson(object o) => System.Text.Json.JsonSerializer.Serialize(o);
     /// <summary>
     /// Clone gives an element that no longer depends on the parsed document. Text that is not valid
     /// JSON throws.
     /// </summary>
-    internal static JsonElement cgk(string json)
+    internal static JsonElement ParseJson(string json)
     {
         using var doc = JsonDocument.Parse(json);
         return doc.RootElement.Clone();
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgl(System.Func<bool> done, int ms = 5000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    internal static async System.Threading.Tasks.Task<bool> cgm(System.Func<bool> done, int ms = 90000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return true;
-            if (Environment.TickCount64 > deadline) return false;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-    /// <summary>
-    /// This returns the same way on success and on timeout, so callers must test their condition
-    /// again if they need to know which.
-    /// </summary>
-    internal static async System.Threading.Tasks.Task cgn(System.Func<bool> done, int ms = 10000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-
-    internal static async System.Threading.Tasks.Task cgo(System.Func<bool> done, int ms)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
     }
 
     internal static async System.Threading.Tasks.Task PauseAsync(int ms)
@@ -460,18 +294,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
         await System.Threading.Tasks.Task.Delay(ms);
     }
 
-    internal static async System.Threading.Tasks.Task cgq(System.Func<bool> done, int ms = 15000)
-    {
-        var deadline = Environment.TickCount64 + ms;
-        while (true)
-        {
-            if (done()) return;
-            if (Environment.TickCount64 > deadline) return;
-            await System.Threading.Tasks.Task.Delay(25);
-        }
-    }
-
-    internal static void cgr(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
+    internal static void ShowChoicesIn(StratumRibbonEditor box, (string label, string input)[] list, (string input, string label) inherited, string own, string what)
     {
         // own and inherited.label must be non-null because their Length is read. An empty
         // inherited.label gives the plain "Inherit" entry.
@@ -487,7 +310,7 @@ private void ǃǁǀǂ(object sender, EventArgs e) => ǀǃǀǁ();
     }
 
     // A share whose reset time has already passed counts as a fresh, empty window.
-    internal static (double share, string text) cgs(double share, DateTime resets)
+    internal static (double share, string text) CurrentShare(double share, DateTime resets)
     {
         if (share < 0) return (-1, "");
         // DateTime comparison ignores Kind, so resets is read as local time against DateTime.Now.

@@ -20,7 +20,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         try
         {
             var all = sessions;
-            var held = new HashSet<string>(heldIds, StringComparer.OrdinalIgnoreCase);
+            var held = new HashSet<string>(ownedSessions, StringComparer.OrdinalIgnoreCase);
             foreach (var (id, background) in backgroundById)
             {
                 if (background.Alive)
@@ -66,15 +66,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             workingIds = working;
             // With this filter active, the tree's membership depends on the working set, so it is
             // rebuilt; otherwise a repaint suffices.
-            if (treeFilter.Contains(Strings.Get(2304)))
-                RebuildTree(null, false);
+            if (activeFilters.Contains(Strings.Get(2304)))
+                RefreshTree(null, false);
             else
-                sessionTree.Invalidate();
+                tree.Invalidate();
 
             if (workingIds.Count > 0 || sessionPages.Values.Any(p => p.Running))
-                workingTimer.Start();
+                watchTimer.Start();
             else
-                workingTimer.Stop();
+                watchTimer.Stop();
         }
         catch (Exception)
         {
@@ -87,11 +87,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private async Task RefreshAccountAsync()
     {
-        if (agent.ExePath == null)
+        if (claude.ExePath == null)
             return;
         try
         {
-            var status = await agent.AuthStatusAsync();
+            var status = await claude.AuthStatusAsync();
             if (status is JsonElement element && Transcripts.Str(element, Strings.Get(2544)) == Strings.Get(33))
             {
                 SetStatus($"{Strings.Get(2545)}{Transcripts.Str(element, Strings.Get(2546))}{Strings.Get(233)}{Transcripts.Str(element, Strings.Get(2547))}{Strings.Get(154)}");

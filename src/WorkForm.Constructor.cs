@@ -16,7 +16,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Dictionary<string, int> nodeCounts = new();
     string currentKey = Module.Text(74);
     readonly StratumButton groupButton = new() { Text = "Group", AutoSize = true, CheckOnClick = true, Dock = DockStyle.Right };
-    readonly List<(string Arg, Action Run)> queuedActions = [];
+    readonly List<(string Arg, Action Run)> treeUndo = [];
 
     string growMode = Module.Text(1875);
 
@@ -53,7 +53,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     readonly List<(ThreadState State, StratumRibbonButton Button)> stateButtons = [];
     readonly List<(string Arg, StratumRibbonButton Button)> modeButtons = [];
     readonly System.Windows.Forms.Timer refreshTimer = new() { Interval = 60000 };
-    string mode = Module.Text(793);
+    string permissionMode = Module.Text(793);
 
     readonly System.Collections.Generic.HashSet<string> pendingRebuilds = new();
     Dictionary<string, ScheduleRun> scheduleRuns = [];
@@ -87,7 +87,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     int recentDepth = 4;
     // Set and read by the constructor and the handlers it wires.
     SessionPage activePage;
-    StratumRibbonButton viewButton, altViewButton, openFileButton, closeActiveButton, layoutButton, applyPickButton, resetPickButton;
+    StratumRibbonButton viewButton, altViewButton, openFileButton, closeActiveButton, layoutButton, fastButton, chromeButton;
     bool unreadOnly, groupByThread, altView, iconsMissing;
     Image? rootIcon, folderIcon, sessionIcon, leafIcon;
     string? restoreFolder, restoreSession;
@@ -101,7 +101,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         chatState = ReadChatState();
         // Mode survives launches; an unknown value reads as the default mode.
         string m = ReadSetting(Module.Text(1876));
-        mode = m is [_, ..] && ClaudeRunner.Modes.Any(x => x.Item1 == m) ? m : Module.Text(793);
+        permissionMode = m is [_, ..] && ClaudeRunner.Modes.Any(x => x.Item1 == m) ? m : Module.Text(793);
         Text = StratumVersion.Title("Work");
         // The handler is kept in a local so the very same delegate is removed on close; otherwise
         // the licensing event would keep the closed form reachable and go on calling into it.
@@ -117,7 +117,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         StratumRibbonGroup session = ribbon.AddGroup("Session");
         session.FoldOrder = 2;
         session.AddButton("New chat", NewChatClick, true);
-        cbw = session.AddButton("Worktree", WorktreeClicked, true);
+        worktreeButton = session.AddButton("Worktree", WorktreeClicked, true);
         session.AddButton("New & grow", NewAndGrowClick, true);
         session.AddButton("Resume", ResumeClick, true);
         session.AddButton("Fork", ForkClick, true);
@@ -161,13 +161,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             unreadOnly = !unreadOnly;
             unreadButton.Checked = unreadOnly;
             WriteSetting(Module.Text(1893), unreadOnly ? Module.Text(553) : Module.Text(74));
-            RebuildTree(null, false);
+            RefreshTree(null, false);
         }, true);
         unreadButton.Checked = unreadOnly;
         unreadButton.ToolTip = Module.Text(1901);
         // One toggle per filter token MatchesFilters knows; a typed token checks its toggle too.
         foreach (string tok in new[] { "running", "worked", "unread", "unanswered", "orphaned" })
-            ccx.Add((tok, view.AddButton(tok, (_, _) => ToggleFilter(tok), true)));
+            filterButtons.Add((tok, view.AddButton(tok, (_, _) => ToggleFilter(tok), true)));
 
         string savedGrow = ReadSetting(Module.Text(1902));
         // Only the two alternative grow modes are taken from the setting. Any other value falls
@@ -223,7 +223,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             chaptersButton.Checked = ChaptersOn;
             WriteSetting(Module.Text(1912), ChaptersOn ? Module.Text(74) : Module.Text(1106));
             // Toggling applies at once to every open session page, not only to pages opened later.
-            foreach (SessionPage page in OpenSessionPages())
+            foreach (SessionPage page in ChapterPages())
                 page.ShowChapters(ChaptersOn, chapterHeight);
         }, true);
         chaptersButton.Checked = ChaptersOn;
@@ -247,7 +247,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             WriteSetting(Module.Text(2296), AwakeOn ? Module.Text(1106) : Module.Text(74));
             awakeButton.Checked = AwakeOn;
-            ApplyAwake();
+            HoldAwake();
         }, true);
         awakeButton.Checked = AwakeOn;
         awakeButton.ToolTip = Module.Text(1921);
@@ -272,10 +272,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             stateButtons.Add((state, states.AddButton(label, (_, _) => FilterByState(st), true)));
         }
         // The grey, pin and read buttons act on the tree selection, as the state buttons do.
-        can.Click += (_, _) => { if (cab.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
-        cao.Click += (_, _) => TogglePinned();
-        caq.Click += (_, _) => ToggleRead();
-        foreach (var b in new[] { can, cao, caq }) states.Items.Add(b);
+        greyToggle.Click += (_, _) => { if (tree.SelectedNodes.FirstOrDefault(n => n.Tag is WorkThread) is { } node) ToggleRankGreyed(node); };
+        pinToggle.Click += (_, _) => TogglePinned();
+        readToggle.Click += (_, _) => ToggleRead();
+        foreach (var b in new[] { greyToggle, pinToggle, readToggle }) states.Items.Add(b);
 
         StratumRibbonGroup panels = ribbon.AddGroup(Module.Text(1928));
         panels.FoldOrder = 8;
@@ -313,11 +313,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         pickers.FoldOrder = 10;
         modelPicker = pickers.AddEditor(Module.Text(1955), StratumEditorKind.ComboBox, 160, null, ModelPicked);
         modelPicker.PickOnly = true;
-        profilePicker = pickers.AddEditor(Module.Text(1956), StratumEditorKind.ComboBox, 160, null, ProfilePicked);
-        profilePicker.PickOnly = true;
-        applyPickButton = pickers.AddButton(Module.Text(1957), ApplyPickClick, false);
-        resetPickButton = pickers.AddButton(Module.Text(1582), ResetPickClick, false);
-        _update = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
+        effortPicker = pickers.AddEditor(Module.Text(1956), StratumEditorKind.ComboBox, 160, null, EffortPicked);
+        effortPicker.PickOnly = true;
+        fastButton = pickers.AddButton(Module.Text(1957), FastClick, false);
+        chromeButton = pickers.AddButton(Module.Text(1582), ChromeClick, false);
+        updateButton = ribbon.AddGroup(Module.Text(1958)).AddButton(Module.Text(1959), MiscClick, true);
 
         var themeItem = new StratumRibbonButton(Module.Text(1960)) { ImageName = Module.Text(1961), ToolTip = Module.Text(1962) };
         themeItem.Click += (_, _) => StratumThemeChoice.ShowMenu();
@@ -500,7 +500,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // the handler; ApplyFilter below then applies it once.
         filterBox.Text = ReadSetting(Module.Text(1990));
         filterBox.TextChanged += FilterTextChanged;
-        ApplyFilter();
+        Build();
 
         string folder = ReadSetting(Module.Text(1991));
         // The list pattern needs at least one character, so a null or empty setting means there is
@@ -542,7 +542,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         tree.DragOver += TreeDragOver;
         tree.DragDrop += TreeDragDrop;
 
-        SetMode(mode);
+        SetMode(permissionMode);
         LoadSessions();
         UpdateStateButtons();
         // RestoreLayout runs only after every dock panel has been added and named and the dock

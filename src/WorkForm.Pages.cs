@@ -29,7 +29,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var page = OpenBrowser(from, null, url, Path.GetDirectoryName(Path.GetFullPath(path)));
         // If `from` has no panel, the pattern fails. If its panel floats, the page also stays
         // where OpenBrowser put it, as a tab among the pages.
-        if (beside && from is not null && pages.FirstOrDefault(kv => kv.Value == from).Key is { } owner
+        if (beside && from is not null && sessionPages.FirstOrDefault(kv => kv.Value == from).Key is { } owner
                 && owner.FloatForm == null)
         {
             var panel = PanelOf(page);
@@ -58,11 +58,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// opens the browser pages the session's last turn produced beside its page — three
     /// at most.
     /// </summary>
-    void ǁʘǃ(SessionPage page, bool first)
+    void OpenTurnPages(SessionPage page, bool first)
     {
         // The artifacts list refreshes only while its panel is on screen.
         if (artifactsDock.Visibility == StratumDockVisibility.Visible)
-            artifacts.Reload(force: true);
+            artifactsPanel.Reload(force: true);
 
         if (!PagesOn || page.Target is not SessionInfo target) return;
         try
@@ -81,9 +81,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             LastPagesOpened = arts.Select(m => m.Path).ToList();
             // Capped at three. beside keeps the session page active.
             foreach (var md in arts.Take(3)) OpenPageFile(md.Path, page, beside: true);
-            if (arts.Count > 3) StatusText($"{arts.Count} artifacts produced — see the Artifacts panel 🗀");
+            if (arts.Count > 3) SetStatus($"{arts.Count} artifacts produced — see the Artifacts panel 🗀");
         }
-        catch (Exception ex) { StatusText("Artifacts: " + ex.Message); }
+        catch (Exception ex) { SetStatus("Artifacts: " + ex.Message); }
     }
 
 
@@ -121,7 +121,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             WorkThread t => t,
             _ => null,
         };
-        remote.Follow(page, thread, thread == null ? null : ScheduledRun.PathOf(index, thread));
+        remotePanel.Follow(page, thread, thread == null ? null : ScheduledRun.PathOf(index, thread));
     }
 
     /// <summary>
@@ -140,7 +140,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 // Sessions started here, running in the background or started by a schedule are
                 // never adopted.
-                if (startedHere.Contains(s.Id) || bgLive.ContainsKey(s.Id) || scheduleBySession.ContainsKey(s.Id)
+                if (ownedSessions.Contains(s.Id) || backgroundById.ContainsKey(s.Id) || scheduleRuns.ContainsKey(s.Id)
                     || !Remote.MadeBy(srv, s)) continue;
                 // If two servers claim one session, the later server in the list wins.
                 fromRemote[s.Id] = srv.Folder;
@@ -177,21 +177,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             StateStore.SaveText(State.BackgroundShown, State.Yes);
         }
         dock.ActivePanel = backgroundDock;
-        background.Show(runningBg);
-        RefreshBackgroundAsync();
+        backgroundPanel.Show(backgroundSessions);
+        RefreshSessionsAsync();
     }
 
     /// <summary>
     /// Reports a background session that finished its turn or waits for an answer: a note
     /// on its parent's pages, the status bar, and a notification while the form is behind.
     /// </summary>
-    void ǃǀʘ(BgSession s, bool waiting)
+    void ReportBackgroundSession(BgSession s, bool waiting)
     {
         // the closing text the final output is read from
         string? fromTranscript = null;
         // Only finished turns read the transcript, from its last 40 entries. A read failure falls
         // back to "signalled completion".
-        if (!waiting && sessionsById.TryGetValue(s.SessionId, out var live))
+        if (!waiting && sessionsByKey.TryGetValue(s.SessionId, out var live))
             try { fromTranscript = Transcripts.ReadConversation(live.Path, 40).LastOrDefault(t => t.Who == Transcripts.Assistant)?.Text; }
             catch { }
 
@@ -201,9 +201,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
               : "signalled completion";
         // A side session's note goes to every page open on its parent session.
         if (index.SideOf.TryGetValue(s.SessionId, out var parent))
-            foreach (var owner in pages.Values.Where(p => p.SessionId == parent))
+            foreach (var owner in sessionPages.Values.Where(p => p.SessionId == parent))
                 owner.AddNote("🗨 output for " + s.Name + ": " + text);
-        StatusText("Session " + s.Name + ": " + (waiting ? "is waiting for you" : "signalled completion"));
+        SetStatus("Session " + s.Name + ": " + (waiting ? "is waiting for you" : "signalled completion"));
         LastBackgroundNote = s.Name + "'s " + (waiting ? "question" : "output");
         // Notifies only while another window is active, or when PretendBehind is set. The body is
         // cut to 200 characters with newlines flattened.
@@ -215,14 +215,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     BgSession? IWorkHost.BackgroundOf(string sessionId)
     {
         // An entry with an empty Id counts as no background session.
-        if (!bgLive.TryGetValue(sessionId, out var s) || s.Id.Length <= 0) return null;
+        if (!backgroundById.TryGetValue(sessionId, out var s) || s.Id.Length <= 0) return null;
         return s;
     }
 
     public void BackgroundChanged(string sentTo)
     {
         if (sentTo != null) NoteSentTo(sentTo);
-        RefreshBackgroundAsync();
+        RefreshSessionsAsync();
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     SessionPage? FindSessionPage(string id)
     {
-        return pages.Values.FirstOrDefault(p => p.Pinned && p.SessionId == id);
+        return sessionPages.Values.FirstOrDefault(p => p.Pinned && p.SessionId == id);
     }
 
 
@@ -299,9 +299,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         page.TitleChanged += (_, _) => { panel.Text = page.TabTitle; PagesChanged(); };
         var target = dock.ActivePanel;
         // Docks beside the active docked page of any kind, else in the editor panel.
-        var host = target != null && (pages.ContainsKey(target) || filePages.ContainsKey(target)
+        var host = target != null && (sessionPages.ContainsKey(target) || filePages.ContainsKey(target)
             || terminalPages.ContainsKey(target) || browserPages.ContainsKey(target)) && target.FloatForm == null
-            ? target : editorPanel;
+            ? target : mainPanel;
         panel.DockAsTab(host);
         var tabs = panel.ParentPanel;
         if (tabs != null) tabs.TabsPosition = StratumDockTabsPosition.Top;
@@ -327,7 +327,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     StratumDockPanel PanelOf(SessionPage page)
     {
-        return pages.First(kv => kv.Value == page).Key;
+        return sessionPages.First(kv => kv.Value == page).Key;
     }
 
     /// <summary>
@@ -336,7 +336,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     public void ActivatePage(SessionPage page)
     {
         // Guards PanelOf, which throws for a page without a panel.
-        if (pages.ContainsValue(page)) dock.ActivePanel = PanelOf(page);
+        if (sessionPages.ContainsValue(page)) dock.ActivePanel = PanelOf(page);
     }
     /// <summary>
     /// Opens a file in an editor tab and goes to <paramref name="line"/>. `from` is the page
@@ -366,9 +366,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // dock beside the active session or file page, else in the editor's first panel
         var active = dock.ActivePanel;
         // Unlike OpenBrowser, only session and file pages host a new editor tab.
-        var host = active is not null && (pages.ContainsKey(active) || filePages.ContainsKey(active))
+        var host = active is not null && (sessionPages.ContainsKey(active) || filePages.ContainsKey(active))
             && active.FloatForm == null
-            ? active : editorPanel;
+            ? active : mainPanel;
         panel.DockAsTab(host);
         var tabs = panel.ParentPanel;
         if (tabs != null) tabs.TabsPosition = StratumDockTabsPosition.Top;

@@ -18,7 +18,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var moves = new List<(WorkThread Thread, WorkProduct From, WorkArea To)>();
         foreach (var key in keys)
         {
-            if (FindThread(key) is not { } found || bzx.Owner(found.Item2) is not { } owner) continue;
+            if (FindThread(key) is not { } found || workIndex.Owner(found.Item2) is not { } owner) continue;
             // Unpinning moves a thread from a personal area back to its shared area, and pinning
             // moves a shared thread into the personal one. A null target means the thread's pin
             // state is kept only in the pinned set.
@@ -28,29 +28,29 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Built before Realize runs, so the keys still carry the original area names. Threads that
         // move are left out of the pinned-set toggle because the area they land in records their
         // pin state.
-        var moved = new HashSet<string>(moves.Select(m => "thread:" + bzx.Owner(m.Thread).Value.Item1.Name + "|" + m.Thread.Name));
+        var moved = new HashSet<string>(moves.Select(m => "thread:" + workIndex.Owner(m.Thread).Value.Item1.Name + "|" + m.Thread.Name));
         // The undo restores this whole snapshot rather than reversing each key.
-        var before = new HashSet<string>(caf);
+        var before = new HashSet<string>(pinnedKeys);
         foreach (var key in keys.Where(k => !moved.Contains(k)))
         {
-            if (unpin) caf.Remove(key); else caf.Add(key);
+            if (unpin) pinnedKeys.Remove(key); else pinnedKeys.Add(key);
         }
-        SaveSet("pinned", caf);
+        SaveSet("pinned", pinnedKeys);
         // ToList runs every move now. A lazy Select would move nothing until the undo list was
         // enumerated.
         var undoMoves = moves.Select(m => Realize(m.Thread, m.From, m.To)).ToList();
-        if (moves.Count > 0) Rebuild();
+        if (moves.Count > 0) Build();
         PushTreeUndo(unpin ? $"{Module.ʘ(2039)}{keys.Count}" : $"{Module.ʘ(2038)}{keys.Count}", () =>
         {
-            caf.Clear();
-            caf.UnionWith(before);
-            SaveSet("pinned", caf);
+            pinnedKeys.Clear();
+            pinnedKeys.UnionWith(before);
+            SaveSet("pinned", pinnedKeys);
             // Runs after the pinned set is restored, so each inverse re-keys from the new area
             // name back to the old one.
             foreach (var undo in undoMoves) undo();
-            if (undoMoves.Count > 0) Rebuild();
+            if (undoMoves.Count > 0) Build();
         });
-        Refresh(null, false);
+        RefreshTree(null, false);
         string where = moves.Count == 0
             ? (unpin ? Module.ʘ(2043) : Module.ʘ(2042))
             : moves.Select(m => m.To.Name).Distinct().Count() == 1 && moves.Count == keys.Count
@@ -59,27 +59,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Hint($"{keys.Count}{Module.ʘ(117)}{(unpin ? Module.ʘ(2044) : "pinned")}{Module.ʘ(169)}{where}{Module.ʘ(2045)}{(keys.Count == 1 ? Module.ʘ(2047) : Module.ʘ(2046))}{Module.ʘ(2048)}");
     }
 
-    private WorkArea? InnerOf(WorkArea a)
+    private WorkArea? InnerOf(WorkArea area)
     {
-        var area = a;
         // An area already ending in " (Personal)" has no inner area. The suffix is matched
         // case-insensitively.
-        return !area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase) ? bzx.Areas.FirstOrDefault(b => b.Name.Equals(area.Name + " (Personal)", StringComparison.OrdinalIgnoreCase)) : null;
+        return !area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase) ? workIndex.Areas.FirstOrDefault(b => b.Name.Equals(area.Name + " (Personal)", StringComparison.OrdinalIgnoreCase)) : null;
     }
-    private WorkArea? OpposingOf(WorkArea a)
+    private WorkArea? OpposingOf(WorkArea area)
     {
-        if (!a.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase)) return null;
-        var area = a;
+        if (!area.Name.EndsWith(" (Personal)", StringComparison.OrdinalIgnoreCase)) return null;
         // Finds the shared area whose name plus " (Personal)" equals this area's name.
-        return bzx.Areas.FirstOrDefault(b => area.Name.Equals(b.Name + " (Personal)", StringComparison.OrdinalIgnoreCase));
+        return workIndex.Areas.FirstOrDefault(b => area.Name.Equals(b.Name + " (Personal)", StringComparison.OrdinalIgnoreCase));
     }
 
     private bool IsPinned(string key)
     {
-        if (caf.Contains(key)) return true;
+        if (pinnedKeys.Contains(key)) return true;
         // A thread in a personal area that has a shared counterpart counts as pinned even when its
         // key is absent from the set.
-        return FindThread(key) is { } found && bzx.Owner(found.Item2) is { } owner && OpposingOf(owner.Item1) != null;
+        return FindThread(key) is { } found && workIndex.Owner(found.Item2) is { } owner && OpposingOf(owner.Item1) != null;
     }
 
     /// <summary>Moves a thread into the target area's product of the same name (creating it
@@ -87,7 +85,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private Action Realize(WorkThread t, WorkProduct from, WorkArea to)
     {
         // First throws if no area holds the source product.
-        var a = bzx.Areas.First(x => x.Products.Contains(from));
+        var fromArea = workIndex.Areas.First(x => x.Products.Contains(from));
         var p = to.Products.FirstOrDefault(x => x.Name.Equals(from.Name, StringComparison.OrdinalIgnoreCase));
         // Remembered so the undo removes the product only when this move created it and it is
         // empty again.
@@ -96,14 +94,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         from.Threads.Remove(t);
         p.Threads.Add(t);
         // the state sets key threads by area and name, so the move re-keys them
-        string oldKey = "thread:" + a.Name + "|" + t.Name, newKey = "thread:" + to.Name + "|" + t.Name;
+        string oldKey = "thread:" + fromArea.Name + "|" + t.Name, newKey = "thread:" + to.Name + "|" + t.Name;
         var remapped = new List<HashSet<string>>();
         // Only sets that held the old key are recorded, so the undo re-keys exactly those.
-        foreach (var set in new[] { cae, cad, caf })
+        foreach (var set in new[] { greyedKeys, hiddenKeys, pinnedKeys })
             if (set.Remove(oldKey)) { set.Add(newKey); remapped.Add(set); }
-        SaveSet(Module.ʘ(1891), cae);
-        SaveSet("hidden", cad);
-        SaveSet("pinned", caf);
+        SaveSet(Module.ʘ(1891), greyedKeys);
+        SaveSet("hidden", hiddenKeys);
+        SaveSet("pinned", pinnedKeys);
         var target = p;
         return () =>
         {
@@ -112,9 +110,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Guards against adding the thread twice to its original product.
             if (!from.Threads.Contains(t)) from.Threads.Add(t);
             foreach (var set in remapped) { set.Remove(newKey); set.Add(oldKey); }
-            SaveSet(Module.ʘ(1891), cae);
-            SaveSet("hidden", cad);
-            SaveSet("pinned", caf);
+            SaveSet(Module.ʘ(1891), greyedKeys);
+            SaveSet("hidden", hiddenKeys);
+            SaveSet("pinned", pinnedKeys);
         };
     }
 
@@ -122,23 +120,23 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void MigratePinned()
     {
         int moved = 0;
-        // Copied because the loop removes keys from caf, and Realize also changes it.
-        foreach (var key in caf.Where(k => k.StartsWith("thread:")).ToList())
+        // Copied because the loop removes keys from pinnedKeys, and Realize also changes it.
+        foreach (var key in pinnedKeys.Where(k => k.StartsWith("thread:")).ToList())
         {
-            if (FindThread(key) is not { } found || bzx.Owner(found.Item2) is not { } owner) continue;
+            if (FindThread(key) is not { } found || workIndex.Owner(found.Item2) is not { } owner) continue;
             var to = InnerOf(owner.Item1);
             if (to == null) continue;
             // Removed before Realize so the key is not re-keyed into the personal area, where the
             // area itself marks the pin.
-            caf.Remove(key);
+            pinnedKeys.Remove(key);
             // The inverse is discarded, so this migration cannot be undone.
             Realize(found.Item2, owner.Item2, to);
             moved++;
         }
         if (moved > 0)
         {
-            SaveSet("pinned", caf);
-            Rebuild();
+            SaveSet("pinned", pinnedKeys);
+            Build();
         }
     }
 
@@ -146,7 +144,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // A thread, product or area node expands to all of its descendant sessions. Distinct drops
         // repeats when both a parent and its child are selected. A node the selection does not hold counts alone.
-        var sessions = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node])
+        var sessions = (node is null || tree.IsNodeSelected(node) ? tree.SelectedNodes : [node])
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
@@ -154,70 +152,70 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // If any session is unread, all are marked read; otherwise all are marked unread.
         bool markRead = sessions.Any(Seen.Unread);
         if (markRead) Seen.MarkRead(sessions); else Seen.MarkUnread(sessions);
-        Refresh(null, false);
+        RefreshTree(null, false);
         UpdateTreeButtons();
         Hint(markRead ? $"{sessions.Count}{Module.ʘ(2052)}" : $"{sessions.Count}{Module.ʘ(2051)}");
     }
 
     private void UpdateTreeButtons()
     {
-        if (can is null) return;
+        if (greyToggle is null) return;
         var keys = SelectedThreadKeys();
         string count = keys.Count > 1 ? $"{Module.ʘ(367)}{keys.Count}{Module.ʘ(317)}" : Module.ʘ(74);
-        can.Text = (keys.Count > 0 && keys.All(cae.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
-        can.Enabled = keys.Count > 0;
-        cao.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
-        cao.Enabled = keys.Count > 0;
-        var sessions = cab.SelectedNodes
+        greyToggle.Text = (keys.Count > 0 && keys.All(greyedKeys.Contains) ? Module.ʘ(2053) : Module.ʘ(1883)) + count;
+        greyToggle.Enabled = keys.Count > 0;
+        pinToggle.Text = (keys.Count > 0 && keys.All(IsPinned) ? Module.ʘ(2054) : Module.ʘ(1885)) + count;
+        pinToggle.Enabled = keys.Count > 0;
+        var sessions = tree.SelectedNodes
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
-        caq.Text = sessions.Count > 0 && !sessions.Any(Seen.Unread) ? Module.ʘ(2055) : Module.ʘ(1887);
-        caq.Enabled = sessions.Count > 0;
+        readToggle.Text = sessions.Count > 0 && !sessions.Any(Seen.Unread) ? Module.ʘ(2055) : Module.ʘ(1887);
+        readToggle.Enabled = sessions.Count > 0;
         UpdateStateButtons();
     }
 
     /// <summary>Records the undo of a tree change; the oldest entries drop past 30.</summary>
     private void PushTreeUndo(string label, Action undo)
     {
-        cam.Add((label, undo));
+        treeUndo.Add((label, undo));
         // Only the 30 most recent changes stay undoable.
-        if (cam.Count > 30) cam.RemoveAt(0);
+        if (treeUndo.Count > 30) treeUndo.RemoveAt(0);
     }
 
     /// <summary>Undo the last tree change.</summary>
     internal void UndoTree()
     {
-        if (cam.Count == 0) { Hint("Nothing to undo."); return; }
+        if (treeUndo.Count == 0) { Hint("Nothing to undo."); return; }
         // Undo is last in, first out.
-        var (label, undo) = cam[^1];
-        cam.RemoveAt(cam.Count - 1);
+        var (label, undo) = treeUndo[^1];
+        treeUndo.RemoveAt(treeUndo.Count - 1);
         undo();
-        Refresh(null, persist: false);
+        RefreshTree(null, persist: false);
         Hint("Undid: " + label + ".");
     }
 
     private void SessionShown(SessionPage p, SessionInfo s)
     {
-        if (caj && cai.Length > 0 && cah.ContainsKey(s.Id)) p.FindInConversation(cai);
+        if (findOnOpen && currentKey.Length > 0 && nodeCounts.ContainsKey(s.Id)) p.FindInConversation(currentKey);
     }
 
-    internal Dictionary<string, int> WordHits => cah;
+    internal Dictionary<string, int> WordHits => nodeCounts;
 
-    internal WordIndex Words => cag;
+    internal WordIndex Words => titleIndex;
 
     private void SetGrowMode(string sort)
     {
-        cas = sort;
-        foreach (var (text, button) in cat) button.Checked = text == sort;
+        growMode = sort;
+        foreach (var (text, button) in growButtons) button.Checked = text == sort;
         WriteSetting(Module.ʘ(1902), sort);
-        Refresh(null, false);
+        RefreshTree(null, false);
     }
 
     private IEnumerable<T> Sorted<T>(IEnumerable<T> items, Func<T, DateTime> time, Func<T, string> name)
     {
-        if (cas == Module.ʘ(1903)) return items.OrderBy(time);
-        if (cas == Module.ʘ(57)) return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
+        if (growMode == Module.ʘ(1903)) return items.OrderBy(time);
+        if (growMode == Module.ʘ(57)) return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
         // Any other sort value orders newest first.
         return items.OrderByDescending(time);
     }
@@ -225,16 +223,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private IEnumerable<T> SortedByName<T>(IEnumerable<T> items, Func<T, string> name)
     {
         // Sorts other than by name keep the input order.
-        if (cas != Module.ʘ(57)) return items;
+        if (growMode != Module.ʘ(57)) return items;
         return items.OrderBy(name, StringComparer.CurrentCultureIgnoreCase);
     }
 
     private DateTime LatestOf(WorkThread t) =>
-        t.Sessions.Where(bzz.ContainsKey).Select(SessionTime).DefaultIfEmpty(DateTime.MinValue).Max();
+        t.Sessions.Where(sessionsByKey.ContainsKey).Select(SessionTime).DefaultIfEmpty(DateTime.MinValue).Max();
 
     private TreeNode MarkHidden(TreeNode node, string key)
     {
-        if (cad.Contains(key))
+        if (hiddenKeys.Contains(key))
         {
             node.ForeColor = StratumTheme.DisabledText;
             node.Text += Module.ʘ(2058);
@@ -244,35 +242,35 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     private void UpdateStatus()
     {
-        if (bzy.Count == 0) return;
-        int counted = bzy.Count(IsStatusCounted);
-        string hidden = cad.Count > 0 ? $"{Module.ʘ(233)}{cad.Count}{Module.ʘ(2061)}" : Module.ʘ(74);
-        string found = caa.Text.Trim().Length > 0
-            ? $"{Module.ʘ(233)}{AllNodes(cab.Nodes).Count(n => n.Tag is SessionInfo)}{Module.ʘ(999)}"
+        if (sessions.Count == 0) return;
+        int counted = sessions.Count(IsStatusCounted);
+        string hidden = hiddenKeys.Count > 0 ? $"{Module.ʘ(233)}{hiddenKeys.Count}{Module.ʘ(2061)}" : Module.ʘ(74);
+        string found = filterBox.Text.Trim().Length > 0
+            ? $"{Module.ʘ(233)}{AllNodes(tree.Nodes).Count(n => n.Tag is SessionInfo)}{Module.ʘ(999)}"
             : Module.ʘ(74);
-        ccj.Text = $"{bzy.Count}{Module.ʘ(2059)}{counted}{Module.ʘ(2060)}" + hidden + found;
+        statusDetail.Text = $"{sessions.Count}{Module.ʘ(2059)}{counted}{Module.ʘ(2060)}" + hidden + found;
     }
 
     /// <summary>Hides or shows the selected nodes; given a node the selection does not hold, that node alone.</summary>
     private void ToggleHidden(TreeNode? node = null)
     {
-        var keys = (node is null || cab.IsNodeSelected(node) ? cab.SelectedNodes : [node]).Select(KeyOf).ToList();
+        var keys = (node is null || tree.IsNodeSelected(node) ? tree.SelectedNodes : [node]).Select(KeyOf).ToList();
         if (keys.Count == 0) { Hint(Module.ʘ(2062)); return; }
-        bool unhide = keys.All(cad.Contains);
+        bool unhide = keys.All(hiddenKeys.Contains);
         // The snapshot is taken before the change; undo restores it whole.
-        var hiddenBefore = new HashSet<string>(cad);
+        var hiddenBefore = new HashSet<string>(hiddenKeys);
         PushTreeUndo(unhide ? $"{Module.ʘ(2039)}{keys.Count}" : $"{Module.ʘ(2063)}{keys.Count}", () =>
         {
-            cad.Clear();
-            cad.UnionWith(hiddenBefore);
-            SaveSet("hidden", cad);
+            hiddenKeys.Clear();
+            hiddenKeys.UnionWith(hiddenBefore);
+            SaveSet("hidden", hiddenKeys);
         });
         foreach (var key in keys)
         {
-            if (unhide) cad.Remove(key); else cad.Add(key);
+            if (unhide) hiddenKeys.Remove(key); else hiddenKeys.Add(key);
         }
-        SaveSet("hidden", cad);
-        Refresh(null, false);
+        SaveSet("hidden", hiddenKeys);
+        RefreshTree(null, false);
         Hint(unhide ? $"{keys.Count}{Module.ʘ(2065)}" : $"{keys.Count}{Module.ʘ(2064)}");
     }
 

@@ -8,13 +8,13 @@ public sealed partial class WorkForm
     {
         // Returns while an earlier pass is still awaiting, so overlapping calls never run two
         // passes at once; the finally always clears the flag, even on an exception.
-        if (cdx)
+        if (pollingCi)
             return;
-        cdx = true;
+        pollingCi = true;
         try
         {
-            // Loops over a copy because the awaits below let other code change cbs mid-loop.
-            foreach (var e in cbs.Values.ToList())
+            // Loops over a copy because the awaits below let other code change ciWatches mid-loop.
+            foreach (var e in ciWatches.Values.ToList())
             {
                 if (!Directory.Exists(e.Folder))
                 {
@@ -31,22 +31,22 @@ public sealed partial class WorkForm
                     e.Last = state;
                     foreach (var change in changes)
                     {
-                        e.Seen.Add(ǃǁǃ(change.Key));
-                        ǀǂǃ(e, change);
+                        e.Seen.Add(CiSafe(change.Key));
+                        ReportCiEvent(e, change);
                         if (e.AutoFix && change.Kind != "deployments")
-                            await ǁǂǃ(e, state, change);
+                            await AutoFixAsync(e, state, change);
                     }
                     if (changes.Count > 0)
-                        ǂǁǃ();
+                        SaveCiWatch();
                 }
                 if (e.Pending != null)
                     await ǂǂǃ(e);
-                cbp.Show(e.Folder, state, why);
+                ciPanel.Show(e.Folder, state, why);
             }
         }
         finally
         {
-            cdx = false;
+            pollingCi = false;
         }
     }
 }

@@ -49,18 +49,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>Show the CI-watch panel</summary>
 	void ShowCiPanel() {
 		// The panel is shown before it is docked.
-		if (cbq.Visibility != StratumDockVisibility.Visible) cbq.Show();
+		if (ciDock.Visibility != StratumDockVisibility.Visible) ciDock.Show();
 		// Docking happens only the first time. The panel joins the first visible, non-floating
 		// panel in this list order as a tab. Otherwise it docks right at 460 logical pixels, which
 		// is 690 device pixels at 150% scaling. The flag and the saved layout value keep this from
 		// running again.
-		if (!cbr) { var tab = new[] { cbc, cbu, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbq.DockAsTab(tab); else { cbq.DockTo(StratumDockingStyle.Right); cbq.Width = LogicalToDeviceUnits(460); }; cbr = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
-		cay.ActivePanel = cbq;
+		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
+		dock.ActivePanel = ciDock;
 		// When Follow returns false, a refresh starts and is not awaited.
-		if (!cbp.Follow(ActivePage)) _ = cbp.RefreshAsync();
+		if (!ciPanel.Follow(ActivePage)) _ = ciPanel.RefreshAsync();
 	}
 	/// <summary>save the set of folders being CI-watched</summary>
-	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), cbs.Values.Select(e => e.ToLine())));
+	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
 
 	/// <summary>text safe for the watch's comma/pipe/newline format</summary>
 	static string CiSafe(string t) => t.Replace(',', '_').Replace('|', '_').Replace('\n', ' ');
@@ -69,50 +69,50 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void SetCiWatch(string folder, SessionPage? page, bool on) {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
-		if (!on) { cbs.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
-		var g = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = cbp.Pr, LastLook = DateTime.Now };
+		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
+		var entry = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
 		// Keys pass through CiSafe so they fit the saved line format. The entry starts with every
 		// key of the current pull request already in Seen.
-		if (g.Last is not null) g.Seen.AddRange(CiWatch.Compare(null, g.Last).Select(x => CiSafe(x.Key)));
+		if (entry.Last is not null) entry.Seen.AddRange(CiWatch.Compare(null, entry.Last).Select(x => CiSafe(x.Key)));
 		// This replaces any earlier entry for the same folder and saves it at once.
-		cbs[norm] = g; SaveCiWatch(); Toast(Module.ʘ(2189) + (g.Last is not null ? Module.ʘ(2190) + g.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
+		ciWatches[norm] = entry; SaveCiWatch(); Toast(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
-	void ǀǂǃ(CiWatchEntry e, CiEvent x) {
+	void ReportCiEvent(CiWatchEntry e, CiEvent x) {
 		// The suffix is added only when AutoFix is on and the kind is one of these three.
 		string told = x.Text + (e.AutoFix && (x.Kind == Module.ʘ(704) || x.Kind == Module.ʘ(620) || x.Kind == Module.ʘ(712)) ? Module.ʘ(2192) : Module.ʘ(74));
 		CiTold.Add(told);
 		Toast(Module.ʘ(2193) + told);
 		// Pages without a session id never get the note, even when the entry's id is also empty.
-		foreach (var p in cce.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
+		foreach (var p in sessionPages.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
 		// friendly name.
-		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, cce.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
+		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
 	}
 
 	/// <summary>Show the worktrees panel</summary>
 	void ShowWorktreesPanel() {
-		if (cbu.Visibility != StratumDockVisibility.Visible) cbu.Show();
+		if (worktreesDock.Visibility != StratumDockVisibility.Visible) worktreesDock.Show();
 		// Same first-time docking as the CI panel, but the CI panel is not a tab candidate.
-		if (!cbv) { var tab = new[] { cbc, cbx, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbu.DockAsTab(tab); else { cbu.DockTo(StratumDockingStyle.Right); cbu.Width = LogicalToDeviceUnits(460); }; cbv = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
-		cay.ActivePanel = cbu;
-		if (!cbo.Follow(ActivePage.PageFolder)) _ = cbo.RefreshAsync();
+		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
+		dock.ActivePanel = worktreesDock;
+		if (!worktreesPanel.Follow(ActivePage.PageFolder)) _ = worktreesPanel.RefreshAsync();
 	}
 
 	/// <summary>the sessions whose working folder is the given folder, newest first</summary>
 	IReadOnlyList<SessionInfo> SessionsInFolder(string folder) {
 		string f = Remote.Norm(folder);
 		// Sessions with an empty working folder are skipped. The comparison ignores case.
-		return bzy.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
+		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
 	}
 
 	/// <summary>the thread a session or thread target belongs to</summary>
-	WorkThread? PanelThread(object? a) => a is SessionInfo i ? bzx.ThreadOf(i.Id) : a as WorkThread;
+	WorkThread? PanelThread(object? target) => target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 
 	/// <summary>(Main is whether the main copy is used, Branch is the text naming the worktree)</summary>
-	(bool Main, string Branch) WorktreeState(object? a) {
-		var t = a is SessionInfo i ? bzx.ThreadOf(i.Id) : a as WorkThread;
+	(bool Main, string Branch) WorktreeState(object? target) {
+		var t = target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 		// Only a thread with a non-empty Worktree decides here. Everything else falls back to the
 		// saved layout setting.
 		if (t is { Worktree: { Length: > 0 } w }) return (t.Worktree == Module.ʘ(553), Module.ʘ(2099) + t.Name);
@@ -122,7 +122,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>switches the active page's thread, or the default, between the main copy and a worktree</summary>
 	internal void WorktreeClicked() {
 		object? target = ActivePage.Target;
-		var t = target is SessionInfo i ? bzx.ThreadOf(i.Id) : target as WorkThread;
+		var t = target is SessionInfo i ? workIndex.ThreadOf(i.Id) : target as WorkThread;
 		// The state is read before the change, and the lines below store its opposite.
 		bool main = WorktreeState(target).Main;
 		if (t is not null) {
@@ -138,11 +138,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>sets the main-copy button's state and tooltip from the active page's worktree reading</summary>
 	void SyncMainCopyButton() {
 		// Without the button there is nothing to sync.
-		if (cbw is null) return;
+		if (worktreeButton is null) return;
 		var (main, branch) = WorktreeState(ActivePage.Target);
-		cbw.Checked = main;
+		worktreeButton.Checked = main;
 		WorkThread? t = PanelThread(ActivePage.Target);
-		cbw.ToolTip = (main ? Module.ʘ(2201) : Module.ʘ(2200)) + Module.ʘ(2202) + branch + Module.ʘ(2203) + (main ? Module.ʘ(1106) : Module.ʘ(1107)) + (t is not null ? Module.ʘ(2115) + t.Name + Module.ʘ(146) : Module.ʘ(2204));
+		worktreeButton.ToolTip = (main ? Module.ʘ(2201) : Module.ʘ(2200)) + Module.ʘ(2202) + branch + Module.ʘ(2203) + (main ? Module.ʘ(1106) : Module.ʘ(1107)) + (t is not null ? Module.ʘ(2115) + t.Name + Module.ʘ(146) : Module.ʘ(2204));
 	}
 	/// <summary>the name for a new worktree of a folder - nothing while the main copy is not in use or the folder has no repository top</summary>
 	string? IWorkHost.WorktreeName(object? target, string folder, string prompt) {
@@ -158,18 +158,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 
 	/// <summary>Show the artifacts panel</summary>
 	void ShowArtifactsPanel() {
-		if (cbx.Visibility != StratumDockVisibility.Visible) cbx.Show();
-		if (!cby) { var tab = new[] { cbc, cbz, cbk, cbh, cbe }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) cbx.DockAsTab(tab); else { cbx.DockTo(StratumDockingStyle.Right); cbx.Width = LogicalToDeviceUnits(460); }; cby = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
-		cay.ActivePanel = cbx;
+		if (artifactsDock.Visibility != StratumDockVisibility.Visible) artifactsDock.Show();
+		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
+		dock.ActivePanel = artifactsDock;
 		// Unlike the CI and worktree panels, this always reloads.
-		cbn.Follow(ActivePage); cbn.Reload(true);
+		artifactsPanel.Follow(ActivePage); artifactsPanel.Reload(true);
 	}
 
 	/// <summary>the sessions of a page's thread, or else the page's own session</summary>
 	IReadOnlyList<SessionInfo> ArtifactSessions(SessionPage? p, bool important) {
 		object? target = p?.Target;
 		// When important is false, a session page never resolves to its thread.
-		WorkThread? t = target is SessionInfo i ? (important ? bzx.ThreadOf(i.Id) : null) : target as WorkThread;
+		WorkThread? t = target is SessionInfo i ? (important ? workIndex.ThreadOf(i.Id) : null) : target as WorkThread;
 		// Ids that SessionOf cannot resolve are dropped.
 		if (t is not null) return t.Sessions.Select(SessionOf).OfType<SessionInfo>().ToList();
 		// The current copy from SessionById is preferred. A null page gives an empty list.

@@ -12,50 +12,50 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
     #region Puck's commands
 
-    void Stop(object a, EventArgs b) => ActivePage.Stop();
+    void Stop(object sender, EventArgs e) => ActivePage.Stop();
 
-    void ToolPanelClick(object a, EventArgs b) => OpenTerminal(ActivePage, null);
+    void ToolPanelClick(object sender, EventArgs e) => OpenTerminal(ActivePage, null);
 
-    void MorePanelClick(object a, EventArgs b) => OpenSelectedApp(null);
+    void MorePanelClick(object sender, EventArgs e) => OpenSelectedApp(null);
 
 
     #endregion
 
     #region Work menu
 
-    void NewChatClick(object a, EventArgs b) => StartNewSession();
+    void NewChatClick(object sender, EventArgs e) => StartNewSession();
 
 
-    void WorktreeClicked(object a, EventArgs b) => WorktreeClicked();
+    void WorktreeClicked(object sender, EventArgs e) => WorktreeClicked();
 
 
     #endregion
 
     #region View
 
-    void ResetPickClick(object a, EventArgs b) => ChromeClicked();
+    void ChromeClick(object sender, EventArgs e) => ChromeClicked();
 
     #endregion
 
     #region Ribbon buttons
 
     // Each does what its button's label and tooltip say, through the Show…/Open… methods beside it.
-    void ResumeClick(object a, EventArgs b) => OpenSelectedSessions();
+    void ResumeClick(object sender, EventArgs e) => OpenSelectedSessions();
 
-    async void ForkClick(object a, EventArgs b) => await AddForkAsync(ActivePage, true);
+    async void ForkClick(object sender, EventArgs e) => await AddForkAsync(ActivePage, true);
 
-    async void SidePanelClick(object a, EventArgs b) => await AddForkAsync(ActivePage, false);
+    async void SidePanelClick(object sender, EventArgs e) => await AddForkAsync(ActivePage, false);
 
-    async void GrowClick(object a, EventArgs b) => await GrowSessions();
+    async void GrowClick(object sender, EventArgs e) => await GrowSessions();
 
     /// <summary>Asks the active session to compact its context, as the CLI's own command does.</summary>
-    async void CompactHostClick(object a, EventArgs b)
+    async void CompactHostClick(object sender, EventArgs e)
     {
         ActivePage.PromptBox.Text = "/compact";
         await ActivePage.SendNowAsync();
     }
 
-    void AutoCompactClick(object a, EventArgs b)
+    void AutoCompactClick(object sender, EventArgs e)
     {
         ApplyAutoCompact(!autoCompactButton.Checked);
         WriteSetting(Store.AutoCompact, autoCompactButton.Checked ? State.Yes : "");
@@ -69,16 +69,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     /// <summary>Restarts the transcript watcher and reads the sessions and the background sessions again.</summary>
-    async void DeskAwakeClick(object a, EventArgs b)
+    async void DeskAwakeClick(object sender, EventArgs e)
     {
         watcher?.Dispose();
         watcher = null;
         StartWatchers();
         LoadSessions();
-        await RefreshBackgroundAsync();
+        await RefreshSessionsAsync();
     }
 
-    void AltViewClick(object a, EventArgs b)
+    void AltViewClick(object sender, EventArgs e)
     {
         altView = !altView;
         altViewButton.Checked = altView;
@@ -86,75 +86,75 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         RefreshTree(null, false);
     }
 
-    void ChapterHeightClick(object a, EventArgs b)
+    void ChapterHeightClick(object sender, EventArgs e)
     {
         if (Ask("Chapters width (120-600):", ChaptersWidth.ToString()) is { } v && int.TryParse(v, out var width))
             ChaptersWidth = width;
     }
 
-    void TabNameClick(object a, EventArgs b)
+    void TabNameClick(object sender, EventArgs e)
     {
         if (ActivePage.SessionId is { } id && SessionById(id) is { } s) RenameSession(s);
     }
 
-    void OpenFileClick(object a, EventArgs b)
+    void OpenFileClick(object sender, EventArgs e)
     {
         using var pick = new OpenFileDialog();
         if (pick.ShowDialog(this) == DialogResult.OK) OpenFile(pick.FileName, 0, ActivePage);
     }
 
-    void CloseActiveClick(object a, EventArgs b) => cay.ActivePanel?.Close();
+    void CloseActiveClick(object sender, EventArgs e) => dock.ActivePanel?.Close();
 
     /// <summary>Closes the session tabs that are neither pinned, running nor the main page.</summary>
-    void CleanUpClick(object a, EventArgs b)
+    void CleanUpClick(object sender, EventArgs e)
     {
-        foreach (var (panel, page) in cce.ToList())
-            if (page != caz && !page.Running && !PinnedInTree(page)) panel.Close();
+        foreach (var (panel, page) in sessionPages.ToList())
+            if (page != mainPage && !page.Running && !PinnedInTree(page)) panel.Close();
     }
 
     /// <summary>Whether the user pinned the page's thread in the tree (a page of its own for a session is not pinned by that alone).</summary>
-    bool PinnedInTree(SessionPage page) => page.SessionId is { } id && bzx.ThreadOf(id) is { } t && bzx.Owner(t) is { } owner
+    bool PinnedInTree(SessionPage page) => page.SessionId is { } id && workIndex.ThreadOf(id) is { } t && workIndex.Owner(t) is { } owner
         && IsPinned("thread:" + owner.area.Name + "|" + t.Name);
 
-    void ChangesClick(object a, EventArgs b) => ShowChanges();
+    void ChangesClick(object sender, EventArgs e) => ShowChanges();
 
-    void ConnectorsClick(object a, EventArgs b) => ShowConnectors();
+    void ConnectorsClick(object sender, EventArgs e) => ShowConnectors();
 
-    void PluginsClick(object a, EventArgs b) => ShowPlugins();
+    void PluginsClick(object sender, EventArgs e) => ShowPlugins();
 
-    void BackgroundClick(object a, EventArgs b) => OpenBackground();
+    void BackgroundClick(object sender, EventArgs e) => OpenBackground();
 
-    void RemoteClick(object a, EventArgs b) => OpenRemote();
+    void RemoteClick(object sender, EventArgs e) => OpenRemote();
 
-    void SessionPanelClick(object a, EventArgs b) => cay.ActivePanel = cba;
+    void SessionPanelClick(object sender, EventArgs e) => dock.ActivePanel = mainPanel;
 
-    void ArtifactsClick(object a, EventArgs b) => ShowArtifactsPanel();
+    void ArtifactsClick(object sender, EventArgs e) => ShowArtifactsPanel();
 
-    void WorktreesClick(object a, EventArgs b) => ShowWorktreesPanel();
+    void WorktreesClick(object sender, EventArgs e) => ShowWorktreesPanel();
 
-    void CiClick(object a, EventArgs b) => ShowCiPanel();
+    void CiClick(object sender, EventArgs e) => ShowCiPanel();
 
-    void ModelPicked(object a, EventArgs b) => ChoiceEdited();
+    void ModelPicked(object sender, EventArgs e) => ChoiceEdited();
 
-    void ProfilePicked(object a, EventArgs b) => ChoiceEdited();
+    void EffortPicked(object sender, EventArgs e) => ChoiceEdited();
 
-    void ApplyPickClick(object a, EventArgs b) => FastClicked();
+    void FastClick(object sender, EventArgs e) => FastClicked();
 
     void StartSchedule(string kind) => OpenSchedule();
 
     /// <summary>The title bar's recap item is the ribbon's Recap toggle: one setting, both checks.</summary>
-    void TitleRecapClick(object a, EventArgs b) => recapButton.PerformClick();
+    void TitleRecapClick(object sender, EventArgs e) => recapButton.PerformClick();
 
     /// <summary>Shows the usage figures as they are now; before any have come (they come to a signed-in account), signs in.</summary>
-    async void UsageTitleClick(object a, EventArgs b)
+    async void UsageTitleClick(object sender, EventArgs e)
     {
         UpdateUsageTitle();
         SetStatus((usageTitleButton.ToolTip ?? "").Replace("\n", "   "));
-        if (ccm.Value < 0 && ccn.Value < 0) await SignInAndRefreshAsync();
+        if (secondUsage.Value < 0 && thirdUsage.Value < 0) await SignInAndRefreshAsync();
     }
 
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
-    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { ccl, ccm, ccn }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
+    void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { firstUsage, secondUsage, thirdUsage }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
     // Status messages under the names the other files use.
     void Hint(string text) => SetStatus(text);
@@ -171,55 +171,32 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     static string LoadSetting(string key) => ReadSetting(key);
     static void SaveSetting(string key, string value) => WriteSetting(key, value);
 
-    async void NewAndGrowClick(object a, EventArgs b)
+    async void NewAndGrowClick(object sender, EventArgs e)
     {
         StartNewSession();
         await GrowSessions();
     }
 
-    void UpdateRibbon() => ShowChoices();
-
     void PageActivated(SessionPage page) => FollowPage(page);
 
-    void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != caz;
+    void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
 
-    void ShowSessionList() => cee.Panel1Collapsed = false;
+    void ShowSessionList() => split.Panel1Collapsed = false;
 
-    void ClearMatches() => cah.Clear();
+    void ClearMatches() => nodeCounts.Clear();
 
     void OpenBgSession(BgSession s)
     {
         if (SessionById(s.SessionId) is { } info) OpenSessions(new[] { info });
     }
-
-    // The same members under the names the other files call them by.
-    void ShowSelection() => UpdateTreeButtons();
-    void UpdateButtons() => UpdateTreeButtons();
     void ShowPreview() => _ = OpenSelectedAsync();
-    bool loading => caw;
-    static void Trace(string key, string value) => WriteSetting(key, value);
-    static string NodePath(TreeNode n) => NodeKey(n);
-    static string ǁʘǀǁ(string key) => ReadSetting(key);
-    static void ǂʘǀǁ(string key, string value) => WriteSetting(key, value);
-    void ʘǃǀǁ() => RefreshTree(null, true);
-    void ǃʘǀǁ(string text) => SetStatus(text);
-    void ʘǂǀǁ(string title, string text, SessionPage page, string? sessionId) => Notify(title, text, page, sessionId);
-    bool ǂʘ(SessionInfo s) => Seen.Unread(s);
-    void ǃǂʘ() => ShowMainPage();
-    void ǃǃǃ() => SyncMainCopyButton();
-    static string ǃǁǃ(string key) => CiSafe(key);
-    void ǂǁǃ() => SaveCiWatch();
     static void SavedLayout(string key, string value) => WriteSetting(key, value);
     void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
-    void NoteSentTo(string sessionId) => ccq.Add(sessionId);
+    void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
-    Task RefreshBackgroundAsync() => RefreshSessionsAsync();
-    void StatusText(string text) => SetStatus(text);
-    static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes) => AllNodes(nodes);
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
-    void BuildString(string? select, bool persist) => RefreshTree(select, persist);
     /// <summary>Points the changes panel at the page in front (its folder), as selecting a thread does.</summary>
-    void SyncRepository(bool local = false) => cbb.Follow(ActivePage);
+    void SyncRepository(bool local = false) => changesPanel.Follow(ActivePage);
     bool showLocal;
 
     /// <summary>The window as it is drawn, saved as a PNG in the folder.</summary>
@@ -229,68 +206,33 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
     }
-    internal static IEnumerable<TreeNode> AllThreadNodes(TreeNodeCollection nodes) => AllNodes(nodes);
-    void BuildTree() => RefreshTree(null, false);
-    static Choice ChoiceOf(WorkThread thread) => ǂǀǀǁ(thread);
-    ScheduleForm OpenSchedules(WorkThread thread, string folder) => CreateScheduleForm(thread, folder);
     Task Reload() => RefreshAsync();
     void Reload(string? select, bool persist) => RefreshTree(select, persist);
-    Task ReloadSessionsAsync() => RefreshAsync();
-    Task RescanAsync() => RefreshAsync();
-    void OpenBackgroundDrawer() => OpenBackground();
-    void ShowWorkPage() => ShowMainPage();
-    void OpenProjectServers() => ShowConnectors();
-    void SaveWork() => SaveWorkIndex();
-    void SaveSession() => SaveWorkIndex();
-    BgSession? CurrentSession(string id) => FindSession(id);
     string ConversationText() => string.Join("\n", ActivePage.AllEntries.Select(e => e.Text));
-    Task<SessionPage?> StartSideAsync(SessionPage from, bool fork) => AddForkAsync(from, fork);
-    static string setting(string key) => ReadSetting(key);
-    static string ReadPreference(string key) => ReadSetting(key);
-    static void SetSetting(string key, string value) => WriteSetting(key, value);
-    BgSession? FindSession(string id) => cds.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
-    TreeNode? FindSessionNode(string id) => AllNodes(cab.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
-    Task ǀ() => RefreshAsync();
-    void ǃǀǃ() => ShowPlugins();
-    void ʘǂǃ() => ShowWorktreesPanel();
+    BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
+    TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
     void ShowSession(string? sessionId, bool select) => RefreshTree(select ? sessionId : null, false);
     void Select(string sessionId) => RefreshTree(sessionId, false);
-    void Sync() => SaveLayout();
-    void SaveJobs() => SaveWorkIndex();
-    Task RefreshWorktreesAsync() => cbo.RefreshAsync();
-    void UpdateRunning() => RunningChanged();
+    Task RefreshWorktreesAsync() => worktreesPanel.RefreshAsync();
     void FillTree(string? select, bool keep) => RefreshTree(select, false);
     (string Query, bool Words) FindQuery() => (ParseFilter().Search, true);
-    void CancelEdit() { if (cab.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
-    void CloseMenus() => cab.ContextMenuStrip?.Close();
-    void ShowMainPage() => cay.ActivePanel = cba;
-    void BindPage(SessionPage page, SessionInfo shown) => SessionShown(page, shown);
-    void RefreshCounts() => UpdateStatus();
-    void ShowPage() => UpdateTreeButtons();
-    void saveIndex() => SaveWorkIndex();
-    void ReadStatus(string text) => SetStatus(text);
+    void CancelEdit() { if (tree.SelectedNode is { IsEditing: true } node) node.EndEdit(true); }
+    void CloseMenus() => tree.ContextMenuStrip?.Close();
+    void ShowMainPage() => dock.ActivePanel = mainPanel;
     /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
     static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
     static string SavedLayout(string key) => ReadSetting(key);
-    static void SetMeta(string key, string value) => WriteSetting(key, value);
     string Title => Module.Title;
     SessionInfo? SessionOf(string id) => SessionById(id);
-    void Rebuild() => Build();
     void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
-    SessionInfo Named(SessionInfo s) => bzx.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
+    SessionInfo Named(SessionInfo s) => workIndex.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
-    bool IsStatusCounted(SessionInfo s) => !cad.Contains(Module.ʘ(1477) + s.Id);
+    bool IsStatusCounted(SessionInfo s) => !hiddenKeys.Contains(Module.ʘ(1477) + s.Id);
 
     /// <summary>The thread a "thread:area|name" key names, with its product.</summary>
     (WorkProduct Product, WorkThread Thread)? FindThread(string key) =>
-        bzx.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
+        workIndex.Areas.SelectMany(a => a.Products.SelectMany(p => p.Threads.Where(t => "thread:" + a.Name + "|" + t.Name == key)
             .Select(t => ((WorkProduct, WorkThread)?)(p, t)))).FirstOrDefault();
-    StratumDockPanel SessionPanelOf(SessionPage page) => PanelOf(page);
-    void TrackSession(SessionPage page, string id) => AttachPage(page, id);
-    void ShowSessionInfo(SessionPage page) => ShowPageState(page);
-    void RefreshRibbon() => ShowChoices();
-    void RefreshChats(string? select, bool persist) => RefreshTree(select, persist);
-    void RefreshChatCommands() => UpdateTreeButtons();
     void LicenceDialogClosed(object? sender, FormClosedEventArgs e) => licenceDialog = null;
     /// <summary>Which of the side panels were shown, one flag each, as the saved layout keeps them.</summary>
     string SavedPanelState() => string.Concat(new[] { explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown }.Select(b => b ? '1' : '0'));
@@ -301,7 +243,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
     }
     Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    void addCiEvent(CiWatchEntry e, CiEvent x) => ǀǂǃ(e, x);
     static string Cwd(string path) => Remote.Norm(path);
     void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
     Task SearchWordsAsync() => GrowSessions();
@@ -314,21 +255,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void SaveThreads() => SaveWorkIndex();
     void Persist() => SaveWorkIndex();
 
-    void WorkFormShown(object a, EventArgs b)
+    void WorkFormShown(object sender, EventArgs e)
     {
         FillRibbonIcons();
         _ = checkUpdates();
     }
 
-    void CiTick(object a, EventArgs b) => PollCi();
+    void CiTick(object sender, EventArgs e) => PollCi();
 
-    async void PollTick(object a, EventArgs b) => await RefreshSessionsAsync();
+    async void PollTick(object sender, EventArgs e) => await RefreshSessionsAsync();
 
-    void RefreshTick(object a, EventArgs b) => LoadSessions();
+    void RefreshTick(object sender, EventArgs e) => LoadSessions();
 
-    void WatchTick(object a, EventArgs b) => AnimateRunning();
+    void WatchTick(object sender, EventArgs e) => AnimateRunning();
 
-    void DebounceTick(object a, EventArgs b)
+    void DebounceTick(object sender, EventArgs e)
     {
         debounceTimer.Stop();
         LoadSessions();
@@ -351,10 +292,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Updates and help
 
-    void MiscClick(object a, EventArgs b)
+    void MiscClick(object sender, EventArgs e)
     {
         // When an update offer is pending, it is shown instead of the about dialog.
-        if (cei is { } offer)
+        if (foundUpdate is { } offer)
         {
             StratumUpdate.OfferAsync(this, offer, Module.Title, StratumUpdate.Current());
             return;
@@ -365,31 +306,31 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         about.ShowDialog(this);
     }
 
-    void DebugClicked(object a, EventArgs b)
+    void DebugClicked(object sender, EventArgs e)
     {
-        caj = cal.Checked;
-        Ui("Debug", caj ? "1" : "");
-        cai = "";
+        findOnOpen = groupButton.Checked;
+        Ui("Debug", findOnOpen ? "1" : "");
+        currentKey = "";
         SearchWordsAsync();
     }
 
-    string ClaudeExe() { return bzw.ExePath ?? ""; }
+    string ClaudeExe() { return claude.ExePath ?? ""; }
 
-    void OpenBackground(BgSession a) { OpenBgSession(a); }
+    void OpenBackground(BgSession session) { OpenBgSession(session); }
 
     #endregion
 
-    string BackgroundFolder() { return bzw.ExePath ?? ""; }
+    string BackgroundFolder() { return claude.ExePath ?? ""; }
 
-    string CurrentMode() { return ccp; }
+    string CurrentMode() { return permissionMode; }
 
     bool IsLicensed(string path) { return ((IWorkHost)this).Licensed(path); }
 
     int SessionsMadeIn(string folder)
     {
-        // The folder is normalized before comparing, while the ccb values are compared as they are
+        // The folder is normalized before comparing, while the fromRemote values are compared as they are
         // stored.
-        return ccb.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
+        return fromRemote.Values.Count(f => string.Equals(f, Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
     }
 
     void OpenArtifactInBrowser(string id, SessionPage host) { OpenPageFile(id, host, false); }
@@ -409,7 +350,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     bool IsFolderBusy(string folder)
     {
-        return cce.Values.Any(p => p.Running && p.PageFolder is { } f &&
+        return sessionPages.Values.Any(p => p.Running && p.PageFolder is { } f &&
             string.Equals(Remote.Norm(f), Remote.Norm(folder), StringComparison.OrdinalIgnoreCase));
     }
 
@@ -428,12 +369,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     CiWatchEntry? CiEntryFor(string path)
     {
-        return cbs.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
+        return ciWatches.TryGetValue(Remote.Norm(path), out var entry) ? entry : null;
     }
 
     void SetCiAutoFix(string path, bool on)
     {
-        if (!cbs.TryGetValue(Remote.Norm(path), out var entry)) return;
+        if (!ciWatches.TryGetValue(Remote.Norm(path), out var entry)) return;
         entry.AutoFix = on;
         SaveCiWatch();
         PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
@@ -446,29 +387,29 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     #region Pages
 
-    void PageTitleChanged(object a, EventArgs b)
+    void PageTitleChanged(object sender, EventArgs e)
     {
         // The display and ribbon are refreshed only when the main page is the active one.
-        if (ccd == caz)
+        if (activePage == mainPage)
         {
-            ShowPageState(caz);
-            UpdateRibbon();
+            ShowPageState(mainPage);
+            ShowChoices();
         }
     }
 
-    void MainTitleChanged(object a, EventArgs b)
+    void MainTitleChanged(object sender, EventArgs e)
     {
-        cba.TabText = Module.MainTabPrefix + caz.TabTitle;
+        mainPanel.TabText = Module.MainTabPrefix + mainPage.TabTitle;
     }
 
-    void DockClosingPanel(object a, StratumDockPanelCancelEventArgs b)
+    void DockClosingPanel(object sender, StratumDockPanelCancelEventArgs e)
     {
-        if (!cce.TryGetValue(b.Panel, out var page)) return;
+        if (!sessionPages.TryGetValue(e.Panel, out var page)) return;
 
-        // The main page caz can never be closed, so its close is always cancelled.
-        if (page == caz)
+        // The main page can never be closed, so its close is always cancelled.
+        if (page == mainPage)
         {
-            b.Cancel = true;
+            e.Cancel = true;
             return;
         }
 
@@ -476,36 +417,36 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // open.
         if (page.Running && StratumMessageBox.Show(this, Module.CloseRunningPrefix + page.TabTitle + Module.CloseRunningSuffix,
                 Module.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
-            b.Cancel = true;
+            e.Cancel = true;
     }
 
-    void DockClosedPanel(object a, StratumDockPanelEventArgs b)
+    void DockClosedPanel(object sender, StratumDockPanelEventArgs e)
     {
         // File, terminal and browser panels each own their content. Each branch removes the entry
         // from its own map, drops the panel from the dock, then disposes the panel before its
         // content.
-        if (cdz.Remove(b.Panel, out var file))
+        if (filePages.Remove(e.Panel, out var file))
         {
-            cay.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             file.Dispose();
             SaveLayout();
             return;
         }
 
-        if (ceb.Remove(b.Panel, out var terminal))
+        if (terminalPages.Remove(e.Panel, out var terminal))
         {
-            cay.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             terminal.Dispose();
             SaveLayout();
             return;
         }
 
-        if (cea.Remove(b.Panel, out var browser))
+        if (browserPages.Remove(e.Panel, out var browser))
         {
-            cay.RemovePanel(b.Panel);
-            b.Panel.Dispose();
+            dock.RemovePanel(e.Panel);
+            e.Panel.Dispose();
             browser.Dispose();
             SaveLayout();
             return;
@@ -513,26 +454,26 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         // The main page is never torn down here, even though PanelClosing already refuses to close
         // it.
-        if (!cce.Remove(b.Panel, out var session) || session == caz) return;
+        if (!sessionPages.Remove(e.Panel, out var session) || session == mainPage) return;
 
         // The draft is kept before Stop, while the page still holds it. The session object is not
         // disposed, only its panel. RunningChanged runs last because the set of running pages has
         // shrunk.
         session.KeepDraft();
         session.Stop();
-        cay.RemovePanel(b.Panel);
-        b.Panel.Dispose();
+        dock.RemovePanel(e.Panel);
+        e.Panel.Dispose();
         SaveLayout();
         RunningChanged();
     }
 
-    void DockActivePanelChanged(object a, StratumDockPanelEventArgs b)
+    void DockActivePanelChanged(object sender, StratumDockPanelEventArgs e)
     {
-        if (cay.ActivePanel is { } panel && cce.TryGetValue(panel, out var page))
+        if (dock.ActivePanel is { } panel && sessionPages.TryGetValue(panel, out var page))
         {
-            ccd = page;
+            activePage = page;
             ShowPageState(page);
-            UpdateRibbon();
+            ShowChoices();
             PageActivated(page);
         }
 
@@ -548,24 +489,24 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
     }
 
-    void DockEndDocking(object a, StratumDockingEventArgs b) => SaveLayoutLater();
+    void DockEndDocking(object sender, StratumDockingEventArgs e) => SaveLayoutLater();
 
-    void DockEndSizing(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockEndSizing(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
-    void DockVisibilityChanged(object a, StratumDockVisibilityEventArgs b) => SaveLayoutLater();
+    void DockVisibilityChanged(object sender, StratumDockVisibilityEventArgs e) => SaveLayoutLater();
 
-    void DockActiveChildChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockActiveChildChanged(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
-    void DockTabOrderChanged(object a, StratumDockPanelEventArgs b) => SaveLayoutLater();
+    void DockTabOrderChanged(object sender, StratumDockPanelEventArgs e) => SaveLayoutLater();
 
     #endregion
 
     #region Window state
 
-    void WorkFormClosing(object a, FormClosingEventArgs b)
+    void WorkFormClosing(object sender, FormClosingEventArgs e)
     {
         // Every page stores its place and draft before the layout and window state are written.
-        foreach (var page in cce.Values)
+        foreach (var page in sessionPages.Values)
         {
             page.KeepPlace();
             page.KeepDraft();
@@ -574,20 +515,20 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SaveLayout();
         SaveWindowPlace();
         SaveSplitter();
-        if (cab.TopNode != null) Ui(Module.TreeTopKey, NodeKey(cab.TopNode));
+        if (tree.TopNode != null) Ui(Module.TreeTopKey, KeyOf(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
-        Ui(Module.TreeScrollKey, cab.ScrollX > 0 ? cab.ScrollX.ToString() : "");
+        Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
 
-    void WorkFormResizeEnd(object a, EventArgs b) => SaveWindowPlace();
+    void WorkFormResizeEnd(object sender, EventArgs e) => SaveWindowPlace();
 
-    void WorkFormLoad(object a, EventArgs b)
+    void WorkFormLoad(object sender, EventArgs e)
     {
         StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
         RestoreSplitter();
         // The sidebar starts hidden only when the stored value is exactly "1".
-        cee.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
-        if (ceg != null) ceg.Checked = !cee.Panel1Collapsed;
+        split.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
+        if (layoutButton != null) layoutButton.Checked = !split.Panel1Collapsed;
 
         var tab = UiValue(Module.RibbonTabKey);
         var page = Ribbon.Pages.FirstOrDefault(p => p.Text == tab);
@@ -595,138 +536,138 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
         Ribbon.Minimized = UiValue(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
         // The ribbon handlers are attached only after the stored tab and minimized state are
-        // applied, so restoring does not write those values back. cef is set last, once loading is
+        // applied, so restoring does not write those values back. ribbonRestored is set last, once loading is
         // done.
         Ribbon.SelectedPageChanged += RibbonPageChanged;
         Ribbon.MinimizedChanged += RibbonMinimizedChanged;
-        cef = true;
+        ribbonRestored = true;
         LoadUsage();
         _ = RefreshAccountAsync();
     }
 
-    void RibbonPageChanged(object a, EventArgs b)
+    void RibbonPageChanged(object sender, EventArgs e)
     {
         Ui(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
     }
 
-    void RibbonMinimizedChanged(object a, EventArgs b)
+    void RibbonMinimizedChanged(object sender, EventArgs e)
     {
         Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
-    void SplitMoved(object a, SplitterEventArgs b) => SaveSplitter();
+    void SplitMoved(object sender, SplitterEventArgs e) => SaveSplitter();
 
     Image? NodeImageOf(TreeNode node)
     {
         if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
-        return BusyFrame(cdc);
+        return BusyFrame(busyTick);
     }
 
-    void WorkFormClosed(object a, FormClosedEventArgs b)
+    void WorkFormClosed(object sender, FormClosedEventArgs e)
     {
-        cco.Dispose();
-        ccc.Dispose();
-        cda.Dispose();
-        cdb.Dispose();
-        cer?.Dispose();
+        pollTimer.Dispose();
+        ciTimer.Dispose();
+        refreshTimer.Dispose();
+        watchTimer.Dispose();
+        trayIcon?.Dispose();
         // Releases the system keep-awake request if one is still held when the window closes.
-        if (AwakeHeld) SetThreadExecutionState(0x80000000u);
+        if (AwakeHeld) SetThreadExecutionState(esContinuous);
     }
 
     #endregion
 
     #region Session tree
 
-    void FilterTextChanged(object a, EventArgs b)
+    void FilterTextChanged(object sender, EventArgs e)
     {
-        Ui(Module.SearchKey, caa.Text);
+        Ui(Module.SearchKey, filterBox.Text);
         SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
         SearchWordsAsync();
     }
 
-    void TreeSelectionChanged(object a, EventArgs b) => ShowSelection();
+    void TreeSelectionChanged(object sender, EventArgs e) => UpdateTreeButtons();
 
-    void TreeAfterExpand(object a, TreeViewEventArgs b)
+    void TreeAfterExpand(object sender, TreeViewEventArgs e)
     {
-        // Expand and collapse are ignored while caw is set.
-        if (caw || b.Node == null) return;
+        // Expand and collapse are ignored while fillingTree is set.
+        if (fillingTree || e.Node == null) return;
 
-        // While a search is active, expand and collapse changes go into cdg instead of the saved
-        // set cac. cac is written back only when it actually changed.
-        if (caa.Text.Trim().Length > 0)
+        // While a search is active, expand and collapse changes go into collapsedInSearch instead of the saved
+        // set expandedKeys. expandedKeys is written back only when it actually changed.
+        if (filterBox.Text.Trim().Length > 0)
         {
-            cdg.Remove(NodeKey(b.Node));
+            collapsedInSearch.Remove(KeyOf(e.Node));
             return;
         }
 
-        if (cac.Add(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+        if (expandedKeys.Add(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
-    void TreeAfterCollapse(object a, TreeViewEventArgs b)
+    void TreeAfterCollapse(object sender, TreeViewEventArgs e)
     {
-        if (caw || b.Node == null) return;
+        if (fillingTree || e.Node == null) return;
 
-        if (caa.Text.Trim().Length > 0)
+        if (filterBox.Text.Trim().Length > 0)
         {
-            cdg.Add(NodeKey(b.Node));
+            collapsedInSearch.Add(KeyOf(e.Node));
             return;
         }
 
-        if (cac.Remove(NodeKey(b.Node))) UiSet(Module.ExpandedKey, cac);
+        if (expandedKeys.Remove(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
     }
 
-    void TreeKeyDown(object a, KeyEventArgs b)
+    void TreeKeyDown(object sender, KeyEventArgs e)
     {
-        if (b.Control && b.KeyCode == Keys.Z)
+        if (e.Control && e.KeyCode == Keys.Z)
         {
             UndoTree();
-            b.Handled = true;
+            e.Handled = true;
         }
     }
 
-    void TreeNodeDoubleClick(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeDoubleClick(object sender, TreeNodeMouseClickEventArgs e)
     {
-        if (b.Button == MouseButtons.Left && b.Node?.Tag is SessionInfo session)
+        if (e.Button == MouseButtons.Left && e.Node?.Tag is SessionInfo session)
             OpenSessions(new[] { session });
     }
 
-    void TreeNodeClick(object a, TreeNodeMouseClickEventArgs b)
+    void TreeNodeClick(object sender, TreeNodeMouseClickEventArgs e)
     {
-        if (b.Button != MouseButtons.Right) return;
+        if (e.Button != MouseButtons.Right) return;
 
         // A right-click selects the node only if it is not already selected, so an existing
         // multi-selection survives.
-        if (b.Node != null && !cab.IsNodeSelected(b.Node)) cab.SelectedNode = b.Node;
-        TreeMenu(b.Node)?.Show(cab, b.Location);
+        if (e.Node != null && !tree.IsNodeSelected(e.Node)) tree.SelectedNode = e.Node;
+        TreeMenu(e.Node)?.Show(tree, e.Location);
     }
 
-    void TreeMouseUp(object a, MouseEventArgs b)
+    void TreeMouseUp(object sender, MouseEventArgs e)
     {
         // A right-click on empty tree space opens the menu with no node.
-        if (b.Button == MouseButtons.Right && cab.GetNodeAt(b.Location) == null)
-            TreeMenu(null)?.Show(cab, b.Location);
+        if (e.Button == MouseButtons.Right && tree.GetNodeAt(e.Location) == null)
+            TreeMenu(null)?.Show(tree, e.Location);
     }
 
-    void TreeItemDrag(object a, ItemDragEventArgs b)
+    void TreeItemDrag(object sender, ItemDragEventArgs e)
     {
-        if (b.Item is TreeNode node && node.Tag is SessionInfo)
+        if (e.Item is TreeNode node && node.Tag is SessionInfo)
             DoDragDrop(node, DragDropEffects.Move);
     }
 
-    void TreeDragOver(object a, DragEventArgs b)
+    void TreeDragOver(object sender, DragEventArgs e)
     {
-        b.Effect = DropTarget(b).HasValue ? DragDropEffects.Move : DragDropEffects.None;
+        e.Effect = DropTarget(e).HasValue ? DragDropEffects.Move : DragDropEffects.None;
     }
 
-    void TreeDragDrop(object a, DragEventArgs b)
+    void TreeDragDrop(object sender, DragEventArgs e)
     {
         // The drop is applied only when a session node is dropped on a valid target.
-        if (b.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
-            DropTarget(b) is not { } target) return;
+        if (e.Data?.GetData(typeof(TreeNode)) is not TreeNode node || node.Tag is not SessionInfo session ||
+            DropTarget(e) is not { } target) return;
 
-        bzx.Assign(session.Id, target.Item1);
+        workIndex.Assign(session.Id, target.Item1);
         SaveThreads();
         RefreshTree(session.Id, false);
     }
@@ -735,32 +676,32 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     bool IsClaudeExe(string path)
     {
-        return string.Equals(path, bzw.ExePath, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(path, claude.ExePath, StringComparison.OrdinalIgnoreCase);
     }
 
-    void ǂʘʘǁ(string id)
+    void ScheduleChanged(string id)
     {
         ReloadSessions();
         RefreshTree(id, false);
     }
 
-    internal static bool cez(string w)
+    internal static bool IsToggleCommand(string w)
     {
-        // The text from index 3 on is matched, ignoring case, against the first item of each ccw
+        // The text from index 3 on is matched, ignoring case, against the first item of each toggleIcons
         // entry.
         return w.StartsWith(Module.CommandPrefix, StringComparison.OrdinalIgnoreCase) &&
-            ccw.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
+            toggleIcons.Any(f => f.Item1.Equals(w[3..], StringComparison.OrdinalIgnoreCase));
     }
 
     bool ShowsSession(SessionPage page)
     {
-        return page.Visible && page.SessionId is { } id && bzz.ContainsKey(id);
+        return page.Visible && page.SessionId is { } id && sessionsByKey.ContainsKey(id);
     }
 
     SessionInfo SessionOf(SessionPage page)
     {
-        // The session id must be present in bzz, or the indexer throws. ShowsSession checks this.
-        return bzz[page.SessionId];
+        // The session id must be present in sessionsByKey, or the indexer throws. ShowsSession checks this.
+        return sessionsByKey[page.SessionId];
     }
 
     void ShowScanProgress((int, int) counts)
@@ -772,6 +713,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     DateTime LastWrite(string id)
     {
-        return bzz[id].LastWrite;
+        return sessionsByKey[id].LastWrite;
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		if (target is WorkThread thread)
 		{
-			return ǂǀǀǁ(thread);
+			return ThreadChoice(thread);
 		}
 		return GlobalChoice;
 	}
@@ -61,7 +61,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	/// <summary>Shows the shown page's settings in the toolbar.</summary>
 	private void ShowChoices()
 	{
-		if (cek == null)
+		if (modelPicker == null)
 		{
 			return;
 		}
@@ -69,25 +69,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		Choice choice = OwnChoice(target);
 		// While this is true, ChoiceEdited returns at once, so setting the editors here is not
 		// taken as a user edit. The finally block clears it even if a setter throws.
-		ceo = true;
+		showingChoices = true;
 		try
 		{
-			cgr(cek, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
-			cgr(cel, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
-			bool value = ChoiceFor(target).Fast == "on";
-			cem.Checked = value;
-			var (text, text2) = WhereFrom(target, (Choice c) => c.Fast);
+			ShowChoicesIn(modelPicker, ModelList, WhereFrom(target, (Choice c) => c.Model), choice.Model, "Default");
+			ShowChoicesIn(effortPicker, Choices.Efforts, WhereFrom(target, (Choice c) => c.Effort), choice.Effort, "Default");
+			bool fastOn = ChoiceFor(target).Fast == "on";
+			fastButton.Checked = fastOn;
+			var (fastFrom, fastValue) = WhereFrom(target, (Choice c) => c.Fast);
 			// The source level is named only when this target has no value of its own and some
 			// level supplies one.
-			cem.ToolTip = (value ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && text2.Length > 0) ? ", from " + text : "") + "\r\nClick to turn " + (value ? "off" : "on") + ".";
-			bool value2 = ChoiceFor(target).Chrome == "on";
-			cen.Checked = value2;
-			var (text3, text4) = WhereFrom(target, (Choice c) => c.Chrome);
-			cen.ToolTip = (value2 ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && text4.Length > 0) ? ", from " + text3 : "") + "\r\nClick to turn " + (value2 ? "off" : "on") + ", for the browser to use you signed in.";
+			fastButton.ToolTip = (fastOn ? "Fast mode: on" : "Fast mode: off") + ", for " + Describe(target) + ((choice.Fast.Length == 0 && fastValue.Length > 0) ? ", from " + fastFrom : "") + "\r\nClick to turn " + (fastOn ? "off" : "on") + ".";
+			bool chromeOn = ChoiceFor(target).Chrome == "on";
+			chromeButton.Checked = chromeOn;
+			var (chromeFrom, chromeValue) = WhereFrom(target, (Choice c) => c.Chrome);
+			chromeButton.ToolTip = (chromeOn ? "Chrome: on" : "Chrome: off") + ", for " + Describe(target) + ((choice.Chrome.Length == 0 && chromeValue.Length > 0) ? ", from " + chromeFrom : "") + "\r\nClick to turn " + (chromeOn ? "off" : "on") + ", for the browser to use you signed in.";
 		}
 		finally
 		{
-			ceo = false;
+			showingChoices = false;
 		}
 	}
 
@@ -119,28 +119,28 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	/// <summary>The toolbar changed a page's setting.</summary>
 	private void ChoiceEdited()
 	{
-		if (ceo)
+		if (showingChoices)
 		{
 			return;
 		}
 		object target = ActivePage.Target;
 		Choice choice = OwnChoice(target);
 		// Only model and effort come from the editors. Fast and chrome keep the page's own values.
-		Choice b = choice with
+		Choice edited = choice with
 		{
-			Model = Choices.ValueOf(ModelList, cek.EditValue as string ?? ""),
-			Effort = Choices.ValueOf(Choices.Efforts, cel.EditValue as string ?? "")
+			Model = Choices.ValueOf(ModelList, modelPicker.EditValue as string ?? ""),
+			Effort = Choices.ValueOf(Choices.Efforts, effortPicker.EditValue as string ?? "")
 		};
 		// Nothing is saved or announced when the editors hold what is already stored.
-		if (b == choice)
+		if (edited == choice)
 		{
 			return;
 		}
-		SaveChoice(target, b);
-		Choice e = ChoiceFor(target);
-		string text = ((e.Model.Length > 0) ? Choices.LabelOf(ModelList, e.Model) : "Default");
-		string v = ((e.Effort.Length > 0) ? (Choices.LabelOf(Choices.Efforts, e.Effort).ToLowerInvariant() + " effort") : "Default effort");
-		SetStatus(text + " " + v + ", for " + Describe(target) + ".");
+		SaveChoice(target, edited);
+		Choice effective = ChoiceFor(target);
+		string model = ((effective.Model.Length > 0) ? Choices.LabelOf(ModelList, effective.Model) : "Default");
+		string effort = ((effective.Effort.Length > 0) ? (Choices.LabelOf(Choices.Efforts, effective.Effort).ToLowerInvariant() + " effort") : "Default effort");
+		SetStatus(model + " " + effort + ", for " + Describe(target) + ".");
 		// Refreshes after the editor's change event has finished, not inside it.
 		BeginInvoke(new Action(ShowChoices));
 	}
@@ -151,56 +151,56 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		object target = ActivePage.Target;
 		// Toggles against the effective value, not the page's own one, and writes the result at
 		// the page's own level. An inherited "on" thus becomes an own "off".
-		bool flag = ChoiceFor(target).Fast == "on";
+		bool wasOn = ChoiceFor(target).Fast == "on";
 		SaveChoice(target, OwnChoice(target) with
 		{
-			Fast = flag ? "off" : "on"
+			Fast = wasOn ? "off" : "on"
 		});
 		ShowChoices();
-		string v = (flag ? "off" : "on");
-		SetStatus("Fast mode " + v + ", for " + Describe(target) + ".");
+		string now = (wasOn ? "off" : "on");
+		SetStatus("Fast mode " + now + ", for " + Describe(target) + ".");
 	}
 
 	/// <summary>The browser toggled for the shown page's settings.</summary>
 	internal void ChromeClicked()
 	{
 		object target = ActivePage.Target;
-		bool flag = ChoiceFor(target).Chrome == "on";
+		bool wasOn = ChoiceFor(target).Chrome == "on";
 		SaveChoice(target, OwnChoice(target) with
 		{
-			Chrome = flag ? "off" : "on"
+			Chrome = wasOn ? "off" : "on"
 		});
 		ShowChoices();
-		string v = (flag ? "off" : "on");
-		string text2 = "Chrome " + v + ", for " + Describe(target) + ".";
-		string v2 = (flag ? "" : " The next prompt opens it.");
-		SetStatus(text2 + v2);
+		string now = (wasOn ? "off" : "on");
+		string status = "Chrome " + now + ", for " + Describe(target) + ".";
+		string hint = (wasOn ? "" : " The next prompt opens it.");
+		SetStatus(status + hint);
 	}
 
-	WorkIndex IWorkHost.Index => bzx;
+	WorkIndex IWorkHost.Index => workIndex;
 
-	IReadOnlyList<SessionInfo> IWorkHost.Sessions => bzy;
+	IReadOnlyList<SessionInfo> IWorkHost.Sessions => sessions;
 
 	public SessionInfo? SessionById(string id)
 	{
-		if (!bzz.TryGetValue(id, out var value))
+		if (!sessionsByKey.TryGetValue(id, out var session))
 		{
 			return null;
 		}
-		return value;
+		return session;
 	}
 
 	bool IWorkHost.IsOpenElsewhere(string id)
 	{
-		return ccu.Contains(id);
+		return openElsewhere.Contains(id);
 	}
 
-	HashSet<string> IWorkHost.Ours => ccq;
+	HashSet<string> IWorkHost.Ours => ownedSessions;
 
 	/// <summary>After a turn: lists the sessions again, re-reads the one sent to, and keeps it ours so cleanup leaves it.</summary>
 	async Task IWorkHost.AfterSendAsync(string sessionId, bool select)
 	{
-		ccq.Add(sessionId);
+		ownedSessions.Add(sessionId);
 		await ShowSessionAsync(sessionId, select);
 	}
 
@@ -217,11 +217,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			// An empty title drops the stored name, so the session shows its own title again.
 			if (title.Length == 0)
 			{
-				bzx.Names.Remove(id);
+				workIndex.Names.Remove(id);
 			}
 			else
 			{
-				bzx.Names[id] = title;
+				workIndex.Names[id] = title;
 			}
 			SaveWorkIndex();
 		}
@@ -251,13 +251,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void ShowUsageBars(Usage usage)
 	{
-		double fiveHour = cgs(usage.FiveHour, usage.FiveHourResets).Item1;
-		double sevenDay = cgs(usage.SevenDay, usage.SevenDayResets).Item1;
-		ccm.Value = fiveHour;
-		ccn.Value = sevenDay;
+		double fiveHour = CurrentShare(usage.FiveHour, usage.FiveHourResets).Item1;
+		double sevenDay = CurrentShare(usage.SevenDay, usage.SevenDayResets).Item1;
+		secondUsage.Value = fiveHour;
+		thirdUsage.Value = sevenDay;
 		// A negative share means no data has arrived yet.
-		ccm.ToolTip = !(usage.FiveHour < 0.0) ? $"{fiveHour:0}% used, resetting {usage.FiveHourResets:t}." : "Awaiting data.";
-		ccn.ToolTip = !(usage.SevenDay < 0.0) ? $"{sevenDay:0}% used, resetting {usage.SevenDayResets:ddd d MMM, HH:mm}." : "Awaiting data.";
+		secondUsage.ToolTip = !(usage.FiveHour < 0.0) ? $"{fiveHour:0}% used, resetting {usage.FiveHourResets:t}." : "Awaiting data.";
+		thirdUsage.ToolTip = !(usage.SevenDay < 0.0) ? $"{sevenDay:0}% used, resetting {usage.SevenDayResets:ddd d MMM, HH:mm}." : "Awaiting data.";
 	}
 
 	private void LoadUsage()
@@ -265,10 +265,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// A missing or unreadable saved value is ignored and leaves the bars as they are.
 		try
 		{
-			string text = ReadSetting("LastUsage");
-			if (text != null && text.Length > 0)
+			string saved = ReadSetting("LastUsage");
+			if (saved != null && saved.Length > 0)
 			{
-				Usage? usage = JsonSerializer.Deserialize<Usage>(text);
+				Usage? usage = JsonSerializer.Deserialize<Usage>(saved);
 				if (usage != null)
 				{
 					ShowUsageBars(usage);
@@ -282,7 +282,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public long? WindowFor(string model)
 	{
-		if (!ceq.TryGetValue(model, out var value))
+		if (!modelWindows.TryGetValue(model, out var value))
 		{
 			return null;
 		}
@@ -292,10 +292,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	public void RememberWindow(string model, long window)
 	{
 		// Writes only on a new or changed window, not on every report.
-		if (!ceq.TryGetValue(model, out var value) || value != window)
+		if (!modelWindows.TryGetValue(model, out var value) || value != window)
 		{
-			ceq[model] = window;
-			WriteSetting("ModelWindows", JsonSerializer.Serialize(ceq));
+			modelWindows[model] = window;
+			WriteSetting("ModelWindows", JsonSerializer.Serialize(modelWindows));
 		}
 	}
 
@@ -312,18 +312,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// Zero or negative tokens clear the meter with -1 and empty text.
 		if (page.ContextTokens <= 0)
 		{
-			ccl.Value = -1.0;
-			ccl.ValueText = "";
-			ccl.ToolTip = "Nothing sent yet.";
+			firstUsage.Value = -1.0;
+			firstUsage.ValueText = "";
+			firstUsage.ToolTip = "Nothing sent yet.";
 			return;
 		}
 		long? window = WindowFor(page.ContextModel);
 		// With the window unknown, 200,000 is assumed, or 1,000,000 once the tokens pass 200,000.
 		// For example, 250,000 tokens give 0.25 and "250k / 1M".
 		long size = window ?? ((page.ContextTokens > 200000) ? 1000000 : 200000);
-		ccl.Value = (double)page.ContextTokens / (double)size;
-		ccl.ValueText = Short(page.ContextTokens) + " / " + Short(size);
-		ccl.ToolTip = $"{page.ContextTokens:#,0} of {size:#,0} tokens this answer, in {page.TabTitle.TrimStart('⏳', ' ')}" + ((page.ContextModel.Length > 0) ? (", on " + page.ContextModel) : "") + (window.HasValue ? "." : "'s window size is not known, so this assumes \r\nthe usual 200,000, or 1M where an answer already passed it.");
+		firstUsage.Value = (double)page.ContextTokens / (double)size;
+		firstUsage.ValueText = Short(page.ContextTokens) + " / " + Short(size);
+		firstUsage.ToolTip = $"{page.ContextTokens:#,0} of {size:#,0} tokens this answer, in {page.TabTitle.TrimStart('⏳', ' ')}" + ((page.ContextModel.Length > 0) ? (", on " + page.ContextModel) : "") + (window.HasValue ? "." : "'s window size is not known, so this assumes \r\nthe usual 200,000, or 1M where an answer already passed it.");
 	}
 
 	/// <summary>
@@ -358,10 +358,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public void AnswerEnded(SessionPage page, string answer, bool stopped)
 	{
-		ǁʘǃ(page, stopped);
-		if (cbu.Visibility == StratumDockVisibility.Visible)
+		OpenTurnPages(page, stopped);
+		if (worktreesDock.Visibility == StratumDockVisibility.Visible)
 		{
-			cbo.RefreshAsync();
+			worktreesPanel.RefreshAsync();
 		}
 		// No note while this window is active (unless PretendBehind is set) or once it is
 		// disposed.
@@ -397,40 +397,40 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void Notify(string title, string text, SessionPage page, string? sessionId = null)
 	{
-		if (cer == null)
+		if (trayIcon == null)
 		{
-			cer = new NotifyIcon
+			trayIcon = new NotifyIcon
 			{
 				Text = "Stratum",
 				Icon = base.Icon ?? SystemIcons.Application
 			};
-			cer.BalloonTipClicked += ǂǁǀǂ;
-			cer.Click += ǃǁǀǂ;
+			trayIcon.BalloonTipClicked += TrayBalloonClicked;
+			trayIcon.Click += TrayIconClicked;
 		}
 		// Each note replaces the page and session id that a click on the balloon opens.
-		ces = page;
-		cct = sessionId;
+		trayTarget = page;
+		traySessionId = sessionId;
 		LastNote = title + " — " + text;
 		// Shown only while a note is pending. Activation and opening the note hide it again.
-		cer.Visible = true;
-		cer.ShowBalloonTip(8000, title, text, ToolTipIcon.None);
+		trayIcon.Visible = true;
+		trayIcon.ShowBalloonTip(8000, title, text, ToolTipIcon.None);
 		SessionPage.Flash(this);
 	}
 
-	private void ǀǃǀǁ()
+	private void OpenNotedPage()
 	{
 		if (WindowState == FormWindowState.Minimized)
 		{
 			WindowState = FormWindowState.Normal;
 		}
 		Activate();
-		SessionPage? p = ces;
+		SessionPage? p = trayTarget;
 		// If the noted page is closed, the session id, when given, is used instead.
 		if (p != null && !p.IsDisposed)
 		{
-			if (p == caz)
+			if (p == mainPage)
 			{
-				ǃǂʘ();
+				ShowMainPage();
 			}
 			else
 			{
@@ -439,25 +439,25 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else
 		{
-			string? text = cct;
-			if (text != null)
+			string? sessionId = traySessionId;
+			if (sessionId != null)
 			{
-				ʘǃ(text, false);
-				ǃǂʘ();
+				RefreshTree(sessionId, false);
+				ShowMainPage();
 			}
 		}
-		if (cer != null)
+		if (trayIcon != null)
 		{
-			cer.Visible = false;
+			trayIcon.Visible = false;
 		}
 	}
 
 	protected override void OnActivated(EventArgs e)
 	{
 		base.OnActivated(e);
-		if (cer != null)
+		if (trayIcon != null)
 		{
-			cer.Visible = false;
+			trayIcon.Visible = false;
 		}
 	}
 
@@ -465,32 +465,32 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 	{
 		// Held only when the setting allows it and some live page is running. The system call is
 		// made only when that changes.
-		bool flag = AwakeOn && cce.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
-		if (flag != AwakeHeld)
+		bool hold = AwakeOn && sessionPages.Values.Any((SessionPage p) => p.Running && !p.IsDisposed);
+		if (hold != AwakeHeld)
 		{
-			SetThreadExecutionState(flag ? 2147483649u : 2147483648u);
-			AwakeHeld = flag;
+			SetThreadExecutionState(hold ? esContinuous | esSystemRequired : esContinuous);
+			AwakeHeld = hold;
 		}
 	}
 
 	public void RunningChanged()
 	{
 		HoldAwake();
-		ccf.Enabled = ActivePage.Running;
-		foreach (var (panel, page) in cce)
+		stopButton.Enabled = ActivePage.Running;
+		foreach (var (panel, page) in sessionPages)
 		{
-			// caz's panel is skipped here. Its title goes to cba below, with two leading spaces.
-			if (page != caz)
+			// mainPage's panel is skipped here. Its title goes to mainPanel below, with two leading spaces.
+			if (page != mainPage)
 			{
 				panel.Text = page.TabTitle;
 				panel.Hint = page.TabHint;
 			}
 		}
-		cba.TabText = "  " + caz.TabTitle;
-		SessionPage sessionPage = ccd;
+		mainPanel.TabText = "  " + mainPage.TabTitle;
+		SessionPage sessionPage = activePage;
 		if (sessionPage != null && !sessionPage.Running && !sessionPage.IsDisposed)
 		{
-			cbb.AnswerFinished(sessionPage);
+			changesPanel.AnswerFinished(sessionPage);
 		}
 	}
 
@@ -502,18 +502,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			return t.Folder;
 		}
-		string? cwd = t.Sessions.Where(bzz.ContainsKey).Select<string, SessionInfo>(ʘǁǀǂ).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
+		string? cwd = t.Sessions.Where(sessionsByKey.ContainsKey).Select<string, SessionInfo>(KnownSession).OrderByDescending((SessionInfo s) => s.LastWrite).FirstOrDefault()?.Cwd;
 		if (cwd != null && cwd.Length > 0)
 		{
 			return cwd;
 		}
-		string? folder = bzx.Owner(t)?.Item1.DefaultFolder;
+		string? folder = workIndex.Owner(t)?.Item1.DefaultFolder;
 		return (folder != null && folder.Length > 0) ? folder : null;
 	}
 
 	private void ShowPageState(SessionPage page)
 	{
-		if (caw)
+		if (fillingTree)
 		{
 			return;
 		}
@@ -521,30 +521,30 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		TreeNode? node;
 		if (target is SessionInfo session)
 		{
-			node = ǁǀǂ(cab.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
+			node = AllNodes(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == session);
 		}
 		else if (target is WorkThread thread)
 		{
-			node = ǁǀǂ(cab.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
+			node = AllNodes(tree.Nodes).FirstOrDefault((TreeNode n) => n.Tag == thread);
 		}
 		else
 		{
 			node = null;
 		}
-		if (node == null || cab.SelectedNode == node)
+		if (node == null || tree.SelectedNode == node)
 		{
 			return;
 		}
 		// True only while the selection is set from here.
-		cev = true;
+		selectingFromPage = true;
 		try
 		{
-			cab.SelectedNode = node;
+			tree.SelectedNode = node;
 			node.EnsureVisible();
 		}
 		finally
 		{
-			cev = false;
+			selectingFromPage = false;
 		}
 	}
 
@@ -559,21 +559,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			StratumMessageBox.Show("Stratum could not read " + WorkIndex.IndexPath + ": " + ex.Message, "Stratum");
 			// From here on every save is refused, so the empty index returned below never
 			// overwrites the file that could not be read.
-			cew = true;
+			indexUnreadable = true;
 			return new WorkIndex();
 		}
 	}
 
 	private void SaveWorkIndex()
 	{
-		if (cew)
+		if (indexUnreadable)
 		{
 			SetStatus("Not saved: the folder's index could not be read, and was left alone.");
 			return;
 		}
 		try
 		{
-			bzx.Save();
+			workIndex.Save();
 		}
 		catch (Exception ex)
 		{
@@ -583,23 +583,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private static string SettingsPath => Path.Combine(WorkIndex.Folder, "work-settings.json");
 
-	private void AttachPage(SessionPage a, string? b = null)
+	private void AttachPage(SessionPage page, string? sessionId = null)
 	{
-		SessionPage page = a;
-		if (b != null)
+		if (sessionId != null)
 		{
-			string lines = "work.lines." + b;
-			int value;
-			// Per-session values live under keys ending in b. A missing or unparsable one falls
-			// back to the global cey or cex.
-			page.BoxLines = (int.TryParse(Drafts.Of(lines), out value) ? value : cey);
+			string lines = "work.lines." + sessionId;
+			int boxLines;
+			// Per-session values live under keys ending in sessionId. A missing or unparsable one falls
+			// back to the global defaultBoxLines or defaultZoom.
+			page.BoxLines = (int.TryParse(Drafts.Of(lines), out boxLines) ? boxLines : defaultBoxLines);
 			page.BoxLinesChanged += delegate
 			{
 				Drafts.Set(lines, page.BoxLines.ToString());
 			};
-			string key = "work.zoom." + b;
-			int value2;
-			page.Zoom = (int.TryParse(Drafts.Of(key), out value2) ? value2 : cex);
+			string key = "work.zoom." + sessionId;
+			int zoom;
+			page.Zoom = (int.TryParse(Drafts.Of(key), out zoom) ? zoom : defaultZoom);
 			page.ZoomChanged += delegate
 			{
 				Drafts.Set(key, page.Zoom.ToString());
@@ -607,22 +606,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		}
 		else
 		{
-			page.BoxLines = cey;
-			cey = page.BoxLines;
+			page.BoxLines = defaultBoxLines;
+			defaultBoxLines = page.BoxLines;
 			page.BoxLinesChanged += delegate
 			{
-				cey = page.BoxLines;
+				defaultBoxLines = page.BoxLines;
 				// The default of 4 lines is stored as empty, as is zoom 100 below.
-				WriteSetting("WorkBoxLines", (cey == 4) ? "" : cey.ToString());
+				WriteSetting("WorkBoxLines", (defaultBoxLines == 4) ? "" : defaultBoxLines.ToString());
 			};
-			page.Zoom = cex;
-			cex = page.Zoom;
+			page.Zoom = defaultZoom;
+			defaultZoom = page.Zoom;
 			page.ZoomChanged += delegate
 			{
-				if (page.Zoom != cex)
+				if (page.Zoom != defaultZoom)
 				{
-					cex = page.Zoom;
-					WriteSetting("WorkZoom", (cex == 100) ? "" : cex.ToString());
+					defaultZoom = page.Zoom;
+					WriteSetting("WorkZoom", (defaultZoom == 100) ? "" : defaultZoom.ToString());
 				}
 			};
 		}
@@ -637,8 +636,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			if (File.Exists(SettingsPath))
 			{
-				Dictionary<string, string>? dictionary = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
-				if (dictionary != null && dictionary.TryGetValue(name, out var value))
+				Dictionary<string, string>? settings = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
+				if (settings != null && settings.TryGetValue(name, out var value))
 				{
 					return value;
 				}
@@ -657,10 +656,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		{
 			// Rewrites the whole file on each call. Any failure is swallowed, so the value may not
 			// persist, and an unreadable file is left unchanged.
-			Dictionary<string, string> dictionary = (File.Exists(SettingsPath) ? (JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new Dictionary<string, string>()) : new Dictionary<string, string>());
-			dictionary[name] = value;
+			Dictionary<string, string> settings = (File.Exists(SettingsPath) ? (JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath)) ?? new Dictionary<string, string>()) : new Dictionary<string, string>());
+			settings[name] = value;
 			Directory.CreateDirectory(WorkIndex.Folder);
-			File.WriteAllText(SettingsPath, JsonSerializer.Serialize(dictionary));
+			File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
 		}
 		catch (Exception)
 		{
@@ -669,10 +668,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void SetStatus(string text)
 	{
-		cck.Text = text;
+		statusText.Text = text;
 	}
 
-	private static readonly (string Name, string On, string Off)[] ccw = new (string, string, string)[5]
+	private static readonly (string Name, string On, string Off)[] toggleIcons = new (string, string, string)[5]
 	{
 		("SplitOn", StratumIcons.ShellLayout, StratumIcons.ShellLayout1),
 		("ChatsOn", StratumIcons.RightPanelOpen, StratumIcons.RightPanelClose),
@@ -706,16 +705,16 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	private void ViewButtonClick(object? sender, EventArgs e)
 	{
-		car = !car;
-		cav.Checked = car;
+		showAll = !showAll;
+		viewButton.Checked = showAll;
 		// Stored as "on", or empty when off.
-		WriteSetting("WorkShowAll", car ? "on" : "");
-		ʘǃ(null, false);
+		WriteSetting("WorkShowAll", showAll ? "on" : "");
+		RefreshTree(null, false);
 	}
 
 	private void LayoutClick(object? sender, EventArgs e)
 	{
-		ShowChats(cee.Panel1Collapsed);
+		ShowChats(split.Panel1Collapsed);
 	}
 
 }
