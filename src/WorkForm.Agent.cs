@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
 using Lorledor.UI;
@@ -21,19 +20,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		// and the saved session are all compared against this exact string.
 		folder = Path.GetFullPath(folder);
 		string path = Path.Combine(folder, Module.ʘ(1676), Module.ʘ(2633));
-		File.WriteAllLines(path, Enumerable.Select(Enumerable.Range(1, 80), delegate(int i)
+		File.WriteAllLines(path, Enumerable.Range(1, 80).Select(i =>
 		{
 			if (i != 40)
 			{
 				if (i != 1)
 				{
-					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(20, 2);
-					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2371));
-					defaultInterpolatedStringHandler.AppendFormatted(i);
-					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2372));
-					defaultInterpolatedStringHandler.AppendFormatted(i);
-					defaultInterpolatedStringHandler.AppendLiteral(Module.ʘ(2373));
-					return defaultInterpolatedStringHandler.ToStringAndClear();
+					return $"{Module.ʘ(2371)}{i}{Module.ʘ(2372)}{i}{Module.ʘ(2373)}";
 				}
 				return Module.ʘ(2374);
 			}
@@ -79,11 +72,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		Check(file != null && string.Equals(file.FullPath, path, StringComparison.OrdinalIgnoreCase), Module.ʘ(2739) + file?.FullPath);
 		Check(ActiveFile == file, Module.ʘ(2740));
 		bool ask = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
-		DefaultInterpolatedStringHandler defaultInterpolatedStringHandler2 = new DefaultInterpolatedStringHandler(25, 1);
-		defaultInterpolatedStringHandler2.AppendLiteral(Module.ʘ(2741));
-		defaultInterpolatedStringHandler2.AppendFormatted(file?.View.TopLine);
-		defaultInterpolatedStringHandler2.AppendLiteral(Module.ʘ(317));
-		Check(ask, defaultInterpolatedStringHandler2.ToStringAndClear());
+		Check(ask, $"{Module.ʘ(2741)}{file?.View.TopLine}{Module.ʘ(317)}");
 		Check(file?.View.Language == Module.ʘ(2742), Module.ʘ(2743));
 		await Task.Delay(300);
 		SaveSnapshot(Module.ʘ(2744), file);
@@ -114,13 +103,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 			int topBefore = file.View.TopLine;
 			File.AppendAllText(path, Module.ʘ(2753));
 			Check(await WaitUntilAsync(() => file.View.Lines.Count == 81, 5000), Module.ʘ(2754) + file.View.Lines.Count + Module.ʘ(1805));
-			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler3 = new DefaultInterpolatedStringHandler(28, 2);
-			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(2755));
-			defaultInterpolatedStringHandler3.AppendFormatted(topBefore);
-			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(516));
-			defaultInterpolatedStringHandler3.AppendFormatted(file.View.TopLine);
-			defaultInterpolatedStringHandler3.AppendLiteral(Module.ʘ(317));
-			Check(file.View.TopLine == topBefore && file.View.MarkedLine == 10, defaultInterpolatedStringHandler3.ToStringAndClear());
+			Check(file.View.TopLine == topBefore && file.View.MarkedLine == 10, $"{Module.ʘ(2755)}{topBefore}{Module.ʘ(516)}{file.View.TopLine}{Module.ʘ(317)}");
 			file.View.SelectLines(3, 5);
 			_chatPanel.PromptBox.Text = Module.ʘ(74);
 			file.PressMention();
@@ -139,26 +122,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		if (term != null)
 		{
 			Check(await RunInTerminalAsync(term, Module.ʘ(2761), 30000), Module.ʘ(2762));
-			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler4 = new DefaultInterpolatedStringHandler(37, 2);
-			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(2763));
-			defaultInterpolatedStringHandler4.AppendFormatted(term.LastOutput.Trim());
-			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(1794));
-			defaultInterpolatedStringHandler4.AppendFormatted(term.LastExit);
-			defaultInterpolatedStringHandler4.AppendLiteral(Module.ʘ(317));
-			Check(term.LastOutput.Contains(Module.ʘ(2633)) && term.LastExit == 0, defaultInterpolatedStringHandler4.ToStringAndClear());
+			Check(term.LastOutput.Contains(Module.ʘ(2633)) && term.LastExit == 0, $"{Module.ʘ(2763)}{term.LastOutput.Trim()}{Module.ʘ(1794)}{term.LastExit}{Module.ʘ(317)}");
 			await RunInTerminalAsync(term, Module.ʘ(2764), 30000);
 			await RunInTerminalAsync(term, Module.ʘ(2765), 30000);
 			Check(term.LastOutput.Trim() == Module.ʘ(2766) && term.Cwd.EndsWith(Module.ʘ(2767), StringComparison.OrdinalIgnoreCase), Module.ʘ(2768) + term.LastOutput.Trim() + Module.ʘ(2769) + term.Cwd);
 			await RunInTerminalAsync(term, Module.ʘ(2770), 30000);
 			Check(term.LastExit == 3, Module.ʘ(2771) + term.LastExit);
 			await RunInTerminalAsync(term, Module.ʘ(2772), 30000);
-			DefaultInterpolatedStringHandler defaultInterpolatedStringHandler5 = new DefaultInterpolatedStringHandler(38, 2);
-			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(2774));
-			defaultInterpolatedStringHandler5.AppendFormatted(term.LastOutput.Trim());
-			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(1794));
-			defaultInterpolatedStringHandler5.AppendFormatted(term.LastExit);
-			defaultInterpolatedStringHandler5.AppendLiteral(Module.ʘ(317));
-			Check(term.LastOutput.Contains(Module.ʘ(1782)) && term.LastOutput.Contains(Module.ʘ(2773)) && term.LastExit != 0, defaultInterpolatedStringHandler5.ToStringAndClear());
+			Check(term.LastOutput.Contains(Module.ʘ(1782)) && term.LastOutput.Contains(Module.ʘ(2773)) && term.LastExit != 0, $"{Module.ʘ(2774)}{term.LastOutput.Trim()}{Module.ʘ(1794)}{term.LastExit}{Module.ʘ(317)}");
 			// Not awaited, so the command is still running when Stop is called. After 800 ms it
 			// must report Running.
 			term.Run(Module.ʘ(2775));
