@@ -5,8 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Lorledor.UI;
-using WorkConversation = Lorledor.Work.SessionPage;
-using ThreadNodeTag = Lorledor.Work.WorkThread;
 
 namespace Lorledor.Work;
 
@@ -20,7 +18,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
     {
         int failed = 0;
         WorkThread thread;
-        WorkConversation page = null;
+        SessionPage page = null;
         StratumTextBox box = null;
         StratumCompletion c = null;
         // Waits up to 20 seconds for the window to show. The result is not checked, so a window
@@ -38,7 +36,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         Reload(null, false);
         // Must run after Reload, because it searches the rebuilt tree for the node tagged with
         // this thread.
-        tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is ThreadNodeTag g && g.Dest == thread);
+        tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread g && g.Dest == thread);
         ExpandedKeys = "";
         page = conversation;
         box = page.PromptBox;

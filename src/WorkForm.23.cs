@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Lorledor.UI;
-using path = System.IO.Path;
 
 namespace Lorledor.Work
 {
@@ -27,11 +26,11 @@ namespace Lorledor.Work
 
             // The folder is made absolute because it is embedded in the add command below, which
             // should not depend on the current directory.
-            state.Folder = path.GetFullPath(state.Folder);
+            state.Folder = Path.GetFullPath(state.Folder);
             // Both files are written before the thread exists so it loads with them present; the
             // second one is read back after the switch-off.
-            File.WriteAllText(path.Combine(state.Folder, Module.ʘ(2675)), Module.ʘ(2676));
-            File.WriteAllText(path.Combine(state.Folder, Module.ʘ(909)), Module.ʘ(2677));
+            File.WriteAllText(Path.Combine(state.Folder, Module.ʘ(2675)), Module.ʘ(2676));
+            File.WriteAllText(Path.Combine(state.Folder, Module.ʘ(909)), Module.ʘ(2677));
             state.Thread = new WorkThread { Name = Module.ʘ(2678), Folder = state.Folder, Model = Module.ʘ(579), Effort = Module.ʘ(581) };
             store.Areas.Add(new WorkArea { Name = Module.ʘ(2678), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { state.Thread } } } });
             // The tree is rebuilt first because First throws if no node matches the new thread.
@@ -48,7 +47,7 @@ namespace Lorledor.Work
             state.Check(serversPanel.ApproveEnabled && serversPanel.TitleText.Contains(Module.ʘ(2681)), Module.ʘ(2682) + serversPanel.TitleText.Replace('\n', '|'));
             state.Log.AppendLine(Module.ʘ(2683) + string.Join(Module.ʘ(1787), serversPanel.Servers.Where(c => c.ClaudeAi).Select(c => c.Name + Module.ʘ(117) + c.Status)));
 
-            await WithTimeout(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
+            await WithTimeout(serversPanel.AddNowAsync(Module.ʘ(2363), Module.ʘ(2684) + Path.Combine(state.Folder, Module.ʘ(2675)) + Module.ʘ(138), Module.ʘ(932)));
             Connector added = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2363));
             state.Check(added != null && added.Connected && serversPanel.TitleText.Contains(Module.ʘ(2685)), Module.ʘ(2686) + added?.Status + Module.ʘ(1541) + serversPanel.TitleText.Replace('\n', '|'));
             state.Check(added?.ToolPrefix == Module.ʘ(2687), Module.ʘ(2688));
@@ -87,7 +86,7 @@ namespace Lorledor.Work
             // call.
             claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
             state.Check(claudeAi != null && claudeAi.Rejected, Module.ʘ(2697));
-            state.Check(File.ReadAllText(path.Combine(state.Folder, Module.ʘ(909))).Contains(Module.ʘ(2362)), Module.ʘ(2698));
+            state.Check(File.ReadAllText(Path.Combine(state.Folder, Module.ʘ(909))).Contains(Module.ʘ(2362)), Module.ʘ(2698));
 
             await WithTimeout(serversPanel.SetProjectServerOffAsync(Module.ʘ(2362), false));
             claudeAi = serversPanel.Servers.FirstOrDefault(c => c.Name == Module.ʘ(2362));
@@ -103,7 +102,7 @@ namespace Lorledor.Work
             using (var shot = new Bitmap(serversPanel.Width, serversPanel.Height))
             {
                 serversPanel.DrawToBitmap(shot, new Rectangle(0, 0, serversPanel.Width, serversPanel.Height));
-                shot.Save(path.Combine(state.Folder, Module.ʘ(2702)));
+                shot.Save(Path.Combine(state.Folder, Module.ʘ(2702)));
             }
 
             // This checks the parser alone, with no UI; exactly two entries are expected.

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using Lorledor.UI;
-using IWorkTreeNode = Lorledor.Work.WorkThread;
-using WorkPage = Lorledor.Work.SessionPage;
 
 namespace Lorledor.Work
 {
@@ -12,7 +10,7 @@ namespace Lorledor.Work
         /// Runs a denied, an allowed-once and an always-allowed request against a new test thread.
         /// Each check logs one OK or FAIL line, and the method returns the number of failed checks.
         /// </summary>
-        public async System.Threading.Tasks.Task<int> PermitTestAsync(System.Text.StringBuilder log, string folder)
+        public async Task<int> PermitTestAsync(StringBuilder log, string folder)
         {
             int failed = 0;
             void Check(bool ok, string label)
@@ -38,17 +36,17 @@ namespace Lorledor.Work
             });
             CurrentThreads = null;
             RefreshTree(null, false);
-            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
             permissionMode = Sym.Text(787);
             // Keeps hold of the page that opened for the thread, so later steps use it even after
             // the tree selection changes.
-            WorkPage page = activePage;
-            await System.Threading.Tasks.Task.Delay(2000);
-            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is IWorkTreeNode t && t.Thread == thread);
+            SessionPage page = activePage;
+            await Task.Delay(2000);
+            workTree.SelectedNode = Descendants(workTree.Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
             if (page.Target != thread) await page.ShowAsync(thread);
             bool ready = await RunOnUiAsync(() => page.IsRendered()
                 && workTree.SelectedNode != null
-                && ((IWorkTreeNode)workTree.SelectedNode.Tag!).Thread == thread, 10000);
+                && ((WorkThread)workTree.SelectedNode.Tag!).Thread == thread, 10000);
             if (!ready)
             {
                 Check(false, Sym.Text(2942) + page.TabTitle);

@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using Lorledor.UI;
-using BriteVan;
-using WorkTabPage = Lorledor.Work.SessionPage;
 
 namespace Lorledor.Work;
 
@@ -43,7 +41,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         ReloadAreas(null, false);
         ((TreeView)areaTree).SelectedNode = Descendants(((TreeView)areaTree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
         SetMode(Labels.ModeHome);
-        WorkTabPage page = activePage;
+        SessionPage page = activePage;
 
         /*************************************************************
          * The hidden window is its own machine and needs a minute.

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using Lorledor.UI;
-using Chat = Lorledor.Work.SessionInfo;
 
 namespace Lorledor.Work;
 
@@ -167,7 +166,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             else
                 log.AppendLine(Concatenator.S3091 + made);
             expect(made != null && thread.Sessions.Contains(made) && Drafts.Of(Concatenator.S2016 + made) == Concatenator.S553, Concatenator.S3092);
-            var node = made == null ? null : AllNodes(_tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
+            var node = made == null ? null : AllNodes(_tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo c && c.Id == made);
             expect(node != null && node.Text.StartsWith(Concatenator.S2017), Concatenator.S3093 + node?.Text);
             _home.RefreshNow();
             expect(_home.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + _home.ServerText.Replace('\n', '|'));
