@@ -21,14 +21,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         // The probe waits until the workspace, tree, search box and prompt attach button are ready
         // before touching any UI.
-        await WaitForAsync(() => (workspace != null) && threadTree.IsHandleCreated && prmFind.IsHandleCreated
+        await WaitForAsync(() => (workspace != null) && threadTree.IsHandleCreated && filterBox.IsHandleCreated
             && promptPane.AttachEnabled, 20000);
         // The folder path is made absolute and any trailing backslash is removed before it is
         // stored on the thread.
         folder = Path.GetFullPath(folder).TrimEnd('\\');
-        var exe = settings.ExePath;
-        // The probe switches scenarios while it runs; this value is restored in the finally block.
-        var backup = scenario;
+        var exe = claude.ExePath;
+        // The probe switches the mode while it runs; this value is restored in the finally block.
+        var backup = mode;
         // Every session this probe starts goes here so that the finally block can stop and remove
         // it.
         var probes = new List<BgSession>();
@@ -48,7 +48,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         RefreshTree(null, false);
         try
         {
-            scenario = "intro-1";
+            mode = "intro-1";
             // First throws if no tree node carries the probe thread, so the thread must already be
             // in the refreshed tree.
             threadTree.SelectedNode = AllNodes(threadTree.Nodes).First(n => string.Equals((n.Tag as WorkThread)?.Name,
@@ -76,17 +76,17 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             var replied = FindSession(sid);
             Check(replied != null && replied.Alive && !replied.Working, "session completed a reply: "
                 + FindSession(sid)?.StateText);
-            await WaitForAsync(() => TerminalText().Contains("turn_aborted"), 15000);
+            await WaitForAsync(() => ConversationText().Contains("turn_aborted"), 15000);
             Check(LastBackgroundNote?.Contains("transcript was rewritten") == true,
                 $"chat pane repaired a rewritten transcript (\"{LastBackgroundNote}");
-            await WaitForAsync(() => sessionFiles.ContainsKey(sid)
-                && sessionFiles[sid].Text.Contains("Encounter"), 10000);
+            await WaitForAsync(() => sessionsByKey.ContainsKey(sid)
+                && sessionsByKey[sid].Text.Contains("Encounter"), 10000);
             var node = FindSessionNode(sid);
             Check(NodeHas(node, "Idle") && !node.Text.Contains(".new"),
                 $"the saved chat record is the session file ({node?.Text}");
-            ReplayBackgroundLog(FindSession(sid));
-            await WaitForAsync(() => promptPane.SessionId == sid && TerminalText().Contains("Background id"), 20000);
-            Check(promptPane.SessionId == sid && TerminalText().Contains("Background id"), "the prompt box lists the session in its dropdown");
+            OpenBgSession(FindSession(sid));
+            await WaitForAsync(() => promptPane.SessionId == sid && ConversationText().Contains("Background id"), 20000);
+            Check(promptPane.SessionId == sid && ConversationText().Contains("Background id"), "the prompt box lists the session in its dropdown");
             chatPane.Select(first.Id);
             await Guarded(chatPane.PressLogs());
             Check(chatPane.DetailText.Contains("Encounter") && chatPane.DetailText.Contains("Background id")
@@ -94,11 +94,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 "the chat pane selects a view and shows the session reply once loaded: "
                 + Transcripts.Shorten(chatPane.DetailText.Replace('\n', '|'), 160));
             await Guarded(promptPane.TestSend("(probe log)"));
-            Check(TerminalText().Contains("(probe log)"), "the log probe was submitted");
+            Check(ConversationText().Contains("(probe log)"), "the log probe was submitted");
             // Split yields one more piece than there are markers, so a length above 2 means the
             // marker appears at least twice: "a X b X c" gives 3 pieces.
-            await WaitForAsync(() => { var t = TerminalText(); return t.Split("(Codex time) log probe", StringSplitOptions.None).Length > 2; }, 120000);
-            Check(TerminalText().Split("(Codex time) log probe", StringSplitOptions.None).Length > 2, "codex report to the user is available");
+            await WaitForAsync(() => { var t = ConversationText(); return t.Split("(Codex time) log probe", StringSplitOptions.None).Length > 2; }, 120000);
+            Check(ConversationText().Split("(Codex time) log probe", StringSplitOptions.None).Length > 2, "codex report to the user is available");
             Check(backgroundSessions.Count(s => s.Id != "outside_echo" && s.Blocked
                 && s.WaitingFor.Length == 1) == 1, "the model's standing permission ask is " + string.Join(
                 "; ", backgroundSessions.Where(s => s.Blocked && s.WaitingFor.Length == 1).Select(b => b.Id)));
@@ -108,8 +108,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Check(chatPane.TitleText.Contains("Resolved"), "send resolved the permission ask: " + chatPane.TitleText.Replace('\n', '|'));
             // The same count rule applies: at least two "Background id " markers must appear in
             // the terminal text.
-            await WaitForAsync(() => TerminalText().Split("Background id ", StringSplitOptions.None).Length > 2, 120000);
-            Check((TerminalText().Split("Background id ", StringSplitOptions.None)).Length > 2, "second codex answer is available");
+            await WaitForAsync(() => ConversationText().Split("Background id ", StringSplitOptions.None).Length > 2, 120000);
+            Check((ConversationText().Split("Background id ", StringSplitOptions.None)).Length > 2, "second codex answer is available");
             await WaitForAsync(() => FindSession(sid) is { Working: false }, 60000);
             await Background.StopAsync(exe, FindSession(sid));
             await RefreshSessionsAsync();
@@ -118,7 +118,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             await WaitForAsync(() => NodeHas(FindSessionNode(sid), "Stopped"), 10000);
             node = FindSessionNode(sid);
             Check(NodeHas(node, "Stopped"), "thread list shows a stopped session: " + node?.Text);
-            scenario = "intro-2";
+            mode = "intro-2";
             promptPane.PromptBox.Text = "work-probe: last one — one short practical paragraph on why run logs help operators.";
             // The second session starts only after the first is no longer alive, or after the
             // 30-second wait.
@@ -139,10 +139,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             var askingCell = asking == null ? null : FindSession(asking.SessionId);
             Check(askingCell != null && askingCell.Blocked && askingCell.WaitingFor.Length > 0,
                 "codex asks through the popup: " + (asking == null ? "" : FindSession(asking.SessionId)?.StateText));
-            await WaitForAsync(() => TerminalText().Contains("A popup came up"), 10000);
+            await WaitForAsync(() => ConversationText().Contains("A popup came up"), 10000);
             Check(LastBackgroundNote?.Contains("A popup came up") == true, "the question popup appeared: " + LastBackgroundNote);
             if (LastBackgroundError != null) { log.AppendLine("Popup error: " + LastBackgroundError); }
-            Check(TerminalText().Contains("dropping to terminal") && TerminalText().Contains("Complete_finished"),
+            Check(ConversationText().Contains("dropping to terminal") && ConversationText().Contains("Complete_finished"),
                 "a question was sent to the terminal");
             if (asking != null)
             {
@@ -163,7 +163,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             await Guarded(chatPane.RemoveNowAsync(FindSession(sid) ?? first));
             await RefreshSessionsAsync();
             await WaitForAsync(() => !backgroundSessions.Any(s => s.SessionId == sid), 10000);
-            Check(!backgroundSessions.Any(s => s.SessionId == sid) && sessionFiles.ContainsKey(sid),
+            Check(!backgroundSessions.Any(s => s.SessionId == sid) && sessionsByKey.ContainsKey(sid),
                 "stop-all cancels every session and file-watcher");
             RefreshLayout();
             // This handles pending messages so that the layout refresh is painted before the pane
@@ -179,9 +179,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         finally
         {
-            // The finally block runs on the early return and on any exception, so the scenario is
+            // The finally block runs on the early return and on any exception, so the mode is
             // always restored and every started session is stopped before it is removed.
-            scenario = backup;
+            mode = backup;
             foreach (var s in probes) { await Background.StopAsync(exe, s); await Background.RemoveAsync(exe, s); }
             // Any error while deleting this file is swallowed so that cleanup continues.
             try { File.Delete(Path.Combine(folder, ".codex-ide-smoke.txt")); } catch (Exception) { }
@@ -191,18 +191,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         return failed;
     }
-
-    // The window's parts under the names this self-test uses for them.
-    ClaudeRunner settings => claude;
-    ref string scenario => ref mode;
-    StratumTextBox prmFind => filterBox;
-    Dictionary<string, SessionInfo> sessionFiles => sessionsByKey;
-
-    /// <summary>The conversation of the page in front, where the probe's session shows.</summary>
-    string TerminalText() => ConversationText();
-
-    /// <summary>Opens a background session's conversation in the page in front.</summary>
-    void ReplayBackgroundLog(BgSession s) => OpenBgSession(s);
 
     /// <summary>Lays the window out again and paints it now.</summary>
     void RefreshLayout() { PerformLayout(); Refresh(); }

@@ -31,8 +31,8 @@ namespace Lorledor.Work
             // Trimmed and made absolute so the plain session's folder can be compared to it later,
             // ignoring case.
             folder = Path.GetFullPath(folder).TrimEnd('\\');
-            var exe = settings.ExePath;
-            var priorDataHome = dataHome;
+            var exe = claude.ExePath;
+            var priorMode = mode;
             // Every started session goes in this list right away, so the finally block stops and
             // removes it even when a later check fails or the method returns early.
             var sessions = new List<BgSession>();
@@ -40,10 +40,10 @@ namespace Lorledor.Work
             var thread = new WorkThread { Name = Module.ʘ(2463), Folder = folder,
                 Model = Module.ʘ(579), Effort = Module.ʘ(581), Worktree = Module.ʘ(553) };
             workspace.Areas.Add(new WorkArea { Name = Module.ʘ(2463), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
-            CommitRun(null, false);
+            RefreshTree(null, false);
             try
             {
-            dataHome = Module.ʘ(796);
+            mode = Module.ʘ(796);
             var treeView = (TreeView)threadTree;
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
             await WaitUntilAsync(() => ((Control)prompt.PromptBox).Enabled, 30000);
@@ -80,9 +80,9 @@ namespace Lorledor.Work
             await WaitUntilAsync(() => CurrentSession(sid)?.Working == false, 120000);
             var current = CurrentSession(sid);
             Check(current != null && current.Alive && !current.Working, Module.ʘ(2428) + CurrentSession(sid)?.StateText);
-            await WaitUntilAsync(() => TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) == true, 15000);
-            Check(TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) ?? false, Module.ʘ(2477) + TranscriptOf(sid)?.Text);
-            AddStreamSibling(CurrentSession(sid));
+            await WaitUntilAsync(() => SessionById(sid)?.Text.Contains(Module.ʘ(227)) == true, 15000);
+            Check(SessionById(sid)?.Text.Contains(Module.ʘ(227)) ?? false, Module.ʘ(2477) + SessionById(sid)?.Text);
+            OpenBgSession(CurrentSession(sid));
             await WaitUntilAsync(() => ConversationText().Contains(Module.ʘ(2338)), 20000);
             Check(ConversationText().Contains(Module.ʘ(2338)), Module.ʘ(2478));
             // The thread's worktree setting is changed before its node is selected again, so the
@@ -112,13 +112,13 @@ namespace Lorledor.Work
             Check(WorktreeDerivation(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
             Check(sessionsView.TitleText.Contains(Module.ʘ(2485)), Module.ʘ(2486));
             // The index is expected to keep this session's entry after removal.
-            Check(sessionIndex.ContainsKey(sid), Module.ʘ(2487));
+            Check(sessionsByKey.ContainsKey(sid), Module.ʘ(2487));
             }
             finally
             {
                 // Restored in finally, so the early return after a failed first start also puts
-                // the data home back.
-                dataHome = priorDataHome;
+                // the mode back.
+                mode = priorMode;
                 foreach (var session in sessions)
                 {
                     // Each session is stopped before it is removed. This runs after an early
@@ -146,14 +146,5 @@ namespace Lorledor.Work
                 yield return (Module.ʘ(143), GlobalChoice);
             }
         }
-
-        // The window's parts under the names this self-test uses for them.
-        ref string dataHome => ref mode;
-        Dictionary<string, SessionInfo> sessionIndex => sessionsByKey;
-        SessionInfo? TranscriptOf(string id) => SessionById(id);
-        void CommitRun(string? select, bool persist) => RefreshTree(select, persist);
-
-        /// <summary>Opens a background session's conversation in the page in front.</summary>
-        void AddStreamSibling(BgSession s) => OpenBgSession(s);
     }
 }
