@@ -72,11 +72,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
       // Held rather than thrown so the cleanup below always runs.
       object? crash = null;
       try {
-         await ResetAsync();
+         await RefreshAsync();
          var entry = AllNodes(tree.Nodes).FirstOrDefault(n => n.Name == id);
          Check(entry != null, "Resources entry");
          tree.SelectedNode = entry;
-         var chapters = chat.Chapters;
+         var chapters = mainPage.Chapters;
          await Bool(() => chapters.Chapters.Count == 12, 15000);
          Check(ChaptersOn && chapters.Visible, "chapters stay open after inner reload");
          Check(chapters.Chapters.Count == 12, "all chapters available from Planning " + chapters.Chapters.Count);
@@ -99,12 +99,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          // A second click turns chapters on again, as they were at the start of the checks.
          codeButton.PerformClick();
          Check(ChaptersOn && chapters.Visible && codeButton.Checked, "settings can turn chapters on");
-         chat.FindInConversation("request 5,");
+         mainPage.FindInConversation("request 5,");
          Application.DoEvents();
          Check(chapters.MatchesIn(4) == 1, "find can highlight a chapter, found " + chapters.MatchesIn(4));
-         chat.FindInConversation("");
-         using (var scenarioShot = new Bitmap(chat.Width, chat.Height)) {
-            chat.DrawToBitmap(scenarioShot, new Rectangle(Point.Empty, scenarioShot.Size));
+         mainPage.FindInConversation("");
+         using (var scenarioShot = new Bitmap(mainPage.Width, mainPage.Height)) {
+            mainPage.DrawToBitmap(scenarioShot, new Rectangle(Point.Empty, scenarioShot.Size));
             scenarioShot.Save(Path.Combine(folder, "scenario.png"));
          }
          ApplyTheme();
@@ -117,7 +117,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
          Check(changes.RevertCaption == "Restore" && changes.RevertEnabled, "selected file revert caption was " + changes.RevertCaption);
          Check(changes.GoEditEnabled, "go to edit is allowed from a file diff");
          changes.GoToEditNow();
-         var selectedAgo = chat.Chapters.Conversation.Selection is { } selection ? chat.AllEntries.ElementAtOrDefault(selection.Entry) : null;
+         var selectedAgo = mainPage.Chapters.Conversation.Selection is { } selection ? mainPage.AllEntries.ElementAtOrDefault(selection.Entry) : null;
          Check(changes.GoEditCaption == "Back" && selectedAgo?.Text == "Conversation has now split into 2" && selectedAgo.Expanded, $"split stayed collapsed {changes.GoEditCaption} {selectedAgo?.Text}");
          string? asked = null;
          changes.AnswerFor = prompt => {
@@ -164,18 +164,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
       // exception.
       try { Directory.Delete(tmp, true); } catch (Exception) { }
       foreach (var path in made) { try { Directory.Delete(path, true); } catch (Exception) { } }
-      await ResetAsync();
+      await RefreshAsync();
       // Rethrows the captured exception with its original stack trace, but only after the scratch
       // folders are removed and the window is reset.
       if (crash != null) ExceptionDispatchInfo.Capture((Exception)crash).Throw();
       return failed;
    }
-
-   /// <summary>The page the chapter checks read: the main page, where a selected session shows.</summary>
-   SessionPage chat => mainPage;
-
-   /// <summary>Lists the sessions again, so a transcript written meanwhile has its tree node.</summary>
-   Task ResetAsync() => RefreshAsync();
 
    /// <summary>Skins the window again in the theme in force.</summary>
    static void ApplyTheme() => StratumTheme.Apply(StratumTheme.Current);

@@ -38,7 +38,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         // this thread.
         tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread g && g.Dest == thread);
         ExpandedKeys = "";
-        page = conversation;
+        page = activePage;
         box = page.PromptBox;
         c = page.Completion;
         box.Focus();
@@ -100,9 +100,6 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         // A failed check only counts and logs, so later checks still run.
         bool assert(bool ok, string text) { if (!ok) failed++; log.AppendLine((ok ? "PASS  " : "FAIL  ") + text); return ok; }
     }
-
-    /// <summary>The page the selected thread or session shows, under the compose self-test's name.</summary>
-    SessionPage conversation => activePage;
 
     /// <summary>Replaces the saved expanded-rows setting (JSON text, empty for none) and the set the tree expands by.</summary>
     string ExpandedKeys
