@@ -82,9 +82,9 @@ namespace Lorledor.Work
             };
             // With the timer stopped, only the explicit PollCiAsync calls poll. It is restarted in
             // finally.
-            boardTimer.Stop();
+            ciTimer.Stop();
             // Saved so the real watch list can be written back afterwards.
-            string watched = ReadData("ci.txt");
+            string watched = ReadSetting("ci.txt");
             string pageBefore = selectedPage;
             var thread = new WorkThread { Name = "Stratum code CI", Folder = folder, Model = "opus", Effort = "xhigh" };
             board.Areas.Add(new WorkArea
@@ -104,9 +104,9 @@ namespace Lorledor.Work
                 string session = sessionView.SessionId;
                 log.AppendLine("  session, " + session);
                 ok(session != null, "the session baton never came back");
-                RefreshServer();
+                ShowCiPanel();
                 await Wait(() => dashboard.Reading == false && dashboard.ReadingLog == false, 10000);
-                ok(badgePanel.Visibility == StratumDockVisibility.Show
+                ok(ciDock.Visibility == StratumDockVisibility.Show
                     && dashboard.TitleText.Contains("tests") && dashboard.TitleText.Contains("test result"),
                     "the badge is not the log of the broken CI - " + dashboard.TitleText.Replace('\n', '|'));
                 ok(dashboard.ListText.Split('\n', StringSplitOptions.None).Length == 2
@@ -118,7 +118,7 @@ namespace Lorledor.Work
                     "the repair and rerun buttons are on a passing CI");
                 dashboard.WatchChecked = true;
                 ok(ciWatches.ContainsKey(Remote.Norm(folder)) && ciWatches[Remote.Norm(folder)].SessionId == session
-                    && ReadData("ci.txt").Contains(session ?? "0123"),
+                    && ReadSetting("ci.txt").Contains(session ?? "0123"),
                     "the record of the open CI did not follow it");
                 // Later checks compare against this snapshot to prove each change is announced
                 // exactly once.
@@ -151,7 +151,7 @@ namespace Lorledor.Work
                 ok(CiTold.Count == told + 1, "a session already told of the failing tests was told again");
                 dashboard.AutoFixChecked = true;
                 ok(ciWatches[Remote.Norm(folder)].AutoFix
-                    && ReadData("ci.txt").Contains("autofix=1"), "the auto repair choice was not remembered");
+                    && ReadSetting("ci.txt").Contains("autofix=1"), "the auto repair choice was not remembered");
                 threads.Add(new PrThread("doc-reviewer",
                     "Stubborn failure after the retry, please check the log.", 3, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r9"));
                 mergeable = "CONFLICTING";
@@ -195,40 +195,33 @@ namespace Lorledor.Work
                     "the daily repair limit did not hold back the automatic repair, " + CiTold[^1]);
                 // Reads the first line of ci.txt back to confirm the saved entry keeps the session
                 // and seen comments.
-                CiWatchEntry inactive = CiWatchEntry.FromLine(ReadData("ci.txt").Split('\n', StringSplitOptions.None)[0]);
+                CiWatchEntry inactive = CiWatchEntry.FromLine(ReadSetting("ci.txt").Split('\n', StringSplitOptions.None)[0]);
                 ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r11"),
                     "the stuck comment did not wait for the dead session");
                 // Unchecking the watch must drop both the in-memory entry and its line in ci.txt.
                 dashboard.WatchChecked = false;
-                ok(ciWatches.ContainsKey(Remote.Norm(folder)) == false && !ReadData("ci.txt").Contains(session ?? "0123"),
+                ok(ciWatches.ContainsKey(Remote.Norm(folder)) == false && !ReadSetting("ci.txt").Contains(session ?? "0123"),
                     "the watch record still holds the finished CI");
                 ok(reads > 0, "no CI read ever ran, " + reads.ToString());
             }
             finally
             {
                 selectedPage = pageBefore;
-                boardTimer.Start();
+                ciTimer.Start();
                 CiSource = realRead;
                 CiLog = realLog;
                 CiDeliver = null;
                 // Writes the saved watch list back, undoing the entries this test wrote.
-                WriteData("ci.txt", watched);
+                WriteSetting("ci.txt", watched);
             }
             return failed;
         }
 
         // The window's parts under the names this self-test uses for them.
-        Timer boardTimer => ciTimer;
         WorkIndex board => bzx;
-        StratumDockPanel badgePanel => ciDock;
         void Remember(string? select, bool persist) => ʘǃ(select, persist);
-        static string ReadData(string name) => ReadSetting(name);
-        static void WriteData(string name, string text) => WriteSetting(name, text);
 
-        /// <summary>Shows the CI panel on the page in front and has it read the pull request again.</summary>
-        void RefreshServer() => ShowCiPanel();
-
-        /// <summary>Starts the CI panel closed, so RefreshServer is what opens it.</summary>
+        /// <summary>Starts the CI panel closed, so ShowCiPanel is what opens it.</summary>
         void SeedClosedCi() => cbq.Hide();
 
         /// <summary>The page in front: "home" for the main page, else its panel's name; "home" brings the main page up.</summary>
