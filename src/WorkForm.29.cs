@@ -33,12 +33,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         /*************************************************************
          * Start a thread and let the worker say when it is aware.
          *************************************************************/
-        await Wait(() => Codex.SetupFound != null, 20000);
+        await Wait(() => claude.SetupFound != null, 20000);
         folder = Path.GetFullPath(folder);
         Directory.CreateDirectory(folder);
         var thread = new WorkThread { Name = Labels.TestThread, Folder = folder, Model = "gpt-5.5", Effort = "medium" };
         project.Areas.Add(new WorkArea { Name = Labels.TestThread, Products = { new WorkProduct { Name = Labels.RecordingArea, Threads = { thread } } } });
-        ReloadAreas(null, false);
+        RefreshTree(null, false);
         ((TreeView)areaTree).SelectedNode = Descendants(((TreeView)areaTree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
         SetMode(Labels.ModeHome);
         SessionPage page = activePage;
@@ -80,7 +80,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // checks do not depend on the model's wording.
         page.PlanText = Labels.TestPlanText;
         page.PressApprove(Intent.Save);
-        Check(activeIntent == Intent.Save && intentButtons.First(b => b.Item1 == Intent.Save).Item2.Checked, Labels.TestGreenWhenChecked + activeIntent);
+        Check(mode == Intent.Save && modeButtons.First(b => b.Item1 == Intent.Save).Item2.Checked, Labels.TestGreenWhenChecked + mode);
 
         /*************************************************************
          * Allow the checks. It can pause before the checks if it
@@ -164,17 +164,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
          *************************************************************/
         project.Areas.RemoveAll(a => a.Name == Labels.TestThread);
         // The screenshots and the step file stay in the folder after the test area is removed.
-        ReloadAreas(null, false);
+        RefreshTree(null, false);
         // Zero means every check passed.
         return failed;
     }
 
     // The window's parts under the plan self-test's names.
-    ClaudeRunner Codex => claude;
     WorkIndex project => bzx;
-    ref string activeIntent => ref mode;
-    List<(string Arg, StratumRibbonButton Button)> intentButtons => modeButtons;
-    void ReloadAreas(string? select, bool persist) => RefreshTree(select, persist);
     Task ShowSessionsPanel() { ShowSessionList(); return Task.CompletedTask; }
 
     /// <summary>The modes a plan is approved into, by the plan self-test's names: Save runs the work with edits allowed.</summary>
