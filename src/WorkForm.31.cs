@@ -31,7 +31,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // Close browsers left from earlier runs, so that FirstOrDefault and the browsers.Count
         // checks below see only this test's pages.
         foreach (var stale in browsers.Values.ToList())
-            HostFormOf(stale).Close();
+            PanelOf(stale).Close();
         await WaitUntilAsync(() => browsers.Count == 0, 3000);
 
         File.WriteAllText(Path.Combine(folder, "Default.htm"),
@@ -131,7 +131,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 File.WriteAllBytes(Path.Combine(folder, "badge.test.width324.png"), ms.ToArray());
         }
 
-        HostFormOf(web).Close();
+        PanelOf(web).Close();
         await WaitUntilAsync(() => web.IsDisposed, 3000);
 
         var refused = false;
@@ -171,7 +171,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(ReadBridgeState("watch").StartsWith("dir:" + folder + "|"),
             "the page file's folder is watched — " + ReadBridgeState("watch"));
 
-        HostFormOf(filePage).Close();
+        PanelOf(filePage).Close();
         await WaitUntilAsync(() => filePage.IsDisposed, 3000);
         Check(ReadBridgeState("watch") == "", "the watch ended with its page");
 
@@ -208,7 +208,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         again = await EvalScriptAsync(served, "String(window.answer)");
         Check(again == "\"two\"", "the served page reloaded when the site's script changed");
 
-        HostFormOf(served).Close();
+        PanelOf(served).Close();
         await WaitUntilAsync(() => served.IsDisposed, 3000);
 
         agentPane.PromptBox.Text = "";
@@ -219,8 +219,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     /// <summary>Whether a thread's web app opens by itself; the preview self-test turns it off and opens the app itself.</summary>
     bool autoLaunch;
-
-    StratumDockPanel HostFormOf(BrowserPage page) => PanelOf(page);
 
     /// <summary>The pages' shared state the preview self-test reads: "watch" is "dir:&lt;folder&gt;|" for each folder an
     /// open page watches, empty when none does.</summary>

@@ -127,7 +127,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             UpdateUi();
             UpdateTabs();
             expect(
-                _ribbon.Visibility == StratumDockVisibility.Visible && _home.ServerText.Contains(Concatenator.S3066) && _home.StartEnabled,
+                remoteDock.Visibility == StratumDockVisibility.Visible && _home.ServerText.Contains(Concatenator.S3066) && _home.StartEnabled,
                 Concatenator.S3067 + _home.ServerText.Replace('\n', '|'));
             var social = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
             expect(social == Concatenator.S3056, Concatenator.S3068 + social);
@@ -149,7 +149,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(
                 repo != null && Directory.Exists(Path.Combine(repo, Concatenator.S1022)),
                 Concatenator.S3083 + repo);
-            await until(() => _ribbon.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
+            await until(() => remoteDock.IsVisible && (_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399)), 15000);
             expect(_home.ServerText.Contains(Concatenator.S2398) || _home.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + _home.ServerText.Replace('\n', '|'));
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;
@@ -211,7 +211,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // The window's parts under the names this self-test uses for them.
     WorkIndex _index => bzx;
-    StratumDockPanel _ribbon => remoteDock;
     void loadTree() => ʘǃ(null, false);
     void UpdateUi() => UpdateButtons();
     void UpdateTabs() => FollowPage(ActivePage);
