@@ -26,15 +26,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
 	public Choice ChoiceFor(object target)
 	{
-		// The page's own choice is the seed, and each level from ʘǀǀǁ is applied with Over in the
+		// The page's own choice is the seed, and each level from ChoiceLevels is applied with Over in the
 		// order given.
-		return ʘǀǀǁ(target).Aggregate(OwnChoice(target), (Choice c, (string, Choice) level) => c.Over(level.Item2));
+		return ChoiceLevels(target).Aggregate(OwnChoice(target), (Choice c, (string, Choice) level) => c.Over(level.Item2));
 	}
 
 	private (string, string) WhereFrom(object target, Func<Choice, string> pick)
 	{
 		// The first level with a non-empty value wins. ("", "") means no level sets one.
-		foreach (var (why, c) in ʘǀǀǁ(target))
+		foreach (var (why, c) in ChoiceLevels(target))
 		{
 			if (pick(c).Length > 0)
 			{

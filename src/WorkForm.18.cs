@@ -134,7 +134,7 @@ namespace Lorledor.Work
         /// A session gets its thread's scope, if a thread owns it, before the global scope. A
         /// thread gets only the global scope. Any other item gets none.
         /// </summary>
-        private IEnumerable<(string, Choice)> ʘǀǀǁ(object item)
+        private IEnumerable<(string, Choice)> ChoiceLevels(object item)
         {
             if (item is SessionInfo session)
             {
