@@ -46,7 +46,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     async void SidePanelClick(object a, EventArgs b) => await AddForkAsync(ActivePage, false);
 
-    async void GrowClick(object a, EventArgs b) => await GrowSessions();
+    async void GrowClick(object a, EventArgs b) => await SearchSessionsAsync();
 
     /// <summary>Asks the active session to compact its context, as the CLI's own command does.</summary>
     async void CompactHostClick(object a, EventArgs b)
@@ -174,7 +174,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     async void NewAndGrowClick(object a, EventArgs b)
     {
         StartNewSession();
-        await GrowSessions();
+        await SearchSessionsAsync();
     }
 
     void UpdateRibbon() => ShowChoices();
@@ -304,7 +304,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void addCiEvent(CiWatchEntry e, CiEvent x) => ǀǂǃ(e, x);
     static string Cwd(string path) => Remote.Norm(path);
     void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
-    Task SearchWordsAsync() => GrowSessions();
+    Task SearchWordsAsync() => SearchSessionsAsync();
     Task<string> ClaudeSend(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
     void SaveLayout() => PersistLayout();
     void SaveSplitter() => SaveChatsWidth();
@@ -317,7 +317,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void WorkFormShown(object a, EventArgs b)
     {
         FillRibbonIcons();
-        _ = checkUpdates();
+        _ = CheckForUpdatesAsync();
     }
 
     void CiTick(object a, EventArgs b) => PollCi();

@@ -40,7 +40,7 @@ public sealed partial class WorkForm
                         ǂǁǃ();
                 }
                 if (e.Pending != null)
-                    await ǂǂǃ(e);
+                    await SendPendingAsync(e);
                 cbp.Show(e.Folder, state, why);
             }
         }

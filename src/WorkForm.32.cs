@@ -14,7 +14,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Otherwise the post-update notice comes first, and its failure is ignored so the update check
     /// still runs.
     /// </summary>
-    async Task checkUpdates() {
+    async Task CheckForUpdatesAsync() {
         if (!Environment.GetCommandLineArgs().Skip(1).Any(a => a.StartsWith(Concatenator.S633)))
         {
             try

@@ -126,7 +126,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     // Search the sessions for the find box's text: a short pause while typing, the scanner brought
     // up to date, then the match counts per session shown in the tree and the status line.
-    async Task GrowSessions()
+    async Task SearchSessionsAsync()
     {
         // Each call takes a new tick. Every await below is followed by a tick check, so only the
         // latest search writes results.
@@ -167,11 +167,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     // Hand a prompt to the session page it belongs to — the given page, or the page of the watched
     // entry's session, opened first where it is not open yet. Refused where the session runs in
     // another instance or the page holds a draft; returns the outcome.
-    async Task<string> CiInsertAsync(string folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch)
+    async Task<string> CiInsertAsync(string folder, SessionPage? page, CiWatchEntry? entry, string prompt, bool fromWatch)
     {
-        if (e == null)
-            e = ciWatch.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
-        var id = page?.SessionId ?? e?.SessionId;
+        if (entry == null)
+            entry = ciWatch.TryGetValue(Remote.Norm(folder), out var found) ? found : null;
+        var id = page?.SessionId ?? entry?.SessionId;
         if (page == null && id != null && id.Length > 0)
         {
             page = pages.Values.FirstOrDefault(p => p.SessionId == id);
@@ -204,14 +204,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     }
 
     // Send a watched entry's pending prompt; a landed send counts toward today's.
-    async Task ǂǂǃ(CiWatchEntry e)
+    async Task SendPendingAsync(CiWatchEntry entry)
     {
-        var prompt = e.Pending;
+        var prompt = entry.Pending;
         // Pending is cleared before the await, so a call made while this insert runs sees nothing
         // to send. A refused prompt is not put back.
-        e.Pending = null;
-        if ((await CiInsertAsync(e.Folder, null, e, prompt, true)).StartsWith(Module.ʘ(2420)))
-            e.SentToday++;
+        entry.Pending = null;
+        if ((await CiInsertAsync(entry.Folder, null, entry, prompt, true)).StartsWith(Module.ʘ(2420)))
+            entry.SentToday++;
     }
 
     // Show the selected entry: a session with a page of its own switches to that page; otherwise
