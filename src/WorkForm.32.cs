@@ -21,9 +21,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             {
                 await StratumUpdate.ShowAfterUpdateAsync(this, Concatenator.S173, Concatenator.S173);
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
             var stamp = Path.Combine(WorkIndex.Folder, Concatenator.S3034);
             try
@@ -44,9 +43,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 Ribbon.Invalidate();
                 ReadStatus($"{Concatenator.S3036}{info.Version}{Concatenator.S3061}");
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
         }
     }
@@ -129,21 +127,21 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(
                 remoteDock.Visibility == StratumDockVisibility.Visible && _home.ServerText.Contains(Concatenator.S3066) && _home.StartEnabled,
                 Concatenator.S3067 + _home.ServerText.Replace('\n', '|'));
-            var social = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
-            expect(social == Concatenator.S3056, Concatenator.S3068 + social);
-            var cloud = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2422, Concatenator.S793, Concatenator.S74, true));
-            expect(cloud == Concatenator.S3057, Concatenator.S3069 + cloud);
+            var plainArguments = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
+            expect(plainArguments == Concatenator.S3056, Concatenator.S3068 + plainArguments);
+            var worktreeArguments = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2422, Concatenator.S793, Concatenator.S74, true));
+            expect(worktreeArguments == Concatenator.S3057, Concatenator.S3069 + worktreeArguments);
             var me = Process.GetCurrentProcess();
             var pretend = Concatenator.S3070;
             // This server has Spawns and MainRepo set. The next one omits them and is expected not
             // to claim the same starts.
-            var wrote = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74) { Spawns = true, MainRepo = Concatenator.S3059 };
-            expect(Remote.MadeBy(wrote, start_(Concatenator.S3070, 0, Concatenator.S3071)) && Remote.MadeBy(wrote, start_(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3073);
+            var spawning = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74) { Spawns = true, MainRepo = Concatenator.S3059 };
+            expect(Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3070, 0, Concatenator.S3071)) && Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3073);
             expect(
-                !Remote.MadeBy(wrote, start_(Concatenator.S3074, 0, Concatenator.S3071)) && !Remote.MadeBy(wrote, start_(Concatenator.S3075, -5, Concatenator.S3071))
-                    && !Remote.MadeBy(wrote, start_(Concatenator.S3075, 0, Concatenator.S1308)), Concatenator.S3076);
-            var gone = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74);
-            expect(!Remote.MadeBy(gone, start_(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3077);
+                !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3074, 0, Concatenator.S3071)) && !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3075, -5, Concatenator.S3071))
+                    && !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3075, 0, Concatenator.S1308)), Concatenator.S3076);
+            var notSpawning = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74);
+            expect(!Remote.MadeBy(notSpawning, TranscriptBegun(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3077);
             expect(Remote.ProjectsLine(Remote.ParseVersion(Concatenator.S3078)).Contains(Concatenator.S3079) && Remote.ProjectsLine(new(2, 1, 302)).Contains(Concatenator.S2399) && Remote.ParseVersion(Concatenator.S3080) > Remote.ParseVersion(Concatenator.S3081), Concatenator.S3082);
             var repo = Worktrees.MainOf(AppContext.BaseDirectory);
             expect(
@@ -156,7 +154,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Remote.Pretend(delivered, folder, DateTime.Now, Concatenator.S3086);
             _home.RefreshNow();
             expect(_home.ServerText.StartsWith(Concatenator.S3087) && _home.StopEnabled, Concatenator.S3088 + _home.ServerText.Replace('\n', '|'));
-            var made = await latest();
+            var made = await LatestSessionIdAsync();
             log.AppendLine(Concatenator.S2425 + made);
             // Reloading first ensures _byId and the thread's sessions include the session just
             // created.
@@ -174,10 +172,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Remote.StopServer(folder);
             _home.RefreshNow();
             expect(_home.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + _home.ServerText.Replace('\n', '|'));
-            var gone_ = await latest();
-            log.AppendLine(Concatenator.S2425 + gone_);
+            var afterStop = await LatestSessionIdAsync();
+            log.AppendLine(Concatenator.S2425 + afterStop);
             await Reload();
-            expect(gone_ != null && !thread.Sessions.Contains(gone_) && Drafts.Of(Concatenator.S2016 + gone_) != Concatenator.S553, Concatenator.S3097);
+            expect(afterStop != null && !thread.Sessions.Contains(afterStop) && Drafts.Of(Concatenator.S2016 + afterStop) != Concatenator.S553, Concatenator.S3097);
             expect(_home.Link(Concatenator.S3059).StartsWith(Concatenator.S3098), Concatenator.S3099);
             var link = _home.Link(Concatenator.S3100);
             expect(link.StartsWith(Concatenator.S3101) && thread.Cloud.Count == 1 && _home.CloudText.Contains(Concatenator.S3102), Concatenator.S3103 + link);
@@ -200,9 +198,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 // StopServer still runs.
                 delivered?.Kill(true);
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
             Remote.StopServer(folder);
         }
@@ -216,11 +213,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void UpdateTabs() => FollowPage(ActivePage);
 
     /// <summary>A transcript begun in the given folder, minutes from now, by the given entrypoint, for the MadeBy checks.</summary>
-    static SessionInfo start_(string cwd, int minutes, string entrypoint) =>
+    static SessionInfo TranscriptBegun(string cwd, int minutes, string entrypoint) =>
         new(Guid.NewGuid().ToString(), "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entrypoint);
 
     /// <summary>Waits up to a minute for a transcript begun in the last minute and gives the newest one's id, or null.</summary>
-    static async Task<string?> latest()
+    static async Task<string?> LatestSessionIdAsync()
     {
         SessionInfo? newest = null;
         await until(() => (newest = Transcripts.Scan().Where(s => s.Started > DateTime.Now.AddMinutes(-1)).OrderByDescending(s => s.Started).FirstOrDefault()) != null, 60000);
