@@ -9,19 +9,19 @@ namespace Lorledor.Work;
 
 public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 {
-	private static async Task RunProbeAsync(Task t)
+	private static async Task RunProbeAsync(Task probe)
 	{
-		// Waits at most 120000 ms; neither the result nor any exception of t is read here.
-		await PumpUntilAsync(() => t.IsCompleted, 120000);
+		// Waits at most 120000 ms; neither the result nor any exception of probe is read here.
+		await PumpUntilAsync(() => probe.IsCompleted, 120000);
 	}
 
-	private static async Task<string> ProbeSourceAsync(BrowserPage b, string s)
+	private static async Task<string> ProbeSourceAsync(BrowserPage page, string script)
 	{
-		Task<string> t = b.RunScriptAsync(s);
-		await PumpUntilCoarseAsync(() => t.IsCompleted, 5000);
+		Task<string> run = page.RunScriptAsync(script);
+		await PumpUntilCoarseAsync(() => run.IsCompleted, 5000);
 		// Result is read only once the task has completed, so it never blocks the UI thread. A
 		// script still running after 5 s is left running and reported as "(no result)".
-		return t.IsCompleted ? t.Result : "(no result)";
+		return run.IsCompleted ? run.Result : "(no result)";
 	}
 
 	private static async Task<bool> WaitForConditionAsync(Func<bool> done, int ms)

@@ -13,10 +13,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // The local Check closure increments this counter, and the method returns it as the
         // failure count.
         var failed = 0;
-        void Note(string m) => log.AppendLine("  " + m);
-        void Check(bool ok, string d)
+        void Note(string message) => log.AppendLine("  " + message);
+        void Check(bool ok, string detail)
         {
-            Note((ok ? "PASS  " : "FAIL  ") + d);
+            Note((ok ? "PASS  " : "FAIL  ") + detail);
             if (!ok) { failed++; }
         }
         // The probe waits until the workspace, tree, search box and prompt attach button are ready

@@ -167,14 +167,14 @@ namespace Lorledor.Work
                 sessionView.PromptBox.Text = "here is my own words";
                 threads.Add(new PrThread("pat-sample", "Did you see my note above?", 0, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r11"));
                 await PollCiAsync();
-                CiWatchEntry near = ciWatches[Remote.Norm(folder)];
-                ok(sent.Count == 3 && near.Pending != null && dashboard.TitleText.Contains("Waiting for human"),
+                CiWatchEntry watch = ciWatches[Remote.Norm(folder)];
+                ok(sent.Count == 3 && watch.Pending != null && dashboard.TitleText.Contains("Waiting for human"),
                     "the badge did not mark the comment as one the session was asked for, " + dashboard.TitleText.Replace('\n', '|'));
                 ok(sessionView.PromptBox.Text == "here is my own words", "the text already in the prompt box was disturbed");
                 // Clearing the box releases the held comment on the next poll.
                 sessionView.PromptBox.Text = "";
                 await PollCiAsync();
-                ok(sent.Count == 4 && sent[^1].Contains("Did you see my note above?") && near.Pending == null,
+                ok(sent.Count == 4 && sent[^1].Contains("Did you see my note above?") && watch.Pending == null,
                     "the held comment was not told once, the way the blocked session asked");
                 // A new head commit is a new CI run, so the failure is reported as broken again,
                 // not as the old one.
@@ -187,16 +187,16 @@ namespace Lorledor.Work
                 ok(sent.Count == 4, "the second attempt repaired with auto repair off");
                 // With five sends already recorded for today, the test expects the next automatic
                 // repair to be held back.
-                near.SentToday = 5;
-                near.SentDay = DateTime.Today;
+                watch.SentToday = 5;
+                watch.SentDay = DateTime.Today;
                 checks[0] = checks[0] with { State = "success, 2m 5s, complete" };
                 await PollCiAsync();
                 ok(sent.Count == 4 && CiTold[^1].Contains("daily limit"),
                     "the daily repair limit did not hold back the automatic repair, " + CiTold[^1]);
                 // Reads the first line of ci.txt back to confirm the saved entry keeps the session
                 // and seen comments.
-                CiWatchEntry inactive = CiWatchEntry.FromLine(ReadSetting("ci.txt").Split('\n', StringSplitOptions.None)[0]);
-                ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r11"),
+                CiWatchEntry saved = CiWatchEntry.FromLine(ReadSetting("ci.txt").Split('\n', StringSplitOptions.None)[0]);
+                ok(saved != null && saved.AutoFix && saved.SessionId == session && saved.Seen.Contains("r11"),
                     "the stuck comment did not wait for the dead session");
                 // Unchecking the watch must drop both the in-memory entry and its line in ci.txt.
                 dashboard.WatchChecked = false;

@@ -20,7 +20,7 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         WorkThread thread;
         SessionPage page = null;
         StratumTextBox box = null;
-        StratumCompletion c = null;
+        StratumCompletion popup = null;
         // Waits up to 20 seconds for the window to show. The result is not checked, so a window
         // that never appears shows up as later failures.
         await WaitUntil(() => Visible, 20000);
@@ -40,31 +40,31 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         ExpandedKeys = "";
         page = activePage;
         box = page.PromptBox;
-        c = page.Completion;
+        popup = page.Completion;
         box.Focus();
         type("@");
-        assert(c.Items.Count >= 2 && c.Items[0].Label == "config" && c.Items[0].Hint == ".git", "an empty @ ranks the thread files first, plus the directory: " + string.Join(",", c.Items.Select(i => i.Label)));
-        assert(c.IsOpen, "the popup is open");
-        assert(c.Items[0].Preview?.Invoke()?.Contains("[core]") == true, "an entry can carry its contents");
+        assert(popup.Items.Count >= 2 && popup.Items[0].Label == "config" && popup.Items[0].Hint == ".git", "an empty @ ranks the thread files first, plus the directory: " + string.Join(",", popup.Items.Select(i => i.Label)));
+        assert(popup.IsOpen, "the popup is open");
+        assert(popup.Items[0].Preview?.Invoke()?.Contains("[core]") == true, "an entry can carry its contents");
         // The pause lets the popup lay out. The note below logs a pass without checking anything.
         await Task.Delay(300);
 
         note("the layout is settled");
-        assert(c.Press(Keys.Enter), "Enter accepts");
+        assert(popup.Press(Keys.Enter), "Enter accepts");
         assert(box.Text == "@git/config ", "the thread is fully qualified and the cursor lands after it: " + box.Text);
         box.Text = "";
         type(":");
-        assert(c.Items.Any(i => i.Label == "dirty") && c.Items.Any(i => i.Insert == "dirty"), "the built-ins are offered for a bare colon");
+        assert(popup.Items.Any(i => i.Label == "dirty") && popup.Items.Any(i => i.Insert == "dirty"), "the built-ins are offered for a bare colon");
         box.Text = "";
         type("@");
-        bool files = await WaitUntil(() => c.IsOpen && c.Items.Count >= 2, 40000);
-        assert(files, $"the popup reopens from the type-time preload with {c.Items.Count} entries");
+        bool files = await WaitUntil(() => popup.IsOpen && popup.Items.Count >= 2, 40000);
+        assert(files, $"the popup reopens from the type-time preload with {popup.Items.Count} entries");
         type("n");
-        assert(c.Items.FirstOrDefault()?.Label == "notes.md" && c.Items[0].Description.Length > 0, "files carry their modified time: " + c.Items.FirstOrDefault()?.Description);
+        assert(popup.Items.FirstOrDefault()?.Label == "notes.md" && popup.Items[0].Description.Length > 0, "files carry their modified time: " + popup.Items.FirstOrDefault()?.Description);
         await Task.Delay(300);
 
         note("the file is picked");
-        c.Press(Keys.Enter);
+        popup.Press(Keys.Enter);
         assert(box.Text == "@notes.md ", "the cursor lands after the file: " + box.Text);
         await page.PressSend();
         assert(page.AllEntries.Any(e => e.Kind == StratumConversationKind.Exchange && e.Text.Contains("a picked thread")), "the picked thread is what reached the agent");

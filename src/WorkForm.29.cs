@@ -60,7 +60,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(page.TabTitle.StartsWith("*"), Labels.TabLabelTimer);
         // This fails when there is no such note, when it has no Detail, or when the Detail begins
         // with an opening brace after leading whitespace.
-        Check(page.AllEntries.LastOrDefault(e => e.Kind == StratumConversationKind.Note && e.Text.Contains(Labels.TestOpenNote))?.Detail is { } p1 && !p1.TrimStart().StartsWith("{"), Labels.PlanRespondedRule);
+        Check(page.AllEntries.LastOrDefault(e => e.Kind == StratumConversationKind.Note && e.Text.Contains(Labels.TestOpenNote))?.Detail is { } detail && !detail.TrimStart().StartsWith("{"), Labels.PlanRespondedRule);
         using (var shot = new Bitmap(Width, Height))
         {
             DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));

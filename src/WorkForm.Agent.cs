@@ -71,8 +71,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 		FilePage file = Enumerable.FirstOrDefault(_filePages.Values);
 		Check(file != null && string.Equals(file.FullPath, path, StringComparison.OrdinalIgnoreCase), Module.ʘ(2739) + file?.FullPath);
 		Check(ActiveFile == file, Module.ʘ(2740));
-		bool ask = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
-		Check(ask, $"{Module.ʘ(2741)}{file?.View.TopLine}{Module.ʘ(317)}");
+		bool markedInView = file?.View.MarkedLine == 40 && file.View.TopLine <= 40 && file.View.TopLine + 5 >= 30;
+		Check(markedInView, $"{Module.ʘ(2741)}{file?.View.TopLine}{Module.ʘ(317)}");
 		Check(file?.View.Language == Module.ʘ(2742), Module.ʘ(2743));
 		await Task.Delay(300);
 		SaveSnapshot(Module.ʘ(2744), file);
