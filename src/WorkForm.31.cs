@@ -37,14 +37,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         File.WriteAllText(Path.Combine(folder, "Default.htm"),
             "<!doctype html><title>badge.test</title><body><h1>SELFTEST 47123</h1><p>Work forms earns a badge here.</p>");
         File.WriteAllText(Path.Combine(folder, "Console_Server.cmd"),
-            "@echo off\r\n" + $"title badge test console {47123}\r\necho console server listening on http://localhost:{47123}\r\npause\r\n");
+            "@echo off\r\ntitle badge test console 47123\r\necho console server listening on http://localhost:47123\r\npause\r\n");
 
         // SPAN has its own console launcher, which must not be taken for this folder's.
         Directory.CreateDirectory(Path.Combine(folder, "SPAN"));
         // This uses the same port as the folder's own launcher, so taking it by mistake would
         // still pass the address checks; only the name and count checks below would catch it.
         File.WriteAllText(Path.Combine(folder, "SPAN", "Console_Todo.cmd"),
-            "@echo off\r\necho console listening on http://localhost:" + 47123 + "\r\npause\r\n");
+            "@echo off\r\necho console listening on http://localhost:47123\r\npause\r\n");
 
         // These are put back at the end, after the last page has closed.
         var savedStatus = statusLabel.Text;
@@ -68,7 +68,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await WaitUntilAsync(() => LaunchConfig.Read(folder).Count > 0, 15000);
 
         var cfgs = LaunchConfig.Read(folder);
-        Check(cfgs.Count == 1 && cfgs[0].Name == "Console_Server" && cfgs[0].Address == $"http://localhost:{47123}",
+        Check(cfgs.Count == 1 && cfgs[0].Name == "Console_Server" && cfgs[0].Address == "http://localhost:47123",
             "folder seeded with one console launch config, got " + string.Join(", ", cfgs));
 
         OpenSelectedApp(null);
@@ -81,8 +81,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var loaded = false;
         web.Loaded += (_, _) => loaded = true;
         await WaitUntilAsync(() => loaded, 60000);
-        Check(loaded && web.Address == $"http://localhost:{47123}/", "the web app loaded — " + web.Address);
-        Check(web.ServerRunning && web.ConsoleText.Contains("console server") && web.ConsoleText.Contains($"localhost:{47123}"),
+        Check(loaded && web.Address == "http://localhost:47123/", "the web app loaded — " + web.Address);
+        Check(web.ServerRunning && web.ConsoleText.Contains("console server") && web.ConsoleText.Contains("localhost:47123"),
             "the console server is running and its output is captured");
 
         await WaitUntilAsync(() => web.Errors.Count > 0, 5000);
@@ -100,9 +100,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(web.WidthCaption == "phone" && web.FrameSide > 0,
             $"one press narrows the page into a frame — {web.WidthCaption}, {web.FrameSide}");
 
-        var e = await EvalScriptAsync(web, "document.documentElement.clientWidth");
+        var clientWidth = await EvalScriptAsync(web, "document.documentElement.clientWidth");
         // A phone-width frame is expected to give the page between 300 and 460 CSS pixels.
-        Check(int.TryParse(e, out var mid) && mid > 300 && mid < 460, "the page inside the frame is phone-wide — " + e);
+        Check(int.TryParse(clientWidth, out var width) && width > 300 && width < 460, "the page inside the frame is phone-wide — " + clientWidth);
 
         // The steps go phone and then a middle width, and the third press returns to full with
         // FrameSide 0.
@@ -115,7 +115,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var pictured = await web.PictureToPromptAsync();
         await WaitUntilAsync(() => agentPane.PictureCount > 0, 3000);
         Check(pictured && agentPane.PictureCount == 1 &&
-              agentPane.PromptBox.Text.Contains($"screenshot of http://localhost:{47123}/"),
+              agentPane.PromptBox.Text.Contains("screenshot of http://localhost:47123/"),
             "the screenshot is attached and named in the prompt — " + agentPane.PromptBox.Text);
 
         web.ErrorsToPrompt();
