@@ -83,7 +83,7 @@ namespace Lorledor.Work
             Check(forked.SessionId != null && forked.SessionId != parent && forked.SessionId != side.SessionId, Module.ʘ(3209) + forked.SessionId);
             Check(reply.Contains(Module.ʘ(2413), StringComparison.OrdinalIgnoreCase), Module.ʘ(3210) + reply);
             Check(forked.SessionId != null && workspace.SideOf.TryGetValue(forked.SessionId, out string forkParent) && forkParent == parent, Module.ʘ(3211));
-            // The marker checked at 63 must appear exactly twice in the parent transcript, once
+            // The marker checked above must appear exactly twice in the parent transcript, once
             // for the side session and once for the fork, so splitting on it gives 3 pieces.
             await PollAsync(() => Transcript().Split(Module.ʘ(3203), StringSplitOptions.None).Length == 3, 5000);
             Check(Transcript().Split(Module.ʘ(3203), StringSplitOptions.None).Length == 3, Module.ʘ(3212));
