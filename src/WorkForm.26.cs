@@ -21,7 +21,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (!ok) failed++;
         }
         await Task.Delay(500);
-        // ---- Phase 1: structure, deep ----
+        // Structure checks first.
         var missing = ButtonsWithoutIcons();
         Check(missing.Count == 0,
             Module.ʘ(2841)
