@@ -27,7 +27,7 @@ namespace Lorledor.Work
                 else { failed += 1; log.AppendLine(Module.Ț(7, 2363) + message); }
             }
             // Nodes can only be selected once the tree's handle exists.
-            await WaitUntilAsync(() => ((TreeView)threadTree).IsHandleCreated, 20000);
+            await WaitUntilAsync(() => threadTree.IsHandleCreated, 20000);
             // Trimmed and made absolute so the plain session's folder can be compared to it later,
             // ignoring case.
             folder = Path.GetFullPath(folder).TrimEnd('\\');
@@ -44,12 +44,12 @@ namespace Lorledor.Work
             try
             {
             mode = Module.ʘ(796);
-            var treeView = (TreeView)threadTree;
+            var treeView = threadTree;
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)prompt.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => prompt.PromptBox.Enabled, 30000);
 
             // Launched session in the thread's worktree.
-            ((Control)prompt.PromptBox).Text = Module.ʘ(2464);
+            prompt.PromptBox.Text = Module.ʘ(2464);
             var start = StartBackgroundAsync(prompt);
             await SettleAsync(start);
             // Read straight after the start, before later steps change the status label.
@@ -89,10 +89,10 @@ namespace Lorledor.Work
             // second session starts in the folder itself.
             thread.Worktree = Module.ʘ(313);
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)prompt.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => prompt.PromptBox.Enabled, 30000);
 
             // Plain second session, started in the folder itself.
-            ((Control)prompt.PromptBox).Text = Module.ʘ(2479);
+            prompt.PromptBox.Text = Module.ʘ(2479);
             var startPlain = StartBackgroundAsync(prompt);
             await SettleAsync(startPlain);
             var plain = startPlain.Result;

@@ -39,7 +39,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var thread = new WorkThread { Name = Labels.TestThread, Folder = folder, Model = "gpt-5.5", Effort = "medium" };
         project.Areas.Add(new WorkArea { Name = Labels.TestThread, Products = { new WorkProduct { Name = Labels.RecordingArea, Threads = { thread } } } });
         RefreshTree(null, false);
-        ((TreeView)areaTree).SelectedNode = Descendants(((TreeView)areaTree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
+        areaTree.SelectedNode = Descendants(areaTree.Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
         SetMode(Labels.ModeHome);
         SessionPage page = activePage;
 
