@@ -40,7 +40,7 @@ public sealed partial class WorkForm
                         SaveCiWatch();
                 }
                 if (e.Pending != null)
-                    await ǂǂǃ(e);
+                    await SendPendingAsync(e);
                 ciPanel.Show(e.Folder, state, why);
             }
         }

@@ -18,16 +18,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void MorePanelClick(object sender, EventArgs e) => OpenSelectedApp(null);
 
-
     #endregion
 
     #region Work menu
 
     void NewChatClick(object sender, EventArgs e) => StartNewSession();
 
-
     void WorktreeClicked(object sender, EventArgs e) => WorktreeClicked();
-
 
     #endregion
 
@@ -46,7 +43,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     async void SidePanelClick(object sender, EventArgs e) => await AddForkAsync(ActivePage, false);
 
-    async void GrowClick(object sender, EventArgs e) => await GrowSessions();
+    async void GrowClick(object sender, EventArgs e) => await SearchSessionsAsync();
 
     /// <summary>Asks the active session to compact its context, as the CLI's own command does.</summary>
     async void CompactHostClick(object sender, EventArgs e)
@@ -174,7 +171,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     async void NewAndGrowClick(object sender, EventArgs e)
     {
         StartNewSession();
-        await GrowSessions();
+        await SearchSessionsAsync();
     }
 
     void PageActivated(SessionPage page) => FollowPage(page);
@@ -245,7 +242,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
     static string Cwd(string path) => Remote.Norm(path);
     void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
-    Task SearchWordsAsync() => GrowSessions();
+    Task SearchWordsAsync() => SearchSessionsAsync();
     Task<string> ClaudeSend(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
     void SaveLayout() => PersistLayout();
     void SaveSplitter() => SaveChatsWidth();
@@ -258,7 +255,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void WorkFormShown(object sender, EventArgs e)
     {
         FillRibbonIcons();
-        _ = checkUpdates();
+        _ = CheckForUpdatesAsync();
     }
 
     void CiTick(object sender, EventArgs e) => PollCi();

@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using Lorledor.UI;
-using BriteVan;
-using WorkTabPage = Lorledor.Work.SessionPage;
 
 namespace Lorledor.Work;
 
@@ -35,15 +33,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         /*************************************************************
          * Start a thread and let the worker say when it is aware.
          *************************************************************/
-        await Wait(() => Codex.SetupFound != null, 20000);
+        await Wait(() => claude.SetupFound != null, 20000);
         folder = Path.GetFullPath(folder);
         Directory.CreateDirectory(folder);
         var thread = new WorkThread { Name = Labels.TestThread, Folder = folder, Model = "gpt-5.5", Effort = "medium" };
-        project.Areas.Add(new WorkArea { Name = Labels.TestThread, Products = { new WorkProduct { Name = Labels.RecordingArea, Threads = { thread } } } });
-        ReloadAreas(null, false);
-        ((TreeView)tree).SelectedNode = AllNodes(((TreeView)tree).Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
+        workIndex.Areas.Add(new WorkArea { Name = Labels.TestThread, Products = { new WorkProduct { Name = Labels.RecordingArea, Threads = { thread } } } });
+        RefreshTree(null, false);
+        tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread t && t.Thread == thread);
         SetMode(Labels.ModeHome);
-        WorkTabPage page = activePage;
+        SessionPage page = activePage;
 
         /*************************************************************
          * The hidden window is its own machine and needs a minute.
@@ -62,7 +60,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Check(page.TabTitle.StartsWith("*"), Labels.TabLabelTimer);
         // This fails when there is no such note, when it has no Detail, or when the Detail begins
         // with an opening brace after leading whitespace.
-        Check(page.AllEntries.LastOrDefault(e => e.Kind == StratumConversationKind.Note && e.Text.Contains(Labels.TestOpenNote))?.Detail is { } p1 && !p1.TrimStart().StartsWith("{"), Labels.PlanRespondedRule);
+        Check(page.AllEntries.LastOrDefault(e => e.Kind == StratumConversationKind.Note && e.Text.Contains(Labels.TestOpenNote))?.Detail is { } detail && !detail.TrimStart().StartsWith("{"), Labels.PlanRespondedRule);
         using (var shot = new Bitmap(Width, Height))
         {
             DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
@@ -82,7 +80,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // checks do not depend on the model's wording.
         page.PlanText = Labels.TestPlanText;
         page.PressApprove(Intent.Save);
-        Check(activeIntent == Intent.Save && intentButtons.First(b => b.Item1 == Intent.Save).Item2.Checked, Labels.TestGreenWhenChecked + activeIntent);
+        Check(permissionMode == Intent.Save && modeButtons.First(b => b.Item1 == Intent.Save).Item2.Checked, Labels.TestGreenWhenChecked + permissionMode);
 
         /*************************************************************
          * Allow the checks. It can pause before the checks if it
@@ -164,19 +162,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         /*************************************************************
          * Leave no plan behind.
          *************************************************************/
-        project.Areas.RemoveAll(a => a.Name == Labels.TestThread);
+        workIndex.Areas.RemoveAll(a => a.Name == Labels.TestThread);
         // The screenshots and the step file stay in the folder after the test area is removed.
-        ReloadAreas(null, false);
+        RefreshTree(null, false);
         // Zero means every check passed.
         return failed;
     }
 
     // The window's parts under the plan self-test's names.
-    ClaudeRunner Codex => claude;
-    WorkIndex project => workIndex;
-    ref string activeIntent => ref permissionMode;
-    List<(string Arg, StratumRibbonButton Button)> intentButtons => modeButtons;
-    void ReloadAreas(string? select, bool persist) => RefreshTree(select, persist);
     Task ShowSessionsPanel() { ShowSessionList(); return Task.CompletedTask; }
 
     /// <summary>The modes a plan is approved into, by the plan self-test's names: Save runs the work with edits allowed.</summary>

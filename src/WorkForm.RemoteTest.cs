@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using Lorledor.UI;
-using Chat = Lorledor.Work.SessionInfo;
 
 namespace Lorledor.Work;
 
@@ -15,16 +14,15 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// Otherwise the post-update notice comes first, and its failure is ignored so the update check
     /// still runs.
     /// </summary>
-    async Task checkUpdates() {
+    async Task CheckForUpdatesAsync() {
         if (!Environment.GetCommandLineArgs().Skip(1).Any(a => a.StartsWith(Concatenator.S633)))
         {
             try
             {
                 await StratumUpdate.ShowAfterUpdateAsync(this, Concatenator.S173, Concatenator.S173);
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
             var stamp = Path.Combine(WorkIndex.Folder, Concatenator.S3034);
             try
@@ -45,9 +43,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 Ribbon.Invalidate();
                 SetStatus($"{Concatenator.S3036}{info.Version}{Concatenator.S3061}");
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
         }
     }
@@ -115,8 +112,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var thread = new WorkThread { Name = Concatenator.S2336, Folder = folder };
         // The test thread is added to the live index and saved, so it persists like a user-created
         // thread.
-        _index.Areas.Add(new WorkArea { Name = Concatenator.S2336, Products = {new WorkProduct { Name = Concatenator.S2422, Threads = {thread}}} });
-        loadTree();
+        workIndex.Areas.Add(new WorkArea { Name = Concatenator.S2336, Products = {new WorkProduct { Name = Concatenator.S2422, Threads = {thread}}} });
+        RefreshTree(null, false);
         SaveWorkIndex();
         // Declared outside the try so the finally block can end the process on any exit path.
         Process? delivered = null;
@@ -125,39 +122,39 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             // Selecting a product must open the product page, not one of its threads.
             tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkProduct {Name: Concatenator.S2422});
             await UntilAsync(() => tree.SelectedNode.Tag is WorkProduct {Name: Concatenator.S2422}, 30000);
-            UpdateUi();
+            UpdateTreeButtons();
             UpdateTabs();
             expect(
-                _ribbon.Visibility == StratumDockVisibility.Visible && remotePanel.ServerText.Contains(Concatenator.S3066) && remotePanel.StartEnabled,
+                remoteDock.Visibility == StratumDockVisibility.Visible && remotePanel.ServerText.Contains(Concatenator.S3066) && remotePanel.StartEnabled,
                 Concatenator.S3067 + remotePanel.ServerText.Replace('\n', '|'));
-            var social = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
-            expect(social == Concatenator.S3056, Concatenator.S3068 + social);
-            var cloud = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2422, Concatenator.S793, Concatenator.S74, true));
-            expect(cloud == Concatenator.S3057, Concatenator.S3069 + cloud);
+            var plainArguments = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2336, Concatenator.S787, Concatenator.S553, false));
+            expect(plainArguments == Concatenator.S3056, Concatenator.S3068 + plainArguments);
+            var worktreeArguments = string.Join(Concatenator.S111, Remote.ServerArguments(Concatenator.S2422, Concatenator.S793, Concatenator.S74, true));
+            expect(worktreeArguments == Concatenator.S3057, Concatenator.S3069 + worktreeArguments);
             var me = Process.GetCurrentProcess();
             var pretend = Concatenator.S3070;
             // This server has Spawns and MainRepo set. The next one omits them and is expected not
             // to claim the same starts.
-            var wrote = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74) { Spawns = true, MainRepo = Concatenator.S3059 };
-            expect(Remote.MadeBy(wrote, start_(Concatenator.S3070, 0, Concatenator.S3071)) && Remote.MadeBy(wrote, start_(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3073);
+            var spawning = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74) { Spawns = true, MainRepo = Concatenator.S3059 };
+            expect(Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3070, 0, Concatenator.S3071)) && Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3073);
             expect(
-                !Remote.MadeBy(wrote, start_(Concatenator.S3074, 0, Concatenator.S3071)) && !Remote.MadeBy(wrote, start_(Concatenator.S3075, -5, Concatenator.S3071))
-                    && !Remote.MadeBy(wrote, start_(Concatenator.S3075, 0, Concatenator.S1308)), Concatenator.S3076);
-            var gone = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74);
-            expect(!Remote.MadeBy(gone, start_(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3077);
+                !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3074, 0, Concatenator.S3071)) && !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3075, -5, Concatenator.S3071))
+                    && !Remote.MadeBy(spawning, TranscriptBegun(Concatenator.S3075, 0, Concatenator.S1308)), Concatenator.S3076);
+            var notSpawning = new Remote.Server(me, pretend, DateTime.Now.AddMinutes(-1), Concatenator.S74);
+            expect(!Remote.MadeBy(notSpawning, TranscriptBegun(Concatenator.S3072, 0, Concatenator.S3071)), Concatenator.S3077);
             expect(Remote.ProjectsLine(Remote.ParseVersion(Concatenator.S3078)).Contains(Concatenator.S3079) && Remote.ProjectsLine(new(2, 1, 302)).Contains(Concatenator.S2399) && Remote.ParseVersion(Concatenator.S3080) > Remote.ParseVersion(Concatenator.S3081), Concatenator.S3082);
             var repo = Worktrees.MainOf(AppContext.BaseDirectory);
             expect(
                 repo != null && Directory.Exists(Path.Combine(repo, Concatenator.S1022)),
                 Concatenator.S3083 + repo);
-            await UntilAsync(() => _ribbon.IsVisible && (remotePanel.ServerText.Contains(Concatenator.S2398) || remotePanel.ServerText.Contains(Concatenator.S2399)), 15000);
+            await UntilAsync(() => remoteDock.IsVisible && (remotePanel.ServerText.Contains(Concatenator.S2398) || remotePanel.ServerText.Contains(Concatenator.S2399)), 15000);
             expect(remotePanel.ServerText.Contains(Concatenator.S2398) || remotePanel.ServerText.Contains(Concatenator.S2399), Concatenator.S3084 + remotePanel.ServerText.Replace('\n', '|'));
             var cmd = new ProcessStartInfo(Concatenator.S1774, Concatenator.S3085) { CreateNoWindow = true, UseShellExecute = false };
             delivered = Process.Start(cmd)!;
             Remote.Pretend(delivered, folder, DateTime.Now, Concatenator.S3086);
             remotePanel.RefreshNow();
             expect(remotePanel.ServerText.StartsWith(Concatenator.S3087) && remotePanel.StopEnabled, Concatenator.S3088 + remotePanel.ServerText.Replace('\n', '|'));
-            var made = await latest();
+            var made = await LatestSessionIdAsync();
             log.AppendLine(Concatenator.S2425 + made);
             // Reloading first ensures _byId and the thread's sessions include the session just
             // created.
@@ -167,7 +164,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             else
                 log.AppendLine(Concatenator.S3091 + made);
             expect(made != null && thread.Sessions.Contains(made) && Drafts.Of(Concatenator.S2016 + made) == Concatenator.S553, Concatenator.S3092);
-            var node = made == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is Chat c && c.Id == made);
+            var node = made == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo c && c.Id == made);
             expect(node != null && node.Text.StartsWith(Concatenator.S2017), Concatenator.S3093 + node?.Text);
             remotePanel.RefreshNow();
             expect(remotePanel.ServerText.Contains(Concatenator.S3094), Concatenator.S3095 + remotePanel.ServerText.Replace('\n', '|'));
@@ -175,10 +172,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             Remote.StopServer(folder);
             remotePanel.RefreshNow();
             expect(remotePanel.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + remotePanel.ServerText.Replace('\n', '|'));
-            var gone_ = await latest();
-            log.AppendLine(Concatenator.S2425 + gone_);
+            var afterStop = await LatestSessionIdAsync();
+            log.AppendLine(Concatenator.S2425 + afterStop);
             await Reload();
-            expect(gone_ != null && !thread.Sessions.Contains(gone_) && Drafts.Of(Concatenator.S2016 + gone_) != Concatenator.S553, Concatenator.S3097);
+            expect(afterStop != null && !thread.Sessions.Contains(afterStop) && Drafts.Of(Concatenator.S2016 + afterStop) != Concatenator.S553, Concatenator.S3097);
             expect(remotePanel.Link(Concatenator.S3059).StartsWith(Concatenator.S3098), Concatenator.S3099);
             var link = remotePanel.Link(Concatenator.S3100);
             expect(link.StartsWith(Concatenator.S3101) && thread.Cloud.Count == 1 && remotePanel.CloudText.Contains(Concatenator.S3102), Concatenator.S3103 + link);
@@ -201,28 +198,22 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 // StopServer still runs.
                 delivered?.Kill(true);
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                _ = err;
             }
             Remote.StopServer(folder);
         }
         return failed;
     }
 
-    // The window's parts under the names this self-test uses for them.
-    WorkIndex _index => workIndex;
-    StratumDockPanel _ribbon => remoteDock;
-    void loadTree() => RefreshTree(null, false);
-    void UpdateUi() => UpdateTreeButtons();
     void UpdateTabs() => FollowPage(ActivePage);
 
     /// <summary>A transcript begun in the given folder, minutes from now, by the given entrypoint, for the MadeBy checks.</summary>
-    static SessionInfo start_(string cwd, int minutes, string entrypoint) =>
+    static SessionInfo TranscriptBegun(string cwd, int minutes, string entrypoint) =>
         new(Guid.NewGuid().ToString(), "", cwd, "", "", "", DateTime.Now.AddMinutes(minutes), DateTime.Now, 0, entrypoint);
 
     /// <summary>Waits up to a minute for a transcript begun in the last minute and gives the newest one's id, or null.</summary>
-    static async Task<string?> latest()
+    static async Task<string?> LatestSessionIdAsync()
     {
         SessionInfo? newest = null;
         await UntilAsync(() => (newest = Transcripts.Scan().Where(s => s.Started > DateTime.Now.AddMinutes(-1)).OrderByDescending(s => s.Started).FirstOrDefault()) != null, 60000);

@@ -27,12 +27,12 @@ namespace Lorledor.Work
                 else { failed += 1; log.AppendLine(Module.Ț(7, 2363) + message); }
             }
             // Nodes can only be selected once the tree's handle exists.
-            await WaitUntilAsync(() => ((TreeView)tree).IsHandleCreated, 20000);
+            await WaitUntilAsync(() => tree.IsHandleCreated, 20000);
             // Trimmed and made absolute so the plain session's folder can be compared to it later,
             // ignoring case.
             folder = Path.GetFullPath(folder).TrimEnd('\\');
-            var exe = settings.ExePath;
-            var priorDataHome = dataHome;
+            var exe = claude.ExePath;
+            var priorMode = permissionMode;
             // Every started session goes in this list right away, so the finally block stops and
             // removes it even when a later check fails or the method returns early.
             var sessions = new List<BgSession>();
@@ -40,16 +40,16 @@ namespace Lorledor.Work
             var thread = new WorkThread { Name = Module.ʘ(2463), Folder = folder,
                 Model = Module.ʘ(579), Effort = Module.ʘ(581), Worktree = Module.ʘ(553) };
             workIndex.Areas.Add(new WorkArea { Name = Module.ʘ(2463), Products = { new WorkProduct { Name = Module.ʘ(2422), Threads = { thread } } } });
-            CommitRun(null, false);
+            RefreshTree(null, false);
             try
             {
-            dataHome = Module.ʘ(796);
-            var treeView = (TreeView)tree;
+            permissionMode = Module.ʘ(796);
+            var treeView = tree;
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)mainPage.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => mainPage.PromptBox.Enabled, 30000);
 
             // Launched session in the thread's worktree.
-            ((Control)mainPage.PromptBox).Text = Module.ʘ(2464);
+            mainPage.PromptBox.Text = Module.ʘ(2464);
             var start = StartBackgroundAsync(mainPage);
             await SettleAsync(start);
             // Read straight after the start, before later steps change the status label.
@@ -80,19 +80,19 @@ namespace Lorledor.Work
             await WaitUntilAsync(() => FindSession(sid)?.Working == false, 120000);
             var current = FindSession(sid);
             Check(current != null && current.Alive && !current.Working, Module.ʘ(2428) + FindSession(sid)?.StateText);
-            await WaitUntilAsync(() => TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) == true, 15000);
-            Check(TranscriptOf(sid)?.Text.Contains(Module.ʘ(227)) ?? false, Module.ʘ(2477) + TranscriptOf(sid)?.Text);
-            AddStreamSibling(FindSession(sid));
+            await WaitUntilAsync(() => SessionById(sid)?.Text.Contains(Module.ʘ(227)) == true, 15000);
+            Check(SessionById(sid)?.Text.Contains(Module.ʘ(227)) ?? false, Module.ʘ(2477) + SessionById(sid)?.Text);
+            OpenBgSession(FindSession(sid));
             await WaitUntilAsync(() => ConversationText().Contains(Module.ʘ(2338)), 20000);
             Check(ConversationText().Contains(Module.ʘ(2338)), Module.ʘ(2478));
             // The thread's worktree setting is changed before its node is selected again, so the
             // second session starts in the folder itself.
             thread.Worktree = Module.ʘ(313);
             treeView.SelectedNode = AllNodes(treeView.Nodes).First(node => ReferenceEquals(node.Tag, thread));
-            await WaitUntilAsync(() => ((Control)mainPage.PromptBox).Enabled, 30000);
+            await WaitUntilAsync(() => mainPage.PromptBox.Enabled, 30000);
 
             // Plain second session, started in the folder itself.
-            ((Control)mainPage.PromptBox).Text = Module.ʘ(2479);
+            mainPage.PromptBox.Text = Module.ʘ(2479);
             var startPlain = StartBackgroundAsync(mainPage);
             await SettleAsync(startPlain);
             var plain = startPlain.Result;
@@ -112,13 +112,13 @@ namespace Lorledor.Work
             Check(WorktreeDerivation(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
             Check(backgroundPanel.TitleText.Contains(Module.ʘ(2485)), Module.ʘ(2486));
             // The index is expected to keep this session's entry after removal.
-            Check(sessionIndex.ContainsKey(sid), Module.ʘ(2487));
+            Check(sessionsByKey.ContainsKey(sid), Module.ʘ(2487));
             }
             finally
             {
                 // Restored in finally, so the early return after a failed first start also puts
-                // the data home back.
-                dataHome = priorDataHome;
+                // the mode back.
+                permissionMode = priorMode;
                 foreach (var session in sessions)
                 {
                     // Each session is stopped before it is removed. This runs after an early
@@ -134,7 +134,7 @@ namespace Lorledor.Work
         /// A session gets its thread's scope, if a thread owns it, before the global scope. A
         /// thread gets only the global scope. Any other item gets none.
         /// </summary>
-        private IEnumerable<(string, Choice)> ʘǀǀǁ(object item)
+        private IEnumerable<(string, Choice)> ChoiceLevels(object item)
         {
             if (item is SessionInfo session)
             {
@@ -146,14 +146,5 @@ namespace Lorledor.Work
                 yield return (Module.ʘ(143), GlobalChoice);
             }
         }
-
-        // The window's parts under the names this self-test uses for them.
-        ref string dataHome => ref permissionMode;
-        Dictionary<string, SessionInfo> sessionIndex => sessionsByKey;
-        SessionInfo? TranscriptOf(string id) => SessionById(id);
-        void CommitRun(string? select, bool persist) => RefreshTree(select, persist);
-
-        /// <summary>Opens a background session's conversation in the page in front.</summary>
-        void AddStreamSibling(BgSession s) => OpenBgSession(s);
     }
 }

@@ -82,17 +82,17 @@ namespace Lorledor.Work
             };
             // With the timer stopped, only the explicit PollCiAsync calls poll. It is restarted in
             // finally.
-            boardTimer.Stop();
+            ciTimer.Stop();
             // Saved so the real watch list can be written back afterwards.
-            string watched = ReadData("ci.txt");
+            string watched = ReadSetting("ci.txt");
             string pageBefore = selectedPage;
             var thread = new WorkThread { Name = "Stratum code CI", Folder = folder, Model = "opus", Effort = "xhigh" };
-            board.Areas.Add(new WorkArea
+            workIndex.Areas.Add(new WorkArea
             {
                 Name = "Stratum code CI",
                 Products = { new WorkProduct { Name = "Default", Threads = { thread } } }
             });
-            Remember(null, false);
+            RefreshTree(null, false);
             try
             {
                 selectedPage = "home";
@@ -104,9 +104,9 @@ namespace Lorledor.Work
                 string session = mainPage.SessionId;
                 log.AppendLine("  session, " + session);
                 ok(session != null, "the session baton never came back");
-                RefreshServer();
+                ShowCiPanel();
                 await Wait(() => ciPanel.Reading == false && ciPanel.ReadingLog == false, 10000);
-                ok(badgePanel.Visibility == StratumDockVisibility.Show
+                ok(ciDock.Visibility == StratumDockVisibility.Show
                     && ciPanel.TitleText.Contains("tests") && ciPanel.TitleText.Contains("test result"),
                     "the badge is not the log of the broken CI - " + ciPanel.TitleText.Replace('\n', '|'));
                 ok(ciPanel.ListText.Split('\n', StringSplitOptions.None).Length == 2
@@ -118,7 +118,7 @@ namespace Lorledor.Work
                     "the repair and rerun buttons are on a passing CI");
                 ciPanel.WatchChecked = true;
                 ok(ciWatches.ContainsKey(Remote.Norm(folder)) && ciWatches[Remote.Norm(folder)].SessionId == session
-                    && ReadData("ci.txt").Contains(session ?? "0123"),
+                    && ReadSetting("ci.txt").Contains(session ?? "0123"),
                     "the record of the open CI did not follow it");
                 // Later checks compare against this snapshot to prove each change is announced
                 // exactly once.
@@ -151,7 +151,7 @@ namespace Lorledor.Work
                 ok(CiTold.Count == told + 1, "a session already told of the failing tests was told again");
                 ciPanel.AutoFixChecked = true;
                 ok(ciWatches[Remote.Norm(folder)].AutoFix
-                    && ReadData("ci.txt").Contains("autofix=1"), "the auto repair choice was not remembered");
+                    && ReadSetting("ci.txt").Contains("autofix=1"), "the auto repair choice was not remembered");
                 threads.Add(new PrThread("doc-reviewer",
                     "Stubborn failure after the retry, please check the log.", 3, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r9"));
                 mergeable = "CONFLICTING";
@@ -167,14 +167,14 @@ namespace Lorledor.Work
                 mainPage.PromptBox.Text = "here is my own words";
                 threads.Add(new PrThread("pat-sample", "Did you see my note above?", 0, "https://github.com/example/my-app/pull/9#discussion_r9", DateTime.Now, "r11"));
                 await PollCiAsync();
-                CiWatchEntry near = ciWatches[Remote.Norm(folder)];
-                ok(sent.Count == 3 && near.Pending != null && ciPanel.TitleText.Contains("Waiting for human"),
+                CiWatchEntry watch = ciWatches[Remote.Norm(folder)];
+                ok(sent.Count == 3 && watch.Pending != null && ciPanel.TitleText.Contains("Waiting for human"),
                     "the badge did not mark the comment as one the session was asked for, " + ciPanel.TitleText.Replace('\n', '|'));
                 ok(mainPage.PromptBox.Text == "here is my own words", "the text already in the prompt box was disturbed");
                 // Clearing the box releases the held comment on the next poll.
                 mainPage.PromptBox.Text = "";
                 await PollCiAsync();
-                ok(sent.Count == 4 && sent[^1].Contains("Did you see my note above?") && near.Pending == null,
+                ok(sent.Count == 4 && sent[^1].Contains("Did you see my note above?") && watch.Pending == null,
                     "the held comment was not told once, the way the blocked session asked");
                 // A new head commit is a new CI run, so the failure is reported as broken again,
                 // not as the old one.
@@ -187,48 +187,37 @@ namespace Lorledor.Work
                 ok(sent.Count == 4, "the second attempt repaired with auto repair off");
                 // With five sends already recorded for today, the test expects the next automatic
                 // repair to be held back.
-                near.SentToday = 5;
-                near.SentDay = DateTime.Today;
+                watch.SentToday = 5;
+                watch.SentDay = DateTime.Today;
                 checks[0] = checks[0] with { State = "success, 2m 5s, complete" };
                 await PollCiAsync();
                 ok(sent.Count == 4 && CiTold[^1].Contains("daily limit"),
                     "the daily repair limit did not hold back the automatic repair, " + CiTold[^1]);
                 // Reads the first line of ci.txt back to confirm the saved entry keeps the session
                 // and seen comments.
-                CiWatchEntry inactive = CiWatchEntry.FromLine(ReadData("ci.txt").Split('\n', StringSplitOptions.None)[0]);
-                ok(inactive != null && inactive.AutoFix && inactive.SessionId == session && inactive.Seen.Contains("r11"),
+                CiWatchEntry saved = CiWatchEntry.FromLine(ReadSetting("ci.txt").Split('\n', StringSplitOptions.None)[0]);
+                ok(saved != null && saved.AutoFix && saved.SessionId == session && saved.Seen.Contains("r11"),
                     "the stuck comment did not wait for the dead session");
                 // Unchecking the watch must drop both the in-memory entry and its line in ci.txt.
                 ciPanel.WatchChecked = false;
-                ok(ciWatches.ContainsKey(Remote.Norm(folder)) == false && !ReadData("ci.txt").Contains(session ?? "0123"),
+                ok(ciWatches.ContainsKey(Remote.Norm(folder)) == false && !ReadSetting("ci.txt").Contains(session ?? "0123"),
                     "the watch record still holds the finished CI");
                 ok(reads > 0, "no CI read ever ran, " + reads.ToString());
             }
             finally
             {
                 selectedPage = pageBefore;
-                boardTimer.Start();
+                ciTimer.Start();
                 CiSource = realRead;
                 CiLog = realLog;
                 CiDeliver = null;
                 // Writes the saved watch list back, undoing the entries this test wrote.
-                WriteData("ci.txt", watched);
+                WriteSetting("ci.txt", watched);
             }
             return failed;
         }
 
-        // The window's parts under the names this self-test uses for them.
-        Timer boardTimer => ciTimer;
-        WorkIndex board => workIndex;
-        StratumDockPanel badgePanel => ciDock;
-        void Remember(string? select, bool persist) => RefreshTree(select, persist);
-        static string ReadData(string name) => ReadSetting(name);
-        static void WriteData(string name, string text) => WriteSetting(name, text);
-
-        /// <summary>Shows the CI panel on the page in front and has it read the pull request again.</summary>
-        void RefreshServer() => ShowCiPanel();
-
-        /// <summary>Starts the CI panel closed, so RefreshServer is what opens it.</summary>
+        /// <summary>Starts the CI panel closed, so ShowCiPanel is what opens it.</summary>
         void SeedClosedCi() => ciDock.Hide();
 
         /// <summary>The page in front: "home" for the main page, else its panel's name; "home" brings the main page up.</summary>
