@@ -153,14 +153,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
     void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { firstUsage, secondUsage, thirdUsage }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
-    // Status messages under the names the other files use.
-    void Hint(string text) => SetStatus(text);
-    void Log(string text) => SetStatus(text);
-    void PuckToast(string text) => SetStatus(text);
-    void Toast(string text) => SetStatus(text);
-    void Tell(string text) => SetStatus(text);
-    void Flash(string text) => SetStatus(text);
-
     // The window's own settings, kept with the rest in work-settings.json.
     static string UiValue(string key) => ReadSetting(key);
     static void Ui(string key, string value) => WriteSetting(key, value);
@@ -374,7 +366,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (!ciWatches.TryGetValue(Remote.Norm(path), out var entry)) return;
         entry.AutoFix = on;
         SaveCiWatch();
-        PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
+        SetStatus(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
     }
 
     Task<string> FixCi(string? file, SessionPage? sessionPage, string request)
@@ -705,7 +697,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // A toast appears only when the total is over 20.
         if (counts.Item2 > 20)
-            PuckToast($"{Module.CountPrefix}{counts.Item1}{Module.CountOf}{counts.Item2}{Module.CountSuffix}");
+            SetStatus($"{Module.CountPrefix}{counts.Item1}{Module.CountOf}{counts.Item2}{Module.CountSuffix}");
     }
 
     DateTime LastWrite(string id)

@@ -16,7 +16,7 @@ public sealed partial class WorkForm : IWorkHost
         folder ??= from?.PageFolder;
         if (folder == null || !Directory.Exists(folder))
         {
-            Tell("A terminal needs its folder on disk.");
+            SetStatus("A terminal needs its folder on disk.");
             return null;
         }
 
@@ -159,7 +159,7 @@ public sealed partial class WorkForm : IWorkHost
             noted = true;
         }
 
-        Tell(noted
+        SetStatus(noted
             ? "Side session " + title + " answered; its parent has the note."
             : "Side session " + title + " answered, but its parent is not open.");
         // The window flashes only when it is not the foreground form.
@@ -174,7 +174,7 @@ public sealed partial class WorkForm : IWorkHost
     {
         if (selected.Count == 0)
         {
-            Tell("No sessions are selected.");
+            SetStatus("No sessions are selected.");
             return;
         }
 
@@ -250,7 +250,7 @@ public sealed partial class WorkForm : IWorkHost
         }
 
         PersistLayout();
-        Tell(opened != selected.Count
+        SetStatus(opened != selected.Count
             ? $"{opened} opened, {selected.Count - opened} already open."
             : $"{opened} session{(opened == 1 ? string.Empty : "s")} opened.");
     }
@@ -369,12 +369,12 @@ public sealed partial class WorkForm : IWorkHost
             {
                 if (!dock.RestoreLayoutFromString(layout))
                 {
-                    Tell("The saved layout could not be restored.");
+                    SetStatus("The saved layout could not be restored.");
                 }
             }
             catch (Exception)
             {
-                Tell("The saved layout could not be read.");
+                SetStatus("The saved layout could not be read.");
             }
 
             if (!explorerShown)
@@ -446,7 +446,7 @@ public sealed partial class WorkForm : IWorkHost
         if (found.Count < ids.Length)
         {
             var missing = ids.Length - found.Count;
-            Tell($"{missing} pinned session{(missing == 1 ? " was" : "s were")} not found.");
+            SetStatus($"{missing} pinned session{(missing == 1 ? " was" : "s were")} not found.");
         }
     }
 

@@ -67,7 +67,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // started as a program. A null, empty or missing folder is only logged.
         if (folder is { Length: > 0 } && Directory.Exists(folder))
             Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
-        else Log(folder is { Length: > 0 } ? folder + ": folder not found" : "No working folder for this session");
+        else SetStatus(folder is { Length: > 0 } ? folder + ": folder not found" : "No working folder for this session");
     }
 
     /// <summary>Folder items for a node's context menu: open the folder, and copy its path.</summary>
@@ -82,7 +82,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         {
             // SetText throws ExternalException when the clipboard cannot be opened. The copy is
             // then dropped without a log line.
-            try { Clipboard.SetText(folder); Log("Copied " + folder); }
+            try { Clipboard.SetText(folder); SetStatus("Copied " + folder); }
             catch (ExternalException) { } // clipboard busy
         });
     }
@@ -257,7 +257,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void AddProduct()
     {
         var area = SelectedArea;
-        if (area is null) { Log("Select an Area to hold the new Product"); return; }
+        if (area is null) { SetStatus("Select an Area to hold the new Product"); return; }
         if (Ask($"Product for {area.Name}:", "") is not { } n) return;
         area.Products.Add(new WorkProduct { Name = n });
         Persist(); Build();
@@ -266,7 +266,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void AddThread(SessionInfo? preferred = null, WorkProduct? productOverride = null)
     {
         var product = productOverride ?? SelectedProduct;
-        if (product is null) { Log("Select a Product (or any of its Threads)"); return; }
+        if (product is null) { SetStatus("Select a Product (or any of its Threads)"); return; }
         if (Ask($"Thread for {product.Name}:", preferred?.Title ?? "") is not { } n) return;
         var t = new WorkThread { Name = n, Folder = preferred?.Cwd ?? "" };
         product.Threads.Add(t);
@@ -320,7 +320,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // record.
         if (named is not null) { sessionsByKey[s.Id] = named; var i = sessions.FindIndex(x => x.Id == s.Id); if (i >= 0) sessions[i] = named; foreach (var p in sessionPages.Values) if (p.SessionId == s.Id) p.Refresh(named); }
         Build(select ? s.Id : null);
-        Log(v.Length == 0 ? "Restored the session's name" : $"Renamed → {v}");
+        SetStatus(v.Length == 0 ? "Restored the session's name" : $"Renamed → {v}");
     }
 
     /// <summary>The scanned title of a session — what a rename shows and a blank rename restores.</summary>
@@ -337,7 +337,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // 4 sessions gives 7. -1 marks any other selection, including a session, as not deletable
         // here.
         int cnt = n switch { WorkArea wa => wa.Products.Sum(p => p.Threads.Sum(t => t.Sessions.Count)), WorkProduct wp => wp.Threads.Sum(t => t.Sessions.Count), WorkThread wt => wt.Sessions.Count, _ => -1 };
-        if (cnt < 0) { Log("Nothing selected to delete"); return; }
+        if (cnt < 0) { SetStatus("Nothing selected to delete"); return; }
         var what = n switch { WorkArea wa => $"Area '{wa.Name}' ({wa.Products.Count} product(s))", WorkProduct wp => $"Product '{wp.Name}' ({wp.Threads.Count} thread(s))", WorkThread wt => "Thread " + wt.Name, _ => "" };
         if (StratumMessageBox.Show(this, $"Delete {what} and unassign its {cnt} session(s)?", Title,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
@@ -348,7 +348,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Set the state of the given thread, else of the selected thread (or of the selected session's thread).</summary>
     private void FilterByState(ThreadState s, WorkThread? thread = null)
     {
-        if ((thread ?? SelectedThread) is not { } t) { Log("Select a thread (or one of its sessions) first"); return; }
+        if ((thread ?? SelectedThread) is not { } t) { SetStatus("Select a thread (or one of its sessions) first"); return; }
         t.State = s;
         Persist(); Build();
     }
@@ -452,6 +452,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         Persist(); Build(sessions[0].Id);
         var tgt = workIndex.ThreadOf(sessions[0].Id);
         var o = tgt is not null ? workIndex.Owner(tgt) : null;
-        Log($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.area.Name} ▸ {o?.product.Name} ▸ {tgt?.Name}");
+        SetStatus($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.area.Name} ▸ {o?.product.Name} ▸ {tgt?.Name}");
     }
 }

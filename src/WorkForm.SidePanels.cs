@@ -69,13 +69,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void SetCiWatch(string folder, SessionPage? page, bool on) {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
-		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
+		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); SetStatus(Module.ʘ(2188)); return; }
 		var entry = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
 		// Keys pass through CiSafe so they fit the saved line format. The entry starts with every
 		// key of the current pull request already in Seen.
 		if (entry.Last is not null) entry.Seen.AddRange(CiWatch.Compare(null, entry.Last).Select(x => CiSafe(x.Key)));
 		// This replaces any earlier entry for the same folder and saves it at once.
-		ciWatches[norm] = entry; SaveCiWatch(); Toast(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
+		ciWatches[norm] = entry; SaveCiWatch(); SetStatus(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
@@ -83,7 +83,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// The suffix is added only when AutoFix is on and the kind is one of these three.
 		string told = x.Text + (e.AutoFix && (x.Kind == Module.ʘ(704) || x.Kind == Module.ʘ(620) || x.Kind == Module.ʘ(712)) ? Module.ʘ(2192) : Module.ʘ(74));
 		CiTold.Add(told);
-		Toast(Module.ʘ(2193) + told);
+		SetStatus(Module.ʘ(2193) + told);
 		// Pages without a session id never get the note, even when the entry's id is also empty.
 		foreach (var p in sessionPages.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
@@ -132,7 +132,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		} else SavedLayout(Module.ʘ(1302), main ? Module.ʘ(74) : Module.ʘ(553));
 		// The button is refreshed after the change so it shows the new state.
 		SyncMainCopyButton();
-		Toast(Module.ʘ(2195) + (t is not null ? Module.ʘ(2197) + t.Name : Module.ʘ(2196)) + Module.ʘ(117) + (main ? Module.ʘ(2199) : Module.ʘ(2198)) + Module.ʘ(146));
+		SetStatus(Module.ʘ(2195) + (t is not null ? Module.ʘ(2197) + t.Name : Module.ʘ(2196)) + Module.ʘ(117) + (main ? Module.ʘ(2199) : Module.ʘ(2198)) + Module.ʘ(146));
 	}
 
 	/// <summary>sets the main-copy button's state and tooltip from the active page's worktree reading</summary>
@@ -148,7 +148,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	string? IWorkHost.WorktreeName(object? target, string folder, string prompt) {
 		if (!WorktreeState(target).Main) return null;
 		// A folder with no repository top gets a toast and no name.
-		if (Worktrees.TopOf(folder) is null) { Toast(Module.ʘ(2205)); return null; }
+		if (Worktrees.TopOf(folder) is null) { SetStatus(Module.ʘ(2205)); return null; }
 		return Worktrees.NewName(prompt);
 	}
 	/// <summary>

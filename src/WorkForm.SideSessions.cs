@@ -13,13 +13,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     public async Task<BgSession?> StartBackgroundAsync(SessionPage from)
     {
         var prompt = from.PromptBox.Text.Trim();
-        if (prompt.Length == 0) { Flash("That session has no prompt to run."); from.FocusPrompt(); return null; }
+        if (prompt.Length == 0) { SetStatus("That session has no prompt to run."); from.FocusPrompt(); return null; }
         var exe = claude.ExePath;
-        if (exe is null) { Flash("The background helper is missing."); return null; }
+        if (exe is null) { SetStatus("The background helper is missing."); return null; }
         if (!((IWorkHost)this).Licensed("Work runs sessions")) return null;
 
         var folder = from.PageFolder;
-        if (folder is null || !Directory.Exists(folder)) { Flash("Nothing touches disk until there is an area or please contact dev team and then it does"); return null; }
+        if (folder is null || !Directory.Exists(folder)) { SetStatus("Nothing touches disk until there is an area or please contact dev team and then it does"); return null; }
         // The thread is resolved before starting. A started session maps to its thread through the
         // index; any other target is used as a WorkThread, or null.
         var thread = (from.Target as SessionInfo) is { } same ? workIndex.ThreadOf(same.Id) : from.Target as WorkThread;
@@ -28,7 +28,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // run in parallel without trampling each other.
         string? threadId = (from.Target as SessionInfo)?.Id;
         var worktree = ((IWorkHost)this).WorktreeName(from.Target, folder, prompt);
-        Flash("Starting the session..." + (worktree is null ? "" : $" in its own worktree, {worktree}"));
+        SetStatus("Starting the session..." + (worktree is null ? "" : $" in its own worktree, {worktree}"));
         var (id, started) = await Background.StartAsync(exe, folder, prompt, permissionMode, ChoiceFor(from.Target), worktree);
         if (id is null)
         {
@@ -44,11 +44,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     var opened = Background.OpenToTrust(exe, folder);
                     // OpenToTrust gives null when it opened, and otherwise the reason it could
                     // not.
-                    Flash(opened is null ? "Claude was opened in that folder - accept the trust prompt there once, then run again" : "Could not open it: " + opened);
+                    SetStatus(opened is null ? "Claude was opened in that folder - accept the trust prompt there once, then run again" : "Could not open it: " + opened);
                 }
-                else Flash("That folder needs its trust prompt accepted once before it can run");
+                else SetStatus("That folder needs its trust prompt accepted once before it can run");
             }
-            else Flash("Could not start the session: " + started);
+            else SetStatus("Could not start the session: " + started);
             return null;
         }
 
@@ -77,7 +77,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         var runningAs = worktree is null ? "" : $" in its own worktree, {worktree} (worktree-{worktree})";
         if (threadId is not null) from.AddNote($"Background session is running{runningAs}. {Transcripts.Shorten(prompt.Replace('\n', ' '), 120)}");
-        Flash($"Session {id} ({Transcripts.FriendlyFolder(folder)}{runningAs}) - the conversation shows it being reviewed");
+        SetStatus($"Session {id} ({Transcripts.FriendlyFolder(folder)}{runningAs}) - the conversation shows it being reviewed");
         await RefreshWorktreesAsync();
         await RefreshAsync();
         RunningChanged();
@@ -90,8 +90,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (!((IWorkHost)this).Licensed("Work runs sessions")) return null;
         var prompt = from.PromptBox.Text.Trim();
-        if (prompt.Length == 0) { Flash("That session has no prompt to run."); from.FocusPrompt(); return null; }
-        if (fork && from.Target is not SessionInfo) { Flash("Only a session that has been started can be forked."); return null; }
+        if (prompt.Length == 0) { SetStatus("That session has no prompt to run."); from.FocusPrompt(); return null; }
+        if (fork && from.Target is not SessionInfo) { SetStatus("Only a session that has been started can be forked."); return null; }
 
         // A fork keeps the started session itself as its target. A plain new tab resolves the
         // session to its thread.
@@ -122,7 +122,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         from.PromptBox.Text = "";
         dock.ActivePanel = panel;
         SaveLayout();
-        Flash(fork ? "Forked - the new session carries what is there" : "A new tab that shares what this one knows");
+        SetStatus(fork ? "Forked - the new session carries what is there" : "A new tab that shares what this one knows");
         page.SendNowAsync();
         return page;
     }

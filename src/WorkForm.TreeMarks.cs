@@ -11,7 +11,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void TogglePinned()
     {
         var keys = SelectedThreadKeys();
-        if (keys.Count == 0) { Hint(Module.ʘ(2037)); return; }
+        if (keys.Count == 0) { SetStatus(Module.ʘ(2037)); return; }
         // A mixed selection pins every thread; unpinning happens only when all selected threads
         // already count as pinned.
         bool unpin = keys.All(IsPinned);
@@ -56,7 +56,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             : moves.Select(m => m.To.Name).Distinct().Count() == 1 && moves.Count == keys.Count
                 ? Module.ʘ(2041) + moves[0].To.Name + "."
                 : Module.ʘ(2040);
-        Hint($"{keys.Count}{Module.ʘ(117)}{(unpin ? Module.ʘ(2044) : "pinned")}{Module.ʘ(169)}{where}{Module.ʘ(2045)}{(keys.Count == 1 ? Module.ʘ(2047) : Module.ʘ(2046))}{Module.ʘ(2048)}");
+        SetStatus($"{keys.Count}{Module.ʘ(117)}{(unpin ? Module.ʘ(2044) : "pinned")}{Module.ʘ(169)}{where}{Module.ʘ(2045)}{(keys.Count == 1 ? Module.ʘ(2047) : Module.ʘ(2046))}{Module.ʘ(2048)}");
     }
 
     private WorkArea? InnerOf(WorkArea area)
@@ -148,13 +148,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             .SelectMany(n => n.Tag is SessionInfo s ? new[] { s } : AllNodes(n.Nodes).Select(c => c.Tag).OfType<SessionInfo>())
             .Distinct()
             .ToList();
-        if (sessions.Count == 0) { Hint(Module.ʘ(2050)); return; }
+        if (sessions.Count == 0) { SetStatus(Module.ʘ(2050)); return; }
         // If any session is unread, all are marked read; otherwise all are marked unread.
         bool markRead = sessions.Any(Seen.Unread);
         if (markRead) Seen.MarkRead(sessions); else Seen.MarkUnread(sessions);
         RefreshTree(null, false);
         UpdateTreeButtons();
-        Hint(markRead ? $"{sessions.Count}{Module.ʘ(2052)}" : $"{sessions.Count}{Module.ʘ(2051)}");
+        SetStatus(markRead ? $"{sessions.Count}{Module.ʘ(2052)}" : $"{sessions.Count}{Module.ʘ(2051)}");
     }
 
     private void UpdateTreeButtons()
@@ -186,13 +186,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>Undo the last tree change.</summary>
     internal void UndoTree()
     {
-        if (treeUndo.Count == 0) { Hint("Nothing to undo."); return; }
+        if (treeUndo.Count == 0) { SetStatus("Nothing to undo."); return; }
         // Undo is last in, first out.
         var (label, undo) = treeUndo[^1];
         treeUndo.RemoveAt(treeUndo.Count - 1);
         undo();
         RefreshTree(null, persist: false);
-        Hint("Undid: " + label + ".");
+        SetStatus("Undid: " + label + ".");
     }
 
     private void SessionShown(SessionPage p, SessionInfo s)
@@ -255,7 +255,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void ToggleHidden(TreeNode? node = null)
     {
         var keys = (node is null || tree.IsNodeSelected(node) ? tree.SelectedNodes : [node]).Select(KeyOf).ToList();
-        if (keys.Count == 0) { Hint(Module.ʘ(2062)); return; }
+        if (keys.Count == 0) { SetStatus(Module.ʘ(2062)); return; }
         bool unhide = keys.All(hiddenKeys.Contains);
         // The snapshot is taken before the change; undo restores it whole.
         var hiddenBefore = new HashSet<string>(hiddenKeys);
@@ -271,7 +271,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         }
         SaveSet("hidden", hiddenKeys);
         RefreshTree(null, false);
-        Hint(unhide ? $"{keys.Count}{Module.ʘ(2065)}" : $"{keys.Count}{Module.ʘ(2064)}");
+        SetStatus(unhide ? $"{keys.Count}{Module.ʘ(2065)}" : $"{keys.Count}{Module.ʘ(2064)}");
     }
 
     private HashSet<string> LoadSet(string key, out bool stored)
