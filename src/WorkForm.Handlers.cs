@@ -153,13 +153,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
     void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { firstUsage, secondUsage, thirdUsage }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
-    // The window's own settings, kept with the rest in work-settings.json.
-    static string UiValue(string key) => ReadSetting(key);
-    static void Ui(string key, string value) => WriteSetting(key, value);
-    static void UiSet(string key, HashSet<string> set) => SaveSet(key, set);
-    static string LoadSetting(string key) => ReadSetting(key);
-    static void SaveSetting(string key, string value) => WriteSetting(key, value);
-
     async void NewAndGrowClick(object sender, EventArgs e)
     {
         StartNewSession();
@@ -179,8 +172,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (SessionById(s.SessionId) is { } info) OpenSessions(new[] { info });
     }
     void ShowPreview() => _ = OpenSelectedAsync();
-    static void SavedLayout(string key, string value) => WriteSetting(key, value);
-    void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
+    void PagesChanged() => WriteSetting(State.BrowserPages, BrowserPagesRecord());
     void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
@@ -210,7 +202,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ShowMainPage() => dock.ActivePanel = mainPanel;
     /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
     static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
-    static string SavedLayout(string key) => ReadSetting(key);
     string Title => Module.Title;
     SessionInfo? SessionOf(string id) => SessionById(id);
     void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
@@ -227,7 +218,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     string SavedPanelState() => string.Concat(new[] { explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown }.Select(b => b ? '1' : '0'));
     void RestorePanels()
     {
-        var state = LoadSetting(Store.PanelState).PadRight(8, '0');
+        var state = ReadSetting(Store.PanelState).PadRight(8, '0');
         (explorerShown, searchShown, gitShown, agentsShown) = (state[0] == '1', state[1] == '1', state[2] == '1', state[3] == '1');
         (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
     }
@@ -298,7 +289,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void DebugClicked(object sender, EventArgs e)
     {
         findOnOpen = groupButton.Checked;
-        Ui("Debug", findOnOpen ? "1" : "");
+        WriteSetting("Debug", findOnOpen ? "1" : "");
         currentKey = "";
         SearchWordsAsync();
     }
@@ -504,26 +495,26 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SaveLayout();
         SaveWindowPlace();
         SaveSplitter();
-        if (tree.TopNode != null) Ui(Module.TreeTopKey, KeyOf(tree.TopNode));
+        if (tree.TopNode != null) WriteSetting(Module.TreeTopKey, KeyOf(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
-        Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
+        WriteSetting(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
 
     void WorkFormResizeEnd(object sender, EventArgs e) => SaveWindowPlace();
 
     void WorkFormLoad(object sender, EventArgs e)
     {
-        StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
+        StratumWindowPlace.Restore(this, ReadSetting(Module.WindowPlaceKey));
         RestoreSplitter();
         // The sidebar starts hidden only when the stored value is exactly "1".
-        split.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
+        split.Panel1Collapsed = ReadSetting(Module.SidebarHiddenKey) == "1";
         if (layoutButton != null) layoutButton.Checked = !split.Panel1Collapsed;
 
-        var tab = UiValue(Module.RibbonTabKey);
+        var tab = ReadSetting(Module.RibbonTabKey);
         var page = Ribbon.Pages.FirstOrDefault(p => p.Text == tab);
         if (page != null) Ribbon.SelectedPage = page;
 
-        Ribbon.Minimized = UiValue(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
+        Ribbon.Minimized = ReadSetting(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
         // The ribbon handlers are attached only after the stored tab and minimized state are
         // applied, so restoring does not write those values back. ribbonRestored is set last, once loading is
         // done.
@@ -536,12 +527,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void RibbonPageChanged(object sender, EventArgs e)
     {
-        Ui(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
+        WriteSetting(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
     }
 
     void RibbonMinimizedChanged(object sender, EventArgs e)
     {
-        Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
+        WriteSetting(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
     void SplitMoved(object sender, SplitterEventArgs e) => SaveSplitter();
@@ -569,7 +560,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void FilterTextChanged(object sender, EventArgs e)
     {
-        Ui(Module.SearchKey, filterBox.Text);
+        WriteSetting(Module.SearchKey, filterBox.Text);
         SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
@@ -591,7 +582,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             return;
         }
 
-        if (expandedKeys.Add(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Add(KeyOf(e.Node))) SaveSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeAfterCollapse(object sender, TreeViewEventArgs e)
@@ -604,7 +595,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             return;
         }
 
-        if (expandedKeys.Remove(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Remove(KeyOf(e.Node))) SaveSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeKeyDown(object sender, KeyEventArgs e)

@@ -46,7 +46,7 @@ public sealed partial class WorkForm : IWorkHost
         terminalPages[panel] = terminal;
 
         // A command that ran goes in the history, for the next terminal and the next run to recall.
-        terminal.CommandDone += (_, _) => SaveSetting(Store.TerminalHistory, string.Join("\n", TermHistory));
+        terminal.CommandDone += (_, _) => WriteSetting(Store.TerminalHistory, string.Join("\n", TermHistory));
 
         // Docks beside the active session, file or terminal tab when one is docked; otherwise in the editor region.
         var dockTarget = dock.ActivePanel is { } active && (sessionPages.ContainsKey(active) || filePages.ContainsKey(active) || terminalPages.ContainsKey(active)) && active.FloatForm == null
@@ -69,7 +69,7 @@ public sealed partial class WorkForm : IWorkHost
     /// </summary>
     private void RestoreTerminals()
     {
-        foreach (var folder in LoadSetting(Store.TerminalFolders).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var folder in ReadSetting(Store.TerminalFolders).Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             // Checking here drops a vanished folder silently, where OpenTerminal would report it.
             if (Directory.Exists(folder))
@@ -90,7 +90,7 @@ public sealed partial class WorkForm : IWorkHost
 
     private void RestoreFiles()
     {
-        foreach (var line in LoadSetting(Store.OpenFiles).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var line in ReadSetting(Store.OpenFiles).Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             // A Windows path cannot contain '|', so the first part is always the whole path.
             var part = line.Split('|');
@@ -267,15 +267,15 @@ public sealed partial class WorkForm : IWorkHost
         }
 
         // A pinned page without a session id yet is not saved, nor the saved list before it is reopened.
-        if (pinnedIds == null) SaveSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
-        SaveSetting(Store.OpenFiles, OpenFilePaths());
-        SaveSetting(Store.TerminalFolders, string.Join("\n", terminalPages.Values.Select(t => t.Folder)));
-        SaveSetting(Store.PanelState, SavedPanelState());
+        if (pinnedIds == null) WriteSetting(Store.PinnedSessions, string.Join(",", sessionPages.Values.Where(p => p.Pinned && p.SessionId != null).Select(p => p.SessionId)));
+        WriteSetting(Store.OpenFiles, OpenFilePaths());
+        WriteSetting(Store.TerminalFolders, string.Join("\n", terminalPages.Values.Select(t => t.Folder)));
+        WriteSetting(Store.PanelState, SavedPanelState());
         // If serialising the layout fails, the stored layout is left as it was. The settings above
         // are already written.
         try
         {
-            SaveSetting(Store.Layout, dock.SaveLayoutToString());
+            WriteSetting(Store.Layout, dock.SaveLayoutToString());
         }
         catch (Exception)
         {
@@ -303,7 +303,7 @@ public sealed partial class WorkForm : IWorkHost
         }
 
         // An empty value means the chats are shown.
-        SaveSetting(Store.ChatsHidden, show ? string.Empty : "1");
+        WriteSetting(Store.ChatsHidden, show ? string.Empty : "1");
         if (show)
         {
             tree.Focus();
@@ -324,12 +324,12 @@ public sealed partial class WorkForm : IWorkHost
 
         // The width is stored in 96-dpi logical units. For example, 630 px at 144 dpi is stored as
         // 420.
-        SaveSetting(Store.ChatsWidth, ((int)Math.Round(split.SplitterDistance * 96d / DeviceDpi)).ToString(CultureInfo.InvariantCulture));
+        WriteSetting(Store.ChatsWidth, ((int)Math.Round(split.SplitterDistance * 96d / DeviceDpi)).ToString(CultureInfo.InvariantCulture));
     }
 
     private void RestoreChatsWidth()
     {
-        var width = int.TryParse(LoadSetting(Store.ChatsWidth), NumberStyles.Integer, CultureInfo.InvariantCulture, out var saved) ? saved : 420;
+        var width = int.TryParse(ReadSetting(Store.ChatsWidth), NumberStyles.Integer, CultureInfo.InvariantCulture, out var saved) ? saved : 420;
         var distance = LogicalToDeviceUnits(width);
         // The widest setting is kept at 150 logical units or more, so the bounds passed to
         // Math.Clamp never cross. At 96 dpi in a 1000 px split, the width is held between 150 and
@@ -347,24 +347,24 @@ public sealed partial class WorkForm : IWorkHost
             return;
         }
 
-        SaveSetting(Store.WindowPlace, StratumWindowPlace.Save(this));
+        WriteSetting(Store.WindowPlace, StratumWindowPlace.Save(this));
     }
 
     /// <summary>Reopens the pinned sessions, files and terminals, then puts the dock layout and its panels back.</summary>
     private void RestoreLayout()
     {
         // The sessions are read after this, asynchronously; ReopenPinned opens these once they are.
-        pinnedIds = LoadSetting(Store.PinnedSessions).Split(',', StringSplitOptions.RemoveEmptyEntries);
+        pinnedIds = ReadSetting(Store.PinnedSessions).Split(',', StringSplitOptions.RemoveEmptyEntries);
         RestoreFiles();
         RestoreTerminals();
         RestorePanels();
 
-        var layout = LoadSetting(Store.Layout);
+        var layout = ReadSetting(Store.Layout);
         if (!string.IsNullOrEmpty(layout))
         {
             // These flags are read only when a saved layout exists, and after it is restored. A
             // panel is hidden unless its flag is "1".
-            explorerShown = LoadSetting(Store.ExplorerShown) == "1";
+            explorerShown = ReadSetting(Store.ExplorerShown) == "1";
             try
             {
                 if (!dock.RestoreLayoutFromString(layout))
@@ -382,43 +382,43 @@ public sealed partial class WorkForm : IWorkHost
                 explorerPanel.Hide();
             }
 
-            searchShown = LoadSetting(Store.SearchShown) == "1";
+            searchShown = ReadSetting(Store.SearchShown) == "1";
             if (!searchShown)
             {
                 searchPanel.Hide();
             }
 
-            gitShown = LoadSetting(Store.GitShown) == "1";
+            gitShown = ReadSetting(Store.GitShown) == "1";
             if (!gitShown)
             {
                 gitPanel.Hide();
             }
 
-            agentsShown = LoadSetting(Store.AgentsShown) == "1";
+            agentsShown = ReadSetting(Store.AgentsShown) == "1";
             if (!agentsShown)
             {
                 agentsPanel.Hide();
             }
 
-            outputShown = LoadSetting(Store.OutputShown) == "1";
+            outputShown = ReadSetting(Store.OutputShown) == "1";
             if (!outputShown)
             {
                 outputPanel.Hide();
             }
 
-            problemsShown = LoadSetting(Store.ProblemsShown) == "1";
+            problemsShown = ReadSetting(Store.ProblemsShown) == "1";
             if (!problemsShown)
             {
                 problemsPanel.Hide();
             }
 
-            previewShown = LoadSetting(Store.PreviewShown) == "1";
+            previewShown = ReadSetting(Store.PreviewShown) == "1";
             if (!previewShown)
             {
                 previewPanel.Hide();
             }
 
-            notesShown = LoadSetting(Store.NotesShown) == "1";
+            notesShown = ReadSetting(Store.NotesShown) == "1";
             if (!notesShown)
             {
                 notesPanel.Hide();
@@ -510,7 +510,7 @@ public sealed partial class WorkForm : IWorkHost
         }
 
         rememberedModels[seen.Item1] = id;
-        SaveSetting(Store.Models, JsonSerializer.Serialize(rememberedModels));
+        WriteSetting(Store.Models, JsonSerializer.Serialize(rememberedModels));
         // BeginInvoke needs a window handle. Before one exists, the ribbon is not refreshed here.
         if (IsHandleCreated)
         {
@@ -518,7 +518,7 @@ public sealed partial class WorkForm : IWorkHost
         }
     }
 
-    private static Choice GlobalChoice => new(LoadSetting(Store.Model), LoadSetting(Store.Effort), LoadSetting(Store.Fast), LoadSetting(Store.Chrome));
+    private static Choice GlobalChoice => new(ReadSetting(Store.Model), ReadSetting(Store.Effort), ReadSetting(Store.Fast), ReadSetting(Store.Chrome));
 
     private static Choice ThreadChoice(WorkThread? thread) => thread == null ? Choice.None : new Choice(thread.Model, thread.Effort, thread.Fast, thread.Chrome);
 }

@@ -104,7 +104,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             remoteShown = true;
             // Persisted, so the first-time placement happens once. Later shows keep where the user
             // left the panel.
-            StateStore.SaveText(State.RemoteShown, State.Yes);
+            WriteSetting(State.RemoteShown, State.Yes);
         }
         dock.ActivePanel = remoteDock;
         FollowRemote(ActivePage);
@@ -174,7 +174,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             if (host != null) backgroundDock.DockAsTab(host);
             else { backgroundDock.DockTo(StratumDockingStyle.Right); backgroundDock.Width = LogicalToDeviceUnits(460); }
             backgroundShown = true;
-            StateStore.SaveText(State.BackgroundShown, State.Yes);
+            WriteSetting(State.BackgroundShown, State.Yes);
         }
         dock.ActivePanel = backgroundDock;
         backgroundPanel.Show(backgroundSessions);
@@ -253,7 +253,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// </summary>
     void RestoreBrowsers()
     {
-        foreach (var entry in StateStore.LoadText(State.BrowserPages).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var entry in ReadSetting(State.BrowserPages).Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             // At most three parts, so a '|' inside the name or address stays in the last part.
             var parts = entry.Split('|', 3);
@@ -416,7 +416,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>
     /// Loaded once on first use, then kept in memory.
     /// </summary>
-    List<string> TermHistory => termHistory ??= StateStore.LoadText(State.CommandHistory).Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+    List<string> TermHistory => termHistory ??= ReadSetting(State.CommandHistory).Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
 
     #endregion
 }

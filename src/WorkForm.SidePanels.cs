@@ -54,13 +54,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// panel in this list order as a tab. Otherwise it docks right at 460 logical pixels, which
 		// is 690 device pixels at 150% scaling. The flag and the saved layout value keep this from
 		// running again.
-		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
+		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; WriteSetting(Module.ʘ(2187), Module.ʘ(553)); }
 		dock.ActivePanel = ciDock;
 		// When Follow returns false, a refresh starts and is not awaited.
 		if (!ciPanel.Follow(ActivePage)) _ = ciPanel.RefreshAsync();
 	}
 	/// <summary>save the set of folders being CI-watched</summary>
-	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
+	void SaveCiWatch() => WriteSetting(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
 
 	/// <summary>text safe for the watch's comma/pipe/newline format</summary>
 	static string CiSafe(string t) => t.Replace(',', '_').Replace('|', '_').Replace('\n', ' ');
@@ -95,7 +95,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void ShowWorktreesPanel() {
 		if (worktreesDock.Visibility != StratumDockVisibility.Visible) worktreesDock.Show();
 		// Same first-time docking as the CI panel, but the CI panel is not a tab candidate.
-		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
+		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; WriteSetting(Module.ʘ(2194), Module.ʘ(553)); }
 		dock.ActivePanel = worktreesDock;
 		if (!worktreesPanel.Follow(ActivePage.PageFolder)) _ = worktreesPanel.RefreshAsync();
 	}
@@ -116,7 +116,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// Only a thread with a non-empty Worktree decides here. Everything else falls back to the
 		// saved layout setting.
 		if (t is { Worktree: { Length: > 0 } w }) return (t.Worktree == Module.ʘ(553), Module.ʘ(2099) + t.Name);
-		return (SavedLayout(Module.ʘ(1302)) == Module.ʘ(553), Module.ʘ(143));
+		return (ReadSetting(Module.ʘ(1302)) == Module.ʘ(553), Module.ʘ(143));
 	}
 
 	/// <summary>switches the active page's thread, or the default, between the main copy and a worktree</summary>
@@ -129,7 +129,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 			t.Worktree = main ? Module.ʘ(313) : Module.ʘ(553);
 			// Thread settings persist through the index, not the layout.
 			SaveIndex();
-		} else SavedLayout(Module.ʘ(1302), main ? Module.ʘ(74) : Module.ʘ(553));
+		} else WriteSetting(Module.ʘ(1302), main ? Module.ʘ(74) : Module.ʘ(553));
 		// The button is refreshed after the change so it shows the new state.
 		SyncMainCopyButton();
 		SetStatus(Module.ʘ(2195) + (t is not null ? Module.ʘ(2197) + t.Name : Module.ʘ(2196)) + Module.ʘ(117) + (main ? Module.ʘ(2199) : Module.ʘ(2198)) + Module.ʘ(146));
@@ -154,12 +154,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	/// <summary>
 	/// Any saved value other than this one counts as pages on.
 	/// </summary>
-	public bool PagesOn => SavedLayout(Module.ʘ(2206)) != Module.ʘ(1106);
+	public bool PagesOn => ReadSetting(Module.ʘ(2206)) != Module.ʘ(1106);
 
 	/// <summary>Show the artifacts panel</summary>
 	void ShowArtifactsPanel() {
 		if (artifactsDock.Visibility != StratumDockVisibility.Visible) artifactsDock.Show();
-		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
+		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; WriteSetting(Module.ʘ(2207), Module.ʘ(553)); }
 		dock.ActivePanel = artifactsDock;
 		// Unlike the CI and worktree panels, this always reloads.
 		artifactsPanel.Follow(ActivePage); artifactsPanel.Reload(true);

@@ -112,7 +112,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
   HashSet<string> archivedIds = new();
   StratumRibbonButton? updateButton;
   bool refreshingWorking;
-  bool remoteShown = StateStore.LoadText(State.RemoteShown) == State.Yes, backgroundShown = StateStore.LoadText(State.BackgroundShown) == State.Yes;
+  bool remoteShown = ReadSetting(State.RemoteShown) == State.Yes, backgroundShown = ReadSetting(State.BackgroundShown) == State.Yes;
   readonly StratumDockPanel schedulesPanel = new("Schedules", DockSide.Right), sessionsPanel = new("Sessions", DockSide.Right), inboxPanel = new("Inbox", DockSide.Right);
   List<string>? termHistory;
   bool layoutReady, splitReady;
@@ -152,14 +152,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
       ChatsHidden = Module.SidebarHiddenKey, WindowPlace = Module.WindowPlaceKey;
     internal static string Models => Module.Text(1995);
   }
-  /// <summary>Window state kept between runs, in the settings file.</summary>
-  static class StateStore
-  {
-    internal static string LoadText(string key) => ReadSetting(key);
-    internal static void SaveText(string key, string value) => WriteSetting(key, value);
-  }
-
-  /// <summary>The keys and the on value of that state.</summary>
+  /// <summary>The keys and the on value of the window state kept between runs, in the settings file.</summary>
   static class State
   {
     internal const string Yes = "1", RemoteShown = "RemoteShown", BackgroundShown = "BackgroundShown", BrowserPages = "BrowserPages", CommandHistory = "CommandHistory";
