@@ -45,7 +45,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // An unmatched check or thread sends nothing and leaves the count as is.
         if (prompt == null) return;
 
-        var result = await sendPromptAsync(e.Folder, null, e, prompt, true);
+        var result = await CiInsertAsync(e.Folder, null, e, prompt, true);
         // Only a result with this prefix counts toward the cap.
         if (result.StartsWith(Module.ʘ(2420))) e.SentToday++;
     }

@@ -33,8 +33,8 @@ public sealed partial class WorkForm: StratumRibbonForm, IWorkHost
         File.WriteAllText(Path.Combine(folder, "notes.md"), "## Notes\nRemember the file panel.\n");
         thread = new WorkThread { Name = "autocomplete", Folder = folder, Model = "sonnet", Effort = "medium" };
         workIndex.Areas.Add(new WorkArea { Name = "autocomplete", Products = { new WorkProduct { Name = "Stratum", Threads = { thread } } } });
-        Reload(null, false);
-        // Must run after Reload, because it searches the rebuilt tree for the node tagged with
+        RefreshTree(null, false);
+        // Must run after RefreshTree, because it searches the rebuilt tree for the node tagged with
         // this thread.
         tree.SelectedNode = AllNodes(tree.Nodes).First(n => n.Tag is WorkThread g && g.Dest == thread);
         ExpandedKeys = "";

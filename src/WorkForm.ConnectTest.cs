@@ -74,11 +74,11 @@ namespace Lorledor.Work
             state.Check(connectorsPanel.UsedBy(Module.ʘ(2363)) == 1 && connectorsPanel.ListText.Contains(Module.ʘ(2692)), Module.ʘ(2693) + connectorsPanel.UsedBy(Module.ʘ(2363)));
 
             connectorsPanel.Select(Module.ʘ(2363));
-            await WaitUntil(state.AddedDetailShown, 15000);
+            await WaitUntil(state.UseInConversationShown, 15000);
             state.Check(connectorsPanel.DetailText.Contains(Module.ʘ(2694)) && connectorsPanel.DetailText.Contains(Module.ʘ(2411)), Module.ʘ(2695) + connectorsPanel.DetailText.Replace('\n', '|'));
 
             connectorsPanel.Select(Module.ʘ(2362));
-            await WaitUntil(state.ClaudeAiDetailShown, 15000);
+            await WaitUntil(state.UseInConversationShown, 15000);
             state.Check(connectorsPanel.ToggleEnabled && connectorsPanel.ToggleCaption == Module.ʘ(898), Module.ʘ(2696));
 
             await Guarded(connectorsPanel.SetProjectServerOffAsync(Module.ʘ(2362), true));
@@ -147,8 +147,7 @@ namespace Lorledor.Work
 
             /// <summary>Selecting a server shows its name, target and status at once; the rest
             /// (its use in this conversation) comes once the CLI has answered.</summary>
-            internal bool AddedDetailShown() => Form.connectorsPanel.DetailText.Contains("Used in this conversation");
-            internal bool ClaudeAiDetailShown() => AddedDetailShown();
+            internal bool UseInConversationShown() => Form.connectorsPanel.DetailText.Contains("Used in this conversation");
         }
     }
 }

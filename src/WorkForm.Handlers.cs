@@ -159,7 +159,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await SearchSessionsAsync();
     }
 
-    void PageActivated(SessionPage page) => FollowPage(page);
 
     void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
 
@@ -187,8 +186,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
     }
-    Task Reload() => RefreshAsync();
-    void Reload(string? select, bool persist) => RefreshTree(select, persist);
     string ConversationText() => string.Join("\n", ActivePage.AllEntries.Select(e => e.Text));
     BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
     TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
@@ -203,8 +200,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
     static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
     string Title => Module.Title;
-    SessionInfo? SessionOf(string id) => SessionById(id);
-    void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
     SessionInfo Named(SessionInfo s) => workIndex.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
     bool IsStatusCounted(SessionInfo s) => !hiddenKeys.Contains(Module.ʘ(1477) + s.Id);
@@ -222,18 +217,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         (explorerShown, searchShown, gitShown, agentsShown) = (state[0] == '1', state[1] == '1', state[2] == '1', state[3] == '1');
         (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
     }
-    Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    static string Cwd(string path) => Remote.Norm(path);
-    void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
-    Task SearchWordsAsync() => SearchSessionsAsync();
-    Task<string> ClaudeSend(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    void SaveLayout() => PersistLayout();
-    void SaveSplitter() => SaveChatsWidth();
-    void RestoreSplitter() => RestoreChatsWidth();
-    bool IsBusy(SessionInfo s) => IsRunning(s);
-    void ReloadSessions() => LoadSessions();
-    void SaveThreads() => SaveWorkIndex();
-    void Persist() => SaveWorkIndex();
 
     void WorkFormShown(object sender, EventArgs e)
     {
@@ -291,7 +274,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         findOnOpen = groupButton.Checked;
         WriteSetting("Debug", findOnOpen ? "1" : "");
         currentKey = "";
-        SearchWordsAsync();
+        SearchSessionsAsync();
     }
 
     string ClaudeExe() { return claude.ExePath ?? ""; }
@@ -362,7 +345,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     Task<string> FixCi(string? file, SessionPage? sessionPage, string request)
     {
-        return ClaudeSend(file, sessionPage, null, request, false);
+        return CiInsertAsync(file, sessionPage, null, request, false);
     }
 
     #region Pages
@@ -410,7 +393,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             file.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -419,7 +402,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             terminal.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -428,7 +411,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             browser.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -443,7 +426,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         session.Stop();
         dock.RemovePanel(e.Panel);
         e.Panel.Dispose();
-        SaveLayout();
+        PersistLayout();
         RunningChanged();
     }
 
@@ -454,7 +437,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             activePage = page;
             ShowPageState(page);
             ShowChoices();
-            PageActivated(page);
+            FollowPage(page);
         }
 
         RunningChanged();
@@ -466,7 +449,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // The save is queued so it runs after the docking event has finished. It is skipped until
         // the window handle exists, because BeginInvoke needs one. Several layout events can each
         // queue a save.
-        if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
+        if (IsHandleCreated) BeginInvoke(new Action(PersistLayout));
     }
 
     void DockEndDocking(object sender, StratumDockingEventArgs e) => SaveLayoutLater();
@@ -492,9 +475,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             page.KeepDraft();
         }
 
-        SaveLayout();
+        PersistLayout();
         SaveWindowPlace();
-        SaveSplitter();
+        SaveChatsWidth();
         if (tree.TopNode != null) WriteSetting(Module.TreeTopKey, KeyOf(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
         WriteSetting(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
@@ -505,7 +488,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void WorkFormLoad(object sender, EventArgs e)
     {
         StratumWindowPlace.Restore(this, ReadSetting(Module.WindowPlaceKey));
-        RestoreSplitter();
+        RestoreChatsWidth();
         // The sidebar starts hidden only when the stored value is exactly "1".
         split.Panel1Collapsed = ReadSetting(Module.SidebarHiddenKey) == "1";
         if (layoutButton != null) layoutButton.Checked = !split.Panel1Collapsed;
@@ -535,11 +518,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         WriteSetting(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
-    void SplitMoved(object sender, SplitterEventArgs e) => SaveSplitter();
+    void SplitMoved(object sender, SplitterEventArgs e) => SaveChatsWidth();
 
     Image? NodeImageOf(TreeNode node)
     {
-        if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
+        if (node.Tag is not SessionInfo session || !IsRunning(session)) return null;
         return BusyFrame(busyTick);
     }
 
@@ -564,7 +547,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
-        SearchWordsAsync();
+        SearchSessionsAsync();
     }
 
     void TreeSelectionChanged(object sender, EventArgs e) => UpdateTreeButtons();
@@ -648,7 +631,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             DropTarget(e) is not { } target) return;
 
         workIndex.Assign(session.Id, target.Item1);
-        SaveThreads();
+        SaveWorkIndex();
         RefreshTree(session.Id, false);
     }
 
@@ -661,7 +644,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void ScheduleChanged(string id)
     {
-        ReloadSessions();
+        LoadSessions();
         RefreshTree(id, false);
     }
 

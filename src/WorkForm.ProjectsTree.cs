@@ -251,7 +251,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if (Ask("Name for the new area (it will be this folder's new folder name; keep the existing spelling unless you want a rename):", "") is not { } n) return;
         workIndex.Areas.Add(new WorkArea { Name = n });
-        Persist(); Build();
+        SaveWorkIndex(); Build();
     }
 
     private void AddProduct()
@@ -260,7 +260,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (area is null) { SetStatus("Select an Area to hold the new Product"); return; }
         if (Ask($"Product for {area.Name}:", "") is not { } n) return;
         area.Products.Add(new WorkProduct { Name = n });
-        Persist(); Build();
+        SaveWorkIndex(); Build();
     }
 
     private void AddThread(SessionInfo? preferred = null, WorkProduct? productOverride = null)
@@ -271,7 +271,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         var t = new WorkThread { Name = n, Folder = preferred?.Cwd ?? "" };
         product.Threads.Add(t);
         if (preferred is not null) workIndex.Assign(preferred.Id, t);
-        Persist(); Build(preferred?.Id);
+        SaveWorkIndex(); Build(preferred?.Id);
     }
 
     private void RenameSelected(object? target = null)
@@ -284,14 +284,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                 a.Name = ra;
                 break;
             // Each prompt runs inside the pattern guard. A cancelled product or thread rename
-            // falls to default and returns before Persist.
+            // falls to default and returns before SaveWorkIndex.
             case WorkProduct p when Ask("Rename product:", p.Name) is { } np: p.Name = np; break;
             case WorkThread t when Ask("Rename thread:", t.Name) is { } nt: t.Name = nt; break;
             // Returns here because RenameSession persists, rebuilds and logs by itself.
             case SessionInfo s: RenameSession(s); return;   // writes its own log line
             default: return;
         }
-        Persist(); Build();
+        SaveWorkIndex(); Build();
     }
 
     /// <summary>
@@ -310,7 +310,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // A name equal to the scanned title is removed rather than stored, so Names holds only
         // real overrides.
         if (v.Length == 0 || v == ScannedTitle(s.Id)) workIndex.Names.Remove(s.Id); else workIndex.Names[s.Id] = v;
-        Persist();
+        SaveWorkIndex();
         // The cache keeps the scan-time snapshot; the name just changed, so re-sync it at once.
         SessionInfo? scanned;
         // A blank name falls back to the scanned title. If the scan no longer finds the session,
@@ -342,7 +342,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (StratumMessageBox.Show(this, $"Delete {what} and unassign its {cnt} session(s)?", Title,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
         // n is non-null here, since cnt >= 0 only for the three types above.
-        workIndex.Remove(n!); Persist(); Build();
+        workIndex.Remove(n!); SaveWorkIndex(); Build();
     }
 
     /// <summary>Set the state of the given thread, else of the selected thread (or of the selected session's thread).</summary>
@@ -350,7 +350,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if ((thread ?? SelectedThread) is not { } t) { SetStatus("Select a thread (or one of its sessions) first"); return; }
         t.State = s;
-        Persist(); Build();
+        SaveWorkIndex(); Build();
     }
 
     private void UpdateStateButtons()
@@ -417,7 +417,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
                     areaItem.DropDownItems.Add(new ToolStripMenuItem($"{p.Name} ▸ {t.Name}", null, (_, _) => ApplyToThread(sessions, t))
                         { Checked = sessions.All(s => t.Sessions.Contains(s.Id)) });
                 if (areaItem.DropDownItems.Count > 0) areaItem.DropDownItems.Add(new ToolStripSeparator());
-                foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => NewThreadFor(sessions, product)); }
+                foreach (var p in area.Products) { var product = p; areaItem.DropDownItems.Add($"New thread in «{p.Name}»…", null, (_, _) => AssignSessions(sessions, product)); }
                 if (here is not null) areaItem.DropDownItems.Add("New thread here…", null, (_, _) => AssignSessions(sessions, here));
             }
             else
@@ -449,7 +449,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // Requires at least one session, because sessions[0] is read. The rebuild reselects that
         // first session, and the log line names only its thread.
-        Persist(); Build(sessions[0].Id);
+        SaveWorkIndex(); Build(sessions[0].Id);
         var tgt = workIndex.ThreadOf(sessions[0].Id);
         var o = tgt is not null ? workIndex.Owner(tgt) : null;
         SetStatus($"{sessions.Count} session{(sessions.Count == 1 ? "" : "s")} → {o?.area.Name} ▸ {o?.product.Name} ▸ {tgt?.Name}");

@@ -83,7 +83,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             SaveWorkIndex();
             // Running searches are repeated so their results match the reloaded sessions.
             if (searching)
-                SearchWordsAsync();
+                SearchSessionsAsync();
         }
         catch (Exception err)
         {
@@ -158,7 +158,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             log.AppendLine(Concatenator.S2425 + made);
             // Reloading first ensures _byId and the thread's sessions include the session just
             // created.
-            await Reload();
+            await RefreshAsync();
             if (made != null && sessionsByKey.TryGetValue(made, out var session))
                 log.AppendLine(Concatenator.S3089 + session.Cwd + Concatenator.S397 + session.Started.ToString(Concatenator.S1761) + Concatenator.S397 + session.Entrypoint + Concatenator.S3090 + string.Join(Concatenator.S759, Remote.Servers.Select(x => x.Folder + Concatenator.S111 + x.Since.ToString(Concatenator.S1761) + Concatenator.S111 + x.Running)));
             else
@@ -174,7 +174,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             expect(remotePanel.ServerText.Contains(Concatenator.S3066), Concatenator.S3096 + remotePanel.ServerText.Replace('\n', '|'));
             var afterStop = await LatestSessionIdAsync();
             log.AppendLine(Concatenator.S2425 + afterStop);
-            await Reload();
+            await RefreshAsync();
             expect(afterStop != null && !thread.Sessions.Contains(afterStop) && Drafts.Of(Concatenator.S2016 + afterStop) != Concatenator.S553, Concatenator.S3097);
             expect(remotePanel.Link(Concatenator.S3059).StartsWith(Concatenator.S3098), Concatenator.S3099);
             var link = remotePanel.Link(Concatenator.S3100);

@@ -88,7 +88,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		foreach (var p in sessionPages.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
 		// friendly name.
-		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
+		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) Notify(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
 	}
 
 	/// <summary>Show the worktrees panel</summary>
@@ -104,7 +104,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	IReadOnlyList<SessionInfo> SessionsInFolder(string folder) {
 		string f = Remote.Norm(folder);
 		// Sessions with an empty working folder are skipped. The comparison ignores case.
-		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
+		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Remote.Norm(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
 	}
 
 	/// <summary>the thread a session or thread target belongs to</summary>
@@ -170,8 +170,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		object? target = p?.Target;
 		// When important is false, a session page never resolves to its thread.
 		WorkThread? t = target is SessionInfo i ? (important ? workIndex.ThreadOf(i.Id) : null) : target as WorkThread;
-		// Ids that SessionOf cannot resolve are dropped.
-		if (t is not null) return t.Sessions.Select(SessionOf).OfType<SessionInfo>().ToList();
+		// Ids that SessionById cannot resolve are dropped.
+		if (t is not null) return t.Sessions.Select(SessionById).OfType<SessionInfo>().ToList();
 		// The current copy from SessionById is preferred. A null page gives an empty list.
 		return p?.Target is SessionInfo one ? new[] { SessionById(one.Id) ?? one } : Array.Empty<SessionInfo>();
 	}

@@ -121,7 +121,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         page.PromptBox.Text = prompt;
         from.PromptBox.Text = "";
         dock.ActivePanel = panel;
-        SaveLayout();
+        PersistLayout();
         SetStatus(fork ? "Forked - the new session carries what is there" : "A new tab that shares what this one knows");
         page.SendNowAsync();
         return page;

@@ -162,14 +162,14 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         if(PickFolder(area.DefaultFolder) is not {} folder)return;
         area.DefaultFolder=folder;
-        Persist();Build();
+        SaveWorkIndex();Build();
     }
 
     private void PickFolder(WorkThread thread)
     {
         if(PickFolder(thread.Folder) is not {} folder)return;
         thread.Folder=folder;
-        Persist();Build();
+        SaveWorkIndex();Build();
     }
 
     private string? PickFolder(string current)
@@ -189,7 +189,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     private void RemoveSessions(List<SessionInfo> chosen)
     {
         foreach(SessionInfo s in chosen)workIndex.ThreadOf(s.Id)?.Sessions.Remove(s.Id);
-        Persist();Build();
+        SaveWorkIndex();Build();
     }
 
     private void ToggleRankGreyed(TreeNode node)=>ToggleKeys(node,greyedKeys,Module.ʘ(1891));
