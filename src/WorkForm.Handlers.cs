@@ -159,7 +159,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         await SearchSessionsAsync();
     }
 
-
     void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
 
     void ShowSessionList() => split.Panel1Collapsed = false;
