@@ -153,28 +153,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     /// <summary>The usage title item's tooltip: each usage bar's label and figure.</summary>
     void UpdateUsageTitle() => usageTitleButton.ToolTip = string.Join("\n", new[] { firstUsage, secondUsage, thirdUsage }.Where(u => u != null).Select(u => u.Panel.Label + " " + u.Panel.Text));
 
-    // Status messages under the names the other files use.
-    void Hint(string text) => SetStatus(text);
-    void Log(string text) => SetStatus(text);
-    void PuckToast(string text) => SetStatus(text);
-    void Toast(string text) => SetStatus(text);
-    void Tell(string text) => SetStatus(text);
-    void Flash(string text) => SetStatus(text);
-
-    // The window's own settings, kept with the rest in work-settings.json.
-    static string UiValue(string key) => ReadSetting(key);
-    static void Ui(string key, string value) => WriteSetting(key, value);
-    static void UiSet(string key, HashSet<string> set) => SaveSet(key, set);
-    static string LoadSetting(string key) => ReadSetting(key);
-    static void SaveSetting(string key, string value) => WriteSetting(key, value);
-
     async void NewAndGrowClick(object sender, EventArgs e)
     {
         StartNewSession();
         await SearchSessionsAsync();
     }
-
-    void PageActivated(SessionPage page) => FollowPage(page);
 
     void UpdatePageCommands(SessionPage page) => closeActiveButton.Enabled = page != mainPage;
 
@@ -187,8 +170,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (SessionById(s.SessionId) is { } info) OpenSessions(new[] { info });
     }
     void ShowPreview() => _ = OpenSelectedAsync();
-    static void SavedLayout(string key, string value) => WriteSetting(key, value);
-    void PagesChanged() => StateStore.SaveText(State.BrowserPages, BrowserPagesRecord());
+    void PagesChanged() => WriteSetting(State.BrowserPages, BrowserPagesRecord());
     void NoteSentTo(string sessionId) => ownedSessions.Add(sessionId);
     void IndexChanged() => RefreshTree(null, true);
     static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes) => AllNodes(nodes).Where(n => n.Tag is WorkThread);
@@ -203,8 +185,6 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         DrawToBitmap(shot, new Rectangle(0, 0, Width, Height));
         shot.Save(Path.Combine(folder, Path.HasExtension(name) ? name : name + ".png"));
     }
-    Task Reload() => RefreshAsync();
-    void Reload(string? select, bool persist) => RefreshTree(select, persist);
     string ConversationText() => string.Join("\n", ActivePage.AllEntries.Select(e => e.Text));
     BgSession? FindSession(string id) => backgroundById.Values.FirstOrDefault(b => b.Id == id || b.SessionId == id);
     TreeNode? FindSessionNode(string id) => AllNodes(tree.Nodes).FirstOrDefault(n => n.Tag is SessionInfo s && s.Id == id);
@@ -218,10 +198,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void ShowMainPage() => dock.ActivePanel = mainPanel;
     /// <summary>The scanned sessions as the window lists them; nothing is added outside a demo build.</summary>
     static List<SessionInfo> Demo(List<SessionInfo> scanned) => scanned;
-    static string SavedLayout(string key) => ReadSetting(key);
     string Title => Module.Title;
-    SessionInfo? SessionOf(string id) => SessionById(id);
-    void NewThreadFor(List<SessionInfo> sessions, WorkProduct product) => AssignSessions(sessions, product);
     SessionInfo Named(SessionInfo s) => workIndex.Names.TryGetValue(s.Id, out var name) ? s with { Title = name } : s;
     /// <summary>A session counts in the status line unless it is hidden.</summary>
     bool IsStatusCounted(SessionInfo s) => !hiddenKeys.Contains(Module.ʘ(1477) + s.Id);
@@ -235,22 +212,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     string SavedPanelState() => string.Concat(new[] { explorerShown, searchShown, gitShown, agentsShown, outputShown, problemsShown, previewShown, notesShown }.Select(b => b ? '1' : '0'));
     void RestorePanels()
     {
-        var state = LoadSetting(Store.PanelState).PadRight(8, '0');
+        var state = ReadSetting(Store.PanelState).PadRight(8, '0');
         (explorerShown, searchShown, gitShown, agentsShown) = (state[0] == '1', state[1] == '1', state[2] == '1', state[3] == '1');
         (outputShown, problemsShown, previewShown, notesShown) = (state[4] == '1', state[5] == '1', state[6] == '1', state[7] == '1');
     }
-    Task<string> sendPromptAsync(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    static string Cwd(string path) => Remote.Norm(path);
-    void ShowBehindBanner(string title, string text, SessionPage? page, string? sessionId) => Notify(title, text, page, sessionId);
-    Task SearchWordsAsync() => SearchSessionsAsync();
-    Task<string> ClaudeSend(string? folder, SessionPage? page, CiWatchEntry? e, string prompt, bool fromWatch) => CiInsertAsync(folder, page, e, prompt, fromWatch);
-    void SaveLayout() => PersistLayout();
-    void SaveSplitter() => SaveChatsWidth();
-    void RestoreSplitter() => RestoreChatsWidth();
-    bool IsBusy(SessionInfo s) => IsRunning(s);
-    void ReloadSessions() => LoadSessions();
-    void SaveThreads() => SaveWorkIndex();
-    void Persist() => SaveWorkIndex();
 
     void WorkFormShown(object sender, EventArgs e)
     {
@@ -306,9 +271,9 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     void DebugClicked(object sender, EventArgs e)
     {
         findOnOpen = groupButton.Checked;
-        Ui("Debug", findOnOpen ? "1" : "");
+        WriteSetting("Debug", findOnOpen ? "1" : "");
         currentKey = "";
-        SearchWordsAsync();
+        SearchSessionsAsync();
     }
 
     string ClaudeExe() { return claude.ExePath ?? ""; }
@@ -374,12 +339,12 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         if (!ciWatches.TryGetValue(Remote.Norm(path), out var entry)) return;
         entry.AutoFix = on;
         SaveCiWatch();
-        PuckToast(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
+        SetStatus(on ? "\uD83E\uDD16 Auto-fix on" : "\uD83E\uDD16 Auto-fix off");
     }
 
     Task<string> FixCi(string? file, SessionPage? sessionPage, string request)
     {
-        return ClaudeSend(file, sessionPage, null, request, false);
+        return CiInsertAsync(file, sessionPage, null, request, false);
     }
 
     #region Pages
@@ -427,7 +392,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             file.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -436,7 +401,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             terminal.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -445,7 +410,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             dock.RemovePanel(e.Panel);
             e.Panel.Dispose();
             browser.Dispose();
-            SaveLayout();
+            PersistLayout();
             return;
         }
 
@@ -460,7 +425,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         session.Stop();
         dock.RemovePanel(e.Panel);
         e.Panel.Dispose();
-        SaveLayout();
+        PersistLayout();
         RunningChanged();
     }
 
@@ -471,7 +436,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             activePage = page;
             ShowPageState(page);
             ShowChoices();
-            PageActivated(page);
+            FollowPage(page);
         }
 
         RunningChanged();
@@ -483,7 +448,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
         // The save is queued so it runs after the docking event has finished. It is skipped until
         // the window handle exists, because BeginInvoke needs one. Several layout events can each
         // queue a save.
-        if (IsHandleCreated) BeginInvoke(new Action(SaveLayout));
+        if (IsHandleCreated) BeginInvoke(new Action(PersistLayout));
     }
 
     void DockEndDocking(object sender, StratumDockingEventArgs e) => SaveLayoutLater();
@@ -509,29 +474,29 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             page.KeepDraft();
         }
 
-        SaveLayout();
+        PersistLayout();
         SaveWindowPlace();
-        SaveSplitter();
-        if (tree.TopNode != null) Ui(Module.TreeTopKey, KeyOf(tree.TopNode));
+        SaveChatsWidth();
+        if (tree.TopNode != null) WriteSetting(Module.TreeTopKey, KeyOf(tree.TopNode));
         // A horizontal scroll of zero is stored as an empty string.
-        Ui(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
+        WriteSetting(Module.TreeScrollKey, tree.ScrollX > 0 ? tree.ScrollX.ToString() : "");
     }
 
     void WorkFormResizeEnd(object sender, EventArgs e) => SaveWindowPlace();
 
     void WorkFormLoad(object sender, EventArgs e)
     {
-        StratumWindowPlace.Restore(this, UiValue(Module.WindowPlaceKey));
-        RestoreSplitter();
+        StratumWindowPlace.Restore(this, ReadSetting(Module.WindowPlaceKey));
+        RestoreChatsWidth();
         // The sidebar starts hidden only when the stored value is exactly "1".
-        split.Panel1Collapsed = UiValue(Module.SidebarHiddenKey) == "1";
+        split.Panel1Collapsed = ReadSetting(Module.SidebarHiddenKey) == "1";
         if (layoutButton != null) layoutButton.Checked = !split.Panel1Collapsed;
 
-        var tab = UiValue(Module.RibbonTabKey);
+        var tab = ReadSetting(Module.RibbonTabKey);
         var page = Ribbon.Pages.FirstOrDefault(p => p.Text == tab);
         if (page != null) Ribbon.SelectedPage = page;
 
-        Ribbon.Minimized = UiValue(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
+        Ribbon.Minimized = ReadSetting(Module.RibbonMinimizedKey) == Module.RibbonMinimizedValue;
         // The ribbon handlers are attached only after the stored tab and minimized state are
         // applied, so restoring does not write those values back. ribbonRestored is set last, once loading is
         // done.
@@ -544,19 +509,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void RibbonPageChanged(object sender, EventArgs e)
     {
-        Ui(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
+        WriteSetting(Module.RibbonTabKey, Ribbon.SelectedPage?.Text ?? "");
     }
 
     void RibbonMinimizedChanged(object sender, EventArgs e)
     {
-        Ui(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
+        WriteSetting(Module.RibbonMinimizedKey, Ribbon.Minimized ? Module.RibbonMinimizedValue : "");
     }
 
-    void SplitMoved(object sender, SplitterEventArgs e) => SaveSplitter();
+    void SplitMoved(object sender, SplitterEventArgs e) => SaveChatsWidth();
 
     Image? NodeImageOf(TreeNode node)
     {
-        if (node.Tag is not SessionInfo session || !IsBusy(session)) return null;
+        if (node.Tag is not SessionInfo session || !IsRunning(session)) return null;
         return BusyFrame(busyTick);
     }
 
@@ -577,11 +542,11 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void FilterTextChanged(object sender, EventArgs e)
     {
-        Ui(Module.SearchKey, filterBox.Text);
+        WriteSetting(Module.SearchKey, filterBox.Text);
         SyncFilterButtons();
         ClearMatches();
         RefreshTree(null, false);
-        SearchWordsAsync();
+        SearchSessionsAsync();
     }
 
     void TreeSelectionChanged(object sender, EventArgs e) => UpdateTreeButtons();
@@ -599,7 +564,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             return;
         }
 
-        if (expandedKeys.Add(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Add(KeyOf(e.Node))) SaveSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeAfterCollapse(object sender, TreeViewEventArgs e)
@@ -612,7 +577,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             return;
         }
 
-        if (expandedKeys.Remove(KeyOf(e.Node))) UiSet(Module.ExpandedKey, expandedKeys);
+        if (expandedKeys.Remove(KeyOf(e.Node))) SaveSet(Module.ExpandedKey, expandedKeys);
     }
 
     void TreeKeyDown(object sender, KeyEventArgs e)
@@ -665,7 +630,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
             DropTarget(e) is not { } target) return;
 
         workIndex.Assign(session.Id, target.Item1);
-        SaveThreads();
+        SaveWorkIndex();
         RefreshTree(session.Id, false);
     }
 
@@ -678,7 +643,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
 
     void ScheduleChanged(string id)
     {
-        ReloadSessions();
+        LoadSessions();
         RefreshTree(id, false);
     }
 
@@ -705,7 +670,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost
     {
         // A toast appears only when the total is over 20.
         if (counts.Item2 > 20)
-            PuckToast($"{Module.CountPrefix}{counts.Item1}{Module.CountOf}{counts.Item2}{Module.CountSuffix}");
+            SetStatus($"{Module.CountPrefix}{counts.Item1}{Module.CountOf}{counts.Item2}{Module.CountSuffix}");
     }
 
     DateTime LastWrite(string id)

@@ -54,13 +54,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// panel in this list order as a tab. Otherwise it docks right at 460 logical pixels, which
 		// is 690 device pixels at 150% scaling. The flag and the saved layout value keep this from
 		// running again.
-		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; SavedLayout(Module.ʘ(2187), Module.ʘ(553)); }
+		if (!ciDocked) { var tab = new[] { changesDock, worktreesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) ciDock.DockAsTab(tab); else { ciDock.DockTo(StratumDockingStyle.Right); ciDock.Width = LogicalToDeviceUnits(460); }; ciDocked = true; WriteSetting(Module.ʘ(2187), Module.ʘ(553)); }
 		dock.ActivePanel = ciDock;
 		// When Follow returns false, a refresh starts and is not awaited.
 		if (!ciPanel.Follow(ActivePage)) _ = ciPanel.RefreshAsync();
 	}
 	/// <summary>save the set of folders being CI-watched</summary>
-	void SaveCiWatch() => SavedLayout(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
+	void SaveCiWatch() => WriteSetting(Module.ʘ(1983), string.Join(Module.ʘ(65), ciWatches.Values.Select(e => e.ToLine())));
 
 	/// <summary>text safe for the watch's comma/pipe/newline format</summary>
 	static string CiSafe(string t) => t.Replace(',', '_').Replace('|', '_').Replace('\n', ' ');
@@ -69,13 +69,13 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	void SetCiWatch(string folder, SessionPage? page, bool on) {
 		// The normalized folder is the key both for removing and for adding an entry.
 		string norm = Remote.Norm(folder);
-		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); Toast(Module.ʘ(2188)); return; }
+		if (!on) { ciWatches.Remove(norm); SaveCiWatch(); SetStatus(Module.ʘ(2188)); return; }
 		var entry = new CiWatchEntry { Folder = norm, SessionId = page?.SessionId ?? Module.ʘ(74), Last = ciPanel.Pr, LastLook = DateTime.Now };
 		// Keys pass through CiSafe so they fit the saved line format. The entry starts with every
 		// key of the current pull request already in Seen.
 		if (entry.Last is not null) entry.Seen.AddRange(CiWatch.Compare(null, entry.Last).Select(x => CiSafe(x.Key)));
 		// This replaces any earlier entry for the same folder and saves it at once.
-		ciWatches[norm] = entry; SaveCiWatch(); Toast(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
+		ciWatches[norm] = entry; SaveCiWatch(); SetStatus(Module.ʘ(2189) + (entry.Last is not null ? Module.ʘ(2190) + entry.Last.Number : Module.ʘ(74)) + Module.ʘ(2191));
 	}
 
 	/// <summary>reports a CI event: remembers it, shows it, notes it on the session's open pages and, while notifying and the form is not in front, shows a banner</summary>
@@ -83,19 +83,19 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// The suffix is added only when AutoFix is on and the kind is one of these three.
 		string told = x.Text + (e.AutoFix && (x.Kind == Module.ʘ(704) || x.Kind == Module.ʘ(620) || x.Kind == Module.ʘ(712)) ? Module.ʘ(2192) : Module.ʘ(74));
 		CiTold.Add(told);
-		Toast(Module.ʘ(2193) + told);
+		SetStatus(Module.ʘ(2193) + told);
 		// Pages without a session id never get the note, even when the entry's id is also empty.
 		foreach (var p in sessionPages.Values.Where(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId)) p.AddNote(Module.ʘ(2193) + told);
 		// The banner title uses the pull request number when one is known, else the folder's
 		// friendly name.
-		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) ShowBehindBanner(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
+		if (NotifyOn && (Form.ActiveForm != this || PretendBehind)) Notify(Module.ʘ(2193) + (e.Last is not null ? Module.ʘ(396) + e.Last.Number : Transcripts.FriendlyFolder(e.Folder)), told, sessionPages.Values.FirstOrDefault(p => p.SessionId is not null && p.SessionId.Length > 0 && p.SessionId == e.SessionId), null);
 	}
 
 	/// <summary>Show the worktrees panel</summary>
 	void ShowWorktreesPanel() {
 		if (worktreesDock.Visibility != StratumDockVisibility.Visible) worktreesDock.Show();
 		// Same first-time docking as the CI panel, but the CI panel is not a tab candidate.
-		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; SavedLayout(Module.ʘ(2194), Module.ʘ(553)); }
+		if (!worktreesDocked) { var tab = new[] { changesDock, artifactsDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) worktreesDock.DockAsTab(tab); else { worktreesDock.DockTo(StratumDockingStyle.Right); worktreesDock.Width = LogicalToDeviceUnits(460); }; worktreesDocked = true; WriteSetting(Module.ʘ(2194), Module.ʘ(553)); }
 		dock.ActivePanel = worktreesDock;
 		if (!worktreesPanel.Follow(ActivePage.PageFolder)) _ = worktreesPanel.RefreshAsync();
 	}
@@ -104,7 +104,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	IReadOnlyList<SessionInfo> SessionsInFolder(string folder) {
 		string f = Remote.Norm(folder);
 		// Sessions with an empty working folder are skipped. The comparison ignores case.
-		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Cwd(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
+		return sessions.Where(s => s.Cwd.Length > 0 && string.Equals(Remote.Norm(s.Cwd), f, StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.LastWrite).ToList();
 	}
 
 	/// <summary>the thread a session or thread target belongs to</summary>
@@ -116,7 +116,7 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		// Only a thread with a non-empty Worktree decides here. Everything else falls back to the
 		// saved layout setting.
 		if (t is { Worktree: { Length: > 0 } w }) return (t.Worktree == Module.ʘ(553), Module.ʘ(2099) + t.Name);
-		return (SavedLayout(Module.ʘ(1302)) == Module.ʘ(553), Module.ʘ(143));
+		return (ReadSetting(Module.ʘ(1302)) == Module.ʘ(553), Module.ʘ(143));
 	}
 
 	/// <summary>switches the active page's thread, or the default, between the main copy and a worktree</summary>
@@ -129,10 +129,10 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 			t.Worktree = main ? Module.ʘ(313) : Module.ʘ(553);
 			// Thread settings persist through the index, not the layout.
 			SaveIndex();
-		} else SavedLayout(Module.ʘ(1302), main ? Module.ʘ(74) : Module.ʘ(553));
+		} else WriteSetting(Module.ʘ(1302), main ? Module.ʘ(74) : Module.ʘ(553));
 		// The button is refreshed after the change so it shows the new state.
 		SyncMainCopyButton();
-		Toast(Module.ʘ(2195) + (t is not null ? Module.ʘ(2197) + t.Name : Module.ʘ(2196)) + Module.ʘ(117) + (main ? Module.ʘ(2199) : Module.ʘ(2198)) + Module.ʘ(146));
+		SetStatus(Module.ʘ(2195) + (t is not null ? Module.ʘ(2197) + t.Name : Module.ʘ(2196)) + Module.ʘ(117) + (main ? Module.ʘ(2199) : Module.ʘ(2198)) + Module.ʘ(146));
 	}
 
 	/// <summary>sets the main-copy button's state and tooltip from the active page's worktree reading</summary>
@@ -148,18 +148,18 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 	string? IWorkHost.WorktreeName(object? target, string folder, string prompt) {
 		if (!WorktreeState(target).Main) return null;
 		// A folder with no repository top gets a toast and no name.
-		if (Worktrees.TopOf(folder) is null) { Toast(Module.ʘ(2205)); return null; }
+		if (Worktrees.TopOf(folder) is null) { SetStatus(Module.ʘ(2205)); return null; }
 		return Worktrees.NewName(prompt);
 	}
 	/// <summary>
 	/// Any saved value other than this one counts as pages on.
 	/// </summary>
-	public bool PagesOn => SavedLayout(Module.ʘ(2206)) != Module.ʘ(1106);
+	public bool PagesOn => ReadSetting(Module.ʘ(2206)) != Module.ʘ(1106);
 
 	/// <summary>Show the artifacts panel</summary>
 	void ShowArtifactsPanel() {
 		if (artifactsDock.Visibility != StratumDockVisibility.Visible) artifactsDock.Show();
-		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; SavedLayout(Module.ʘ(2207), Module.ʘ(553)); }
+		if (!artifactsDocked) { var tab = new[] { changesDock, remoteDock, backgroundDock, pluginsDock, connectorsDock }.FirstOrDefault(p => p.Visibility == StratumDockVisibility.Visible && p.FloatForm is null); if (tab is not null) artifactsDock.DockAsTab(tab); else { artifactsDock.DockTo(StratumDockingStyle.Right); artifactsDock.Width = LogicalToDeviceUnits(460); }; artifactsDocked = true; WriteSetting(Module.ʘ(2207), Module.ʘ(553)); }
 		dock.ActivePanel = artifactsDock;
 		// Unlike the CI and worktree panels, this always reloads.
 		artifactsPanel.Follow(ActivePage); artifactsPanel.Reload(true);
@@ -170,8 +170,8 @@ public sealed partial class WorkForm : StratumRibbonForm, IWorkHost {
 		object? target = p?.Target;
 		// When important is false, a session page never resolves to its thread.
 		WorkThread? t = target is SessionInfo i ? (important ? workIndex.ThreadOf(i.Id) : null) : target as WorkThread;
-		// Ids that SessionOf cannot resolve are dropped.
-		if (t is not null) return t.Sessions.Select(SessionOf).OfType<SessionInfo>().ToList();
+		// Ids that SessionById cannot resolve are dropped.
+		if (t is not null) return t.Sessions.Select(SessionById).OfType<SessionInfo>().ToList();
 		// The current copy from SessionById is preferred. A null page gives an empty list.
 		return p?.Target is SessionInfo one ? new[] { SessionById(one.Id) ?? one } : Array.Empty<SessionInfo>();
 	}
