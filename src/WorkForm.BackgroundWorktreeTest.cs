@@ -69,10 +69,10 @@ namespace Lorledor.Work
             log.AppendLine(Module.ʘ(2465) + wt);
             Check(Worktrees.IsCliWorktree(wt), Module.ʘ(2466) + wt);
             Check(cwdName.StartsWith(Module.ʘ(2467), StringComparison.OrdinalIgnoreCase), Module.ʘ(2468) + cwdName);
-            Check(WorktreeDerivation(wt, Module.ʘ(465), Module.ʘ(506), Module.ʘ(393)) == Module.ʘ(2469) + cwdName,
-                Module.ʘ(2470) + WorktreeDerivation(wt, Module.ʘ(465), Module.ʘ(506), Module.ʘ(393)));
-            Check(WorktreeDerivation(wt, Module.ʘ(465), Module.ʘ(393))
-                == WorktreeDerivation(folder, Module.ʘ(465), Module.ʘ(393)), Module.ʘ(2471));
+            Check(Run(wt, Module.ʘ(465), Module.ʘ(506), Module.ʘ(393)) == Module.ʘ(2469) + cwdName,
+                Module.ʘ(2470) + Run(wt, Module.ʘ(465), Module.ʘ(506), Module.ʘ(393)));
+            Check(Run(wt, Module.ʘ(465), Module.ʘ(393))
+                == Run(folder, Module.ʘ(465), Module.ʘ(393)), Module.ʘ(2471));
             Check(promptText.Contains(Module.ʘ(2472) + cwdName), Module.ʘ(2473) + promptText);
             Check(backgroundPanel.ListText.Split('\n').Any(l => l.Contains(Module.ʘ(227)) && l.Contains(Module.ʘ(2338))), Module.ʘ(2474) + backgroundPanel.ListText.Split('\n')[0]);
             backgroundPanel.Select(first.Id);
@@ -109,7 +109,7 @@ namespace Lorledor.Work
             await SettleAsync(backgroundPanel.RemoveNowAsync(FindSession(sid) ?? first));
             await WaitUntilAsync(() => !Directory.Exists(wt), 15000);
             Check(!Directory.Exists(wt), Module.ʘ(2481) + backgroundPanel.TitleText.Replace('\n', '|'));
-            Check(WorktreeDerivation(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
+            Check(Run(folder, Module.ʘ(2482), Module.ʘ(2483), Module.ʘ(2469) + cwdName).Length == 0, Module.ʘ(2484));
             Check(backgroundPanel.TitleText.Contains(Module.ʘ(2485)), Module.ʘ(2486));
             // The index is expected to keep this session's entry after removal.
             Check(sessionsByKey.ContainsKey(sid), Module.ʘ(2487));

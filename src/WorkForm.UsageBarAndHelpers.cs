@@ -265,18 +265,6 @@ private void TrayIconClicked(object sender, EventArgs e) => OpenNotedPage();
     }
     internal static async System.Threading.Tasks.Task<string> EvalScriptAsync(BrowserPage page, string script)
         => await page.RunScriptAsync(script);
-    internal static string WorktreeDerivation(string dir, params string[] args)
-    {
-        var start = new ProcessStartInfo(Release.Git) { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var i in args) start.ArgumentList.Add(i);
-
-        using var p = System.Diagnostics.Process.Start(start)!;
-        // Standard error is drained alongside, so a full pipe can't stall git before stdout ends.
-        _ = p.StandardError.ReadToEndAsync();
-        var result = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return result.Trim();
-    }
 
     internal static string ToJson(object o) => System.Text.Json.JsonSerializer.Serialize(o);
     /// <summary>

@@ -165,7 +165,7 @@ public partial class WorkFormTests
     {
         var repo = TestEnv.Repo();
         string[] args = ["checkout", "--", .. Enumerable.Range(0, 3000).Select(i => $"no-such-file-{i:D6}")];
-        foreach (var git in new Func<string, string[], string>[] { WorkForm.RunGitTimed, WorkForm.Run, WorkForm.WorktreeDerivation })
+        foreach (var git in new Func<string, string[], string>[] { WorkForm.RunGitTimed, WorkForm.Run })
             Assert.True(Task.Run(() => git(repo, args)).Wait(30000), "git never returned");
     }
 
